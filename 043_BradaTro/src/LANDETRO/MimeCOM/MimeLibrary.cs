@@ -1,0 +1,92 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace LANDETRO.MimeCOM
+{
+	/// <summary>
+	/// Routes each call to the 32-bit or 64-bit native build, since a process can only load a DLL
+	/// matching its own bitness.
+	/// </summary>
+	public class MimeLibrary
+	{
+		/// <summary>
+		/// With PreserveSig false, a failing HRESULT from the native call is thrown as an exception
+		/// instead of being returned.
+		/// </summary>
+		[DllImport("mimecom.dll", EntryPoint = "CreateMimeMessage", SetLastError = false,
+			ExactSpelling = false,
+			CallingConvention = CallingConvention.StdCall, PreserveSig = false)]
+		[return: MarshalAs(UnmanagedType.Interface)]
+		private static extern IMimeMessage CreateMimeMessage32(IntPtr context);
+
+		[DllImport("mimecom.dll", CallingConvention = CallingConvention.StdCall,
+			CharSet = CharSet.Unicode, EntryPoint = "InitW")]
+		private static extern void InitW32(String TempPath, out IntPtr context);
+
+		[DllImport("mimecom.dll", CallingConvention = CallingConvention.StdCall,
+			EntryPoint = "Uninit")]
+		private static extern void Uninit32(IntPtr context);
+
+
+		[DllImport("mimecom_x64.dll", EntryPoint = "CreateMimeMessage", SetLastError = false,
+			ExactSpelling = false,
+			CallingConvention = CallingConvention.StdCall, PreserveSig = false)]
+		[return: MarshalAs(UnmanagedType.Interface)]
+		private static extern IMimeMessage CreateMimeMessage64(IntPtr context);
+
+		[DllImport("mimecom_x64.dll", CallingConvention = CallingConvention.StdCall,
+			CharSet = CharSet.Unicode, EntryPoint = "InitW")]
+		private static extern void InitW64(String TempPath, out IntPtr context);
+
+		[DllImport("mimecom_x64.dll", CallingConvention = CallingConvention.StdCall,
+			EntryPoint = "Uninit")]
+		private static extern void Uninit64(IntPtr context);
+
+		/// <summary>
+		/// Pass a context obtained from InitW; a 4-byte pointer means a 32-bit process, anything
+		/// else takes the x64 build.
+		/// </summary>
+		public static IMimeMessage CreateMimeMessage(IntPtr context)
+		{
+			// IntPtr.Size == 4 - [x86]
+			if (IntPtr.Size == 4)
+			{
+				return CreateMimeMessage32(context);
+			}
+			else
+			{
+				return CreateMimeMessage64(context);
+			}
+		}
+
+		/// <summary>
+		/// The out context must later be released through Uninit with the same bitness.
+		/// </summary>
+		public static void InitW(String TempPath, out IntPtr context)
+		{
+			// IntPtr.Size == 4 - [x86]
+			if (IntPtr.Size == 4)
+			{
+				InitW32(TempPath, out context);
+			}
+			else
+			{
+				InitW64(TempPath, out context);
+			}
+		}
+
+		public static void Uninit(IntPtr context)
+		{
+			// IntPtr.Size == 4 - [x86]
+			if (IntPtr.Size == 4)
+			{
+				Uninit32(context);
+			}
+			else
+			{
+				Uninit64(context);
+			}
+		}
+	}
+}

@@ -1,0 +1,37 @@
+#pragma warning disable 169
+namespace nsoftware.core {
+internal interface IBufferState : IStateHolder {
+  void SetSource(j2cs.ips62c31b value);
+  j2cs.ips62c31b GetSource();
+  void SetData(byte[] array);
+  byte[] GetData();
+  void SetTarget(j2cs.ips62c31b value);
+  j2cs.ips62c31b GetTarget();
+  void SetMode(int value);
+  int GetMode();
+  void SetLength(int value);
+  int GetLength();
+  void SetOffset(int value);
+  int GetOffset();
+  bool IsReady();
+  bool IsOpen();
+  bool IsClosed();
+  /// <summary>
+  /// Returns raw native pointers, so callers need an unsafe context.
+  /// </summary>
+  unsafe void** GetHandles();
+}
+
+internal class NativeMethods {
+        /// <summary>
+        /// RtlMoveMemory copies length bytes and allows the source and destination to overlap.
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
+        internal static extern unsafe int RtlMoveMemory(byte* destination, byte* source, int length);
+        /// <summary>
+        /// Call this right after a failing native call, before another call overwrites the error.
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetLastError")]
+        internal static extern int GetLastError();
+}
+}

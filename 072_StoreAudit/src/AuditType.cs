@@ -1,0 +1,15 @@
+namespace Store.Audit
+{
+    /// <summary>
+    /// Audit Types
+    /// </summary>
+    public enum AuditType
+    {
+        /// <summary>
+        /// Text is 0 and so is the default when no type is set.
+        /// </summary>
+        Text,
+        MsSql,
+        FireBird
+    }
+}

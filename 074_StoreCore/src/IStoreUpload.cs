@@ -1,0 +1,14 @@
+namespace Store.Core
+{
+    public interface IStoreUpload : DLE.Base.IDalUpload
+    {
+        /// <summary>
+        /// Guid of the destination store, held as a string.
+        /// </summary>
+        string DestStoreGuid
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Store.Dal
+{
+	public enum TransactionOperation
+	{
+		/// <summary>
+		/// Distributed is 0, so it is the default value for this enum.
+		/// </summary>
+		Distributed = 0,
+		Commit,
+		Rollback,
+		None
+	}
+}

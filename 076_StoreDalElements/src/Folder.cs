@@ -1,0 +1,106 @@
+using System;
+
+namespace Store.Dal.Elements {
+  /// <summary>
+  /// Class representing a message folder
+  /// </summary>
+  [Serializable]
+  public class Folder : IComparable, IEquatable<Folder> {
+    private string folderId;
+    private string folderName;
+    private string folderValue;
+    private DateTime? folderDate;
+
+    public Folder() {
+    }
+    public Folder(string folderId, string folderName, string folderValue, DateTime? folderDate) {
+      this.folderId = folderId;
+      this.folderName = folderName;
+      this.folderValue = folderValue;
+      this.folderDate = folderDate;
+    }
+    /// <summary>
+    /// [Get / Set] Get unique id of folder
+    /// </summary>
+    public string FolderId {
+      get {
+        return folderId;
+      }
+      set {
+        folderId = value;
+      }
+    }
+    /// <summary>
+    /// [Get / Set] Folder value
+    /// </summary>
+    public string FolderValue {
+      get {
+        return folderValue;
+      }
+      set {
+        folderValue = value;
+      }
+    }
+    /// <summary>
+    /// [Get / Set] Name of folder
+    /// </summary>
+    public string FolderName {
+      get {
+        return folderName;
+      }
+      set {
+        folderName = value;
+      }
+    }
+    /// <summary>
+    /// [Get / Set] Folder representing timestamp of added message of a personal folder
+    /// </summary>
+    public DateTime? FolderDate {
+      get {
+        return folderDate;
+      }
+      set {
+        folderDate = value;
+      }
+    }
+
+    /// <summary>
+    /// Overridden ToString() method
+    /// </summary>
+    /// <returns>String representation of folder</returns>
+    public override string ToString() {
+      // A missing date prints as "no date present" instead of throwing.
+      return string.Format("Folder [ID: {0}, name: {1}, value: {2}, date: {3}]", this.folderId, this.folderName, this.folderValue, this.folderDate.HasValue?this.folderDate.Value.ToString("yyyyMMdd HH:mm:ss"):"no date present");
+    }
+
+    #region IComparable Members
+
+    /// <summary>
+    /// Returns only 0 or -1, so this is an equality test rather than an ordering; a null argument
+    /// throws.
+    /// </summary>
+    public int CompareTo(object obj) {
+      int ret = -1;
+      if(obj.GetType() == typeof(Folder)) {
+        Folder folder = (Folder)obj;
+        if(this.folderId == folder.FolderId && this.folderName == folder.FolderName && this.folderValue == folder.FolderValue)
+          ret = 0;
+      }
+      return ret;
+    }
+
+    #endregion
+
+    #region IEquatable<Folder> Members
+
+    /// <summary>
+    /// Ignores FolderValue, so two folders can be Equal while CompareTo returns -1; a null argument
+    /// throws.
+    /// </summary>
+    public bool Equals(Folder other) {
+      return this.folderId == other.FolderId && this.folderName == other.FolderName;
+    }
+
+    #endregion
+  }
+}
