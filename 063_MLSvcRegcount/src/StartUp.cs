@@ -125,15 +125,19 @@ namespace ML.Svc.Regcount
 		{
 			Trace.WriteLine("Stop", strCat);
 
+			// Processing clears both fields when the worker ends, which can happen between the
+			// checks below and their use, so Stop works on its own copies.
+			AutoResetEvent stopEvent = teStop;
+			Thread worker = thProcess;
 			// Handle stops
-			if (teStop != null)
+			if (stopEvent != null)
 			{	// stop active thread
 				// The native loop waits on this event's handle; setting it is the only stop
 				// request it receives.
-				teStop.Set();
+				stopEvent.Set();
 				// wait until thread really stoped
-				if (thProcess != null)
-					thProcess.Join();
+				if (worker != null)
+					worker.Join();
  				Trace.WriteLine("Thread stoped", strCat);
 			}
 		}
