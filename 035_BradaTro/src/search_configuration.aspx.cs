@@ -790,27 +790,27 @@ public class Pages_search_configuration : System.Web.UI.Page
 				
 				switch (ReadIndexState(gguid))
 				{
-					case Search.Common.IndexStateUI.OnlineWithData:
+					case Search.Common.IndexStateUI.InitialAndBulkIndexing:
 						indState = StringsProvider1.GetString(this,"Status_Rebuilding");
 						break;
 
-					case Search.Common.IndexStateUI.HoldOnlineWithData:
+					case Search.Common.IndexStateUI.InitialAndBulkIndexingOnHold:
 						indState = StringsProvider1.GetString(this,"Status_Rebuilding_Paused");
 						break;
 
-					case Search.Common.IndexStateUI.MergingData:
+					case Search.Common.IndexStateUI.Merge:
 						indState = StringsProvider1.GetString(this,"Status_Merging");
 						break;
 
-					case Search.Common.IndexStateUI.HoldMergingData:
+					case Search.Common.IndexStateUI.MergeOnHold:
 						indState = StringsProvider1.GetString(this,"Status_Merging_Paused");
 						break;
 
-					case Search.Common.IndexStateUI.OnlineNoData:
+					case Search.Common.IndexStateUI.Online:
 						indState = StringsProvider1.GetString(this,"Status_Online");
 						break;
 
-					case Search.Common.IndexStateUI.HoldOnlineNoData:
+					case Search.Common.IndexStateUI.OnlineOnHold:
 						indState = StringsProvider1.GetString(this,"Status_Indexing_Paused");
 						break;
 
@@ -818,7 +818,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 						indState = StringsProvider1.GetString(this,"Status_Pending");
 						break;
 
-					case Search.Common.IndexStateUI.OnlineSendingLastData:
+					case Search.Common.IndexStateUI.Create:
 						indState = StringsProvider1.GetString(this,"Status_Initialising");
 						break;
 
@@ -946,9 +946,9 @@ public class Pages_search_configuration : System.Web.UI.Page
 				{
 					// Rebuild is offered for every active index except the three held (paused)
 					// states, so a paused index has to be resumed before it can be rebuilt.
-					retVal = ReadIndexState(new System.Guid(dbInfo.DatabaseId)) != Search.Common.IndexStateUI.HoldOnlineNoData &&
-						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) != Search.Common.IndexStateUI.HoldOnlineWithData &&
-						!(ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.HoldMergingData);
+					retVal = ReadIndexState(new System.Guid(dbInfo.DatabaseId)) != Search.Common.IndexStateUI.OnlineOnHold &&
+						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) != Search.Common.IndexStateUI.InitialAndBulkIndexingOnHold &&
+						!(ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.MergeOnHold);
 				}
 			}		
 		}
@@ -974,9 +974,9 @@ public class Pages_search_configuration : System.Web.UI.Page
                     SearchQuery sq = new SearchQuery();
 					// Pause is offered only for running states. Together with ResumeVisible, at
 					// most one of the two buttons shows for a given state.
-					retVal = ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.OnlineNoData ||
-						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.OnlineWithData ||
-						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.MergingData;
+					retVal = ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.Online ||
+						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.InitialAndBulkIndexing ||
+						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.Merge;
 				}
 			}
 		}
@@ -1002,9 +1002,9 @@ public class Pages_search_configuration : System.Web.UI.Page
                     SearchQuery sq = new SearchQuery();
 					// Resume is offered only for the three held states, which are exactly the
 					// states where Rebuild is hidden.
-					retVal = ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.HoldOnlineNoData ||
-						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.HoldOnlineWithData ||
-						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.HoldMergingData;
+					retVal = ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.OnlineOnHold ||
+						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.InitialAndBulkIndexingOnHold ||
+						ReadIndexState(new System.Guid(dbInfo.DatabaseId)) == Search.Common.IndexStateUI.MergeOnHold;
 				}
 			}
 		}

@@ -1105,7 +1105,7 @@ namespace Search.Indexer
                             jobState.DatabaseGuid), CAT);
 
                 //Reset needed
-                if (this.state.IndexState == IndexState.Reset)
+                if (this.state.IndexState == IndexState.New)
                 {
                     // After a successful reset, execution falls through to the index-new step.
                     // msgToIndex is usually null at this point, so the run ends with nothing to
@@ -1114,7 +1114,7 @@ namespace Search.Indexer
                     {
                         Trace.WriteLine("Error: Failed to Reset Index", CAT);
                         error = new Error();
-                        error.NextOperation = IndexState.Reset;
+                        error.NextOperation = IndexState.New;
                         return;
                     }
                 }
@@ -1126,7 +1126,7 @@ namespace Search.Indexer
                         if (!MergeMeta())
                         {
                             error = new Error();
-                            error.NextOperation = IndexState.Merge;
+                            error.NextOperation = IndexState.Indexing;
                         }
                         return;
                     }
@@ -1136,7 +1136,7 @@ namespace Search.Indexer
                         if (!MergeIndex(jobParams))
                         {
                             error = new Error();
-                            error.NextOperation = IndexState.Merge;
+                            error.NextOperation = IndexState.Indexing;
                         }
                         return;
                     }
@@ -1146,7 +1146,7 @@ namespace Search.Indexer
                         if (!DeleteSubIndexFolders())
                         {
                             error = new Error();
-                            error.NextOperation = IndexState.Merge;
+                            error.NextOperation = IndexState.Indexing;
                         }
                         return;
                     }

@@ -582,7 +582,7 @@ namespace Search.Query {
 
             if (idata != null) {
                 bool bulkIdxStatus = false;
-                if (idata.CurrentState == IndexState.ReIndexing || idata.CurrentState == IndexState.Rebuild)
+                if (idata.CurrentState == IndexState.Bulk || idata.CurrentState == IndexState.New)
                     bulkIdxStatus = true;
 
                 log_info("IsBulkReIndex() {0} for {1}", bulkIdxStatus, dbid);
@@ -606,37 +606,35 @@ namespace Search.Query {
                     // Get merge_db state
                     if (idata.MergeState != MergeState.None) {
                         if (idata.Hold)
-                            state = IndexStateUI.OnHoldandMergeInProgress;
+                            state = IndexStateUI.MergeOnHold;
                         else
-                            state = IndexStateUI.MergeInProgress;
+                            state = IndexStateUI.Merge;
                     }
                     // Get re-index db state
-                    else if (idata.CurrentState == IndexState.ReIndexing) {
+                    else if (idata.CurrentState == IndexState.Bulk) {
                         if (idata.Hold)
-                            state = IndexStateUI.OnHoldandReIndexInProgress;
+                            state = IndexStateUI.InitialAndBulkIndexingOnHold;
                         else
-                            state = IndexStateUI.ReIndexInProgress;
+                            state = IndexStateUI.InitialAndBulkIndexing;
                     }
-                    // Get optimize db state
-                    else if (idata.CurrentState == IndexState.Optimize) {
+                    // Get online db state
+                    else if (idata.CurrentState == IndexState.Normal) {
                         if (idata.Hold)
-                            state = IndexStateUI.OnHoldandOptimizing;
+                            state = IndexStateUI.OnlineOnHold;
                         else
-                            state = IndexStateUI.Optimizing;
+                            state = IndexStateUI.Online;
                     }
-                    // Get attached db state
-                    else if (idata.CurrentState == IndexState.Attach) {
-                        if (idata.Hold)
-                            state = IndexStateUI.OnHoldandAttachInProgress;
-                        else
-                            state = IndexStateUI.AttachInProgress;
+                    // Get initialising db state
+                    else if (idata.CurrentState == IndexState.Initialising) {
+                        state = IndexStateUI.Create;
                     }
                     // Get rebuild db state
-                    else if (idata.CurrentState == IndexState.Rebuild) {
-                        if (idata.Hold)
-                            state = IndexStateUI.OnHoldandRebuilding;
-                        else
-                            state = IndexStateUI.Rebuilding;
+                    else if (idata.CurrentState == IndexState.New) {
+                        state = IndexStateUI.Pending;
+                    }
+                    // Get unavailable db state
+                    else if (idata.CurrentState == IndexState.Unavailable) {
+                        state = IndexStateUI.Invalid;
                     }
                     // Get unknown state
                     else {
@@ -669,17 +667,18 @@ namespace Search.Query {
                     int nidb = ance.Count;
 
                     for (int i = 0; i < nidb; i++) {
-                        // A full test fails on the first index whose state is Unknown.
-                        if (GetIndexState(new Guid(ance[i].DatabaseId)) == IndexStateUI.Unknown) {
+                        // A full test fails on the first index whose state is Unknown or Invalid.
+                        IndexStateUI uiState = GetIndexState(new Guid(ance[i].DatabaseId));
+                        if (uiState == IndexStateUI.Unknown || uiState == IndexStateUI.Invalid) {
                             System.Diagnostics.Trace.WriteLine(string.Format("<< Text() - InvalidState, Index:{0} ", ance[i].DatabaseId), LOG_FILE);
-                            return Status.InvalidIndexState;
+                            return Status.SearchIndexesInvalid;
                         }
                     }
                 }
 
                 System.Diagnostics.Trace.WriteLine("<< Text() - OK", LOG_FILE);
 
-                return Status.OK;
+                return Status.SearchIndexesValid;
             } catch (Exception e) {
                 System.Diagnostics.Trace.WriteLine(string.Format("<< Text() - Failed: {0} ", e.Message), LOG_FILE);
                 throw new SearchException(SearchError.FailedAccessingSearchData);
@@ -764,7 +763,7 @@ namespace Search.Query {
 
                 Search.Management.IndexData data = new Search.Management.IndexData();
                 data.DatabaseGuid = databaseid.ToString().ToLowerInvariant();
-                data.CurrentState = IndexState.Rebuild;
+                data.CurrentState = IndexState.New;
 
                 Search.Management.Management man = global::Search.Management.Management.CreateInstance();
                 man.CreateConfigFile(data, fullpath2index);
