@@ -79,7 +79,7 @@ namespace BradaTro.UMPolling.ComputeHash
 
             if (ADD_message_id)
                 i++;
-            if (ADD_recv_dt == false)
+            if (ADD_recv_dt)
                 i++;
             if (ADD_sent_dt)
                 i++;

@@ -69,6 +69,6 @@ namespace Store.Dal.Elements.Email
 	[Serializable]
 	public enum BodyType
 	{
-		Txt,Html,Empty
+		Txt,Html,Empty,Binary
 	}
 }
