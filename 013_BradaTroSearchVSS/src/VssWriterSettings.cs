@@ -86,7 +86,7 @@ namespace BradaTro.Search.VSS
             {
                 List<IndexData> dbDatas = null;
 
-                components.Add(new Component(VSS_COMPONENT_TYPE.FILE_GROUP, "Indexes", "LANDETRO MailArchiver Search Indexes", true, true));
+                components.Add(new Component(VSS_COMPONENT_TYPE.VSS_CT_FILEGROUP, "Indexes", "LANDETRO MailArchiver Search Indexes", true, true));
 
                 try
                 {
@@ -130,7 +130,7 @@ namespace BradaTro.Search.VSS
                                     // Each index becomes a file group under the "Indexes" root,
                                     // keyed by its store id, so two indexes with the same store id
                                     // give two components with the same name.
-                                    var c = new Component(VSS_COMPONENT_TYPE.FILE_GROUP, "IDX:'" + data.DatabaseId + "'", "Index for Archive Store '" + databaseName + "'", Component.RootPath("Indexes"), true, true);
+                                    var c = new Component(VSS_COMPONENT_TYPE.VSS_CT_FILEGROUP, "IDX:'" + data.DatabaseId + "'", "Index for Archive Store '" + databaseName + "'", Component.RootPath("Indexes"), true, true);
                                     // Adds every file under the index root, including subfolders.
                                     c.AddFile(data.RootPath, "*", true);
                                     components.Add(c);

@@ -4,6 +4,7 @@ namespace BradaTro.Ada.Configuration
 	using System.Diagnostics;
 	using System.Collections.Generic;
 	using BradaTro.CS;
+	using BradaTro.Ada.Elements;
 	using BradaTro.Exceptions;
 
 	/// <summary>
@@ -49,7 +50,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: AdaConfigurationBradatro() - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
             Trace.WriteLine("Initialize ok", _cat);
 		}
@@ -66,7 +67,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: SecurityKey - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
         }
 
@@ -80,7 +81,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: FullAccessGroup - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
         }
 
@@ -95,7 +96,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: AccessGroups - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
 
 	        // Null means no access groups are configured, as opposed to an empty array, which
@@ -131,7 +132,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: GetReMappedUsers - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
 
 	        List<SimpleUser> fin = new List<SimpleUser>();
@@ -172,7 +173,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: SharedMailboxes - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
 
 	        // Null signals no shared-mailbox configuration; an empty array means the group shares
@@ -201,7 +202,7 @@ namespace BradaTro.Ada.Configuration
             catch (BradaTro.Exceptions.ConfigurationException cex)
             {
                 Trace.WriteLine("Error: SharedMailboxes - " + cex.Message, _cat);
-                throw new AdaException(AdaError.UnableToStartAda, cex);
+                throw new AdaException(AdaError.ConfigurationFailed, cex);
             }
 
 	        if (mailboxes == null)
@@ -228,7 +229,7 @@ namespace BradaTro.Ada.Configuration
 		{
 			try
 			{
-				if (e.SectionChanged == CSType.CSTypeSecurity)
+				if (e.SectionChanged == CSType.Security)
 					csSecurity = configuration.Security;
 			}
 			catch (BradaTro.Exceptions.ConfigurationException cex)

@@ -65,7 +65,7 @@ namespace BradaTro.Ada.Configuration
             catch (Exceptions.ConfigurationException exception)
             {
                 Trace.WriteLine("Error: SecurityKey - " + exception.Message, _cat);
-                throw new AdaException(AdaError.UNABLE_TO_INITIALIZE_COMPONENT, exception);
+                throw new AdaException(AdaError.ConfigurationFailed, exception);
             }
         }
 
@@ -78,7 +78,7 @@ namespace BradaTro.Ada.Configuration
             catch(Exceptions.ConfigurationException exception)
             {
                 Trace.WriteLine("Error: FullAccessGroup - " + exception.Message, _cat);
-                throw new AdaException(AdaError.UNABLE_TO_INITIALIZE_COMPONENT, exception);
+                throw new AdaException(AdaError.ConfigurationFailed, exception);
             }
         }
 
@@ -97,7 +97,7 @@ namespace BradaTro.Ada.Configuration
             catch(Exceptions.ConfigurationException exception)
             {
                 Trace.WriteLine("Error: AccessGroups - " + exception.Message, _cat);
-                throw new AdaException(AdaError.UNABLE_TO_INITIALIZE_COMPONENT, exception);
+                throw new AdaException(AdaError.ConfigurationFailed, exception);
             }
 
             if (groups == null) return null;
@@ -131,7 +131,7 @@ namespace BradaTro.Ada.Configuration
             catch(Exceptions.ConfigurationException exception)
             {
                 Trace.WriteLine("Error: GetReMappedUsers - " + exception.Message, _cat);
-                throw new AdaException(AdaError.UNABLE_TO_INITIALIZE_COMPONENT, exception);
+                throw new AdaException(AdaError.ConfigurationFailed, exception);
             }
 
             List<SimpleUser> toReturn = new List<SimpleUser>();
@@ -156,11 +156,11 @@ namespace BradaTro.Ada.Configuration
         }
 
         /// <summary>
-        /// Returns true when the safe fallback was used on the last read.
+        /// Returns false when the safe fallback was used on the last read.
         /// </summary>
         public bool IsReliableData()
         {
-            return safeMode;
+            return !safeMode;
         }
 
         /// <param name="group">guid of the sharing group</param>
@@ -175,7 +175,7 @@ namespace BradaTro.Ada.Configuration
             catch(Exceptions.ConfigurationException exception)
             {
                 Trace.WriteLine("Error: SharedMailboxes - " + exception.Message, _cat);
-                throw new AdaException(AdaError.UNABLE_TO_INITIALIZE_COMPONENT, exception);
+                throw new AdaException(AdaError.ConfigurationFailed, exception);
             }
 
             // Returns null when no shared mailboxes are configured, and an empty array when none
@@ -209,7 +209,7 @@ namespace BradaTro.Ada.Configuration
             catch (Exceptions.ConfigurationException exception)
             {
                 Trace.WriteLine("Error: SharedMailboxes - " + exception.Message, _cat);
-                throw new AdaException(AdaError.UNABLE_TO_INITIALIZE_COMPONENT, exception);
+                throw new AdaException(AdaError.ConfigurationFailed, exception);
             }
 
             if (sharedUsers == null) return null;

@@ -1,4 +1,5 @@
 using BradaTro.CS;
+using BradaTro.Ada.Elements;
 
 namespace BradaTro.Ada.Configuration
 {

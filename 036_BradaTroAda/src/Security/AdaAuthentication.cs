@@ -257,8 +257,14 @@ namespace BradaTro.Ada.Security
                 try
                 {
                     context = formIdentity.ImpersonateUser();
-                    WindowsPrincipal windowsPrincipal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-                    return windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
+                    // Without impersonation (no LogonUser on this platform) the current token is
+                    // the service's own, which says nothing about the user: the directory group
+                    // below decides.
+                    if (context != null)
+                    {
+                        WindowsPrincipal windowsPrincipal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+                        return windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
+                    }
                 }
                 catch (Exception exception)
                 {
@@ -429,7 +435,7 @@ namespace BradaTro.Ada.Security
                         if (authenticatedGuid == null || authenticatedGuid.Length == 0)
                         {
                             Trace.WriteLine("Warning: User authentication failed", _cat);
-                            throw new AdaException(AdaError.USER_NOT_FOUND);
+                            throw new AdaException(AdaError.AuthenticationFailed);
                         }
 
                         // The directory returns a GUID here, and it is used as the name for the
@@ -439,7 +445,7 @@ namespace BradaTro.Ada.Security
                     else
                     {
                         Trace.WriteLine("Warning: Authentication type not supported", _cat);
-                        throw new AdaException(AdaError.USER_NOT_FOUND, new NotSupportedException("Authentication type not supported"));
+                        throw new AdaException(AdaError.AuthenticationFailed, new NotSupportedException("Authentication type not supported"));
                     }
                 }
                 catch (AdaException)
@@ -739,7 +745,7 @@ namespace BradaTro.Ada.Security
             {
                 Trace.WriteLine("Error: OnAuthenticate - " + exception.Message, _cat);
                 Trace.WriteLine("Error: OnAuthenticate - " + exception, _cat);
-                throw new AdaException(AdaError.USER_NOT_FOUND, exception);
+                throw new AdaException(AdaError.AuthenticationFailed, exception);
             }
         }
 

@@ -62,12 +62,24 @@ namespace BradaTro.Ada.Security
 
 		#region AdaClientSink (impl. IMessageSink)
 
+		/// <summary>
+		/// Windows channels carry the process's Windows identity by themselves; Mono's channels
+		/// carry none, so there the process identity is forwarded when no caller identity is set.
+		/// </summary>
+		private static AdaLogicalCallContextData ProcessIdentityOnMono(AdaLogicalCallContextData rid)
+		{
+			if (rid != null || System.Type.GetType("Mono.Runtime") == null)
+				return rid;
+			return new AdaLogicalCallContextData(new AdaWindowsIdentity(WindowsIdentity.GetCurrent()));
+		}
+
 		public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink)
 		{
                 // Identity travels in the logical call context so it crosses the remoting boundary
                 // with the message.
                 LogicalCallContext lcc = (LogicalCallContext)msg.Properties["__CallContext"];
                 AdaLogicalCallContextData rid = Thread.GetData(Thread.GetNamedDataSlot("__remoteIdentity")) as AdaLogicalCallContextData;
+                rid = ProcessIdentityOnMono(rid);
                 bool setPrincipal=false;
 				// The slot may never have been set on this thread; only then does setPrincipal
 				// stay false.
@@ -97,6 +109,7 @@ namespace BradaTro.Ada.Security
 		{
                 LogicalCallContext lcc = (LogicalCallContext)msg.Properties["__CallContext"];
                 AdaLogicalCallContextData rid = Thread.GetData(Thread.GetNamedDataSlot("__remoteIdentity")) as AdaLogicalCallContextData;
+                rid = ProcessIdentityOnMono(rid);
                 bool setPrincipal=false;
 				if (Thread.GetData(Thread.GetNamedDataSlot("__setPrincipal"))!=null)
 				{

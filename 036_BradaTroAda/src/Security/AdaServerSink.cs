@@ -23,7 +23,7 @@ namespace BradaTro.Ada.Security
         private Dictionary<string, AdaContextHolder> contexts;
         private ReaderWriterLock contextLock;
         private TimeSpan ticketTtl;
-        private bool disposed = true;
+        private bool disposed = false;
 
         /// <summary>
         /// Default sink constructor
@@ -132,21 +132,36 @@ namespace BradaTro.Ada.Security
                 {
                     ignoreSystemPrincipal = (bool)context.GetData("__ignoreSystemPrincipal");
                 }
+                // Windows channels hand over the caller's authenticated Windows identity. Mono's
+                // channels authenticate nobody (the thread has a GenericPrincipal): there the
+                // identity forwarded by the client sink is the only security data, and it is
+                // authenticated on its own below (forms identities by their password).
+                bool transportIdentity = threadPrincipal != null && threadPrincipal.Identity is WindowsIdentity;
+                bool forwarded = context != null && context.GetData("__remoteIdentity") is AdaLogicalCallContextData;
+
                 // Check that we have a principal to authenticate against, otherwise trow an exception
-                if (threadPrincipal == null || !(threadPrincipal.Identity is WindowsIdentity))
+                if (!transportIdentity && !forwarded)
                 {
                     System.Diagnostics.Trace.WriteLine("Warning: Security data is missing from the request", _cat);
                     throw new SecurityException("Security data is missing from the request");
                 }
 
                 // Check if data exists from a remote ada sink
-                if (context != null && context.GetData("__remoteIdentity") is AdaLogicalCallContextData)
+                if (forwarded)
                 {
                     AdaLogicalCallContextData remoteData = (AdaLogicalCallContextData)context.GetData("__remoteIdentity");
                     identity = remoteData.Identity;
                     ticket = remoteData.Ticket;
+                    if (!transportIdentity)
+                    {
+                        if (identity == null || String.IsNullOrEmpty(identity.Name))
+                        {
+                            System.Diagnostics.Trace.WriteLine("Warning: Security data is missing from the request", _cat);
+                            throw new SecurityException("Security data is missing from the request");
+                        }
+                    }
                     // Check whether the remote identity fits the source identity
-                    if (identity == null || identity.Name == null ||
+                    else if (identity == null || identity.Name == null ||
                         !identity.Name.Equals(threadPrincipal.Identity.Name, StringComparison.CurrentCultureIgnoreCase))
                     {
                         System.Diagnostics.Trace.WriteLine("Warning: Request identity and embedded identity doesn't match. Request: " + threadPrincipal.Identity.Name + ", internal: " + (identity == null ? "(none)" : identity.Name), _cat);

@@ -24,9 +24,7 @@ namespace BradaTro.CS
 	{
 		const string settingsFile = "BradaTroSettings.xml";
 		const int keyLength = 16;
-#if TRACE
 		const string _cat = "ConfigurationServices";
-#endif
 		static CSCoordinator INSTANCE;
 		CSRoot root;
 		string path;
@@ -50,12 +48,14 @@ namespace BradaTro.CS
 
 		protected virtual void OnSettingsChanged(SettingsEventArgs e)
 		{
+			// The timestamp moves whether or not anyone is subscribed: polling caches compare
+			// against it.
+			if (timestamps != null)
+			{
+				timestamps[(int)e.SectionChanged] = DateTime.UtcNow;
+			}
 			if (SettingsChanged != null)
 			{
-				if (timestamps != null)
-				{
-					timestamps[(int)e.SectionChanged] = DateTime.UtcNow;
-				}
 				SettingsChangedEventHandler eventDelegate = null;
 				foreach (Delegate d in SettingsChanged.GetInvocationList())
 				{
@@ -253,6 +253,13 @@ namespace BradaTro.CS
 			[PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
 			set
 			{
+				// The key is the service's own (from the registry): a client's copy may lack it
+				// (the settings file and XML copies never carry it) and must not replace it.
+				if (value != null && root.Security != null)
+				{
+					value.SecurityKey = root.Security.SecurityKey;
+					value.KeyType = root.Security.KeyType;
+				}
 				root.Security = value;
 				Trace.WriteLine("Configuration change: Security", _cat);
 				Save();

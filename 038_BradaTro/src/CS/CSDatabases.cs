@@ -1,8 +1,5 @@
 /*3.0.0.1*/ using System;
 using System.Xml.Serialization;
-using ML.Remoting.Base;
-using ML.Remoting.Interfaces;
-using ML.Remoting.Attributes;
 using BradaTro.Utilities;
 
 namespace BradaTro.CS

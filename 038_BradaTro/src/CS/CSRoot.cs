@@ -14,9 +14,7 @@ namespace BradaTro.CS
 	   Namespace = "http://www.landetro.com/bradatro", IsNullable = false)]
 	public class CSRoot
 	{
-#if TRACE
 		const string _cat = "ConfigurationServices";
-#endif
 		CSArchiving archiving;
 		CSSecurity security;
 		CSDataSources dataSources;

@@ -6,8 +6,6 @@ using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using System.Xml;
 using System.Xml.Schema;
-using ML.Common;
-using ML.Remoting.Base;
 using BradaTro.Utilities;
 using System.Xml.XPath;
 
@@ -172,8 +170,7 @@ namespace BradaTro.CS
         public Database(Database source)
         {
             guid = source.Guid;
-            // MessageType is not copied, so a copy always gets the default Eml whatever the source
-            // holds.
+            messageType = source.MessageType;
             databaseType = source.DatabaseType;
             databaseName = source.DatabaseName;
             // The XmlElement references are shared with the source, not cloned, so editing the
@@ -208,6 +205,16 @@ namespace BradaTro.CS
             metaDbEngine = (MetaDbEngine)info.GetInt32("metaEngine");
             retention = info.GetBoolean("retention");
 
+            // Data written before the message type was carried has no such key and reads as Eml.
+            foreach (SerializationEntry entry in info)
+            {
+                if (entry.Name == "messageType")
+                {
+                    messageType = (MessageType)info.GetInt32("messageType");
+                    break;
+                }
+            }
+
             // A null string means the element was absent when written. In that case the field is
             // left null instead of holding an empty document.
             if (info.GetString("configArchive") != null)
@@ -240,8 +247,7 @@ namespace BradaTro.CS
         {
             Database database;
 
-            // XmlSerializer round-trips only public read/write properties. Unlike the
-            // ISerializable path, MessageType is included here.
+            // XmlSerializer round-trips only public read/write properties.
             XmlSerializer serializer = new XmlSerializer(typeof(Database));
             StringReader reader = null;
 
@@ -294,11 +300,10 @@ namespace BradaTro.CS
         /// </summary>
         /// <param name="info">The SerializationInfo object in which to insert serialization data</param>
         /// <param name="context">The StreamingContext associated with this serialization operation</param>
-        public void GetObjectData(SerializationInfo info, StreamingContext context)
+        public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            // MessageType is never written, so binary deserialization always leaves the field at
-            // its default of Eml.
             info.AddValue("type", (int)databaseType);
+            info.AddValue("messageType", (int)messageType);
             info.AddValue("guid", guid);
             info.AddValue("name", databaseName);
             info.AddValue("visible", visible);

@@ -106,15 +106,12 @@ public class AdaCallContext : IDisposable
 
 	public void Dispose()
 	{
-		if (prevIdentity != null)
-		{
-            Thread.SetData(Thread.GetNamedDataSlot("__remoteIdentity"), prevIdentity);
-        }
-		else
-			Thread.FreeNamedDataSlot( "__remoteIdentity" );
+		// Only this thread's values are reset: FreeNamedDataSlot would drop the slot for every
+		// thread of the process, including other calls in flight.
+		Thread.SetData(Thread.GetNamedDataSlot("__remoteIdentity"), prevIdentity);
 
-		// This slot is freed rather than restored, even for nested contexts.
-		Thread.FreeNamedDataSlot( "__setPrincipal" );
+		// This slot is cleared rather than restored, even for nested contexts.
+		Thread.SetData(Thread.GetNamedDataSlot("__setPrincipal"), null);
 		
 		if ( context != null )
 		{
@@ -125,9 +122,12 @@ public class AdaCallContext : IDisposable
 		GC.SuppressFinalize(this);
 	}
 
+	/// <summary>
+	/// Runs on the finalizer thread, which does not own the slots or the impersonation of the
+	/// thread that entered the context, so there is nothing it may reset.
+	/// </summary>
 	~AdaCallContext()
 	{
-		Dispose();
 	}
 
 	#endregion

@@ -13,6 +13,14 @@ internal class NetworkSecurity
                                                               LogonType logonType,
                                                               LogonProvider logonProvider)
     {
+        // advapi32 LogonUser exists only on Windows: elsewhere nothing is impersonated and the
+        // caller goes on as the current user (callers treat a null context as "not impersonated").
+        if (Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX)
+        {
+            System.Diagnostics.Trace.WriteLine("Impersonation not available on this platform: " + strLogin, "AdaClient");
+            return null;
+        }
+
         IntPtr logon_token_handle = new System.IntPtr(0);
         IntPtr dup_token_handle = new System.IntPtr(0);
 

@@ -1,0 +1,11 @@
+using System;
+
+namespace BradaTro.Ada.Services
+{
+	[Serializable]
+	public enum ExLocationType
+	{
+		Mailbox,
+		PublicFolder
+	}
+}
