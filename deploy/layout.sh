@@ -16,11 +16,15 @@ for dir in "$root"/deploy/*/; do
   cp "$root/build/bin/ML.Remoting.exe" "$bin/BradaTro.$component.Remoting.exe"
   [ -d "$dir/Bin" ] && cp -a "$dir/Bin/." "$bin"/
   [ -d "$dir/Data" ] && cp -a "$dir/Data/." "$data"/
-  # Settings files that ship beside the code that reads them: lines "<component> <path>" in deploy/files.txt.
-  if [ -f "$root/deploy/files.txt" ]; then
-    { grep -v "^#" "$root/deploy/files.txt" || true; } | while read -r c path; do
-      [ "$c" = "$component" ] && cp "$root/$path" "$data"/
-    done
-  fi
+  # Settings files that ship beside the code that reads them: lines "<component> <path> [Bin|Data]" in deploy/files.txt.
+  { grep -v "^#" "$root/deploy/files.txt" || true; } | while read -r c path folder; do
+    if [ "$c" = "$component" ]; then cp "$root/$path" "$base/$component/${folder:-Data}"/; fi
+  done
+  # The services run as this machine's user.
+  sed -i "s/__SERVICE_ACCOUNT__/$(id -un)/g" "$bin"/*.config
 done
+# The configuration service's password key (16 random bytes), made once per machine.
+if ! grep -rqs SecurityKey /etc/mono/registry/LocalMachine/software/landetro/mar6/config 2>/dev/null; then
+  (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'var k = new byte[16]; System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(k); using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetBinaryVal("Config", "SecurityKey", k);')
+fi
 echo "install tree laid out in $base"

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using LANDETRO.Common;
 using LANDETRO.Common.Web.Localization;
 using System.ComponentModel;
-using BradaTro.Ada.AceHost;
 
 namespace BradaTro.Web
 {

@@ -364,7 +364,7 @@ namespace BradaTro.Web
         static void csl_SettingsChanged ( object sender, SettingsEventArgs e )
         {
             // Invalidate cache if system configuration has changed
-            if( e.SectionChanged.Equals(CSType.TypeUsersGroupNotification) || e.SectionChanged.Equals(CSType.TypeDataSourceCollection))
+            if( e.SectionChanged.Equals(CSType.Security) || e.SectionChanged.Equals(CSType.DataSources))
             {
                 ResetCache(HttpContext.Current.Cache);
             }

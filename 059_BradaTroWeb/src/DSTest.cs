@@ -9,7 +9,6 @@ using LANDETRO.Common;
 using LANDETRO.Common.Web.Localization;
 using BradaTro.DS;
 using BradaTro.Ada.Configuration;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Security;
 
 namespace BradaTro.Web

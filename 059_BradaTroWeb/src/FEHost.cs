@@ -68,6 +68,39 @@ namespace BradaTro.Web
             this._appPath = AppPath;
         }
 
+        /// <summary>
+        /// Loads the navigation tree (the profile's xmlString, or else the file named by XMLPath) and
+        /// resolves the requested path against it. The path below the application is split at '/',
+        /// keeping the leading empty part that stands for the tree's root node; a query kept in the
+        /// original path (folderId, path) stays on the last part, the page. Pages live in the
+        /// "Pages" folder of the application. False when the tree has no node for the path.
+        /// </summary>
+        /// <param name="xmlString">the navigation tree saved in the user's profile, or ""</param>
+        public bool ParseRequest(string xmlString)
+        {
+            _config = new FEConfiguration(xmlString ?? "", app);
+
+            string appPath = (_appPath ?? "").TrimEnd('/');
+            string path = _origPath ?? "";
+            string query = "";
+            int queryPos = path.IndexOf('?');
+            if (queryPos >= 0)
+            {
+                query = path.Substring(queryPos);
+                path = path.Substring(0, queryPos);
+            }
+            if (appPath.Length > 0 && path.StartsWith(appPath, StringComparison.OrdinalIgnoreCase))
+                path = path.Substring(appPath.Length);
+
+            string[] parts = path.Split('/');
+            parts[parts.Length - 1] += query;
+            Trace.WriteLine("Parsing request: " + path + query, _cat);
+            return _config.ParseTree(parts, appPath, PagesPath);
+        }
+
+        /// <summary>Folder of the application holding the page user controls.</summary>
+        private const string PagesPath = "Pages";
+
         /// <returns>requested file in FE</returns>
         public string GetOriginalPath()
         {

@@ -9,7 +9,6 @@ using Search.Common;
 using Search.Query;
 using LANDETRO.Common.Web.Localization;
 using BradaTro.Ada.Security;
-using BradaTro.ConfigurationServices.CoreFramework.Web;
 using LANDETRO.Common;
 
 

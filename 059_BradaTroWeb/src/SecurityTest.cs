@@ -12,9 +12,7 @@ using System.Web.Security;
 using System.Web.SessionState;
 using System.Web.Caching;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Base;
 using BradaTro.Exceptions;
-using BradaTro.Ada.AceHost;
 using BradaTro.CS;
 
 namespace BradaTro.Web {

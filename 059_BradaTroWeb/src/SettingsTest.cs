@@ -5,7 +5,6 @@ using BradaTro.CS;
 using System.Security.Principal;
 using LANDETRO.Common;
 using LANDETRO.Common.Web.Localization;
-using BradaTro.Ada.Authentication;
 using System.Diagnostics;
 using BradaTro.Ada.Security;
 using System.Xml;

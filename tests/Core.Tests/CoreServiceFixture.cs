@@ -1,13 +1,15 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using BradaTro.Ada.Security;
 
 namespace Core.Tests
 {
 	/// <summary>
 	/// Core's attendant service, started once from a fresh install tree, with a client channel in
-	/// this process.
+	/// this process that carries the caller's identity on every call, as the components' configurations do.
 	/// </summary>
 	public class CoreServiceFixture : IDisposable
 	{
@@ -19,9 +21,13 @@ namespace Core.Tests
 		{
 			BaseDir = InstallTree.LayOut();
 			service = InstallTree.StartService(BaseDir, "Core", Port);
-			if (ChannelServices.GetChannel("tcp") == null)
+			if (ChannelServices.GetChannel("core-client") == null)
 			{
-				ChannelServices.RegisterChannel(new TcpChannel(0), false);
+				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
+				client.Next = new BinaryClientFormatterSinkProvider();
+				Hashtable properties = new Hashtable();
+				properties["name"] = "core-client";
+				ChannelServices.RegisterChannel(new TcpClientChannel(properties, client), false);
 			}
 		}
 

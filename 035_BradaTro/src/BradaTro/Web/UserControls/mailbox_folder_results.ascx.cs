@@ -25,7 +25,6 @@ using BradaTro.CS;
 using BradaTro.Store.Audit;
 using BradaTro.Web.Code;
 using Store.Audit;
-using RadTreeView;
 using BradaTro.Ada.Security;
 using Store.Audit.Base;
 using BradaTro.Store.Audit.Menus;
