@@ -25,14 +25,21 @@ namespace nsoftware.IPWorksSSL {
     public IPWorksSSLException() {}
     public IPWorksSSLException(String msg) : base(msg) {}
     public IPWorksSSLException(String msg, Exception e) : 
-       base(msg, e is nsoftware.core.ips62c31g? e.InnerException: e) {
+       base(msg, e is nsoftware.core.ips62c31g || e is nsoftware.core.ips62c23aw ? e.InnerException: e) {
       if (e is nsoftware.core.ips62c31g){
         this.code = ((nsoftware.core.ips62c31g)e).dt;
+      }
+      else if (e is nsoftware.core.ips62c23aw){
+        this.code = ((nsoftware.core.ips62c23aw)e).cv;
       }
     }
 
     internal IPWorksSSLException(nsoftware.core.ips62c31g e):base(JavaString.ToText(e.bf()), e.a()) {
       code = e.dt;
+    }
+
+    internal IPWorksSSLException(nsoftware.core.ips62c23aw e):base(JavaString.ToText(e.be()), e.a()) {
+      code = e.cv;
     }
 
 

@@ -22,16 +22,4 @@ internal interface IBufferState : IStateHolder {
   unsafe void** GetHandles();
 }
 
-internal class NativeMethods {
-        /// <summary>
-        /// RtlMoveMemory copies length bytes and allows the source and destination to overlap.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
-        internal static extern unsafe int RtlMoveMemory(byte* destination, byte* source, int length);
-        /// <summary>
-        /// Call this right after a failing native call, before another call overwrites the error.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetLastError")]
-        internal static extern int GetLastError();
-}
 }

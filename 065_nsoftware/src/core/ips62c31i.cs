@@ -495,14 +495,7 @@ namespace nsoftware.core {
                 firewallAuth = ips62c31ac.d;
             }
             else {
-                ips62c31b auth = new ips62c31b(null, new object());
-                auth.ei = 1;
-                auth.a(ips62c31a.b(j2cs.ips62c31b.a(j2cs.ips62c31b.a(firewallUser, j2cs.ips62c31b.a(":")), firewallPassword)));
-                try {
-                    auth.e(4);
-                }
-                catch(ips62c31g) { }
-                firewallAuth = ips62c31a.a(auth.u());
+                firewallAuth = ips62c31a.a(1, j2cs.ips62c31b.a(j2cs.ips62c31b.a(firewallUser, j2cs.ips62c31b.a(":")), firewallPassword));
             }
         }
 

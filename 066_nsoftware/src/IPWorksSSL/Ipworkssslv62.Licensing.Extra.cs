@@ -22,7 +22,7 @@ internal class SmtpsExtraValues : LicenseProvider {
         license = trial.LoadLicenseKey(23, type, ref remainingTrialDays);
 
       // The key is NUL-terminated before conversion, so the parser sees an explicit end marker.
-      if (license != null) lic = new tlicfile(TextCodec.ToBytes(JavaString.FromString(license + "\0"))); // Load saved/entered license.
+      if (license != null) lic = new tlicfile(TextCodec.ToBytes(JavaString.FromText(license + "\0"))); // Load saved/entered license.
       // Runs even when lic is null, so the session licence is set to null when no key was found.
       trial.SetSessionLicense(23, type, lic); // Set saved license for this session.
 

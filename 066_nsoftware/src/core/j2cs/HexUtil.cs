@@ -10,13 +10,13 @@ namespace nsoftware.core.j2cs
 		public static byte[] hex2bin(String s)
 		{
 			// Both directions go through ips62c23a0.b, picked by argument type.
-			return ips62c23a0.b(JavaString.fromJava(s));
+			return ips62c23a0.b(JavaString.FromText(s));
 		}
 
 
 		public static String bin2hex(byte[] bytes)
 		{
-			return JavaString.toJava(ips62c23a0.b(bytes));
+			return JavaString.ToText(ips62c23a0.b(bytes));
 		}
 	}
 }
