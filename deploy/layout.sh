@@ -23,6 +23,9 @@ for dir in "$root"/deploy/*/; do
   # The services run as this machine's user.
   sed -i "s/__SERVICE_ACCOUNT__/$(id -un)/g" "$bin"/*.config
 done
+mkdir -p "$base/Pickup" "$base/Envelopes"
+# The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
+(cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')
 # The configuration service's password key (16 random bytes), made once per machine.
 if ! grep -rqs SecurityKey /etc/mono/registry/LocalMachine/software/landetro/mar6/config 2>/dev/null; then
   (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'var k = new byte[16]; System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(k); using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetBinaryVal("Config", "SecurityKey", k);')

@@ -163,7 +163,7 @@ namespace WELBETRA.Worker {
 											prefix += Guid.NewGuid();
 										}
 
-										if (evn.Body.Type != BodyType.None) {
+										if (evn.Body.Type != BodyType.Empty) {
 											evn.Body.File = prefix + evn.Body.File;
 										}
 										// The envelope records the prefixed names before it is
@@ -201,7 +201,7 @@ namespace WELBETRA.Worker {
 									// others have been done.
 									File.Move(currentFileName, Path.Combine(dir, prefix + Path.GetFileName(newQueue)));
 
-									if (evn.Body.Type != BodyType.None) {
+									if (evn.Body.Type != BodyType.Empty) {
 										File.Move(bodyFile, Path.Combine(dir, prefix + Path.GetFileName(bodyFile)));
 									}
 

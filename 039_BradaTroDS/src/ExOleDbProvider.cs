@@ -99,7 +99,7 @@ namespace BradaTro.DS
 				    // A critical failure comes from closing or releasing the connection, so a
 				    // second attempt over HTTP is skipped.
 				    if ((fileDSException != null) && 
-                        (fileDSException.GetMessageEventLogID() == (int)DSError.DSErr_CriticalFailure))
+                        (fileDSException.GetMessageEventLogID() == (int)DSError.CriticalFailureRequireReload))
                     {
 					    // just re-throw the exception to caller
                         Trace.WriteLine("Warning: critical failure, no retries", _cat);
@@ -133,7 +133,7 @@ namespace BradaTro.DS
                 {
                     // Reached both when the file URL is empty and when the file pass failed with
                     // no HTTP URL to fall back on.
-                    throw new DSException(DSError.DSErr_QueryProviderFailed, new ApplicationException("FILE access failed and HTTP url was not resolved."));
+                    throw new DSException(DSError.SourceOpenFailed, new ApplicationException("FILE access failed and HTTP url was not resolved."));
                 }
 			}
 
@@ -239,7 +239,7 @@ namespace BradaTro.DS
 
 				while (!rs.EOF)
 				{
-					Stream targetStream = null;
+					System.IO.Stream targetStream = null;
 					bool processOk = false;
 
 					// check if batch size is not too big
@@ -305,7 +305,7 @@ namespace BradaTro.DS
                             {
                                 stream.Close();
                             }
-                            while (System.Runtime.InteropServices.Marshal.ReleaseComObject(stream) > 0);
+                            while (System.Runtime.InteropServices.Marshal.IsComObject(stream) && System.Runtime.InteropServices.Marshal.ReleaseComObject(stream) > 0);
                             stream = null;
                         }
 
@@ -319,7 +319,7 @@ namespace BradaTro.DS
                             }
                             if (explicitComRelease)
                             {
-                                while (System.Runtime.InteropServices.Marshal.ReleaseComObject(msg) > 0);
+                                while (System.Runtime.InteropServices.Marshal.IsComObject(msg) && System.Runtime.InteropServices.Marshal.ReleaseComObject(msg) > 0);
                             }
                             msg = null;
                         }
@@ -361,7 +361,7 @@ namespace BradaTro.DS
 			}
 			catch (DSException dsExc)
 			{
-				if (dsExc.GetMessageEventLogID() == (int)DSError.DSErr_StreamFull)
+				if (dsExc.GetMessageEventLogID() == (int)DSError.QueueFull)
 				{
 					// stop processing & reraise (next time, will retry)
 					Trace.WriteLine("Warning: Queue is full, stop processing", _cat);
@@ -369,7 +369,7 @@ namespace BradaTro.DS
 
 				// A commit failure ends the pass quietly. A full stream is only logged by the
 				// check above and then also falls to the else branch, which rethrows it.
-				if (dsExc.GetMessageEventLogID() == (int)DSError.DSErr_StreamCommitFailed)
+				if (dsExc.GetMessageEventLogID() == (int)DSError.TargetSaveFailed)
 				{
 					Trace.WriteLine("Warning: Email commit failed, stop processing", _cat);
 				}
@@ -382,12 +382,12 @@ namespace BradaTro.DS
 			catch (System.Runtime.InteropServices.COMException comExc)
 			{
 				Trace.WriteLine("Error: ADODB: " + comExc.ToString(), _cat);
-				throw new DSException(DSError.DSErr_QueryProviderFailed, comExc);
+				throw new DSException(DSError.SourceOpenFailed, comExc);
 			}
 			catch (Exception exc)
 			{
 				Trace.WriteLine("Error: Failed to process message (.NET): " + exc, _cat);
-				throw new DSException(DSError.DSErr_QueryProviderFailed, exc);
+				throw new DSException(DSError.SourceOpenFailed, exc);
 			}
 			finally
 			{
@@ -411,7 +411,7 @@ namespace BradaTro.DS
 					try
 					{
 						Trace.WriteLine("Releasing recordset", _cat);
-						while (rs != null && System.Runtime.InteropServices.Marshal.ReleaseComObject(rs) > 0)
+						while (rs != null && System.Runtime.InteropServices.Marshal.IsComObject(rs) && System.Runtime.InteropServices.Marshal.ReleaseComObject(rs) > 0)
 						{
 							Trace.WriteLine("Releasing recordset 2", _cat);
 						}
@@ -437,7 +437,7 @@ namespace BradaTro.DS
 					Trace.WriteLine("Error in finally 3: " + excCnClose.ToString(), _cat);
 					// Close and release failures on the connection become critical failures;
 					// Process treats these as final and does not retry over HTTP.
-					throw new DSException(DSError.DSErr_CriticalFailure, excCnClose);
+					throw new DSException(DSError.CriticalFailureRequireReload, excCnClose);
 				}
 
 				// release connection
@@ -446,7 +446,7 @@ namespace BradaTro.DS
 					try
 					{
 						Trace.WriteLine("Releasing connection", _cat);
-						while (cn != null && System.Runtime.InteropServices.Marshal.ReleaseComObject(cn) > 0)
+						while (cn != null && System.Runtime.InteropServices.Marshal.IsComObject(cn) && System.Runtime.InteropServices.Marshal.ReleaseComObject(cn) > 0)
 						{
 							Trace.WriteLine("Releasing connection 2", _cat);
 						}
@@ -454,7 +454,7 @@ namespace BradaTro.DS
 					catch (Exception excCnRelease)
 					{
 						Trace.WriteLine("Error in finally 4: " + excCnRelease.ToString(), _cat);
-						throw new DSException(DSError.DSErr_CriticalFailure, excCnRelease);
+						throw new DSException(DSError.CriticalFailureRequireReload, excCnRelease);
 					}
 				}
 				cn = null;
@@ -465,7 +465,7 @@ namespace BradaTro.DS
 		/// Returns false and raises InternalException on read or write IO failures, so the caller
 		/// rolls back the target and keeps the message. Other exception types propagate.
 		/// </summary>
-		private bool ProcessMessage(Stream sourceStream, Stream targetStream)
+		private bool ProcessMessage(System.IO.Stream sourceStream, System.IO.Stream targetStream)
 		{
 			Trace.WriteLine("Processing message", _cat);
 
@@ -491,7 +491,7 @@ namespace BradaTro.DS
 					{
 						Trace.WriteLine("Warning: cannot save message, IO: " + ioExc.ToString(), _cat);
 						OnInternalException( new InternalExceptionEventArgs( 
-							new DSException(DSError.DSErr_StreamCommitFailed, ioExc) ) );
+							new DSException(DSError.TargetSaveFailed, ioExc) ) );
 
 						return false;
 					}
@@ -507,7 +507,7 @@ namespace BradaTro.DS
 			{
 				Trace.WriteLine("Warning: cannot read message, ADODB: " + comExc.ToString(), _cat);
 				OnInternalException( new InternalExceptionEventArgs( 
-					new DSException(DSError.DSErr_MessageReadFailed, comExc) ) );
+					new DSException(DSError.MessageOpenFailed, comExc) ) );
 
 				return false;
 			}
@@ -515,7 +515,7 @@ namespace BradaTro.DS
 			{
 				Trace.WriteLine("Warning: cannot read message, IO: " + ioExc.ToString(), _cat);
 				OnInternalException( new InternalExceptionEventArgs( 
-					new DSException(DSError.DSErr_MessageReadFailed, ioExc) ) );
+					new DSException(DSError.MessageOpenFailed, ioExc) ) );
 
 				return false;
 			}

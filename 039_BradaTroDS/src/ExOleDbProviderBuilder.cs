@@ -168,12 +168,12 @@ namespace BradaTro.DS
 			catch (XmlException xmlExc)
 			{
 				Trace.WriteLine("Error: Cannot parse config string", _cat);
-				throw new DSException(DSError.DSErr_ConfigIsBad, xmlExc);
+				throw new DSException(DSError.BuilderFailed, xmlExc);
 			}
 			catch (InvalidOperationException invopExc)
 			{
 				Trace.WriteLine("Error: Cannot parse config string", _cat);
-				throw new DSException(DSError.DSErr_ConfigIsBad, invopExc);
+				throw new DSException(DSError.BuilderFailed, invopExc);
 			}
 		}
 
@@ -199,7 +199,7 @@ namespace BradaTro.DS
 			catch (Exception exc)
 			{
 				Trace.WriteLine("Error: Cannot discover url - " + exc, _cat);
-				throw new DSException(DSError.DSErr_ConfigIsBad, exc);
+				throw new DSException(DSError.BuilderFailed, exc);
 			}
 		}
     }

@@ -128,7 +128,7 @@ namespace BradaTro.DS
 			catch (System.Runtime.InteropServices.COMException comExc)
 			{
 				Trace.WriteLine("Error: ADODB: " + comExc.ToString(), _cat);
-				throw new DSException(DSError.DSErr_QueryProviderFailed, comExc);
+				throw new DSException(DSError.SourceOpenFailed, comExc);
 			}
 			finally
 			{
@@ -149,7 +149,7 @@ namespace BradaTro.DS
 				try
 				{
 					Trace.WriteLine("Releasing recordset", _cat);
-					while (rs != null && System.Runtime.InteropServices.Marshal.ReleaseComObject(rs) > 0)
+					while (rs != null && System.Runtime.InteropServices.Marshal.IsComObject(rs) && System.Runtime.InteropServices.Marshal.ReleaseComObject(rs) > 0)
 					{
 						Trace.WriteLine("Releasing recordset 2", _cat);
 					}
@@ -177,7 +177,7 @@ namespace BradaTro.DS
 				try
 				{
 					Trace.WriteLine("Releasing connection", _cat);
-					while (cn != null && System.Runtime.InteropServices.Marshal.ReleaseComObject(cn) > 0)
+					while (cn != null && System.Runtime.InteropServices.Marshal.IsComObject(cn) && System.Runtime.InteropServices.Marshal.ReleaseComObject(cn) > 0)
 					{
 						Trace.WriteLine("Releasing connection 2", _cat);
 					}

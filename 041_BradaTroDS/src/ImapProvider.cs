@@ -113,7 +113,7 @@ namespace BradaTro.DS
 				{
 					Trace.WriteLine("ERROR: Process: exception while connecting: " + e.Message, _cat);
 					OnInternalException( new InternalExceptionEventArgs(new 
-						DSException(DSError.DS_IMAP_PROVIDER_CONNECT_FAILED, new ApplicationException(e.Message))) );
+						DSException(DSError.SourceOpenFailed, new ApplicationException(e.Message))) );
 				}
 				if (imap != null)
 				{
@@ -130,7 +130,7 @@ namespace BradaTro.DS
 				{
 					Trace.WriteLine("ERROR: Process: exception while connecting: " + e.Message, _cat);
 					OnInternalException( new InternalExceptionEventArgs(new 
-						DSException(DSError.DS_IMAP_PROVIDER_CONNECT_FAILED, e)) );
+						DSException(DSError.SourceOpenFailed, e)) );
 				}
 				if (imap != null)
 				{
@@ -232,7 +232,7 @@ namespace BradaTro.DS
 				{
 					Trace.WriteLine("ERROR: Process: imap exception while processing messages: " + e, _cat);
 					OnInternalException( new InternalExceptionEventArgs(new 
-						DSException(DSError.DS_IMAP_PROVIDER_PROCESSING, new ApplicationException(e.Message))) );
+						DSException(DSError.MessageOpenFailed, new ApplicationException(e.Message))) );
 				}
 			}
 			catch (DSException e)
@@ -249,7 +249,7 @@ namespace BradaTro.DS
 					{
 						Trace.WriteLine("ERROR: Process: DS exception while processing messages: " + e, _cat);
 						OnInternalException( new InternalExceptionEventArgs(new 
-							DSException(DSError.DS_IMAP_PROVIDER_PROCESSING, e)) );
+							DSException(DSError.MessageOpenFailed, e)) );
 					}
 				}
 			}
@@ -259,7 +259,7 @@ namespace BradaTro.DS
 				{
 					Trace.WriteLine("ERROR: Process: exception while processing messages: " + e, _cat);
 					OnInternalException( new InternalExceptionEventArgs(new 
-						DSException(DSError.DS_IMAP_PROVIDER_PROCESSING, e)) );
+						DSException(DSError.MessageOpenFailed, e)) );
 				}
 			}
 			finally
@@ -404,9 +404,9 @@ namespace BradaTro.DS
 						int iMatchLen = match.Groups[0].Length;
 						iNumBytesRetrieved = int.Parse(match.Groups[1].Value);
 
-						// Encoding.Default turns the line back into bytes. This relies on the
+						// Latin-1 turns the line back into bytes (Encoding.Default is UTF-8 under Mono). This relies on the
 						// trail text mapping one character to one byte of message data.
-						byte[] rgbBuff = Encoding.Default.GetBytes(e.Message.Substring(iMatchLen+2, iNumBytesRetrieved));
+						byte[] rgbBuff = Encoding.GetEncoding(28591).GetBytes(e.Message.Substring(iMatchLen+2, iNumBytesRetrieved));
 						_stream.Write(rgbBuff, 0, rgbBuff.Length);
 					}
 					catch (Exception exc)
@@ -458,7 +458,7 @@ namespace BradaTro.DS
 						int iMatchLen = match.Groups[0].Length;
 						iNumBytesRetrieved = int.Parse(match.Groups[1].Value);
 
-						byte[] rgbBuff = Encoding.Default.GetBytes(e.Message.Substring(iMatchLen+2, iNumBytesRetrieved));
+						byte[] rgbBuff = Encoding.GetEncoding(28591).GetBytes(e.Message.Substring(iMatchLen+2, iNumBytesRetrieved));
 						_stream.Write(rgbBuff, 0, rgbBuff.Length);
 					}
 					catch (Exception exc)

@@ -87,7 +87,7 @@ namespace BradaTro.DS
 		}
 
 		/// <summary>
-		/// Turns both malformed XML and a schema mismatch into a DS_IMAP_PROVIDER_CFG_FORMAT error.
+		/// Turns both malformed XML and a schema mismatch into a BuilderFailed error.
 		/// Other exceptions pass through unchanged.
 		/// </summary>
 		ImapLocation ParseLocation(string sLocation)
@@ -101,12 +101,12 @@ namespace BradaTro.DS
 			catch (XmlException e)
 			{
 				Trace.WriteLine(string.Format("ERROR: Cannot parse config string[{0}]", e.Message), _cat);
-				throw new DSException(DSError.DS_IMAP_PROVIDER_CFG_FORMAT, e);
+				throw new DSException(DSError.BuilderFailed, e);
 			}
 			catch (InvalidOperationException e)
 			{
 				Trace.WriteLine(string.Format("ERROR: Cannot parse config string[{0}]", e.Message), _cat);
-				throw new DSException(DSError.DS_IMAP_PROVIDER_CFG_FORMAT, e);
+				throw new DSException(DSError.BuilderFailed, e);
 			}
 		}
 

@@ -72,14 +72,14 @@ namespace BradaTro.DS
 				}
 				// The library exception is rewrapped using only its message, so the original stack
 				// trace is not kept.
-				throw new DSException(DSError.DS_IMAP_PROVIDER_CONNECT_FAILED, new ApplicationException(e.Message));
+				throw new DSException(DSError.SourceOpenFailed, new ApplicationException(e.Message));
 			}
 			catch(Exception e)
 			{
 				Trace.WriteLine("ERROR: Test: exception while connecting: " + e.Message, _cat);
 				if (fConnected)
 					imap.Disconnect();
-				throw new DSException(DSError.DS_IMAP_PROVIDER_CONNECT_FAILED, e);
+				throw new DSException(DSError.SourceOpenFailed, e);
 			}
 			finally
 			{

@@ -160,7 +160,7 @@ namespace BradaTro.DS
             {
                 System.Diagnostics.Trace.WriteLine("Error - Cannot configure remoting: " + e.Message, _cat);
                 if (hsParent != null)
-                    hsParent.LogException(GetPluginName(), new DSException(DSError.DSSCH_CANNOT_INITIALIZE, e));
+                    hsParent.LogException(GetPluginName(), new DSException(DSError.InitFailed, e));
                 return false;
             }
             try
@@ -178,14 +178,14 @@ namespace BradaTro.DS
             {
                 System.Diagnostics.Trace.WriteLine("Error - Cannot read settings. IO: " + e.Message, _cat);
                 if (hsParent != null)
-                    hsParent.LogException(GetPluginName(), new DSException(DSError.DSSCH_CANNOT_INITIALIZE, e));
+                    hsParent.LogException(GetPluginName(), new DSException(DSError.InitFailed, e));
                 return false;
             }
             catch (System.Exception e)
             {
                 System.Diagnostics.Trace.WriteLine("Error - Cannot read settings. Format: " + e.Message, _cat);
                 if (hsParent != null)
-                    hsParent.LogException(GetPluginName(), new DSException(DSError.DSSCH_CANNOT_INITIALIZE, e));
+                    hsParent.LogException(GetPluginName(), new DSException(DSError.InitFailed, e));
                 return false;
             }
 
@@ -437,7 +437,7 @@ namespace BradaTro.DS
             {
                 System.Diagnostics.Trace.WriteLine("Error: CRITICAL, Unknown processing start error: " + e.Message, _cat);
                 if (hsParent != null)
-                    hsParent.LogException(this, new DSException(DSError.DSSCH_UNDEFINED, e));
+                    hsParent.LogException(this, new DSException(DSError.Unknown, e));
             }
         }
 
@@ -579,7 +579,7 @@ namespace BradaTro.DS
                     throw new ThreadInterruptedException();
                 }
                 if (!AllowItemProcessing())
-                    throw new DSException(DSError.DSSCH_MAX_QUEUE_OR_PICKUP_SIZE_REACHED);
+                    throw new DSException(DSError.QueueFull);
 
                 string fileName;
                 // FileMode.Create would overwrite an existing file, so a name already in use is
@@ -620,7 +620,7 @@ namespace BradaTro.DS
                 else
                 {
                     if (!AllowItemProcessing())
-                        throw new DSException(DSError.DSSCH_MAX_QUEUE_OR_PICKUP_SIZE_REACHED);
+                        throw new DSException(DSError.QueueFull);
                     System.Diagnostics.Trace.WriteLine("GetNewStream: in-memory", _cat);
                     MemoryStream stream = new MemoryStream(size);
                     return stream;
@@ -655,14 +655,14 @@ namespace BradaTro.DS
                     catch (System.Exception e)
                     {
                         System.Diagnostics.Trace.WriteLine("Error: " + e.Message, _cat);
-                        throw new DSException(DSError.DSSCH_CANNOT_COMMIT_STREAM, e);
+                        throw new DSException(DSError.TargetSaveFailed, e);
                     }
 
                     if (success == false)
                     {
                         System.Diagnostics.Trace.WriteLine("Warning: in-memory enveloping failed", _cat);
                         // This will result in the rollback-ing this data!!!
-                        throw new DSException(DSError.DSSCH_CANNOT_COMMIT_STREAM);
+                        throw new DSException(DSError.TargetSaveFailed);
                     }
                     else
                     {
@@ -737,7 +737,7 @@ namespace BradaTro.DS
             try
             {
                 // Only data source settings restart the workers; other sections are ignored.
-                if (e.SectionChanged == CSType.DSSettings)
+                if (e.SectionChanged == CSType.DataSources)
                 {
                     // values were updated in the config file but are not read yet. Reset the thread to trigger a recalculation
                     System.Diagnostics.Trace.WriteLine("SettingsChanged", _cat);

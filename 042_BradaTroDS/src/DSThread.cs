@@ -97,7 +97,7 @@ namespace BradaTro.DS
                                 Trace.WriteLine("Licensing mode: " + lmode.ToString(), _cat);
                             }
                             ++runs;
-                            if (lmode == LicensingMode.expired)
+                            if (lmode == LicensingMode.Expired)
                             {
                                 // Logs the expired warning once per expired spell instead of on
                                 // every poll; the thread keeps polling so it can resume if the
@@ -195,7 +195,7 @@ namespace BradaTro.DS
                     {
                         Trace.WriteLine("Error: unexpected exception, location failed: " + ex.Message, _cat);
                         if (parent.hsParent != null)
-                            parent.hsParent.LogException(parent, new BradaTro.Exceptions.DSException(BradaTro.Exceptions.DSError.NotSpecified, ex));
+                            parent.hsParent.LogException(parent, new BradaTro.Exceptions.DSException(BradaTro.Exceptions.DSError.Unknown, ex));
                     }
                     Trace.WriteLine("Location done", _cat);
 

@@ -60,16 +60,16 @@ namespace BradaTro.Logging
         Trace.WriteLine("Direction: " + envelope.Header.Direction, _cat);
         switch (envelope.Header.Direction)
         {
-          case EmailDirection.Incoming:
+          case EmailDirection.Inbound:
             envelope.Archive = envelope.Archive && configuration.ArchiveIncoming;
             break;
-          case EmailDirection.Outgoing:
+          case EmailDirection.Outbound:
             envelope.Archive = envelope.Archive && configuration.ArchiveOutgoing;
             break;
           case EmailDirection.Internal:
             envelope.Archive = envelope.Archive && configuration.ArchiveInternal;
             break;
-          case EmailDirection.Any:
+          case EmailDirection.Mixed:
             envelope.Archive = envelope.Archive && (configuration.ArchiveInternal || configuration.ArchiveOutgoing);
             break;
           // Any other direction value leaves the flag as it came in.

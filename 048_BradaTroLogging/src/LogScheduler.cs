@@ -514,7 +514,7 @@ namespace BradaTro.Logging
 								app_mode = licInfo.SoftwareMode;
 							}
 							licopt++;
-							if (app_mode == BradaTro.Licensing.LicensingMode.EXPIRED)
+							if (app_mode == BradaTro.Licensing.LicensingMode.Expired)
 							{
 								// The expired state is logged once per stretch of expiry.
 								// nonlogged is cleared after a licensed pass, so a later expiry is

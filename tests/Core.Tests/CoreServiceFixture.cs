@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.IO;
+using MailOut.Tests;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using BradaTro.Ada.Security;
@@ -8,19 +10,30 @@ using BradaTro.Ada.Security;
 namespace Core.Tests
 {
 	/// <summary>
-	/// Core's attendant service, started once from a fresh install tree, with a client channel in
+	/// Core's and Core2's attendant services, started once from a fresh install tree, with a client channel in
 	/// this process that carries the caller's identity on every call, as the components' configurations do.
 	/// </summary>
 	public class CoreServiceFixture : IDisposable
 	{
 		public const int Port = 8017;
+		public const int Core2Port = 8014;
 		public string BaseDir { get; private set; }
 		private readonly Process service;
+		private readonly Process core2;
+
+		/// <summary>
+		/// The SMTP server that the tree's settings name: a sink in this process.
+		/// </summary>
+		public SmtpSink Smtp { get; private set; }
 
 		public CoreServiceFixture()
 		{
 			BaseDir = InstallTree.LayOut();
+			Smtp = new SmtpSink();
+			string settings = Path.Combine(BaseDir, "Core", "Data", "BradaTroSettings.xml");
+			File.WriteAllText(settings, File.ReadAllText(settings).Replace("<SmtpPort>25</SmtpPort>", "<SmtpPort>" + Smtp.Port + "</SmtpPort>"));
 			service = InstallTree.StartService(BaseDir, "Core", Port);
+			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
 			if (ChannelServices.GetChannel("core-client") == null)
 			{
 				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
@@ -38,7 +51,9 @@ namespace Core.Tests
 
 		public void Dispose()
 		{
+			InstallTree.Stop(core2);
 			InstallTree.Stop(service);
+			Smtp.Dispose();
 		}
 	}
 

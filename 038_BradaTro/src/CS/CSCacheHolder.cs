@@ -331,7 +331,7 @@ namespace BradaTro.CS
                     // application's physical folder when hosted by ASP.NET.
                     if (!Directory.Exists(tempPath))
                     {
-                        if (System.Web.Hosting.HostingEnvironment.IsHosted)
+                        if (AppDomain.CurrentDomain.GetData(".appVPath") != null && System.Web.Hosting.HostingEnvironment.IsHosted)
                         {
                             Trace.WriteLine("Hosted by ASPNET: " + System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, _cat);
                             tempPath = Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, tempPath);

@@ -33,7 +33,9 @@ namespace BradaTro.CS
             // "Indexer".
             if (string.IsNullOrEmpty(moduleName))
             {
-                if (HostingEnvironment.IsHosted)
+                // Under Mono, touching HostingEnvironment outside ASP.NET breaks the domain's
+                // appSettings, so it is asked only where ASP.NET set up the domain.
+                if (AppDomain.CurrentDomain.GetData(".appVPath") != null && HostingEnvironment.IsHosted)
                 {
                     moduleName = "ASPNET";
                 }

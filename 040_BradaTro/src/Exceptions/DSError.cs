@@ -21,6 +21,10 @@ public enum DSError
 	MessageOpenFailed,
 	TargetSaveFailed,
 	QueueFull,
+	/// <summary>
+	/// A plug-in could not read its settings or set itself up (6209).
+	/// </summary>
+	InitFailed,
 
 	/// <summary>
 	/// Fixed at 9999 so that new codes added above do not shift it.

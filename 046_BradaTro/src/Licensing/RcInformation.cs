@@ -167,7 +167,7 @@ namespace BradaTro.Licensing
 
                 strPath = Directory.GetCurrentDirectory();
                 
-                LANDETRORegistry gr = new LANDETRORegistry(strPath + "\\registrykey.ini");
+                LANDETRORegistry gr = new LANDETRORegistry(Path.Combine(strPath, "registrykey.ini"));
                 
                 string strParam = System.Configuration.ConfigurationManager.AppSettings["ProductType"];
                 string sect = "Param";
@@ -453,10 +453,11 @@ namespace BradaTro.Licensing
 
                 using (UserCount usrCount = new UserCount((uint)iProductID, strPath))
                 {
-                    uint dwNumParam1 = 0;
-                    uint dwNumParam2 = 0;
+                    uint dwNumParam1 = (uint)dwParam1;
+                    uint dwNumParam2 = (uint)dwParam2;
 
                     usrCount.SetParams(dwNumParam1, ref dwNumParam2);
+                    dwParam2 = (int)dwNumParam2;
                 }
             }
             catch (Exception)

@@ -40,9 +40,10 @@ namespace BradaTro.Smtp
 		#endregion
 
 		#region Settings
-		private int _iPollInterval;
-		private int _iRetryInterval;
-		private int _iRetryAttempts;
+		// Defaults of SMTPSettings.xml, kept when there is no settings file to read.
+		private int _iPollInterval = 10;
+		private int _iRetryInterval = 300;
+		private int _iRetryAttempts = 10;
 		#endregion
 
 		private IServiceHost _host;
@@ -125,10 +126,11 @@ namespace BradaTro.Smtp
 				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
 				_host = host;
 
-				// default host case
-				if(null != host)
+				// default host case; without a host the settings folder is the app setting SettingsDir
+				string sConfigDir = (null != host) ? host.GetConfigDir() : ConfigurationManager.AppSettings["SettingsDir"];
+				if(null != sConfigDir)
 				{
-					string sConfig = Path.Combine(host.GetConfigDir(), "SMTPSettings.xml");
+					string sConfig = Path.Combine(sConfigDir, "SMTPSettings.xml");
 					SMTPSettings settings = new SMTPSettings();
 					settings.ReadXml(sConfig);
 					SMTPSettings.SettingsRow row = (SMTPSettings.SettingsRow) settings.Settings.Rows[0];
@@ -152,6 +154,9 @@ namespace BradaTro.Smtp
 				_sPickupFolder = Path.GetFullPath(ConfigurationManager.AppSettings["SMTPPickupFolder"]);
 				_sRetryFolder = Path.GetFullPath(ConfigurationManager.AppSettings["SMTPRetryFolder"]);
 				_sQueueFolder = Path.GetFullPath(ConfigurationManager.AppSettings["SMTPQueueFolder"]);
+				Directory.CreateDirectory(_sPickupFolder);
+				Directory.CreateDirectory(_sRetryFolder);
+				Directory.CreateDirectory(_sQueueFolder);
 
 				// trace moments
 				Trace.WriteLine("Init: SMTP folders:", _cat);
@@ -394,7 +399,7 @@ namespace BradaTro.Smtp
 							_smtp.MailPort = iPort;
 							_smtp.User = sUser;
 							_smtp.Password = sPassword;
-							_smtp.SSLStartMode = bUseSSL ? SmtpsSSLStartModes.Automatic : SmtpsSSLStartModes.None;
+							_smtp.SSLStartMode = bUseSSL ? SmtpsSSLStartModes.sslAutomatic : SmtpsSSLStartModes.sslNone;
 							_smtp.Connect();
 
 							// hook events
@@ -407,7 +412,10 @@ namespace BradaTro.Smtp
 							Trace.WriteLine("ERROR: Process: " + sMessage, _cat);
 
 							// log exception on data service
-							_host.LogException(this, new SMTPException(SMTPError.ConnectFailed, new ApplicationException(e.Message)));
+							if(null != _host)
+							{
+								_host.LogException(this, new SMTPException(SMTPError.ConnectFailed, new ApplicationException(e.Message)));
+							}
 
 							// skip this run
 							bContinue = false;
@@ -477,9 +485,7 @@ namespace BradaTro.Smtp
 								}
 								try
 								{
-									string sRetryFile = Path.Combine(_sRetryFolder, file.Name);
-									// The file keeps its .queued extension in the retry folder.
-									file.MoveTo(sRetryFile);
+									MoveToRetry(file);
 								}
 								catch(Exception e)
 								{
@@ -503,6 +509,42 @@ namespace BradaTro.Smtp
 		#endregion
 		
 		#region Failed processing
+		/// <summary>
+		/// A mail left unsent goes to the retry folder with its count of failed sends in its name
+		/// (a.queued becomes a.retry1.queued, then a.retry2.queued, ...). A mail that has failed
+		/// RetryAttempts + 1 times (the first send and every retry) is dropped as failed.
+		/// </summary>
+		private void MoveToRetry(FileInfo file)
+		{
+			// The SMTP component renames a mail it could not send to .failed, one it was sending
+			// to .sending; the name before that extension is the mail's own.
+			string sBase = Path.GetFileNameWithoutExtension(file.Name);
+			int iFailed = 1;
+			int iMark = sBase.LastIndexOf(".retry", StringComparison.Ordinal);
+			int iPrevious;
+			if(iMark >= 0 && int.TryParse(sBase.Substring(iMark + ".retry".Length), out iPrevious))
+			{
+				sBase = sBase.Substring(0, iMark);
+				iFailed = iPrevious + 1;
+			}
+
+			if(iFailed > _iRetryAttempts)
+			{
+				string sMessage = string.Format("mail[{0}] could not be sent in {1} attempts, dropped as failed",
+					sBase, iFailed);
+				Trace.WriteLine("ERROR: Process: " + sMessage, _cat);
+				file.Delete();
+				if(null != _host)
+				{
+					_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException(sMessage)));
+				}
+				return;
+			}
+
+			string sRetryFile = Path.Combine(_sRetryFolder, string.Format("{0}.retry{1}.queued", sBase, iFailed));
+			file.MoveTo(sRetryFile);
+		}
+
 		/// <summary>
 		/// Retry loop: once per retry interval, every file in the retry folder goes back to the
 		/// queue for the main thread to send again.
@@ -598,7 +640,10 @@ namespace BradaTro.Smtp
 			Trace.WriteLine(string.Format("ERROR: SMTP: err [{1}], desc [{0}]", e.Description, e.ErrorCode), _cat);
 
 			// log exception on data service
-			_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException("SMTP: " + e.Description)));
+			if(null != _host)
+			{
+				_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException("SMTP: " + e.Description)));
+			}
 		}
 		#endregion
 

@@ -256,9 +256,10 @@ namespace BradaTro.Enveloping
 					_semMaxProcess = new Semaphore( iMaxReq );
 
                     
-					// A missing EncodeStreams key throws here, after the interval and semaphore
-					// are already set. The catch then resets both of them to defaults.
-					_bEncodeStream = bool.Parse(ConfigurationManager.AppSettings["EncodeStreams"]);
+					// A missing EncodeStreams key means plain streams (false); only a malformed
+					// value throws and drops into the defaults below.
+					string sEncodeStreams = ConfigurationManager.AppSettings["EncodeStreams"];
+					_bEncodeStream = sEncodeStreams != null && bool.Parse(sEncodeStreams);
 				}
 				catch( Exception exc )
 				{
@@ -687,7 +688,7 @@ namespace BradaTro.Enveloping
                     Trace.WriteLine( string.Format( "ERROR: Process: failed to load message[{0}]", ex.Message ), _cat );
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     throw;
                 }
@@ -714,7 +715,7 @@ namespace BradaTro.Enveloping
                     Trace.WriteLine("ERROR: Process: failed to extract message", _cat);
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     return false;
                 }
@@ -736,11 +737,11 @@ namespace BradaTro.Enveloping
                     {
                         // When the message is not enveloped, workMsg and msg are the same object,
                         // so this release and the next one both drop references on one RCW.
-                        Marshal.ReleaseComObject(workMsg);
+                        MimeLibrary.Release(workMsg);
                     }
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     CleanupOnError(sPath);
                     return false;
@@ -754,11 +755,11 @@ namespace BradaTro.Enveloping
                     Trace.WriteLine("ERROR: Process: failed to enumerate attachments", _cat);
                     if (workMsg != null)
                     {
-                        Marshal.ReleaseComObject(workMsg);
+                        MimeLibrary.Release(workMsg);
                     }
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     CleanupOnError(sPath);
                     return false;
@@ -774,11 +775,11 @@ namespace BradaTro.Enveloping
                     Trace.WriteLine("ERROR: Process: failed to fill header data", _cat);
                     if (workMsg != null)
                     {
-                        Marshal.ReleaseComObject(workMsg);
+                        MimeLibrary.Release(workMsg);
                     }
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     CleanupOnError(sPath);
                     return false;
@@ -792,11 +793,11 @@ namespace BradaTro.Enveloping
                     Trace.WriteLine("ERROR: Process: failed to resolve owners", _cat);
                     if (workMsg != null)
                     {
-                        Marshal.ReleaseComObject(workMsg);
+                        MimeLibrary.Release(workMsg);
                     }
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     CleanupOnError(sPath);
                     return false;
@@ -838,11 +839,11 @@ namespace BradaTro.Enveloping
                     Trace.WriteLine(string.Format("ERROR: Process: failed to save raw content, err[{0}]", ex.Message), _cat);
                     if (workMsg != null)
                     {
-                        Marshal.ReleaseComObject(workMsg);
+                        MimeLibrary.Release(workMsg);
                     }
                     if (msg != null)
                     {
-                        Marshal.ReleaseComObject(msg);
+                        MimeLibrary.Release(msg);
                     }
                     CleanupOnError(sPath);
                     throw;
@@ -852,11 +853,11 @@ namespace BradaTro.Enveloping
 
                 if (workMsg != null)
                 {
-                    Marshal.ReleaseComObject(workMsg);
+                    MimeLibrary.Release(workMsg);
                 }
                 if (msg != null)
                 {
-                    Marshal.ReleaseComObject(msg);
+                    MimeLibrary.Release(msg);
                 }
 
                 // save the envelope
@@ -931,7 +932,7 @@ namespace BradaTro.Enveloping
             }
             else if (textBody != null)
             {
-                env.Body.Type = BodyType.Text;
+                env.Body.Type = BodyType.Txt;
                 // Text bodies are re-encoded to UTF-16 (Encoding.Unicode, with BOM) by the writer
                 // below, so the recorded charset is fixed regardless of the source charset.
                 env.Body.Charset = "utf-16";
@@ -939,7 +940,7 @@ namespace BradaTro.Enveloping
             else
             {
                 Trace.WriteLine("SaveBody: no bodies present...", _cat);
-                env.Body.Type = BodyType.None;
+                env.Body.Type = BodyType.Empty;
                 env.Body.File = string.Empty;
                 env.Body.Charset = string.Empty;
                 return true;
@@ -1178,7 +1179,7 @@ namespace BradaTro.Enveloping
             {
                 if (srcStream != null)
                 {
-                    Marshal.ReleaseComObject(srcStream);
+                    MimeLibrary.Release(srcStream);
                 }
             }
 
@@ -1364,10 +1365,10 @@ namespace BradaTro.Enveloping
                         }
                         finally
                         {
-                            Marshal.ReleaseComObject(attMsg);
+                            MimeLibrary.Release(attMsg);
                             if (stream != null)
                             {
-                                Marshal.ReleaseComObject(stream);
+                                MimeLibrary.Release(stream);
                             }
                         }
                     }
@@ -1409,7 +1410,7 @@ namespace BradaTro.Enveloping
                     // freeing. cbSize is a long, and the cast to int truncates sizes over 2 GB.
                     iStream.Stat(out stat, 1);
                     eatt.Size = (int)stat.cbSize;
-                    Marshal.ReleaseComObject(iStream);
+                    MimeLibrary.Release(iStream);
 
                     // get content location
                     IHeaderField contentHeader = att.GetHeader("content-location")[0];
@@ -1725,7 +1726,7 @@ namespace BradaTro.Enveloping
                             {
                                 ea.DisplayName = ea.Email;
                             }
-                            ea.Type = AddressType.Cc;
+                            ea.Type = AddressType.CC;
                             env.Header.Addresses.Add(ea);
                         }
                     }
@@ -1777,7 +1778,7 @@ namespace BradaTro.Enveloping
                         {
                             ea.DisplayName = ea.Email;
                         }
-                        ea.Type = AddressType.UserSender;
+                        ea.Type = AddressType.Sender;
                         env.Header.Addresses.Add(ea);
                         oSender = ea;
                         bCorrectSender = true;
@@ -1852,13 +1853,13 @@ namespace BradaTro.Enveloping
 			
                 hdr = ent.GetHeader("x-owner")[0];
                 // x-owner is honored only for imported (.txt) input. ResolveOwnersAndDirection
-                // marks any message carrying it as Export.
+                // marks any message carrying it as Imported.
                 if ( bImported &&  hdr != null && hdr.Value.Trim().Length > 0 )
                 {
                     EmailAddress ea = new EmailAddress();
                     ea.Email = Unicode.SanitizeString(hdr.Value);
                     ea.DisplayName = string.Empty;
-                    ea.Type = AddressType.XOwner;
+                    ea.Type = AddressType.EExportOwner;
                     env.Header.Addresses.Add( ea );
                 }
 
@@ -1901,7 +1902,7 @@ namespace BradaTro.Enveloping
 
                         if (line.StartsWith("Sender:", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            owner.Type = AddressType.Sender;
+                            owner.Type = AddressType.EFrom;
                             int nStart = line.IndexOf(':');
                             if (nStart >= 0)
                             {
@@ -1913,7 +1914,7 @@ namespace BradaTro.Enveloping
                             || line.StartsWith("Cc:", StringComparison.InvariantCultureIgnoreCase)
                             || line.StartsWith("Bcc:", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            owner.Type = AddressType.Recipient;
+                            owner.Type = AddressType.ETo;
                             int nStart = line.IndexOf(':');
                             if (nStart >= 0)
                             {
@@ -1922,7 +1923,7 @@ namespace BradaTro.Enveloping
                         }
                         else if (bFirstOwner || line.StartsWith("Recipients:", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            owner.Type = AddressType.Recipient;
+                            owner.Type = AddressType.ETo;
                             if (!bFirstOwner)
                             {
                                 line = reader.ReadLine();
@@ -1972,7 +1973,7 @@ namespace BradaTro.Enveloping
                             }
 
                             EmailAddress found = null;
-                            if (owner.Type == AddressType.Sender)
+                            if (owner.Type == AddressType.EFrom)
                             {
                                 found = FindSenderEmail(env.Header.Addresses, owner.Email);
                             }
@@ -2034,7 +2035,7 @@ namespace BradaTro.Enveloping
         }
 
         /// <summary>
-        /// Case-insensitive match limited to From and Sender entries. UserSender entries are not
+        /// Case-insensitive match limited to From and EFrom (journal sender) entries. Sender entries are not
         /// matched.
         /// </summary>
         private static EmailAddress FindSenderEmail(EmailAddresses emails, string sEmail)
@@ -2044,7 +2045,7 @@ namespace BradaTro.Enveloping
             {
                 if ( email.Email.ToLower() == sEmail )
                 {
-                    if ( email.Type == AddressType.From || email.Type == AddressType.Sender )
+                    if ( email.Type == AddressType.From || email.Type == AddressType.EFrom )
                         return email;
                 }
             }
@@ -2052,7 +2053,7 @@ namespace BradaTro.Enveloping
             return null;
         }
         /// <summary>
-        /// Case-insensitive match limited to To, Cc and Recipient entries.
+        /// Case-insensitive match limited to To, CC and ETo (journal recipient) entries.
         /// </summary>
         private static EmailAddress FindRecipientEmail(EmailAddresses emails, string sEmail)
         {
@@ -2061,7 +2062,7 @@ namespace BradaTro.Enveloping
             {
                 if ( email.Email.ToLower() == sEmail )
                 {
-                    if ( email.Type == AddressType.To || email.Type == AddressType.Recipient || email.Type == AddressType.Cc )
+                    if ( email.Type == AddressType.To || email.Type == AddressType.ETo || email.Type == AddressType.CC )
                         return email;
                 }
             }
@@ -2079,7 +2080,7 @@ namespace BradaTro.Enveloping
 			int ls = 0;
 			int lr = 0;
 
-			env.Header.Direction = EmailDirection.Undefined;
+			env.Header.Direction = EmailDirection.Unknown;
 
 			try
 			{
@@ -2089,10 +2090,10 @@ namespace BradaTro.Enveloping
 				ArrayList arrEmails = new ArrayList();
 				foreach( EmailAddress addr in addrs )
 				{
-					if ( addr.Type == AddressType.XOwner )
+					if ( addr.Type == AddressType.EExportOwner )
 					{
 						Trace.WriteLine( string.Format( "ResolveOwners: found export owner[{0}]", addr.Email ), _cat );
-						env.Header.Direction = EmailDirection.Export;
+						env.Header.Direction = EmailDirection.Imported;
 					}
 
 					arrEmails.Add( addr.Email );
@@ -2112,9 +2113,9 @@ namespace BradaTro.Enveloping
 					{
 						bool bIsPrimary = false;
 					
-						// Every type that is not a recipient, including From, Sender, UserSender
-						// and XOwner, counts as a sender, and its owners are flagged primary.
-						if ( addr.Type == AddressType.To || addr.Type == AddressType.Cc || addr.Type == AddressType.Recipient )
+						// Every type that is not a recipient, including From, EFrom, Sender
+						// and EExportOwner, counts as a sender, and its owners are flagged primary.
+						if ( addr.Type == AddressType.To || addr.Type == AddressType.CC || addr.Type == AddressType.ETo )
 						{
 							lr++;
 						}
@@ -2145,7 +2146,7 @@ namespace BradaTro.Enveloping
 					}
 					else
 					{
-						if ( addr.Type == AddressType.To || addr.Type == AddressType.Cc || addr.Type == AddressType.Recipient )
+						if ( addr.Type == AddressType.To || addr.Type == AddressType.CC || addr.Type == AddressType.ETo )
 						{
 							rr++;
 						}
@@ -2163,9 +2164,9 @@ namespace BradaTro.Enveloping
 			catch( AdaException exc )
 			{
 				Trace.WriteLine( string.Format( "ERROR: ResolveOwners: AdaException[{0}]", exc.ToString() ), _cat );
-				// A null host here throws inside the catch block, and ProcessFile's caller then
-				// treats it as a failure.
-				_host.LogException( GetPluginName(), exc );
+				// The in-process enveloper of the data sources may run without a host.
+				if ( _host != null )
+					_host.LogException( GetPluginName(), exc );
 				return false;
 			}
 			catch( Exception exc )
@@ -2174,7 +2175,7 @@ namespace BradaTro.Enveloping
 				return false;
 			}
 			
-			if ( env.Header.Direction != EmailDirection.Export )
+			if ( env.Header.Direction != EmailDirection.Imported )
 			{
 				Trace.WriteLine( string.Format( "ResolveOwners: rs[{0}], ls[{1}], rr[{2}], lr[{3}]", rs, ls, rr, lr ), _cat );		
 				// resolve direction
@@ -2182,18 +2183,18 @@ namespace BradaTro.Enveloping
 				if ( ls > 0 && rs == 0 ) // sent
 				{
 					if ( lr > 0 && rr > 0 )
-						env.Header.Direction = EmailDirection.Internal;
+						env.Header.Direction = EmailDirection.Mixed;
 					else if ( lr > 0 )
-						env.Header.Direction = EmailDirection.Outbound;
+						env.Header.Direction = EmailDirection.Internal;
 					else if ( rr > 0 )
-						env.Header.Direction = EmailDirection.Inbound;
+						env.Header.Direction = EmailDirection.Outbound;
 					else
 						Trace.WriteLine("WARNING: ResolveOwners: no local or remote recipients found", _cat );
 				}
 				else if ( rs > 0 && ls == 0 ) // received
 				{	
 					if ( lr > 0 )
-						env.Header.Direction = EmailDirection.Received;
+						env.Header.Direction = EmailDirection.Inbound;
 				}
 				else 
 				{

@@ -1,8 +1,4 @@
 using System.Net.Mail;
-using BradaTro.Enveloping.Base;
-using ADAUtilities;
-using Utils.Logger;
-using ML.Svc.Base;
 using System.CodeDom.Compiler;
 using System.Web.Hosting;
 

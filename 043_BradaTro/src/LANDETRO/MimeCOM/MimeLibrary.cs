@@ -49,15 +49,8 @@ namespace LANDETRO.MimeCOM
 		/// </summary>
 		public static IMimeMessage CreateMimeMessage(IntPtr context)
 		{
-			// IntPtr.Size == 4 - [x86]
-			if (IntPtr.Size == 4)
-			{
-				return CreateMimeMessage32(context);
-			}
-			else
-			{
-				return CreateMimeMessage64(context);
-			}
+			// The native mimecom.dll can't be had: its stand-in over MimeKit (stubs/MimeCOM) answers.
+			return MimeEngine.CreateMimeMessage(context);
 		}
 
 		/// <summary>
@@ -65,28 +58,21 @@ namespace LANDETRO.MimeCOM
 		/// </summary>
 		public static void InitW(String TempPath, out IntPtr context)
 		{
-			// IntPtr.Size == 4 - [x86]
-			if (IntPtr.Size == 4)
-			{
-				InitW32(TempPath, out context);
-			}
-			else
-			{
-				InitW64(TempPath, out context);
-			}
+			MimeEngine.InitW(TempPath, out context);
 		}
 
 		public static void Uninit(IntPtr context)
 		{
-			// IntPtr.Size == 4 - [x86]
-			if (IntPtr.Size == 4)
-			{
-				Uninit32(context);
-			}
-			else
-			{
-				Uninit64(context);
-			}
+			MimeEngine.Uninit(context);
+		}
+
+		/// <summary>
+		/// Releases a message or stream handed out by the library (Marshal.ReleaseComObject
+		/// throws for the stand-in's managed objects).
+		/// </summary>
+		public static void Release(object o)
+		{
+			MimeEngine.Release(o);
 		}
 	}
 }

@@ -1,0 +1,136 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using BradaTro.Exceptions;
+using BradaTro.Licensing;
+using Microsoft.Win32;
+using Xunit;
+
+namespace LicensingService.Tests
+{
+	[Collection("Licensing")]
+	public class RCInformationTests
+	{
+		private readonly LicensingFixture fixture;
+
+		public RCInformationTests(LicensingFixture fixture)
+		{
+			this.fixture = fixture;
+		}
+
+		[Fact]
+		public void LicenceStateOfTheConfiguredKeyIsExpired()
+		{
+			fixture.SetKey("MAR6-0000-1111-2222-3333");
+			RCInformation rc = new RCInformation();
+			try
+			{
+				Assert.True(rc.Init(fixture.DataDir));
+				Assert.False(rc.IsLicKeyValid);
+				Assert.True(rc.IsEvalExpired);
+				Assert.True(rc.IsAboveUserLimit);
+				Assert.True(rc.IsGracePeriodExpired);
+				Assert.Equal(0, rc.GracePeriodDays);
+				// The key decoder refuses the key, so what the key would tell is not to be had.
+				Assert.Throws<LicException>(() => rc.IsEvaluation);
+				Assert.Throws<LicException>(() => rc.LicensedUsers);
+				Assert.Throws<LicException>(() => rc.IsNFR);
+				Assert.Equal(LicensingMode.Expired, rc.SoftwareMode);
+				Assert.False(rc.safeMode);
+
+				int daysLeft;
+				Assert.True(rc.EvalExpiredNotification(out daysLeft));
+				Assert.Equal(0, daysLeft);
+			}
+			finally
+			{
+				rc.UnInit();
+			}
+		}
+
+		[Theory]
+		[InlineData("evaluation")]
+		[InlineData("")]
+		[InlineData("FULL-UNLIMITED")]
+		public void NoKeyPassesTheCheck(string key)
+		{
+			RCInformation rc = new RCInformation();
+			try
+			{
+				Assert.True(rc.Init(fixture.DataDir));
+				RCInformation custom = rc.CreateCustomInstance(key);
+				Assert.False(custom.IsLicKeyValid);
+				Assert.Equal(LicensingMode.Expired, custom.SoftwareMode);
+				custom.Dispose();
+			}
+			finally
+			{
+				rc.UnInit();
+			}
+		}
+
+		[Fact]
+		public void InitWithoutTheProductIdInTheRegistryFails()
+		{
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LicensingFixture.ProductKey + @"\Attendant", true))
+			{
+				key.DeleteValue("Param2");
+			}
+			try
+			{
+				RCInformation rc = new RCInformation();
+				LicException e = Assert.Throws<LicException>(() => rc.Init(fixture.DataDir));
+				Assert.Equal((int)LicError.Unknown, e.EventID);
+			}
+			finally
+			{
+				LicensingFixture.SetProductId();
+			}
+		}
+
+		[Fact]
+		public void ChangedKeyInTheConfigurationRebuildsTheCheckWhichStillRefuses()
+		{
+			fixture.SetKey("MAR6-AAAA");
+			RCInformation rc = new RCInformation();
+			RebuildListener listener = new RebuildListener();
+			Trace.Listeners.Add(listener);
+			try
+			{
+				Assert.True(rc.Init(fixture.DataDir));
+				Assert.Equal(LicensingMode.Expired, rc.SoftwareMode);
+
+				fixture.SetKey("evaluation");
+				Assert.True(listener.Rebuilt.WaitOne(TimeSpan.FromSeconds(15)), "no rebuild after the key changed");
+				Assert.Equal(LicensingMode.Expired, rc.SoftwareMode);
+			}
+			finally
+			{
+				Trace.Listeners.Remove(listener);
+				rc.UnInit();
+			}
+		}
+
+		/// <summary>
+		/// Sees RCInformation's "Settings changed" trace, written when it rebuilds its checker.
+		/// </summary>
+		private class RebuildListener : TraceListener
+		{
+			public readonly ManualResetEvent Rebuilt = new ManualResetEvent(false);
+
+			public override void Write(string message)
+			{
+			}
+
+			public override void WriteLine(string message)
+			{
+			}
+
+			public override void WriteLine(string message, string category)
+			{
+				if (category == "RC Info" && message == "Settings changed")
+					Rebuilt.Set();
+			}
+		}
+	}
+}
