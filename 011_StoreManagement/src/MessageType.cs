@@ -8,6 +8,8 @@ namespace Store.Management
         Eml = 0,
         IM = 1,
         BradaTro3 = 2,
-        Audit = 3
+        Audit = 3,
+        /// <summary>Journaled messages (a journaling store).</summary>
+        Journal = 4
     }
 }

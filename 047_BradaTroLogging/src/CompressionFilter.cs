@@ -227,6 +227,10 @@ namespace BradaTro.Logging
         }
 
         gs.Flush();
+        // Disposing writes what the compressor still holds and the gzip footer (Mono's Flush
+        // writes nothing yet), so the size read below is that of the whole .emc file.
+        gs.Dispose();
+        gs = null;
         bResult = true;
         // The length is read from the file's end after Flush and is reported to the caller as the
         // compressed size.

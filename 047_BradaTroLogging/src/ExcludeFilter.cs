@@ -77,15 +77,15 @@ namespace BradaTro.Logging
         // that envelope.
         switch (configuration.Exclude.Mode)
         {
-          case ExcludeMode.OFF:
+          case ExcludeMode.None:
             Trace.WriteLine("Exclusion is disabled", _cat);
             result[envGuid] = true;
             break;
               
           // With an empty entry list nothing is found: EXCLUDE keeps the flag and INCLUDE clears
           // it. Either way an earlier false is never turned back to true.
-          case ExcludeMode.EXCLUDE:
-          case ExcludeMode.INCLUDE:
+          case ExcludeMode.ExcludeIfFromTheList:
+          case ExcludeMode.ExcludeIfNotFromTheList:
             /* EXCLUDE/INCLUDE behave in same way:
              * look through email list to find an exclusion item
              * if some of them is on a list, then email should be excluded (EXCLUDE)
@@ -97,7 +97,7 @@ namespace BradaTro.Logging
             foreach (ExcludeEntry entry in configuration.Exclude.Entries)
             {
               // see what we have
-              if (entry.Type == ExcludeEntryType.USER)
+              if (entry.Type == ExcludeEntryType.User)
               {
                 // USER entries match owner guids only. Address entries are matched against header
                 // addresses, not owners.
@@ -134,7 +134,7 @@ namespace BradaTro.Logging
               }
             }
             // now decide archiving for this envelope
-            if (configuration.Exclude.Mode == ExcludeMode.EXCLUDE)
+            if (configuration.Exclude.Mode == ExcludeMode.ExcludeIfFromTheList)
               envelope.Archive = envelope.Archive && (!bFound);
             else
               envelope.Archive = envelope.Archive && (bFound);
@@ -143,7 +143,7 @@ namespace BradaTro.Logging
             result[envGuid] = envelope.Archive;
             break;
 
-          case ExcludeMode.LOOSE_EXCLUDE:
+          case ExcludeMode.LooseExclude:
             // create list of accounts
             EmailUsers users = new EmailUsers();
 
@@ -158,7 +158,7 @@ namespace BradaTro.Logging
               foreach (ExcludeEntry entry in configuration.Exclude.Entries)
               {
                 // see what we have
-                if (entry.Type == ExcludeEntryType.USER)
+                if (entry.Type == ExcludeEntryType.User)
                 {
                   if (user.Guid ==  entry.Data)
                   {
@@ -214,7 +214,7 @@ namespace BradaTro.Logging
           // with the same address overwrites it with its guid so USER entries can match. Keys use
           // the default case-sensitive comparer, so addresses differing only in case stay
           // separate.
-          case ExcludeMode.STRICT_EXCLUDE:
+          case ExcludeMode.StrictInclude:
             // create a set of emails: email/guidUser
             // large hashtable to decrease # of collisions since it is looked several times
             Dictionary<string, string> emails = new Dictionary<string, string>(envelope.Header.Addresses.Count);
@@ -239,7 +239,7 @@ namespace BradaTro.Logging
               {
                 // see what we have
                 allAreIncluded = false;
-                if (entry.Type == ExcludeEntryType.USER)
+                if (entry.Type == ExcludeEntryType.User)
                 {
                   if (entry.Data ==  pair.Value)
                   {

@@ -10,8 +10,6 @@ using System.Threading;
 using BradaTro.CS;
 using BradaTro.Exceptions;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Logging;
-using BradaTro.Ada.Accounting;
 using BradaTro.Utilities;
 using System.Security.Permissions;
 using System.Data;
@@ -21,6 +19,7 @@ using System.Collections.Generic;
 using BradaTro.Licensing;
 using BradaTro.Logging;
 using Store.Core;
+using ConfigurationException = BradaTro.Exceptions.ConfigurationException;
 using LANDETRO.Common.Win.Localization;
 
 namespace BradaTro.Logging
@@ -201,7 +200,7 @@ namespace BradaTro.Logging
 			{
 				Trace.WriteLine("Error - Cannot configure remoting: " + e.Message, _cat);
 				if (hsParent != null)
-					hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_CannotConfigureRemoting, e));
+					hsParent.LogException(GetPluginName(), new LoggingException(LogError.InitFailed, e));
 				return false;
 			}
 
@@ -237,14 +236,14 @@ namespace BradaTro.Logging
 			{
 				Trace.WriteLine("Error - Cannot read settings. IO: " + e.Message, _cat);
 				if (hsParent != null)
-					hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_InvalidSettingsFile, e));
+					hsParent.LogException(GetPluginName(), new LoggingException(LogError.SettingsLoadFailed, e));
 				return false;
 			}
 			catch(Exception e)
 			{
 				Trace.WriteLine("Error - Cannot read settings. Format: " + e.Message, _cat);
 				if (hsParent != null)
-					hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_InvalidSettingsFile, e));
+					hsParent.LogException(GetPluginName(), new LoggingException(LogError.SettingsLoadFailed, e));
 				return false;
 			}
 				
@@ -374,7 +373,7 @@ namespace BradaTro.Logging
 					{
 						Trace.WriteLine("Warning: Cannot load filter, IO: " + e.Message, _cat);
 						if (hsParent != null)
-							hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_CannotInitFilter, e));
+							hsParent.LogException(GetPluginName(), new LoggingException(LogError.FilterAssemblyNotFound, e));
 						continue;
 					}
 
@@ -384,7 +383,7 @@ namespace BradaTro.Logging
 					{
 						Trace.WriteLine("Warning: LoadFilters. Type not found: " + filter.FilterObject + ", assembly: " + path, _cat);
 						if (hsParent != null)
-							hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_FilterTypeNotFound));
+							hsParent.LogException(GetPluginName(), new LoggingException(LogError.FilterTypeNotFound));
 						continue;
 					}
 
@@ -392,7 +391,7 @@ namespace BradaTro.Logging
 					{
 						Trace.WriteLine("Warning-LoadFilters. Type not supported: " + filter.FilterObject + ", assembly: " + path, _cat);
 						if (hsParent != null)
-							hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_InvalidFilterObject));
+							hsParent.LogException(GetPluginName(), new LoggingException(LogError.FilterTypeNotSupported));
 						continue;
 					}
 
@@ -408,7 +407,7 @@ namespace BradaTro.Logging
 						{
 							Trace.WriteLine("Warning: LoadFilters. Cannot initialize: " + path + ", " + filter.FilterObject, _cat);
 							if (hsParent != null)
-								hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_InvalidFilterInit));
+								hsParent.LogException(GetPluginName(), new LoggingException(LogError.FilterInitFailed));
 							continue;
 						}
 						filters.Add(f);
@@ -424,7 +423,7 @@ namespace BradaTro.Logging
 					{
 						Trace.WriteLine("Warning: LoadFilters. Cannot instantiate filter: " + path + ", " + filter.FilterObject + " error: " + e.Message, _cat);
 						if (hsParent != null)
-							hsParent.LogException(GetPluginName(), new LoggingException(LogError.LogScheduler_InvalidFilterInit, e));
+							hsParent.LogException(GetPluginName(), new LoggingException(LogError.FilterInitFailed, e));
 					}
 				}
 			}
@@ -549,7 +548,7 @@ namespace BradaTro.Logging
 						catch(LoggingException e)
 						{
 							//database submit failed
-							if (e.GetMessageEventLogID() == (int)LogError.LogScheduler_CacheLimitReached)
+							if (e.GetMessageEventLogID() == (int)LogError.SubmitFailedLimitReached)
 							{
 								// The pause lasts LogTimeout seconds when that setting is present,
 								// otherwise one schedule interval. A stop request ends it early.
@@ -573,7 +572,7 @@ namespace BradaTro.Logging
 			{
 				Trace.WriteLine("Error: CRITICAL. Unhandled exception" + e.Message, _cat);
 				if (hsParent != null)
-					hsParent.LogException(this, new LoggingException(LogError.LogScheduler_Generic, e));
+					hsParent.LogException(this, new LoggingException(LogError.Unknown, e));
 			}
 			finally
 			{
@@ -784,7 +783,7 @@ namespace BradaTro.Logging
 				//most probably configuration problem
 				Trace.WriteLine("Error: CRITICAL, failed to start batch processing: " + e.Message, _cat);
 				if (hsParent != null)
-					hsParent.LogException(this, new LoggingException(LogError.LogScheduler_Generic, e));
+					hsParent.LogException(this, new LoggingException(LogError.Unknown, e));
 				return;
 			}
 
@@ -961,14 +960,14 @@ namespace BradaTro.Logging
 					{
 						// When the cache limit is reached the batch is kept. ProcessingThread only
 						// pauses on this error when it escapes ProcessQueueFolder.
-						if (e.GetMessageEventLogID() == (int)LogError.LogScheduler_CacheLimitReached)
+						if (e.GetMessageEventLogID() == (int)LogError.SubmitFailedLimitReached)
 						{
 							Trace.WriteLine("Warning: Cache limit reached. Logging will be suspended", _cat);
 							if (hsParent != null)
 								hsParent.LogException(GetPluginName(), e);
                             return false;
 						}
-                        if (e.GetMessageEventLogID() == (int)LogError.LogScheduler_ArchivingFailed)
+                        if (e.GetMessageEventLogID() == (int)LogError.SubmitFailed)
                         {
                             FailedSubmit(e.InnerException);
                         }
@@ -1139,28 +1138,28 @@ namespace BradaTro.Logging
                     if (ex is LANDETRO.Common.LocalizedException)
                     {
                         LANDETRO.Common.LocalizedException lex = (LANDETRO.Common.LocalizedException)ex;
-                        if (lex is Store.Core.DataStoreCoreException)
+                        if (lex is global::Store.Core.DataStoreCoreException)
                         {
-                            switch ((Store.Core.CoreError)lex.GetMessageEventLogID())
+                            switch ((global::Store.Core.CoreError)lex.GetMessageEventLogID())
                             {
-                                case Store.Core.CoreError.InvalidDatabaseVersion:
+                                case global::Store.Core.CoreError.InvalidBackEndVersion:
                                     Trace.WriteLine("Error: Upload, Wrong DB version", _cat);
                                     template = TemplateVersion;
                                     break;
 
-                                case Store.Core.CoreError.InvalidSchemaReference:
+                                case global::Store.Core.CoreError.UnkownDestination:
                                     Trace.WriteLine("Warning: Upload failed: " + ex.Message, _cat);
                                     template = TemplateFailed;
                                     msg = lex.GetLocalizedMessage();
                                     break;
 
-                                case Store.Core.CoreError.DataStoreNoAccessRights:
+                                case global::Store.Core.CoreError.PermissionDenied:
                                     Trace.WriteLine("Error: Upload, Permission denied", _cat);
                                     template = TemplateFailed;
                                     msg = "Permission denied";
                                     break;
 
-                                case Store.Core.CoreError.DataStoreSafeMode:
+                                case global::Store.Core.CoreError.SafeMode:
                                     Trace.WriteLine("Warning: Safe mode", _cat);
                                     template = TemplateFailed;
                                     msg = "Configuration service is down";

@@ -7,7 +7,6 @@ using System.Transactions;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 
-using BradaTro.ConfigurationServices;
 using BradaTro.CS;
 using BradaTro.Enveloping;
 using BradaTro.Exceptions;
@@ -136,7 +135,9 @@ namespace BradaTro.Logging
 							}
 							try
 							{
-								AgentTransaction transaction = agent.BeginTransaction(rare, Transaction.Current);
+								// Mono cannot serialize a Transaction (and has no DTC to carry it to the Store's
+								// process), so a remote agent gets none and commits in its own transaction.
+								AgentTransaction transaction = agent.BeginTransaction(rare, System.Runtime.Remoting.RemotingServices.IsTransparentProxy(agent) ? null : Transaction.Current);
 
 								BinaryFormatter formatter = new BinaryFormatter();
 								using (MemoryStream stream = new MemoryStream())
@@ -199,7 +200,7 @@ namespace BradaTro.Logging
 								else
 								{
 									Trace.WriteLine("Error: Transfer failed", _cat);
-									throw new LoggingException(LogError.LOGERROR_TRANSFER_FAILED, new ApplicationException("Upload failed"));
+									throw new LoggingException(LogError.SubmitFailed, new ApplicationException("Upload failed"));
 								}
 							}
 							finally
@@ -210,7 +211,7 @@ namespace BradaTro.Logging
 								}
 							}
 						}
-						catch (Store.Core.DataStoreCoreException dex)
+						catch (global::Store.Core.DataStoreCoreException dex)
 						{
 							// This ID is treated as a lock and retried. Any other store error
 							// propagates, unwrapped to its inner exception when there is one.
@@ -295,7 +296,7 @@ namespace BradaTro.Logging
 				Trace.WriteLine("Error: failed to submit. Message:" + ex.ToString(), _cat);
 				if (!terminating)
 				{
-					throw new LoggingException(LogError.LOGERROR_TRANSFER_FAILED, ex);
+					throw new LoggingException(LogError.SubmitFailed, ex);
 				}
 				else
 				{

@@ -133,7 +133,7 @@ namespace BradaTro.Store
         {
             // Unlike the other queries, this one does not load the audit settings. It queries with
             // AuditType.Both against the connection string that the caller supplies.
-            AuditType auditType = AuditType.Both;
+            AuditType auditType = AuditType.MsSql;
             return auditHelper.GetAuditBradatroData(connectionString, out archiveStores, auditType);
         }
         #endregion

@@ -209,7 +209,7 @@ namespace BradaTro.Store
                 if (auditHelper.AddAuditTrail(userName, messageId,
                     inetMsgId, subject, from, to, sentDate, auditAction,
                     status,
-                                      databaseID, AuditType.AuditDB))
+                                      databaseID, AuditType.Text))
                 {
                     returnvalue = 1;
                 }
@@ -428,7 +428,7 @@ namespace BradaTro.Store
                     {
                         //audit trail for search would be added twice, once as a normal action, and 
                         //again as a specific action for search
-                        if (auditAction == AuditAction.Research || auditAction == AuditAction.SearchInbox || auditAction == AuditAction.SearchOutbox)
+                        if (auditAction == AuditAction.Search)
                         {
                             auditHelper.AddAuditTrail(auditSettings, context.AuditID, context.CallerSequenceNo, parentSequenceNo, auditAction, status, auditDate, metaData, dbGuid, dbName, inetMsgId, emailAddress, auditType);
                         }

@@ -67,6 +67,39 @@ namespace BradaTro.Store
             return managementHelper.CheckConnection(connectionString, schemaDetails);
         }
 
+        /// <summary>
+        /// Reads the schema details of the store (which configured schema it holds, its version)
+        /// and then classifies them (current, read-only, upgradable, new, ...).
+        /// </summary>
+        [PrincipalPermission(SecurityAction.Demand, Role = "System")]
+        [PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
+        public bool GetSchemaType(string connectionString, ref SchemaDetails schemaDetails)
+        {
+            managementHelper.GetSchemaDetails(connectionString, ref schemaDetails);
+            return managementHelper.GetSchemaType(connectionString, ref schemaDetails);
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = "System")]
+        [PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
+        public bool CheckVersion(string connectionString, SchemaDetails schemaDetails)
+        {
+            return managementHelper.CheckVersion(connectionString, schemaDetails);
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = "System")]
+        [PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
+        public bool CreateSchema(string connectionString, ref SchemaDetails schemaDetails)
+        {
+            return managementHelper.CreateSchema(connectionString, ref schemaDetails);
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = "System")]
+        [PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
+        public bool VerifySchema(string connectionString, ref SchemaDetails schemaDetails, bool checkFS)
+        {
+            return managementHelper.VerifySchema(connectionString, ref schemaDetails, checkFS);
+        }
+
         [PrincipalPermission(SecurityAction.Demand, Role = "System")]
         [PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
         public bool UpdateSchema(string connectionString, SchemaDetails schemaDetails)
@@ -195,7 +228,7 @@ namespace BradaTro.Store
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("Error: Getting list of drives: {0}", ex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.UNKNOWN_ERROR, ex);
+                throw new ManagementException(ManagementError.Unknown, ex);
             }
             return drives.ToArray();
         }
@@ -230,7 +263,7 @@ namespace BradaTro.Store
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("Error: Getting list of Folders: {0}", ex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.UNKNOWN_ERROR, ex);
+                throw new ManagementException(ManagementError.Unknown, ex);
             }
             return foldersAndfiles;
         }
@@ -289,12 +322,12 @@ namespace BradaTro.Store
             catch (UnauthorizedAccessException uaex)
             {
                 Trace.WriteLine(string.Format("Error: Verify path: {0}", uaex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.INVALID_CREDETIALS, uaex);
+                throw new ManagementException(ManagementError.AccessDenied, uaex);
             }
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("Error: Verify path: {0}", ex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.INVALID_CREDETIALS, ex);
+                throw new ManagementException(ManagementError.AccessDenied, ex);
             }
             return valid;
         }
@@ -318,7 +351,7 @@ namespace BradaTro.Store
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("Error: Verify Meta path: {0}", ex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.INVALID_META_CREDETIALS, ex);
+                throw new ManagementException(ManagementError.InvalidPathSpecified, ex);
             }
             return valid;
         }
@@ -348,12 +381,12 @@ namespace BradaTro.Store
             catch (UnauthorizedAccessException uaex)
             {
                 Trace.WriteLine(string.Format("Error: Verify path: {0}", uaex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.INVALID_CREDETIALS, uaex);
+                throw new ManagementException(ManagementError.AccessDenied, uaex);
             }
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("Error: Verify path: {0}", ex.Message), CATEGORY);
-                throw new ManagementException(ManagementError.INVALID_META_CREDETIALS, ex);
+                throw new ManagementException(ManagementError.InvalidPathSpecified, ex);
             }
             return valid;
         }

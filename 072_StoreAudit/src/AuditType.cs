@@ -10,6 +10,10 @@ namespace Store.Audit
         /// </summary>
         Text,
         MsSql,
-        FireBird
+        FireBird,
+        /// <summary>
+        /// No audit database is configured; a placeholder until the settings are read.
+        /// </summary>
+        None
     }
 }

@@ -144,7 +144,7 @@ namespace Store.Audit
                                     string assemblyName, objectName;
                                     if (GetAuditBuilder(auditSettings, auditType, out assemblyName, out objectName) == false)
                                     {
-                                        throw new BradaTro.Exceptions.AuditException(BradaTro.Exceptions.AuditError.StoreInternal, new Exception("Builder for type [" + auditType + "] is not found.  Please verify installation."));
+                                        throw new BradaTro.Exceptions.AuditException(BradaTro.Exceptions.AuditError.BuilderNotFound, new Exception("Builder for type [" + auditType + "] is not found.  Please verify installation."));
                                     }
 
                                     try
@@ -189,14 +189,14 @@ namespace Store.Audit
                                         Trace.WriteLine(string.Format("error: [fex] {0}", e1.Message), CATEGORY);
                                         // The original file-not-found details appear only in the
                                         // trace. The thrown exception carries a generic message.
-                                        throw new BradaTro.Exceptions.AuditException(BradaTro.Exceptions.AuditError.StoreInternal, new Exception("Builder for type [" + auditType + "] is not found.  Please verify installation."));
+                                        throw new BradaTro.Exceptions.AuditException(BradaTro.Exceptions.AuditError.BuilderNotFound, new Exception("Builder for type [" + auditType + "] is not found.  Please verify installation."));
                                     }
                                     catch (Exception e2)
                                     {
                                         Trace.WriteLine(string.Format("error: [ex] {0}", e2.Message), CATEGORY);
                                         // The AuditException thrown above for a missing builder is
                                         // not inside this try block, so it is not re-wrapped here.
-                                        throw new BradaTro.Exceptions.AuditException(BradaTro.Exceptions.AuditError.StoreInternal, e2);
+                                        throw new BradaTro.Exceptions.AuditException(BradaTro.Exceptions.AuditError.InitFailed, e2);
                                     }
                                 }
                                 else

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using BradaTro.Cab.ApplicationBlocks.Data;
 
 namespace Store.Audit
 {

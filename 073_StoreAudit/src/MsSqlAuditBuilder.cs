@@ -75,7 +75,7 @@ namespace Store.Audit
 
                 switch (sqlConfiguration.AuthenticationType)
                 {
-                    case SqlAuthentication.SqlSecurity:
+                    case SqlAuthentication.SqlServer:
                         connectionStringBuilder.Add("User Id", sqlConfiguration.Login);
                         connectionStringBuilder.Add("Password", sqlConfiguration.Password);
                         connection = new SqlConnection(connectionStringBuilder.ConnectionString);
@@ -83,14 +83,14 @@ namespace Store.Audit
                     // The connection object is created before impersonation starts, but the
                     // Windows identity used by SSPI is taken when the connection is opened, so it
                     // should be opened while the impersonation is active.
-                    case SqlAuthentication.CustomWindows:
+                    case SqlAuthentication.WindowsCredentials:
                         connectionStringBuilder.Add("Integrated Security", "SSPI");
                         connection = new SqlConnection(connectionStringBuilder.ConnectionString);
 
                         AdaFormsIdentity fId = new AdaFormsIdentity(sqlConfiguration.Login, sqlConfiguration.Password);
                         context = fId.ImpersonateUser();
                         break;
-                    case SqlAuthentication.Windows:
+                    case SqlAuthentication.WindowsImpersonation:
                         connectionStringBuilder.Add("Integrated Security", "SSPI");
                         connection = new SqlConnection(connectionStringBuilder.ConnectionString);
 
@@ -111,7 +111,7 @@ namespace Store.Audit
                         break;
                     // Kerberos uses integrated security under whatever identity the thread already
                     // has, with no impersonation here.
-                    case SqlAuthentication.Kerberos:
+                    case SqlAuthentication.WindowsProcess:
                         connectionStringBuilder.Add("Integrated Security", "SSPI");
                         connection = new SqlConnection(connectionStringBuilder.ConnectionString);
                         break;
@@ -120,7 +120,7 @@ namespace Store.Audit
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(string.Format("Error: (MSSql) Creating Connection: {0}", ex.Message), CATEGORY);
-                throw new AuditException(AuditError.AuditError_MSSqlCreateConnection, ex);
+                throw new AuditException(AuditError.ConnectionFailed, ex);
             }
 
             return connection;
@@ -266,17 +266,17 @@ namespace Store.Audit
             catch (XmlException ex)
             {
                 System.Diagnostics.Trace.WriteLine("Error: (MSSql) Cannot parse config string", CATEGORY);
-                throw new AuditException(AuditError.AuditError_ParseConfigString, ex);
+                throw new AuditException(AuditError.SettingsLoadFailed, ex);
             }
             catch (InvalidOperationException ex)
             {
                 System.Diagnostics.Trace.WriteLine("Error: (MSSql) Cannot parse config string", CATEGORY);
-                throw new AuditException(AuditError.AuditError_ParseConfigString, ex);
+                throw new AuditException(AuditError.SettingsLoadFailed, ex);
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine("Error: (MSSql) Cannot parse config string", CATEGORY);
-                throw new AuditException(AuditError.AuditError_ParseConfigString, ex);
+                throw new AuditException(AuditError.SettingsLoadFailed, ex);
             }
             finally
             {

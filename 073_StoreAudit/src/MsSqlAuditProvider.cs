@@ -14,10 +14,10 @@ using System.Transactions;
 
 using BradaTro.CS;
 using BradaTro.Exceptions;
-using BradaTro.ConfigurationServices;
 
 using BradaTro.Ada.Services;
 using BradaTro.Ada.Security;
+using BradaTro.Ada.Elements;
 
 #endregion
 
@@ -137,17 +137,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) VerifyAuditId. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) VerifyAuditId. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) VerifyAuditId. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -229,17 +229,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) VerifyAuditSequence. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) VerifyAuditSequence. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) VerifyAuditSequence. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -367,19 +367,19 @@ namespace Store.Audit
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddUserAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
                 if (sqlex.Number == 547)
-                    throw new AuditException(AuditError.AUDIT_RECORD_NOT_FOUND, sqlex);
+                    throw new AuditException(AuditError.ForeignKeyFailed, sqlex);
                 else
-                    throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                    throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddUserAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddUserAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -498,19 +498,19 @@ namespace Store.Audit
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddDLPAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
                 if (sqlex.Number == 547)
-                    throw new AuditException(AuditError.AUDIT_RECORD_NOT_FOUND, sqlex);
+                    throw new AuditException(AuditError.ForeignKeyFailed, sqlex);
                 else
-                    throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                    throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddDLPAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddDLPAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -593,17 +593,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddBEAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddBEAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddBEAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -674,17 +674,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddImportAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddImpotAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddImpotAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -740,17 +740,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddRetentionAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddRetentionAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddRetentionAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -807,7 +807,7 @@ namespace Store.Audit
 
                                 // Only access-user sections are compared in detail. Other sections
                                 // store just the old and new configuration text.
-                                if (sectionChanged == CSType.SetAccessUser)
+                                if (sectionChanged == CSType.Security)
                                 {
                                     long configId = (long)sqlCmd.Parameters["@configId"].Value;
                                     CSSecurity currentConfig = null;
@@ -990,19 +990,19 @@ namespace Store.Audit
                             // Error 547 is reported as a missing audit record. The same mapping is
                             // used in the other insert methods.
                             if (sqlex.Number == 547)
-                                throw new AuditException(AuditError.AUDIT_RECORD_NOT_FOUND, sqlex);
+                                throw new AuditException(AuditError.ForeignKeyFailed, sqlex);
                             else
-                                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                                throw new AuditException(AuditError.QueryFailed, sqlex);
                         }
                         catch (DataException de)
                         {
                             Trace.WriteLine(string.Format("Error: (MSSql) AddConfigurationAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                            throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                            throw new AuditException(AuditError.QueryFailed, de);
                         }
                         catch (Exception e)
                         {
                             Trace.WriteLine(string.Format("Error: (MSSql) AddConfigurationAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                            throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                            throw new AuditException(AuditError.QueryFailed, e);
                         }
                     }
                 }
@@ -1040,19 +1040,19 @@ namespace Store.Audit
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddTraceActionsAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
                 if (sqlex.Number == 547)
-                    throw new AuditException(AuditError.AUDIT_RECORD_NOT_FOUND, sqlex);
+                    throw new AuditException(AuditError.ForeignKeyFailed, sqlex);
                 else
-                    throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                    throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddTraceActionsAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddTraceActionsAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1084,19 +1084,19 @@ namespace Store.Audit
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddTraceActionsAuditTrail. Error execute: {0}", sqlex.Message), CATEGORY);
                 if (sqlex.Number == 547)
-                    throw new AuditException(AuditError.AUDIT_RECORD_NOT_FOUND, sqlex);
+                    throw new AuditException(AuditError.ForeignKeyFailed, sqlex);
                 else
-                    throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                    throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddTraceActionsAuditTrail. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) AddTraceActionsAuditTrail. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
         }
 
@@ -1207,17 +1207,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetImportData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetImportData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetImportData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1312,13 +1312,13 @@ namespace Store.Audit
             }
             catch (Exception e)
             {
-                AuditError error = AuditError.AUDIT_DATABASE_ERROR;
+                AuditError error = AuditError.QueryFailed;
                 // Only a SqlException whose number is SPROC_NOT_FOUND is reported as a missing
                 // procedure. Callers can use this to tell an audit database without this procedure
                 // apart from other failures.
                 if (e.GetType() == typeof(System.Data.SqlClient.SqlException) && ((SqlException)e).Number == SPROC_NOT_FOUND)
                 {
-                    error = AuditError.AUDIT_PROC_NOT_FOUND;
+                    error = AuditError.OldAuditSchema;
                 }
                 Trace.WriteLine(string.Format("Error: (MSSql) GetArchiveData. Error execute: {0} Exception number: {1}", e.Message, (e is SqlException ? ((SqlException)e).Number.ToString() : string.Empty)), CATEGORY);
                 throw new AuditException(error, e);
@@ -1376,17 +1376,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetImportFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetImportFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetImportFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1437,10 +1437,10 @@ namespace Store.Audit
             }
             catch (Exception e)
             {
-                AuditError error = AuditError.AUDIT_DATABASE_ERROR;
+                AuditError error = AuditError.QueryFailed;
                 if (e.GetType() == typeof(System.Data.SqlClient.SqlException) && ((SqlException)e).Number == SPROC_NOT_FOUND)
                 {
-                    error = AuditError.AUDIT_PROC_NOT_FOUND;
+                    error = AuditError.OldAuditSchema;
                 }
                 Trace.WriteLine(string.Format("Error: (MSSql) GetArchiveFilters. Error execute: {0} Exception number: {1}", e.Message, (e is SqlException ? ((SqlException)e).Number.ToString() : string.Empty)), CATEGORY);
                 throw new AuditException(error, e);
@@ -1552,17 +1552,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1637,17 +1637,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1688,17 +1688,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionRule. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionRule. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetRetentionRule. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1866,17 +1866,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDLPData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDLPData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDLPData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -1930,17 +1930,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDLPFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDLPFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDLPFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2085,17 +2085,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetAccessControlData. SqlException: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetAccessControlData. DataException: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetAccessControlData. Exception: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2164,17 +2164,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetAccessControlFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetAccessControlFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetAccessControlFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2281,17 +2281,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigurationData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigurationData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigurationData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2342,17 +2342,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigurationFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigurationFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigurationFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2401,17 +2401,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigChanges. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigChanges. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetConfigChanges. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2517,17 +2517,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2632,17 +2632,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserActions. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserActions. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserActions. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2744,17 +2744,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserDateData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserDateData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserDateData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2855,17 +2855,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserDateActions. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserDateActions. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserDateActions. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2915,17 +2915,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserActionData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserActionData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserActionData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -2975,17 +2975,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetUserFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3078,9 +3078,9 @@ namespace Store.Audit
                         {
                             uDateTo = dateTo;
                         }
-                        // TraceEventType.All and TraceAction.None mean no filter and are sent as
+                        // TraceEventType.None and TraceAction.None mean no filter and are sent as
                         // NULL. Other values go as their integer enum values.
-                        if (eventType == TraceEventType.All)
+                        if (eventType == TraceEventType.None)
                         {
                             uEventType = DBNull.Value;
                         }
@@ -3129,17 +3129,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIDateData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIDateData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIDateData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3216,7 +3216,7 @@ namespace Store.Audit
                 {
                     uHostName = hostName;
                 }
-                if (eventType == TraceEventType.All)
+                if (eventType == TraceEventType.None)
                 {
                     uEventType = DBNull.Value;
                 }
@@ -3295,22 +3295,22 @@ namespace Store.Audit
                                         traceData.TraceAction = TraceAction.CreateBrowseUser;
                                         break;
                                     case "ServiceStateChange":
-                                        traceData.TraceAction = TraceAction.ServiceStateChange;
+                                        traceData.TraceAction = TraceAction.ServiceState;
                                         break;
                                     case "DBCCStatement":
-                                        traceData.TraceAction = TraceAction.DBCCStatement;
+                                        traceData.TraceAction = TraceAction.Dbcc;
                                         break;
                                     case "SchemaChange":
-                                        traceData.TraceAction = TraceAction.SchemaChange;
+                                        traceData.TraceAction = TraceAction.Schema;
                                         break;
                                     case "DirectDataAccess":
-                                        traceData.TraceAction = TraceAction.DirectDataAccess;
+                                        traceData.TraceAction = TraceAction.DirectAccess;
                                         break;
                                     case "BackupOrRestore":
-                                        traceData.TraceAction = TraceAction.BackupOrRestore;
+                                        traceData.TraceAction = TraceAction.BackupRestore;
                                         break;
                                     case "ServerTraceChange":
-                                        traceData.TraceAction = TraceAction.ServerTraceChange;
+                                        traceData.TraceAction = TraceAction.TraceChange;
                                         break;
                                     case "":
                                         traceData.TraceAction = TraceAction.None;
@@ -3330,17 +3330,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDISeveritytActions. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDISeverityActions. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDISeverityActions. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3401,17 +3401,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIFilters. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIFilters. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIFilters. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3462,17 +3462,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3533,17 +3533,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIData. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIData. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetDIData. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3579,17 +3579,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) SetTracePath. Error execute: {0}", sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) SetTracePath. Error execute: {0}", de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) SetTracePath. Error execute: {0}", e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3617,7 +3617,7 @@ namespace Store.Audit
                         // The start marker is written outside the transaction. The end marker sits
                         // in the finally below, so a failed update is still bracketed in the
                         // trace.
-                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.EnableAudit);
+                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.SetData);
 
                         using (SqlTransaction tran = sqlConnection.BeginTransaction())
                         {
@@ -3656,24 +3656,24 @@ namespace Store.Audit
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.EnableAudit);
+                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.SetData);
                     }
                 }
             }
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) SetBradaTroAuditData [{0}]. Error execute: {1}", datasource, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) SetBradaTroAuditData [{0}]. Error execute: {1}", datasource, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) SetBradaTroAuditData [{0}]. Error execute: {1}", datasource, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3723,17 +3723,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetBradatroAuditData [{0}]. Error execute: {1}", datasource, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetBradatroAuditData [{0}]. Error execute: {1}", datasource, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetBradatroAuditData [{0}]. Error execute: {1}", datasource, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3759,7 +3759,7 @@ namespace Store.Audit
 
                     try
                     {
-                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.CreateAuditTrace);
+                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.CreateTrace);
 
                         using (SqlTransaction tran = sqlConnection.BeginTransaction())
                         {
@@ -3821,24 +3821,24 @@ namespace Store.Audit
                             //switch back to the original database
                             sqlConnection.ChangeDatabase(dbName);
                         }
-                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.CreateAuditTrace);
+                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.CreateTrace);
                     }                    
                 }
             }
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) CreateAuditTrace [{0}]. Error execute: {1}", datasource, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) CreateAuditTrace [{0}]. Error execute: {1}", datasource, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) CreateAuditTrace [{0}]. Error execute: {1}", datasource, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -3904,7 +3904,7 @@ namespace Store.Audit
                                     // This AuditException is caught by the generic handler below
                                     // and wrapped again as AUDIT_ACTIVATE_TRACE, so the caller
                                     // sees the invalid-path error as the inner exception.
-                                    throw new AuditException(AuditError.AUDIT_INVALID_TRACE_PATH, new Exception("The trace path specified is not valid for the server chosen.<br><b>Server traces are not running.</b>"));
+                                    throw new AuditException(AuditError.InvalidTracePath, new Exception("The trace path specified is not valid for the server chosen.<br><b>Server traces are not running.</b>"));
                                 }
                                 // This line is reached only on success. On the failure path the
                                 // parameter stays attached to the disposed command.
@@ -3912,7 +3912,7 @@ namespace Store.Audit
                             }
                         }
 
-                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, enable, TraceAction.StartAuditTrace);
+                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, enable, TraceAction.EnableTrace);
 
                         using (SqlCommand command = sqlConnection.CreateCommand())
                         {
@@ -3932,24 +3932,24 @@ namespace Store.Audit
                         // Runs even when enable is false. In that case no batch changed the
                         // database, so this re-selects the same database.
                         sqlConnection.ChangeDatabase(dbName);
-                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, enable, TraceAction.StartAuditTrace);
+                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, enable, TraceAction.EnableTrace);
                     }
                 }
             }
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) EnableTrace [{0}]. Error execute: {1}", datasource, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_ACTIVATE_TRACE, sqlex);
+                throw new AuditException(AuditError.TraceFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) EnableTrace [{0}]. Error execute: {1}", datasource, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_ACTIVATE_TRACE, de);
+                throw new AuditException(AuditError.TraceFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) EnableTrace [{0}]. Error execute: {1}", datasource, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_ACTIVATE_TRACE, e);
+                throw new AuditException(AuditError.TraceFailed, e);
             }
             finally
             {
@@ -3979,7 +3979,7 @@ namespace Store.Audit
 
                     try
                     {
-                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.LoadTraceData);
+                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.LoadTrace);
 
                         using (SqlCommand sqlCmd = sqlBuilder.PrepareCommand(sqlConnection, "dbo.GetTraceDetails"))
                         {
@@ -4013,7 +4013,7 @@ namespace Store.Audit
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.LoadTraceData);
+                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.LoadTrace);
                     }
                 }
             }
@@ -4024,17 +4024,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) LoadTraceFile [{0}]. Error execute: {1}", server, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) LoadTraceFile [{0}]. Error execute: {1}", server, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) LoadTraceFile [{0}]. Error execute: {1}", server, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -4061,7 +4061,7 @@ namespace Store.Audit
                     
                     try
                     {
-                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.UpdateTraceData);
+                        GenerateUserEvent(sqlConnection, true, callerSequenceNo, traceEnabled, TraceAction.UpdateTrace);
                         //read from the Audit config file
                         filters = ParseFilterSettings(Path.Combine(configDir, XMLFILE));
                         string xmlData;
@@ -4073,7 +4073,7 @@ namespace Store.Audit
                             {
                                 //insert new condition only the the master rule GUID             
                                 if(rule.Guid.Equals("E9109427-7F6C-463b-BE72-91C3B7850863", StringComparison.InvariantCultureIgnoreCase))       
-                                    rule.AddCondition(new Condition(FieldName.Database.ToString(), string.Format("{0}_BradaTroAuditCreateTrace", sqlConnection.Database), Operation.NotLike.ToString()));
+                                    rule.AddCondition(new Condition(FieldName.DatabaseName.ToString(), string.Format("{0}_BradaTroAuditCreateTrace", sqlConnection.Database), Operation.NotLike.ToString()));
                                 
                                 Trace.WriteLine(string.Format("(MSSql) UpdateTraceData: applying rule [{0}]", rule.Guid), CATEGORY);
                                 using (SqlCommand sqlCmd = sqlBuilder.PrepareCommand(sqlConnection, "dbo.UpdateTraceData"))
@@ -4097,7 +4097,7 @@ namespace Store.Audit
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.UpdateTraceData);
+                        GenerateUserEvent(sqlConnection, false, callerSequenceNo, traceEnabled, TraceAction.UpdateTrace);
                     }
                 }
             }
@@ -4105,17 +4105,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) UpdateTraceData [{0}]. Error execute: {1}", server, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) UpdateTraceData [{0}]. Error execute: {1}", server, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) UpdateTraceData [{0}]. Error execute: {1}", server, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -4147,17 +4147,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetNumTraces [{0}]. Error execute: {1}", datasource, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetNumTraces [{0}]. Error execute: {1}", datasource, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) GetNumTraces [{0}]. Error execute: {1}", datasource, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {
@@ -4180,7 +4180,7 @@ namespace Store.Audit
                     sqlConnection.Open();
 
                     //generate user event to mark the beginning of BradaTro action
-                    GenerateUserEvent(sqlConnection, true, callerSequenceNo, true, TraceAction.StopTraceSessions);
+                    GenerateUserEvent(sqlConnection, true, callerSequenceNo, true, TraceAction.StopTraces);
 
                     string dbName = sqlConnection.Database;
 
@@ -4205,17 +4205,17 @@ namespace Store.Audit
             catch (SqlException sqlex)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) Stopping Existing Server Traces [{0}]. Error execute: {1}", datasource, sqlex.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, sqlex);
+                throw new AuditException(AuditError.QueryFailed, sqlex);
             }
             catch (DataException de)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) Stopping Existing Server Traces [{0}]. Error execute: {1}", datasource, de.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, de);
+                throw new AuditException(AuditError.QueryFailed, de);
             }
             catch (Exception e)
             {
                 Trace.WriteLine(string.Format("Error: (MSSql) Stopping Existing Server Traces [{0}]. Error execute: {1}", datasource, e.Message), CATEGORY);
-                throw new AuditException(AuditError.AUDIT_DATABASE_ERROR, e);
+                throw new AuditException(AuditError.QueryFailed, e);
             }
             finally
             {

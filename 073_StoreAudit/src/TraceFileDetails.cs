@@ -1,4 +1,3 @@
-using BradaTro.Cab.ApplicationBlocks.Data;
 using BradaTro.CS;
 namespace Store.Audit
 {

@@ -4,7 +4,9 @@ using System.Text;
 using System.Security.Principal;
 using System.Threading;
 
+#if STORE_AUDIT
 using BradaTro.Store;
+#endif
 
 
 namespace Store.Core
@@ -69,6 +71,7 @@ namespace Store.Core
         }
 
 
+#if STORE_AUDIT
         /// <summary>
         /// adds an audit entry for a database to the audit database. 
         /// </summary>
@@ -88,6 +91,8 @@ namespace Store.Core
                 Trace.WriteLine("error: AddAuditEntry failed - " + ex.Message, CATEGORY);
             }
         }
+
+#endif
 
         /// <summary>
         /// Formats the meta data as per the following convention:
@@ -181,7 +186,12 @@ namespace Store.Core
                         // see the caller.
                         Thread.CurrentPrincipal = this.storePrincipal;
 
+#if STORE_AUDIT
                         AuditDataUpload.AddAuditTrail(APP_ID, userName, userDisplayName, userGuid, methodName, status, inputParams, metaData);
+#else
+                        // Store.Audit and BradaTro.Store.Audit are not built yet: the entry is traced only.
+                        Trace.WriteLine(string.Format("audit: {0} [{1}] {2} status={3} in=[{4}] meta=[{5}]", APP_ID, userName, methodName, status, inputParams, metaData), CATEGORY);
+#endif
                     }
                     finally
                     {

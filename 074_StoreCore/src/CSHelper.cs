@@ -1,10 +1,8 @@
 using System;
-using landetro.VSS;
 using Store.Dal.Elements;
 using System.Diagnostics;
 using BradaTro.CS;
 using System.Collections.Generic;
-using Store.Audit.Base;
 using BradaTro.Exceptions;
 
 namespace Store.Core

@@ -70,10 +70,10 @@ namespace Store.Core
                     }
 
                     // access DAL to delete message
-                    Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Write);
+                    Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Archive);
                     // Transaction mode follows the distributed-transaction setting: enlist in the
                     // ambient transaction when enabled, otherwise use an MSDTC transaction.
-                    dalRS.DeleteMessage(messageId, CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.EnlistInTransaction : Dal.TransactionType.MSDTCTransaction);
+                    dalRS.DeleteMessage(messageId, CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.Distibuted : Dal.TransactionType.Local);
                 }
 			}
             catch (DataStoreCoreException)
@@ -110,10 +110,10 @@ namespace Store.Core
                     }
 
                     // access DAL to delete messages
-                    Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Write);
+                    Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Archive);
                     // The count reported by the DAL for messages matching the archive date and
                     // retention rule.
-                    iRes = dalRS.DeleteMessages(archivedDate, retentionRuleGuid, CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.EnlistInTransaction : Dal.TransactionType.MSDTCTransaction);
+                    iRes = dalRS.DeleteMessages(archivedDate, retentionRuleGuid, CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.Distibuted : Dal.TransactionType.Local);
                 }
 			}
             catch (DataStoreCoreException)
@@ -148,8 +148,8 @@ namespace Store.Core
                     }
 
                     // access DAL to remove invalid rules
-                    Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Write);
-                    iRes = dalRS.RemoveInvalidRules(ruleList, CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.EnlistInTransaction : Dal.TransactionType.MSDTCTransaction);
+                    Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Archive);
+                    iRes = dalRS.RemoveInvalidRules(ruleList, CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.Distibuted : Dal.TransactionType.Local);
                 }
             }
             catch (DataStoreCoreException)
@@ -181,10 +181,10 @@ namespace Store.Core
                 }
 
                 // access DAL to set retention tags
-                Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Write);
+                Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Archive);
                 // All tags go into a single Retention tag named "RETENTION" whose value is the
                 // caller's tags string.
-                dalRS.SetEmailRetentionTags(retentionRuleGuid, archiveDate, new Dal.Elements.Tag(Dal.Elements.TagType.Retention, "RETENTION", tags), CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.EnlistInTransaction : Dal.TransactionType.MSDTCTransaction);
+                dalRS.SetEmailRetentionTags(retentionRuleGuid, archiveDate, new Dal.Elements.Tag(Dal.Elements.TagType.System, "RETENTION", tags), CSHelper.AreDistributedXACTEnabled() ? Dal.TransactionType.Distibuted : Dal.TransactionType.Local);
             }
 		}
 
@@ -202,7 +202,7 @@ namespace Store.Core
                 }
 
                 // access DAL to save policy
-                Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Write);
+                Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Archive);
                 // No transaction type is passed here, unlike the other write operations.
                 dalRS.SavePolicy(messageId, retentionRuleId);
             }

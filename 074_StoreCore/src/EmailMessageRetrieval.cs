@@ -16,7 +16,6 @@ using System.Xml;
 using LANDETRO.VSS;
 
 using BradaTro.Ada.Security;
-using BradaTro.Store.Audit;
 
 using ML.Remoting;
 
@@ -27,8 +26,6 @@ using Store.Dal;
 using Store.Dal.Mapper;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
-
-using Store.Retention.Base;
 
 using Store.Core;
 
@@ -137,7 +134,7 @@ namespace Store.Core
 		private Stream LoadSourceStream( Guid databaseId, int messageId, bool decompress, out Store.Dal.Elements.Email.Source source )
 		{
             Trace.WriteLine("LoadSourceStream db[" + databaseId.ToString() + "] messageId[" + messageId + "]", CATEGORY);
-			IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+			IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 			return emailMapper.GetSourceStream( dalEmailProvider, messageId, decompress, out source );
 		}
@@ -158,7 +155,7 @@ namespace Store.Core
 		{
 			Trace.WriteLine("AddAttachmentsToCache db[" + databaseId.ToString() + "] messageId[" + messageId + "]", CATEGORY);
 			IDalEmailProvider dalEmailProvider =
-				emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+				emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 			emailSourceCache.AddAttachmentNames( databaseId.ToString(),
 				messageId, emailMapper.GetAttachments( dalEmailProvider, messageId ) );
 		}
@@ -274,7 +271,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					dbStats = dalEmailProvider.GetDatabaseStats();
 					Trace.WriteLine( "<<GetStatistics.", CATEGORY );
 					return dbStats;
@@ -312,7 +309,7 @@ namespace Store.Core
 				foreach( string providerString in providerSet )
 				{
 					//try to create the DAL
-					emailDalFactory.CreateConnection( providerString, DataStoreOperation.Read );
+					emailDalFactory.CreateConnection( providerString, DataStoreOperation.Browse );
 				}
 				if (unaccessible)
 				{
@@ -422,38 +419,38 @@ namespace Store.Core
 			if(!string.IsNullOrEmpty( cfg ))
 			{
 				//normalize engine, message and db type
-				Store.Management.DatabaseType meta = Store.Management.DatabaseType.NotApplicable;
-				Store.Management.MessageType msg = Store.Management.MessageType.Email;
-				Store.Management.DatabaseType db = Store.Management.DatabaseType.NotApplicable ;
+				Store.Management.DatabaseType meta = Store.Management.DatabaseType.None;
+				Store.Management.MessageType msg = Store.Management.MessageType.Eml;
+				Store.Management.DatabaseType db = Store.Management.DatabaseType.None ;
 				switch(msgType)
 				{
-					case BradaTro.CS.MessageType.Email:
-						msg = Store.Management.MessageType.Email;
+					case BradaTro.CS.MessageType.Eml:
+						msg = Store.Management.MessageType.Eml;
 						break;
-					case BradaTro.CS.MessageType.Sms:
-						msg = Store.Management.MessageType.Sms;
+					case BradaTro.CS.MessageType.IM:
+						msg = Store.Management.MessageType.IM;
 						break;
 				}
 
 				switch( dbType )
 				{
-					case BradaTro.CS.DatabaseType.SQLServer:
-						meta = Store.Management.DatabaseType.SQLServer2000;
+					case BradaTro.CS.DatabaseType.MsSql:
+						meta = Store.Management.DatabaseType.MsSql;
 						break;
-					case BradaTro.CS.DatabaseType.SQLServer2005:
-						meta = Store.Management.DatabaseType.SQLServer2005;
+					case BradaTro.CS.DatabaseType.FS:
+						meta = Store.Management.DatabaseType.FS;
 						break;
-					case BradaTro.CS.DatabaseType.SQLServerCE:
-						meta = Store.Management.DatabaseType.SQLServerCE;
+					case BradaTro.CS.DatabaseType.FireBird:
+						meta = Store.Management.DatabaseType.FireBird;
 						break;
 				}
 				switch( metaDbEngine )
 				{
-					case BradaTro.CS.MetaDbEngine.SQLServerCE:
-						db = Store.Management.DatabaseType.SQLServerCE;
+					case BradaTro.CS.MetaDbEngine.MsSql:
+						db = Store.Management.DatabaseType.MsSql;
 						break;
-					case BradaTro.CS.MetaDbEngine.SQLServer:
-						db = Store.Management.DatabaseType.SQLServer2000;
+					case BradaTro.CS.MetaDbEngine.FireBird:
+						db = Store.Management.DatabaseType.FireBird;
 						break;
 				}
 
@@ -484,7 +481,7 @@ namespace Store.Core
 					BradaTro.Store.Management mgmt = BradaTro.Store.Management.CreateInstance();
 					// Audit databases are always checked as event log schemas on SQL Server 2000,
 					// with no meta engine.
-					Store.Management.SchemaDetails sd = new Store.Management.SchemaDetails(Store.Management.MessageType.EventLog, Store.Management.DatabaseType.SQLServer2000, Store.Management.DatabaseType.NotApplicable);
+					Store.Management.SchemaDetails sd = new Store.Management.SchemaDetails(Store.Management.MessageType.Audit, Store.Management.DatabaseType.MsSql, Store.Management.DatabaseType.None);
 					retVal = mgmt.CheckVersion( cfg, sd );
 				}
 			}
@@ -501,8 +498,8 @@ namespace Store.Core
 			out BradaTro.CS.MetaDbEngine dbMetaType, out BradaTro.CS.MessageType msgType )
 		{
 			string guid = dbGuid.ToLower();
-			dbType = BradaTro.CS.DatabaseType.Unknown;
-			msgType = BradaTro.CS.MessageType.Email;
+			dbType = BradaTro.CS.DatabaseType.None;
+			msgType = BradaTro.CS.MessageType.Eml;
 			dbMetaType = BradaTro.CS.MetaDbEngine.None;
 			BradaTro.CS.CSDatabases csDatabases = null;
 			CSHelper.GetCSDatabases( out csDatabases );
@@ -524,11 +521,10 @@ namespace Store.Core
 					dbMetaType = csDatabases.Databases[i].MetaEngine;
 					switch( dbType )
 					{
-						case BradaTro.CS.DatabaseType.SQLServer2005:
+						case BradaTro.CS.DatabaseType.MsSql:
 							switch( csDatabases.Databases[i].MetaEngine )
 							{
-								case BradaTro.CS.MetaDbEngine.SQLServer:
-								case BradaTro.CS.MetaDbEngine.SQLServerCE:
+								case BradaTro.CS.MetaDbEngine.MsSql:
 									XmlDocument configDoc = new XmlDocument();
 									// With no resolver, loading the XML never fetches external
 									// entities or DTDs.
@@ -542,7 +538,7 @@ namespace Store.Core
 							}
 						// An Unknown type returns empty rather than null, which callers treat the
 						// same as not found.
-						case BradaTro.CS.DatabaseType.Unknown:
+						case BradaTro.CS.DatabaseType.None:
 							return string.Empty;
 						default:
 							return csDatabases.Databases[i].ConfigArchive.OuterXml.ToString();
@@ -616,7 +612,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 					
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					string userGroups = string.Empty;
 					long userToken = 0;
 
@@ -692,7 +688,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 						dalEmailProvider.DeleteTag( tagId,
 							new AdaToken[] {AdaHelper.FullAccessToken} ,
@@ -765,7 +761,7 @@ namespace Store.Core
 						//If the database fails, we must log it in the audit trail.
 						try
 						{
-							dalEmailProvider = emailDalFactory.CreateConnection( dbGuid, DataStoreOperation.Read );
+							dalEmailProvider = emailDalFactory.CreateConnection( dbGuid, DataStoreOperation.Browse );
 							
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 								tagsArray = dalEmailProvider.ListAllTags(userGuid, tagType,
@@ -847,7 +843,7 @@ namespace Store.Core
 						//If the database fails, we must log it in the audit trail.
 						try
 						{
-							dalEmailProvider = emailDalFactory.CreateConnection( dbGuid, DataStoreOperation.Read );
+							dalEmailProvider = emailDalFactory.CreateConnection( dbGuid, DataStoreOperation.Browse );
 
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 								foldersArray = dalEmailProvider.ListAllFolders(userGuid,
@@ -927,7 +923,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					Tag tag;
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 						tag =
@@ -985,7 +981,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 						dalEmailProvider.AssignTag( tagId, messageId,
 							new AdaToken[] {AdaHelper.FullAccessToken} ,
@@ -1040,7 +1036,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 						dalEmailProvider.RemoveTag( tagId, messageId,
 							new AdaToken[] {AdaHelper.FullAccessToken} ,
@@ -1089,7 +1085,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					Tag[] tags;
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess"))
 						tags = dalEmailProvider.GetTags( messageId, userGuid,
@@ -1208,7 +1204,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					ResultSet rs = emailMapper.GetDetailedMessages(
 						dalEmailProvider, userId, ref cookie, startDate, endDate, maxCount);
 
@@ -1282,7 +1278,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
                     ResultSet rs = emailMapper.GetDetailedMessages(dalEmailProvider, userId, start, null, null, txIdTimeFrame, maxCount);
 
 					// This dereferences rs without a null check, unlike the cookie overload above.
@@ -1357,7 +1353,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					ResultSet rs = emailMapper.GetDetailedMessages(dalEmailProvider, userId, startTS, startDate, endDate, txIdTimeFrame, maxCount);
 
 					summary = string.Format(
@@ -1411,7 +1407,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					DetailedMessage[] msgs = emailMapper.GetDetailedMessages(dalEmailProvider, messageIds);
 
 					if( msgs == null )
@@ -1470,7 +1466,7 @@ namespace Store.Core
 					SimpleMessage[] msgs = null;
 					IDalEmailProvider dalEmailProvider = null;
 
-					dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					msgs = emailMapper.GetFolderMessages(dalEmailProvider, databaseId, userGuid, folderId, sortColumn, startRowIndex, maxRows, out totalRows);
 
 					if( msgs == null )
@@ -1527,7 +1523,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					Message msg = emailMapper.Load(dalEmailProvider, messageId);
 					Trace.WriteLine( "<<GetMessage [" + msg.MessageId + ", " + msg.InetMessageId + "].", CATEGORY );
 					summary = AuditHelper.FormatMeta("inetId", msg.InetMessageId);
@@ -1580,7 +1576,7 @@ namespace Store.Core
 					}
 
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					MessageDataSet msgDS = dalEmailProvider.GetMessagesDS(
 						threadId, threadIndex,
@@ -1643,7 +1639,7 @@ namespace Store.Core
 					}
 
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					MessageDataSet msgDS = emailMapper.GetMessagesDS(
 						dalEmailProvider,
@@ -1697,7 +1693,7 @@ namespace Store.Core
 					}
 
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					MessagesCount[] count = emailMapper.GetMessagesCountAll( dalEmailProvider );
 
@@ -1752,7 +1748,7 @@ namespace Store.Core
 					}
 
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					MessagesCount[] count = emailMapper.GetMessageCount(dalEmailProvider, users);
 
@@ -1804,7 +1800,7 @@ namespace Store.Core
 					}
 
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					int count = emailMapper.GetMessageCount( dalEmailProvider,
 						email, user);
@@ -1851,7 +1847,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					byte[] buffer = emailMapper.GetSourceStream( dalEmailProvider, messageId, offset, ref size, out source);
 					// Callers read the source in chunks, and source is reported only for the chunk
@@ -2097,7 +2093,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					// This returns the stored source without decompressing it, unlike
 					// GetDecompressedSourceStream.
@@ -2145,7 +2141,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					Stream sourceStream = emailMapper.GetSourceStream( dalEmailProvider, messageId, true, out source );
 					if( sourceStream == null )
 					{
@@ -2196,14 +2192,14 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					int origSize = size;
 					byte[] buffer = emailMapper.GetBodyStream( dalEmailProvider, messageId, offset, ref size, out body);
 
 					// Text bodies are returned as stored. Other bodies for which the store
 					// returned no bytes are rebuilt from the cached source.
-					if( !( body != null && body.Type == BodyType.Text ) )
+					if( !( body != null && body.Type == BodyType.Txt ) )
 					{
 						// A size of zero from the mapper means no stored body data. The requested
 						// size is restored before the cache is read, because the mapper call
@@ -2272,11 +2268,11 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.ShutdownInProgress);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					Stream bodyStream = emailMapper.GetBodyStream( dalEmailProvider, messageId, out body );
 
-					if( !( body != null && body.Type == BodyType.Text ) )
+					if( !( body != null && body.Type == BodyType.Txt ) )
 					{
 						// A null stream from the mapper for a non-text body means the body must
 						// come from the parsed source. The source is loaded into the cache if it
@@ -2482,7 +2478,7 @@ namespace Store.Core
 
 					total = 0;
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					MessageThread[] messageThreads = emailMapper.GetThreads(
 						dalEmailProvider, pageNo, count, usersGuids, out total);
@@ -2537,7 +2533,7 @@ namespace Store.Core
 
 					total = 0;
 					IDalEmailProvider dalEmailProvider =
-						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Read );
+						emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 
 					MessageThread[] messageThreads = emailMapper.GetThreadsAll(
 						dalEmailProvider, pageNo, count, out total);
@@ -2612,7 +2608,7 @@ namespace Store.Core
 						//If the database fails, we must log it in the audit trail.
 						try
 						{
-							dalEmailProvider = emailDalFactory.CreateConnection( dbGuid, DataStoreOperation.Read );
+							dalEmailProvider = emailDalFactory.CreateConnection( dbGuid, DataStoreOperation.Browse );
 							usersArray = dalEmailProvider.GetAllUsers(AdaHelper.FullAccessToken);
 
 							if(usersArray != null)
@@ -2696,7 +2692,7 @@ namespace Store.Core
 
 						IDalEmailProvider dalEmailProvider =
 							emailDalFactory.CreateConnection(
-							databaseId.ToString(), DataStoreOperation.Read);
+							databaseId.ToString(), DataStoreOperation.Browse);
 
 						try
 						{
@@ -2719,7 +2715,7 @@ namespace Store.Core
 								}
 
 								deleted = dalEmailProvider.DeleteMessage( messageId,
-									CSHelper.AreDistributedXACTEnabled() ? TransactionType.Automatic : TransactionType.None,
+									CSHelper.AreDistributedXACTEnabled() ? TransactionType.Distibuted : TransactionType.None,
 									new AdaToken[] {token} ,
 									true );
 							}
@@ -2736,7 +2732,7 @@ namespace Store.Core
 									throw new DataStoreCoreException(CoreError.StoreIsReadOnly);
 								}
 								deleted = dalEmailProvider.DeleteMessage( messageId,
-									CSHelper.AreDistributedXACTEnabled() ? TransactionType.Automatic : TransactionType.None,
+									CSHelper.AreDistributedXACTEnabled() ? TransactionType.Distibuted : TransactionType.None,
 									tokens,
 									false );
 							}
@@ -2810,7 +2806,7 @@ namespace Store.Core
 					// is searched. Retries search every database, and the search stops at the
 					// first match.
 					if(try_count <= 0)
-						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Email));
+						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Eml));
 					else
 						databaseGuids = CSHelper.GetDatabaseGuids();
 					IDalEmailProvider dalEmailProvider = null;
@@ -2822,7 +2818,7 @@ namespace Store.Core
 						{
 							Trace.WriteLine(string.Format("Looking up in {0}", guidString), CATEGORY);
 							found = false;
-							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Read);
+							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Browse);
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -2897,7 +2893,7 @@ namespace Store.Core
 					// This overload searches only the active database until try_count exceeds 3,
 					// then searches every database.
 					if(try_count <= 3)
-						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Email));
+						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Eml));
 					else
 						databaseGuids = CSHelper.GetDatabaseGuids();
 					IDalEmailProvider dalEmailProvider = null;
@@ -2908,7 +2904,7 @@ namespace Store.Core
 						try
 						{
 							found = false;
-							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Read);
+							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Browse);
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -2993,7 +2989,7 @@ namespace Store.Core
 						try
 						{
 							found = false;
-							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Read);
+							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Browse);
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -3084,7 +3080,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.StoreIsReadOnly);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection(mm.DatabaseId.ToString(), DataStoreOperation.Write);
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection(mm.DatabaseId.ToString(), DataStoreOperation.Archive);
 					string userGroups;
 					// The owner's token and groups are resolved from the user guid in the match,
 					// not from the caller.
@@ -3167,7 +3163,7 @@ namespace Store.Core
 					// Retries search only the databases returned by GetNonBradaTro3DatabaseGuids, not
 					// every database.
 					if(try_count <= 0)
-						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Email));
+						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Eml));
 					else
 						databaseGuids = CSHelper.GetNonBradaTro3DatabaseGuids();
 					IDalEmailProvider dalEmailProvider = null;
@@ -3180,7 +3176,7 @@ namespace Store.Core
 						{
 							Trace.WriteLine(string.Format("Looking up in {0}", guidString), CATEGORY);
 							found = false;
-							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Write);
+							dalEmailProvider = emailDalFactory.CreateConnection(guidString, DataStoreOperation.Archive);
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -3295,7 +3291,7 @@ namespace Store.Core
 						throw new DataStoreCoreException(CoreError.StoreIsReadOnly);
 					}
 
-					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( mm.DatabaseId.ToString(), DataStoreOperation.Read );
+					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( mm.DatabaseId.ToString(), DataStoreOperation.Browse );
 					// The TagId cast throws if the match has no tag id.
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 						System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
@@ -3346,7 +3342,7 @@ namespace Store.Core
 					BradaTroMatch result = null;
 					List<string> databaseGuids = new List<string>();
 					if(try_count <= 3)
-						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Email));
+						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Eml));
 					else
 						databaseGuids = CSHelper.GetDatabaseGuids();
 					IDalEmailProvider dalEmailProvider = null;
@@ -3357,7 +3353,7 @@ namespace Store.Core
 						try
 						{
 							found = false;
-							dalEmailProvider = emailDalFactory.CreateConnection( guidString, DataStoreOperation.Read);
+							dalEmailProvider = emailDalFactory.CreateConnection( guidString, DataStoreOperation.Browse);
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -3492,7 +3488,7 @@ namespace Store.Core
 							// we verified in the HM that bradatroMatch.TagId is not null
 							// but since auth can get the wrong tagid we verify again here
 							dalEmailProvider = emailDalFactory.CreateConnection(
-								bradatroMatch.DatabaseId.ToString(), DataStoreOperation.Read );
+								bradatroMatch.DatabaseId.ToString(), DataStoreOperation.Browse );
 
 							// this one sets the in folder info for delimited messages. So will be faster than setting
 							// out folder info one by one for each messages.
@@ -3598,7 +3594,7 @@ namespace Store.Core
 							// we verified in the HM that bradatroMatch.TagId is not null
 							// but since auth can get the wrong tagid we verify again here
 							dalEmailProvider = emailDalFactory.CreateConnection(
-								bradatroMatch.DatabaseId.ToString(), DataStoreOperation.Read );
+								bradatroMatch.DatabaseId.ToString(), DataStoreOperation.Browse );
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -3726,7 +3722,7 @@ namespace Store.Core
 					}
 
 					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection(
-						mm.DatabaseId.ToString(), DataStoreOperation.Read );
+						mm.DatabaseId.ToString(), DataStoreOperation.Browse );
 
 					if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 						System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
@@ -3782,7 +3778,7 @@ namespace Store.Core
 					// Until try_count exceeds 3 only the active database is searched. After that,
 					// the search uses GetNonBradaTro3DatabaseGuids.
 					if(try_count <= 3)
-						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Email));
+						databaseGuids.Add(CSHelper.GetActiveDatabase(BradaTro.CS.MessageType.Eml));
 					else
 						databaseGuids = CSHelper.GetNonBradaTro3DatabaseGuids();
 					IDalEmailProvider dalEmailProvider = null;
@@ -3793,7 +3789,7 @@ namespace Store.Core
 						try
 						{
 							found = false;
-							dalEmailProvider = emailDalFactory.CreateConnection( guidString, DataStoreOperation.Read);
+							dalEmailProvider = emailDalFactory.CreateConnection( guidString, DataStoreOperation.Browse);
 							if (System.Threading.Thread.CurrentPrincipal.IsInRole("FullAccess") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("CoreService") ||
 								System.Threading.Thread.CurrentPrincipal.IsInRole("System"))
@@ -3906,7 +3902,7 @@ namespace Store.Core
 					BradaTroMatch result = null;
 					IDalEmailProvider dalEmailProvider = null;
 
-					dalEmailProvider = emailDalFactory.CreateConnection( mm.DatabaseId.ToString(), DataStoreOperation.Read);
+					dalEmailProvider = emailDalFactory.CreateConnection( mm.DatabaseId.ToString(), DataStoreOperation.Browse);
 					if(dalEmailProvider!=null)
 					{
 						// Ownership is only verified, and nothing is written to the store. On

@@ -9,6 +9,7 @@ using System.Security.Principal;
 
 using Store.Dal.Elements.Email;
 using BradaTro.Utilities;
+using BradaTro.Utilities.MailSplit;
 
 namespace Store.Core
 {

@@ -193,7 +193,7 @@ namespace Store.Dal
         public IDalEmailProvider CreateConnection(DataStoreOperation operation)
         {
             // Get the active database information
-            string activeDatabaseGuid = GetCSDatabases().GetActiveDatabase(MessageType.Email);
+            string activeDatabaseGuid = GetCSDatabases().GetActiveDatabase(MessageType.Eml);
             // now just use the database guid to get/create the dal provider from the list of existing dal providers.
             return (CreateConnection(activeDatabaseGuid, operation));
         }
@@ -235,7 +235,7 @@ namespace Store.Dal
                     GetDBConfig(dbGuid, out dbType, out metaEngine, out archiveConfig, out browseConfig);
 
                     // Check if a matching database was found
-                    if (dbType == DatabaseType.Unknown)
+                    if (dbType == DatabaseType.None)
                     {
                         Trace.WriteLine("warning: [" + id + "] is not yet in local configuration services cache.", this.Category);
                         // Unknown is the value GetDBConfig leaves when no database guid matched.
@@ -253,7 +253,8 @@ namespace Store.Dal
                         try
                         {
                             // Our assembly should be loaded from disk.
-                            providerAssembly = Assembly.LoadFrom(path);
+                            // A relative path in DalSettings.xml is taken from the application's folder.
+                            providerAssembly = Assembly.LoadFrom(Path.IsPathRooted(path) ? path : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
 
                             // Get the provider object
                             providerObject = providerAssembly.GetType(builderObject);
@@ -261,7 +262,7 @@ namespace Store.Dal
                             if (providerObject != null)
                             {
                                 // Create a new instance of the dal provider.
-                                if (metaEngine == MetaDbEngine.Jet)
+                                if (dbType != DatabaseType.FS)
                                 {
                                     // Activator chooses the constructor by argument types. Jet
                                     // providers need a (string, string, string) constructor, and
@@ -290,10 +291,12 @@ namespace Store.Dal
                         catch (FileNotFoundException fex)
                         {
                             Trace.WriteLine(String.Format("error: [fex] {0}", fex.Message), this.Category);
+                            throw new DalException(DalError.BuilderFailed, fex);
                         }
                         catch (Exception ex)
                         {
                             Trace.WriteLine(String.Format("error: [ex] {0}", ex.Message), this.Category);
+                            throw new DalException(DalError.BuilderFailed, ex);
                         }
                     }
                     else
@@ -459,8 +462,8 @@ namespace Store.Dal
             string lowerCaseDatabaseId = dbGuid.ToLower();
             bool found = false;
 
-            dbType = DatabaseType.Unknown;
-            metaEngine = MetaDbEngine.Jet;
+            dbType = DatabaseType.None;
+            metaEngine = MetaDbEngine.None;
             // Empty "archive" and "browse" elements are the defaults, so the out parameters are
             // never null even when no guid matches.
             XmlDocument tXmlDoc = new XmlDocument();

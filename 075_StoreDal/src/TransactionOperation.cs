@@ -8,6 +8,11 @@ namespace Store.Dal
 		Distributed = 0,
 		Commit,
 		Rollback,
-		None
+		None,
+		/// <summary>
+		/// Begins an upload transaction of the provider's own (one connection, one database
+		/// transaction), ended by Commit or Rollback.
+		/// </summary>
+		StartUpload
 	}
 }

@@ -74,7 +74,7 @@ namespace Store.Dal
                     // below and reaches the caller unchanged.
                     default:
                         // InvalidSqlAuthenticationType
-                        throw new DalException(DalError.InvalidSqlAuthenticationType);
+                        throw new DalException(DalError.AuthenticationNotSupported);
                 }
             }
             catch (XmlException ex)
@@ -111,11 +111,36 @@ namespace Store.Dal
                 FbConnectionStringBuilder parser = new FbConnectionStringBuilder();
                 parser["initial catalog"] = fbSqlConfig.File;
 
-                // Embedded server type paired with fixed credentials; the configuration supplies
-                // only the database file, never a login.
-                parser["user id"] = "SYSDBA";
-                parser.Password = "masterkey";
-                parser.ServerType = FbServerType.Embedded;
+                // The configuration's login and password are used when given; without them the
+                // fixed SYSDBA credentials apply.
+                if (!String.IsNullOrEmpty(fbSqlConfig.Login))
+                {
+                    parser["user id"] = fbSqlConfig.Login;
+                    parser.Password = fbSqlConfig.Password;
+                }
+                else
+                {
+                    parser["user id"] = "SYSDBA";
+                    parser.Password = "masterkey";
+                }
+
+                // A configured server (host, host/port) is reached over the network; without one
+                // the file is opened by the embedded engine, loaded from the client library named
+                // by the FBClientLibrary setting when it is set.
+                if (!String.IsNullOrEmpty(fbSqlConfig.Server))
+                {
+                    parser.ServerType = FbServerType.Default;
+                    parser.DataSource = fbSqlConfig.Server;
+                }
+                else
+                {
+                    parser.ServerType = FbServerType.Embedded;
+                    string clientLibrary = ConfigurationManager.AppSettings["FBClientLibrary"];
+                    if (!String.IsNullOrEmpty(clientLibrary))
+                    {
+                        parser.ClientLibrary = clientLibrary;
+                    }
+                }
                 bool fbPooling = true;
                 // A missing or unparsable FBConnectionStringBuilder setting leaves pooling on;
                 // TryParse sets the out value to false on failure, so it is reset here.

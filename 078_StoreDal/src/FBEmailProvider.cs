@@ -30,7 +30,7 @@ namespace Store.Dal
         /// This value is also held by SPROC_NOT_FOUND, so a comparison against either constant
         /// matches the same Firebird error code.
         /// </summary>
-        private const int DEADLOCK_ERROR = -2147467259; // 0x80004005
+        private const int DEADLOCK_ERROR = 335544336; // isc_deadlock (update conflicts report it as their primary code); was 0x80004005, which FirebirdClient no longer returns
         private const Int32 TIMEOUT_ERROR = -2;
         private const Int32 SPROC_NOT_FOUND = -2147467259;
 
@@ -157,7 +157,7 @@ namespace Store.Dal
                 Globals.TraceError("FB", "CreateConnection", exp);
                 // Any failure, including bad credentials for impersonation, surfaces as
                 // CreateConnectionFailed.
-                throw new DalException(DalError.CreateConnectionFailed, exp);
+                throw new DalException(DalError.ConnectionFailed, exp);
             }
             finally
             {
@@ -194,7 +194,7 @@ namespace Store.Dal
             {
                 success = false;
                 Trace.WriteLine("warning: (FB) Upload of email source failed - " + exp.Message, Globals.EmailProviderCategory());
-                throw new DalException(DalError.AddSourceFailed, exp);
+                throw new DalException(DalError.UploadMessageSourceFailed, exp);
             }
 
             return success;
@@ -214,7 +214,7 @@ namespace Store.Dal
             {
                 success = false;
                 Trace.WriteLine("warning: (FB) Upload of email body failed - " + exp.Message, Globals.EmailProviderCategory());
-                throw new DalException(DalError.AddBodyFailed, exp);
+                throw new DalException(DalError.UploadMessageBodyFailed, exp);
             }
 
             return success;
@@ -251,7 +251,7 @@ namespace Store.Dal
             bool success = true;
             messageId = 0;
             EmailMessage emailGateway = null;
-            EmailAddress addressGateway = null;
+            Gateway.FB.EmailAddress addressGateway = null;
             EmailAttachment attachmentGateway = null;
             EmailPolicy policyGateway = null;
             TagGw tagGateway = null;
@@ -262,7 +262,7 @@ namespace Store.Dal
 
                 #region Meta
 
-                SqlErrorCode = DalError.AddMessageFailed;
+                SqlErrorCode = DalError.UploadMessageDetailsFailed;
 
                 Trace.WriteLine("(FB) Upload email message", Globals.EmailProviderCategory());
 
@@ -299,16 +299,16 @@ namespace Store.Dal
                 // empty, and the empty string still goes into the message hash.
                 string sender = string.Empty;
 
-                SqlErrorCode = DalError.AddAddressFailed;
+                SqlErrorCode = DalError.UploadMessageAddressesFailed;
 
                 // addresses
                 Trace.WriteLine("(FB) Upload email addresses", Globals.EmailProviderCategory());
 
-                addressGateway = new EmailAddress(sqlArchivingConnection);
+                addressGateway = new Gateway.FB.EmailAddress(sqlArchivingConnection);
 
                 for (int i = 0; i < message.AddressCollection.Length; i++)
                 {
-                    if (message.AddressCollection[i].Type == Store.Dal.Elements.Email.AddressType.FROM)
+                    if (message.AddressCollection[i].Type == Store.Dal.Elements.Email.AddressType.From)
                     {
                         sender = message.AddressCollection[i].Email;
                     }
@@ -322,7 +322,7 @@ namespace Store.Dal
                                             );
                 }
 
-                SqlErrorCode = DalError.AddMessageHashFailed;
+                SqlErrorCode = DalError.UploadMessageHashFailed;
                 Trace.WriteLine("(FB) Upload email hash", Globals.EmailProviderCategory());
                 // The duplicate-detection hash covers sender, subject, sent and received dates and
                 // the Internet message id. It is stored as the UTF-8 bytes of the hash string.
@@ -333,16 +333,16 @@ namespace Store.Dal
                             transaction
                             );
 
-                SqlErrorCode = DalError.AddMessageOwnerFailed;
+                SqlErrorCode = DalError.UploadMessageOwnersFailed;
                 // For outbound mail only the first EXCH50 owner is recorded. If there is none, no
                 // owner row is written.
-                if (message.Direction == MessageDirection.OUTBOUND)
+                if (message.Direction == MessageDirection.Outbound)
                 {
                     Trace.WriteLine("(FB) Upload email owner", Globals.EmailProviderCategory());
 
                     for (int i = 0; i < message.OwnerCollection.Length; i++)
                     {
-                        if (message.OwnerCollection[i].Type == Store.Dal.Elements.Email.AddressType.EXCH50)
+                        if (message.OwnerCollection[i].Type == Store.Dal.Elements.Email.AddressType.EFrom)
                         {
 
                             addressGateway.AddOwner(
@@ -380,7 +380,7 @@ namespace Store.Dal
                     }
                 }
 
-                SqlErrorCode = DalError.AddAttachmentFailed;
+                SqlErrorCode = DalError.UploadMessageAttachmentsFailed;
 
                 // attachements
                 Trace.WriteLine("(FB) Upload email attachments", Globals.EmailProviderCategory());
@@ -401,7 +401,7 @@ namespace Store.Dal
                                                 );
                 }
 
-                SqlErrorCode = DalError.AddTagFailed;
+                SqlErrorCode = DalError.TaggingFailed;
 
                 // tags
                 if (message.TagCollection != null)
@@ -489,7 +489,7 @@ namespace Store.Dal
                 if (ruleId != null)
                 {
                     // The rule is stored only when ruleId is not null, matching UploadPolicy.
-                    SqlErrorCode = DalError.AddRuleFailed;
+                    SqlErrorCode = DalError.UploadMessagePolicyFailed;
 
                     Trace.WriteLine("(FB) Upload email rule", Globals.EmailProviderCategory());
 
@@ -565,7 +565,7 @@ namespace Store.Dal
         public DatabaseType ProviderType
         {
             // This provider always reports itself as the FBLinux database type.
-            get { return DatabaseType.FBLinux; }
+            get { return DatabaseType.FireBird; }
         }
 
         // statistics
@@ -594,7 +594,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetDatabaseStats", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
         }
 
@@ -623,7 +623,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "VerifyArbitraryMessages", exp);
-                throw new DalException(DalError.ArchivePathInvalid, exp);
+                throw new DalException(DalError.MaintenanceFailed, exp);
             }
 
             return status;
@@ -664,7 +664,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetAllUsers", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -708,7 +708,7 @@ namespace Store.Dal
                         // if tagId is not provided the the tag needs to be created
                         if (kvp.Value == null)
                         {
-                            newTag = gatewayTag.AddTag(null, new TagOwner("RETENTION", new Tag(TagType.Category, "RETENTION", kvp.Key)), 0, "",
+                            newTag = gatewayTag.AddTag(null, new TagOwner("RETENTION", new Tag(TagType.System, "RETENTION", kvp.Key)), 0, "",
                                                             new AdaToken[] { Globals.FullAccessToken }, true, uploadTransaction);
                             processedCategories.Add(kvp.Key, newTag);
                         }
@@ -738,7 +738,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "UpdateMessage - tags", exp);
-                throw new DalException(DalError.AddTagFailed, exp);
+                throw new DalException(DalError.TaggingFailed, exp);
             }
 
             // The policy step is kept separate so its failure is reported as AddRuleFailed rather
@@ -754,7 +754,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "UpdateMessage - rule", exp);
-                throw new DalException(DalError.AddRuleFailed, exp);
+                throw new DalException(DalError.UploadMessagePolicyFailed, exp);
             }
         }
 
@@ -773,7 +773,7 @@ namespace Store.Dal
 
             try
             {
-                if (transactionOperation == TransactionOperation.All)
+                if (transactionOperation == TransactionOperation.StartUpload)
                 {
                     // Suppress keeps the log insert and the upload connection out of any ambient
                     // System.Transactions scope.
@@ -827,7 +827,7 @@ namespace Store.Dal
 
             try
             {
-                if (transactionOperation == TransactionOperation.DbOnly)
+                if (transactionOperation == TransactionOperation.Distributed)
                 {
                     // this is a single SQL database transaction
                     // transaction management is done through
@@ -1086,7 +1086,7 @@ namespace Store.Dal
                         int iErrorCode = ((FirebirdSql.Data.FirebirdClient.FbException)deExc.InnerException).ErrorCode;
                         if (iErrorCode == DEADLOCK_ERROR)
                         {
-                            throw new DalException(DalError.SaveDeadlock, deExc);
+                            throw new DalException(DalError.UploadFailedLocked, deExc);
                         }
                         else
                             throw;
@@ -1143,7 +1143,7 @@ namespace Store.Dal
                         int iErrorCode = ((FirebirdSql.Data.FirebirdClient.FbException)deExc.InnerException).ErrorCode;
                         if (iErrorCode == DEADLOCK_ERROR)
                         {
-                            throw new DalException(DalError.SaveDeadlock, deExc);
+                            throw new DalException(DalError.UploadFailedLocked, deExc);
                         }
                         else
                             throw;
@@ -1185,7 +1185,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessage", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
         }
 
@@ -1209,7 +1209,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessage", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
         }
 
@@ -1237,7 +1237,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessagesDS", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1267,7 +1267,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessagesDS", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1296,7 +1296,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessagesCountAll", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1324,7 +1324,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessagesCount", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1353,7 +1353,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetMessagesCount", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1383,7 +1383,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetAttachments", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1417,7 +1417,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetAttachments", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1456,7 +1456,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetSourceStream", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1491,7 +1491,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetSourceStream", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1527,7 +1527,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetSourceStream", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1563,7 +1563,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetSourceStream", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1598,7 +1598,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetBodyStream", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1634,7 +1634,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetBodyStream", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1670,7 +1670,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetBodyStream", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1706,7 +1706,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetBodyStream", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -1741,7 +1741,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetThreads", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1770,7 +1770,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetThreadsAll", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return result;
@@ -1802,7 +1802,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 // Only a direct FbException carrying the deadlock code becomes DatabaseDeadlock.
                 // Wrapped errors stay UnknownError.
                 FirebirdSql.Data.FirebirdClient.FbException feception = exp as FirebirdSql.Data.FirebirdClient.FbException;
@@ -1847,7 +1847,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 FirebirdSql.Data.FirebirdClient.FbException feception = exp as FirebirdSql.Data.FirebirdClient.FbException;
                 if (feception != null && feception.ErrorCode == DEADLOCK_ERROR)
                     error = DalError.DatabaseDeadlock;
@@ -1891,7 +1891,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 FirebirdSql.Data.FirebirdClient.FbException mssqlex = exp as FirebirdSql.Data.FirebirdClient.FbException;
                 if (mssqlex != null && mssqlex.ErrorCode == DEADLOCK_ERROR)
                     error = DalError.DatabaseDeadlock;
@@ -1933,7 +1933,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 FirebirdSql.Data.FirebirdClient.FbException mssqlex = exp as FirebirdSql.Data.FirebirdClient.FbException;
                 if (mssqlex != null && mssqlex.ErrorCode == DEADLOCK_ERROR)
                     error = DalError.DatabaseDeadlock;
@@ -1972,7 +1972,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 FirebirdSql.Data.FirebirdClient.FbException mssqlex = exp as FirebirdSql.Data.FirebirdClient.FbException;
 
                 if (mssqlex != null && mssqlex.ErrorCode == DEADLOCK_ERROR)
@@ -2013,7 +2013,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetBulkDetailedMessages", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
         }
 
@@ -2038,7 +2038,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetBulkDetailedMessages", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2071,7 +2071,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetDetailedMessage", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return message;
@@ -2099,7 +2099,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetDetailedMessage", "FA", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return message;
@@ -2131,7 +2131,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetLatestTimeStamp", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2167,7 +2167,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 FirebirdSql.Data.FirebirdClient.FbException mssqlex = exp as FirebirdSql.Data.FirebirdClient.FbException;
 
                 if (mssqlex != null && mssqlex.ErrorCode == DEADLOCK_ERROR)
@@ -2235,7 +2235,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "AddTag", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2292,7 +2292,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "DeleteTag", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2332,7 +2332,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "ListAllTags", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2362,7 +2362,7 @@ namespace Store.Dal
             }
             catch (Exception exp)
             {
-                DalError error = DalError.UnknownError;
+                DalError error = DalError.Unknown;
                 FirebirdSql.Data.FirebirdClient.FbException mssqlex = exp as FirebirdSql.Data.FirebirdClient.FbException;
 
                 if (mssqlex != null && mssqlex.ErrorCode == DEADLOCK_ERROR)
@@ -2400,7 +2400,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetTagInfo", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2455,7 +2455,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "AssignTag", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2507,7 +2507,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RemoveTag", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2564,7 +2564,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RemoveSpamTag", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2596,7 +2596,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetTags", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -2639,7 +2639,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "GetRetentionMessages", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
 
@@ -2664,7 +2664,7 @@ namespace Store.Dal
 
                 // suppress when user required a separate transaction. We need independent
                 // ado.net transaction like rollback functionality.
-                if (transType == TransactionType.SEPARATE_TRANSACTION)
+                if (transType == TransactionType.Local)
                     transactionOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(transactionOption))
@@ -2673,7 +2673,7 @@ namespace Store.Dal
                     {
                         sqlArchivingConnection.Open();
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans = sqlArchivingConnection.BeginTransaction();
                         }
@@ -2681,13 +2681,13 @@ namespace Store.Dal
                         EmailMessage gateway = new EmailMessage(sqlArchivingConnection);
                         gateway.DeleteMessage(messageId, trans);
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.OUTER_TRANSACTION)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scope.Complete();
                     }
@@ -2700,7 +2700,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "DeleteMessage", exp);
-                throw new DalException(DalError.DeleteMessageFailed, exp);
+                throw new DalException(DalError.DeleteFailed, exp);
             }
             finally
             {
@@ -2728,7 +2728,7 @@ namespace Store.Dal
 
                 // suppress when user required a separate transaction. We need independent
                 // ado.net transaction like rollback functionality.
-                if (transType == TransactionType.SEPARATE_TRANSACTION)
+                if (transType == TransactionType.Local)
                     transactionOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(transactionOption))
@@ -2737,7 +2737,7 @@ namespace Store.Dal
                     {
                         browseConnection.Open();
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans = browseConnection.BeginTransaction();
                         }
@@ -2745,13 +2745,13 @@ namespace Store.Dal
                         gateway = new EmailMessage(browseConnection);
                         bytesDeleted = gateway.DeleteMessage(messageId, trans, tokens, fullAccess);
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.OUTER_TRANSACTION)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scope.Complete();
                     }
@@ -2760,7 +2760,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "DeleteMessage", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.DeleteMessageFailed, exp);
+                throw new DalException(DalError.DeleteFailed, exp);
             }
             finally
             {
@@ -2795,7 +2795,7 @@ namespace Store.Dal
                         gateway = new EmailMessage(sqlArchivingConnection);
                         // The gateway receives whether an outer transaction is in use and calls
                         // back once per message. The count is the number it reports.
-                        count = gateway.GetMessages(archivedDate, retentionRuleGuid, (transType == TransactionType.OUTER_TRANSACTION), callback);
+                        count = gateway.GetMessages(archivedDate, retentionRuleGuid, (transType == TransactionType.Distibuted), callback);
 
                         Trace.WriteLine("(FB) DeleteMessages() - [" + count + "] message(s) deleted.", Globals.EmailProviderCategory());
                     }
@@ -2808,7 +2808,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "DeleteMessages", exp);
-                throw new DalException(DalError.DeleteMessageFailed, exp);
+                throw new DalException(DalError.DeleteFailed, exp);
             }
             finally
             {
@@ -2838,7 +2838,7 @@ namespace Store.Dal
 
                 // suppress when user required a separate transaction. We need independent
                 // ado.net transaction like rollback functionality.
-                if (transType == TransactionType.SEPARATE_TRANSACTION)
+                if (transType == TransactionType.Local)
                     transactionOption = TransactionScopeOption.Suppress; // distributed transaction is for composability only.
 
                 using (TransactionScope scope = new TransactionScope(transactionOption))
@@ -2847,7 +2847,7 @@ namespace Store.Dal
                     {
                         sqlArchivingConnection.Open();
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans = sqlArchivingConnection.BeginTransaction();
                         }
@@ -2857,13 +2857,13 @@ namespace Store.Dal
 
                         Trace.WriteLine("(FB) DeleteMessages() - [" + count + "] message(s) deleted.", Globals.EmailProviderCategory());
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.OUTER_TRANSACTION)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scope.Complete();
                     }
@@ -2876,7 +2876,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "DeleteMessages", exp);
-                throw new DalException(DalError.DeleteMessageFailed, exp);
+                throw new DalException(DalError.DeleteFailed, exp);
             }
             finally
             {
@@ -2904,7 +2904,7 @@ namespace Store.Dal
 
                 // suppress when user required a separate transaction. We need independent
                 // ado.net transaction like rollback functionality.
-                if (transType == Store.Dal.TransactionType.SEPARATE_TRANSACTION)
+                if (transType == Store.Dal.TransactionType.Local)
                     transactionOption = TransactionScopeOption.Suppress; // distributed transaction is for composability only.
 
                 using (TransactionScope scope = new TransactionScope(transactionOption))
@@ -2913,7 +2913,7 @@ namespace Store.Dal
                     {
                         sqlArchivingConnection.Open();
 
-                        if (transType == Store.Dal.TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == Store.Dal.TransactionType.Local)
                         {
                             trans = sqlArchivingConnection.BeginTransaction();
                         }
@@ -2924,13 +2924,13 @@ namespace Store.Dal
 
                         Trace.WriteLine("<<(FB) RemoveInvalidRules()", Globals.EmailProviderCategory());
 
-                        if (transType == Store.Dal.TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == Store.Dal.TransactionType.Local)
                         {
                             trans.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.OUTER_TRANSACTION)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scope.Complete();
                     }
@@ -2943,7 +2943,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RemoveInvalidRules", exp);
-                throw new DalException(DalError.DeleteMessageFailed, exp);
+                throw new DalException(DalError.DeleteFailed, exp);
             }
             finally
             {
@@ -2983,7 +2983,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RemoveRetentionRule", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3008,7 +3008,7 @@ namespace Store.Dal
 
                 // suppress when user required a separate transaction. We need independent
                 // ado.net transaction like rollback functionality.
-                if (transType == TransactionType.SEPARATE_TRANSACTION)
+                if (transType == TransactionType.Local)
                     transactionOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(transactionOption))
@@ -3017,7 +3017,7 @@ namespace Store.Dal
                     {
                         sqlArchivingConnection.Open();
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans = sqlArchivingConnection.BeginTransaction();
                         }
@@ -3025,13 +3025,13 @@ namespace Store.Dal
                         gateway = new EmailPolicy(sqlArchivingConnection);
                         gateway.SetEmailRetentionTags(retentionRuleGuid, archiveDate, tag, trans);
 
-                        if (transType == TransactionType.SEPARATE_TRANSACTION)
+                        if (transType == TransactionType.Local)
                         {
                             trans.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.OUTER_TRANSACTION)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scope.Complete();
                     }
@@ -3044,7 +3044,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "SetEmailRetentionTags", exp);
-                throw new DalException(DalError.DeleteMessageFailed, exp);
+                throw new DalException(DalError.DeleteFailed, exp);
             }
             finally
             {
@@ -3074,7 +3074,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "FindMatch", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3102,7 +3102,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "FindMatch", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3129,7 +3129,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "FindFolder", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3156,7 +3156,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "FindFolder", string.Empty, exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3192,12 +3192,12 @@ namespace Store.Dal
                     {
                         foreach (Folder folder in additionalFolders)
                         {
-                            tagId = tagGateway.AddTag(null, new TagOwner(ownerGuid, new Tag(TagType.Category, folder.FolderName, folder.FolderValue)), userHash, userName, tokens, fullAccess, null);
+                            tagId = tagGateway.AddTag(null, new TagOwner(ownerGuid, new Tag(TagType.System, folder.FolderName, folder.FolderValue)), userHash, userName, tokens, fullAccess, null);
                             gateway.AddItemToFolder(messageId, tagId, null, folder.FolderId, false, readStatus, tokens, fullAccess, null);
                         }
                     }
                     // add tags
-                    tagId = tagGateway.AddTag(null, new TagOwner(ownerGuid, new Tag(TagType.Category, folderType, folderName)), userHash, userName, tokens, fullAccess, null);
+                    tagId = tagGateway.AddTag(null, new TagOwner(ownerGuid, new Tag(TagType.System, folderType, folderName)), userHash, userName, tokens, fullAccess, null);
 
                     // if itemkey and container are the same does not mean it is a regular email
                     // _containers are system folders, items inside them may have itemkey = containerkey
@@ -3208,7 +3208,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("(FB)", "AddItemToFolder", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3230,7 +3230,7 @@ namespace Store.Dal
                     tagGateway = new TagGw(browseConnection);
                     EmailMessage gateway = new EmailMessage(browseConnection);
 
-                    int tagId = tagGateway.AddTag(null, new TagOwner(ownerGuid, new Tag(TagType.Category, folder.FolderName, folder.FolderValue)), userHash, userName, tokens, fullAccess, null);
+                    int tagId = tagGateway.AddTag(null, new TagOwner(ownerGuid, new Tag(TagType.System, folder.FolderName, folder.FolderValue)), userHash, userName, tokens, fullAccess, null);
                     // A message id of 0 creates the folder entry without attaching a message.
                     gateway.AddItemToFolder(0, tagId, null, folder.FolderId, false, false, tokens, fullAccess, null);
 
@@ -3240,7 +3240,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("(FB)", "AddFolder", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3268,7 +3268,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RemoveItemFromFolder", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3296,7 +3296,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RemoveAllMessagesFromFolder", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3324,7 +3324,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "RenameTag", fullAccess ? "FA" : "", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
             finally
             {
@@ -3355,7 +3355,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "UpdateReadStatus", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
         }
 
@@ -3399,7 +3399,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "DailyMaintenance", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
         }
 
@@ -3471,7 +3471,7 @@ namespace Store.Dal
             catch (Exception exp)
             {
                 Globals.TraceError("FB", "Maintenance", exp);
-                throw new DalException(DalError.UnknownError, exp);
+                throw new DalException(DalError.Unknown, exp);
             }
 
             return collection;

@@ -10,15 +10,13 @@ using System.Security;
 using FirebirdSql.Data.FirebirdClient;
 using System.Data.SqlClient;
 
-using BradaTro.Enveloping.Base;
 
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
-using Store.Dal.Gateway.General;
 using Store.Dal.Gateway.MsSql;
 using Store.Dal.Gateway.FS;
+using EmailSource = Store.Dal.Gateway.FS.EmailSource;
 using Store.Exceptions;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Security;
 using CS = BradaTro.CS;
 
@@ -43,7 +41,7 @@ namespace Store.Dal
         private FSConfiguration archiveConfig;
         private FSConfiguration browseConfig;
 
-        public CS.DatabaseType ProviderType { get { return CS.DatabaseType.FileServer; } }
+        public CS.DatabaseType ProviderType { get { return CS.DatabaseType.FS; } }
         public string DBGUID { get { return dbGuid; } }
 
         #region Constructor
@@ -110,12 +108,12 @@ namespace Store.Dal
                         Trace.WriteLine("warning: (FS) No meta engine is specified!", Globals.EmailProviderCategory());
                         Trace.WriteLine("warning: (FS) No meta engine is specified! Review configuration settings.", "ErrorsDal");
 
-                        throw new DalException(DalError.FSProviderConfigurationError, new System.Exception("No meta engine is specified!"));
+                        throw new DalException(DalError.ConfigurationParse, new System.Exception("No meta engine is specified!"));
                     }
                     Trace.WriteLine("warning: (FS) [" + metaEngine.ToString() + "] meta engine specified is not supported.", Globals.EmailProviderCategory());
                     Trace.WriteLine("warning: (FS) [" + metaEngine.ToString() + "] meta engine specified is not supported! Review configuration settings.", "ErrorsDal");
 
-                    throw new DalException( DalError.FSProviderConfigurationError,
+                    throw new DalException( DalError.ConfigurationParse,
                         new System.Exception("The specified meta engine [" + metaEngine.ToString() + "] is not supported."));
             }
         }
@@ -257,7 +255,7 @@ namespace Store.Dal
             catch (System.Exception e)
             {
                 Globals.TraceError("FS", "SaveSource", e);
-                throw new DalException(DalError.FSSaveEmailSourceFailed, e);
+                throw new DalException(DalError.UploadMessageSourceFailed, e);
             }
 
             return retStatus;
@@ -420,7 +418,7 @@ namespace Store.Dal
                 catch (System.Exception e)
                 {
                     Globals.TraceError("FS", "GetSourceStream", e);
-                    throw new DalException(DalError.FSGetMessageSourceFailed, e);
+                    throw new DalException(DalError.SourceFileNotFound, e);
                 }
             }
 
@@ -468,7 +466,7 @@ namespace Store.Dal
                 catch (System.Exception e)
                 {
                     Globals.TraceError("FS", "GetSourceStream", "FA", e);
-                    throw new DalException(DalError.FSGetMessageSourceFailed, e);
+                    throw new DalException(DalError.SourceFileNotFound, e);
                 }
             }
 
@@ -510,7 +508,7 @@ namespace Store.Dal
                 catch (System.Exception e)
                 {
                     Globals.TraceError("FS", "GetSourceStream", e);
-                    throw new DalException(DalError.FSGetMessageSourceFailed, e);
+                    throw new DalException(DalError.SourceFileNotFound, e);
                 }
             }
 
@@ -548,7 +546,7 @@ namespace Store.Dal
                 catch (System.Exception e)
                 {
                     Globals.TraceError("FS", "GetSourceStream", "FA", e);
-                    throw new DalException(DalError.FSGetMessageSourceFailed, e);
+                    throw new DalException(DalError.SourceFileNotFound, e);
                 }
             }
 
@@ -742,7 +740,7 @@ namespace Store.Dal
             try
             {
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.MigrationTransactionNoScope)
+                if (transType == TransactionType.Local)
                     scopeOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(scopeOption))
@@ -752,14 +750,14 @@ namespace Store.Dal
                     EmailSource eSource = new EmailSource(archiveConfig.BinaryPath);
                     eSource.DeleteSource(messageId, archiveConfig.Login, archiveConfig.Password);
 
-                    if (transType == TransactionType.BradatroArchiveTransaction)
+                    if (transType == TransactionType.Distibuted)
                         scope.Complete();
                 }
             }
             catch (System.Exception e)
             {
                 Globals.TraceError("FS", "DeleteMessage", e);
-                throw new DalException(DalError.FSDeleteMessageFailed, e);
+                throw new DalException(DalError.DeleteFailed, e);
             }
         }
 
@@ -778,7 +776,7 @@ namespace Store.Dal
             try
             {
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.MigrationTransactionNoScope)
+                if (transType == TransactionType.Local)
                     scopeOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(scopeOption))
@@ -792,7 +790,7 @@ namespace Store.Dal
                         EmailSource eSource = new EmailSource(archiveConfig.BinaryPath);
                         retStatus = eSource.DeleteSource(messageId, archiveConfig.Login, archiveConfig.Password) ? 1 : -1;
 
-                        if (transType == TransactionType.BradatroArchiveTransaction)
+                        if (transType == TransactionType.Distibuted)
                             scope.Complete();
                     }
                 }
@@ -800,7 +798,7 @@ namespace Store.Dal
             catch (System.Exception e)
             {
                 Globals.TraceError("FS", "DeleteMessage", e);
-                throw new DalException(DalError.FSDeleteMessageFailed, e);
+                throw new DalException(DalError.DeleteFailed, e);
             }
 
             return retStatus;

@@ -47,7 +47,7 @@ namespace Store.Dal {
 				do {
 					// Only To and Cc recipients are kept, so any other address type never reaches
 					// the stored list.
-					if (addresses[count].Type == BradaTro.Enveloping.AddressType.To || addresses[count].Type == BradaTro.Enveloping.AddressType.Cc) {
+					if (addresses[count].Type == BradaTro.Enveloping.AddressType.To || addresses[count].Type == BradaTro.Enveloping.AddressType.CC) {
 						string mail = addresses[count].Email;
 						string displayName = addresses[count].DisplayName;
 						// Each email is cut to 100 characters and each display name to 50, before
@@ -56,7 +56,7 @@ namespace Store.Dal {
 							mail = mail.Substring(0, MAX_EMAIL_LENGTH);
 						if (displayName.Length > MAX_NAME_LENGTH)
 							displayName = displayName.Substring(0, MAX_NAME_LENGTH);
-						realAddresses.Add(new EmailAddress(displayName, mail));
+						realAddresses.Add(new Store.Dal.Elements.Email.EmailAddress(displayName, mail));
 					}
 					count++;
 				} while (count < addresses.Count);
@@ -72,14 +72,14 @@ namespace Store.Dal {
 			int count = 0;
 			if (addressCollection.Length > 0) {
 				do {
-					if (addressCollection[count].Type == Store.Dal.Elements.Email.AddressType.To || addressCollection[count].Type == Store.Dal.Elements.Email.AddressType.Cc) {
+					if (addressCollection[count].Type == Store.Dal.Elements.Email.AddressType.To || addressCollection[count].Type == Store.Dal.Elements.Email.AddressType.CC) {
 						string mail = addressCollection[count].Email;
 						string displayName = addressCollection[count].DisplayName;
 						if (mail.Length > MAX_EMAIL_LENGTH)
 							mail = mail.Substring(0, MAX_EMAIL_LENGTH);
 						if (displayName.Length > MAX_NAME_LENGTH)
 							displayName = displayName.Substring(0, MAX_NAME_LENGTH);
-						realAddresses.Add(new EmailAddress(displayName, mail));
+						realAddresses.Add(new Store.Dal.Elements.Email.EmailAddress(displayName, mail));
 					}
 					count++;
 				} while (count < addressCollection.Length);

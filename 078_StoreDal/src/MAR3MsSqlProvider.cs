@@ -8,7 +8,6 @@ using System.IO;
 using System.Security.Principal;
 
 using BradaTro.CS;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Security;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
@@ -124,7 +123,7 @@ namespace Store.Dal
 				// Every failure, including impersonation failures, surfaces as
 				// ProvidersDbOpenError.
 				Globals.TraceError("MAR3", "CreateConnection", ex);
-				throw new DalException(DalError.ProvidersDbOpenError, ex);
+				throw new DalException(DalError.ConnectionFailed, ex);
 			}
 			finally
 			{
@@ -189,18 +188,18 @@ namespace Store.Dal
 					// An unknown authentication type throws ProvidersConfigError. The catch blocks
 					// below do not handle DalException, so it propagates unchanged.
 					default :
-						throw new DalException(DalError.ProvidersConfigError);
+						throw new DalException(DalError.AuthenticationNotSupported);
 				}
 			}
 			catch (XmlException ex)
 			{
 				Trace.WriteLine("Error: (MAR3) Cannot parse config string", Globals.EmailProviderCategory());
-				throw new DalException(DalError.ProvidersConfigParseError, ex);
+				throw new DalException(DalError.ConfigurationParse, ex);
 			}
 			catch (InvalidOperationException ex)
 			{
 				Trace.WriteLine("Error: (MAR3) Cannot parse config string", Globals.EmailProviderCategory());
-				throw new DalException(DalError.ProvidersConfigParseError, ex);
+				throw new DalException(DalError.ConfigurationParse, ex);
 			}
 
 			// The connection string is only returned when parsing and authentication mapping both
@@ -228,7 +227,7 @@ namespace Store.Dal
 
 		public BradaTro.CS.DatabaseType ProviderType
 		{
-			get { return BradaTro.CS.DatabaseType.EmailMessagesDBMsSql; }
+			get { return BradaTro.CS.DatabaseType.BradaTro3; }
 		}
 
 		public DBStatistics GetDatabaseStats()
@@ -254,7 +253,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MAR3", "GetDatabaseStats", ex);
-				throw new DalException(DalError.ProvidersMsSqlError, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 		}
 
@@ -382,7 +381,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MAR3", "GetMessage", ex);
-				throw new DalException(DalError.ProvidersMsSqlError, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 		}
 
@@ -406,7 +405,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MAR3", "GetMessage", "FA", ex);
-				throw new DalException(DalError.ProvidersMsSqlError, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 		}
 
@@ -448,7 +447,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MAR3", "GetMessagesDS", "FA", ex);
-				throw new DalException(DalError.ProvidersMsSqlError, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 
 			return messageDs;
@@ -491,7 +490,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MAR3", "GetMessagesDS", ex);
-				throw new DalException(DalError.ProvidersMsSqlError, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 
 			return messageDs;
@@ -723,13 +722,13 @@ namespace Store.Dal
 			}
 			catch (Exception ex)
 			{
-				DalError error = DalError.ProvidersMsSqlError;
+				DalError error = DalError.QueryFailed;
 				SqlException sqlEx = ex as SqlException;
 				// SQL Server raises error 2812 when a stored procedure cannot be found. That is
 				// reported as an invalid schema rather than a generic SQL error.
 				if ((sqlEx != null) && (sqlEx.Number == SPROC_NOT_FOUND))
 				{
-					error = DalError.ProvidersMsSqlInvalidSchemaError;
+					error = DalError.OldArchiveStoreSchema;
 				}
 				Globals.TraceError("MAR3", "GetFolderMessages", ex);
 				throw new DalException(error, ex);
@@ -1023,7 +1022,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MAR3", "Maintenance", ex);
-				throw new DalException(DalError.ProvidersMsSqlError, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 
 			return emailUpdates;

@@ -61,7 +61,7 @@ namespace Store.Dal
         /// </summary>
         public DatabaseType ProviderType
         {
-            get { return DatabaseType.Mssql; }
+            get { return DatabaseType.MsSql; }
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace Store.Dal
                 Globals.TraceError("MsSql", "CreateConnection", ex);
                 // Any failure here, including impersonation errors, reaches callers as
                 // FailedToEstablishDbBackend, not as the raw exception.
-                throw new DalException(DalError.FailedToEstablishDbBackend, ex);
+                throw new DalException(DalError.ConnectionFailed, ex);
             }
             finally
             {
@@ -290,7 +290,7 @@ namespace Store.Dal
                 Trace.WriteLine("warning: (MsSql) Upload of email source failed - " + ex.Message, Globals.EmailProviderCategory());
                 // Every failure is rethrown as FailedToStoreSource. So callers never see a false
                 // return caused by an exception, only one returned by the gateway.
-                throw new DalException(DalError.FailedToStoreSource, ex);
+                throw new DalException(DalError.UploadMessageSourceFailed, ex);
             }
             finally
             {
@@ -327,7 +327,7 @@ namespace Store.Dal
             {
                 saved = false;
                 Trace.WriteLine("warning: (MsSql) Upload of email body failed - " + ex.Message, Globals.EmailProviderCategory());
-                throw new DalException(DalError.FailedToStoreBody, ex);
+                throw new DalException(DalError.UploadMessageBodyFailed, ex);
             }
             finally
             {
@@ -389,9 +389,9 @@ namespace Store.Dal
             // `error` is moved forward before each stage below. That way the DalException thrown
             // in the catch names the stage that failed (meta, addresses, hash, owners,
             // attachments, tag or policy).
-            DalError error = DalError.FailedToStoreMessage;
+            DalError error = DalError.UploadFailed;
 
-            EmailAddress address = null;
+            Gateway.MsSql.EmailAddress address = null;
             EmailAttachment attachment = null;
             EmailPolicy policy = null;
             EmailTag tag = null;
@@ -402,7 +402,7 @@ namespace Store.Dal
             try
             {
                 #region email message
-                error = DalError.FailedToStoreMessageMeta;
+                error = DalError.UploadMessageDetailsFailed;
                 Trace.WriteLine("(MsSql) Upload email message", Globals.EmailProviderCategory());
                 EmailMessage msg = new EmailMessage(sqlArchivingConnection);
                 // The message row must be written first, because its generated id keys every later
@@ -431,9 +431,9 @@ namespace Store.Dal
                 #endregion
 
                 #region addresses
-                error = DalError.FailedToStoreAddresses;
+                error = DalError.UploadMessageAddressesFailed;
                 Trace.WriteLine("(MsSql) Upload email addresses", Globals.EmailProviderCategory());
-                address = new EmailAddress(sqlArchivingConnection);
+                address = new Gateway.MsSql.EmailAddress(sqlArchivingConnection);
                 for (int i = 0; i < message.AddressCollection.Length; i++)
                 {
                     // If there are several From addresses, the last one wins. With none, the hash
@@ -452,7 +452,7 @@ namespace Store.Dal
                 #endregion
 
                 #region hash
-                error = DalError.FailedToStoreHash;
+                error = DalError.UploadMessageHashFailed;
                 Trace.WriteLine("(MsSql) Upload email hash", Globals.EmailProviderCategory());
                 // The computed hash string is stored as its UTF-8 bytes, together with the sent
                 // date. Changing the encoding or the inputs would stop new rows from matching
@@ -465,7 +465,7 @@ namespace Store.Dal
                 #endregion
 
                 #region owners
-                error = DalError.FailedToStoreOwners;
+                error = DalError.UploadMessageOwnersFailed;
                 // For inbound mail only the first owner of type To is stored, and the loop stops
                 // there. If no owner has type To, the message gets no owner row.
                 if (message.Direction == MessageDirection.Inbound)
@@ -506,7 +506,7 @@ namespace Store.Dal
                 #endregion
 
                 #region attachments
-                error = DalError.FailedToStoreAttachment;
+                error = DalError.UploadMessageAttachmentsFailed;
                 Trace.WriteLine("(MsSql) Upload email attachments", Globals.EmailProviderCategory());
                 attachment = new EmailAttachment(sqlArchivingConnection);
                 for (int i = 0; i < message.AttachmentCollection.Length; i++)
@@ -524,7 +524,7 @@ namespace Store.Dal
                 #endregion
 
                 #region tag
-                error = DalError.FailedToStoreTag;
+                error = DalError.UploadMessageTagFailed;
                 // A null TagCollection means no tags. An empty array gives the same result after a
                 // trace line.
                 if (message.TagCollection != null)
@@ -573,7 +573,7 @@ namespace Store.Dal
                 // still fails the whole meta upload.
                 if (ruleId != null)
                 {
-                    error = DalError.FailedToStorePolicy;
+                    error = DalError.UploadMessagePolicyFailed;
                     Trace.WriteLine("(MsSql) Upload email rule", Globals.EmailProviderCategory());                    
                     policy = new EmailPolicy(sqlArchivingConnection);
                     policy.AddPolicy(messageId, ruleId, transaction);
@@ -669,7 +669,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetDatabaseStats", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
         }
 
@@ -701,7 +701,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MsSql", "VerifyArbitraryMessages", ex);
-				throw new DalException(DalError.FailedToVerifyFS, ex);
+				throw new DalException(DalError.MaintenanceFailed, ex);
 			}
 			return found;
         }
@@ -737,7 +737,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetAllUsers", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -787,7 +787,7 @@ namespace Store.Dal
                             // Missing tags are created as RETENTION expression tags, with the key
                             // as the value and owned by "RETENTION".
                             tagId = tagGw.AddTag(null, new 
-                                TagOwner("RETENTION", new Tag(TagType.Expression, "RETENTION", tagPair.Key)), 
+                                TagOwner("RETENTION", new Tag(TagType.System, "RETENTION", tagPair.Key)), 
                                 0, "", new AdaToken[] { Globals.FullAccessToken }, true, uploadTransaction);
 
                             updatedTags.Add(tagPair.Key, tagId);
@@ -817,7 +817,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "UpdateMessage - tags", ex);
-                throw new DalException(DalError.FailedToStoreTag, ex);
+                throw new DalException(DalError.UploadMessageTagFailed, ex);
             }
 
             // The policy step runs only after every tag was assigned. A tag failure throws before
@@ -833,7 +833,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "UpdateMessage - rule", ex);
-                throw new DalException(DalError.FailedToStorePolicy, ex);
+                throw new DalException(DalError.UploadMessagePolicyFailed, ex);
             }
         }
 
@@ -883,7 +883,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "BeginTransaction", ex);
-                throw new DalException(DalError.FailedToStoreMessage, ex);
+                throw new DalException(DalError.UploadFailed, ex);
             }
             finally
             {
@@ -906,7 +906,7 @@ namespace Store.Dal
             {
                 // RemoveTrackTerminated only deletes the tracking row. It does not touch
                 // uploadConnection, which may not exist for this operation.
-                if (transactionOperation == TransactionOperation.RemoveTrackTerminated)
+                if (transactionOperation == TransactionOperation.Distributed)
                 {// some other agent handled the message
                     try
                     {
@@ -940,7 +940,7 @@ namespace Store.Dal
                             case TransactionOperation.Commit:
                                 this.uploadTransaction.Commit();
                                 break;
-                            case TransactionOperation.RollBack:
+                            case TransactionOperation.Rollback:
                                 this.uploadTransaction.Rollback();
                                 break;
                         }
@@ -972,7 +972,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "EndTransaction", ex);
-                throw new DalException(DalError.FailedToStoreMessage, ex);
+                throw new DalException(DalError.UploadFailed, ex);
             }
             finally
             {
@@ -999,7 +999,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "SavePolicy", ex);
-                throw new DalException(DalError.FailedToStoreMessage, ex);
+                throw new DalException(DalError.UploadFailed, ex);
             }
             return saved;
         }
@@ -1054,7 +1054,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "SaveSource", ex);
-                throw new DalException(DalError.FailedToStoreMessage, ex);
+                throw new DalException(DalError.UploadFailed, ex);
             }
             return saved;
         }
@@ -1103,7 +1103,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "SaveBody", ex);
-                throw new DalException(DalError.FailedToStoreMessage, ex);
+                throw new DalException(DalError.UploadFailed, ex);
             }
             return saved;
         }
@@ -1144,7 +1144,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "SaveMeta", ex);
-                throw new DalException(DalError.FailedToStoreMessage, ex);
+                throw new DalException(DalError.UploadFailed, ex);
             }
 
             return saved;
@@ -1195,11 +1195,11 @@ namespace Store.Dal
                         // SQL errors keep the original DalException.
                         if (errNum == TIMEOUT_ERROR)
                         {
-                            throw new DalException(DalError.FailedToCommitTransctionTimeout, dex);
+                            throw new DalException(DalError.Timeout, dex);
                         }
                         else if (errNum == DEADLOCK_ERROR)
                         {
-                            throw new DalException(DalError.FailedToCommitTransctionDeadlock, dex);
+                            throw new DalException(DalError.UploadFailedLocked, dex);
                         }
                         else
                         {
@@ -1215,7 +1215,7 @@ namespace Store.Dal
                 {
                     saved = false;
                     Globals.TraceError("MsSql", "SaveEmail", ex);
-                    throw new DalException(DalError.FailedToStoreMessage, ex);
+                    throw new DalException(DalError.UploadFailed, ex);
                 }                
             }
 
@@ -1280,11 +1280,11 @@ namespace Store.Dal
                         int errNum = ((SqlException)dex.InnerException).Number;
                         if (errNum == TIMEOUT_ERROR)
                         {
-                            throw new DalException(DalError.FailedToCommitTransctionTimeout, dex);
+                            throw new DalException(DalError.Timeout, dex);
                         }
                         else if (errNum == DEADLOCK_ERROR)
                         {
-                            throw new DalException(DalError.FailedToCommitTransctionDeadlock, dex);
+                            throw new DalException(DalError.UploadFailedLocked, dex);
                         }
                         else
                         {
@@ -1299,7 +1299,7 @@ namespace Store.Dal
                 catch (Exception ex)
                 {
                     Globals.TraceError("MsSql", "SaveEmailFS", ex);
-                    throw new DalException(DalError.FailedToStoreMessage, ex);
+                    throw new DalException(DalError.UploadFailed, ex);
                 }                
             }
 
@@ -1332,7 +1332,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessage", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return message;
         }
@@ -1364,7 +1364,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessage", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return message;
         }
@@ -1394,7 +1394,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessagesDS", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messages;
         }
@@ -1424,7 +1424,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessagesDS", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messages;
         }
@@ -1455,7 +1455,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessagesCountAll", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messagesCount;
         }
@@ -1481,7 +1481,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessagesCount", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messagesCount;
         }
@@ -1512,7 +1512,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetMessagesCount", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return count;
         }
@@ -1545,7 +1545,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetAttachments", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1584,7 +1584,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetAttachments", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1636,7 +1636,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetSourceStream", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1683,7 +1683,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetSourceStream", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1730,7 +1730,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetSourceStream", "stream", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1774,7 +1774,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetSourceStream", "stream FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1825,7 +1825,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetBodyStream", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1873,7 +1873,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetBodyStream", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1917,7 +1917,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetBodyStream", "stream", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1961,7 +1961,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetBodyStream", "stream FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -1997,7 +1997,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MsSql", "GetThreads", ex);
-				throw new DalException(DalError.FailedToSelectMessage, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
             return messageThreads;
         }
@@ -2025,7 +2025,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetThreadsAll", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messageThreads;
         }
@@ -2078,14 +2078,14 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 // A missing stored procedure is reported as FTSUpgradeRequired rather than a plain
                 // select failure, because it means the database schema lacks the procedures this
                 // call needs.
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "GetBulkDetailedMessages", ex);
                 throw new DalException(error, ex);
@@ -2128,11 +2128,11 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "GetBulkDetailedMessages", "FA", ex);
                 throw new DalException(error, ex);
@@ -2174,11 +2174,11 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "GetBulkDetailedMessages", ex);
                 throw new DalException(error, ex);
@@ -2219,11 +2219,11 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "GetBulkDetailedMessages", "FA", ex);
                 throw new DalException(error, ex);
@@ -2272,7 +2272,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetBulkDetailedMessages", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messages.ToArray();
         }
@@ -2307,7 +2307,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetBulkDetailedMessages", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return messages.ToArray();
         }
@@ -2348,11 +2348,11 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "GetFolderMessages", ex);
                 throw new DalException(error, ex);
@@ -2387,7 +2387,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetDetailedMessage", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return message;
         }
@@ -2420,7 +2420,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetDetailedMessage", "FA", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return message;
         }
@@ -2450,7 +2450,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetLatestTimeStamp", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return latestDBTS;
         }
@@ -2475,11 +2475,11 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "GetLatestTimeStamp", ex);
                 throw new DalException(error, ex);
@@ -2561,7 +2561,7 @@ namespace Store.Dal
                 Globals.TraceError("MsSql", "AddTag", fullAccess ? "FA" : "", ex);
                 // Every failure, including ones from the tag gateway, is wrapped again as
                 // FailedToSelectMessage, because this catch has no separate DalException branch.
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -2630,7 +2630,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "DeleteTag", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -2676,7 +2676,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "ListAllTags", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -2707,11 +2707,11 @@ namespace Store.Dal
             }
             catch (Exception ex)
             {
-                DalError error = DalError.FailedToSelectMessage;
+                DalError error = DalError.QueryFailed;
                 SqlException sqlEx = ex as SqlException;
                 if (sqlEx != null && sqlEx.Number == SPROC_NOT_FOUND)
                 {
-                    error = DalError.FTSUpgradeRequired;
+                    error = DalError.OldArchiveStoreSchema;
                 }
                 Globals.TraceError("MsSql", "ListAllFolders", fullAccess ? "FA" : "", ex);
                 throw new DalException(error, ex);
@@ -2744,7 +2744,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetTagInfo", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -2811,7 +2811,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "AssignTag", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -2882,7 +2882,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "RemoveTag", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -2954,7 +2954,7 @@ namespace Store.Dal
 			catch (Exception ex)
 			{
 				Globals.TraceError("MsSql", "RemoveSpamTag", fullAccess ? "FA" : "", ex);
-				throw new DalException(DalError.FailedToSelectMessage, ex);
+				throw new DalException(DalError.QueryFailed, ex);
 			}
 			finally
 			{
@@ -2999,7 +2999,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetTags", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3063,7 +3063,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "DailyMaintenance", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
         }
 
@@ -3087,7 +3087,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "Maintenance", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
         }
 
@@ -3140,7 +3140,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "Maintenance", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return collection;
         }
@@ -3160,7 +3160,7 @@ namespace Store.Dal
                 // With Generic, the ambient transaction is suppressed and a local SqlTransaction
                 // commits here. With Automatic, the caller's ambient transaction is joined and
                 // completed.
-                if (transType == TransactionType.Generic)
+                if (transType == TransactionType.Local)
                 {
                     // the task itself (MsSql) is responsible for committing/rolling back
                     scopeOption = TransactionScopeOption.Suppress;
@@ -3171,7 +3171,7 @@ namespace Store.Dal
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
                         sqlArchivingConnection.Open();
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
                         }
@@ -3179,7 +3179,7 @@ namespace Store.Dal
                         EmailMessage emailMessages = new EmailMessage(sqlArchivingConnection);
                         emailMessages.DeleteMessage(messageId, transaction);
 
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction.Commit();
                         }
@@ -3187,7 +3187,7 @@ namespace Store.Dal
 
                     // For a TransactionType other than Generic or Automatic, the Required scope is
                     // never completed, so the delete is rolled back when the scope is disposed.
-                    if (transType == TransactionType.Automatic)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scopeTracking.Complete();
                     }
@@ -3200,7 +3200,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "DeleteMessage", ex);
-                throw new DalException(DalError.FailedToDeleteMessage, ex);
+                throw new DalException(DalError.DeleteFailed, ex);
             }
             finally
             {
@@ -3222,7 +3222,7 @@ namespace Store.Dal
             try
             {
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.Generic)
+                if (transType == TransactionType.Local)
                 {
                     scopeOption = TransactionScopeOption.Suppress;
                 }
@@ -3234,7 +3234,7 @@ namespace Store.Dal
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
                         sqlBrowsingConnection.Open();
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction = sqlBrowsingConnection.BeginTransaction();
                         }
@@ -3242,13 +3242,13 @@ namespace Store.Dal
                         emailMessages = new EmailMessage(sqlBrowsingConnection);
                         affected = emailMessages.DeleteMessage(messageId, transaction, tokens, fullAccess);
 
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.Automatic)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scopeTracking.Complete();
                     }
@@ -3257,7 +3257,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "DeleteMessage", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToDeleteMessage, ex);
+                throw new DalException(DalError.DeleteFailed, ex);
             }
             finally
             {
@@ -3288,7 +3288,7 @@ namespace Store.Dal
                         EmailMessage emailMessages = new EmailMessage(sqlArchivingConnection);
 
                         affected = emailMessages.GetMessages(archivedDate, retentionRuleGuid, 
-                            (transType == TransactionType.Automatic ? true : false), callback);
+                            (transType == TransactionType.Distibuted ? true : false), callback);
                         Trace.WriteLine("(MsSql) DeleteMessages() - [" + affected + "] message(s) deleted.", Globals.EmailProviderCategory());
                     }
                 }
@@ -3300,7 +3300,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "DeleteMessages", ex);
-                throw new DalException(DalError.FailedToDeleteMessage, ex);
+                throw new DalException(DalError.DeleteFailed, ex);
             }
             return affected;
         }
@@ -3321,7 +3321,7 @@ namespace Store.Dal
             try
             {
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.Generic)
+                if (transType == TransactionType.Local)
                 {
                     // the task itself (MsSql) is responsible for committing/rolling back
                     scopeOption = TransactionScopeOption.Suppress;
@@ -3332,7 +3332,7 @@ namespace Store.Dal
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
                         sqlArchivingConnection.Open();
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
                         }
@@ -3341,13 +3341,13 @@ namespace Store.Dal
                         affected = emailMessages.DeleteMessages(archivedDate, retentionRuleGuid, transaction);
                         Trace.WriteLine("(MsSql) DeleteMessages() - [" + affected + "] message(s) deleted.", Globals.EmailProviderCategory());
 
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.Automatic)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scopeTracking.Complete();
                     }
@@ -3360,7 +3360,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "DeleteMessages", ex);
-                throw new DalException(DalError.FailedToDeleteMessage, ex);
+                throw new DalException(DalError.DeleteFailed, ex);
             }
             finally
             {
@@ -3387,7 +3387,7 @@ namespace Store.Dal
             try
             {
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.Generic)
+                if (transType == TransactionType.Local)
                 {
                     // the task itself (MsSql) is responsible for committing/rolling back
                     scopeOption = TransactionScopeOption.Suppress;
@@ -3398,7 +3398,7 @@ namespace Store.Dal
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
                         sqlArchivingConnection.Open();
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
                         }
@@ -3410,13 +3410,13 @@ namespace Store.Dal
 
                         Trace.WriteLine("<<(MsSql) RemoveInvalidRules()", Globals.EmailProviderCategory());
 
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.Automatic)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scopeTracking.Complete();
                     }
@@ -3429,7 +3429,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "RemoveInvalidRules", ex);
-                throw new DalException(DalError.FailedToDeleteMessage, ex);
+                throw new DalException(DalError.DeleteFailed, ex);
             }
             finally
             {
@@ -3463,7 +3463,7 @@ namespace Store.Dal
             try
             {
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.Generic)
+                if (transType == TransactionType.Local)
                 {
                     // the task itself (MsSql) is responsible for committing/rolling back
                     scopeOption = TransactionScopeOption.Suppress;
@@ -3476,7 +3476,7 @@ namespace Store.Dal
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
                         sqlArchivingConnection.Open();
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
                         }
@@ -3484,13 +3484,13 @@ namespace Store.Dal
                         policy = new EmailPolicy(sqlArchivingConnection);
                         policy.SetEmailRetentionTags(retentionRuleGuid, archiveDate, tag, transaction);
 
-                        if (transType == TransactionType.Generic)
+                        if (transType == TransactionType.Local)
                         {
                             transaction.Commit();
                         }
                     }
 
-                    if (transType == TransactionType.Automatic)
+                    if (transType == TransactionType.Distibuted)
                     {
                         scopeTracking.Complete();
                     }
@@ -3503,7 +3503,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "SetEmailRetentionTags", ex);
-                throw new DalException(DalError.FailedToDeleteMessage, ex);
+                throw new DalException(DalError.DeleteFailed, ex);
             }
             finally
             {
@@ -3560,7 +3560,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "GetRetentionMessages", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             return affected;
         }
@@ -3591,7 +3591,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "RemoveRetentionRule", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3620,7 +3620,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "FindMatch", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3651,7 +3651,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "FindMatch", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3682,7 +3682,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "FindFolder", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3718,7 +3718,7 @@ namespace Store.Dal
                 // The trace uses the label "FindFolder", so failures of this method appear under
                 // that name in the logs.
                 Globals.TraceError("MsSql", "FindFolder", string.Empty, ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3747,7 +3747,7 @@ namespace Store.Dal
 
                     // assign tag - generate tag id
                     tagId = tagGw.AddTag(null,
-                        new TagOwner(ownerGuid, new Tag(TagType.Expression, folder.FolderName, folder.FolderValue)),
+                        new TagOwner(ownerGuid, new Tag(TagType.System, folder.FolderName, folder.FolderValue)),
                         userHash, userName, tokens, fullAccess, null);
                     
                     // now add to folder
@@ -3765,7 +3765,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "AddFolder", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3800,7 +3800,7 @@ namespace Store.Dal
                         {
                             // assign tag - generate tag id
                             tagId = tagGw.AddTag(null,
-                                new TagOwner(ownerGuid, new Tag(TagType.Expression, additionalFolder.FolderName, additionalFolder.FolderValue)),
+                                new TagOwner(ownerGuid, new Tag(TagType.System, additionalFolder.FolderName, additionalFolder.FolderValue)),
                                 userHash, userName, tokens, fullAccess, null);
 
                             // now add to folder
@@ -3814,7 +3814,7 @@ namespace Store.Dal
                     }
 
                     tagId = tagGw.AddTag(null,
-                        new TagOwner(ownerGuid, new Tag(TagType.Expression, folderType, folderName)), //context folder (for normal tags || mailbox folder for msg)
+                        new TagOwner(ownerGuid, new Tag(TagType.System, folderType, folderName)), //context folder (for normal tags || mailbox folder for msg)
                         userHash, userName, tokens, fullAccess, null);
                     msgGw.AddItemToFolder(messageId,
                         tagId,
@@ -3830,7 +3830,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("(MsSql)", "AddItemToFolder", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3859,7 +3859,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "RemoveItemFromFolder", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3894,7 +3894,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "RemoveAllMessagesFromFolder", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3923,7 +3923,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "RenameTag", fullAccess ? "FA" : "", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
             finally
             {
@@ -3958,7 +3958,7 @@ namespace Store.Dal
             catch (Exception ex)
             {
                 Globals.TraceError("MsSql", "UpdateReadStatus", ex);
-                throw new DalException(DalError.FailedToSelectMessage, ex);
+                throw new DalException(DalError.QueryFailed, ex);
             }
         }        
     }

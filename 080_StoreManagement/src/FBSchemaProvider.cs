@@ -57,12 +57,12 @@ namespace Store.Management
 
 				// An invalid or unknown schema is never compared by version. It can only be turned
 				// into SCHEMA_READONLY, and only when the write probe said so.
-				if (schemaDetails.SchemaType == SchemaTypes.SCHEMA_INVALID ||
-					schemaDetails.SchemaType == SchemaTypes.SCHEMA_UNKNOWN)
+				if (schemaDetails.SchemaType == SchemaTypes.New ||
+					schemaDetails.SchemaType == SchemaTypes.Corrupted)
 				{
 					if (schemaDetails.ReadOnly)
 					{
-						schemaDetails.SchemaType = SchemaTypes.SCHEMA_READONLY;
+						schemaDetails.SchemaType = SchemaTypes.ReadOnly;
 					}
 				}
 				else
@@ -87,7 +87,7 @@ namespace Store.Management
 						, dbVersion
 						, schemaVersion), CATEGORY);
 
-					if (schemaDetails.SchemaType == SchemaTypes.SCHEMA_NONE)
+					if (schemaDetails.SchemaType == SchemaTypes.New)
 					{
 						// For SCHEMA_NONE: a stored version above the configured one is always
 						// READONLY. A different version is also READONLY when the probe says
@@ -95,17 +95,17 @@ namespace Store.Management
 						// dbVersion 4 and schemaVersion 4 falls through to the equality branch.
 						if ((dbVersion > schemaVersion) || ((dbVersion != schemaVersion) && (schemaDetails.ReadOnly != false)))
 						{
-							schemaDetails.SchemaType = SchemaTypes.SCHEMA_READONLY;
+							schemaDetails.SchemaType = SchemaTypes.ReadOnly;
 						}
 						else if (dbVersion == schemaVersion)
 						{
 							if (schemaDetails.ReadOnly)
 							{
-								schemaDetails.SchemaType = SchemaTypes.SCHEMA_LATEST;
+								schemaDetails.SchemaType = SchemaTypes.Current;
 							}
 							else
 							{
-								schemaDetails.SchemaType = SchemaTypes.SCHEMA_OLD;
+								schemaDetails.SchemaType = SchemaTypes.Upgradable;
 							}
 						}
 					}
@@ -116,13 +116,13 @@ namespace Store.Management
 						// probe says read-only.
 						if (dbVersion < schemaVersion)
 						{
-							schemaDetails.SchemaType = SchemaTypes.SCHEMA_READONLY;
+							schemaDetails.SchemaType = SchemaTypes.ReadOnly;
 						}
 						else
 						{
 							if (schemaDetails.ReadOnly)
 							{
-								schemaDetails.SchemaType = SchemaTypes.SCHEMA_LATEST;
+								schemaDetails.SchemaType = SchemaTypes.Current;
 							}
 							//else no need to change
 						}
@@ -153,7 +153,7 @@ namespace Store.Management
             
             object obj = null;
 
-			schemaDetails.SchemaType = SchemaTypes.SCHEMA_INVALID;
+			schemaDetails.SchemaType = SchemaTypes.New;
 			schemaDetails.DbVersion = -1;
             int count = 0;
 			
@@ -232,7 +232,7 @@ namespace Store.Management
 												schemaDetails.ProductVersion = schemaSettings[i].Product;
 												schemaDetails.DbVersion = -1;
 												schemaDetails.SchemaGuid = schemaSettings[i].SchemaGuid;
-												schemaDetails.SchemaType = SchemaTypes.SCHEMA_UNKNOWN;
+												schemaDetails.SchemaType = SchemaTypes.Corrupted;
 												schemaDetails.DleTable = schemaSettings[i].VersionTable;
 												schemaDetails.SchemaName = schemaSettings[i].SchemaName;
 												break;
@@ -267,12 +267,12 @@ namespace Store.Management
 				// When nothing matched, the first SCHEMA_NONE setting for this message type
 				// supplies the guid, version table and names. This gives CreateSchema a target,
 				// while SchemaType stays INVALID.
-				if (schemaDetails.SchemaType == SchemaTypes.SCHEMA_INVALID)
+				if (schemaDetails.SchemaType == SchemaTypes.New)
 				{
 					for (int i = 0; i < schemaSettings.Length; i++)
 					{
 						//Get schema type
-						if (schemaSettings[i].MessageType == schemaDetails.MsgType && schemaSettings[i].SchemaType == SchemaTypes.SCHEMA_NONE)
+						if (schemaSettings[i].MessageType == schemaDetails.MsgType && schemaSettings[i].SchemaType == SchemaTypes.New)
 						{
 							schemaDetails.ProductVersion = schemaSettings[i].Product;
 							schemaDetails.SchemaGuid = schemaSettings[i].SchemaGuid;
@@ -353,6 +353,7 @@ namespace Store.Management
             string dleTable = schemaDetails.DleTable;
 
             int dbVersion = 0;
+            bool ddlCommitted = false;
 
 			System.Diagnostics.Trace.WriteLine("(FB) CreateSchema()", CATEGORY);
 
@@ -490,8 +491,11 @@ namespace Store.Management
 							}
 						}
 
-						// The DDL is committed before the version row is written.
+						// The DDL is committed before the version row is written: Firebird cannot write
+						// rows into a table created by the same, uncommitted transaction. The version
+						// row therefore goes in a transaction of its own.
 						fbDbTrans.Commit();
+						ddlCommitted = true;
 
 						//Insert version for this schema guid
 						System.Guid guid = System.Guid.NewGuid();	//generate new guid for database
@@ -501,14 +505,16 @@ namespace Store.Management
                         sqlCmd = "INSERT INTO \"{0}\" VALUES (@ID, @VERSION, @GUID)";
 						sqlCmd = String.Format(sqlCmd, dleTable);
 
+						using (FbTransaction versionTrans = fbDbCnn.BeginTransaction())
 						using (FbCommand fbCmd = fbBuilder.PrepareCommand(fbDbCnn, CommandType.Text, sqlCmd))
 					    {
-						    fbCmd.Transaction = fbDbTrans;
+						    fbCmd.Transaction = versionTrans;
 						    fbCmd.Parameters.AddWithValue("@ID", schemaGuid);
 						    // VERSION is passed as the string form of the configured int.
 						    fbCmd.Parameters.AddWithValue("@VERSION", dbVersion.ToString());
 						    fbCmd.Parameters.AddWithValue("@GUID", dbGuid);
 						    fbCmd.ExecuteNonQuery();
+						    versionTrans.Commit();
 					    }
 						
 						System.Diagnostics.Trace.WriteLine(String.Format("(FB) Version table updated with latest schema details >> id [{0}], version [{1}], guid [{2}]", schemaGuid, dbVersion, dbGuid), CATEGORY);
@@ -520,19 +526,19 @@ namespace Store.Management
 					}
 					catch (FbException ex)
 					{
-                        fbDbTrans.Rollback();
+                        if (!ddlCommitted) fbDbTrans.Rollback();
 					    System.Diagnostics.Trace.WriteLine("Error: (FB) CreateSchema. RollingBack " + ex.Message, CATEGORY);
 					    throw new ManagementException(ManagementError.QueryFailed, ex);
 					}
 					catch (DataException ex)
 					{
-                        fbDbTrans.Rollback();
+                        if (!ddlCommitted) fbDbTrans.Rollback();
 					    System.Diagnostics.Trace.WriteLine("Error: (FB) CreateSchema. RollingBack " + ex.Message, CATEGORY);
 					    throw new ManagementException(ManagementError.QueryFailed, ex);
 					}
 					catch (System.Exception ex)
 					{
-                        fbDbTrans.Rollback();
+                        if (!ddlCommitted) fbDbTrans.Rollback();
 					    System.Diagnostics.Trace.WriteLine("Error: (FB) CreateSchema. RollingBack " + ex.Message, CATEGORY);
 					    throw new ManagementException(ManagementError.QueryFailed, ex);
 					}
@@ -1277,7 +1283,7 @@ namespace Store.Management
                 {
                     try
                     {
-                        Store.Core.EmailMessageRetrieval emr = Store.Core.EmailMessageRetrieval.CreateInstance();
+                        CoreFolderLister emr = CoreFolderLister.CreateInstance();
 
                         //get all users except FULLACCESS
                         using (FbCommand fbCmd = fbBuilder.PrepareCommand(fbDbCnn, "DUMPTAGUSERS"))
@@ -1667,12 +1673,12 @@ namespace Store.Management
                     //Open connection
                     fbDbCnn.Open();
 
-                    // COUNT over an empty ARC table returns 0, not NULL.
+                    // COUNT over an empty ARC table returns 0, not NULL; in dialect 3 it is a BIGINT.
                     sqlCmd = "SELECT COUNT(ID) FROM ARC";
 
                     using (FbCommand fbCmd = fbBuilder.PrepareCommand(fbDbCnn, CommandType.Text, sqlCmd))
                     {
-                        totalMsgs = (int)fbCmd.ExecuteScalar();
+                        totalMsgs = Convert.ToInt32(fbCmd.ExecuteScalar());
                     }
                 }
 

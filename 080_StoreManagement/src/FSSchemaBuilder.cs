@@ -30,14 +30,14 @@ namespace Store.Management
                 Trace.WriteLine(string.Format("(FS) Authentication Type >> [{0}]", config.AuthenticationType), CATEGORY);
                 switch (config.AuthenticationType)
                 {
-                    case FSAuthentication.Manual:
+                    case FSAuthentication.WindowsCredentials:
                         AdaFormsIdentity ai = new AdaFormsIdentity(config.Login, config.Password);
                         // The impersonation stays active until DisposeContext is called, so
                         // callers must pair each manual connection with that call.
                         context = ai.ImpersonateUser();
                         break;
                     // The process identity is used and no context is stored.
-                    case FSAuthentication.Default:
+                    case FSAuthentication.WindowsProcess:
                         break;
                 }
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Store.Dal.Provider;
 using Store.Dal.Elements;
 using System.IO;
 using Store.Dal;
@@ -119,7 +118,7 @@ namespace Store.Management
 
             // When the database already reports a valid schema the file store is not probed and
             // the database's result is returned as is.
-            if ((SchemaTypes)schemaDetails.SchemaType != SchemaTypes.ValidSchema)
+            if ((SchemaTypes)schemaDetails.SchemaType != SchemaTypes.Current)
             {
                 try
                 {
@@ -146,7 +145,7 @@ namespace Store.Management
                 catch (UnauthorizedAccessException)
                 {
                     schemaDetails.ReadOnly = true;
-                    schemaDetails.SchemaType = SchemaTypes.ValidSchema;
+                    schemaDetails.SchemaType = SchemaTypes.Current;
                     bRet = true;
                 }
                 catch (Exception x)

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.Security.Authentication;
-using Store.Dal.Provider;
-using LANDETRO.Common.LocalizedException;
-using BradaTro.Ada.Host;
 
 namespace Store.Management
 {

@@ -117,8 +117,8 @@ namespace Store.Management
                 {
                     if (branding[x].MessageType.CompareTo(schemaDetails.MsgType) == 0)
                     {
-                        if ((branding[x].SchemaType.CompareTo(SchemaTypes.SCHEMA) == 0) ||
-                             (branding[x].SchemaType.CompareTo(SchemaTypes.VIEWS) == 0))
+                        if ((branding[x].SchemaType.CompareTo(SchemaTypes.Current) == 0) ||
+                             (branding[x].SchemaType.CompareTo(SchemaTypes.Views) == 0))
                         {
                             schemaDetails.DleTable = branding[x].VersionTable;
                             schemaDetails.SchemaGuid = branding[x].SchemaGuid;
@@ -205,12 +205,12 @@ namespace Store.Management
                                                         CATEGORY
                                             );
                                             /*
-											 * FB Configuration path.
-											 * Initialize Firebird with full path!!!
+											 * FS Configuration path.
+											 * Initialize the file-system provider with the configuration folder.
 											 */
-                                            if (schemaDetails.DbType == DatabaseType.FIREBIRD)
+                                            if (schemaDetails.DbType == DatabaseType.FS)
                                             {
-                                                // The Firebird provider needs a constructor that
+                                                // The file-system provider needs a constructor that
                                                 // takes the config directory as its only argument.
                                                 // Other providers need a parameterless constructor.
                                                 spInfo = new SchemaProviderInfo((ISchemaProvider)Activator.CreateInstance(entryType, new System.Object[] { configDir }));

@@ -51,7 +51,7 @@ namespace Store.Management
                 System.Diagnostics.Trace.WriteLine(String.Format("(MSSql) Authentication Type >> [{0}]", dalConfiguration.AuthenticationType), CATEGORY);
                 switch (dalConfiguration.AuthenticationType)
                 {
-                    case Store.Dal.SqlAuthentication.Sql:
+                    case Store.Dal.SqlAuthentication.SqlServer:
                         connectionString.Add("User Id", dalConfiguration.Login);
                         connectionString.Add("Password", dalConfiguration.Password);
                         connection = new SqlConnection(connectionString.ConnectionString);
@@ -59,7 +59,7 @@ namespace Store.Management
                     // Connects with Windows authentication as the login and password given in the
                     // configuration. It impersonates them only if createContext is set, and
                     // otherwise uses the current thread identity.
-                    case Store.Dal.SqlAuthentication.SystemUser:
+                    case Store.Dal.SqlAuthentication.WindowsCredentials:
                         connectionString.Add("Integrated Security", "SSPI");
                         connection = new SqlConnection(connectionString.ConnectionString);
                         if (createContext)
@@ -72,7 +72,7 @@ namespace Store.Management
                         break;
                     // Impersonates whoever is the current principal. If the identity is neither
                     // type, no context is created and the process identity is used.
-                    case Store.Dal.SqlAuthentication.WindowsUser:
+                    case Store.Dal.SqlAuthentication.WindowsImpersonation:
                         connectionString.Add("Integrated Security", "SSPI");
                         connection = new SqlConnection(connectionString.ConnectionString);
 
@@ -94,7 +94,7 @@ namespace Store.Management
                         }
                         break;
                     // Windows authentication as the process identity, with no impersonation.
-                    case Store.Dal.SqlAuthentication.Process:
+                    case Store.Dal.SqlAuthentication.WindowsProcess:
                         connectionString.Add("Integrated Security", "SSPI");
                         connection = new SqlConnection(connectionString.ConnectionString);
                         break;

@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using BradaTro.Ada.Security;
 
 using Store.Audit;
-using Store.Core;
 using Store.Dal.Elements;
 
 namespace Store.Management
@@ -70,11 +69,11 @@ namespace Store.Management
 
                 // Older attach types are only downgraded when the database is read-only. Otherwise
                 // the type set by GetSchemaDetails is kept.
-                if (schemaDetails.SchemaType.CompareTo(SchemaTypes.Attach_BradatroOne) == 0 ||
-                    schemaDetails.SchemaType.CompareTo(SchemaTypes.Attach_BradatroTwoProduct) == 0) {
+                if (schemaDetails.SchemaType.CompareTo(SchemaTypes.BradaTro1) == 0 ||
+                    schemaDetails.SchemaType.CompareTo(SchemaTypes.BradaTro2) == 0) {
 
                     if (check) {
-                        schemaDetails.SchemaType = SchemaTypes.Unsupported;
+                        schemaDetails.SchemaType = SchemaTypes.NotSupported;
                     }
                 }
 
@@ -101,7 +100,7 @@ namespace Store.Management
 
                     Trace.WriteLine(string.Format("(MSSql) Database version [{0}], Latest schema version [{1}]", dbVersion, latestVersion), CATEGORY);
 
-                    if (schemaDetails.SchemaType.CompareTo(SchemaTypes.Attach_BradatroThree) == 0) {
+                    if (schemaDetails.SchemaType.CompareTo(SchemaTypes.BradaTro3) == 0) {
 
                         // The database counts as unsupported for attaching if it is newer than the
                         // configured latest version. It also counts as unsupported if its version
@@ -110,22 +109,22 @@ namespace Store.Management
                         // read-only access is unsupported, while the same versions with write
                         // access are left as Attach_BradatroThree so they can be upgraded.
                         if (dbVersion > latestVersion || (dbVersion != latestVersion && check != false)) {
-                            schemaDetails.SchemaType = SchemaTypes.Unsupported;
+                            schemaDetails.SchemaType = SchemaTypes.NotSupported;
                         }
                         else if (dbVersion == latestVersion) {
                             //if we're trying to attach to same version schema
                             //ensure the users have rights to upgrade the db
-                            if (schemaDetails.MsgType == MessageType.Journaling) {
+                            if (schemaDetails.MsgType == MessageType.Journal) {
                                 // Journaling databases at the same version get their own type
                                 // whatever the access rights. GetDbStats keys off this type to
                                 // choose a different stored procedure.
-                                schemaDetails.SchemaType = SchemaTypes.Attach_BradatroThreeSameVersionJournal;
+                                schemaDetails.SchemaType = SchemaTypes.BradaTro3SameVersionJournal;
                             }
                             else if (check) {
-                                schemaDetails.SchemaType = SchemaTypes.Attach_BradatroThreeSameVersion;
+                                schemaDetails.SchemaType = SchemaTypes.BradaTro3SameVersion;
                             }
                             else {
-                                schemaDetails.SchemaType = SchemaTypes.Attach_BradatroThreeSameVersionInsufficientRights;
+                                schemaDetails.SchemaType = SchemaTypes.BradaTro3InsufficientRights;
                             }
                         }
                     }
@@ -134,10 +133,10 @@ namespace Store.Management
                         if (dbVersion < latestVersion) {
                             // For a new-schema type, a database older than the configured version
                             // is rejected rather than upgraded.
-                            schemaDetails.SchemaType = SchemaTypes.Unsupported;
+                            schemaDetails.SchemaType = SchemaTypes.NotSupported;
                         }
                         else if (check) {
-                            schemaDetails.SchemaType = SchemaTypes.Attach_BradatroThreeSameVersion;
+                            schemaDetails.SchemaType = SchemaTypes.BradaTro3SameVersion;
                         }
                     }
                 }
@@ -161,7 +160,7 @@ namespace Store.Management
 
             // Attach_BradatroOne is the fallback result. It survives only if no configured schema for
             // this message type reports a version.
-            schemaDetails.SchemaType = SchemaTypes.Attach_BradatroOne;
+            schemaDetails.SchemaType = SchemaTypes.BradaTro1;
 
             try {
                 Trace.WriteLine("(MSSql) Getting schema details >>", CATEGORY);
@@ -201,7 +200,7 @@ namespace Store.Management
                                         schemaDetails.ProductVersion = schemaSettings[j].Product;
                                         schemaDetails.DbVersion = -1;
                                         schemaDetails.SchemaGuid = schemaSettings[j].SchemaGuid;
-                                        schemaDetails.SchemaType = SchemaTypes.Attach_BradatroTwoProduct;
+                                        schemaDetails.SchemaType = SchemaTypes.BradaTro2;
                                         schemaDetails.DleTable = schemaSettings[j].VersionTable;
                                         schemaDetails.SchemaName = schemaSettings[j].SchemaName;
                                         break; //we've already found this so break the foreach
@@ -230,10 +229,10 @@ namespace Store.Management
                 #region Attach Earlier Schema
 
                 //bradatro 2 is an association between two tables containing the marcone schema
-                if (schemaDetails.SchemaType.CompareTo(SchemaTypes.Attach_BradatroOne) == 0) {
+                if (schemaDetails.SchemaType.CompareTo(SchemaTypes.BradaTro1) == 0) {
                     for (int i = 0; i < schemaSettings.Length; i++) {
                         if (schemaSettings[i].MessageType.CompareTo(schemaDetails.MsgType) == 0 &&
-                            schemaSettings[i].SchemaType.CompareTo(SchemaTypes.Attach_BradatroThree) == 0) {
+                            schemaSettings[i].SchemaType.CompareTo(SchemaTypes.BradaTro3) == 0) {
 
                             schemaDetails.ProductVersion = schemaSettings[i].Product;
                             schemaDetails.SchemaGuid = schemaSettings[i].SchemaGuid;
@@ -1477,7 +1476,7 @@ namespace Store.Management
             Dictionary<string, List<Folder>> users = new Dictionary<string, List<Folder>>();
             try {
                 Trace.WriteLine("(MSSql) UpdateFolders", CATEGORY);
-                EmailMessageRetrieval emailMessages = EmailMessageRetrieval.CreateInstance();
+                CoreFolderLister emailMessages = CoreFolderLister.CreateInstance();
 
                 using (SqlConnection sqlConnection = this.sqlBuilder.CreateConnection(connectionString, true)) {
                     sqlConnection.Open();
@@ -1927,7 +1926,7 @@ namespace Store.Management
             string sproc = "dbo.DatabaseStats";
 
             // Same-version journaling attaches read their statistics from a different procedure.
-            if (schemaDetails.SchemaType == SchemaTypes.Attach_BradatroThreeSameVersionJournal) {
+            if (schemaDetails.SchemaType == SchemaTypes.BradaTro3SameVersionJournal) {
                 sproc = "dbo.DatabaseStats2";
             }
 

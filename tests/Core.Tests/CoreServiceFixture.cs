@@ -32,6 +32,9 @@ namespace Core.Tests
 			Smtp = new SmtpSink();
 			string settings = Path.Combine(BaseDir, "Core", "Data", "BradaTroSettings.xml");
 			File.WriteAllText(settings, File.ReadAllText(settings).Replace("<SmtpPort>25</SmtpPort>", "<SmtpPort>" + Smtp.Port + "</SmtpPort>"));
+			// The Enveloper scans the pickup folder every 6 seconds instead of every minute.
+			string enveloper = Path.Combine(BaseDir, "Core2", "Data", "ESettings.xml");
+			File.WriteAllText(enveloper, File.ReadAllText(enveloper).Replace("Interval=\"1\"", "Interval=\"0.1\""));
 			service = InstallTree.StartService(BaseDir, "Core", Port);
 			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
 			if (ChannelServices.GetChannel("core-client") == null)

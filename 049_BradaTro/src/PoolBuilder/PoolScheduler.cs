@@ -519,43 +519,45 @@ namespace BradaTro.PoolBuilder
 			BradaTro.Store.Management storeManagementObj = BradaTro.Store.Management.CreateInstance();
 
 			global::Store.Management.SchemaDetails schemaDetails = new global::Store.Management.SchemaDetails();
-			schemaDetails.MsgType  = csDbPool.Databases[currentDatabase].MessageType;
+			// The two MessageType enums number their members differently (Audit is 2 in CS, 3 here), so
+			// the value is carried over by name.
+			schemaDetails.MsgType  = (global::Store.Management.MessageType)Enum.Parse(typeof(global::Store.Management.MessageType), csDbPool.Databases[currentDatabase].MessageType.ToString());
 
 			//switch the database type
 			switch(csDbPool.Databases[currentDatabase].DatabaseType) 
 			{
-				case BradaTro.CS.DatabaseType.MSSQL:
-					schemaDetails.DbType = global::Store.Management.DatabaseType.MSSQL;
+				case BradaTro.CS.DatabaseType.MsSql:
+					schemaDetails.DbType = global::Store.Management.DatabaseType.MsSql;
 					break;
-				case BradaTro.CS.DatabaseType.MySQL:
-					schemaDetails.DbType = global::Store.Management.DatabaseType.MySQL;
+				case BradaTro.CS.DatabaseType.MySql:
+					schemaDetails.DbType = global::Store.Management.DatabaseType.MySql;
 					break;
-				case BradaTro.CS.DatabaseType.Oracle:
-                    schemaDetails.DbType = global::Store.Management.DatabaseType.Oracle;
+				// Oracle, PostgreSQL and Vistadb exist in neither DatabaseType enum; the store types
+				// both enums do carry (Firebird, file system) are passed on instead.
+				case BradaTro.CS.DatabaseType.FireBird:
+					schemaDetails.DbType = global::Store.Management.DatabaseType.FireBird;
 					break;
 				case BradaTro.CS.DatabaseType.Access:
-					schemaDetails.DbType = global::Store.Management.DatabaseType.MSAccess;
+					schemaDetails.DbType = global::Store.Management.DatabaseType.Access;
 					break;
-				case BradaTro.CS.DatabaseType.PostgreSQL:
-					schemaDetails.DbType = global::Store.Management.DatabaseType.PostgreSQL;
+				case BradaTro.CS.DatabaseType.FS:
+					schemaDetails.DbType = global::Store.Management.DatabaseType.FS;
 					break;
-                case BradaTro.CS.DatabaseType.Vistadb:
-                    schemaDetails.DbType = global::Store.Management.DatabaseType.Vistadb;
-			        break;
 			}
 			//switch the metaengine type
 			switch(csDbPool.Databases[currentDatabase].MetaEngine) 
 			{
-				case BradaTro.CS.MetaDbEngine.MSSQL:
-					schemaDetails.MetaEngine = global::Store.Management.DatabaseType.MSSQL;
+				case BradaTro.CS.MetaDbEngine.MsSql:
+					schemaDetails.MetaEngine = global::Store.Management.DatabaseType.MsSql;
 					break;
-				case BradaTro.CS.MetaDbEngine.MySQL:
-					schemaDetails.MetaEngine = global::Store.Management.DatabaseType.MySQL;
+				// MetaDbEngine has no MySQL member; its Firebird engine is passed on.
+				case BradaTro.CS.MetaDbEngine.FireBird:
+					schemaDetails.MetaEngine = global::Store.Management.DatabaseType.FireBird;
 					break;
 				// An entry with no meta engine is tested as MSAccess; other unmatched values leave
 				// the defaults of SchemaDetails.
 				case BradaTro.CS.MetaDbEngine.None:
-					schemaDetails.MetaEngine = global::Store.Management.DatabaseType.MSAccess;
+					schemaDetails.MetaEngine = global::Store.Management.DatabaseType.Access;
 					break;
 			}
 

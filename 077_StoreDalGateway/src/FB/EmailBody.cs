@@ -229,7 +229,7 @@ namespace Store.Dal.Gateway.FB
 				case Email.BodyType.Html:
 					bodyType = ".htm";
 					break;
-				case Email.BodyType.Text:
+				case Email.BodyType.Txt:
 					bodyType = ".txt";
 					break;
 				default:
@@ -287,7 +287,7 @@ namespace Store.Dal.Gateway.FB
 			if((bool)fullAccess == true)
 				cmd.Parameters["@HASH"].Value = (long)tokens[0];
 			else
-				cmd.Parameters["@HASHLIST"].Value = Utils.TokensToHashList(tokens).Truncate(cmd.Parameters["@HASHLIST"].Size);
+				cmd.Parameters["@HASHLIST"].Value = Globals.Truncate(Utils.TokensToHashList(tokens), cmd.Parameters["@HASHLIST"].Size);
 
 			using(FbDataReader dataReader = cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow))
 			{
@@ -366,7 +366,7 @@ namespace Store.Dal.Gateway.FB
 			if(fullAccess == true)
 				cmd.Parameters["@HASH"].Value = (long)tokens[0];
 			else
-				cmd.Parameters["@HASHLIST"].Value = Utils.TokensToHashList(tokens).Truncate(cmd.Parameters["@HASHLIST"].Size);
+				cmd.Parameters["@HASHLIST"].Value = Globals.Truncate(Utils.TokensToHashList(tokens), cmd.Parameters["@HASHLIST"].Size);
 
 			using(FbDataReader dataReader = cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow))
 			{
@@ -378,7 +378,6 @@ namespace Store.Dal.Gateway.FB
 						body.Charset	= dataReader.GetString(dataReader.GetOrdinal("CHARSET"));
 					// Get the size of the message
 					bodySize				= dataReader.GetInt32(dataReader.GetOrdinal("LENGTH"));
-					body				= null;
 					if(!dataReader.IsDBNull(dataReader.GetOrdinal("BODY")))
 					{
 						// The whole body, of LENGTH bytes, is read into memory before it is

@@ -1208,7 +1208,7 @@ namespace Store.Dal.Gateway.FB
                             // The flag only chooses the TransactionType given to the callback;
                             // this method opens no transaction itself.
                             callback.Invoke(rdr.GetInt32(posMessageId),
-                                distributedTransactions ? TransactionType.SameDB : TransactionType.DbToDb);
+                                distributedTransactions ? TransactionType.Distibuted : TransactionType.Local);
                             processedMessages++;
                         }
                     }

@@ -181,10 +181,10 @@ namespace Store.Dal.Gateway.FB
                 addTagCommand.Parameters["@TAGID"].IsNullable = true;
                 // Text parameters are sent with the Unicode charset so that names and values
                 // outside a single-byte charset reach the procedure unchanged.
-                addTagCommand.Parameters["@USERGUID"].Charset = FbCharset.Unicode;
-                addTagCommand.Parameters["@USERNAME"].Charset = FbCharset.Unicode;
-                addTagCommand.Parameters["@TAGNAME"].Charset = FbCharset.Unicode;
-                addTagCommand.Parameters["@TAGVALUE"].Charset = FbCharset.Unicode;
+                addTagCommand.Parameters["@USERGUID"].Charset = FbCharset.Utf8;
+                addTagCommand.Parameters["@USERNAME"].Charset = FbCharset.Utf8;
+                addTagCommand.Parameters["@TAGNAME"].Charset = FbCharset.Utf8;
+                addTagCommand.Parameters["@TAGVALUE"].Charset = FbCharset.Utf8;
             }
             return addTagCommand;
         }
@@ -244,7 +244,7 @@ namespace Store.Dal.Gateway.FB
                 listAllTagsCommand.CommandTimeout = commandTimeout;
                 listAllTagsCommand.Parameters.Add("@USERGUID", FbDbType.VarChar, 255);
                 listAllTagsCommand.Parameters.Add("@TAGTYPE", FbDbType.SmallInt);
-                listAllTagsCommand.Parameters["@USERGUID"].Charset = FbCharset.Unicode;
+                listAllTagsCommand.Parameters["@USERGUID"].Charset = FbCharset.Utf8;
             }
             return listAllTagsCommand;
         }
@@ -274,7 +274,7 @@ namespace Store.Dal.Gateway.FB
                 listAllFoldersCommand.CommandType = System.Data.CommandType.StoredProcedure;
                 listAllFoldersCommand.CommandTimeout = commandTimeout;
                 listAllFoldersCommand.Parameters.Add("@USERGUID", FbDbType.VarChar, 255);
-                listAllFoldersCommand.Parameters["@USERGUID"].Charset = FbCharset.Unicode;
+                listAllFoldersCommand.Parameters["@USERGUID"].Charset = FbCharset.Utf8;
             }
             return listAllFoldersCommand;
         }
@@ -364,7 +364,7 @@ namespace Store.Dal.Gateway.FB
                 renameTagSqlCommand.Parameters.Add("@TAGTYPE", FbDbType.SmallInt);
                 renameTagSqlCommand.Parameters.Add("@TAGNAME", FbDbType.VarChar, 100);
                 renameTagSqlCommand.Parameters.Add("@TAGVALUE", FbDbType.VarChar, 500);
-                renameTagSqlCommand.Parameters["@TAGVALUE"].Charset = FbCharset.Unicode;
+                renameTagSqlCommand.Parameters["@TAGVALUE"].Charset = FbCharset.Utf8;
             }
             return renameTagSqlCommand;
         }

@@ -5,6 +5,7 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 using Store.Dal.Elements;
+using Email = Store.Dal.Elements.Email;
 using BradaTro.Ada.Security;
 
 namespace Store.Dal.Gateway.MsSql {

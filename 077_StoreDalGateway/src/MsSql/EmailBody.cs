@@ -9,7 +9,6 @@ using Store.Dal.Elements;
 using Store.Dal;
 using BradaTro.Utilities;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Authentication;
 
 namespace Store.Dal.Gateway.MsSql 
 {
@@ -180,7 +179,7 @@ namespace Store.Dal.Gateway.MsSql
 				case Store.Dal.Elements.Email.BodyType.Html:
 					extension = ".htm";
 					break;
-				case Store.Dal.Elements.Email.BodyType.Text:
+				case Store.Dal.Elements.Email.BodyType.Txt:
 					extension = ".txt";
 					break;
 				default:

@@ -861,7 +861,7 @@ namespace Store.Dal.Gateway.MsSql
 							// "a@x  b@y" splits into "a@x", "", "b@y" and gives two addresses.
 							if (stringArray[i].CompareTo(string.Empty) != 0)
 							{
-								addresses.Add(new EmailAddress((string)stringArray[i], (string)stringArray[i]));
+								addresses.Add(new Store.Dal.Elements.Email.EmailAddress((string)stringArray[i], (string)stringArray[i]));
 							}
 						}
 
@@ -951,7 +951,7 @@ namespace Store.Dal.Gateway.MsSql
 									{
 										if (stringArray[i].CompareTo(string.Empty) != 0)
 										{
-											addresses.Add(new EmailAddress((string)stringArray[i], (string)stringArray[i]));
+											addresses.Add(new Store.Dal.Elements.Email.EmailAddress((string)stringArray[i], (string)stringArray[i]));
 										}
 									}
 									message.Recipients = addresses.ToString(512);
@@ -1844,7 +1844,7 @@ namespace Store.Dal.Gateway.MsSql
 							// Any command the callback issues on the same connection would meet an
 							// open reader. Every row counts, whatever the callback does.
 							callback.Invoke(rdr.GetInt32(id), 
-								(distributedTransactions)? TransactionType.Distributed:TransactionType.Local);
+								(distributedTransactions)? TransactionType.Distibuted:TransactionType.Local);
                             count++;
 						}
 					}
@@ -2196,7 +2196,7 @@ namespace Store.Dal.Gateway.MsSql
 					{
 						if (stringArray[i].CompareTo(string.Empty) != 0)
 						{
-							addresses.Add(new EmailAddress((string)stringArray[i], (string)stringArray[i]));
+							addresses.Add(new Store.Dal.Elements.Email.EmailAddress((string)stringArray[i], (string)stringArray[i]));
 						}
 					}
 

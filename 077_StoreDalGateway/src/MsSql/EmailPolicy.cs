@@ -245,7 +245,7 @@ namespace Store.Dal.Gateway.MsSql
 			setRetentionTagsSqlCommand.Parameters["@tagValue"].Value = tag.Value;
 			// Parameters are filled for every tag, but only Default and Personal tags reach the
 			// database. Other tag types are passed over without error.
-			if(tag.Type == TagType.Default || tag.Type == TagType.Personal)
+			if(tag.Type == TagType.System || tag.Type == TagType.User)
 				setRetentionTagsSqlCommand.ExecuteNonQuery();
 		}
 

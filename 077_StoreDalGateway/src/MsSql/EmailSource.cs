@@ -8,6 +8,7 @@ using System.Configuration;
 using BradaTro.Ada.Security;
 using BradaTro.Utilities;
 using Store.Dal.Elements;
+using Email = Store.Dal.Elements.Email;
 
 namespace Store.Dal.Gateway.MsSql
 {

@@ -97,14 +97,14 @@ namespace Store.Dal.Gateway.MsSql
             catch (SqlException e)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + e.Message, this._cat);
-                // Open failures surface as DalError.UnableToSendMessage with the original
+                // Open failures surface as DalError.QueryFailed with the original
                 // exception inside.
-                throw new DalException(DalError.UnableToSendMessage, e);
+                throw new DalException(DalError.QueryFailed, e);
             }
             catch (DataException e)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + e.Message, this._cat);
-                throw new DalException(DalError.UnableToSendMessage, e);
+                throw new DalException(DalError.QueryFailed, e);
             }
         }
 
@@ -167,12 +167,12 @@ namespace Store.Dal.Gateway.MsSql
             catch (SqlException e)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + e.Message, this._cat);
-                throw new DalException(DalError.UnableToSendMessage, e);
+                throw new DalException(DalError.QueryFailed, e);
             }
             catch (DataException e)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + e.Message, this._cat);
-                throw new DalException(DalError.UnableToSendMessage, e);
+                throw new DalException(DalError.QueryFailed, e);
             }
             
             return dataReader;

@@ -163,7 +163,7 @@ namespace Store.UpdatesNotification
                             // database succeeds.
                             addToCache = true;
                             // Get database last update stamp.
-                            IDalEmailProvider dalEmail = emailDalFactory.CreateConnection(databasePair.Key.ToString(), DataStoreOperation.Select);
+                            IDalEmailProvider dalEmail = emailDalFactory.CreateConnection(databasePair.Key.ToString(), DataStoreOperation.Browse);
                             long timestamp = 0;
                             UserTimestampCollection stampCollection = ((IDalMaintenance)dalEmail).Maintenance(ref timestamp, GetTokens(userId), transactionIdTimeframe, commandTimeout);
 

@@ -37,7 +37,10 @@ namespace Store.Exceptions
 		UploadMessageTagFailed,
 		UploadMessageSourceFailed,
 		UploadMessageHashFailed,
-		OldArchiveStoreSchema
+		OldArchiveStoreSchema,
+		BadParam,
+		DatabaseDeadlock,
+		ConfigurationParse
 	}
 
 

@@ -63,7 +63,7 @@ namespace Store.Dal.Mapper
                 message = AddDefaultFolders(message);
                 if (!provider.SaveEmail(message, body, bodyStream, source, sourceStream, ruleId, true, out messageId))
                 {
-                    throw new DalException(DalError.SaveFailed);
+                    throw new DalException(DalError.UploadFailed);
                 }
 
                 return messageId;
@@ -509,7 +509,7 @@ namespace Store.Dal.Mapper
             bool retVal = true;
             
             Trace.WriteLine("Get Provider", CATEGORY);
-            emailProvider = emailDalFactory.CreateConnection(databaseId.ToString(), DataStoreOperation.Operation1);
+            emailProvider = emailDalFactory.CreateConnection(databaseId.ToString(), DataStoreOperation.Archive);
 
             Trace.WriteLine("Get DetailedMessage", CATEGORY);
             if (Thread.CurrentPrincipal.IsInRole("FullAccess"))
@@ -549,7 +549,7 @@ namespace Store.Dal.Mapper
                 }
                 retention = new Store.Retention.Retention(csDatabases, csRetention, csCategory);
 
-                ruleTable = retention.ResolveMessageRule(databaseId.ToString(), MessageType.Email, new DetailedMessage[] { Message }, false);
+                ruleTable = retention.ResolveMessageRule(databaseId.ToString(), MessageType.Eml, new DetailedMessage[] { Message }, false);
             }
             finally
             {
@@ -564,7 +564,7 @@ namespace Store.Dal.Mapper
 
             try
             {
-                emailProvider.BeginTransaction(TransactionOperation.RemoveSpamTagWithPolicy);
+                emailProvider.BeginTransaction(TransactionOperation.StartUpload);
                 if (Thread.CurrentPrincipal.IsInRole("FullAccess"))
                 {
                     emailProvider.RemoveSpamTag(spamTagId, messageId, new AdaToken[] { Store.Core.AdaHelper.FullAccessToken }, true, Store.Core.CSHelper.AreDistributedXACTEnabled(), "90D407B5-C161-43ee-93C5-83AC5F1A6C79");
@@ -631,11 +631,11 @@ namespace Store.Dal.Mapper
 
             DetailedMessage newMessage = message;
             
-            if (message.Direction == MessageDirection.Sender)
+            if (message.Direction == MessageDirection.Outbound)
             {
                 for (int ownerIndex = 0; ownerIndex < newMessage.OwnerCollection.Length; ownerIndex++)
                 {
-                    if (newMessage.OwnerCollection[ownerIndex].Type == AddressType.Owner)
+                    if (newMessage.OwnerCollection[ownerIndex].Type == AddressType.From)
                     {
                         TagOwner newTag = new TagOwner();
 
@@ -652,12 +652,12 @@ namespace Store.Dal.Mapper
 
                         if (isPrimaryOwner)
                         {
-                            newTag.TagDetails = new Tag(TagType.Folder, "FOLDER_SENT", "Sent Items");
+                            newTag.TagDetails = new Tag(TagType.System, "FOLDER_SENT", "Sent Items");
                             newTag.FolderId = String.Format("S_{0}_MSG", newTag.OwnerGuid.Replace("-", "").ToLowerInvariant());
                         }
                         else
                         {
-                            newTag.TagDetails = new Tag(TagType.Folder, "FOLDER_INBOX", "Inbox");
+                            newTag.TagDetails = new Tag(TagType.System, "FOLDER_INBOX", "Inbox");
                             newTag.FolderId = String.Format("I_{0}_MSG", newTag.OwnerGuid.Replace("-", "").ToLowerInvariant());
                         }
 
@@ -700,7 +700,7 @@ namespace Store.Dal.Mapper
                     {
                         if (tags[newTag.OwnerGuid].FolderId.StartsWith("S_") && !newMessage.OwnerCollection[ownerIndex].IsPrimary)
                         {
-                            newTag.TagDetails = new Tag(TagType.Folder, "FOLDER_INBOX", "Inbox");
+                            newTag.TagDetails = new Tag(TagType.System, "FOLDER_INBOX", "Inbox");
                             newTag.FolderId = String.Format("I_{0}_MSG", newTag.OwnerGuid.Replace("-", "").ToLowerInvariant());
                             tags[newTag.OwnerGuid] = newTag;
                         }
@@ -709,12 +709,12 @@ namespace Store.Dal.Mapper
                     {
                         if (newMessage.OwnerCollection[ownerIndex].IsPrimary)
                         {
-                            newTag.TagDetails = new Tag(TagType.Folder, "FOLDER_SENT", "Sent Items");
+                            newTag.TagDetails = new Tag(TagType.System, "FOLDER_SENT", "Sent Items");
                             newTag.FolderId = String.Format("S_{0}_MSG", newTag.OwnerGuid.Replace("-", "").ToLowerInvariant());
                         }
                         else
                         {
-                            newTag.TagDetails = new Tag(TagType.Folder, "FOLDER_INBOX", "Inbox");
+                            newTag.TagDetails = new Tag(TagType.System, "FOLDER_INBOX", "Inbox");
                             newTag.FolderId = String.Format("I_{0}_MSG", newTag.OwnerGuid.Replace("-", "").ToLowerInvariant());
                         }
                         tags.Add(newTag.OwnerGuid, newTag);

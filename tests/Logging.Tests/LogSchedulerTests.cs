@@ -1,0 +1,79 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Threading;
+using BradaTro.Enveloping;
+using BradaTro.Logging;
+using Xunit;
+
+namespace Logging.Tests
+{
+	[Collection("Licensed")]
+	public class LogSchedulerTests : IDisposable
+	{
+		private readonly string configDir;
+
+		public LogSchedulerTests(LoggingFixture fixture)
+		{
+			// The shipped settings file with a scan every 0.3 seconds.
+			configDir = Path.Combine(Path.GetTempPath(), "logsettings-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(configDir);
+			string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogSettings.xml"));
+			settings = settings.Replace("Interval=\"1\"", "Interval=\"0.005\"");
+			File.WriteAllText(Path.Combine(configDir, "LogSettings.xml"), settings);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(configDir, true);
+		}
+
+		private static string EnvelopeFolder
+		{
+			get { return Path.GetFullPath(ConfigurationManager.AppSettings["EnvelopeTargetDir"]); }
+		}
+
+		[Fact]
+		public void ExpiredLicenceLeavesTheEnvelopesQueued()
+		{
+			Directory.CreateDirectory(EnvelopeFolder);
+			string envelopeFile = Path.Combine(EnvelopeFolder, "m1.envelope");
+			string body = Path.Combine(EnvelopeFolder, "m1.eml");
+			File.WriteAllText(body, "From: a@corp.local\r\nSubject: hi\r\n\r\nbody\r\n");
+			Envelope envelope = Envelopes.New(EmailDirection.Inbound, "a@corp.local");
+			envelope.Source.File = "m1.eml";
+			Envelope.Save(envelopeFile, envelope);
+
+			TestHost host = new TestHost(configDir);
+			LogScheduler scheduler = new LogScheduler();
+			using (TraceRecorder trace = new TraceRecorder("LogScheduler"))
+			{
+				Assert.True(scheduler.Init(host));
+				// Every filter of the shipped settings file loads and initialises.
+				Assert.Empty(host.Logged);
+				Assert.True(trace.Saw("Component initialized OK"));
+
+				Assert.True(scheduler.Start());
+				try
+				{
+					DateTime until = DateTime.Now.AddSeconds(20);
+					while (!trace.Saw("expired mode") && DateTime.Now < until)
+						Thread.Sleep(100);
+					// Several more scans pass while the licence stays expired.
+					Thread.Sleep(1500);
+				}
+				finally
+				{
+					scheduler.Stop();
+				}
+
+				Assert.True(trace.Saw("Product is in expired mode"));
+				Assert.False(trace.Saw("Processing folder"));
+			}
+			Assert.True(File.Exists(envelopeFile));
+			Assert.True(File.Exists(body));
+			File.Delete(envelopeFile);
+			File.Delete(body);
+		}
+	}
+}
