@@ -283,8 +283,8 @@ public class ArchiveStoresHelper
                     {
                         // Both Update and UpdateDynamicArchive count as archive stores to audit
                         // here.
-                        if ((DatabaseType.Update == db.DatabaseType) ||
-                           (DatabaseType.UpdateDynamicArchive == db.DatabaseType))
+                        if ((DatabaseType.MsSql == db.DatabaseType) ||
+                           (DatabaseType.BradaTro3 == db.DatabaseType))
                         {
                             updateConfig = Config.LoadXml(db.ConfigArchive.OuterXml).SqlConfiguration;
 
@@ -321,7 +321,7 @@ public class ArchiveStoresHelper
                                         ? string.Empty
                                         : updateConfig.ServerName,
                                         StringComparison.InvariantCultureIgnoreCase) &&
-                        DatabaseType.Update == db.DatabaseType)
+                        DatabaseType.MsSql == db.DatabaseType)
                     {
                         browseConfig = Config.LoadXml(db.ConfigBrowse.OuterXml).SqlConfiguration;
 
@@ -363,12 +363,12 @@ public class ArchiveStoresHelper
                     AuditType type;
                     switch (audit.DatabaseType)
                     {
-                        case DatabaseType.Update:
-                        case DatabaseType.UpdateDynamicArchive:
-                            type = AuditType.Stores;
+                        case DatabaseType.MsSql:
+                        case DatabaseType.FireBird:
+                            type = AuditType.MsSql;
                             break;
-                        case DatabaseType.Quarantine:
-                            type = AuditType.Quarantine;
+                        case DatabaseType.None:
+                            type = AuditType.None;
                             break;
                         default:
                             type = AuditType.None;

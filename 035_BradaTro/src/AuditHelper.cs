@@ -116,7 +116,7 @@ public class AuditHelper
 
             foreach (BradaTro.CS.Database database in csDatabases.Databases)
             {
-                if (database.DatabaseType == DatabaseType.Archive || database.DatabaseType == DatabaseType.ArchiveOnly)
+                if (database.DatabaseType == DatabaseType.MsSql || database.DatabaseType == DatabaseType.BradaTro3)
                 {
                     config = Config.LoadXml(database.ConfigBrowse.OuterXml).SqlConfiguration;
                     // Skips an archive store whose Server is already a key or whose ServerName is
@@ -191,7 +191,7 @@ public class AuditHelper
             // Load audit db credentials from store settings
             for (int i = 0; i < csDatabases.Databases.Length; ++i)
             {
-                if (csDatabases.Databases[i].DatabaseType == DatabaseType.Archive || csDatabases.Databases[i].DatabaseType == DatabaseType.ArchiveOnly)
+                if (csDatabases.Databases[i].DatabaseType == DatabaseType.MsSql || csDatabases.Databases[i].DatabaseType == DatabaseType.BradaTro3)
                 {
                     configArchive = Config.LoadXml(csDatabases.Databases[i].ConfigArchive.OuterXml).SqlConfiguration;
                     configBrowse = Config.LoadXml(csDatabases.Databases[i].ConfigBrowse.OuterXml).SqlConfiguration;
@@ -202,7 +202,7 @@ public class AuditHelper
                     {
                         // Archive-only stores are matched on the browse config and get only browse
                         // credentials; the archive user and password stay null.
-                        if (csDatabases.Databases[i].DatabaseType == DatabaseType.ArchiveOnly)
+                        if (csDatabases.Databases[i].DatabaseType == DatabaseType.BradaTro3)
                             storeCheck.Add(configBrowse.Database, new Store.Audit.ArchiveStore(csDatabases.Databases[i].DatabaseName, String.Empty, String.Empty,
                                                             null, null, string.IsNullOrEmpty(configBrowse.Login) ? null : configBrowse.Login, string.IsNullOrEmpty(configBrowse.Password) ? null : configBrowse.Password, false));
                         else storeCheck.Add(configArchive.Database, new Store.Audit.ArchiveStore(csDatabases.Databases[i].DatabaseName, String.Empty, String.Empty,
@@ -215,7 +215,7 @@ public class AuditHelper
             // Load audit db credentials from pool settings
             for (int i = 0; i < csPoolDatabases.Databases.Length; ++i)
             {
-                if (csPoolDatabases.Databases[i].DatabaseType == DatabaseType.Archive || csPoolDatabases.Databases[i].DatabaseType == DatabaseType.ArchiveOnly)
+                if (csPoolDatabases.Databases[i].DatabaseType == DatabaseType.MsSql || csPoolDatabases.Databases[i].DatabaseType == DatabaseType.BradaTro3)
                 {
                     configArchive = Config.LoadXml(csPoolDatabases.Databases[i].ConfigArchive.OuterXml).SqlConfiguration;
                     configBrowse = Config.LoadXml(csPoolDatabases.Databases[i].ConfigBrowse.OuterXml).SqlConfiguration;

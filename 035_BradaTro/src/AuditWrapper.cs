@@ -186,7 +186,7 @@ public class AuditWrapper : IDisposable
 		catch (AuditException err)
 		{
 			// reset status when db got detached, then retry
-			if (err.Message.Equals(AuditError.AdaStateClosed.ToString(), StringComparison.InvariantCultureIgnoreCase))
+			if (err.Message.Equals(AuditError.ConnectionFailed.ToString(), StringComparison.InvariantCultureIgnoreCase))
 			{
 				try
 				{
@@ -215,7 +215,7 @@ public class AuditWrapper : IDisposable
 		catch (AuditException err)
 		{
 			// reset status when db got detached, then retry
-			if (err.Message.Equals(AuditError.AdaStateClosed.ToString(), StringComparison.InvariantCultureIgnoreCase))
+			if (err.Message.Equals(AuditError.ConnectionFailed.ToString(), StringComparison.InvariantCultureIgnoreCase))
 			{
 				try
 				{
@@ -244,7 +244,7 @@ public class AuditWrapper : IDisposable
 		catch (AuditException err)
 		{
 			// reset status when db got detached, then retry
-			if (err.Message.Equals(AuditError.AdaStateClosed.ToString(), StringComparison.InvariantCultureIgnoreCase))
+			if (err.Message.Equals(AuditError.ConnectionFailed.ToString(), StringComparison.InvariantCultureIgnoreCase))
 			{
 				try
 				{
@@ -334,7 +334,7 @@ public class AuditWrapper : IDisposable
 		string meta = FormatMeta(metaData);
 		// Log and Search entries are written without a previous sequence, so they do not link into
 		// the chain.
-		AuditDataUpload.AddUserActionAuditTrail(((action == AuditAction.Log || action == AuditAction.Search)) ? Guid.Empty : prevSeqGuid, action, success, meta, dbGuid, dbName, inetMsgId, emailAddress, searchQuery);
+		AuditDataUpload.AddUserActionAuditTrail(((action == AuditAction.Config || action == AuditAction.Search)) ? Guid.Empty : prevSeqGuid, action, success, meta, dbGuid, dbName, inetMsgId, emailAddress, searchQuery);
 	}
 
 	private void _LogDLPAction(AuditAction action, Guid dbGuid, string dbName, string inetMsgId, string emailAddress, bool success, params object[] metaData)

@@ -3,7 +3,6 @@ using System.Web.UI;
 using System.Data.Common;
 using System.Collections;
 using System.Collections.Generic;
-using BradaTro.Audit.Database;
 
     //====================================================================================================
     public enum SqlAuthentication

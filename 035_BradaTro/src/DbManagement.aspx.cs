@@ -421,7 +421,7 @@ public class Pages_DbManagement : System.Web.UI.Page
                         Dictionary<string, AuditDetails> audits = (Dictionary<string, AuditDetails>)Session["auditDetails"];
 
                         // Check if database is a SQL database
-                        if (pdb.MetaEngine == BradaTro.CS.MetaDbEngine.Sql && audits != null)
+                        if (pdb.MetaEngine == BradaTro.CS.MetaDbEngine.MsSql && audits != null)
                         {
                             Config dbconfig = Config.LoadXml(pdb.ConfigArchive.OuterXml);
                             sqlconfig = dbconfig.SqlConfiguration;
@@ -969,7 +969,7 @@ public class Pages_DbManagement : System.Web.UI.Page
                 CSDbPool dbSettings = vm.settings.DbManagement;
                 vm.settings.DbManagement = this.csPoolDatabases.DbManagement;
 
-                audit.LogConfigurationAction(csPoolDatabases.DbManagement, dbSettings, CSType.CSTYPE_DbManagement);
+                audit.LogConfigurationAction(csPoolDatabases.DbManagement, dbSettings, CSType.Pool);
 
                 // saves auditing properties
                 if (updateAuditing)                    
@@ -977,7 +977,7 @@ public class Pages_DbManagement : System.Web.UI.Page
                     CSAuditing auditSettings = vm.settings.Auditing;
                     vm.settings.Auditing = this.csAuditing.Audit;
 
-                    audit.LogConfigurationAction(csAuditing.Audit, auditSettings, CSType.CSTYPE_Auditing);
+                    audit.LogConfigurationAction(csAuditing.Audit, auditSettings, CSType.Auditing);
                     // Empty auditing data once the settings are saved
                     auditData.Clear();
                     ViewState["auditing"] = null;
@@ -1017,7 +1017,7 @@ public class Pages_DbManagement : System.Web.UI.Page
                 // Caching of Auditing configuration of Database Server/s
                 Dictionary<string, AuditDetails> audits = new Dictionary<string, AuditDetails>();
                 SqlConfiguration sql = null;
-                AuditType auditType = AuditType.SQL;
+                AuditType auditType = AuditType.MsSql;
 
                 if (vm.settings.Auditing.Databases.Length > 0)
                 {
@@ -1025,15 +1025,14 @@ public class Pages_DbManagement : System.Web.UI.Page
                     {
                         switch (audit.DatabaseType)
                         {
-                            case DatabaseType.SQL:
-                            case DatabaseType.SQL2005:
-                                auditType = AuditType.SQL;
+                            case DatabaseType.MsSql:
+                                auditType = AuditType.MsSql;
                                 break;
-                            case DatabaseType.ODBC:
-                                auditType = AuditType.ODBC;
+                            case DatabaseType.FireBird:
+                                auditType = AuditType.FireBird;
                                 break;
                             default:
-                                auditType = AuditType.Unknown;
+                                auditType = AuditType.None;
                                 break;
                         }
 

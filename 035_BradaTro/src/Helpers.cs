@@ -6,21 +6,15 @@ using System.IO;
 using System.Diagnostics;
 using BradaTro.Ada.Services;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Interface;
-using BradaTro.Ada.DirectoryEngine;
 using BradaTro.DS;
 using Store.Dal.Elements.Email;
 using System.Collections;
 using BradaTro.CS;
 using System.Web;
 using System.Web.Caching;
-using Mar6resources;
 using Store.Dal;
-using BradaTro.StoreSearch.SearchProvider.Query;
 using ML.NS;
-using Log = BradaTro.Trace.Log;
 
-using Store.Management.Base;
 
 /// <summary>
 /// Datasource helper encapsulating db config and location helpers

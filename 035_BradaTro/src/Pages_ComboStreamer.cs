@@ -1,16 +1,11 @@
 using System;
-using Landetro.MailArchiver.Elements;
-using Landetro.MailArchiver.Utilities;
 using System.Diagnostics;
-using Store.Audit.Base;
 using Store.Management;
 using Telerik.WebControls;
 using BradaTro.Ada.Security;
 using Trace = System.Diagnostics.Trace;
-using HTMLScrubber;
 using System.Data.SqlClient;
 using Store.Dal;
-using Landetro.Search.Query;
 using EventLog = System.Diagnostics.EventLog;
 
 
@@ -29,9 +24,9 @@ public class Pages_ComboStreamer : System.Web.UI.Page
 
     protected void RDDL_Servers_ItemsRequested(object o, RadComboBoxItemsRequestedEventArgs e)
     {
-        Store.Management.SchemaDetails sd = new Store.Management.SchemaDetails(Store.Management.MessageType.All, Store.Management.DatabaseType.Published, Store.Management.DatabaseType.Archive);
+        Store.Management.SchemaDetails sd = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml, Store.Management.DatabaseType.MsSql, Store.Management.DatabaseType.MsSql);
         BradaTro.Store.Management mgr = BradaTro.Store.Management.CreateInstance();
-        using (AdaCallContext.Enter())
+        using (AdaCallContext.Enter(false))
         {
             // Servers come from both the published and archive databases for all message types,
             // and are fetched inside an Ada call context.

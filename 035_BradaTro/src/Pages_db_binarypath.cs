@@ -11,12 +11,11 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using LANDETRO.Common.Web.Localization;
-using Bradatro.Web.DatabaseSetup;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.Exceptions;
 using Store.Management;
-using Store.Management.Providers;
+using DatabaseType = BradaTro.CS.DatabaseType;
 
 /// <summary>
 /// Wizard page that sets where the database keeps its binary files, with optional network-share
@@ -189,7 +188,7 @@ public class Pages_db_binarypath : System.Web.UI.UserControl, IDatabaseWizardPag
 		this.hostPage.SqlConfigDbo = sqlConfigDbo;
 		// PostgreSQL setups share one file-system config, so the archive and browse configs
 		// receive the same object.
-		if (this.hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.PostgreSQL || this.hostPage.DbType == DatabaseType.PostgreSQL)
+		if (this.hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.FireBird || this.hostPage.DbType == DatabaseType.FireBird)
 		{
 			this.hostPage.SqlConfigArchive = sqlConfigDbo;
 			this.hostPage.SqlConfigBrowse = sqlConfigDbo;
@@ -237,11 +236,11 @@ public class Pages_db_binarypath : System.Web.UI.UserControl, IDatabaseWizardPag
 					else
 					{
 						string text = string.Empty;
-						if (this.hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.PostgreSQL)
+						if (this.hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.FireBird)
 						{
 							text = this.hostPage.SqlConfigDbo.SqlConfiguration.File;
 						}
-						else if (this.hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.MSSQL)
+						else if (this.hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.MsSql)
 						{
 							text = this.hostPage.SqlConfigDbo.SqlConfiguration.Database;
 						}
@@ -266,7 +265,7 @@ public class Pages_db_binarypath : System.Web.UI.UserControl, IDatabaseWizardPag
 			{
 				// Access-denied is spotted by comparing the message text with the error code's
 				// name; any other failure shows the generic path message.
-				if (ex.Message.CompareTo(ManagementError.FILE_ACCESS_DENIED.ToString()) == 0)
+				if (ex.Message.CompareTo(ManagementError.AccessDenied.ToString()) == 0)
 				{
 					this.hostPage.ShowErrorMessage(this.StringsProvider1.GetString("/db_binarypath_ascx..ErrorAccessToPathDenied"));
 				}

@@ -57,15 +57,15 @@ public class Pages_db_review : System.Web.UI.UserControl, IDatabaseWizardPage
         // follow.
         switch (this.hostPage.DbType)
         {
-            case BradaTro.CS.DatabaseType.SQLServer:
+            case BradaTro.CS.DatabaseType.MsSql:
                 sb.AppendFormat(
                     locStr,
                     this.StringsProvider1.GetString("/db_review_ascx..ArchiveStoreTypeSQLServer"));
                 break;
-            case BradaTro.CS.DatabaseType.LandetroSQL:
+            case BradaTro.CS.DatabaseType.FS:
                 // For LandetroSQL, the label depends on the meta engine: SQL Server metadata or
                 // the built-in engine, each with file-system binaries.
-                if (this.hostPage.DatabaseConfig.MetaEngine == BradaTro.CS.MetaDbEngine.SqlServer)
+                if (this.hostPage.DatabaseConfig.MetaEngine == BradaTro.CS.MetaDbEngine.MsSql)
                 {
                     sb.AppendFormat(
                         locStr,
@@ -83,7 +83,7 @@ public class Pages_db_review : System.Web.UI.UserControl, IDatabaseWizardPage
                     locStr,
                     this.StringsProvider1.GetString("/db_review_ascx..ArchiveStoreTypeLandetroDB3"));
                 break;
-            case BradaTro.CS.DatabaseType.SQLEnterprise:
+            case BradaTro.CS.DatabaseType.BradaTro3:
                 {
                     break;
                 }
@@ -97,7 +97,7 @@ public class Pages_db_review : System.Web.UI.UserControl, IDatabaseWizardPage
             sb.AppendFormat(this.StringsProvider1.GetString("/db_review_ascx..Server") + "<BR><BR>",
                 hostPage.SqlConfigDbo.SqlConfiguration.Server);
         }
-        else if (hostPage.DatabaseConfig.MetaEngine != BradaTro.CS.MetaDbEngine.LocalSql)
+        else if (hostPage.DatabaseConfig.MetaEngine != BradaTro.CS.MetaDbEngine.MsSql)
         {
             sb.AppendFormat(this.StringsProvider1.GetString("/db_review_ascx..Server") + "<BR><BR>",
                 "(localhost)");
@@ -111,7 +111,7 @@ public class Pages_db_review : System.Web.UI.UserControl, IDatabaseWizardPage
 
         // The binary path is listed only for LandetroSQL, the type that keeps binaries on the file
         // system.
-        if ((hostPage.DbType == BradaTro.CS.DatabaseType.LandetroSQL) &&
+        if ((hostPage.DbType == BradaTro.CS.DatabaseType.FS) &&
             (!string.IsNullOrEmpty(hostPage.SqlConfigDbo.FileSystem.BinaryPath)))
         {
             sb.AppendFormat(this.StringsProvider1.GetString("/db_review_ascx..PathToEmailBinarySource") + "<BR><BR>",

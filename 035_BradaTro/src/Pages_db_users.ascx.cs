@@ -51,7 +51,7 @@ public class Pages_db_users : UserControl, IDatabaseWizardPage
 	{
 		get
 		{
-			return hostPage.DbType != DatabaseType.MAD;
+			return hostPage.DbType != DatabaseType.BradaTro3;
 		}
 	}
 
@@ -158,7 +158,7 @@ public class Pages_db_users : UserControl, IDatabaseWizardPage
 	{
 		DataBind();
 
-		if (hostPage.DbType != DatabaseType.MAD)
+		if (hostPage.DbType != DatabaseType.BradaTro3)
 			lbText.Text = StringsProvider1.GetString("/db_users_ascx..CreatedTwoDBRoles");
 		else
 			lbText.Text = StringsProvider1.GetString("/db_users_ascx..CreatedaDBRole");
@@ -230,7 +230,7 @@ public class Pages_db_users : UserControl, IDatabaseWizardPage
 			cfg.SqlConfiguration.Password = TXB_ArchivingPassword.Text;
 
 		#region ArchiveDirectory
-		if (hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.FileSystemDB)
+		if (hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.FireBird)
 		{
 			cfg.FileSystem = hostPage.SqlConfigDbo.FileSystem;
 			cfgBrowse.FileSystem = cfg.FileSystem;

@@ -4,10 +4,8 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using LANDETRO.Common.Web.Localization ;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Elements;
 using BradaTro.Ada.Services;
-using BradaTro.ConfigurationServices;
 using BradaTro.Web;
 
 /// <summary>

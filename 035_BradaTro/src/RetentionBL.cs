@@ -519,7 +519,7 @@ public class RetentionBL
     {
         string summaryString = null;
         List<SimpleCondition> subjectConditions = this.GetConditions(PropertyType.Subject, rule);
-        List<SimpleCondition> contentConditions = this.GetConditions(PropertyType.Content, rule);
+        List<SimpleCondition> contentConditions = this.GetConditions(PropertyType.Body, rule);
         List<SimpleCondition> senderConditions = this.GetConditions(PropertyType.Sender, rule);
         List<SimpleCondition> recipientConditions = this.GetConditions(PropertyType.Recipient, rule);
 

@@ -21,7 +21,7 @@ public class ValueComparer : IComparer<SimpleCondition>
 			// directory ids; any other value is compared as it is.
 			if ((x.Value.StartsWith("{")) && (x.Value.EndsWith("}")))
 			{
-				if (x.Property.CompareTo(PropertyType.Sender) == 0 || x.Property.CompareTo(PropertyType.Recipients) == 0)
+				if (x.Property.CompareTo(PropertyType.Sender) == 0 || x.Property.CompareTo(PropertyType.Recipient) == 0)
 				{
 					try
 					{
@@ -47,7 +47,7 @@ public class ValueComparer : IComparer<SimpleCondition>
 
 			if ((y.Value.StartsWith("{")) && (y.Value.EndsWith("}")))
 			{
-				if (y.Property.CompareTo(PropertyType.Sender) == 0 || y.Property.CompareTo(PropertyType.Recipients) == 0)
+				if (y.Property.CompareTo(PropertyType.Sender) == 0 || y.Property.CompareTo(PropertyType.Recipient) == 0)
 				{
 					try
 					{

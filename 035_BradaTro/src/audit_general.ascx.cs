@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 using LANDETRO.Common.Web.Localization;
 using Store.Audit;
 using System.Collections.Generic;
-using LANDETRO.Adapp.Mar.DAL.SqlIntegration;
 using System.Data.SqlClient;
 using Store.Management;
 using Telerik.WebControls;

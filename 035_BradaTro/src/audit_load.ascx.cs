@@ -111,8 +111,8 @@ public partial class Pages_audit_load : System.Web.UI.UserControl, IAuditWizardP
                 // Directory and start-trace failures are recognised by comparing the exception
                 // message with the AuditError names, and get a separate message from other load
                 // failures.
-                if (ex.Message.Equals(BradaTro.Exceptions.AuditError.TraceDirectoryNotFound.ToString(), StringComparison.InvariantCultureIgnoreCase)
-                    || ex.Message.Equals(BradaTro.Exceptions.AuditError.StartTraceFailed.ToString(), StringComparison.InvariantCultureIgnoreCase))
+                if (ex.Message.Equals(BradaTro.Exceptions.AuditError.InvalidTracePath.ToString(), StringComparison.InvariantCultureIgnoreCase)
+                    || ex.Message.Equals(BradaTro.Exceptions.AuditError.TraceFailed.ToString(), StringComparison.InvariantCultureIgnoreCase))
                     errString = string.Format(StringsProvider1.GetString("/audit_load_ascx..ErrorStartServerTraceFailedFormat"), ex.InnerException != null ? ex.InnerException.Message : unknownError);
                 else
                     errString = string.Format(StringsProvider1.GetString("/audit_load_ascx..ErrorStartLoadTraceDataFailedFormat"), ex.InnerException != null ? ex.InnerException.Message : unknownError);

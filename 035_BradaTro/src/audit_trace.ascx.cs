@@ -4,10 +4,7 @@ using System.IO;
 using System.Web.UI.WebControls;
 using LANDETRO.Common.Web.Localization;
 using BradaTro.CS;
-using BradaTro.UI.WebStudio;
-using BradaTro.UI.WebStudio.Localization;
 using Store.Audit;
-using Store.Audit.StoreFormat;
 
 public class Pages_audit_trace : System.Web.UI.UserControl, IAuditWizardPage
 {

@@ -11,8 +11,6 @@ using System.Data.SqlClient;
 
 using BradaTro.Store;
 using Store.Audit;
-using MACollections = BradaTro.Collections;
-using MADB = BradaTro.Database;
 
 using LANDETRO.Common.Web.Localization;
 using Telerik.WebControls;

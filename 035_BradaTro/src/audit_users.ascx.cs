@@ -10,7 +10,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using LANDETRO.Common.Web.Localization;
 
-using Store.Management.Metadata;
 
 /// <summary>
 /// User Control to configure which user will be used to access the audit database.

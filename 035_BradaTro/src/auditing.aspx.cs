@@ -128,7 +128,7 @@ public partial class Pages_auditing : System.Web.UI.Page
             }
             else
             {
-                Trace.WriteLine("Error: this.vm is missing. Init", _cat);
+                System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Init", _cat);
             }
 
 			this.RadServerGrid.ItemCommand += new GridCommandEventHandler(RadServerGrid_ItemCommand);
@@ -157,7 +157,7 @@ public partial class Pages_auditing : System.Web.UI.Page
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
+			System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
 		}
 	}
 
@@ -192,7 +192,7 @@ public partial class Pages_auditing : System.Web.UI.Page
             }
             else
             {
-                Trace.WriteLine("Error: this.vm is missing. Save", _cat);
+                System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Save", _cat);
             }
         }
     }
@@ -216,13 +216,13 @@ public partial class Pages_auditing : System.Web.UI.Page
                 }
                 else
                 {
-                    Trace.WriteLine("Error: this.vm is missing. Load", _cat);
+                    System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Load", _cat);
                 }
 
 				// The helper is kept as xml in ViewState between requests; every later postback
 				// rebuilds csAuditing from it, so any change must be written back here before the
 				// response is sent.
-				this.ViewState["auditing"] = Store.Audit.AuditHelper.SaveXml(csAuditing);
+				this.ViewState["auditing"] = AuditHelper.SaveXml(csAuditing);
 				PopulateServerList();
 
 				this.RadServerGrid.DataSource = csAuditing.GetServers(vm.settings.Store);
@@ -312,7 +312,7 @@ public partial class Pages_auditing : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
         }
     }
 
@@ -484,7 +484,7 @@ public partial class Pages_auditing : System.Web.UI.Page
 	/// </summary>
 	private void StoreAndRebind(bool saveChanges, bool autoSave)
 	{
-		this.ViewState["auditing"] = Store.Audit.AuditHelper.SaveXml(csAuditing);
+		this.ViewState["auditing"] = AuditHelper.SaveXml(csAuditing);
         if (vm != null)
         {
             using (AdaCallContext context = AdaCallContext.Enter(false))
@@ -508,7 +508,7 @@ public partial class Pages_auditing : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
         }
 	}
 
@@ -532,7 +532,7 @@ public partial class Pages_auditing : System.Web.UI.Page
     {
         if (vm != null)
         {
-            Trace.WriteLine("User is trying to change date time format", _cat);
+            System.Diagnostics.Trace.WriteLine("User is trying to change date time format", _cat);
             using (AdaCallContext context = AdaCallContext.Enter(false))
             {
                 // "short" uses the d/f patterns and anything else uses D/F, all in the current
@@ -564,7 +564,7 @@ public partial class Pages_auditing : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
         }
     } //method ShowReportDateTimeFormat
 
@@ -624,7 +624,7 @@ public partial class Pages_auditing : System.Web.UI.Page
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine(string.Format("Error: Failed to update settings, Details: {0}", ex.Message), _cat);
+			System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to update settings, Details: {0}", ex.Message), _cat);
 		}
 	}
 
@@ -690,7 +690,7 @@ public partial class Pages_auditing : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: vm is missing. Store and bind", _cat);
         }
 	}
 
@@ -739,7 +739,7 @@ public partial class Pages_auditing : System.Web.UI.Page
 				BradaTro.CS.AuditDatabase currentDb = csAuditing.GetAuditDatabases()[i];
 				using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
-					numRecords = retr.GetNumTraces(currentDb.ConfigArchive.OuterXml, Store.Audit.AuditType.TRUserInteraction);
+					numRecords = retr.GetNumTraces(currentDb.ConfigArchive.OuterXml, Store.Audit.AuditType.MsSql);
 				}
 			}
 		}

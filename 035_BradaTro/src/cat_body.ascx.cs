@@ -117,7 +117,7 @@ public class Pages_cat_body : System.Web.UI.UserControl, ICategoryWizardPage
         {
             // The stored value is HTML-encoded, while the duplicate check above used the unencoded
             // text. Each value is also one PersistData later saves as-is from the grid keys.
-            listBody.Add( new SimpleCondition( PropertyType.BODY, OperatorType.CONTAINS, HttpUtility.HtmlEncode(s) ) );
+            listBody.Add( new SimpleCondition( PropertyType.Body, OperatorType.LIKE, HttpUtility.HtmlEncode(s) ) );
             // Sorting keeps grid row order equal to list order, which the delete handler's index
             // lookup depends on.
             listBody.Sort( new ValueComparer() );
@@ -187,7 +187,7 @@ public class Pages_cat_body : System.Web.UI.UserControl, ICategoryWizardPage
 
     public void DisplayPage()
     {
-        listBody = hostPage.GetConditions( PropertyType.BODY );
+        listBody = hostPage.GetConditions( PropertyType.Body );
 
         // Required to load controls when returning from the next page.
         // At this point we know that data has been retrieved, but not loaded.
@@ -217,11 +217,11 @@ public class Pages_cat_body : System.Web.UI.UserControl, ICategoryWizardPage
     {
         // Clears the saved body conditions and rebuilds them from the grid rows, so the grid is
         // what gets saved.
-        hostPage.ClearConditions( PropertyType.BODY );
+        hostPage.ClearConditions( PropertyType.Body );
         GridItemCollection items = lstKeywords.Items;
         foreach ( GridItem item in items )
         {
-            hostPage.AddCondition( PropertyType.BODY, OperatorType.CONTAINS, ((Hashtable)lstKeywords.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString() );
+            hostPage.AddCondition( PropertyType.Body, OperatorType.LIKE, ((Hashtable)lstKeywords.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString() );
         }
         hostPage.BodyMatchAll = cbWholeWords.Checked;
     }
@@ -250,9 +250,9 @@ public class Pages_cat_body : System.Web.UI.UserControl, ICategoryWizardPage
     private void PopulateSummary()
     {
         // Get all the various types of conditions.
-        List<SimpleCondition> subjects = hostPage.GetConditions( PropertyType.SUBJECT );
-        List<SimpleCondition> senders = hostPage.GetConditions( PropertyType.FROM );
-        List<SimpleCondition> recipients = hostPage.GetConditions( PropertyType.TO );
+        List<SimpleCondition> subjects = hostPage.GetConditions( PropertyType.Subject );
+        List<SimpleCondition> senders = hostPage.GetConditions( PropertyType.Sender );
+        List<SimpleCondition> recipients = hostPage.GetConditions( PropertyType.Recipient );
 
         string applyResourceFormatQuote = StringsProvider1.GetString( "/common_policy..FormatQuote" );
         string applyResourceFormatOR = StringsProvider1.GetString( "/common_policy..FormatOR" );

@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using System.Collections.Generic;
 using System.Text;
 
-using Mar6resources;
 
 using BradaTro.CS;
 

@@ -132,7 +132,7 @@ public class Pages_cat_sender : System.Web.UI.UserControl, ICategoryWizardPage
             return;
         }
 
-        this.listSender.Add(new SimpleCondition(PropertyType.Sender, OperatorType.Contains, addSender));
+        this.listSender.Add(new SimpleCondition(PropertyType.Sender, OperatorType.LIKE, addSender));
 
         // Sort the lis.
         this.listSender.Sort(new ValueComparer());
@@ -213,7 +213,7 @@ public class Pages_cat_sender : System.Web.UI.UserControl, ICategoryWizardPage
 
         foreach (GridItem item in items)
         {
-            this.hostPage.AddCondition(PropertyType.Sender, OperatorType.Contains, 
+            this.hostPage.AddCondition(PropertyType.Sender, OperatorType.LIKE, 
                 ((Hashtable)this.lstAddresses.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString());
         }
     }

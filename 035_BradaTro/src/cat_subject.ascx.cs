@@ -126,7 +126,7 @@ public class Pages_cat_subject : System.Web.UI.UserControl, ICategoryWizardPage
 
         // The keyword is HTML-encoded when it is stored, while the duplicate check above compares
         // the text before encoding.
-        this.listSubject.Add(new SimpleCondition(PropertyType.Subject, OperatorType.Contains, HttpUtility.HtmlEncode(addKeyword)));
+        this.listSubject.Add(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, HttpUtility.HtmlEncode(addKeyword)));
 
         // Keeps keywords sorted by value, so grid row indexes follow this list's order.
         this.listSubject.Sort(new ValueComparer());
@@ -216,7 +216,7 @@ public class Pages_cat_subject : System.Web.UI.UserControl, ICategoryWizardPage
 
         foreach (GridItem item in items)
         {
-            this.hostPage.AddCondition(PropertyType.Subject, OperatorType.Contains,
+            this.hostPage.AddCondition(PropertyType.Subject, OperatorType.LIKE,
                 ((Hashtable)this.lstKeywords.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString());
         }
 

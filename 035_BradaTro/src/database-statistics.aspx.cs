@@ -13,6 +13,7 @@ using System.IO;
 using Store.Management;
 using BradaTro.CS;
 using BradaTro.Ada.Security;
+using Database = BradaTro.CS.Database;
 
 public partial class Pages_database_statistics : System.Web.UI.Page
 {
@@ -168,22 +169,22 @@ public partial class Pages_database_statistics : System.Web.UI.Page
                     // meta engine.
                     switch (db.DatabaseType)
                     {
-                        case BradaTro.CS.DatabaseType.SqlServer:
-                            schemaDetails.DbType = Store.Management.DatabaseType.SqlServer;
+                        case BradaTro.CS.DatabaseType.MsSql:
+                            schemaDetails.DbType = Store.Management.DatabaseType.MsSql;
                             databaseType = this.StringsProvider1.GetString(this, "DBTypeSQLServer");
                             break;
-                        case BradaTro.CS.DatabaseType.SqlAccess:
+                        case BradaTro.CS.DatabaseType.Access:
                             // SqlAccess uses the SQL Server provider with the Access schema
                             // variant.
-                            schemaDetails.DbType = Store.Management.DatabaseType.SqlServer;
-                            schemaDetails.SchemaType = SchemaTypes.Access;
+                            schemaDetails.DbType = Store.Management.DatabaseType.MsSql;
+                            schemaDetails.SchemaType = SchemaTypes.ReadOnly;
                             databaseType = this.StringsProvider1.GetString(this, "DBTypeSQLServer");
                             break;
-                        case BradaTro.CS.DatabaseType.FileSystem:
-                            schemaDetails.DbType = Store.Management.DatabaseType.FileSystem;
+                        case BradaTro.CS.DatabaseType.FS:
+                            schemaDetails.DbType = Store.Management.DatabaseType.FS;
                             break;
                         case BradaTro.CS.DatabaseType.FireBird:
-                            schemaDetails.DbType = Store.Management.DatabaseType.Firebird;
+                            schemaDetails.DbType = Store.Management.DatabaseType.FireBird;
                             databaseType = this.StringsProvider1.GetString(this, "DBTypeFireBirdFS");
                             break;
                     }
@@ -191,35 +192,35 @@ public partial class Pages_database_statistics : System.Web.UI.Page
                     switch (db.MetaEngine)
                     {
                         case MetaDbEngine.FireBird:
-                            schemaDetails.MetaEngine = Store.Management.DatabaseType.Firebird;
+                            schemaDetails.MetaEngine = Store.Management.DatabaseType.FireBird;
                             break;
-                        case MetaDbEngine.SqlServer:
-                            schemaDetails.MetaEngine = Store.Management.DatabaseType.SqlServer;
+                        case MetaDbEngine.MsSql:
+                            schemaDetails.MetaEngine = Store.Management.DatabaseType.MsSql;
                             break;
                         default:
                             // Any meta engine other than FireBird or SqlServer is treated as
                             // Oracle.
-                            schemaDetails.MetaEngine = Store.Management.DatabaseType.Oracle;
+                            schemaDetails.MetaEngine = Store.Management.DatabaseType.FS;
                             break;
                     }
 
                     switch (db.MessageType)
                     {
-                        case BradaTro.CS.MessageType.Standard:
-                            schemaDetails.MsgType = Store.Management.MessageType.Standard;
+                        case BradaTro.CS.MessageType.Eml:
+                            schemaDetails.MsgType = Store.Management.MessageType.Eml;
                             break;
-                        case BradaTro.CS.MessageType.Exchange:
-                            schemaDetails.MsgType = Store.Management.MessageType.Exchange;
+                        case BradaTro.CS.MessageType.IM:
+                            schemaDetails.MsgType = Store.Management.MessageType.IM;
                             break;
                     }
 
 
                     //ready to get storage info.
-                    if (db.DatabaseType.CompareTo(BradaTro.CS.DatabaseType.FileSystem) == 0 && db.MetaEngine.CompareTo(MetaDbEngine.FireBird) == 0)
+                    if (db.DatabaseType.CompareTo(BradaTro.CS.DatabaseType.FS) == 0 && db.MetaEngine.CompareTo(MetaDbEngine.FireBird) == 0)
                     {
                         databaseType = this.StringsProvider1.GetString(this, "DBTypeFireBirdFS");
                     }
-                    else if (db.DatabaseType.CompareTo(BradaTro.CS.DatabaseType.FileSystem) == 0 && db.MetaEngine.CompareTo(MetaDbEngine.SqlServer) == 0)
+                    else if (db.DatabaseType.CompareTo(BradaTro.CS.DatabaseType.FS) == 0 && db.MetaEngine.CompareTo(MetaDbEngine.MsSql) == 0)
                     {
                         databaseType = this.StringsProvider1.GetString(this, "DBTypeSQLServerFS");
                     }
@@ -254,7 +255,7 @@ public partial class Pages_database_statistics : System.Web.UI.Page
                     }
 
                     //Retrieving database Bin path only for file system stores
-                    if (db.DatabaseType.CompareTo(BradaTro.CS.DatabaseType.FileSystem) == 0)
+                    if (db.DatabaseType.CompareTo(BradaTro.CS.DatabaseType.FS) == 0)
                     {
                         //If file system store then show stats for database binary files.
                         lbBinPath.Visible = true;

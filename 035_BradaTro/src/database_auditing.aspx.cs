@@ -11,12 +11,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Diagnostics;
-using BradaTro.ConfigurationServices;
 using BradaTro.Exceptions;
-using BradaTro.Store.Management;
-using BradaTro.Security;
 using Store.Management;
-using Store.Management.Providers;
 using Store.Audit;
 
 
@@ -379,7 +375,7 @@ public class Pages_database_auditing : System.Web.UI.Page
         }
         catch (Exception ex)
         {
-            Trace.WriteLine("Error: LoadInitialAuditConfig: " + ex.Message, _cat);;
+            System.Diagnostics.Trace.WriteLine("Error: LoadInitialAuditConfig: " + ex.Message, _cat);;
         }
 
         // return the list
@@ -517,7 +513,7 @@ public class Pages_database_auditing : System.Web.UI.Page
 		{
 			BradaTro.Store.Management mgt = BradaTro.Store.Management.CreateInstance();
 
-            Store.Management.SchemaDetails scm = new Store.Management.SchemaDetails(Store.Management.MessageType.System, Store.Management.DatabaseType.Any, Store.Management.DatabaseType.AnyArchive);
+            Store.Management.SchemaDetails scm = new Store.Management.SchemaDetails(Store.Management.MessageType.Audit, Store.Management.DatabaseType.None, Store.Management.DatabaseType.MsSql);
 
             // Set call as it is set for the current ticket
             using (BradaTro.Ada.Security.AdaCallContext call = BradaTro.Ada.Security.AdaCallContext.Enter(false))
@@ -541,7 +537,7 @@ public class Pages_database_auditing : System.Web.UI.Page
                 {
                     // Set the audit context
                     String databaseName = String.Empty;
-                    AuditType auditType = AuditType.MainDatabase;
+                    AuditType auditType = AuditType.MsSql;
                     // The first enabled audited database on this server sets the database name and
                     // audit type. If none matches, they stay empty and MainDatabase.
                     foreach (BradaTro.CS.AuditDatabase ad in CsAuditing.Audit.Databases)
@@ -553,16 +549,15 @@ public class Pages_database_auditing : System.Web.UI.Page
                             databaseName = DB.Database;                        
                             switch (ad.DatabaseType)
                             {
-                                case BradaTro.CS.DatabaseType.Archive:
-								case BradaTro.CS.DatabaseType.DataStore:
-                                    auditType = AuditType.MainDatabase;
+                                case BradaTro.CS.DatabaseType.MsSql:
+                                    auditType = AuditType.MsSql;
                                     break;
-                                case BradaTro.CS.DatabaseType.ArchiveStore:
-                                    auditType = AuditType.ArchiveDatabase;
+                                case BradaTro.CS.DatabaseType.BradaTro3:
+                                    auditType = AuditType.MsSql;
                                     break;
-                                case BradaTro.CS.DatabaseType.Unknown:
+                                case BradaTro.CS.DatabaseType.None:
                                 default:
-                                    auditType = AuditType.Other;
+                                    auditType = AuditType.None;
                                     break;
                             }
                             break;
@@ -593,7 +588,7 @@ public class Pages_database_auditing : System.Web.UI.Page
 		{
 			// Only a message exactly equal to the LoginFailed name is taken as bad credentials.
 			// Any other ManagementException is reported as a connection failure.
-			if (exc.Message.CompareTo(ManagementError.LoginFailed.ToString()) == 0)
+			if (exc.Message.CompareTo(ManagementError.InvalidSqlUser.ToString()) == 0)
 			{
 				this.ShowErrorMessage(this.StringsProvider1.GetString(this, "ErrorCouldNotConnectCheckLoginPassword"));
 			}

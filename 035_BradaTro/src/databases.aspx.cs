@@ -19,13 +19,9 @@ using BradaTro.Ada.Configuration;
 using BradaTro.Web;
 using BradaTro.Ada.Services;
 using Store.Audit;
-using BradaTro.Store.Audit;
-using BradaTro.Ada.Authentication;
-using BradaTro.Ada.Common;
 using BradaTro.Ada.Security;
 
 using Telerik.WebControls;
-using BradaTro.ConfigurationServices;
 
 
 /// <summary>
@@ -198,7 +194,7 @@ public partial class Pages_databases : System.Web.UI.Page
             this.vm.CancelPressed += new CancelButtonPressedEventHandler(this.Pages_Databases_CancelPressed);
         }
         else
-            Trace.WriteLine("Error: this.vm is missing. Init", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Init", _cat);
 
         this.RadDatabaseGrid.ItemCommand += new GridCommandEventHandler(RadDatabaseGrid_ItemCommand);
 
@@ -298,7 +294,7 @@ public partial class Pages_databases : System.Web.UI.Page
                 }
             }
             else
-                Trace.WriteLine("Error: this.vm is missing. Save", _cat);
+                System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Save", _cat);
         }
     }
 
@@ -325,7 +321,7 @@ public partial class Pages_databases : System.Web.UI.Page
                     }
                 }
                 else
-                    Trace.WriteLine("Error: this.vm is missing. Load", _cat);
+                    System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Load", _cat);
 
                 // If the master page is missing, csDatabases and csAuditing are still null here
                 // and are saved to ViewState as such.
@@ -504,7 +500,7 @@ public partial class Pages_databases : System.Web.UI.Page
                     }
                     catch (Exception ex)
                     {
-                        Trace.WriteLine("Error: Removing index from cache: " + ex.Message, _cat);
+                        System.Diagnostics.Trace.WriteLine("Error: Removing index from cache: " + ex.Message, _cat);
                     }
 
                     using (AdaCallContext ctx = AdaCallContext.Enter(false))
@@ -512,7 +508,7 @@ public partial class Pages_databases : System.Web.UI.Page
                         // Filled by SetSessionDetails, which ran at the start of this case; it is
                         // null when no auditing settings exist, and then no audit entry is queued.
                         Dictionary<string, AuditDetails> sqlDb = (Dictionary<string, AuditDetails>)Session["auditDetails"];
-                        if (deleteDb.MetaEngine == MetaDbEngine.SQLServer && sqlDb != null)
+                        if (deleteDb.MetaEngine == MetaDbEngine.MsSql && sqlDb != null)
                         {
                             sqlConfig = Config.LoadXml(deleteDb.ConfigBrowse.OuterXml).SqlConfiguration;
                             // Keyed by server name, with an empty name stored as "(localhost)", so
@@ -688,7 +684,7 @@ public partial class Pages_databases : System.Web.UI.Page
             }
         }
         else
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
 
         this.PopulateActiveDatabaseList();
     }
@@ -773,7 +769,7 @@ public partial class Pages_databases : System.Web.UI.Page
             // store search data and log all changes which need auditing
             CSSearch oldIndexes = this.vm.settings.Search;
             this.vm.settings.Search = this.csDatabases.Indexes;
-            audit.LogConfigurationAction(this.csDatabases.Indexes, oldIndexes, CSType.Index);
+            audit.LogConfigurationAction(this.csDatabases.Indexes, oldIndexes, CSType.Store);
 
             // store auditing and log all changes which need auditing
             if (updateAuditing)
@@ -835,12 +831,11 @@ public partial class Pages_databases : System.Web.UI.Page
                     {
                         switch (ad.DatabaseType)
                         {
-                            case DatabaseType.SqlDB:
-                            case DatabaseType.SqlFile:
-                                aType = Store.Audit.AuditType.Sql;
+                            case DatabaseType.MsSql:
+                                aType = Store.Audit.AuditType.MsSql;
                                 break;
-                            case DatabaseType.MedialibSqlDB:
-                                aType = Store.Audit.AuditType.Media;
+                            case DatabaseType.FireBird:
+                                aType = Store.Audit.AuditType.FireBird;
                                 break;
                             default:
                                 aType = Store.Audit.AuditType.None;
@@ -863,7 +858,7 @@ public partial class Pages_databases : System.Web.UI.Page
                 this.Session["auditDetails"] = null;
         }
         else
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
     }
 
     private string ShortenText(string txt)

@@ -307,7 +307,7 @@ public class Pages_datasources : System.Web.UI.Page
 		AdaExchangeLocation exch = null;
 		foreach (Location location in locations)
 		{
-			if (location.Type.CompareTo(LocationType.imap4) == 0)
+			if (location.Type.CompareTo(LocationType.Imap) == 0)
 			{
 				imap = ImapLocation.LoadXml(location.Config.OuterXml);
 				if (imap != null)
@@ -427,7 +427,7 @@ public class Pages_datasources : System.Web.UI.Page
 		Location location = (Location) s;
 		if (location != null)
 		{
-			if (location.Type.CompareTo(LocationType.imap4) == 0)
+			if (location.Type.CompareTo(LocationType.Imap) == 0)
 			{
 				ImapLocation imap = ImapLocation.LoadXml(location.Config.OuterXml);
 				if (imap != null)

@@ -86,7 +86,7 @@ public partial class Pages_db_general : UserControl, IDatabaseWizardPage
         hostPage.DatabaseConfig.DatabaseName = this.TXB_ConnectionName.Text;
         if (Request.QueryString["dbType"].Equals("bradatro3", StringComparison.InvariantCultureIgnoreCase))
         {
-            hostPage.DatabaseConfig.DatabaseType = DatabaseType.MailArchiver3;
+            hostPage.DatabaseConfig.DatabaseType = DatabaseType.BradaTro3;
         }
 
         hostPage.DatabaseConfig.ReadOnly = this.CHK_ReadOnly.Checked;

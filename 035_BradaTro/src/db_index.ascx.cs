@@ -182,7 +182,7 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
 
                     switch (retVal)
                     {
-                        case SearchQuery.verification.NonEmpty:
+                        case SearchQuery.verification.valid:
                             // Once the folder holds an index, it is reused only if it belongs to
                             // this database; otherwise the path is refused as already used or
                             // corrupt.
@@ -203,7 +203,7 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
                             }
                             else
                             {
-                                Trace.WriteLine(string.Format("Comparing guids: MetaGuid [{0}], Schema Guid [{1}] ",
+                                System.Diagnostics.Trace.WriteLine(string.Format("Comparing guids: MetaGuid [{0}], Schema Guid [{1}] ",
                                     indexInfo.MetaGuid.ToString(), hostPage.SchemaDetails.DbGuid), this.hostPage.LogFile);
                                 if (indexInfo.MetaGuid.ToString().ToLower() == hostPage.SchemaDetails.DbGuid.ToLower())
                                 {
@@ -227,8 +227,8 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
                             }
                             break;
 
-                        case SearchQuery.verification.FolderEmpty:
-                            Trace.WriteLine("Index is empty. Creating new index ", this.hostPage.LogFile);
+                        case SearchQuery.verification.empty:
+                            System.Diagnostics.Trace.WriteLine("Index is empty. Creating new index ", this.hostPage.LogFile);
 
                             // An empty folder gets a new index stamped with this database's guid.
                             if (!query.CreateIndex(new Guid(this.hostPage.DatabaseConfig.Guid), TXB_Filename.Text))
@@ -238,7 +238,7 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
                             }
                             break;
 
-                        case SearchQuery.verification.Corrupt:
+                        case SearchQuery.verification.invalid:
                             errorMsg = this.StringsProvider1.GetString("/db_index_ascx..ErrorIndexCorrupt");
                             success = false;
                             break;
@@ -256,7 +256,7 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
         {
             // Exceptions are only logged; success keeps its current value and no error message is
             // shown for them.
-            Trace.WriteLine(string.Format("Error: ValidatePage: {0} {1}", errorMsg, e.ToString()), this.hostPage.LogFile);
+            System.Diagnostics.Trace.WriteLine(string.Format("Error: ValidatePage: {0} {1}", errorMsg, e.ToString()), this.hostPage.LogFile);
         }
 
         return success;

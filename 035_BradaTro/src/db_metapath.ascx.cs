@@ -225,7 +225,7 @@ public class Pages_db_metapath : System.Web.UI.UserControl, IDatabaseWizardPage
                 btnEnable = false;
                 // Exceptions are told apart only by matching the message text to the enum name;
                 // every other failure is reported as an invalid path.
-                if (ex.Message.CompareTo(ManagementError.PathAlreadyContainsDatabase.ToString()) == 0)
+                if (ex.Message.CompareTo(ManagementError.InvalidPathSpecified.ToString()) == 0)
                 {
                     err = StringsProvider1.GetString("/db_metapath_ascx..ErrorPathAlreadyUsed");
                 }

@@ -220,7 +220,7 @@ public partial class Pages_db_serverselect : UserControl, IDatabaseWizardPage
         {
             // LoginFailed is recognised by comparing the exception message with the enum name, so
             // the exception must carry exactly that text.
-            if (mException.Message.CompareTo(ManagementError.LoginFailed.ToString()) == 0)
+            if (mException.Message.CompareTo(ManagementError.InvalidSqlUser.ToString()) == 0)
             {
                 hostPage.ShowErrorMessage(this.StringsProvider1.GetString("/db_serverselect_ascx..ErrorCheckLoginPassword"));
             }

@@ -105,20 +105,20 @@ public class Pages_db_storetype : System.Web.UI.UserControl, IDatabaseWizardPage
         hostPage.SqlDbo = null;
         if(RB_DbSql.Checked)
         {
-            hostPage.DatabaseConfig.DatabaseType = DatabaseType.SqlDbInternal;
-            hostPage.DatabaseConfig.MetaEngine = MetaDbEngine.SQlDb;
+            hostPage.DatabaseConfig.DatabaseType = DatabaseType.MsSql;
+            hostPage.DatabaseConfig.MetaEngine = MetaDbEngine.MsSql;
         }
         else if(RB_DbSqlFs.Checked)
         {              
-            hostPage.DatabaseConfig.DatabaseType = DatabaseType.FsDbInternal;
-            hostPage.DatabaseConfig.MetaEngine = MetaDbEngine.Fs;
+            hostPage.DatabaseConfig.DatabaseType = DatabaseType.FS;
+            hostPage.DatabaseConfig.MetaEngine = MetaDbEngine.MsSql;
         }
         else if(RB_FireBird.Checked)
         {               
             // Both the file-store option and the Firebird option store FsDbInternal. Only the meta
             // engine, Fs or FsDb, tells them apart.
-            hostPage.DatabaseConfig.DatabaseType = DatabaseType.FsDbInternal;
-            hostPage.DatabaseConfig.MetaEngine = MetaDbEngine.FsDb;                
+            hostPage.DatabaseConfig.DatabaseType = DatabaseType.FS;
+            hostPage.DatabaseConfig.MetaEngine = MetaDbEngine.FireBird;                
         }
     }
 

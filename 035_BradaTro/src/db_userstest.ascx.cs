@@ -3,8 +3,6 @@ using System.Web;
 using System.Collections.Generic;
 using System.ComponentModel;
 
-using BradaTro.Ada.Errors;
-using BradaTro.TM;
 using BradaTro.Ada.Security;
 using Store.Audit;
 using Telerik.WebControls;
@@ -299,7 +297,7 @@ public class Pages_db_userstest : System.Web.UI.UserControl, IDatabaseWizardPage
         {
             Dictionary<string, AuditDetails> auditDetailsDictionary = (Dictionary<string, AuditDetails>)Session["auditDetails"];
 
-            if (hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.SQL && auditDetailsDictionary != null &&
+            if (hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.MsSql && auditDetailsDictionary != null &&
                 auditDetailsDictionary.TryGetValue(hostPage.SqlConfigDbo.SqlConfiguration.ServerName, out auditDetails))
             {
                 auditCtx = AuditCallContext.SetAuditData(Guid.NewGuid(), auditDetails.Database, hostPage.SqlConfigDbo.SqlConfiguration.ServerName, auditDetails.Enabled, auditDetails.AuditType);

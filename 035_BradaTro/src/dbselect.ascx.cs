@@ -11,7 +11,6 @@ using System.IO;
 using Store.Management;
 using ML.NS;
 using BradaTro.Ada.Security;
-using BradaTro.Store.Audit;
 
 /// <summary>
 /// Represents the Database Selection Screen

@@ -200,13 +200,13 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
                     {
                         switch (details.SchemaType)
                         {
-                            case Store.Management.SchemaTypes.Mar5:
+                            case Store.Management.SchemaTypes.Current:
                                 RegisterCallback("VerifySchema");
                                 break;
-                            case Store.Management.SchemaTypes.BradaTro4:
+                            case Store.Management.SchemaTypes.New:
                                 RegisterCallback("CreateSchema");
                                 break;
-                            case Store.Management.SchemaTypes.Outdated:
+                            case Store.Management.SchemaTypes.Upgradable:
                                 // Ends the sequence as an error but embeds a link that clears
                                 // DetectedError on the client and starts UpgradeSchema, so the
                                 // upgrade runs only after the user confirms.
@@ -214,10 +214,10 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
                                     "<a href=\"javascript:MakeCallback('" + RadCallback.ClientID + "','UpgradeSchema','')\" onclick=\"DetectedError=false;\">"
                                 ));
                                 break;
-                            case Store.Management.SchemaTypes.BradaTro35:
+                            case Store.Management.SchemaTypes.BradaTro3SameVersion:
                                 RegisterCallback("UpdateSchema");
                                 break;
-                            case Store.Management.SchemaTypes.ShortSchema:
+                            case Store.Management.SchemaTypes.NotSupported:
                                 RegisterFinishedCallback(true, StringsProvider1.GetString("/db_dbverify_ascx..DBasIsNotSupported"));
                                 break;
                             case Store.Management.SchemaTypes.BradaTro3:
@@ -238,7 +238,7 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
                                     RegisterFinishedCallback(true, StringsProvider1.GetString("/db_dbverify_ascx..BradaTro3DBCannotBeAttached"));
                                 }
                                 break;
-                            case Store.Management.SchemaTypes.Corrupt:
+                            case Store.Management.SchemaTypes.Corrupted:
                                 RegisterFinishedCallback(true, StringsProvider1.GetString("/db_dbverify_ascx..ExistingDBCorrupt") + nouse);
                                 break;
                         }
@@ -284,7 +284,7 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
 
             // This is an exact, case-sensitive match between the exception message and the enum
             // name. Any other failure is reported as a generic creation error.
-            if (ex.Message.CompareTo(BradaTro.Exceptions.ManagementError.NotEnoughSpaceOnDisk.ToString()) == 0)
+            if (ex.Message.CompareTo(BradaTro.Exceptions.ManagementError.Unknown.ToString()) == 0)
             {
                 wrongBinaryPath = true;
             }
@@ -295,7 +295,7 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
             hostPage.DatabaseConfig.Guid = details.DbGuid;
             // A BradaTro35 result after creation ends with no follow-up callback and no finished
             // callback, so the client gets no finished or error flag from this step.
-            if (details.SchemaType != Store.Management.SchemaTypes.BradaTro35)
+            if (details.SchemaType != Store.Management.SchemaTypes.BradaTro3SameVersion)
                 RegisterCallback("UpdateTokens");
 
             hostPage.SchemaDetails = details;
@@ -343,7 +343,7 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
         {
             result = false;
 
-            if (ex.Message.CompareTo(BradaTro.Exceptions.ManagementError.NotEnoughSpaceOnDisk.ToString()) == 0)
+            if (ex.Message.CompareTo(BradaTro.Exceptions.ManagementError.Unknown.ToString()) == 0)
             {
                 wrongBinaryPath = true;
             }
@@ -390,7 +390,7 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
             {
                 ErrorMessage = StringsProvider1.GetString("/db_dbverify_ascx..ErrorVerifySchemafailExistingDBIncorrect");
             }
-            else if (hostPage.SchemaDetails.SchemaType == Store.Management.SchemaTypes.BradaTro35 )
+            else if (hostPage.SchemaDetails.SchemaType == Store.Management.SchemaTypes.BradaTro3SameVersion )
             {
                 ErrorMessage = StringsProvider1.GetString("/db_dbverify_ascx..ErrorVerifySchemaBradaTro3DBCannotBeAttached");
             }
@@ -645,7 +645,7 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
         {
             Dictionary<string, AuditDetails> auditBankDetails = (Dictionary<string, AuditDetails>)Session["auditDetails"];
 
-            if ((hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.Msde) && (auditBankDetails != null) && (auditBankDetails.TryGetValue(hostPage.SqlConfigDbo.SqlConfiguration.ServerName, out details)))
+            if ((hostPage.DatabaseConfig.MetaEngine == MetaDbEngine.MsSql) && (auditBankDetails != null) && (auditBankDetails.TryGetValue(hostPage.SqlConfigDbo.SqlConfiguration.ServerName, out details)))
             {
                 result = Store.Audit.AuditCallContext.SetAuditData(Guid.NewGuid(), details.Database, hostPage.SqlConfigDbo.SqlConfiguration.ServerName, details.Enabled, details.AuditType);
             }

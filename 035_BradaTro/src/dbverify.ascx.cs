@@ -13,7 +13,6 @@ using Store.Audit;
 using Store.Management;
 using BradaTro.Store;
 using System.Data.SqlClient;
-using BradaTro.Collections;
 
 
 /// <summary>
@@ -232,36 +231,36 @@ public class Pages_audit_dbverify : System.Web.UI.UserControl, IAuditWizardPage
                     switch (schemaDetails.SchemaType)
                     {
                         // Schema is empty
-                        case SchemaTypes.Empty:
+                        case SchemaTypes.New:
                             RegisterCallback("CreateSchema");
                             break;
 
-                        case SchemaTypes.NotExists:
+                        case SchemaTypes.Views:
                             RegisterCallback("VerifySchema");
                             break;
 
                         // Schema is version 1.0, does not support integrity checking
-                        case SchemaTypes.Version1_0:
+                        case SchemaTypes.Upgradable:
                             // Version1_0 stops the chain; no automatic upgrade is queued from
                             // here.
                             RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/audit_dbverify_ascx..ErrorCurrentDbSchemaRequiresUpgradeFormat"), RadCallback.ClientID));
                             break;
 
-                        case SchemaTypes.Support:
+                        case SchemaTypes.Current:
                             RegisterCallback("VerifySchema");
                             break;
 
                         // Existing database is not supported, check logins and backups
-                        case SchemaTypes.Unsupported:
+                        case SchemaTypes.NotSupported:
                             RegisterFinishedCallback(true, StringsProvider1.GetString("/audit_dbverify_ascx..ErrorDbNotSupported"));
                             break;
 
                         // No Upgrade from Version 1.2 via Installer
-                        case SchemaTypes.Version1_2:
+                        case SchemaTypes.BradaTro3SameVersion:
                             RegisterCallback("VerifySchema");
                             break;
                         // Current database schema appears corrupt
-                        case SchemaTypes.Corrupt:
+                        case SchemaTypes.Corrupted:
                             // nouse is loaded only on the first page load, so it may be empty when
                             // this runs during a callback.
                             RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/audit_dbverify_ascx..ErrorExistingDbSchemaAppearsCorruptFormat"), nouse));

@@ -147,7 +147,7 @@ public partial class Pages_ds_exchange : System.Web.UI.UserControl, IDataSources
             Location newLocation = new Location();
             newLocation.DatasourceName = selectedLocation.ADSPath;
             newLocation.Active = hostPage.LocationConfig.Active;
-            newLocation.SourceType = (selectedLocation.Type == ExLocationType.PublicFolder ? LocationSourceType.Public : LocationSourceType.Private);
+            newLocation.SourceType = (selectedLocation.Type == ExLocationType.PublicFolder ? LocationSourceType.PF : LocationSourceType.Mailbox);
 
             // check if we need to replace the ldap settings (if the type has changed then replace it)
             if (Convert.ToInt32(Request.QueryString["locid"]) == -1)
@@ -161,7 +161,7 @@ public partial class Pages_ds_exchange : System.Web.UI.UserControl, IDataSources
                     {
                         // Local stores use OLE DB with the mailbox and server recorded; other
                         // stores use LDAP.
-                        newLocation.Type = LocationType.OleDb;
+                        newLocation.Type = LocationType.ExOleDb;
                         ExOleDbLocation oleDB = new ExOleDbLocation();
                         oleDB.Mailbox = selectedLocation.Name;
                         oleDB.ServerName = selectedLocation.Server;
@@ -169,7 +169,7 @@ public partial class Pages_ds_exchange : System.Web.UI.UserControl, IDataSources
                     }
                     else
                     {
-                        newLocation.Type = LocationType.Ldap;
+                        newLocation.Type = LocationType.EWS;
                     }
 
                     // Default type should be IMAP.
@@ -240,7 +240,7 @@ public partial class Pages_ds_exchange : System.Web.UI.UserControl, IDataSources
                 // already in the list are dropped.
                 if (!locationsList.Contains(realSource))
                 {
-                    Trace.WriteLine(string.Format("Mailbox Details: {0}, {1}, {2}", store.ADSPath, store.Email, store.StoreName), _cat);
+                    System.Diagnostics.Trace.WriteLine(string.Format("Mailbox Details: {0}, {1}, {2}", store.ADSPath, store.Email, store.StoreName), _cat);
 
                     // record if this server has not explicitly been disabled for journaling, but has not
                     // been journaled to on this server yet, so that we can warn if this is the case
@@ -267,7 +267,7 @@ public partial class Pages_ds_exchange : System.Web.UI.UserControl, IDataSources
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occured while sorting servers [ASCX]: " + ex.Message + ", Details: " + ex.StackTrace, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while sorting servers [ASCX]: " + ex.Message + ", Details: " + ex.StackTrace, _cat);
             }
         }
     }
@@ -332,7 +332,7 @@ public partial class Pages_ds_exchange : System.Web.UI.UserControl, IDataSources
 
         switch (source.Type)
         {
-            case ExLocationType.Private:
+            case ExLocationType.Mailbox:
                 type = source.IsLocal ? StringsProvider1.GetString("/ds_exchange_ascx..ServerLocalServer") : StringsProvider1.GetString("/ds_exchange_ascx..ServerRemoteServer");
                 break;
             case ExLocationType.PublicFolder:

@@ -135,7 +135,7 @@ public class Pages_ds_general : System.Web.UI.UserControl, IDataSourcesWizardPag
             // override the default location type according to which radio buttom is selected
             if (Convert.ToInt32(Request.QueryString["locid"]) == -1 && hostPage.LocationConfig.Config == null)
             {
-                hostPage.LocationConfig.Type = LocationType.Exchange2007;
+                hostPage.LocationConfig.Type = LocationType.ExOleDb;
             }
 
         }
@@ -148,7 +148,7 @@ public class Pages_ds_general : System.Web.UI.UserControl, IDataSourcesWizardPag
             {
                 if (hostPage.LocationConfig.Config == null)
                 {
-                    hostPage.LocationConfig.Type = LocationType.IMAP;
+                    hostPage.LocationConfig.Type = LocationType.Imap;
                 }
 
                 // Switching a new location to custom clears the Exchange server picked earlier, so
@@ -171,11 +171,11 @@ public class Pages_ds_general : System.Web.UI.UserControl, IDataSourcesWizardPag
     {
         if (rbCustom.Checked)
         {
-            hostPage.LocationConfig.Type = LocationType.IMAP;
+            hostPage.LocationConfig.Type = LocationType.Imap;
         }
         else
         {
-            hostPage.LocationConfig.Type = LocationType.Exchange2007;
+            hostPage.LocationConfig.Type = LocationType.ExOleDb;
         }
 
         ImapLocation im = new ImapLocation();

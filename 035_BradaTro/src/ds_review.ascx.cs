@@ -69,7 +69,7 @@ public class Pages_ds_review : System.Web.UI.UserControl, IDataSourcesWizardPage
     {
         // Both conditions are needed. A location of IMAP type that is not an Exchange source takes
         // the last branch, which hides the journal mailbox labels.
-        if (hostPage.LocationConfig.Type == LocationType.IMAP && hostPage.IsExchangeType)
+        if (hostPage.LocationConfig.Type == LocationType.Imap && hostPage.IsExchangeType)
         {
             lbJournalMailboxText.Text = string.Format(StringsProvider1.GetString("/ds_review_ascx..JournalMailbox"), hostPage.ImapConfig.Mailbox);
 
@@ -94,7 +94,7 @@ public class Pages_ds_review : System.Web.UI.UserControl, IDataSourcesWizardPage
                 lbSSLText.Text = string.Format(StringsProvider1.GetString("/ds_review_ascx..SSL"), "No");
             }
         }
-        else if (hostPage.IsExchangeType && hostPage.LocationConfig.Type == LocationType.Exchange2007)
+        else if (hostPage.IsExchangeType && hostPage.LocationConfig.Type == LocationType.ExOleDb)
         {
             lbJournalMailboxText.Text = string.Format(StringsProvider1.GetString("/ds_review_ascx..JournalMailbox"), hostPage.ExOleDbConfig.Mailbox);
 

@@ -7,8 +7,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Telerik.WebControls;
 
-using BradaTro.Store.Management;
-using BradaTro.Store.Management.Providers;
 using LANDETRO.Common;
 using LANDETRO.Common.Web.Localization;
 

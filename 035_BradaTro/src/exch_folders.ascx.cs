@@ -243,11 +243,11 @@ public class exch_folders : System.Web.UI.UserControl, IExchangeWizardPage
                 if (i == 0)
                 {
                     lblUsers.Visible = true;
-                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatQuote"), hostPage.ExchangeHelper.DisplayName(mailboxes[i].Data, mailboxes[i].Type == MailboxType.ActiveDirectoryGroup));
+                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatQuote"), hostPage.ExchangeHelper.DisplayName(mailboxes[i].Data, mailboxes[i].Type == MailboxType.User));
                 }
                 else
                 {
-                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), lblUsersSummary.Text, hostPage.ExchangeHelper.DisplayName(mailboxes[i].Data, mailboxes[i].Type == MailboxType.ActiveDirectoryGroup));
+                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), lblUsersSummary.Text, hostPage.ExchangeHelper.DisplayName(mailboxes[i].Data, mailboxes[i].Type == MailboxType.User));
                 }                
             }
 

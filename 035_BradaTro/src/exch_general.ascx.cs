@@ -3,8 +3,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using LANDETRO.Common.Web.Localization;
-using BradaTro.Licensing.RCRemoting;
-using LANDETRO.Common.AutoCheck;
 using System.IO;
 using Search.Query;
 

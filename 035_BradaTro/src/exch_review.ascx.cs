@@ -151,11 +151,11 @@ public class Pages_exch_review : System.Web.UI.UserControl, IExchangeWizardPage
                 if (i == 0)
                 {
                     lblUsers.Visible = true;
-                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatQuote"), hostPage.ExchangeHelper.DisplayName(listMailboxes[i].Data, listMailboxes[i].Type == MailboxType.ActiveDirectoryGroup));
+                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatQuote"), hostPage.ExchangeHelper.DisplayName(listMailboxes[i].Data, listMailboxes[i].Type == MailboxType.User));
                 }
                 else
                 {
-                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), lblUsersSummary.Text, hostPage.ExchangeHelper.DisplayName(listMailboxes[i].Data, listMailboxes[i].Type == MailboxType.ActiveDirectoryGroup));
+                    lblUsersSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), lblUsersSummary.Text, hostPage.ExchangeHelper.DisplayName(listMailboxes[i].Data, listMailboxes[i].Type == MailboxType.User));
                 }
             }
             lblUsersSummary.Visible = true;

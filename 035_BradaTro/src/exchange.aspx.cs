@@ -18,6 +18,8 @@ using BradaTro.Web;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.UMPolling.Remote;
+using Mailbox = BradaTro.CS.Mailbox;
+using TestResult = BradaTro.UMPolling.Remote.TestResult;
 
 public partial class Pages_Exchange : System.Web.UI.Page
 {
@@ -210,7 +212,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
             }
             else
             {
-                Trace.WriteLine("Error: this.vm is missing. Init", _cat);
+                System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Init", _cat);
             }
 
             this.btnAdd.Click += new EventHandler(btnAdd_Click);
@@ -223,7 +225,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
         }
         catch (Exception ex)
         {
-            Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
+            System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
         }
     }
 
@@ -276,7 +278,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
             }
             else
             {
-                Trace.WriteLine("Error: this.vm is missing. Save", _cat);
+                System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Save", _cat);
             }
          }
     }
@@ -294,30 +296,30 @@ public partial class Pages_Exchange : System.Web.UI.Page
                     using (AdaCallContext ctx = AdaCallContext.Enter(false))
                     {
                         // Load the UMPolling settings from the Store.
-                        Trace.WriteLine("Info: Getting UMPolling", _cat);
+                        System.Diagnostics.Trace.WriteLine("Info: Getting UMPolling", _cat);
                         
                         // Falls back to empty settings when none are stored yet.
                         CSUMPolling umPolling = this.vm.settings.UMPooling != null ? this.vm.settings.UMPooling : new CSUMPolling();
 
-                        Trace.WriteLine("Info: Creating instance of exchange helper", _cat);
+                        System.Diagnostics.Trace.WriteLine("Info: Creating instance of exchange helper", _cat);
                         csUMPolling = new ExchangeHelper(umPolling);
                     }
                 }
                 else
                 {
-                    Trace.WriteLine("Error: this.vm is missing. Load", _cat);
+                    System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Load", _cat);
                 }
 
-                Trace.WriteLine("Info: Saving UMpolling Infor to ViewState", _cat);
+                System.Diagnostics.Trace.WriteLine("Info: Saving UMpolling Infor to ViewState", _cat);
                 // Runs even when vm is missing. csUMPolling is then still null, so the following
                 // calls throw into the catch below.
                 this.ViewState["umpolling"] = ExchangeHelper.SaveXml(csUMPolling);
 
-                Trace.WriteLine("Info: Populating Details", _cat);
+                System.Diagnostics.Trace.WriteLine("Info: Populating Details", _cat);
                 PopulateDetails();
 
                 // Bind the dataset to the datagrid
-                Trace.WriteLine("Info: Getting FolderRules and assigning them to Folder Rule Grid", _cat);
+                System.Diagnostics.Trace.WriteLine("Info: Getting FolderRules and assigning them to Folder Rule Grid", _cat);
                 this.RadFolderRuleGrid.DataSource = this.csUMPolling.GetFolderRules();
                 this.RadFolderRuleGrid.DataBind();
             
@@ -353,7 +355,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
         }
         catch (Exception ex)
         {   // Error Handler
-            Trace.WriteLine("Error: An error occured on Page load: " + ex.Message, _cat);
+            System.Diagnostics.Trace.WriteLine("Error: An error occured on Page load: " + ex.Message, _cat);
             // vm is only set in this method on the first request, so on a postback it may still be
             // null here.
             this.vm.DisplayException(ex);
@@ -403,7 +405,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
             
         }
     }
@@ -482,14 +484,14 @@ public partial class Pages_Exchange : System.Web.UI.Page
             }
             else
             {
-                Trace.WriteLine("Error: this.vm is missing. Load", _cat);
+                System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Load", _cat);
             }
             // Rebinds without flagging unsaved changes, since a test alters no settings.
             this.StoreAndRebind(false);
         }
         catch (Exception ex)
         {
-            Trace.WriteLine("Error: Test Connection " + ex.Message, _cat);
+            System.Diagnostics.Trace.WriteLine("Error: Test Connection " + ex.Message, _cat);
         }
     }
     #endregion  //  Connection Tests
@@ -656,7 +658,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: this.vm is missing. Store and bind", _cat);
         }
         PopulateDetails();           
     }
@@ -733,7 +735,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
         {
             // The format string has no placeholder, so the exception message does not appear in
             // the trace.
-            Trace.WriteLine(string.Format("Error: Failed to update settings", ex.Message), _cat);
+            System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to update settings", ex.Message), _cat);
         }
     }
 
@@ -775,7 +777,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
         }
         else
         {
-            Trace.WriteLine("Error: vm is missing. Populate Details", _cat);
+            System.Diagnostics.Trace.WriteLine("Error: vm is missing. Populate Details", _cat);
         }
     }
 
@@ -851,11 +853,11 @@ public partial class Pages_Exchange : System.Web.UI.Page
             {
                 if (n == 0)
                 {
-                    users = string.Format(StringsProvider1.GetString("/common_policy..FormatQuote"), csUMPolling.DisplayName(mons[n].Data, mons[n].Type == MailboxType.Upload)); 
+                    users = string.Format(StringsProvider1.GetString("/common_policy..FormatQuote"), csUMPolling.DisplayName(mons[n].Data, mons[n].Type == MailboxType.User)); 
                 }
                 else
                 {
-                    users = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), users, csUMPolling.DisplayName(mons[n].Data, mons[n].Type == MailboxType.Upload)); 
+                    users = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), users, csUMPolling.DisplayName(mons[n].Data, mons[n].Type == MailboxType.User)); 
                 }
             }
         }

@@ -3,11 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Elements;
 using BradaTro.Ada.Services;
 using BradaTro.CS;
-using BradaTro.Store.Management;
 using BradaTro.Utilities;
 
 /// <summary>
@@ -130,7 +128,7 @@ public class Pages_cat_recipient : System.Web.UI.UserControl, ICategoryWizardPag
 			return;
 		}
 
-		this.listRecipient.Add(new SimpleCondition(PropertyType.Recipient, OperatorType.None, recipString));
+		this.listRecipient.Add(new SimpleCondition(PropertyType.Recipient, OperatorType.LIKE, recipString));
 		// Sorting before binding keeps grid row indexes in step with list indexes, which the
 		// delete handler depends on.
 		this.listRecipient.Sort(new ValueComparer());
@@ -218,7 +216,7 @@ public class Pages_cat_recipient : System.Web.UI.UserControl, ICategoryWizardPag
 
 		Telerik.WebControls.GridItemCollection collection = this.lstAddresses.Items;
 		foreach (Telerik.WebControls.GridItem item in collection)
-			hostPage.AddCondition(PropertyType.Recipient, OperatorType.None, ((System.Collections.Hashtable)this.lstAddresses.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString());
+			hostPage.AddCondition(PropertyType.Recipient, OperatorType.LIKE, ((System.Collections.Hashtable)this.lstAddresses.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString());
 	}
     #endregion
 
@@ -229,7 +227,7 @@ public class Pages_cat_recipient : System.Web.UI.UserControl, ICategoryWizardPag
 		// Populate summary
 		List<SimpleCondition> listSubject=hostPage.GetConditions(PropertyType.Subject);
 		List<SimpleCondition> listSender=hostPage.GetConditions(PropertyType.Sender);
-		List<SimpleCondition> listBody=hostPage.GetConditions(PropertyType.MessageBody);
+		List<SimpleCondition> listBody=hostPage.GetConditions(PropertyType.Body);
 
 		string formatQuote=this.StringsProvider1.GetString("/common_policy..FormatQuote");
 		string formatOR=this.StringsProvider1.GetString("/common_policy..FormatOR");

@@ -7,6 +7,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using BradaTro.CS;
+using Rule = BradaTro.CS.Rule;
 
 public partial class Pages_ret_actions : System.Web.UI.UserControl, IRetentionWizardPage
 {
@@ -44,7 +45,7 @@ public partial class Pages_ret_actions : System.Web.UI.UserControl, IRetentionWi
 
     public void DisplayPage()
     {
-        BradaTro.CS.Action action = hostPage.RetentionHelper.GetAction(ActionType.DeleteFromEArchive, hostPage.RuleConfig);
+        BradaTro.CS.Action action = hostPage.RetentionHelper.GetAction(ActionType.Delete, hostPage.RuleConfig);
         if (action != null)
         {
             // A retention period of zero or less means delete immediately; a positive period
@@ -117,7 +118,7 @@ public partial class Pages_ret_actions : System.Web.UI.UserControl, IRetentionWi
         {
             if (ValidatePage())
             {
-                action = new BradaTro.CS.Action(ActionType.DeleteFromEArchive, "", "", Int32.Parse(txtDays.Text));
+                action = new BradaTro.CS.Action(ActionType.Delete, "", "", Int32.Parse(txtDays.Text));
             }
             else
             {
@@ -128,7 +129,7 @@ public partial class Pages_ret_actions : System.Web.UI.UserControl, IRetentionWi
         {
             // Delete-immediately is stored as a retention period of zero, matching the check in
             // DisplayPage.
-            action = new BradaTro.CS.Action(ActionType.DeleteFromEArchive, "", "", 0);
+            action = new BradaTro.CS.Action(ActionType.Delete, "", "", 0);
         }
 
         if (valid)

@@ -118,7 +118,7 @@ public class ret_body : System.Web.UI.UserControl, IRetentionWizardPage
 		}
 
 		// Value is stored HTML-encoded, so the grid and the rule hold the encoded text.
-		listBody.Add(new SimpleCondition(PropertyType.Body, OperatorType.Contains, HttpUtility.HtmlEncode(keyword)));
+		listBody.Add(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, HttpUtility.HtmlEncode(keyword)));
 		// Kept sorted so grid positions match listBody indexes, which the delete handler uses.
 		listBody.Sort(new ValueComparer());
 		lstKeywords.DataSource = listBody;
@@ -200,7 +200,7 @@ public class ret_body : System.Web.UI.UserControl, IRetentionWizardPage
 		hostPage.RetentionHelper.ClearConditions(PropertyType.Body, ref rule);
 		foreach (GridItem item in lstKeywords.Items)
 		{
-			hostPage.RetentionHelper.AddCondition(PropertyType.Body, OperatorType.Contains, ((Hashtable)lstKeywords.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString(), ref rule);
+			hostPage.RetentionHelper.AddCondition(PropertyType.Body, OperatorType.LIKE, ((Hashtable)lstKeywords.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString(), ref rule);
 		}
 		hostPage.BodyMatchAll = cbWholeWords.Checked;
 		hostPage.RuleConfig = rule;

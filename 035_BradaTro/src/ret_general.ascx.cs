@@ -10,8 +10,6 @@ using System.Text;
 using LANDETRO.Common.Web.Localization;
 
 using BradaTro.CS;
-using BradaTro.CS.Retention;
-using BradaTro.Common;
 
 /// <summary>
 /// First retention wizard step: policy name and enabled flag, with a check that the name is valid
@@ -175,8 +173,8 @@ public class Pages_ret_general : System.Web.UI.UserControl, IRetentionWizardPage
             Rule rule = hostPage.RuleConfig;
             // Old SPAM conditions are cleared first so repeated saves keep exactly one. The review
             // step relies on that count of one.
-            hostPage.RetentionHelper.ClearConditions(PropertyType.SPAM, ref rule);
-            hostPage.RetentionHelper.AddCondition(PropertyType.SPAM, OperatorType.Equals, "SPAM", ref rule);
+            hostPage.RetentionHelper.ClearConditions(PropertyType.Spam, ref rule);
+            hostPage.RetentionHelper.AddCondition(PropertyType.Spam, OperatorType.EQUAL, "SPAM", ref rule);
             // Every SPAM policy gets this same fixed GUID.
             rule.Guid = "90D407B5-C161-43ee-93C5-83AC5F1A6C79";
             hostPage.RuleConfig = rule;

@@ -6,6 +6,7 @@ using BradaTro.CS;
 using System.Collections.Generic;
 using LANDETRO.Common.Web.Localization;
 using System.ComponentModel;
+using Rule = BradaTro.CS.Rule;
 
 public class ret_recipient : System.Web.UI.UserControl, IRetentionWizardPage
 {
@@ -137,7 +138,7 @@ public class ret_recipient : System.Web.UI.UserControl, IRetentionWizardPage
 
         // Recipients are kept as FromAddress/Contains conditions, the same property and operator
         // that PersistData writes back and DisplayPage reads.
-        listRecipient.Add(new SimpleCondition(PropertyType.FromAddress, OperatorType.Contains, newAddress));
+        listRecipient.Add(new SimpleCondition(PropertyType.Recipient, OperatorType.LIKE, newAddress));
         // The list is sorted after each add, so grid row indexes follow the sorted order. The
         // delete handler depends on this when it removes by ItemIndex.
         listRecipient.Sort(new ValueComparer());
@@ -182,7 +183,7 @@ public class ret_recipient : System.Web.UI.UserControl, IRetentionWizardPage
     public void DisplayPage()
     {
         // display data
-        listRecipient = hostPage.RetentionHelper.GetConditions(PropertyType.FromAddress, hostPage.RuleConfig);
+        listRecipient = hostPage.RetentionHelper.GetConditions(PropertyType.Recipient, hostPage.RuleConfig);
 
         if (ddlRecipient.SelectedValue == "user")
         {
@@ -231,13 +232,13 @@ public class ret_recipient : System.Web.UI.UserControl, IRetentionWizardPage
         // All FromAddress conditions are cleared first and then rebuilt from the grid rows. The
         // grid is the only source for this page's conditions, so a recipient that is not shown is
         // dropped.
-        hostPage.RetentionHelper.ClearConditions(PropertyType.FromAddress, ref res);
+        hostPage.RetentionHelper.ClearConditions(PropertyType.Recipient, ref res);
 
         GridItemCollection gridData = lstAddresses.Items;
         foreach (GridItem gItem in gridData)
         {
             // Each row's stored value is written unchanged, braces included for directory users.
-            hostPage.RetentionHelper.AddCondition(PropertyType.FromAddress, OperatorType.Contains, ((System.Collections.Hashtable)lstAddresses.MasterTableView.DataKeyValues[gItem.ItemIndex])["Value"].ToString(), ref res);
+            hostPage.RetentionHelper.AddCondition(PropertyType.Recipient, OperatorType.LIKE, ((System.Collections.Hashtable)lstAddresses.MasterTableView.DataKeyValues[gItem.ItemIndex])["Value"].ToString(), ref res);
         }
 
         hostPage.RuleConfig = res;
@@ -248,7 +249,7 @@ public class ret_recipient : System.Web.UI.UserControl, IRetentionWizardPage
     private void PopulateSummary()
     {
         List<SimpleCondition> subjects = hostPage.RetentionHelper.GetConditions(PropertyType.Subject, hostPage.RuleConfig);
-        List<SimpleCondition> senders = hostPage.RetentionHelper.GetConditions(PropertyType.FromName, hostPage.RuleConfig);
+        List<SimpleCondition> senders = hostPage.RetentionHelper.GetConditions(PropertyType.Sender, hostPage.RuleConfig);
         List<SimpleCondition> bodies = hostPage.RetentionHelper.GetConditions(PropertyType.Body, hostPage.RuleConfig);
 
         // formatQuote takes one argument (the keyword). formatOr takes two: the text built so far
@@ -658,10 +659,10 @@ public class Pages_ds_config : System.Web.UI.UserControl, IDataSourcesWizardPage
         {
             switch (LocationConfig.SourceType)
             {
-                case LocationSourceType.Inbox:
+                case LocationSourceType.Mailbox:
                     txtImapFolder.Text = StringsProvider1.GetString("/ds_config_ascx..Inbox");
                     break;
-                case LocationSourceType.PublicFolders:
+                case LocationSourceType.PF:
                     txtImapFolder.Text = StringsProvider1.GetString("/ds_config_ascx..PublicFolders") + hostPage.ExtraInfo["Mailbox"].ToString().Substring(0, hostPage.ExtraInfo["Mailbox"].ToString().IndexOf('@'));
                     break;
             }
@@ -779,7 +780,7 @@ public class Pages_ds_config : System.Web.UI.UserControl, IDataSourcesWizardPage
         if (rbImap.Checked)
             LocationConfig.Type = BradaTro.CS.LocationType.Imap;
         else
-            LocationConfig.Type = BradaTro.CS.LocationType.MsAccess;
+            LocationConfig.Type = BradaTro.CS.LocationType.ExOleDb;
 
 
 

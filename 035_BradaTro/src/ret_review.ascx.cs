@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using LANDETRO.Common.Web.Localization;
 
 using BradaTro.CS;
-using BradaTro.CS.Retention;
-using BradaTro.Common;
 
 /// <summary>
 /// Final retention wizard step: read-only summary of the rule's subject, body, sender and recipient
@@ -85,9 +83,9 @@ public class Pages_ret_review : System.Web.UI.UserControl, IRetentionWizardPage
         // Reloaded on every display so the summary follows edits made in earlier wizard steps.
         listSubject = hostPage.RetentionHelper.GetConditions(PropertyType.Subject, hostPage.RuleConfig);
         listBody = hostPage.RetentionHelper.GetConditions(PropertyType.Body, hostPage.RuleConfig);
-        listSender = hostPage.RetentionHelper.GetConditions(PropertyType.From, hostPage.RuleConfig);
-        listRecipient = hostPage.RetentionHelper.GetConditions(PropertyType.To, hostPage.RuleConfig);
-        listSPAM = hostPage.RetentionHelper.GetConditions(PropertyType.SPAM, hostPage.RuleConfig);
+        listSender = hostPage.RetentionHelper.GetConditions(PropertyType.Sender, hostPage.RuleConfig);
+        listRecipient = hostPage.RetentionHelper.GetConditions(PropertyType.Recipient, hostPage.RuleConfig);
+        listSPAM = hostPage.RetentionHelper.GetConditions(PropertyType.Spam, hostPage.RuleConfig);
 
         PopulateSummary();
 
@@ -170,8 +168,8 @@ public class Pages_ret_review : System.Web.UI.UserControl, IRetentionWizardPage
                     }
                     break;
                 }
-            case PropertyType.From:
-            case PropertyType.To:
+            case PropertyType.Sender:
+            case PropertyType.Recipient:
                 {
                     if (condition.Value.Equals("*@*", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -179,7 +177,7 @@ public class Pages_ret_review : System.Web.UI.UserControl, IRetentionWizardPage
                     }
                     break;
                 }
-			case PropertyType.SPAM:
+			case PropertyType.Spam:
 				{
 					valid = true;
 					break;

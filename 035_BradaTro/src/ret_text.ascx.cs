@@ -14,6 +14,7 @@ using BradaTro.Ada.Elements;
 using Telerik.WebControls;
 
 using BradaTro.CS;
+using Rule = BradaTro.CS.Rule;
 
 public partial class Pages_ret_text : System.Web.UI.UserControl, IRetentionWizardPage
 {
@@ -139,7 +140,7 @@ public partial class Pages_ret_text : System.Web.UI.UserControl, IRetentionWizar
         // text against the stored values.
         listSubject.Add(new SimpleCondition(
                         PropertyType.Subject,
-                        OperatorType.Contains,
+                        OperatorType.LIKE,
                         HttpUtility.HtmlEncode(keyword)
             ));
 
@@ -184,7 +185,7 @@ public partial class Pages_ret_text : System.Web.UI.UserControl, IRetentionWizar
 
         foreach (GridItem item in sitems)
         {
-            hostPage.RetentionHelper.AddCondition(PropertyType.Subject, OperatorType.Contains, ((System.Collections.Hashtable)lstSubject.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString(), ref rule);
+            hostPage.RetentionHelper.AddCondition(PropertyType.Subject, OperatorType.LIKE, ((System.Collections.Hashtable)lstSubject.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString(), ref rule);
         }
 
         // The checkbox state is handed to the host as MatchAll, which is read back when the page

@@ -9,19 +9,11 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Text;
 
-using BradaTro.Support;
 using BradaTro.Ada;
 using BradaTro.Ada.Elements;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Authentication;
-using BradaTro.Ada.Authentication.Services;
-using BradaTro.Ada.Authorization;
-using BradaTro.Ada.Authorization.Services;
-using BradaTro.Ada.Authorization.Elements;
 using BradaTro.CS;
 using ML.NS;
-using Mar6resources;
-using BradaTro.Licensing.Remoting.Database.XMLURLConnector;
 using Search.Query;
 using Search.Common;
 
@@ -123,7 +115,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 		}
 		catch(Exception ex)
 		{
-			Trace.WriteLine("Error: While GetLangAnalyzerDesc, Details: " + ex.Message, _cat);
+			System.Diagnostics.Trace.WriteLine("Error: While GetLangAnalyzerDesc, Details: " + ex.Message, _cat);
 			return "";
 		}
 	}
@@ -150,7 +142,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 			}
 			else
 			{
-				Trace.WriteLine("Error: VM is missing. Init", _cat);
+				System.Diagnostics.Trace.WriteLine("Error: VM is missing. Init", _cat);
 			}
             
 			// The items are cleared and re-added on every request, so the list and its minute
@@ -176,7 +168,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
+			System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
 		}
 	}
 
@@ -212,7 +204,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 							// can compare the old and new configuration.
 							CSSearch oldConfig = new CSSearch(master.settings.Search);
 							master.settings.Search = this.csSearch;
-							auditWrapper.LogConfigurationAction(this.csSearch, oldConfig, BradaTro.CS.CSType.SEARCH);
+							auditWrapper.LogConfigurationAction(this.csSearch, oldConfig, BradaTro.CS.CSType.Search);
 						}
 						
 						// Show save success message
@@ -225,7 +217,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 				}
 				else
 				{
-					Trace.WriteLine("Error: VM is missing. Save", _cat);
+					System.Diagnostics.Trace.WriteLine("Error: VM is missing. Save", _cat);
 				}
 			}
 		}
@@ -233,12 +225,12 @@ public class Pages_search_configuration : System.Web.UI.Page
 		{
 			if (master != null)
 			{
-				Trace.WriteLine("Error: Exception on Pages_SearchConfig_SavePressed: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Exception on Pages_SearchConfig_SavePressed: " + ex.Message, _cat);
 				master.DisplayException(ex);
 			}
 			else
 			{
-				Trace.WriteLine("Error: Could not display exception on Pages_SearchConfig_SavePressed: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Could not display exception on Pages_SearchConfig_SavePressed: " + ex.Message, _cat);
 			}
 		}
 	}
@@ -267,7 +259,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 				}
 				else
 				{
-					Trace.WriteLine("Error: VM is missing. Load", _cat);
+					System.Diagnostics.Trace.WriteLine("Error: VM is missing. Load", _cat);
 				}
 			}
 			else
@@ -291,7 +283,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 			}
 			else
 			{
-				Trace.WriteLine("Error: VM is missing. Load", _cat);
+				System.Diagnostics.Trace.WriteLine("Error: VM is missing. Load", _cat);
 			}
 
 			//Get indexes data
@@ -348,12 +340,12 @@ public class Pages_search_configuration : System.Web.UI.Page
 		{
 			if (master != null)
 			{
-				Trace.WriteLine("Error: Exception on Pageload: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Exception on Pageload: " + ex.Message, _cat);
 				master.DisplayException(ex);
 			}
 			else
 			{
-				Trace.WriteLine("Error: Could not display exception on Pageload: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Could not display exception on Pageload: " + ex.Message, _cat);
 			}
 		}
 	}
@@ -381,7 +373,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine("Error: Could not get LoadWordBrekerConfig: " + ex.Message, _cat);
+			System.Diagnostics.Trace.WriteLine("Error: Could not get LoadWordBrekerConfig: " + ex.Message, _cat);
 			throw;
 		}
 	}
@@ -497,7 +489,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 			}
 			catch (Exception ex)
 			{
-				Trace.WriteLine("Error: Index Rebuild failed " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Index Rebuild failed " + ex.Message, _cat);
 			}
 
 		}
@@ -592,14 +584,14 @@ public class Pages_search_configuration : System.Web.UI.Page
 			}
 			catch (Exception e)
 			{
-				Trace.WriteLine("Error: While Saving LocaleID " + e.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: While Saving LocaleID " + e.Message, _cat);
 				throw;
 			}
 
 		}
 		catch(Exception ex)
 		{
-			Trace.WriteLine("Error: While Saving SaveWordBreakerConfig " + ex.Message, _cat);
+			System.Diagnostics.Trace.WriteLine("Error: While Saving SaveWordBreakerConfig " + ex.Message, _cat);
 			throw;
 		}
 	}
@@ -744,7 +736,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 		}
 		else
 		{
-			Trace.WriteLine("Error: VM is missing. Load", _cat);
+			System.Diagnostics.Trace.WriteLine("Error: VM is missing. Load", _cat);
 		}
 	}
 	private Search.Common.IndexStateUI currentIndState;
@@ -915,7 +907,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 				}
 				catch (Exception ex)
 				{
-					Trace.WriteLine("Error: Index Rebuilding check failed " + ex.Message, _cat);
+					System.Diagnostics.Trace.WriteLine("Error: Index Rebuilding check failed " + ex.Message, _cat);
 				}
 			}
 			else

@@ -16,9 +16,7 @@ using Store.Management;
 using BradaTro.Exceptions;
 using BradaTro.CS;
 using BradaTro.Ada.Security;
-using Store.Management.Providers;
 using Store.Audit;
-using Mar6resources;
 using LANDETRO.Common.Web.Localization;
 
 #endregion
@@ -268,7 +266,7 @@ public class Pages_audit_serverselect : System.Web.UI.UserControl, IAuditWizardP
         {
             // A failed login is told apart from other management errors only by comparing the
             // exception message with the enum name.
-            if (ex.Message.CompareTo(ManagementError.ExceptionLoginFailed.ToString()) == 0)
+            if (ex.Message.CompareTo(ManagementError.InvalidSqlUser.ToString()) == 0)
             {
                 string msg = this.StringsProvider1.GetString("/audit_serverselect_ascx..ErrorCannotConnectCheckLoginPassword");
                 this.hostPage.ShowErrorMessage(msg);

@@ -81,7 +81,7 @@ namespace BradaTro.Web
 			{
 				// Request is for default page, redirect
 				string url = "";
-				url = String.Format("{0}{1}", app.Request.ApplicationPath, loaderPage);
+				url = String.Format("{0}/{1}", app.Request.ApplicationPath, loaderPage);
 				Trace.WriteLine("Redirecting to :: " + url, _cat);
 				app.Response.Redirect(url, true);
 			}

@@ -45,7 +45,7 @@ namespace Search.Indexer
         private ManualResetEvent scheduleChangedEvent;
         private Thread workingProcess;
 
-        private Management management;
+        private Search.Management.Management management;
 
         private bool disposed = false;
 
@@ -345,7 +345,7 @@ namespace Search.Indexer
             {
                 // Only scheduler changes wake the worker. The event is manual-reset and stays set
                 // until the worker resets it.
-                if (e.SectionChanged == CSType.Schedulers)
+                if (e.SectionChanged == CSType.Search)
                 {
                     Trace.WriteLine("SettingsChanged", cat);
                     scheduleChangedEvent.Set();
@@ -432,8 +432,8 @@ namespace Search.Indexer
 
             SchedulerConf sc = this.GetSearchCS().SchedulerConfiguration;
             TimeSpan x = TimeSpan.FromMilliseconds(this.GetSearchCS().SchedulerConfiguration.CalculateIntervalInMS());
-            if (sc.Method == SchedulerConf.SchedulerMethod.IndexedDocuments ||
-                sc.Method == SchedulerConf.SchedulerMethod.IndexingTimeMS)
+            if (sc.Method == SchedulerConf.SchedulerMethod.Immediate ||
+                sc.Method == SchedulerConf.SchedulerMethod.Interval)
             {
                 // new DateTime(0) is LastRun's default before any UpdateLastRun.
                 if (this.LastRun == new DateTime(0)) //initial
@@ -528,11 +528,11 @@ namespace Search.Indexer
                                     {
                                         using (AdaCallContext ctx = AdaCallContext.Enter(false))
                                         {
-                                            this.management = Management.CreateInstance();
+                                            this.management = Search.Management.Management.CreateInstance();
                                         }
                                     }
 
-                                    IndexData indexJob;
+                                    Search.Management.IndexData indexJob;
                                     // Drains all pending jobs in one run.
                                     while ((indexJob = management.GetIndexJob()) != null)
                                     {
@@ -540,7 +540,7 @@ namespace Search.Indexer
                                         Trace.WriteLine(String.Format(" {0} - IndexState : {1} - MergeState : {2}", indexJob.DatabaseGuid, indexJob.CurrentState, indexJob.MergeState), cat);
                                         // A job whose index cannot be taken is only logged, and
                                         // the loop asks for the next one.
-                                        if (management.UseIndex(IndexOperation.Full, indexJob.DatabaseGuid, out state))
+                                        if (management.UseIndex(IndexOperation.Index, indexJob.DatabaseGuid, out state))
                                         {
                                             IndexingJob ij = null;
                                             try
@@ -569,7 +569,7 @@ namespace Search.Indexer
                                                 }
                                                 // Released with the state read back from the job
                                                 // after indexing.
-                                                management.ReleaseIndex(IndexOperation.Full,
+                                                management.ReleaseIndex(IndexOperation.Index,
                                                     indexJob.DatabaseGuid, state, ij.error);
 
                                               
@@ -712,7 +712,7 @@ namespace Search.Indexer
                     if (DateTime.Now > mc.NextMerge)
                     {
                         // A new instance per merge, separate from the worker's management field.
-                        Management m = Management.CreateInstance();
+                        Search.Management.Management m = Search.Management.Management.CreateInstance();
                         Trace.WriteLine(String.Format("Next Merge Time has passed...calling merge"), cat);
                         m.MergeIndexes();
                         return true;

@@ -12,7 +12,6 @@ using Store.Exceptions;
 
 using BradaTro.CS;
 using BradaTro.Ada.Elements;
-using BradaTro.Ada.Authentication;
 using BradaTro.Utilities;
 using BradaTro.Ada.Security;
 
@@ -23,6 +22,8 @@ using Search.Meta;
 using Search.Meta.Engine;
 using Search.Common;
 using System.Configuration;
+using IndexData = Search.Management.IndexData;
+using Error = Search.Management.Error;
 
 
 namespace Search.Indexer
@@ -78,7 +79,7 @@ namespace Search.Indexer
                         // The index path is combined with jobState.IndexPath even though indexPath
                         // already begins with it. When indexPath is rooted, Path.Combine keeps
                         // indexPath unchanged.
-                        IndexDetails detail = new IndexDetails(MetaDbEngine.Fdb2000, new Guid(jobState.DatabaseGuid), new string[] { Path.Combine(jobState.IndexPath, indexPath) }, metaDb, null);
+                        IndexDetails detail = new IndexDetails(MetaDbEngine.FireBird, new Guid(jobState.DatabaseGuid), new string[] { Path.Combine(jobState.IndexPath, indexPath) }, metaDb, null);
                         metaEngine = metaStore.GetMetaEngine(detail);
                     }
                     catch (Exception e)
@@ -1117,6 +1118,10 @@ namespace Search.Indexer
                         error.NextOperation = IndexState.New;
                         return;
                     }
+                    // A rebuild pass does not process failed messages (the reset deleted their
+                    // file): the reply must carry the rebuild, which moves the index on to Bulk,
+                    // and not a failed-messages reply, which ReleaseIndex only acknowledges.
+                    this.state.ProcessFailed = false;
                 }
                 else
                 {
@@ -1141,7 +1146,7 @@ namespace Search.Indexer
                         return;
                     }
                     //Process Subindexes for delete
-                    else if (this.state.MergeState == MergeState.ApplySubIndexDelete)
+                    else if (this.state.MergeState == MergeState.MergeDelSubIndexes)
                     {
                         if (!DeleteSubIndexFolders())
                         {

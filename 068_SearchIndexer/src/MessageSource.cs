@@ -6,12 +6,9 @@ using System.Diagnostics;
 using dtSearch.Engine;
 using Store.Dal.Elements.Email;
 using BradaTro.Ada.Security;
-using LANDETRO.Common.Diagnostics;
 using Search.Management;
 using BradaTro.Utilities;
-using LANDETRO.Common.Localization;
 using Search.Common;
-using BradaTro.Ada.Serialization;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Store.Core;
@@ -51,6 +48,8 @@ namespace Search.Indexer
 		Guid databaseId;
         GenericSearchConfiguration.IndexingOptions options;
         private string bodyString;
+		// The merge file the current document is read from (through DocStream), or null.
+		private string spoolFile;
 		private int currentPos = -1;
 		private ManualResetEvent finishedEvent;
 		private VssWriterListener vssWriter;
@@ -150,7 +149,7 @@ namespace Search.Indexer
                     if (dm.AddressCollection == null)
                         break;
                     for (int i = 0; i < dm.AddressCollection.Length; i++)
-                        if (dm.AddressCollection[i].Type == AddressType.Sender || dm.AddressCollection[i].Type == AddressType.From || dm.AddressCollection[i].Type == AddressType.ReplyTo)
+                        if (dm.AddressCollection[i].Type == AddressType.Sender || dm.AddressCollection[i].Type == AddressType.From || dm.AddressCollection[i].Type == AddressType.EFrom)
                         {
                             if (dm.AddressCollection[i].Email != null)
                                 this.fields[key].Add(dm.AddressCollection[i].Email);
@@ -195,7 +194,7 @@ namespace Search.Indexer
                     if (dm.AddressCollection == null)
                         break;
                     for (int i = 0; i < dm.AddressCollection.Length; i++)
-                        if (dm.AddressCollection[i].Type == AddressType.To || dm.AddressCollection[i].Type == AddressType.Cc)
+                        if (dm.AddressCollection[i].Type == AddressType.To || dm.AddressCollection[i].Type == AddressType.CC)
                         {
                             if (dm.AddressCollection[i].Email != null)
                                 this.fields[key].Add(dm.AddressCollection[i].Email);
@@ -211,7 +210,7 @@ namespace Search.Indexer
                     salvagedentities = "";
                     for (int i = 0; i < dm.AddressCollection.Length; i++)
                     {
-                        if ((dm.AddressCollection[i].Type == AddressType.To || dm.AddressCollection[i].Type == AddressType.Cc) && !(dm.AddressCollection[i].Email == null || dm.AddressCollection[i].DisplayName == null))
+                        if ((dm.AddressCollection[i].Type == AddressType.To || dm.AddressCollection[i].Type == AddressType.CC) && !(dm.AddressCollection[i].Email == null || dm.AddressCollection[i].DisplayName == null))
                         {
                             XmlNode entity = entities.AppendChild(xdoc.CreateElement("e"));
                             XmlAttribute displayname = entity.Attributes.Append(xdoc.CreateAttribute("d"));
@@ -230,7 +229,7 @@ namespace Search.Indexer
                         break;
                     bool foundPrimary = false;
                     for (int i = 0; i < dm.AddressCollection.Length; i++)
-                        if (dm.AddressCollection[i].Type == AddressType.Bcc)
+                        if (dm.AddressCollection[i].Type == AddressType.ETo)
                         {
                             if (dm.AddressCollection[i].Email != null)
                                 this.fields[key].Add(dm.AddressCollection[i].Email);
@@ -405,7 +404,7 @@ namespace Search.Indexer
 			}
 			try
 			{
-				if (b.Type == BodyType.PlainText)
+				if (b.Type == BodyType.Txt)
 					BodyString = Encoding.GetEncoding(b.Charset).GetString(bodyContents);
 				else
 				{
@@ -418,7 +417,7 @@ namespace Search.Indexer
 					}
 					using (TextConverter tc = new TextConverter())
 					{
-						if (b.Type == BodyType.HTML)
+						if (b.Type == BodyType.Html)
 						{
 							// HTML goes through the converter with an explicit option value; every
 							// other non-plain type uses the default overload. Both paths return -1
@@ -645,8 +644,12 @@ namespace Search.Indexer
                         totalLength = (int)sw.BaseStream.Position;
                     }
                     Trace.WriteLine(string.Format("Merging in file {0} completed, size: {1}", fileName, totalLength), _cat);
-                    DocIsFile = true;
-                    DocName = fileName;
+                    // Read through DocStream, so that DocName stays "docname_<mid>", the name
+                    // ProcessDeletes lists for removal, as for documents built in memory.
+                    spoolFile = fileName;
+                    DocStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+                    DocIsFile = false;
+                    DocName = "docname_" + CurrentMessage.MessageId;
                     DocText = null;
                 }
                 return totalLength;
@@ -743,13 +746,23 @@ namespace Search.Indexer
 						}
 						// A merge file that was indexed successfully is deleted here. After a
 						// failure the file is not removed.
-						if (DocIsFile && !string.IsNullOrEmpty(DocName))
-							TempFileWrapper.CleanupFile(DocName);
+						if (spoolFile != null)
+						{
+							DocStream.Dispose();
+							DocStream = null;
+							TempFileWrapper.CleanupFile(spoolFile);
+						}
 						messages[DocId] = CurrentMessage;
 					}
 				}
 				CurrentPos++;
 
+				if (DocStream != null)
+				{
+					DocStream.Dispose();
+					DocStream = null;
+				}
+				spoolFile = null;
 				DocText = null;
 				DocBytes = null;
 				BodyString = null;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BradaTro.Elements.AdaXmlDataTree;
 using Search.Common;
 namespace Search.Management
 {

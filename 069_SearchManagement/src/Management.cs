@@ -1168,7 +1168,7 @@ namespace Search.Management
 			//Assign to a local variable the config service contents so on subsequest calls
 			//it will not get arcConfig Info again - thus improving performance.
 			List<BradaTro.CS.IndexData> dbData = GetSearchCS().DBData;
-			string activeDBGuid = GetStoreCS().GetActiveDatabase(MessageType.Mail);
+			string activeDBGuid = GetStoreCS().GetActiveDatabase(MessageType.Eml);
 			
 			//Loop through the config service data 
 			foreach(BradaTro.CS.IndexData databaseData in dbData)
@@ -1260,7 +1260,9 @@ namespace Search.Management
 							if (data.CurrentState == Search.Common.IndexState.Unknown)
 								data.CurrentState = Search.Common.IndexState.Unavailable;
 						}
-						else
+						// A rebuild under way (Initialising) is known only here, index.xml still says New:
+						// reloading it must not send the index back to New while the indexer resets it.
+						else if (!(indexFound && data.CurrentState == Search.Common.IndexState.Initialising && tempData.CurrentState == Search.Common.IndexState.New))
 							data.CurrentState = tempData.CurrentState;
 
 						data.IndexPath = databaseData.RootPath;
@@ -1342,7 +1344,7 @@ namespace Search.Management
 			//Assign to a local variable the config service contents so on subsequest calls
 			//it will not get arcConfig Info again - thus improving performance.
 			List<BradaTro.CS.IndexData> dbData = GetSearchCS().DBData;
-			string activeDBGuid = GetStoreCS().GetActiveDatabase(MessageType.Mail);
+			string activeDBGuid = GetStoreCS().GetActiveDatabase(MessageType.Eml);
 
 			try
 			{
@@ -1482,7 +1484,9 @@ namespace Search.Management
 							if (data.CurrentState == Search.Common.IndexState.Unknown)
 								data.CurrentState = Search.Common.IndexState.Unavailable;
 						}
-						else
+						// A rebuild under way (Initialising) is known only here, index.xml still says New:
+						// reloading it must not send the index back to New while the indexer resets it.
+						else if (!(indexFound && data.CurrentState == Search.Common.IndexState.Initialising && tempData.CurrentState == Search.Common.IndexState.New))
 							data.CurrentState = tempData.CurrentState;
 
 						data.Hold = tempData.Hold;

@@ -16,7 +16,7 @@ namespace Search.Meta
 
             switch (indexData.MetaEngineType)
             {
-                case MetaDbEngine.Firebird:
+                case MetaDbEngine.FireBird:
                     engine = new FirebirdEngine(indexData);
                     break;
                 default:

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
+using System.Security.Principal;
+using System.Threading;
 
 using Ada = BradaTro.Ada;
 using Store = BradaTro.Store;
@@ -17,6 +19,10 @@ namespace Search.Query {
     {
         private delegate void AddAuditTrailDelegate(string applicationId, string userName, string userDisplayName, Guid userGuid, string methodName, bool status, string inputData, string metaData);
         const string _cat = "AuditHelper";
+        /// <summary>
+        /// Identifies the search service to the audit trail on every entry.
+        /// </summary>
+        const string APP_ID = "LANDETRO.MailArchiver.Search";
 
         private static AddAuditTrailDelegate addAuditTrail;
 
@@ -88,6 +94,58 @@ namespace Search.Query {
             }
 
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Records one search in the audit trail of the Store service (/AuditUpload): the stores,
+        /// field and range conditions and the query that ran as input, the owners searched, the
+        /// hit count and any error as meta data. The entry is sent without waiting; a failure is
+        /// only traced, so auditing never breaks a search. Without BradaTro.Store.Audit in the
+        /// build the entry is traced only.
+        /// </summary>
+        internal static void LogSearchRequest(SearchOptions so, SearchOptions_ex sox, _searchresults sr, List<string> ownerids, Exception error)
+        {
+            try
+            {
+                IPrincipal principal = Thread.CurrentPrincipal;
+                string userName = (principal != null && principal.Identity != null) ? principal.Identity.Name : string.Empty;
+                string userDisplayName = userName;
+                Guid userGuid = Guid.Empty;
+
+                Ada.Security.AdaIdentity identity = (principal != null) ? principal.Identity as Ada.Security.AdaIdentity : null;
+                if (identity != null)
+                {
+                    userDisplayName = identity.DisplayName;
+                    if (!String.IsNullOrEmpty(userName) && !String.IsNullOrEmpty(identity.Guid))
+                    {
+                        userGuid = new Guid(identity.Guid);
+                    }
+                }
+
+                string inputData = FormatMeta(
+                    "Stores", (so != null) ? so.DBIds : null,
+                    "Fields", (so != null) ? so.Fields : null,
+                    "Ranges", (so != null) ? so.RangeFields : null,
+                    "Query", (sr != null) ? sr.Q : ((sox != null) ? sox.RawQuery : null));
+                string metaData = FormatMeta(
+                    "Owners", ownerids,
+                    "Hits", (sr != null) ? sr.filecount : 0,
+                    "Error", (error != null) ? error.Message : null);
+
+#if STORE_AUDIT
+                if (addAuditTrail == null)
+                {
+                    addAuditTrail = new AddAuditTrailDelegate(global::BradaTro.Store.AuditDataUpload.AddAuditTrail);
+                }
+                addAuditTrail.BeginInvoke(APP_ID, userName, userDisplayName, userGuid, "Search", error == null, inputData, metaData, new AsyncCallback(EndAddAuditTrail), null);
+#else
+                Trace.WriteLine(String.Format("audit: {0} [{1}] Search status={2} in=[{3}] meta=[{4}]", APP_ID, userName, error == null, inputData, metaData), _cat);
+#endif
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine("error: LogSearchRequest - " + e.Message, _cat);
+            }
         }
 
         /// <summary>

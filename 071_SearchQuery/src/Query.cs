@@ -23,31 +23,9 @@ namespace Search.Query {
     #region Enums
     #endregion
 
-    #region Extra Args
-    /// <summary>
-    /// Extra search arguments. UsePassThrough takes precedence over UniqueMessage, and UseLimit
-    /// replaces the paging-based limits with ResultCount.
-    /// </summary>
-    public class SearchOptions_ex {
-        public int ResultCount;
-        public UniqueMessage UniqueMessage;
-        public string RawQuery;
-        public string RawXFilter;
-
-        public bool UseLimit;
-        public bool UsePassThrough;
-        public bool VirtualUser;
-    }
-    #endregion
 
     #region Extension of SearchEmailResults
-    public partial class _searchresults : SearchEmailResults {
-        public _searchresults() : base() {
-            done = false;
-            _isvalid = false;
-        }
-
-        internal bool done;
+    internal partial class _searchresults {
         internal bool _isvalid;
 
         internal int curpos;
@@ -257,7 +235,7 @@ namespace Search.Query {
                     // Each index taken here must be released. Only ids added to indexesUsed are
                     // released in finally, so a failure between UseIndex and the Add leaves one
                     // slot held.
-                    if (!man.UseIndex(IndexOperation.SearchOp, ance[i].DatabaseId.ToLowerInvariant(), out state)) {
+                    if (!man.UseIndex(IndexOperation.Search, ance[i].DatabaseId.ToLowerInvariant(), out state)) {
                         System.Diagnostics.Trace.WriteLine(string.Format("Index {0} not added to hint because it was not allowed by management", ance[i].DatabaseId), LOG_FILE);
                         continue;
                     }
@@ -314,7 +292,7 @@ namespace Search.Query {
                             paths.Add(ipath);
                     }
 
-                    Search.Meta.IndexDetails lid = new Search.Meta.IndexDetails(MetaDbEngine.Firebird, new Guid(ance[i].DatabaseId), paths.ToArray(), store, null);
+                    Search.Meta.IndexDetails lid = new Search.Meta.IndexDetails(MetaDbEngine.FireBird, new Guid(ance[i].DatabaseId), paths.ToArray(), store, null);
                     lidb.Add(lid);
                     indexesUsed.Add(ance[i].DatabaseId);
                 }
@@ -330,7 +308,7 @@ namespace Search.Query {
                 if (indexesUsed != null && man != null) {
                     // Release used indexes
                     foreach (string dbid in indexesUsed) {
-                        man.ReleaseIndex(IndexOperation.SearchOp, dbid);
+                        man.ReleaseIndex(IndexOperation.Search, dbid);
                     }
                 }
             }
@@ -785,7 +763,7 @@ namespace Search.Query {
 
                 string mPathDb = System.IO.Path.Combine(mPath, metaDB);
 
-                Search.Meta.IndexDetails lid = new Search.Meta.IndexDetails(MetaDbEngine.Firebird, databaseid, new string[] { fullpath2index }, mPathDb, null);
+                Search.Meta.IndexDetails lid = new Search.Meta.IndexDetails(MetaDbEngine.FireBird, databaseid, new string[] { fullpath2index }, mPathDb, null);
                 // Getting the engine creates the store if it is missing.
                 MetaEngine me = mStore.GetMetaEngine(lid);
             } catch (Exception e) {
@@ -978,7 +956,7 @@ namespace Search.Query {
                 State state;
                 // The index is held for management while its statistics are read, and released in
                 // finally. A failed UseIndex still reaches ReleaseIndex because idata is set.
-                if (man.UseIndex(IndexOperation.ManagementOp, idata.DatabaseGuid, out state) == false) {
+                if (man.UseIndex(IndexOperation.Statistics, idata.DatabaseGuid, out state) == false) {
                     System.Diagnostics.Trace.WriteLine(string.Format("Error: Cannot get statistics from {0} at the moment", idata.DatabaseGuid), LOG_FILE);
                     return sii;
                 }
@@ -1022,7 +1000,7 @@ namespace Search.Query {
 
                     MetaStore mStore = MetaStore.CreateInstance();
 
-                    Search.Meta.IndexDetails lid = new Search.Meta.IndexDetails(MetaDbEngine.Firebird, new Guid(idata.DatabaseGuid), indexes.ToArray(), storeFile, null);
+                    Search.Meta.IndexDetails lid = new Search.Meta.IndexDetails(MetaDbEngine.FireBird, new Guid(idata.DatabaseGuid), indexes.ToArray(), storeFile, null);
                     MetaEngine me = mStore.GetMetaEngine(lid);
 
                     log_info("Getting statistics from MetaEngine...");
@@ -1047,7 +1025,7 @@ namespace Search.Query {
                 try {
                     // Release depends on idata and not on whether UseIndex succeeded.
                     if (idata != null)
-                        man.ReleaseIndex(IndexOperation.ManagementOp, idata.DatabaseGuid);
+                        man.ReleaseIndex(IndexOperation.Statistics, idata.DatabaseGuid);
                 } catch (Exception e) {
                     System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to Release Index : {0}", e.Message), LOG_FILE);
                 }
@@ -1369,7 +1347,7 @@ namespace Search.Query {
                     State state;
                     // Indexes that management refuses for searching are skipped. Their sfd entry
                     // still exists but has no filter, and the merge loop below logs it.
-                    if (man.UseIndex(IndexOperation.SearchOp, dbc, out state) == false) {
+                    if (man.UseIndex(IndexOperation.Search, dbc, out state) == false) {
                         continue;
                     }
 
@@ -1549,7 +1527,7 @@ namespace Search.Query {
                             // Find the uid
                             string store = System.IO.Path.Combine(System.IO.Path.Combine(idata.IndexPath, metaPath), metaDB);
                             MetaStore mStore = MetaStore.CreateInstance();
-                            MetaEngine me = mStore.GetMetaEngine(new Search.Meta.IndexDetails(MetaDbEngine.Firebird, new Guid(dbid), indexes_arr, store, null));
+                            MetaEngine me = mStore.GetMetaEngine(new Search.Meta.IndexDetails(MetaDbEngine.FireBird, new Guid(dbid), indexes_arr, store, null));
 
                             // Get the information about message id in question
                             var dbmes = me.GetDocumentId(indexes_arr, messageId, tags);
@@ -1739,7 +1717,7 @@ namespace Search.Query {
                     // Every requested id is released, including ones whose UseIndex failed or was
                     // never reached. The loop does not follow indexesUsed.
                     for (int i = 0; i < so.DBIds.Count; i++) {
-                        releaseMan.ReleaseIndex(IndexOperation.SearchOp, so.DBIds[i]);
+                        releaseMan.ReleaseIndex(IndexOperation.Search, so.DBIds[i]);
                     }
                 } catch (Exception e) {
                     System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to Release : {0}", e.Message), LOG_FILE);

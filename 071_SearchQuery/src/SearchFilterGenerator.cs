@@ -1,21 +1,17 @@
 using System;
 using dtSearch.Engine;
-using dtSsLite;
 using System.IO;
 
 using System.Runtime.Remoting;
 
 using Search.Meta;
 using Search.Common;
-using MetaSqlite;
 
 using System.Diagnostics;
 
-using ASMarshall;
 
 using BradaTro.CS;
 
-using BradaTro.Store.Dal.Elements;
 
 namespace Search.Query
 {
@@ -30,7 +26,7 @@ namespace Search.Query
         public dtSearch.Engine.SearchFilter filter;
         public bool FullAccessUser;                                     // if true create match all filter
         public int Collected;
-        public SearchQuery searchquery;
+        public Search.Meta.SearchQuery searchquery;
 
         public Guid m_dbguid;                                           // mailstore database guid (used by meta)
         public string[] m_userguids;                                    // answer to query/bool entp filter method (used by meta)
@@ -70,7 +66,7 @@ namespace Search.Query
 
             try
             {
-                IndexDetails indexDetails = new IndexDetails(MetaDbEngine.LZM, dbguid, indexPath, indexstorePath, null);
+                IndexDetails indexDetails = new IndexDetails(MetaDbEngine.FireBird, dbguid, indexPath, indexstorePath, null);
                 // A null result means the meta engine placed no restriction on these users, so
                 // they are treated as full access below.
                 SearchFilterInfo info = m_metasearch.GetMetaEngine(indexDetails).GetSearchFilter(indexPath, userguids, searchquery);

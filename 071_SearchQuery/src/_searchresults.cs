@@ -8,13 +8,12 @@ using dtSearch.Engine;
 using Search.Meta;
 using Search.Common;
 using System.Xml.Serialization;
-using dtSsLite;
 
 // cs module qsv paired with search interface module qsv
 // - responsible for evaluating queries by comparing with indexed messages
 namespace Search.Query {
     // contents of _searchresults class transformed via operator to SearchEmailResults class so it can be serialized across domains
-    internal class _searchresults {
+    internal partial class _searchresults {
         internal bool done;
         internal string Q;
         internal List<_searchresults.hit> hits;

@@ -10,16 +10,18 @@ using BradaTro.Ada.Security;
 namespace Core.Tests
 {
 	/// <summary>
-	/// Core's and Core2's attendant services, started once from a fresh install tree, with a client channel in
+	/// Core's, Core2's and the Store component's attendant services, started once from a fresh install tree, with a client channel in
 	/// this process that carries the caller's identity on every call, as the components' configurations do.
 	/// </summary>
 	public class CoreServiceFixture : IDisposable
 	{
 		public const int Port = 8017;
 		public const int Core2Port = 8014;
+		public const int StorePort = 8018;
 		public string BaseDir { get; private set; }
 		private readonly Process service;
 		private readonly Process core2;
+		private readonly Process store;
 
 		/// <summary>
 		/// The SMTP server that the tree's settings name: a sink in this process.
@@ -37,6 +39,7 @@ namespace Core.Tests
 			File.WriteAllText(enveloper, File.ReadAllText(enveloper).Replace("Interval=\"1\"", "Interval=\"0.1\""));
 			service = InstallTree.StartService(BaseDir, "Core", Port);
 			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
+			store = InstallTree.StartService(BaseDir, "Store", StorePort);
 			if (ChannelServices.GetChannel("core-client") == null)
 			{
 				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
@@ -49,11 +52,17 @@ namespace Core.Tests
 
 		public string Url(string uri)
 		{
-			return "tcp://127.0.0.1:" + Port + "/" + uri;
+			return Url(Port, uri);
+		}
+
+		public string Url(int port, string uri)
+		{
+			return "tcp://127.0.0.1:" + port + "/" + uri;
 		}
 
 		public void Dispose()
 		{
+			InstallTree.Stop(store);
 			InstallTree.Stop(core2);
 			InstallTree.Stop(service);
 			Smtp.Dispose();

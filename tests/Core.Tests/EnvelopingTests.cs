@@ -30,7 +30,7 @@ namespace Core.Tests
 				"Message-ID: <e2e@example.test>\r\nDate: Fri, 11 Dec 2026 10:00:00 +0000\r\n\r\nThe figures are attached.\r\n");
 			File.Move(Path.Combine(pickup, "e2e.tmp"), Path.Combine(pickup, "e2e.raw"));
 
-			for (int i = 0; i < 120 && !File.Exists(target); i++)
+			for (int i = 0; i < 120 && (!File.Exists(target) || File.Exists(Path.Combine(pickup, "e2e.raw")) || File.Exists(Path.Combine(pickup, "e2e.queue"))); i++)
 			{
 				Thread.Sleep(500);
 			}

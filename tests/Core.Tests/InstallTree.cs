@@ -39,6 +39,10 @@ namespace Core.Tests
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			// Embedded Firebird keeps its lock files apart from other processes of this machine.
+			string locks = Path.GetFullPath(Path.Combine(workingDirectory, "..", "..", "firebird-lock"));
+			Directory.CreateDirectory(locks);
+			info.EnvironmentVariables["FIREBIRD_LOCK"] = locks;
 			return Process.Start(info);
 		}
 

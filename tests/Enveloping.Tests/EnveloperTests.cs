@@ -48,7 +48,8 @@ namespace Enveloping.Tests
 		private string Target(string name) { return Path.Combine(work, "envelopes", name); }
 
 		/// <summary>
-		/// Drops the file, runs the plug-in until the expected file shows up (at most 30 s).
+		/// Drops the file, runs the plug-in until the expected file shows up and the dropped file has
+		/// been taken away, which the Enveloper does once it has written everything (at most 30 s).
 		/// </summary>
 		private void Run(string rawName, string content, string expected)
 		{
@@ -59,7 +60,7 @@ namespace Enveloping.Tests
 			try
 			{
 				DateTime until = DateTime.Now.AddSeconds(30);
-				while (!File.Exists(expected) && DateTime.Now < until)
+				while ((!File.Exists(expected) || File.Exists(Pickup(rawName)) || File.Exists(Path.ChangeExtension(Pickup(rawName), ".queue"))) && DateTime.Now < until)
 					Thread.Sleep(100);
 				Thread.Sleep(200);
 			}

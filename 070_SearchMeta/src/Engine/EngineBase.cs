@@ -334,12 +334,12 @@ namespace Search.Meta.Engine
             {
                 switch (indexDetails.MetaEngineType)
                 {
-                    case BradaTro.CS.MetaDbEngine.Firebird:
+                    case BradaTro.CS.MetaDbEngine.FireBird:
                         // The full, lower-cased path keeps two configurations naming the same file
                         // in different forms from looking like different databases.
-                        return Path.GetFullPath(indexDetails.MetaEngineConfiguration.File).ToLowerInvariant();
+                        return Path.GetFullPath(indexDetails.MetaEngineConfiguration.File);
 
-                    case BradaTro.CS.MetaDbEngine.MSSQL:
+                    case BradaTro.CS.MetaDbEngine.MsSql:
                         if (indexDetails.MetaEngineConfiguration.UserInstance)
                         {
                             return Path.GetFullPath(indexDetails.MetaEngineConfiguration.File).ToLowerInvariant();

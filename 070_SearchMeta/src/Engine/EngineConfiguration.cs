@@ -246,7 +246,7 @@ namespace Search.Meta.Engine
 
             switch (engineType)
             {
-                case MetaDbEngine.MsSqlServer:
+                case MetaDbEngine.MsSql:
                      SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
                     builder.DataSource = Server;
 

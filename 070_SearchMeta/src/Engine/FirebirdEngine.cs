@@ -68,10 +68,13 @@ namespace Search.Meta.Engine
         {
             FbConnectionStringBuilder fbConnectionStringBuilder = new FbConnectionStringBuilder();
 
-            fbConnectionStringBuilder["initial catalog"] = DatabaseName.ToLowerInvariant();
+            fbConnectionStringBuilder["initial catalog"] = DatabaseName;
             fbConnectionStringBuilder["user id"] = "SYSDBA";
             fbConnectionStringBuilder.Password = "masterkey";
             fbConnectionStringBuilder.ServerType = FbServerType.Embedded;
+            // Attachments are not pooled: RecreateDatabase drops the database file, which an idle
+            // pooled attachment would hold (clearing the pool of FirebirdClient 10 blocks on Mono).
+            fbConnectionStringBuilder.Pooling = false;
             return fbConnectionStringBuilder;
         }
 
@@ -88,7 +91,7 @@ namespace Search.Meta.Engine
             // first use - prepare the command
             if (cmdPool[(int)Commands.AddDoc] == null)
             {
-                cmdPool[(int)Commands.AddDoc] = CreateCommand();
+                cmdPool[(int)Commands.AddDoc] = (FbCommand)CreateCommand();
                 cmdPool[(int)Commands.AddDoc].CommandType = CommandType.StoredProcedure;
                 cmdPool[(int)Commands.AddDoc].Parameters.Add("@MID", FbDbType.Integer);
                 cmdPool[(int)Commands.AddDoc].Parameters.Add("@DOCID", FbDbType.Integer);
@@ -122,7 +125,7 @@ namespace Search.Meta.Engine
         {
             if (cmdPool[(int)Commands.AddOwner] == null)
             {
-                cmdPool[(int)Commands.AddOwner] = CreateCommand();
+                cmdPool[(int)Commands.AddOwner] = (FbCommand)CreateCommand();
                 cmdPool[(int)Commands.AddOwner].CommandType = CommandType.StoredProcedure;
                 cmdPool[(int)Commands.AddOwner].Parameters.Add("@MID", FbDbType.Integer);
                 cmdPool[(int)Commands.AddOwner].Parameters.Add("@GUID", FbDbType.VarChar, 255);
@@ -160,7 +163,7 @@ namespace Search.Meta.Engine
         {
             if (cmdPool[(int)Commands.AddTag] == null)
             {
-                cmdPool[(int)Commands.AddTag] = CreateCommand();
+                cmdPool[(int)Commands.AddTag] = (FbCommand)CreateCommand();
                 cmdPool[(int)Commands.AddTag].CommandType = CommandType.StoredProcedure;
                 cmdPool[(int)Commands.AddTag].Parameters.Add("@MID", FbDbType.Integer);
                 cmdPool[(int)Commands.AddTag].Parameters.Add("@GUID", FbDbType.VarChar, 255);
@@ -206,7 +209,7 @@ namespace Search.Meta.Engine
         {
             if (cmdPool[(int)Commands.RemoveTags] == null)
             {
-                cmdPool[(int)Commands.RemoveTags] = CreateCommand();
+                cmdPool[(int)Commands.RemoveTags] = (FbCommand)CreateCommand();
                 cmdPool[(int)Commands.RemoveTags].CommandType = CommandType.StoredProcedure;
                 cmdPool[(int)Commands.RemoveTags].CommandText = "REMOVETAGS";
                 cmdPool[(int)Commands.RemoveTags].Parameters.Add("@MID", FbDbType.Integer);
@@ -225,7 +228,7 @@ namespace Search.Meta.Engine
         {
             if (cmdPool[(int)Commands.RemoveDoc] == null)
             {
-                cmdPool[(int)Commands.RemoveDoc] = CreateCommand();
+                cmdPool[(int)Commands.RemoveDoc] = (FbCommand)CreateCommand();
                 cmdPool[(int)Commands.RemoveDoc].CommandType = CommandType.StoredProcedure;
                 cmdPool[(int)Commands.RemoveDoc].CommandText = "REMOVEDOC";
                 cmdPool[(int)Commands.RemoveDoc].Parameters.Add("@MID", FbDbType.Integer);
@@ -244,7 +247,7 @@ namespace Search.Meta.Engine
         {
             if (cmdPool[(int)Commands.CheckMergeState] == null)
             {
-                cmdPool[(int)Commands.CheckMergeState] = CreateCommand();
+                cmdPool[(int)Commands.CheckMergeState] = (FbCommand)CreateCommand();
                 cmdPool[(int)Commands.CheckMergeState].CommandType = CommandType.Text;
             }
             return cmdPool[(int)Commands.CheckMergeState];
@@ -348,19 +351,19 @@ namespace Search.Meta.Engine
                                     if (File.Exists("FirebirdSchemaV9.sql"))
                                     {
                                         Trace.WriteLine("Reading schema from local file", CATEGORY_WRITE);
-                                        fbscript = new FbScript("FirebirdSchemaV9.sql");
+                                        fbscript = new FbScript(File.ReadAllText("FirebirdSchemaV9.sql"));
                                     }
                                     else
                                     {
                                         Stream schemaStream = GetType().Assembly.GetManifestResourceStream(GetType(), "FirebirdSchemaV9.sql");
-                                        fbscript = new FbScript(new StreamReader(schemaStream));
+                                        fbscript = new FbScript(new StreamReader(schemaStream).ReadToEnd());
                                     }
 
                                     fbscript.Parse();
 
-                                    foreach (string cmd in fbscript.Results)
+                                    foreach (FbStatement cmd in fbscript.Results)
                                     {
-                                        fbCommand.CommandText = cmd;
+                                        fbCommand.CommandText = cmd.Text;
                                         fbCommand.ExecuteNonQuery();
                                     }
 
@@ -386,19 +389,19 @@ namespace Search.Meta.Engine
                                     if (File.Exists("FBSchemaV10.sql"))
                                     {
                                         Trace.WriteLine("Reading schema from local file: FBSchemaV10.sql", CATEGORY_WRITE);
-                                        fbscript = new FbScript("FBSchemaV10.sql");
+                                        fbscript = new FbScript(File.ReadAllText("FBSchemaV10.sql"));
                                     }
                                     else
                                     {
                                         Stream schemaStream = GetType().Assembly.GetManifestResourceStream(GetType(), "FirebirdSchemaV10.sql");
-                                        fbscript = new FbScript(new StreamReader(schemaStream));
+                                        fbscript = new FbScript(new StreamReader(schemaStream).ReadToEnd());
                                     }
 
                                     fbscript.Parse();
 
-                                    foreach (string cmd in fbscript.Results)
+                                    foreach (FbStatement cmd in fbscript.Results)
                                     {
-                                        fbCommand.CommandText = cmd;
+                                        fbCommand.CommandText = cmd.Text;
                                         fbCommand.ExecuteNonQuery();
                                     }
 
@@ -424,19 +427,19 @@ namespace Search.Meta.Engine
                                     if (File.Exists("FBSchemaV11.sql"))
                                     {
                                         Trace.WriteLine("Reading schema from local file: FBSchemaV11.sql", CATEGORY_WRITE);
-                                        fbscript = new FbScript("FBSchemaV11.sql");
+                                        fbscript = new FbScript(File.ReadAllText("FBSchemaV11.sql"));
                                     }
                                     else
                                     {
                                         Stream schemaStream = GetType().Assembly.GetManifestResourceStream(GetType(), "FirebirdSchemaV11.sql");
-                                        fbscript = new FbScript(new StreamReader(schemaStream));
+                                        fbscript = new FbScript(new StreamReader(schemaStream).ReadToEnd());
                                     }
 
                                     fbscript.Parse();
 
-                                    foreach (string cmd in fbscript.Results)
+                                    foreach (FbStatement cmd in fbscript.Results)
                                     {
-                                        fbCommand.CommandText = cmd;
+                                        fbCommand.CommandText = cmd.Text;
                                         fbCommand.ExecuteNonQuery();
                                     }
 
@@ -549,20 +552,20 @@ namespace Search.Meta.Engine
                         if (File.Exists("FBSchemaMerge.sql"))
                         {
                             Trace.WriteLine("Reading schema from local file", CATEGORY_WRITE);
-                            script = new FbScript("FBSchemaMerge.sql");
+                            script = new FbScript(File.ReadAllText("FBSchemaMerge.sql"));
                         }
                         else
                         {
                             Stream schemaStream = GetType().Assembly.GetManifestResourceStream(GetType(), "FirebirdSchemaMerge.sql");
-                            script = new FbScript(new StreamReader(schemaStream));
+                            script = new FbScript(new StreamReader(schemaStream).ReadToEnd());
                         }
 
                         script.Parse();
 
                         Trace.WriteLine("Re-creating merge schema", CATEGORY_WRITE);
-                        foreach (string sql in script.Results)
+                        foreach (FbStatement sql in script.Results)
                         {
-                            cmd.CommandText = sql;
+                            cmd.CommandText = sql.Text;
                             cmd.ExecuteNonQuery();
                         }
 
@@ -629,11 +632,11 @@ namespace Search.Meta.Engine
                 if (File.Exists("FBSchema.sql"))
                 {
                     Trace.WriteLine("Reading schema from local file", CATEGORY_WRITE);
-                    fbscript = new FbScript("FBSchema.sql");
+                    fbscript = new FbScript(File.ReadAllText("FBSchema.sql"));
                 }
                 else
                 {
-                    fbscript = new FbScript(new StreamReader(this.GetType().Assembly.GetManifestResourceStream(this.GetType(), "FirebirdSchema.sql")));
+                    fbscript = new FbScript(new StreamReader(this.GetType().Assembly.GetManifestResourceStream(this.GetType(), "FirebirdSchema.sql")).ReadToEnd());
                 }
 
                 Trace.WriteLine("Parsing script...", CATEGORY_WRITE);
@@ -652,9 +655,9 @@ namespace Search.Meta.Engine
                             fbcommand.CommandType = CommandType.Text;
                             FbTransaction fbTransaction = fbconnection.BeginTransaction();
                             fbcommand.Transaction = fbTransaction;
-                            foreach (string item in fbscript.Results)
+                            foreach (FbStatement item in fbscript.Results)
                             {
-                                fbcommand.CommandText = item;
+                                fbcommand.CommandText = item.Text;
                                 fbcommand.ExecuteNonQuery();
                             }
                             fbTransaction.Commit();
@@ -693,7 +696,7 @@ namespace Search.Meta.Engine
                 Trace.WriteLine("RecreateDatabase(): Clearing connections from .NET pool.", CATEGORY_WRITE);
                 FbConnection c = (FbConnection)CloseConnection(true);
                 FbConnection.ClearPool(c);
-                Trace.WriteLine("RecreateDatabase(): Connections from .NET pool cleared - " + FbConnection.GetPooledConnectionCount(c), CATEGORY_WRITE);
+                Trace.WriteLine("RecreateDatabase(): Connections from .NET pool cleared", CATEGORY_WRITE);
 
                 FbConnection.DropDatabase(BuildConnectionString().ConnectionString);
 

@@ -13,6 +13,7 @@ using System.Diagnostics;
 
 using BradaTro.CS;
 using BradaTro.Ada.Security;
+using BradaTro.Ada.Elements;
 using BradaTro.Ada.Services;
 
 using Telerik.WebControls;
@@ -92,7 +93,7 @@ namespace BradaTro.Web {
 				((ISupportInitialize)this.StringsProvider3).EndInit();
 
 				vm = this.Master as ConfigurationViewMaster;
-				if (vm == null) Trace.WriteLine("Error: VM is missing. Init", _cat);
+				if (vm == null) System.Diagnostics.Trace.WriteLine("Error: VM is missing. Init", _cat);
 
 				vm.SavePressed += new SaveButtonPressedEventHandler(this.SaveData);
 				vm.CancelPressed += new CancelButtonPressedEventHandler(this.CancelConfig);
@@ -117,7 +118,7 @@ namespace BradaTro.Web {
 				AccountBox.OffsetY = 2;
 
 			} catch (Exception ex) {
-				Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
 			}
 		}
 
@@ -151,7 +152,7 @@ namespace BradaTro.Web {
 
 					if (this.css == null) {
 						using (AdaCallContext ctx = AdaCallContext.Enter(false)) {
-							Trace.WriteLine("Load Security from CS", _cat);
+							System.Diagnostics.Trace.WriteLine("Load Security from CS", _cat);
 
 							// Loaded once per page visit; after this it always round-trips through
 							// ViewState via SaveViewState.
@@ -159,12 +160,12 @@ namespace BradaTro.Web {
 
 							// Warn if in safe mode
 							if (this.vm.settings.IsSafeMode) {
-								Trace.WriteLine("Warning: safe mode", _cat);
+								System.Diagnostics.Trace.WriteLine("Warning: safe mode", _cat);
 								this.vm.DisplayWarningMessage(this.StringsProvider1.GetString(this, "SafeModeWarning"));
 							}
 						}
 					} else {
-						Trace.WriteLine("Loaded Security from ViewState", _cat);
+						System.Diagnostics.Trace.WriteLine("Loaded Security from ViewState", _cat);
 
 					}
 				}
@@ -186,7 +187,7 @@ namespace BradaTro.Web {
 					this.mapper = this.ViewState["Mapper"] as List<UserInterfaceUsersMap>;
 					if (this.mapper == null) {
 						using (AdaCallContext ctx = AdaCallContext.Enter(false)) {
-							Trace.WriteLine("Load Mapper from CS", _cat);
+							System.Diagnostics.Trace.WriteLine("Load Mapper from CS", _cat);
 							this.mapper = new List<UserInterfaceUsersMap>();
 							if (this.Security.UsersMap != null) {
 								// A UserMapper with three NewUsers expands to three rows that
@@ -199,7 +200,7 @@ namespace BradaTro.Web {
 							}
 						}
 					} else {
-						Trace.WriteLine("Loaded Mapper from ViewState", _cat);
+						System.Diagnostics.Trace.WriteLine("Loaded Mapper from ViewState", _cat);
 					}
 				}
 				return this.mapper;
@@ -221,7 +222,7 @@ namespace BradaTro.Web {
 
 					if (this.sharedMailboxMapper == null) {
 						using (AdaCallContext ctx = AdaCallContext.Enter(false)) {
-							Trace.WriteLine("Load Shared Mailbox Mapper from CS", _cat);
+							System.Diagnostics.Trace.WriteLine("Load Shared Mailbox Mapper from CS", _cat);
 							this.sharedMailboxMapper = new List<UserInterfaceUsersMap>();
 							if (this.Security.SharedMailboxes != null) {
 								foreach (SharedMailbox m in this.Security.SharedMailboxes) {
@@ -231,7 +232,7 @@ namespace BradaTro.Web {
 							}
 						}
 					} else {
-						Trace.WriteLine("Loaded Shared Mailbox Mapper from ViewState", _cat);
+						System.Diagnostics.Trace.WriteLine("Loaded Shared Mailbox Mapper from ViewState", _cat);
 					}
 				}
 				return this.sharedMailboxMapper;

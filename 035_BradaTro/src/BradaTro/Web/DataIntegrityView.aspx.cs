@@ -67,7 +67,7 @@ namespace BradaTro.Web {
 				base.OnInit(e);
 			}
 			catch (Exception exc) {
-				Trace.WriteLine("Error: While initialising page, Details: " + exc.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + exc.Message, _cat);
 			}
 		}
 		
@@ -108,7 +108,7 @@ namespace BradaTro.Web {
 					}
 				}
 				catch(Exception ex) {
-					Trace.WriteLine("Error: an error occured during page load while parsing trace Id to long or seqNo to GUID [VASPX]: " + ex.Message, _cat);
+					System.Diagnostics.Trace.WriteLine("Error: an error occured during page load while parsing trace Id to long or seqNo to GUID [VASPX]: " + ex.Message, _cat);
 					throw new Exception("Could not parse Trace id to long");
 				}
 
@@ -119,7 +119,7 @@ namespace BradaTro.Web {
 						Int32.Parse(LiteNvc["dtMN"]), Int32.Parse(LiteNvc["dtS"]));
 				}
 				catch(Exception ex)  {
-					Trace.WriteLine("Error: an error occured during page load while parsing dateTime for Trace Id: " + traceId + ", SeqNo: "  + seqNo + " [VASPX]: " + ex.Message, _cat);
+					System.Diagnostics.Trace.WriteLine("Error: an error occured during page load while parsing dateTime for Trace Id: " + traceId + ", SeqNo: "  + seqNo + " [VASPX]: " + ex.Message, _cat);
 					throw new Exception("Could not parse datetime");
 				}
 
@@ -133,7 +133,7 @@ namespace BradaTro.Web {
 				strOrigPro = LiteNvc["orig"];
 				}
 				catch(Exception ex) {
-					Trace.WriteLine("Error: an error occured during page load while retreiving string values for Trace Id: " + traceId + " [VASPX]: " + ex.Message, _cat);
+					System.Diagnostics.Trace.WriteLine("Error: an error occured during page load while retreiving string values for Trace Id: " + traceId + " [VASPX]: " + ex.Message, _cat);
 					throw new Exception("Could not get string data from querystring");
 				}
 				
@@ -183,7 +183,7 @@ namespace BradaTro.Web {
 					return "";
 				return HttpUtility.HtmlEncode(result);
 			} catch(Exception exce) {
-				Trace.WriteLine("Warning: An exception occured while GetDatabaseValue() [VASPX]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Warning: An exception occured while GetDatabaseValue() [VASPX]: " + exce.Message, _cat);
 				return string.Empty;
 			}
 		}
@@ -196,7 +196,7 @@ namespace BradaTro.Web {
 					return "";
 				return HttpUtility.HtmlEncode(result);
 			} catch(Exception exce) {
-				Trace.WriteLine("Warning: An exception occured while GetDatabaseValue() [VASPX]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Warning: An exception occured while GetDatabaseValue() [VASPX]: " + exce.Message, _cat);
 				return string.Empty;
 			}
 		}
@@ -210,7 +210,7 @@ namespace BradaTro.Web {
 					return res;
 				}
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: could not get SQLServer Trace details for TraceID: " + TraceID + " [VASPX]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: could not get SQLServer Trace details for TraceID: " + TraceID + " [VASPX]: " + exce.Message, _cat);
 				throw new Exception("Could not getSQLServerTrace()");
 
 			}
@@ -225,7 +225,7 @@ namespace BradaTro.Web {
 					return res;
 				}
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: could not get SQLServer Trace details for Seqno: " + seqNo + " [VASPX]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: could not get SQLServer Trace details for Seqno: " + seqNo + " [VASPX]: " + exce.Message, _cat);
 				throw new Exception("Could not getSQLServerTrace()");
 			}
 		}
@@ -235,7 +235,7 @@ namespace BradaTro.Web {
 				byte[] bts = Convert.FromBase64String(value);
 				return Encoding.Unicode.GetString(bts);
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: while converting fromBase64 (Null returned) [VASPX]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: while converting fromBase64 (Null returned) [VASPX]: " + exce.Message, _cat);
 				throw new Exception("Could not convert fromBase64()");
 			}
 		}
@@ -252,30 +252,30 @@ namespace BradaTro.Web {
 				}
 				return LiteNvc;
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: while creating a new querystring [VASPX]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: while creating a new querystring [VASPX]: " + exce.Message, _cat);
 				throw new Exception("Could not createNewQueryString()");
 			}
 		}
 
 		protected void DisplayException(string strMessageToBeDisplayed, string strTitle) {
 			try{
-				Trace.WriteLine("Error: " + strTitle + " [VASPX]", _cat);
+				System.Diagnostics.Trace.WriteLine("Error: " + strTitle + " [VASPX]", _cat);
 				phErrorMsg.Visible = true;
 				lblErrorMsg.Text = strMessageToBeDisplayed;
 				intContentHeight = 79;
 			} catch(Exception ex) {
-				Trace.WriteLine("Error: an error occured while displaying error message (WE)[VASPX]: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: an error occured while displaying error message (WE)[VASPX]: " + ex.Message, _cat);
 			}
 		}
 
 		protected void DisplayException(Exception se, string strMessageToBeDisplayed, string strTitle) {
 			try {
-				Trace.WriteLine("Error: " + strTitle + " [VASPX]: " + se.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: " + strTitle + " [VASPX]: " + se.Message, _cat);
 				phErrorMsg.Visible = true;
 				lblErrorMsg.Text = strMessageToBeDisplayed;
 				intContentHeight = 79;
 			}catch(Exception ex) {
-				Trace.WriteLine("Error: an error occured while displaying error message [VASPX]: " + ex.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: an error occured while displaying error message [VASPX]: " + ex.Message, _cat);
 			}
 		}
     }

@@ -204,7 +204,7 @@ namespace BradaTro.Web
 			{
 				Location loc = new Location();
 				loc.Active = true;
-				loc.Type = LocationType.ExOleDbMailbox;
+				loc.Type = LocationType.ExOleDb;
 				return loc;
 			}
 		}
@@ -501,7 +501,7 @@ namespace BradaTro.Web
 			{
 				if(this.exOleDbConfig != null) return this.exOleDbConfig;
 
-				if(this.LocationConfig.Type == LocationType.ExOleDbMailbox && LocationConfig.Config != null)
+				if(this.LocationConfig.Type == LocationType.ExOleDb && LocationConfig.Config != null)
 				{
 					this.exOleDbConfig = ExOleDbLocation.LoadXml(this.LocationConfig.Config.OuterXml);
 					return this.exOleDbConfig;
@@ -539,7 +539,7 @@ namespace BradaTro.Web
 					exOleDbConfig.ServerName = ExtraInfo["Server"].ToString();
 				}
 
-				if (LocationConfig.Type == LocationType.ExOleDbMailbox)
+				if (LocationConfig.Type == LocationType.ExOleDb)
 				{
 					XmlDocument doc = new XmlDocument();
 					doc.LoadXml(ExOleDbLocation.SaveXml(this.exOleDbConfig));
@@ -559,7 +559,7 @@ namespace BradaTro.Web
 			{
 				if(this.imapConfig != null) return this.imapConfig;
 
-				if (LocationConfig.Type == LocationType.ImapMailbox && LocationConfig.Config != null)
+				if (LocationConfig.Type == LocationType.Imap && LocationConfig.Config != null)
 				{
 					this.imapConfig = ImapLocation.LoadXml(this.LocationConfig.Config.OuterXml);
 					return this.imapConfig;
@@ -582,7 +582,7 @@ namespace BradaTro.Web
 			{
 				this.imapConfig = value;
 
-				if (LocationConfig.Type == LocationType.ImapMailbox)
+				if (LocationConfig.Type == LocationType.Imap)
 				{
 					XmlDocument doc = new XmlDocument();
 					doc.LoadXml(ImapLocation.SaveXml(value));

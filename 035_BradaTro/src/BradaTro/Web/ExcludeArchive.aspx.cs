@@ -149,19 +149,19 @@ namespace BradaTro.Web
 			}
 			else if (this.optExcludeFromList.Checked)
 			{
-				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.ExcludeFromList;
+				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.ExcludeIfFromTheList;
 			}
 			else if (this.optExcludeFromListLoose.Checked)
 			{
-				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.ExcludeFromListLoose;
+				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.LooseExclude;
 			}
 			else if(this.optArchiveFromList.Checked)
 			{
-				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.ArchiveFromList;
+				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.ExcludeIfNotFromTheList;
 			} 
 			else if(this.optArchiveFromListStrict.Checked)
 			{
-				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.ArchiveFromListStrict;
+				this.Archiving.Exclude.Mode = BradaTro.CS.ExcludeMode.StrictInclude;
 			}
 
 		}
@@ -264,7 +264,7 @@ namespace BradaTro.Web
 			AdaInformation ai = new BradaTro.Ada.Services.AdaInformation();
 
 			// Plain e-mail entries are shown as they are; only directory ids need a lookup.
-			if (entry.Type == BradaTro.CS.ExcludeEntryType.RFC822)
+			if (entry.Type == BradaTro.CS.ExcludeEntryType.Email)
 			{
 				return entry.Data;
 			}
@@ -308,10 +308,10 @@ namespace BradaTro.Web
 			{
 				switch (ee.Type)
 				{
-					case BradaTro.CS.ExcludeEntryType.RFC822:
+					case BradaTro.CS.ExcludeEntryType.Email:
 						return "Img/emailaddress.gif";
 
-					case BradaTro.CS.ExcludeEntryType.ObjGuid:
+					case BradaTro.CS.ExcludeEntryType.User:
 						return "Img/aduser.gif";
 				}
 			}
@@ -369,7 +369,7 @@ namespace BradaTro.Web
 							return;
 						}
 
-						newEE.Type = BradaTro.CS.ExcludeEntryType.RFC822;
+						newEE.Type = BradaTro.CS.ExcludeEntryType.Email;
 
 						// XMPI has no toLower() what-so-ever!!!
 						newEE.Data = this.txtUser.Text.ToLower().Trim();
@@ -381,7 +381,7 @@ namespace BradaTro.Web
 							return;
 						}
 
-						newEE.Type = BradaTro.CS.ExcludeEntryType.ObjGuid;
+						newEE.Type = BradaTro.CS.ExcludeEntryType.User;
 						newEE.Data = this.cboAccounts.Value;
 					}
 
@@ -445,7 +445,7 @@ namespace BradaTro.Web
 					    // Update the static Configuration Settings
 					    this.vm.settings.Archiving = this.Archiving;
 
-					    auditWrapper.LogConfigurationAction(Archiving, oldArchiving, BradaTro.CS.CSType.Cs_Type_Archiving);
+					    auditWrapper.LogConfigurationAction(Archiving, oldArchiving, BradaTro.CS.CSType.Archiving);
 					} 
 
 					// Display that saving was successful
@@ -517,7 +517,7 @@ namespace BradaTro.Web
 
 						foreach(BradaTro.CS.ExcludeEntry ee in this.Archiving.Exclude.Entries)
 						{
-							if (ee.Type == BradaTro.CS.ExcludeEntryType.ObjGuid)
+							if (ee.Type == BradaTro.CS.ExcludeEntryType.User)
 							{
 								if (++COUNT >= treshold)
 								{
@@ -536,7 +536,7 @@ namespace BradaTro.Web
 
 							foreach(BradaTro.CS.ExcludeEntry ee in this.Archiving.Exclude.Entries)
 							{
-								if (ee.Type == BradaTro.CS.ExcludeEntryType.ObjGuid)
+								if (ee.Type == BradaTro.CS.ExcludeEntryType.User)
 								{
 									try
 									{
@@ -588,22 +588,22 @@ namespace BradaTro.Web
 								this.chkEnableArchivingRestriction.Checked = false;
 								break;
 
-							case BradaTro.CS.ExcludeMode.ExcludeFromList:
+							case BradaTro.CS.ExcludeMode.ExcludeIfFromTheList:
 								this.optExcludeFromList.Checked = true;
 								this.chkEnableArchivingRestriction.Checked = true;
 								break;
 
-							case BradaTro.CS.ExcludeMode.ArchiveFromList:
+							case BradaTro.CS.ExcludeMode.ExcludeIfNotFromTheList:
 								this.optArchiveFromList.Checked = true;
 								this.chkEnableArchivingRestriction.Checked = true;
 								break;
 
-							case BradaTro.CS.ExcludeMode.ExcludeFromListLoose:
+							case BradaTro.CS.ExcludeMode.LooseExclude:
 								this.optExcludeFromListLoose.Checked = true;
 								this.chkEnableArchivingRestriction.Checked = true;
 								break;
 
-							case BradaTro.CS.ExcludeMode.ArchiveFromListStrict:
+							case BradaTro.CS.ExcludeMode.StrictInclude:
 								this.optArchiveFromListStrict.Checked = true;
 								this.chkEnableArchivingRestriction.Checked = true;
 								break;

@@ -234,7 +234,7 @@ namespace BradaTro.Web
 								BradaTro.CS.CSOther oldVal = this.vm.settings.Other;
 								this.vm.settings.Other = others;
 
-								auditHelper.LogConfigurationAction(others, oldVal, BradaTro.CS.CSType.CSOThER);
+								auditHelper.LogConfigurationAction(others, oldVal, BradaTro.CS.CSType.Other);
 							}
 
 							if (!string.IsNullOrEmpty(others.SmtpPassword))

@@ -10,7 +10,6 @@ using Telerik.WebControls;
 using LANDETRO.Common.Web.Localization;
 
 using BradaTro.CS;
-using BradaTro.Common;
 using BradaTro.Web.UserControls;
 
 
@@ -236,7 +235,7 @@ namespace BradaTro.Web
 			Database activeDB;
 
             //force 'internal' - we do not allow 'external' connections in the new UI, users have to do *something* :)
-			MessageType mt = MessageType.Internal;
+			MessageType mt = MessageType.Eml;
 			Database[] dbs = LoadDatabases(
 				mt,
 				out activeDB);

@@ -203,7 +203,7 @@ namespace BradaTro.Web
 					#region Audit stream attachment
 					// The download is audited once, before any bytes are sent, with the total size
 					// from the first read.
-					wrapper.LogDBAction(AuditAction.ArchiveDatabaseStreamAttachment, this.connectionId, this.connectionName, null, true,
+					wrapper.LogDBAction(AuditAction.OpenAttachment, this.connectionId, this.connectionName, null, true,
 						"id", this.messageId,
 						"aid", this.attachmentId,
 						"size", attSize,

@@ -175,7 +175,7 @@ namespace BradaTro.Web
 
 					fullSize = maxLength;
 
-					if (body.Type != global::Store.Dal.Elements.Email.BodyType.None)
+					if (body.Type != global::Store.Dal.Elements.Email.BodyType.Empty)
 					{
 						//get stream
 
@@ -337,7 +337,7 @@ namespace BradaTro.Web
 			{
 				bool illegalContent = false;
 				
-				Code.ScrubberMode scrubberMode = printMode ? Code.ScrubberMode.Print : (removeImages ? Code.ScrubberMode.NoImages : Code.ScrubberMode.Email);
+				Code.ScrubberMode scrubberMode = printMode ? Code.ScrubberMode.Print : (removeImages ? Code.ScrubberMode.NoImages : Code.ScrubberMode.Normal);
 
 				using (Code.ScrubHelper scrubber = new BradaTro.Web.Code.ScrubHelper(scrubberMode))
 				{

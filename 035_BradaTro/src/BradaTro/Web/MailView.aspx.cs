@@ -19,6 +19,10 @@ using Store.Core;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
 using Store.Audit;
+using Address = Store.Dal.Elements.Email.Address;
+using AddressType = Store.Dal.Elements.Email.AddressType;
+using Tag = Store.Dal.Elements.Tag;
+using TagType = Store.Dal.Elements.TagType;
 
 namespace BradaTro.Web
 {
@@ -501,7 +505,7 @@ namespace BradaTro.Web
 						System.Diagnostics.Trace.WriteLine("INFO: Logging action in Auditing", _cat);
 						// The audit action depends on printMode, so a print is logged as
 						// Message_Print and not as a view.
-						auditobj.LogDBAction(printMode == true ? AuditAction.Message_Print : AuditAction.Message_View, connectionId, connectionName, emailMessage.InetMessageId, true, "id", messageId);
+						auditobj.LogDBAction(printMode == true ? AuditAction.Print : AuditAction.View, connectionId, connectionName, emailMessage.InetMessageId, true, "id", messageId);
 					}
 
 					// Populate .aspx page with retrieved values
@@ -528,7 +532,7 @@ namespace BradaTro.Web
 								case AddressType.From:
 									fromList.Add(adr);
 									break;
-								case AddressType.SentOnBehalfOf:
+								case AddressType.Sender:
 									sentOnBehalfOfList.Add(adr);
 									break;
 								case AddressType.To:
@@ -537,10 +541,10 @@ namespace BradaTro.Web
 								case AddressType.CC:
 									ccList.Add(adr);
 									break;
-								case AddressType.BCC:
+								case AddressType.ETo:
 									bccList.Add(adr);
 									break;
-								case AddressType.ReplyTo:
+								case AddressType.Unknown:
 									replyToList.Add(adr);
 									break;
 							}
@@ -616,7 +620,7 @@ namespace BradaTro.Web
 						System.Diagnostics.Trace.WriteLine(String.Format("INFO: Reading Attachments List:{0}", emailMessage.AttachmentCollection.Length.ToString()), _cat);
 						for (int i = 0; i < emailMessage.AttachmentCollection.Length; i++)
 						{
-							Store.Dal.Elements.Email.Attachment attachment = emailMessage.AttachmentCollection[i];
+							global::Store.Dal.Elements.Email.Attachment attachment = emailMessage.AttachmentCollection[i];
 							SimpleAttachment simpleAttachment = new SimpleAttachment();
 
 							string format = "{0} ({1})";
@@ -1108,19 +1112,19 @@ namespace BradaTro.Web
 					foreach (Tag t in GetAssignedLabels(out idList))
 					{
 						// retention tag check here
-						if (t.Type == TagType.Text && t.Name == "RETENTION")
+						if (t.Type == TagType.System && t.Name == "RETENTION")
 						{
 							labelList.AppendFormat("<font color=green>{0}</font>, ", HttpUtility.HtmlEncode(t.Value).Replace("\\", "\\\\").Replace("'", "\\'"));
 						}
 
-						if ((t.Type == TagType.Binary) && (t.Name == "LABEL"))
+						if ((t.Type == TagType.User) && (t.Name == "LABEL"))
 						{
 							// anything quoted so that it cna be injected in js...
 							labelList.AppendFormat("{0}, ", HttpUtility.HtmlEncode(t.Value).Replace("\\", "\\\\").Replace("'", "\\'"));
 						}
 
 						// global label check here
-						if (t.Type == TagType.Binary && t.Name == "LABEL_GLOBAL")
+						if (t.Type == TagType.User && t.Name == "LABEL_GLOBAL")
 						{
 							// anything quoted so that it can be injected in js...
 							labelList.AppendFormat("<font color=red>{0}</font>, ", HttpUtility.HtmlEncode(t.Value).Replace("\\", "\\\\").Replace("'", "\\'"));
@@ -1267,7 +1271,7 @@ namespace BradaTro.Web
 					foreach (Tag t in GetAssignedLabels(out idList))
 					{
 						tagValue = t.Value;
-						if (t.Type == TagType.Text)
+						if (t.Type == TagType.System)
 						{
 							if (t.Name == ExchangeMailFolder || t.Name == ExchangeMailInbox || t.Name == ExchangeMailSentItems || t.Name == ExchangeMailDeletedItems)
 							{
@@ -1407,7 +1411,7 @@ namespace BradaTro.Web
 					for (int i = 0; i < tags.Length; i++)
 					{
 						//global label
-						if (tags[i].Type == TagType.Binary && tags[i].Name == "LABEL_GLOBAL")
+						if (tags[i].Type == TagType.User && tags[i].Name == "LABEL_GLOBAL")
 						{
 							lstAssignedRedLabels.Items.Add(new System.Web.UI.WebControls.ListItem(tags[i].Value, idList[i].ToString()));
 							assignedLabelList.Add(tags[i].Value);
@@ -1469,7 +1473,7 @@ namespace BradaTro.Web
 
 					for (int i = 0; i < tags.Length; i++)
 					{
-						if (tags[i].Type == TagType.Binary && tags[i].Name == "LABEL")
+						if (tags[i].Type == TagType.User && tags[i].Name == "LABEL")
 						{
 							lstAssignedBlackLabels.Items.Add(new System.Web.UI.WebControls.ListItem(tags[i].Value, idList[i].ToString()));
 							assignedLabelList.Add(tags[i].Value);
@@ -1526,7 +1530,7 @@ namespace BradaTro.Web
 			Tag[] tags;
 			using (AuditWrapper auditobj = new AuditWrapper(Context, this.ViewState, false))
 			{
-				tags = emr.ListAllTags((Guid?)null, user.Guid, TagType.Binary, out ignoredTags);
+				tags = emr.ListAllTags((Guid?)null, user.Guid, TagType.User, out ignoredTags);
 			}
 			System.Diagnostics.Trace.WriteLine("Total: " + tags.Length, _cat);
 			return tags;
@@ -1595,7 +1599,7 @@ namespace BradaTro.Web
 
 						// Red labels are created with the owner "EVERYONE", which makes them
 						// shared. AddTag returns the id that AssignTag then uses.
-						int tagId = emr.AddTag(connectionId, null, new Store.Dal.Elements.Tag(TagType.Binary, "LABEL_GLOBAL", labelValue), "EVERYONE");
+						int tagId = emr.AddTag(connectionId, null, new global::Store.Dal.Elements.Tag(TagType.User, "LABEL_GLOBAL", labelValue), "EVERYONE");
 						System.Diagnostics.Trace.WriteLine("Tag created: " + tagId, _cat);
 
 						emr.AssignTag(connectionId, messageId, tagId);						
@@ -1609,7 +1613,7 @@ namespace BradaTro.Web
 							lstAllRedLabels.Items.RemoveAt(itemIndex);
 						}
 
-						auditobj.LogDBAction(AuditAction.Message_Label_Assign, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
+						auditobj.LogDBAction(AuditAction.AddLabel, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
 					}
 				}
 				// The labels script is refreshed after the change. GetAssignedLabels may serve the
@@ -1680,7 +1684,7 @@ namespace BradaTro.Web
 
 						// Black labels are owned by the current user's GUID, which keeps them
 						// personal, unlike red labels.
-						int tagId = emr.AddTag(connectionId, null, new Store.Dal.Elements.Tag(TagType.Binary, "LABEL", labelValue), user.Guid);
+						int tagId = emr.AddTag(connectionId, null, new global::Store.Dal.Elements.Tag(TagType.User, "LABEL", labelValue), user.Guid);
 						System.Diagnostics.Trace.WriteLine("Tag created: " + tagId, _cat);
 
 						emr.AssignTag(connectionId, messageId, tagId);
@@ -1692,7 +1696,7 @@ namespace BradaTro.Web
 							lstAllBlackLabels.Items.RemoveAt(itemIndex);
 						}
 
-						auditobj.LogDBAction(AuditAction.Message_Label_Assign, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
+						auditobj.LogDBAction(AuditAction.AddLabel, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
 					}
 				}
 				AjaxPanel1.ResponseScripts.Add(GetLabelsScript());
@@ -1758,7 +1762,7 @@ namespace BradaTro.Web
 						// The removed label goes back to the end of the "available" list.
 						lstAllRedLabels.Items.Add(labelValue);
 
-						auditobj.LogDBAction(AuditAction.Message_Label_Remove, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
+						auditobj.LogDBAction(AuditAction.RemoveLabel, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
 					}
 				}
 				AjaxPanel1.ResponseScripts.Add(GetLabelsScript());
@@ -1821,7 +1825,7 @@ namespace BradaTro.Web
 						lstAssignedBlackLabels.Items.RemoveAt(itemIndex);
 						lstAllBlackLabels.Items.Add(labelValue);
 
-						auditobj.LogDBAction(AuditAction.Message_Label_Remove, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
+						auditobj.LogDBAction(AuditAction.RemoveLabel, connectionId, connectionName, InetMessageID, true, "id", messageId, "label", labelValue);
 					}
 				}
 				AjaxPanel1.ResponseScripts.Add(GetLabelsScript());

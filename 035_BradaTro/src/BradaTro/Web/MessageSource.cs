@@ -13,7 +13,6 @@ using System.Text;
 using LANDETRO.Common;
 using Store.Core;
 using Store.Dal.Elements.Email;
-using BradaTro.Ada.DirectoryEngine;
 using BradaTro.Ada.Security;
 using BradaTro.Ada.Services;
 using BradaTro.Ada.Elements;
@@ -120,10 +119,10 @@ namespace BradaTro.Web
             {
                 // Only "msg" selects the native format. Every other value, or none, gives EML.
                 case "msg":
-                    messageType = MessageFormat.Native;
+                    messageType = MessageFormat.msg;
                     break;
                 default:
-                    messageType = MessageFormat.Eml;
+                    messageType = MessageFormat.eml;
                     break;
             }
 
@@ -163,7 +162,7 @@ namespace BradaTro.Web
             string ext;
             switch (messageType)
             {
-                case MessageFormat.Native:
+                case MessageFormat.msg:
                     ext = ".msg";
                     break;
                 default:
@@ -184,7 +183,7 @@ namespace BradaTro.Web
                 System.Diagnostics.Trace.WriteLine("Get subject", _cat);
 
                 EmailMessageRetrieval retrieval = EmailMessageRetrieval.CreateInstance();
-                Store.Dal.Elements.Email.Message msg = retrieval.GetMessage(connectionId, messageId);
+                global::Store.Dal.Elements.Email.Message msg = retrieval.GetMessage(connectionId, messageId);
 
                 // Characters that are not allowed or are risky in file names become "_". For
                 // example, "Re: Q?" becomes "Re_ Q_".
@@ -262,7 +261,7 @@ namespace BradaTro.Web
                     // A store that cannot give the requested format is retried once as EML, and
                     // the file name follows the switch.
                     System.Diagnostics.Trace.WriteLine("Warning: This message type is not supported, reverting to default. " + dsEx, _cat);
-                    messageType = MessageFormat.Eml;
+                    messageType = MessageFormat.eml;
 		            messageData = retrieval.GetSourceStream(connectionId, messageId, 0, ref size, out sourceInfo);
                 }
 
@@ -273,7 +272,7 @@ namespace BradaTro.Web
 
 		            // Only EML can be stored compressed. Native data is never decompressed, and
 		            // its real size is taken as the message size.
-		            if (messageType != MessageFormat.Eml)
+		            if (messageType != MessageFormat.eml)
 		            {
 			            decompress = false;
 			            messageSize = size;
@@ -291,9 +290,9 @@ namespace BradaTro.Web
                     // Requests carrying a "BulkExport" header are audited as a DLP web-service
                     // read. All others are audited as a database read.
                     if( Request.Headers[ "BulkExport" ] != null ) {
-                        audit.LogDLPAction(AuditAction.READ, connectionId, connectionName, null, null, true, "id", messageId, "size", size, "source", "webservice");
+                        audit.LogDLPAction(AuditAction.Download, connectionId, connectionName, null, null, true, "id", messageId, "size", size, "source", "webservice");
                     } else {      
-                        audit.LogDBAction(AuditAction.READ, connectionId, connectionName, null, true, "id", messageId, "size", size);
+                        audit.LogDBAction(AuditAction.Download, connectionId, connectionName, null, true, "id", messageId, "size", size);
                     }
 
 		            System.Diagnostics.Trace.WriteLine("Writing data", _cat);
@@ -305,7 +304,7 @@ namespace BradaTro.Web
 
 		            switch (messageType)
 		            {
-			            case MessageFormat.Native:
+			            case MessageFormat.msg:
                             Response.ContentType = "application/msoutlook";
                             Response.AddHeader("Content-Disposition", "attachment; filename=" + GetFileName());
 				            break;

@@ -158,7 +158,7 @@ namespace BradaTro.Web
 							BradaTro.CS.CSOther oldValue = vm.settings.Other;
 							//modify the object
 							vm.settings.Other = newValue;
-							audit.LogConfigurationAction(newValue, oldValue, CSType.ConfigurationOther);
+							audit.LogConfigurationAction(newValue, oldValue, CSType.Other);
 						}
 						System.Diagnostics.Trace.WriteLine("Page options changed to allow admins only: " + optAdminOnly.Checked.ToString(), _cat);
 						vm.DisplaySaveSuccess();

@@ -14,7 +14,6 @@ using BradaTro.CS;
 using BradaTro.Ada.Security;
 using Store.Core;
 using Store.Management;
-using Store.Management.Providers;
 using LANDETRO.Common.Web.Localization;
 using BradaTro.Web.UserControls;
 #endregion

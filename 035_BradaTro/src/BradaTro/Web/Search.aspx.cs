@@ -13,13 +13,8 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Diagnostics;
 using LANDETRO.Common.Web.Localization;
-using BradaTro.Ada.DirectoryEngine;
 using BradaTro.Ada.Security;
-using BradaTro.Store.Management.Model;
 using Search.Query;
-using Store.Audit.Base;
-using Store.Management.Model;
-using Store.Management.Services;
 using BradaTro.Web.UserControls;
 using Telerik.WebControls;
 
@@ -431,7 +426,7 @@ namespace BradaTro.Web
 
                     // This adds to the caller's RangeFields list, so the search options object
                     // passed in is changed in place.
-                    searchParams.RangeFields.Add(new RangeFieldOpt("sentdate", pastDateTime.Ticks, now.Ticks, booleanflag_t.booleanflag_and));
+                    searchParams.RangeFields.Add(new RangeFieldOpt("sentdate", pastDateTime.Ticks, now.Ticks, booleanflag_t.AND));
 
                 }
             }

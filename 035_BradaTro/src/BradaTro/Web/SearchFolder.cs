@@ -303,7 +303,7 @@ namespace BradaTro.Web
    						// further down, so a FlexiDate with no query object throws here and is
    						// caught below. Both bounds are DateTime ticks in local time, for example
    						// "week" covers now minus 7 days through now.
-   						holder.Query.RangeFields.Add(new RangeFieldOpt("sentdate", fromDate.Ticks, toDate.Ticks, booleanflag_t.must));
+   						holder.Query.RangeFields.Add(new RangeFieldOpt("sentdate", fromDate.Ticks, toDate.Ticks, booleanflag_t.AND));
                  	}
                  	
                  	
@@ -320,7 +320,7 @@ namespace BradaTro.Web
                             string rawQuery = holder.Query.Fields[0].query.Remove(0, "raw:".Length);
                             System.Diagnostics.Trace.WriteLine("Raw query request: " + rawQuery, _cat);
 
-                            Search.Query.SearchOptions_ex searchOptions = new SearchOptions_ex();
+                            global::Search.Query.SearchOptions_ex searchOptions = new SearchOptions_ex();
                             searchOptions.UsePassThrough = true;
                             searchOptions.UseLimit = false;
                             searchOptions.RawQuery = rawQuery;

@@ -92,13 +92,13 @@ namespace BradaTro.Web
 
             using (AdaCallContext.Enter(false))
             {
-                Store.Core.EmailMessageRetrieval emr = Store.Core.EmailMessageRetrieval.CreateInstance();
+                global::Store.Core.EmailMessageRetrieval emr = global::Store.Core.EmailMessageRetrieval.CreateInstance();
                 Guid? dbId = null;
                 if (!string.IsNullOrEmpty(Request.QueryString["db"])) dbId = new Guid(Request.QueryString["db"]);
   
                 using (AuditWrapper aw = new AuditWrapper(Context, ViewState, false))
                 {
-                    foreach (Store.Dal.Elements.User s in emr.GetAllUsers(dbId))
+                    foreach (global::Store.Dal.Elements.User s in emr.GetAllUsers(dbId))
                     {
                         // Only stored names containing a backslash are considered, and only when
                         // their id matches no directory user, so every directory user appears at

@@ -1,5 +1,3 @@
-using BradaTro.Controls;
-using BradaTro.Web.Render;
 using System;
 using System.ComponentModel;
 using System.Data;

@@ -288,8 +288,8 @@ namespace BradaTro.Web
                 else
                 {
                     auditDatabase = new BradaTro.CS.AuditDatabase();
-                    auditDatabase.DatabaseType = BradaTro.CS.DatabaseType.Sql;
-                    auditDatabase.MessageType = BradaTro.CS.MessageType.Mail;
+                    auditDatabase.DatabaseType = BradaTro.CS.DatabaseType.MsSql;
+                    auditDatabase.MessageType = BradaTro.CS.MessageType.Audit;
                     auditDatabase.Enabled = false;
 
                     ExtraInfo["NewDb"] = String.Empty;
@@ -624,7 +624,7 @@ namespace BradaTro.Web
             try
             {
                 SqlConfiguration db = new SqlConfiguration();
-                if (DbType == BradaTro.CS.DatabaseType.Sql)
+                if (DbType == BradaTro.CS.DatabaseType.MsSql)
                 {
                     db.AuthenticationType = SqlAuthentication.WindowsImpersonation;
                     db.Server = string.Empty;
@@ -699,16 +699,15 @@ namespace BradaTro.Web
                     switch (DatabaseConfig.DatabaseType)
                     {
                         // Other database types leave DbType at its default value.
-                        case BradaTro.CS.DatabaseType.Sql:
-                        case BradaTro.CS.DatabaseType.SqlTemp:
-                            schemaDetails.DbType = global::Store.Management.DatabaseType.Sql;
+                        case BradaTro.CS.DatabaseType.MsSql:
+                            schemaDetails.DbType = global::Store.Management.DatabaseType.MsSql;
                             break;
-                        case BradaTro.CS.DatabaseType.Smtp:
-                            schemaDetails.DbType = global::Store.Management.DatabaseType.Smtp;
+                        case BradaTro.CS.DatabaseType.FireBird:
+                            schemaDetails.DbType = global::Store.Management.DatabaseType.FireBird;
                             break;
                     }
-                    schemaDetails.MetaEngine = global::Store.Management.DatabaseType.MetaEngine;
-                    schemaDetails.MsgType = global::Store.Management.MessageType.Mail_and_SMTP;
+                    schemaDetails.MetaEngine = global::Store.Management.DatabaseType.None;
+                    schemaDetails.MsgType = global::Store.Management.MessageType.Audit;
 
                     return schemaDetails;
                 }
@@ -839,7 +838,7 @@ namespace BradaTro.Web
                     sqlConfiguration = GetGenericSqlConfig();
                 }
 
-                if (DbType == BradaTro.CS.DatabaseType.Sql)
+                if (DbType == BradaTro.CS.DatabaseType.MsSql)
                 {
                     sqlConfiguration.SqlConfiguration.AuthenticationType = SqlAuthentication.WindowsImpersonation;
                     sqlConfiguration.SqlConfiguration.Login = string.Empty;
@@ -890,15 +889,14 @@ namespace BradaTro.Web
             {
                 switch (DbType)
                 {
-                    case BradaTro.CS.DatabaseType.Sql:
-                    case BradaTro.CS.DatabaseType.SqlTemp:
-                        return global::Store.Audit.AuditType.LANDETROSql;
+                    case BradaTro.CS.DatabaseType.MsSql:
+                        return global::Store.Audit.AuditType.MsSql;
                     // SmtpTemp maps to the Smtp audit type, while Smtp and every other unlisted
                     // type fall to Mac.
-                    case BradaTro.CS.DatabaseType.SmtpTemp:
-                        return global::Store.Audit.AuditType.Smtp;
+                    case BradaTro.CS.DatabaseType.FireBird:
+                        return global::Store.Audit.AuditType.FireBird;
                     default:
-                        return global::Store.Audit.AuditType.Mac;
+                        return global::Store.Audit.AuditType.Text;
                 }
             }
         }

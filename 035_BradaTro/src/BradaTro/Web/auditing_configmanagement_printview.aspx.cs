@@ -14,16 +14,8 @@ namespace BradaTro.Web
     using LANDETRO.Common.Web.Localization;
 
     using BradaTro.Web.UserControls;
-    using BradaTro.Web.Navigation;
-    using BradaTro.Ada.Navigation;
-    using BradaTro.MT;
-    using BradaTro.MT.Framework;
-    using BradaTro.MT.Reporting;
-    using BradaTro.MT.ExtSchedule;
     using BradaTro.Ada.Security;
     using BradaTro.CS;
-    using BradaTro.Ada.Logger;
-    using BradaTro.Audit.DAL;
 
     /// <summary>
     /// This class represents the print view file of the configMan audits. It inherits
@@ -63,7 +55,7 @@ namespace BradaTro.Web
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
             }
         }
 
@@ -96,7 +88,7 @@ namespace BradaTro.Web
                     }
                     else
                     {
-                        Trace.WriteLine("Info: Date is not being passed [PVASPX] ", _cat);
+                        System.Diagnostics.Trace.WriteLine("Info: Date is not being passed [PVASPX] ", _cat);
                     }
 
                     if (Request.QueryString["filterchosen"] != null)
@@ -120,7 +112,7 @@ namespace BradaTro.Web
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Error: an error occured while generating the querystring in pageload [PVASPX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Error: an error occured while generating the querystring in pageload [PVASPX]: " + ex.Message, _cat);
                     // The original exception is not kept. Only its message was written to the
                     // trace above.
                     throw new Exception("An error while generating the querystring");
@@ -132,7 +124,7 @@ namespace BradaTro.Web
 
                 Audit_configmanagement_searchresults1.dataBindRetentionDataGrid();
                 
-                Trace.WriteLine("DataGrid bound to data successfully [PVASPX]", _cat);
+                System.Diagnostics.Trace.WriteLine("DataGrid bound to data successfully [PVASPX]", _cat);
                 
                 // Set only after a successful bind, so the browser opens the print dialog only
                 // when data loaded.
@@ -156,7 +148,7 @@ namespace BradaTro.Web
         {
             try
             {
-                Trace.WriteLine("Error: " + strTitle + " [PVASPX]: " + se.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: " + strTitle + " [PVASPX]: " + se.Message, _cat);
 
                 // The error area starts hidden and is revealed only here.
                 phErrorMsg.Visible = true;
@@ -164,7 +156,7 @@ namespace BradaTro.Web
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Error: an error occured while displaying error message [PVASPX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: an error occured while displaying error message [PVASPX]: " + ex.Message, _cat);
             }
         }
 

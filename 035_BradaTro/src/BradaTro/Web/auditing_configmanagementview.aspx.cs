@@ -10,11 +10,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Data.SqlClient;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using BradaTro.ConfigurationServices.ConfigurationManagement;
 using System.Text;
-using BradaTro.ConfigurationServices;
-using BradaTro.ConfigurationServices.CommonConfigurationManager;
-using BradaTro.ConfigurationServices.ADAConfiguration;
 
 namespace BradaTro.Web
 {

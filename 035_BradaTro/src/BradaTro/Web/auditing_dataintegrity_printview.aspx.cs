@@ -7,8 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using BradaTro.Web.UserControls;
-using BradaTro.Web.Authentication;
-using BradaTro.Security;
 using BradaTro;
 
 namespace BradaTro.Web

@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using DataBoundControlHelper;
 using BradaTro.Web.UserControls;
 using System.ComponentModel;
 

@@ -354,7 +354,7 @@ namespace BradaTro.Web
         private int ConnectionsListBind()
         {
             Database activeDB = null;
-            MessageType mt = MessageType.UserMessage;
+            MessageType mt = MessageType.Eml;
             Database[] dbsConfig = LoadDatabases(mt, out activeDB);
 
             string activeDBGuid = "";

@@ -351,9 +351,9 @@ namespace BradaTro.Web
         {
             if (oldRoot is SimpleCondition)
             {
-                ComplexCondition middleNode = new ComplexCondition(OperandType.and);
+                ComplexCondition middleNode = new ComplexCondition(OperandType.AND);
                 middleNode.AddCondition(oldRoot);
-                ComplexCondition root = new ComplexCondition(OperandType.or);
+                ComplexCondition root = new ComplexCondition(OperandType.OR);
                 root.AddCondition(middleNode);
                 return root;
             }
@@ -361,15 +361,15 @@ namespace BradaTro.Web
             ComplexCondition oldRootComplex = oldRoot as ComplexCondition;
             if (oldRootComplex == null)
             {
-                ComplexCondition temp = new ComplexCondition(OperandType.or);
+                ComplexCondition temp = new ComplexCondition(OperandType.OR);
                 return temp;
             }
 
-            if (oldRootComplex.Operand == OperandType.or)
+            if (oldRootComplex.Operand == OperandType.OR)
             {
                 return oldRootComplex;
             }
-            ComplexCondition ret = new ComplexCondition(OperandType.or);
+            ComplexCondition ret = new ComplexCondition(OperandType.OR);
             ret.AddCondition(oldRootComplex);
             return ret;
         }
@@ -386,7 +386,7 @@ namespace BradaTro.Web
             {
                 return cond as SimpleCondition;
             }
-            if (newRoot.Operand != OperandType.or)
+            if (newRoot.Operand != OperandType.OR)
             {
                 return newRoot;
             }
@@ -401,7 +401,7 @@ namespace BradaTro.Web
                 {
                     return newRoot;
                 }
-                if (middleNode.Operand == OperandType.or)
+                if (middleNode.Operand == OperandType.OR)
                 {
                     return newRoot;
                 }
@@ -579,7 +579,7 @@ namespace BradaTro.Web
             ComplexCondition leaf = FindParentProperty(root, property);
             if (leaf == null)
             {
-                leaf = new ComplexCondition(OperandType.and);
+                leaf = new ComplexCondition(OperandType.AND);
                 leaf.AddCondition(new SimpleCondition(property, operation, value));
                 root.AddCondition(leaf);
             }

@@ -13,9 +13,7 @@ namespace BradaTro.Web
 	using System.Xml;
 	using System.Data.SqlClient;
 	using BradaTro.CS;
-	using BradaTro.CS.Logging;
 	using System.Collections.Generic;
-	using BradaTro.Store.Audit;
 
 	/// <summary>
 	/// Hosts every wizard step control and gives them shared state (database, index and audit
@@ -223,7 +221,7 @@ namespace BradaTro.Web
 				else // show default values
 				{
 					config = new BradaTro.CS.Database();
-					config.DatabaseType = BradaTro.CS.DatabaseType.SQL;
+					config.DatabaseType = BradaTro.CS.DatabaseType.MsSql;
 					config.MetaEngine = default(MetaDbEngine);
 
 					config.MessageType = default(BradaTro.CS.MessageType);
@@ -424,14 +422,14 @@ namespace BradaTro.Web
 				{
 					switch (this.DatabaseConfig.DatabaseType)
 					{
-						case BradaTro.CS.DatabaseType.SQL:
+						case BradaTro.CS.DatabaseType.MsSql:
 							return stepsSql;
-						case BradaTro.CS.DatabaseType.FileSystem:
+						case BradaTro.CS.DatabaseType.FS:
 							switch (this.DatabaseConfig.MetaEngine)
 							{
-								case MetaDbEngine.Firebird :
+								case MetaDbEngine.FireBird :
 									return this.stepsFbFs;
-								case MetaDbEngine.SqlServer :
+								case MetaDbEngine.MsSql :
 									return this.stepsSqlFs;
 							}
 							break;
@@ -490,11 +488,11 @@ namespace BradaTro.Web
 				}
 			}
 			else if (
-				(( DatabaseConfig.DatabaseType == DatabaseType.SQL ) && ( StepIndex == 4 || StepIndex == 6) ) 
+				(( DatabaseConfig.DatabaseType == DatabaseType.MsSql ) && ( StepIndex == 4 || StepIndex == 6) ) 
 				||
-				(( DatabaseConfig.MetaEngine == MetaDbEngine.Firebird ) && ( StepIndex == 4))
+				(( DatabaseConfig.MetaEngine == MetaDbEngine.FireBird ) && ( StepIndex == 4))
 				||
-				(( DatabaseConfig.MetaEngine == MetaDbEngine.SqlServer ) && ( StepIndex == 5 || StepIndex == 7 ))
+				(( DatabaseConfig.MetaEngine == MetaDbEngine.MsSql ) && ( StepIndex == 5 || StepIndex == 7 ))
                 ||
                 ((DatabaseConfig.DatabaseType == DatabaseType.BradaTro3) && (StepIndex == 3 || StepIndex == 5))
                 )
@@ -609,15 +607,15 @@ namespace BradaTro.Web
             // skipping that verification step. For example, SQL index 5 (users) goes back to 3
             // (dbselect). These indices must stay in line with the step arrays.
             if (((StepIndex == 5 || StepIndex == 7) && 
-                (DbType == DatabaseType.SQL)) ||
+                (DbType == DatabaseType.MsSql)) ||
         ((StepIndex == 4 || StepIndex == 6) &&
             (DbType == DatabaseType.BradaTro3)) ||
         (((StepIndex == 6 || StepIndex==8) &&
-            (DbType == DatabaseType.FileSystem) &&
-                (DatabaseConfig.MetaEngine == MetaDbEngine.SqlServer)) ||
+            (DbType == DatabaseType.FS) &&
+                (DatabaseConfig.MetaEngine == MetaDbEngine.MsSql)) ||
             ((StepIndex == 5) &&
-            (DbType == DatabaseType.FileSystem) &&
-                (DatabaseConfig.MetaEngine == MetaDbEngine.Firebird)))
+            (DbType == DatabaseType.FS) &&
+                (DatabaseConfig.MetaEngine == MetaDbEngine.FireBird)))
         )
             StepIndex -= 2; // skip a step
             else
@@ -681,7 +679,7 @@ namespace BradaTro.Web
 				SqlConfiguration sqlConfig= new SqlConfiguration();
 				// The SQL defaults apply to SQL and BradaTro3 stores, and to FileSystem stores whose
 				// metadata is kept in SQL Server.
-				if ((DbType == DatabaseType.BradaTro3) || DbType == DatabaseType.SQL || (DatabaseConfig.MetaEngine == MetaDbEngine.SqlServer) )
+				if ((DbType == DatabaseType.BradaTro3) || DbType == DatabaseType.MsSql || (DatabaseConfig.MetaEngine == MetaDbEngine.MsSql) )
 				{
 					sqlConfig.AuthenticationType = SqlAuthentication.WindowsImpersonation;
 					sqlConfig.Server = string.Empty;
@@ -691,7 +689,7 @@ namespace BradaTro.Web
 				
 				config.SqlConfiguration=sqlConfig;
 
-				if (DbType == DatabaseType.FileSystem)
+				if (DbType == DatabaseType.FS)
 				{
 					FSConfiguration fSConfiguration = new FSConfiguration();
 					
@@ -815,27 +813,27 @@ namespace BradaTro.Web
 					global::Store.Management.SchemaDetails schema = new global::Store.Management.SchemaDetails();
 					switch(DatabaseConfig.DatabaseType)
 					{
-						case DatabaseType.FileSystem:
-							schema.DbType = global::Store.Management.DatabaseType.FileSystem;
+						case DatabaseType.FS:
+							schema.DbType = global::Store.Management.DatabaseType.FS;
 							break;
-						case DatabaseType.SQL:
+						case DatabaseType.MsSql:
                         case DatabaseType.BradaTro3:
-							schema.DbType = global::Store.Management.DatabaseType.Sql;
+							schema.DbType = global::Store.Management.DatabaseType.MsSql;
 							break;
 					}
 					switch (DatabaseConfig.MetaEngine)
 					{
-						case MetaDbEngine.Firebird: schema.MetaEngine = global::Store.Management.DatabaseType.Firebird; break;
-						case MetaDbEngine.SqlServer: schema.MetaEngine = global::Store.Management.DatabaseType.Sql; break;
-						default: schema.MetaEngine=global::Store.Management.DatabaseType.Undefined; break;
+						case MetaDbEngine.FireBird: schema.MetaEngine = global::Store.Management.DatabaseType.FireBird; break;
+						case MetaDbEngine.MsSql: schema.MetaEngine = global::Store.Management.DatabaseType.MsSql; break;
+						default: schema.MetaEngine=global::Store.Management.DatabaseType.None; break;
 					}
 
 					if (DatabaseConfig.DatabaseType == DatabaseType.BradaTro3)
 					{
-						schema.MsgType = global::Store.Management.MessageType.Bradatro3;						
+						schema.MsgType = global::Store.Management.MessageType.BradaTro3;						
 					}
 					else
-						schema.MsgType = global::Store.Management.MessageType.Default;	
+						schema.MsgType = global::Store.Management.MessageType.Eml;	
 					return schema;
 				}
 				return (global::Store.Management.SchemaDetails) ViewState["SchemaDetails"];
@@ -949,7 +947,7 @@ namespace BradaTro.Web
 					config=GetGenericSqlConfig();
 				}
 
-				if ( ( DbType == DatabaseType.BradaTro3 ) || ( DbType == DatabaseType.SQL ) || ( DatabaseConfig.MetaEngine == MetaDbEngine.SqlServer ) )
+				if ( ( DbType == DatabaseType.BradaTro3 ) || ( DbType == DatabaseType.MsSql ) || ( DatabaseConfig.MetaEngine == MetaDbEngine.MsSql ) )
 				{
 					// The dbo connection always uses Windows impersonation, with the login and
 					// password cleared, for SQL-backed metadata.
@@ -1018,8 +1016,8 @@ namespace BradaTro.Web
 			{
 				// The result is Config XML, not an ADO.NET connection string. Firebird metadata
 				// uses a database file path instead of server and login.
-				if ((this.DatabaseConfig.DatabaseType== BradaTro.CS.DatabaseType.FileSystem) &&
-					(this.DatabaseConfig.MetaEngine== BradaTro.CS.MetaDbEngine.Firebird))
+				if ((this.DatabaseConfig.DatabaseType== BradaTro.CS.DatabaseType.FS) &&
+					(this.DatabaseConfig.MetaEngine== BradaTro.CS.MetaDbEngine.FireBird))
 				{
 					connection= string.Format(@"<Config xmlns=""http://www.landetro.com/bradatro"">" +
 						@"<FileSystem><BinPath>{0}</BinPath><Login>{1}</Login><Password>{2}</Password><AuthenticationType>{3}</AuthenticationType></FileSystem>" +
@@ -1032,8 +1030,8 @@ namespace BradaTro.Web
 						this.SqlConfigDbo.SqlConfiguration.File
 						);
 				}
-				else if ((this.DatabaseConfig.DatabaseType== BradaTro.CS.DatabaseType.FileSystem) &&
-						(this.DatabaseConfig.MetaEngine== BradaTro.CS.MetaDbEngine.SqlServer))
+				else if ((this.DatabaseConfig.DatabaseType== BradaTro.CS.DatabaseType.FS) &&
+						(this.DatabaseConfig.MetaEngine== BradaTro.CS.MetaDbEngine.MsSql))
 				{
 					connection= string.Format(@"<Config xmlns=""http://www.landetro.com/bradatro"">" +
 						@"<FileSystem><BinPath>{0}</BinPath><Login>{1}</Login><Password>{2}</Password><AuthenticationType>{3}</AuthenticationType></FileSystem>" +

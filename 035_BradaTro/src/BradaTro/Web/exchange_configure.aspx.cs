@@ -2,15 +2,11 @@ using System;
 using System.Text;
 using BradaTro.CS;
 using System.Collections;
-using BradaTro.ConfigurationServices;
-using BradaTro.ConfigurationServices.ADAConfiguration;
 using BradaTro.UMPolling.Remote;
-using BradaTro.FolderAuditing;
 using System.ComponentModel;
 using System.Net.Mail;
 using System.Web.UI;
 
-using LANDETRO.Common.Logging;
 
 
 namespace BradaTro.Web

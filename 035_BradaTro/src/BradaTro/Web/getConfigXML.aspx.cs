@@ -10,32 +10,32 @@ namespace BradaTro.Web {
 		protected void Page_Load(object sender, EventArgs e) {
 			try {
 				if (Request.QueryString["flag"] == null) { // null returned
-					Trace.WriteLine("Warning: Null value returned for flag [XML]: ", _cat);
+					System.Diagnostics.Trace.WriteLine("Warning: Null value returned for flag [XML]: ", _cat);
 					return;
 				}
 				if (Request.QueryString["flag"] == "config") { // display config XML
 					long configID = -1;
 					bool prev = false;
 					try {
-						Trace.WriteLine("Config XML started [XML]: ", _cat);
+						System.Diagnostics.Trace.WriteLine("Config XML started [XML]: ", _cat);
 						if(Request.QueryString["configid"]==null || Request.QueryString["prev"]==null) {
-							Trace.WriteLine("Error: Null or empty config ID passed [XML]: ", _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Null or empty config ID passed [XML]: ", _cat);
 							return;
 						}
 						if(Request.QueryString["configid"].Trim()=="" || Request.QueryString["prev"].Trim()=="") {
-							Trace.WriteLine("Error: Empty config ID passed [XML]: ", _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Empty config ID passed [XML]: ", _cat);
 							return;
 						}
 						try {
 							configID = long.Parse(Request.QueryString["configid"]);
 						} catch(Exception exce) {
-							Trace.WriteLine("Error: Could not parse to long config ID: " + Request.QueryString["configid"] + " passed [XML]: " +exce.Message, _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Could not parse to long config ID: " + Request.QueryString["configid"] + " passed [XML]: " +exce.Message, _cat);
 							return;
 						}
 						try {
 							prev = bool.Parse(Request.QueryString["prev"]);
 						} catch(Exception exce) {
-							Trace.WriteLine("Error: Could not parse to bool prev: " + Request.QueryString["prev"] + " passed [XML]: " +exce.Message, _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Could not parse to bool prev: " + Request.QueryString["prev"] + " passed [XML]: " +exce.Message, _cat);
 							return;
 						}
 						string prevConfigXML = "";
@@ -54,25 +54,25 @@ namespace BradaTro.Web {
 						}
 						return;
 					} catch(Exception exce) {
-						Trace.WriteLine("Error: while parsing parameters for configID: " + configID + " [XML]: " +exce.Message, _cat);
+						System.Diagnostics.Trace.WriteLine("Error: while parsing parameters for configID: " + configID + " [XML]: " +exce.Message, _cat);
 						return;
 					}
 				} else if(Request.QueryString["flag"] == "action") { // display action XML
 					long actionId = -1;
 					try {
-						Trace.WriteLine("Action XML started [XML]: ", _cat);
+						System.Diagnostics.Trace.WriteLine("Action XML started [XML]: ", _cat);
 						if(Request.QueryString["actionid"]==null) {
-							Trace.WriteLine("Error: Null action ID passed [XML]: ", _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Null action ID passed [XML]: ", _cat);
 							return;
 						}
 						if(Request.QueryString["actionid"].Trim()=="") {
-							Trace.WriteLine("Error: Empty action ID passed [XML]: ", _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Empty action ID passed [XML]: ", _cat);
 							return;
 						}
 						try {
 							actionId = long.Parse(Request.QueryString["actionid"]);
 						} catch(Exception exce) {
-							Trace.WriteLine("Error: Could not parse to long action ID: " + Request.QueryString["actionid"] + " passed [XML]: " +exce.Message, _cat);
+							System.Diagnostics.Trace.WriteLine("Error: Could not parse to long action ID: " + Request.QueryString["actionid"] + " passed [XML]: " +exce.Message, _cat);
 							return;
 						}
 						string searchXML = getActionSearchXML(actionId);
@@ -85,14 +85,14 @@ namespace BradaTro.Web {
 						Response.Write(searchXML.Replace("utf-16", "utf-8"));
 						return;
 					} catch(Exception exce) {
-						Trace.WriteLine("Error: while parsing parameters for ActionID: " + actionId + " [XML]: " +exce.Message, _cat);
+						System.Diagnostics.Trace.WriteLine("Error: while parsing parameters for ActionID: " + actionId + " [XML]: " +exce.Message, _cat);
 						return;
 					}
 				} else {
-					Trace.WriteLine("Warning: Flag not defined [XML]: ", _cat);
+					System.Diagnostics.Trace.WriteLine("Warning: Flag not defined [XML]: ", _cat);
 				}
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: while parsing parameters For action of config [XML]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: while parsing parameters For action of config [XML]: " + exce.Message, _cat);
 			}
 		}
 
@@ -105,7 +105,7 @@ namespace BradaTro.Web {
 					adr.GetConfigChanges(configID, out prevConfig, out newConfig);
 				}
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: could not get action search XML for configID: " + configID + " [XML]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: could not get action search XML for configID: " + configID + " [XML]: " + exce.Message, _cat);
 				prevConfig = null;
 				newConfig = null;
 			}
@@ -120,7 +120,7 @@ namespace BradaTro.Web {
 					return xml;
 				}
 			} catch(Exception exce) {
-				Trace.WriteLine("Error: could not get action search XML for actionID: " + actionId + " [XML]: " + exce.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: could not get action search XML for actionID: " + actionId + " [XML]: " + exce.Message, _cat);
 				return null;
 			}
 		}

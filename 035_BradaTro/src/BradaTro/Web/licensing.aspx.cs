@@ -451,7 +451,7 @@ namespace BradaTro.Web
                     try
                     {
                         int res = LANDETRO.Common.CallHome.Send(localUrl, PRODUCTCODE, this.txtLicenseKey.Text, this.isEval,
-                               "1033", LANDETRO.Common.CallHome.CallHomeType.CH_BUY_NOW_CLK, pb, this.installId, this.evalDays);
+                               "1033", LANDETRO.Common.CallHome.CallHomeType.BuyNow, pb, this.installId, this.evalDays);
 
                         System.Diagnostics.Trace.WriteLine("Buy Now Call home returned code: " + res, _cat);
                     }
@@ -504,7 +504,7 @@ namespace BradaTro.Web
                                     try
                                     {
                                         res = LANDETRO.Common.CallHome.Send(this.URL, PRODUCTCODE, txtLicenseKey.Text, this.isEval,
-                                               "1033", LANDETRO.Common.CallHome.CallHomeType.CH_LIC_KEY_CHANGE,
+                                               "1033", LANDETRO.Common.CallHome.CallHomeType.LicenseKeyChange,
                                                vm.settings.Licensing.Key, this.installId, this.evalDays);
 
                                         System.Diagnostics.Trace.WriteLine("License Key Change Call home returned code: " + res, _cat);
@@ -531,7 +531,7 @@ namespace BradaTro.Web
                             {
                                 CSLicensing origCSLicensing = vm.settings.Licensing;
                                 vm.settings.Licensing = li;     //To make sure that CSLicensing is saved in the first place.
-                                wrapper.LogConfigurationAction(li, origCSLicensing, CSType.XtmConfig_Licensing);
+                                wrapper.LogConfigurationAction(li, origCSLicensing, CSType.Licensing);
                             }
                             vm.DisplaySaveSuccess();
                         }

@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using BradaTro.Ada.Security;
 using BradaTro.Web.Code;
-using BradaTro.Ada.Management.LowLevel;
 
 
 namespace BradaTro.Web

@@ -9,7 +9,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Collections.Generic;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Elements;
 using BradaTro.Web.Code;
 using Telerik.WebControls;
@@ -224,7 +223,7 @@ public class mailboxlist : System.Web.UI.Page
     {
         try
         {
-            using (AdaCallContext.Enter())
+            using (AdaCallContext.Enter(false))
             {
                 FillWithListOfMailboxes();
                 System.Diagnostics.Trace.WriteLine("Refresh page", _cat);
@@ -291,7 +290,7 @@ public class mailboxlist : System.Web.UI.Page
         bool blnResetBrowser = false;
         string strMailboxViewLabel;
 
-        using (AdaCallContext.Enter()) 
+        using (AdaCallContext.Enter(false)) 
         {
             try 
             {

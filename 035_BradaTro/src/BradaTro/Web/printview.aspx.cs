@@ -37,7 +37,7 @@ namespace BradaTro.Web
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: While initialising page, Details: " + ex.Message, _cat);
             }
         }
 
@@ -85,7 +85,7 @@ namespace BradaTro.Web
                     }
                     else
                     {
-                        Trace.WriteLine("Info: Date is not being passed [PVASPX] ", _cat);
+                        System.Diagnostics.Trace.WriteLine("Info: Date is not being passed [PVASPX] ", _cat);
                     }
 
                     if (Request.QueryString["filterchosen"] != null)
@@ -113,7 +113,7 @@ namespace BradaTro.Web
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Error: an error occurred while generating the querystring in pageload [PVASPX]: " + ex.Message,
+                    System.Diagnostics.Trace.WriteLine("Error: an error occurred while generating the querystring in pageload [PVASPX]: " + ex.Message,
                         _cat);
                     // The original exception is not passed on; only this generic message reaches
                     // the outer catch, and the outer handler shows the localized error text
@@ -134,7 +134,7 @@ namespace BradaTro.Web
                 
                 
                 audit_archivedemails_searchresults.dataBindArchivedEmailsDataGrid();
-                Trace.WriteLine("DataGrid bound to data successfully [PVASPX]", _cat);
+                System.Diagnostics.Trace.WriteLine("DataGrid bound to data successfully [PVASPX]", _cat);
                 
                 // Set only after binding succeeds, so the page never opens the print dialog when
                 // loading failed and an error message is shown instead.
@@ -162,13 +162,13 @@ namespace BradaTro.Web
             // Errors here are traced and swallowed, so a failure while showing the message never
             // escapes from Page_Load's catch block.
             try {
-                Trace.WriteLine("Error: " + strTitle + " [PVASPX]: " + se.Message,
+                System.Diagnostics.Trace.WriteLine("Error: " + strTitle + " [PVASPX]: " + se.Message,
     _cat);
                 // The placeholder is made visible only on failure.
                 this.phErrorMsg.Visible = true;
                 this.lblErrorMsg.Text = strMessageToBeDisplayed;
             }catch(Exception ex){
-                Trace.WriteLine("Error: an error occurred while displaying error message [PVASPX]: " + ex.Message,
+                System.Diagnostics.Trace.WriteLine("Error: an error occurred while displaying error message [PVASPX]: " + ex.Message,
                    _cat);
             }
         }

@@ -362,7 +362,7 @@ namespace BradaTro.Web
             //Popup configuration window		
             string window = String.Format(configWindowScript, "retention_configure.aspx");
             // A spam rule opens the configure window in spam mode, matching the spam add button.
-            if (edit.Condition is SimpleCondition && ((SimpleCondition)edit.Condition).Property == PropertyType.SPAM)
+            if (edit.Condition is SimpleCondition && ((SimpleCondition)edit.Condition).Property == PropertyType.Spam)
             {
                 window = String.Format(configWindowScript, "retention_configure.aspx" + "?SPAM=true");
             }
@@ -450,7 +450,7 @@ namespace BradaTro.Web
                 SimpleCondition condition = r.Condition as SimpleCondition;
                 if (condition != null)
                 {
-                    if (condition.Property.Equals(PropertyType.SPAM))
+                    if (condition.Property.Equals(PropertyType.Spam))
                     {
                         this.btnAddSPAMPolicy.Enabled = false;
                         break;

@@ -9,6 +9,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
 using BradaTro.CS;
+using Rule = BradaTro.CS.Rule;
 
 namespace BradaTro.Web
 {

@@ -108,7 +108,7 @@ namespace BradaTro.Web
                     return;
                 }
 
-                lblDateValue.Text = LANDETRO.Common.Web.Localization.CultureHelper.GetDateString(Context, dateToday, false);
+                lblDateValue.Text = CultureHelper.GetDateString(Context, dateToday, false);
                 lblArchiveStoreValue.Text = HttpUtility.HtmlEncode(strDatabaseName);
                 lblRetentionPolicyValue.Text = HttpUtility.HtmlEncode(strPolicyName);
                 lblDeletedEmailsValue.Text = intExactDeletedEmails.ToString();                        //loading up the rule details

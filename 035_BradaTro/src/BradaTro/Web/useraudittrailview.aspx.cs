@@ -11,7 +11,6 @@ using System.Web.UI.HtmlControls;
 using System.Diagnostics;
 
 using BradaTro.Store;
-using Store.Management.Base;
 using Store.Audit;
 using BradaTro.Ada.Services;
 using BradaTro.Ada.Security;

@@ -3,7 +3,6 @@ using System.ComponentModel;
 
 using BradaTro.CS;
 
-using AUDIT = BradaTro.Store.Audit;
 using ADA = BradaTro.Ada;
 using LANDETRO.Common.Web.Localization;
 

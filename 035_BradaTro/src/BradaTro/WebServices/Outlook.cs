@@ -14,7 +14,6 @@ using BradaTro.WebServices;
 using BradaTro.Ada.Security;
 using BradaTro.Ada.Services;
 using BradaTro.Web.Code;
-using LANDETRO.Common.AutoCheck;
 using CS = BradaTro.CS;
 using Store.Core;
 using Store.Dal.Elements;
@@ -27,7 +26,6 @@ using System.Text;
 using System.Configuration;
 using System.Web.Services.Protocols;
 using System.IO;
-using BradaTro.Store.Audit;
 
 namespace BradaTro.WebServices
 {
@@ -130,7 +128,7 @@ namespace BradaTro.WebServices
                 using (AdaCallContext context = AdaCallContext.Enter(false))
                 {
                     EmailMessageRetrieval retrieval = EmailMessageRetrieval.CreateInstance();
-                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context))
+                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context, null))
                     {
                         String[] strArray;
                         List<global::Store.Dal.Elements.Folder> fL = new List<global::Store.Dal.Elements.Folder>();
@@ -231,9 +229,9 @@ namespace BradaTro.WebServices
                         AdaInformation ada = new AdaInformation();
                         List<AdaIdentity> identityL = new List<AdaIdentity>(ada.GetAccounts());
                         EmailMessageRetrieval retrieval = EmailMessageRetrieval.CreateInstance();
-                        using (AuditWrapper auditWrapper = new AuditWrapper(this.Context))
+                        using (AuditWrapper auditWrapper = new AuditWrapper(this.Context, null))
                         {
-                            Array usersArray = retrieval.GetAllUsers();
+                            Array usersArray = retrieval.GetAllUsers(null);
                             bool existed = false;
                             global::Store.Dal.Elements.User user;
 
@@ -304,7 +302,7 @@ namespace BradaTro.WebServices
                 using (AdaCallContext context = AdaCallContext.Enter(false))
                 {
                     EmailMessageRetrieval retrieval = EmailMessageRetrieval.CreateInstance();
-                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context))
+                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context, null))
                     {
                         // new Guid throws on a malformed connectionId, which reaches the caller as
                         // a client SOAP fault.
@@ -340,7 +338,7 @@ namespace BradaTro.WebServices
                 using (AdaCallContext context = AdaCallContext.Enter(false))
                 {
                     EmailMessageRetrieval retrieval = EmailMessageRetrieval.CreateInstance();
-                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context))
+                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context, null))
                     {
                         int[] idArray = new int[1];
                         idArray[0] = messageId;
@@ -359,7 +357,7 @@ namespace BradaTro.WebServices
                             result.AddressCollection = new Address[details[0].AddressCollection.Length];                        
                             for (int i = 0; i < details[0].AddressCollection.Length; i++)
                             {
-                                result.AddressCollection[i] = new Address(details[0].AddressCollection[i].DisplayName, details[0].AddressCollection[i].Email, details[0].AddressCollection[i].Type);
+                                result.AddressCollection[i] = new Address(details[0].AddressCollection[i].DisplayName, details[0].AddressCollection[i].Email, (AddressType)details[0].AddressCollection[i].Type);
                             }
                         }
 
@@ -374,7 +372,7 @@ namespace BradaTro.WebServices
                         }
 
                         //Faster to get the Body like this because of large objects when dealing with attachments 
-                        Body body = null;
+                        global::Store.Dal.Elements.Email.Body body = null;
                         // MAX_NON_LOH is 80 * 1024 = 81920 bytes, just under the 85000-byte size
                         // at which the runtime places arrays on the large object heap, so each
                         // chunk array stays on the normal heap.
@@ -400,7 +398,7 @@ namespace BradaTro.WebServices
                             // partial later read cannot overwrite them.
                             if (bytesRead == 0)
                             {
-                                type = body.Type;
+                                type = (BodyType)body.Type;
                                 charset = body.Charset;
                             }
 
@@ -425,7 +423,7 @@ namespace BradaTro.WebServices
                                 tag = details[0].TagCollection[i];
                                 // Unlike GetMessages, tag values here are returned without the
                                 // special folder substitution.
-                                result.TagCollection[i] = new Tag(tag.TagDetails.Type, tag.TagDetails.Name, tag.TagDetails.Value);
+                                result.TagCollection[i] = new Tag((TagType)tag.TagDetails.Type, tag.TagDetails.Name, tag.TagDetails.Value);
                             }
                         }
                         DumpResult(result, "GetMessage()");
@@ -478,7 +476,7 @@ namespace BradaTro.WebServices
                 using (AdaCallContext context = AdaCallContext.Enter(false))
                 {
                     EmailMessageRetrieval retrieval = EmailMessageRetrieval.CreateInstance();
-                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context))
+                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context, null))
                     {
                         global::Store.Dal.Elements.Email.ResultSet results = null;
 
@@ -551,7 +549,7 @@ namespace BradaTro.WebServices
                                                 break;
                                         }
 
-                                        tag = new Tag(results.NewMessages[i].TagCollection[j].TagDetails.Type,
+                                        tag = new Tag((TagType)results.NewMessages[i].TagCollection[j].TagDetails.Type,
                                             results.NewMessages[i].TagCollection[j].TagDetails.Name, tagValue, results.NewMessages[i].TagCollection[j].FolderId);
 
                                         tagList.Add(tag);
@@ -590,7 +588,7 @@ namespace BradaTro.WebServices
                                     tagUpdate.MessageId = results.TagUpdates[i].MessageId;
                                     tagUpdate.TimeStamp = results.TagUpdates[i].TimeStamp;
                                     tagUpdate.TagName = results.TagUpdates[i].Tags[j].TagDetails.Name;
-                                    tagUpdate.TagType = results.TagUpdates[i].Tags[j].TagDetails.Type;
+                                    tagUpdate.TagType = (TagType)results.TagUpdates[i].Tags[j].TagDetails.Type;
                                     tagUpdate.FolderId = results.TagUpdates[i].Tags[j].FolderId;
 
                                     strArray = helper.cleanArrayFromEscapeCharacters(results.TagUpdates[i].Tags[j].TagDetails.Value.Split(splitChar), '|');
@@ -692,7 +690,7 @@ namespace BradaTro.WebServices
                 using (AdaCallContext context = AdaCallContext.Enter(false))
                 {
                     Updates _updates = Updates.CreateInstance();
-                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context))
+                    using (AuditWrapper auditWrapper = new AuditWrapper(this.Context, null))
                     {
                         TimestampCollection timestampCollection = _updates.GetUserTimestamps(userId);
                         for (int i = 0; i < timestampCollection.Collection.Count; i++)

@@ -14,13 +14,11 @@ using BradaTro.Exceptions;
 
 using Store.Core;
 using Store.Dal.Elements.Email;
-using Store.Dal.Elements.FileArchive;
 using Store.Audit;
 
 using ML.NS;
 using BradaTro.TS;
 using BradaTro.Utilities;
-using BradaTro.Ada.Errors;
 
 namespace BradaTro.WebServices {
 	[WebService(Namespace="http://www.landetro.com/bradatro", Description="MailArchiver email send service")]
@@ -224,7 +222,7 @@ namespace BradaTro.WebServices {
 
 							input.Submit(me);
 
-							aw.LogDLPAction(AuditAction.DLP_RESTORE, new Guid(connectionGuid), dbName,
+							aw.LogDLPAction(AuditAction.Forward, new Guid(connectionGuid), dbName,
 								message.InetMessageId, recipientEmail, true,
 								new object[] { "id", messageId, "source", "webservice", "type", "original" }
 							);
@@ -323,14 +321,14 @@ namespace BradaTro.WebServices {
 
                         if (aw != null)
                         {
-                            aw.LogDBAction(AuditAction.DLP_RESTORE, new Guid(connectionGuid), dbName,
+                            aw.LogDBAction(AuditAction.Forward, new Guid(connectionGuid), dbName,
                                 message.InetMessageId, recipientEmail, true,
                                 new object[] { "id", messageId, "type", "enveloped" }
                             );
                         }
                         else
                         {
-                            auditwrapper.LogDLPAction(AuditAction.DLP_RESTORE, new Guid(connectionGuid), dbName,
+                            auditwrapper.LogDLPAction(AuditAction.Forward, new Guid(connectionGuid), dbName,
                                 message.InetMessageId, recipientEmail, true,
                                 new object[] { "id", messageId, "source", "webservice", "type", "enveloped" }
                             );

@@ -8,7 +8,6 @@ using ADA = BradaTro.Ada;
 using BASE = BradaTro.CS;
 using MANAGE = Store.Management;
 using DAL = Store.Dal;
-using AUDIT = BradaTro.Store.Audit;
 
 namespace BradaTro.WebServices
 {
@@ -232,11 +231,11 @@ namespace BradaTro.WebServices
 
                         // resultSet is an out value that the second call overwrites; only the
                         // returned arrays are kept.
-                        List<DAL.Elements.Tag> retVal = new List<DAL.Elements.Tag>(emr.ListAllTags(null, ai.Guid, DAL.Elements.TagType.Visual, out resultSet));
+                        List<DAL.Elements.Tag> retVal = new List<DAL.Elements.Tag>(emr.ListAllTags(null, ai.Guid, DAL.Elements.TagType.User, out resultSet));
 
                         // Retention tags are used to trigger a description (AKA. special name) from the Tag (in this case CustomerTag1, 2 & 3) field.
                         // RETENTION is tagGrouping, which will be a "single" retention group for all tag mapings.
-                        retVal.AddRange(emr.ListAllTags(null, "RETENTION", DAL.Elements.TagType.Plugin, out resultSet));
+                        retVal.AddRange(emr.ListAllTags(null, "RETENTION", DAL.Elements.TagType.System, out resultSet));
 
                         System.Diagnostics.Trace.WriteLine(mtd + ", tags: " + retVal.Count, _cat);
 

@@ -190,7 +190,7 @@ namespace BradaTro.WebServices
                     {
                         tagValue = tag.Value;
                         System.Diagnostics.Trace.WriteLine("Parsing Tag: " + tagValue, _cat);
-                        if (tag.Type == TagType.Mailbox)
+                        if (tag.Type == global::Store.Dal.Elements.TagType.System)
                         {
                             if ((tag.Name == folderExportTag) || (tag.Name == inboxExportTag) || (tag.Name == sentExportTag) || (tag.Name == deleteExportTag))
                             {
@@ -307,9 +307,9 @@ namespace BradaTro.WebServices
                         //
                         EmailMessageRetrieval emr = global::Store.Core.EmailMessageRetrieval.CreateInstance();
                         global::Store.Dal.Elements.User[] allUsers;
-                        using (AuditWrapper audit = new AuditWrapper(Context))
+                        using (AuditWrapper audit = new AuditWrapper(Context, null))
                         {
-                            allUsers = emr.GetAllUsers();
+                            allUsers = emr.GetAllUsers(null);
                         }
                         for (int newiDx = 0; newiDx < allUsers.Length; ++newiDx)
                         {
@@ -539,7 +539,7 @@ namespace BradaTro.WebServices
                     EmailMessageRetrieval emr = global::Store.Core.EmailMessageRetrieval.CreateInstance();
                     global::Store.Dal.Elements.Email.Message msg = null;
 
-                    using (AuditWrapper audit = new AuditWrapper(Context))
+                    using (AuditWrapper audit = new AuditWrapper(Context, null))
                     {
                         msg = emr.GetMessage(new Guid(connectionId), messageId);
                         if (msg == null)

@@ -15,10 +15,7 @@ using System.Web.UI.WebControls.WebParts;
 
 using BradaTro;
 using BradaTro.Licensing;
-using BradaTro.Licensing.RCRemoting;
-using BradaTro.Ada.Authentication;
 using BradaTro.Ada.Services;
-using BradaTro.TicketServices;
 using BradaTro.UMPolling.Remote;
 using BradaTro.Web;
 
@@ -28,16 +25,12 @@ using Store.UpdatesNotification;
 
 using Telerik.WebControls;
 
-using LANDETRO.Common.Shared;
-using LANDETRO.Common.LocalizedException;
 using LANDETRO.Common.Web.Localization;
-using LANDETRO.AutoCheck.Common;
 using BradaTro.CS;
 using Search.Common;
 using Search.Query;
 using BradaTro.Ada.Security;
-using Indexer.Common;
-using Store.Management.Providers;
+using Database = BradaTro.CS.Database;
 
 namespace Mar6UI.Pages
 {
@@ -149,7 +142,7 @@ namespace Mar6UI.Pages
 				{
 					if (vmP != null)
 					{
-                        using (AdaCallContext context = AdaCallContext.Enter())
+                        using (AdaCallContext context = AdaCallContext.Enter(false))
 						{
 							dataSources = new DataSourcesHelper(vmP.settings.DataSources);
 							// Each helper is serialised into ViewState so that postbacks can
@@ -202,7 +195,7 @@ namespace Mar6UI.Pages
 				{
 					if (vmP != null)
 					{
-						using (AdaCallContext context = AdaCallContext.Enter())
+						using (AdaCallContext context = AdaCallContext.Enter(false))
 						{
 							csSearch = new BradaTro.CS.CSSearch(vmP.settings.Search);
 						}
@@ -305,7 +298,7 @@ namespace Mar6UI.Pages
 							// The settings are replaced before the change is logged, and the old
 							// value is kept so the audit entry records both.
 							v.settings.DataSources = dataSources.DataSources;
-							wrapper.LogConfigurationAction(dataSources.DataSources, old, CSType.CSDataSources);
+							wrapper.LogConfigurationAction(dataSources.DataSources, old, CSType.DataSources);
 							
 							// With no archived locations left, user/mailbox polling is switched
 							// off in the same save and logged as its own configuration change.
@@ -316,7 +309,7 @@ namespace Mar6UI.Pages
 								BradaTro.CS.CSUMPolling csP = v.settings.UMPooling;
 								csP.Enabled = false;
 								v.settings.UMPooling = csP;
-								wrapper.LogConfigurationAction(csP, csOld, BradaTro.CS.CSType.CSUmPolling);
+								wrapper.LogConfigurationAction(csP, csOld, BradaTro.CS.CSType.UMPolling);
 							}
 						}
 						v.DisplaySaveSuccess();
@@ -340,7 +333,7 @@ namespace Mar6UI.Pages
 		/// </summary>
 		private void FillLegalHold()
 		{
-			using (AdaCallContext context = AdaCallContext.Enter())
+			using (AdaCallContext context = AdaCallContext.Enter(false))
 			{
 				if (vm.settings.Retention.OnHold != null)
 				{
@@ -394,7 +387,7 @@ namespace Mar6UI.Pages
 
 			try
 			{
-                using (AdaCallContext context = AdaCallContext.Enter())
+                using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
 					CSHelper csHelper = new CSHelper(this.Context);
 					CSLicensing csLicensing = new CSLicensing(csHelper.Licensing);
@@ -481,7 +474,7 @@ namespace Mar6UI.Pages
 				graceDaysLeft;
 
 			bool isNFR;
-            using (AdaCallContext context = AdaCallContext.Enter())
+            using (AdaCallContext context = AdaCallContext.Enter(false))
 			{
 				bLicOK = CheckLicense(out isEvaluation, out isExpired, out isAboveLimit, out licensedUsers, out runningUsers,
 					out runningDays, out remainingDays, out isNFR, out evaluationPeriod, out graceDaysLeft);
@@ -536,7 +529,7 @@ namespace Mar6UI.Pages
 		{
 			if (vm != null)
 			{
-                using (AdaCallContext context = AdaCallContext.Enter())
+                using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
 					// With no polling settings, a default object is used, so the section shows
 					// "not configured".
@@ -791,7 +784,7 @@ namespace Mar6UI.Pages
 		{
 			if (vm != null)
 			{
-                using (AdaCallContext context = AdaCallContext.Enter())
+                using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
 
 					GridEditableItem editedItem = (e.DetailTableView.ParentItem as GridEditableItem);
@@ -911,7 +904,7 @@ namespace Mar6UI.Pages
 
 			if (vm != null)
 			{
-                using (AdaCallContext context = AdaCallContext.Enter())
+                using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
 
 					List<ServerDetails> sd = csAuditing.GetServers(vm.settings.Store);
@@ -979,22 +972,22 @@ namespace Mar6UI.Pages
 				db = (AuditDatabase)csAuditing.GetAuditDatabases()[index];
 
 				bool valid = true;
-                using (AdaCallContext context = AdaCallContext.Enter())
+                using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
 					SchemaDetails sd = new SchemaDetails();
 					switch (db.DatabaseType)
 					{
 						// MSSQL and MySQL are both checked as SQLServer. Other types leave DbType
 						// at its default.
-						case BradaTro.CS.DatabaseType.MSSQL:
-                        case BradaTro.CS.DatabaseType.MySQL:
-							sd.DbType = Store.Management.DatabaseType.SQLServer;
+						case BradaTro.CS.DatabaseType.MsSql:
+                        case BradaTro.CS.DatabaseType.BradaTro3:
+							sd.DbType = Store.Management.DatabaseType.MsSql;
 							break;
-						case BradaTro.CS.DatabaseType.Oracle:
-							sd.DbType = Store.Management.DatabaseType.Oracle;
+						case BradaTro.CS.DatabaseType.FS:
+							sd.DbType = Store.Management.DatabaseType.FS;
 							break;
 					}
-					sd.MetaEngine = Store.Management.DatabaseType.NA;
+					sd.MetaEngine = Store.Management.DatabaseType.None;
 					sd.MsgType = Store.Management.MessageType.Audit;
 
 					BradaTro.Store.Management iSM = BradaTro.Store.Management.CreateInstance();
@@ -1181,7 +1174,7 @@ namespace Mar6UI.Pages
 
 			// reverse logic of int allowedwodb to make it work with Jscript
 			string attribute = "1";
-			if (db.MetaEngine == MetaDbEngine.NoSql)
+			if (db.MetaEngine == MetaDbEngine.FireBird)
 			{
 				attribute = "0";
 			}
@@ -1395,47 +1388,47 @@ namespace Mar6UI.Pages
 				}
 
 				bool valid = false;
-                using (AdaCallContext context = AdaCallContext.Enter())
+                using (AdaCallContext context = AdaCallContext.Enter(false))
 				{
 					SchemaDetails sd = new SchemaDetails();
 					switch (dbType)
 					{
-						case BradaTro.CS.DatabaseType.MSSQL:
-                        case BradaTro.CS.DatabaseType.MySQL:
-							sd.DbType = Store.Management.DatabaseType.SQLServer;
+						case BradaTro.CS.DatabaseType.MsSql:
+                        case BradaTro.CS.DatabaseType.BradaTro3:
+							sd.DbType = Store.Management.DatabaseType.MsSql;
 							break;
-						case BradaTro.CS.DatabaseType.Oracle:
-							sd.DbType = Store.Management.DatabaseType.Oracle;
+						case BradaTro.CS.DatabaseType.FS:
+							sd.DbType = Store.Management.DatabaseType.FS;
 							break;
 					}
 
 					switch (metaDbEngine)
 					{
-						case BradaTro.CS.MetaDbEngine.NoSql:
+						case BradaTro.CS.MetaDbEngine.FireBird:
 							{
-								sd.MetaEngine = Store.Management.DatabaseType.FastDB;
+								sd.MetaEngine = Store.Management.DatabaseType.FireBird;
 							}
 							break;
-						case BradaTro.CS.MetaDbEngine.Sql:
+						case BradaTro.CS.MetaDbEngine.MsSql:
 							{
-								sd.MetaEngine = Store.Management.DatabaseType.SQLServer;
+								sd.MetaEngine = Store.Management.DatabaseType.MsSql;
 							}
 							break;
 						default: // None will be treated as none, which is N/A
 							{
-								sd.MetaEngine = Store.Management.DatabaseType.NA;
+								sd.MetaEngine = Store.Management.DatabaseType.None;
 							}
 							break;
 					}
 
 					// MySQL is checked with the Admin message type. All other types use Search.
-					if (dbType == BradaTro.CS.DatabaseType.MySQL)
+					if (dbType == BradaTro.CS.DatabaseType.BradaTro3)
 					{
-						sd.MsgType = Store.Management.MessageType.Admin;
+						sd.MsgType = Store.Management.MessageType.BradaTro3;
 					}
 					else
 					{
-						sd.MsgType = Store.Management.MessageType.Search;
+						sd.MsgType = Store.Management.MessageType.Eml;
 					}
 					BradaTro.Store.Management iSM = BradaTro.Store.Management.CreateInstance();
 					System.Diagnostics.Trace.WriteLine("INFO: Checking version", _cat);
@@ -1528,7 +1521,7 @@ namespace Mar6UI.Pages
 			{
 				int index = csDatabases.FindByGuid(((BradaTro.CS.IndexData)s).DatabaseId);
 				// This defaults to Sql, but both branches overwrite it.
-				BradaTro.CS.MetaDbEngine metaDbEngine = BradaTro.CS.MetaDbEngine.Sql;
+				BradaTro.CS.MetaDbEngine metaDbEngine = BradaTro.CS.MetaDbEngine.MsSql;
 				if (index < 0)
 				{
 					index = csPoolDatabases.FindByGuid(((BradaTro.CS.IndexData)s).DatabaseId);
@@ -1547,23 +1540,23 @@ namespace Mar6UI.Pages
 
 				switch (type)
 				{
-					case BradaTro.CS.DatabaseType.FlatFileArchive:
+					case BradaTro.CS.DatabaseType.Access:
 						return StringsProvider1.GetString(this,"DbEmbedded");
-					case BradaTro.CS.DatabaseType.Embedded:
+					case BradaTro.CS.DatabaseType.FireBird:
 						return StringsProvider1.GetString(this,"DbEmbedded");
-					case BradaTro.CS.DatabaseType.Oracle:
+					case BradaTro.CS.DatabaseType.FS:
                         // Oracle with a NoSql meta engine is shown as embedded. Otherwise it is
                         // shown as the SQL server type.
-                        if (metaDbEngine == BradaTro.CS.MetaDbEngine.NoSql)
+                        if (metaDbEngine == BradaTro.CS.MetaDbEngine.FireBird)
                         {
                             return StringsProvider1.GetString(this,"DbEmbedded");
                         }
                         return StringsProvider1.GetString(this, "DbMSSQL");
-                    case BradaTro.CS.DatabaseType.MySQL:
+                    case BradaTro.CS.DatabaseType.BradaTro3:
                         return StringsProvider1.GetString(this, "DbMSSQL");
-					case BradaTro.CS.DatabaseType.MSSQL:
+					case BradaTro.CS.DatabaseType.MsSql:
 						return StringsProvider1.GetString(this,"DbMSSQL");
-					case BradaTro.CS.DatabaseType.Sqlite:
+					case BradaTro.CS.DatabaseType.MySql:
 						return StringsProvider1.GetString(this,"DbEmbedded");
 					case BradaTro.CS.DatabaseType.None:
 					default:

@@ -12,7 +12,7 @@ namespace BradaTro.Exceptions
 	[Serializable()]
 	public class ManagementException : LocalizedException
 	{
-		protected new string LocalizedPrefix { get { return "ERROR.MANAGEMENT"; } }
+		protected string LocalizedPrefix { get { return "ERROR.MANAGEMENT"; } }
 
 		public ManagementException() : base(ManagementError.Unknown.ToString())
 		{

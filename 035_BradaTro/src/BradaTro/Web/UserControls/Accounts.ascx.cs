@@ -17,14 +17,13 @@ using Store.Audit;
 using Store.Core;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
-using HttpModulesLoader;
 using System.Diagnostics;
 
 using BradaTro.Ada.DE;
 using BradaTro.Ada.Elements;
 using BradaTro.Ada.Security;
 
-using LoaderModule = HttpModulesLoader.LoaderModule;
+using LoaderModule = BradaTro.Web.LoaderModule;
 
 namespace BradaTro.Web.UserControls
 {
@@ -318,7 +317,7 @@ namespace BradaTro.Web.UserControls
                         aw.EnsureContext();
                         // The view is audited with the number of rows shown, for example "total" =
                         // 12, and only after the list has been built successfully.
-                        aw.LogDBAction(AuditAction.VIEW_BASIC_INF, new Guid(ConnectionId), ConnectionName, null, true, "total", emails.Length);
+                        aw.LogDBAction(AuditAction.AccountList, new Guid(ConnectionId), ConnectionName, null, true, "total", emails.Length);
                     }
 
                 // show

@@ -23,20 +23,19 @@ namespace BradaTro.Web.UserControls
     using BradaTro.Ada.Security;
     using Ada.Services;
     using BradaTro.Ada.Services;
-    using Store.Core;
-    using Store.Management;
-    using Store.Management.Elements;
-    using Store.Dal;
-    using Store.Dal.Elements;
-    using Store.Core.Exceptions;
+    using global::Store.Core;
+    using global::Store.Management;
+    using global::Store.Dal;
+    using global::Store.Dal.Elements;
 
-	using Search.Meta;
-	using Search.Query;
+	using global::Search.Meta;
+	using global::Search.Query;
 	using BradaTro.CS;
 	using BradaTro.Web;
-	using Store.Dal.Elements;
+	using global::Store.Dal.Elements;
     using System.Web.UI.WebControls.WebParts;
     using System.Web.UI.HtmlControls;
+    using SearchQuery = global::Search.Meta.SearchQuery;
 
 	public class AdvancedSearch : System.Web.UI.UserControl
 	{
@@ -510,11 +509,11 @@ namespace BradaTro.Web.UserControls
 						TagsCollection coll;
 
 						System.Diagnostics.Trace.WriteLine("User labels", _cat);
-						Tag[] userTags = emailHelper.ListAllTags(null, user.Guid, TagType.Message, out coll);
+						Tag[] userTags = emailHelper.ListAllTags(null, user.Guid, TagType.User, out coll);
 						System.Diagnostics.Trace.WriteLine("Total: " + userTags.Length, _cat);
 
 						System.Diagnostics.Trace.WriteLine("Retention labels", _cat);
-						Tag[] retentionTags = emailHelper.ListAllTags(null, "RETENTION", TagType.Retention, out coll);
+						Tag[] retentionTags = emailHelper.ListAllTags(null, "RETENTION", TagType.System, out coll);
 						System.Diagnostics.Trace.WriteLine("Total: " + retentionTags.Length, _cat);
 
 						foreach (Tag tag in userTags)
@@ -523,7 +522,7 @@ namespace BradaTro.Web.UserControls
 
 							// Global labels are shown in red. The LabelType attribute is read back
 							// in GetSearchOptions to rebuild the tag name.
-							if (tag.Type == TagType.Message && tag.Name == "LABEL_GLOBAL")
+							if (tag.Type == TagType.User && tag.Name == "LABEL_GLOBAL")
 							{
 								item.Attributes["Color"] = "red";
 								item.Attributes["LabelType"] = "red_label";
@@ -689,7 +688,7 @@ namespace BradaTro.Web.UserControls
 						#endregion
 						// All field and range conditions are joined with And, whatever operator
 						// they carried before.
-						fldOpt.boolop = booleanflag_t.And;
+						fldOpt.boolop = booleanflag_t.AND;
 						opt.Fields.Add(fldOpt);
 					}
 					else if (fldOpt != null && fldOpt.query.Trim().Length == 0)
@@ -704,7 +703,7 @@ namespace BradaTro.Web.UserControls
 
 					if (rangeOpt != null)
 					{
-						rangeOpt.boolop = booleanflag_t.And;
+						rangeOpt.boolop = booleanflag_t.AND;
 						opt.RangeFields.Add(rangeOpt);
 					}
 
@@ -808,14 +807,14 @@ namespace BradaTro.Web.UserControls
 
 				if (comboLabels.SelectedItem.Attributes["LabelType"] == "retention")
 				{
-					tag.Type = TagType.Retention;
+					tag.Type = TagType.System;
 					tag.Value = comboLabels.SelectedItem.Value;
 					tag.Name = "RETENTION";
 					System.Diagnostics.Trace.WriteLine("Retention tag appended", _cat);
 				}
 				else
 				{
-					tag.Type = TagType.Message;
+					tag.Type = TagType.User;
 					tag.Value = comboLabels.SelectedItem.Value;
 					if (comboLabels.SelectedItem.Attributes["LabelType"] == "red_label")
 					{

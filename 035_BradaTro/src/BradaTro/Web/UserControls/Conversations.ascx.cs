@@ -16,14 +16,10 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using BradaTro.Web;
-using BradaTro.Web.WebServices.Fetch;
 using BradaTro.Store;
-using BradaTro.Store.Audit;
-using BradaTro.Store.Audit.SqlServer;
 using BradaTro.Ada.Security;
 using Telerik.WebControls;
 using Store.Audit;
-using Store.Dal.Elements.Auditing;
 using Store.Core;
 using Store.Dal.Elements.Email;
 using Store.Dal.Elements;
@@ -366,7 +362,7 @@ namespace BradaTro.Web.UserControls
 
         private void PopulateThreadList(int pageIndex)
         {
-            Trace.WriteLine("Thread list bind, page: " + pageIndex, _cat);
+            System.Diagnostics.Trace.WriteLine("Thread list bind, page: " + pageIndex, _cat);
             try
             {
                 // The call context is entered only for the cache reads; the database call itself
@@ -381,7 +377,7 @@ namespace BradaTro.Web.UserControls
                     }
                     int total = 0;
                     CacheHelper ch = new CacheHelper(Context, ConnectionId);
-                    Trace.WriteLine("Calling cachehelper for user " + user + " db " + ConnectionId + " page " + (pageIndex + 1).ToString(), _cat);
+                    System.Diagnostics.Trace.WriteLine("Calling cachehelper for user " + user + " db " + ConnectionId + " page " + (pageIndex + 1).ToString(), _cat);
                     // The cache is keyed by user filter and 1-based page number; the count is read
                     // separately because it is cached apart from the pages.
                     MessageThread[] threads = ch.LoadThreads(User, pageIndex + 1);
@@ -391,7 +387,7 @@ namespace BradaTro.Web.UserControls
                     // pager shows every page while only one page of rows is held.
                     if (threads != null)
                     {
-                        Trace.WriteLine("Thread list found in cache", _cat);
+                        System.Diagnostics.Trace.WriteLine("Thread list found in cache", _cat);
                         RadConversationGrid.PageSize = ThreadsPerPage;
                         RadConversationGrid.VirtualItemCount = total;
                         RadConversationGrid.DataSource = threads;
@@ -399,7 +395,7 @@ namespace BradaTro.Web.UserControls
                     }
                     else
                     {
-                        Trace.WriteLine("Thread list not found in cache, prepare async call", _cat);
+                        System.Diagnostics.Trace.WriteLine("Thread list not found in cache, prepare async call", _cat);
                         // bind a placeholder until the asynchronous call completes
                         MessageThread holder = new MessageThread();
                         holder.Topic = "holder";
@@ -418,7 +414,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception se)
             {
-                Trace.WriteLine("Error: PopulateThreads " + se, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: PopulateThreads " + se, _cat);
                 DisplayException(se);
             }
         }
@@ -426,7 +422,7 @@ namespace BradaTro.Web.UserControls
 
         private IAsyncResult BeginThreadList(object sender, EventArgs e, AsyncCallback cb, object state)
         {
-            Trace.WriteLine("Begin thread list", _cat);
+            System.Diagnostics.Trace.WriteLine("Begin thread list", _cat);
             int total;
 
             EmailMessageRetrieval t = EmailMessageRetrieval.CreateInstance();
@@ -485,21 +481,21 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception se)
                 {
-                    Trace.WriteLine("Error: " + se, _cat);
+                    System.Diagnostics.Trace.WriteLine("Error: " + se, _cat);
                     DisplayException(se);
                     // Returning null means no asynchronous operation was started.
                     return null;
                 }
                 finally
                 {
-                    Trace.WriteLine("Begin thread list completed", _cat);
+                    System.Diagnostics.Trace.WriteLine("Begin thread list completed", _cat);
                 }
             }
         }
 
         private void TimeoutThreadList(IAsyncResult ar)
         {
-            Trace.WriteLine("Warning: Timeout thread list", _cat);
+            System.Diagnostics.Trace.WriteLine("Warning: Timeout thread list", _cat);
             RadConversationGrid.DataSource = null;
             RadConversationGrid.DataBind();
             DisplayException(new TimeoutException());
@@ -518,8 +514,8 @@ namespace BradaTro.Web.UserControls
             try
             {
                 // done in context thread with proper security call context
-                Trace.WriteLine("End thread list", _cat);
-                BradaTro.Web.Loader.LoaderModule.SetCultureFromBrowser(Context);
+                System.Diagnostics.Trace.WriteLine("End thread list", _cat);
+                BradaTro.Web.LoaderModule.SetCultureFromBrowser(Context);
 
                 // thread array 
                 int total = -1;
@@ -537,7 +533,7 @@ namespace BradaTro.Web.UserControls
                     arrayObj = asyncThreadsAll.EndInvoke(out total, ar);
                 }
 
-                Trace.WriteLine(String.Format("Completed. Total num of threads: {0}", total), _cat);
+                System.Diagnostics.Trace.WriteLine(String.Format("Completed. Total num of threads: {0}", total), _cat);
 
                 if (_aw != null)
                 {
@@ -566,7 +562,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception se)
             {
-                Trace.WriteLine("Error: end thread list: " + se, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: end thread list: " + se, _cat);
                 RadConversationGrid.DataSource = null;
                 RadConversationGrid.DataBind();
  
@@ -721,7 +717,7 @@ namespace BradaTro.Web.UserControls
                 {
                     threadId = SingleThreadId;
                     threadIndex = SingleThreadIndex;
-                    Trace.WriteLine("Message List for single thread: " + threadId, _cat);
+                    System.Diagnostics.Trace.WriteLine("Message List for single thread: " + threadId, _cat);
                     // default is * for full access. and the user id for lower access
                     if (AdaHelper.IsFullAccess)
                     {
@@ -741,7 +737,7 @@ namespace BradaTro.Web.UserControls
                     threadIndex = ((GridEditableItem)e.DetailTableView.ParentItem).GetDataKeyValue("ThreadIndex").ToString() ;
                     CacheHelper ch = new CacheHelper(Context, ConnectionId);
 
-                    Trace.WriteLine("Message List :: Calling cachehelper for user " + User + " threadId " + threadId + " and threadIndex " + threadIndex, _cat);
+                    System.Diagnostics.Trace.WriteLine("Message List :: Calling cachehelper for user " + User + " threadId " + threadId + " and threadIndex " + threadIndex, _cat);
 
                     aList = ch.LoadMessages(User, threadId, threadIndex);
 
@@ -749,13 +745,13 @@ namespace BradaTro.Web.UserControls
                     // user, thread id and index keys.
                     if (aList == null)
                     {
-                        Trace.WriteLine("MessageList does not exist in cache", _cat);
+                        System.Diagnostics.Trace.WriteLine("MessageList does not exist in cache", _cat);
                         aList = BuildMessageList(User, threadId, threadIndex);
                         ch.SaveMessages(aList, User, threadId, threadIndex);
                     }
                     else
                     {
-                        Trace.WriteLine("MessageList loaded from cache", _cat);
+                        System.Diagnostics.Trace.WriteLine("MessageList loaded from cache", _cat);
                     }
                 }
 
@@ -764,7 +760,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception se)
             {
-                Trace.WriteLine("Error: DetailTableBind " + se, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: DetailTableBind " + se, _cat);
                 DisplayException(se);
             }
         }
@@ -1019,11 +1015,11 @@ namespace BradaTro.Web.UserControls
                     recepientTrans = Cache["recepients.xsl"] as XslCompiledTransform;
                     if (recepientTrans == null)
                     {
-                        Trace.WriteLine("Loading and compiling recepients transform", _cat);
+                        System.Diagnostics.Trace.WriteLine("Loading and compiling recepients transform", _cat);
                         recepientTrans = new XslCompiledTransform();
                         string xslpath = Request.MapPath(System.Configuration.ConfigurationManager.AppSettings["XSLRecepientsPath"]);
                         recepientTrans.Load(xslpath);
-                        Trace.WriteLine("Loading ok", _cat);
+                        System.Diagnostics.Trace.WriteLine("Loading ok", _cat);
                         Cache.Insert("recepients.xsl", recepientTrans, null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null);
                     }
                 }
@@ -1035,7 +1031,7 @@ namespace BradaTro.Web.UserControls
             }
             catch(Exception se) 
             {
-                Trace.WriteLine("Cannot transform recepients: " + se.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Cannot transform recepients: " + se.Message, _cat);
                 // If the transform fails, the raw recipient text is encoded and shown instead of
                 // breaking the row.
                 return System.Web.HttpUtility.HtmlEncode(m.Recipients);

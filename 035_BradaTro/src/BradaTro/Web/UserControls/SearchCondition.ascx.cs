@@ -69,9 +69,9 @@ namespace BradaTro.Web.UserControls
         private DateTime MaxMessageDate = DateTime.MaxValue;
         private DateTime MinMessageDate = DateTime.MinValue;
         private FieldType fieldType;
-        private Search.Query.FieldOpt fieldOption;
+        private global::Search.Query.FieldOpt fieldOption;
         private bool isFirstItem;
-        private Search.Query.RangeFieldOpt rangeOption;
+        private global::Search.Query.RangeFieldOpt rangeOption;
         private FolderOpt folderPath = null;
 
         public bool IsFirstItem
@@ -159,7 +159,7 @@ namespace BradaTro.Web.UserControls
             }
         }
 
-        public Search.Query.FieldOpt FieldOption
+        public global::Search.Query.FieldOpt FieldOption
         {
             get
             {
@@ -170,20 +170,20 @@ namespace BradaTro.Web.UserControls
                     switch (StoredSearchFieldType)
                     {
                         case SearchField.Body:
-                            fieldOption = new Search.Query.FieldOpt("body", "");
+                            fieldOption = new global::Search.Query.FieldOpt("body", "");
                             break;
                         case SearchField.MessageID:
-                            fieldOption = new Search.Query.FieldOpt("msgid", "");
+                            fieldOption = new global::Search.Query.FieldOpt("msgid", "");
                             break;
                         case SearchField.Sender:
-                            fieldOption = new Search.Query.FieldOpt("sender", "");
+                            fieldOption = new global::Search.Query.FieldOpt("sender", "");
                             break;
                         case SearchField.Recipient:
-                            fieldOption = new Search.Query.FieldOpt("to", "");
+                            fieldOption = new global::Search.Query.FieldOpt("to", "");
                             break;
 
                         case SearchField.Subject:
-                            fieldOption = new Search.Query.FieldOpt("subject", "");
+                            fieldOption = new global::Search.Query.FieldOpt("subject", "");
                             break;
                     }
 
@@ -234,7 +234,7 @@ namespace BradaTro.Web.UserControls
             }
         }
 
-        public Search.Query.RangeFieldOpt RangeOption
+        public global::Search.Query.RangeFieldOpt RangeOption
         {
             get
             {
@@ -243,13 +243,13 @@ namespace BradaTro.Web.UserControls
                     switch (StoredSearchFieldType)
                     {
                         case SearchField.SentDate:
-                            rangeOption = new Search.Query.RangeFieldOpt("sentdate", 0, DateTime.Now.Ticks);
+                            rangeOption = new global::Search.Query.RangeFieldOpt("sentdate", 0, DateTime.Now.Ticks);
                             break;
                         case SearchField.ReceivedDate:
-                            rangeOption = new Search.Query.RangeFieldOpt("recvdate", 0, DateTime.Now.Ticks);
+                            rangeOption = new global::Search.Query.RangeFieldOpt("recvdate", 0, DateTime.Now.Ticks);
                             break;
                         case SearchField.Size:
-                            rangeOption = new Search.Query.RangeFieldOpt("msgsize", 1024, MaxMessageSize);
+                            rangeOption = new global::Search.Query.RangeFieldOpt("msgsize", 1024, MaxMessageSize);
                             break;
                     }
 
@@ -571,34 +571,34 @@ namespace BradaTro.Web.UserControls
             {
                 case SearchField.Body:
 
-                    FieldOption = new Search.Query.FieldOpt("body", query);
+                    FieldOption = new global::Search.Query.FieldOpt("body", query);
                     break;
                 case SearchField.MessageID:
 
-                    FieldOption = new Search.Query.FieldOpt("msgid", query);
+                    FieldOption = new global::Search.Query.FieldOpt("msgid", query);
                     break;
                 case SearchField.Sender:
 
-                    FieldOption = new Search.Query.FieldOpt("sender", query);
+                    FieldOption = new global::Search.Query.FieldOpt("sender", query);
                     break;
                 case SearchField.Recipient:
 
-                    FieldOption = new Search.Query.FieldOpt("to", query);
+                    FieldOption = new global::Search.Query.FieldOpt("to", query);
                     break;
                 case SearchField.Subject:
 
-                    FieldOption = new Search.Query.FieldOpt("subject", query);
+                    FieldOption = new global::Search.Query.FieldOpt("subject", query);
                     break;
                 case SearchField.SentDate:
-                    RangeOption = new Search.Query.RangeFieldOpt("sentdate", startDate, endDate);
+                    RangeOption = new global::Search.Query.RangeFieldOpt("sentdate", startDate, endDate);
                     break;
                 case SearchField.ReceivedDate:
-                    RangeOption = new Search.Query.RangeFieldOpt("recvdate", startDate, endDate);
+                    RangeOption = new global::Search.Query.RangeFieldOpt("recvdate", startDate, endDate);
                     break;
                 case SearchField.Size:
                     // A new size condition starts at 1049088 bytes, the lower edge of the "=" band
                     // for 1025 KB (1025*1024-512).
-                    RangeOption = new Search.Query.RangeFieldOpt("msgsize", 1049088, MaxMessageSize);
+                    RangeOption = new global::Search.Query.RangeFieldOpt("msgsize", 1049088, MaxMessageSize);
                     break;
                 case SearchField.Folder:
                     // The folder path takes the old text query, so text typed under another field

@@ -42,10 +42,10 @@ namespace BradaTro.Web.UserControls
         DateTime MaxMessageDate = DateTime.MaxValue;
         DateTime MinMessageDate = DateTime.MinValue;
 
-        private Search.Query.SearchOptions searchParams;
+        private global::Search.Query.SearchOptions searchParams;
         private List<string> owners;
         private CSHelper _settings;
-        private Search.Query.SearchOptions_ex searchExOptions;
+        private global::Search.Query.SearchOptions_ex searchExOptions;
         private XslCompiledTransform recepientTrans;
 
         private BradaTro.CS.CSDatabases StoreSettings
@@ -144,7 +144,7 @@ namespace BradaTro.Web.UserControls
         }
 
 
-        public Search.Query.SearchOptions SearchParams
+        public global::Search.Query.SearchOptions SearchParams
         {
             get
             {
@@ -152,7 +152,7 @@ namespace BradaTro.Web.UserControls
                 // both copies, so they stay in step.
                 if (searchParams == null)
                 {
-                    searchParams = (Search.Query.SearchOptions)this.ViewState["SearchParams"];
+                    searchParams = (global::Search.Query.SearchOptions)this.ViewState["SearchParams"];
                 }
                 return searchParams;
             }
@@ -190,13 +190,13 @@ namespace BradaTro.Web.UserControls
             }
         }
 
-        public Search.Query.SearchOptions_ex SearchExOptions
+        public global::Search.Query.SearchOptions_ex SearchExOptions
         {
             get
             {
                 if (searchExOptions == null)
                 {
-                    searchExOptions = (Search.Query.SearchOptions_ex)this.ViewState["SearchExOptions"];
+                    searchExOptions = (global::Search.Query.SearchOptions_ex)this.ViewState["SearchExOptions"];
                 }
                 return searchExOptions;
             }
@@ -501,7 +501,7 @@ namespace BradaTro.Web.UserControls
                 SearchParams.DBIds.Clear();
 
                 BradaTro.CS.Database activeDatabase = null;
-                BradaTro.CS.Database[] dbs = LoadDatabases(BradaTro.CS.MessageType.Message, out activeDatabase);
+                BradaTro.CS.Database[] dbs = LoadDatabases(BradaTro.CS.MessageType.Eml, out activeDatabase);
                 foreach (BradaTro.CS.Database db in dbs)
                 {
                     System.Diagnostics.Trace.WriteLine("DB ID:" + db.Guid.ToString() + ", Visible: " + db.Visible, _cat);
@@ -520,7 +520,7 @@ namespace BradaTro.Web.UserControls
             {
                 System.Diagnostics.Trace.WriteLine("Specific databases search", _cat);
                 BradaTro.CS.Database activeDatabase = null;
-                BradaTro.CS.Database[] dbs = LoadDatabases(BradaTro.CS.MessageType.Message, out activeDatabase);
+                BradaTro.CS.Database[] dbs = LoadDatabases(BradaTro.CS.MessageType.Eml, out activeDatabase);
                 // For an explicit list, hidden databases are removed, so a request cannot reach a
                 // database that is not visible. Ids that match no known database stay in the list.
                 foreach (BradaTro.CS.Database db in dbs)
@@ -629,10 +629,10 @@ namespace BradaTro.Web.UserControls
 
                     SearchQuery sq = new SearchQuery();
                     this.asyncSearch = new SearchDelegate(sq.Search);
-                    Search.Query.SearchOptions_ex Sep;
+                    global::Search.Query.SearchOptions_ex Sep;
                     if (SearchExOptions == null)
                     {
-                        Sep = new Search.Query.SearchOptions_ex();
+                        Sep = new global::Search.Query.SearchOptions_ex();
                         Sep.UsePassThrough = false;
                         Sep.UseLimit = false;
                     }
@@ -822,7 +822,7 @@ namespace BradaTro.Web.UserControls
                 if (string.IsNullOrEmpty(source))
                     return "";
 
-                XmlElement doc = Store.Dal.Elements.Email.EmailAddressCollection.FormatProperXml(source);
+                XmlElement doc = global::Store.Dal.Elements.Email.EmailAddressCollection.FormatProperXml(source);
 
                 if (recepientTrans == null)
                 {

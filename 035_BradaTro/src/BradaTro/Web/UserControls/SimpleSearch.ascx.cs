@@ -21,6 +21,7 @@ using System.Web.UI.HtmlControls;
 using BradaTro.Web;
 using System.Text.RegularExpressions;
 using System.Web;
+using MessageType = Search.Query.MessageType;
 
 namespace BradaTro.Web.UserControls
 {
@@ -231,7 +232,7 @@ namespace BradaTro.Web.UserControls
 
         public void DataBind(SFHolder holder)
         {
-            Trace.WriteLine("Modification mode", _cat);
+            System.Diagnostics.Trace.WriteLine("Modification mode", _cat);
             base.DataBind();
             // Only the first field's query is shown, since the simple search always saves a single
             // body field.
@@ -289,7 +290,7 @@ namespace BradaTro.Web.UserControls
             }
             // The full text is always searched as a body field, even when it also parses as a
             // unique ID below.
-            FieldOpt field = new FieldOpt("body", query, booleanflag_t.B_TRUE);
+            FieldOpt field = new FieldOpt("body", query, booleanflag_t.AND);
             searchParams.Fields.Add(field);
             try
             {
@@ -332,7 +333,7 @@ namespace BradaTro.Web.UserControls
                                 }
                                 else
                                 {
-                                    Trace.WriteLine("INFO: While parsing Unique ID in simple search msgID (" + messageId + ") not found to be a valid integer", _cat);
+                                    System.Diagnostics.Trace.WriteLine("INFO: While parsing Unique ID in simple search msgID (" + messageId + ") not found to be a valid integer", _cat);
                                 }
                             }
 
@@ -345,7 +346,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception e)
             {
-                Trace.WriteLine("ERROR: An exception occured while trying to read the Unique ID in Search. Assumming invalid Unique ID and normal search performed. Search: " + query + "Details: " + e.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("ERROR: An exception occured while trying to read the Unique ID in Search. Assumming invalid Unique ID and normal search performed. Search: " + query + "Details: " + e.Message, _cat);
             }//could not parse message id so run normal search
 
             return searchParams;
@@ -354,7 +355,7 @@ namespace BradaTro.Web.UserControls
         protected void butSearchSimple_Click(object sender, EventArgs e)
         {
             string query = this.txtSimpleInput.Text.Trim();
-            Trace.WriteLine("Execute simple search for: " + query, _cat);
+            System.Diagnostics.Trace.WriteLine("Execute simple search for: " + query, _cat);
             UniqueMessage uniqueMsg;
             // The property setter writes ViewState, so a null result also clears the stored
             // search.
@@ -369,7 +370,7 @@ namespace BradaTro.Web.UserControls
 
             if (ExecuteSearch != null)
                 ExecuteSearch(SearchParams, lbDateLimit.Value, GetOwners(),uniqueMsg);
-            Trace.WriteLine("Execute simple done", _cat);
+            System.Diagnostics.Trace.WriteLine("Execute simple done", _cat);
         }
 
         protected void lnkSwitchMode_Click(object sender, EventArgs e)
@@ -380,7 +381,7 @@ namespace BradaTro.Web.UserControls
 
         protected void SaveFolder(string folderId, string folderName, bool existing)
         {
-            Trace.WriteLine("Add search folder: " + folderName, _cat);
+            System.Diagnostics.Trace.WriteLine("Add search folder: " + folderName, _cat);
             try
             {
                 UniqueMessage uniqueMsg = null;
@@ -431,7 +432,7 @@ namespace BradaTro.Web.UserControls
                     if (!existing && node.Attributes["FolderName"] != null && !String.IsNullOrEmpty(node.Attributes["FolderName"].Value))
                         if (node.Attributes["FolderName"].Value.Equals(folderName))
                         {
-                            Trace.WriteLine("Warning: folder already exists", _cat);
+                            System.Diagnostics.Trace.WriteLine("Warning: folder already exists", _cat);
                             if (Warning != null)
                             {
                                 string message = StringsProvider1.GetString(this, "FolderExists");
@@ -461,7 +462,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Error: Failed to create search folder: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: Failed to create search folder: " + ex.Message, _cat);
                 if (Exception != null)
                     Exception(this, ex);
             }

@@ -8,7 +8,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using Mar6resources;
 
 namespace BradaTro.Web.UserControls
 {
@@ -854,16 +853,16 @@ namespace BradaTro.Web.UserControls
                 {
                     switch (acData.AccessType)
                     {
-                        case global::Store.Audit.AccessType.Full:
+                        case global::Store.Audit.AccessType.FullAccess:
                             strMessage = StringsProvider1.GetString("/common_auditing..GrantedFullAccessRights");
                             break;
                         case global::Store.Audit.AccessType.Manager:
                             strMessage = string.Format(StringsProvider1.GetString("/common_auditing..GrantedManagerAccessFORMAT"), acData.AccessUserName);
                             break;
-                        case global::Store.Audit.AccessType.Group:
+                        case global::Store.Audit.AccessType.SharedMailbox:
                             strMessage = string.Format(StringsProvider1.GetString("/common_auditing..GrantedGroupAccessFORMAT"), acData.AccessUserName);
                             break;
-                        case global::Store.Audit.AccessType.Individual:
+                        case global::Store.Audit.AccessType.User:
                             strMessage = string.Format(StringsProvider1.GetString("/common_auditing..GrantedUserAccessFORMAT"), acData.AccessUserName);
                             break;
                     }
@@ -872,16 +871,16 @@ namespace BradaTro.Web.UserControls
                 {
                     switch (acData.AccessType)
                     {
-                        case global::Store.Audit.AccessType.Full:
+                        case global::Store.Audit.AccessType.FullAccess:
                             strMessage = StringsProvider1.GetString("/common_auditing..RevokedFullAccessRights");
                             break;
                         case global::Store.Audit.AccessType.Manager:
                             strMessage = string.Format(StringsProvider1.GetString("/common_auditing..RevokedManagerAccessFORMAT"), acData.AccessUserName);
                             break;
-                        case global::Store.Audit.AccessType.Group:
+                        case global::Store.Audit.AccessType.SharedMailbox:
                             strMessage = string.Format(StringsProvider1.GetString("/common_auditing..RevokedGroupAccessFORMAT"), acData.AccessUserName);
                             break;
-                        case global::Store.Audit.AccessType.Individual:
+                        case global::Store.Audit.AccessType.User:
                             strMessage = string.Format(StringsProvider1.GetString("/common_auditing..RevokedUserAccessFORMAT"), acData.AccessUserName);
                             break;
                     }
@@ -1081,7 +1080,7 @@ namespace BradaTro.Web.UserControls
             int intSortingChosen = -1;
 
             // Used when no sorting has been stored yet, such as on first load.
-            global::Store.Audit.SortColumn wantedSortColumn = global::Store.Audit.SortColumn.DateAscending;
+            global::Store.Audit.SortColumn wantedSortColumn = global::Store.Audit.SortColumn.DateAsc;
 
             try
             {
@@ -1194,41 +1193,41 @@ namespace BradaTro.Web.UserControls
                             case 0:
                                 if (intSortingOrder == 0)
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.DateAscending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.DateAsc;
                                 }
                                 else
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.DateDescending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.DateDesc;
                                 }
                                 break;
                             case 1:
                                 if (intSortingOrder == 0)
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.ConfigUserAscending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.UserNameAsc;
                                 }
                                 else
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.ConfigUserDescending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.UserNameDesc;
                                 }
                                 break;
                             case 2:
                                 if (intSortingOrder == 0)
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.AffectedUserAscending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.AffectedUserAsc;
                                 }
                                 else
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.AffectedUserDescending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.AffectedUserDesc;
                                 }
                                 break;
                             case 3:
                                 if (intSortingOrder == 0)
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.PermissionUserAccessTypeAscending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.PermissionAsc;
                                 }
                                 else
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.PermissionUserAccessTypeDescending;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.PermissionDesc;
                                 }
                                 break;
                         }

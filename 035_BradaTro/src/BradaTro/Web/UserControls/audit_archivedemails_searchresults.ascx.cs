@@ -20,20 +20,16 @@ using System.Resources;
 
 using System.Globalization;
 
-using BradaTro.Newsletter;
-using BradaTro.Ada.ManagedEFD.DataContract;
 
 
 using BradaTro.CS;
 using Store.Audit;
-using BradaTro.Mar6.Constants;
 using System.Web.Services.Protocols;
 
 using System.Linq;
 
 using BradaTro.Store;
 
-using BradaTro.Licensing.Remote.Activation;
 
 using LANDETRO.Common;
 
@@ -1019,7 +1015,7 @@ namespace BradaTro.Web.UserControls
             int size = intNumberOfItemsPerPage;
 
             // sorting variables
-            SortColumn orderBy = SortColumn.SORT_DATE_DESC;
+            SortColumn orderBy = SortColumn.DateDesc;
 
             // result variable         
             ArchiveData[] theRows;
@@ -1139,25 +1135,25 @@ namespace BradaTro.Web.UserControls
                                 // as "LatestOnTop", the first item in oldLateOrderItemList. Keep
                                 // the combo item order and this mapping in step.
                                 if (sortingOrder == (int)SortingOrder.Sorting_ASCENDING)
-                                    orderBy = SortColumn.SORT_DATE_DESC;
+                                    orderBy = SortColumn.DateDesc;
                                 else
-                                    orderBy = SortColumn.SORT_DATE_ASC;
+                                    orderBy = SortColumn.DateAsc;
                                 break;
                             case (int)SortingBy.Sorting_NAME:
 
                                 if (sortingOrder == (int)SortingOrder.Sorting_ASCENDING)
-                                    orderBy = SortColumn.SORT_NAME_ASC;
+                                    orderBy = SortColumn.DatabaseNameAsc;
                                 else
-                                    orderBy = SortColumn.SORT_NAME_DESC;
+                                    orderBy = SortColumn.DatabaseNameDesc;
                                 break;
                             case (int)SortingBy.Sorting_COUNT:
                                 // The count sort follows the same inverted mapping: the ascending
                                 // choice maps to SORT_COUNT_DESC, which shows as "BiggestOnTop".
                                 // The name sort, by contrast, maps directly.
                                 if (sortingOrder == (int)SortingOrder.Sorting_ASCENDING)
-                                    orderBy = SortColumn.SORT_COUNT_DESC;
+                                    orderBy = SortColumn.TotalMessagesDesc;
                                 else
-                                    orderBy = SortColumn.SORT_COUNT_ASC;
+                                    orderBy = SortColumn.TotalMessagesAsc;
                                 break;
                         }
                     }

@@ -13,8 +13,6 @@ using System.Runtime.Remoting.Lifetime;
 
 using BradaTro.CS;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.DirectoryEngine;
-using BradaTro.Common;
 using BradaTro.Store;
 using BradaTro.UMPolling.Remote;
 using Store.Audit;
@@ -784,7 +782,7 @@ namespace BradaTro.Web.UserControls {
       DateTime? fltDateTo = null;
       int pageSize = intNumberOfItemsPerPage;
       ConfigurationData[] allData;
-      SortColumn sortByColumn = SortColumn.ConfigurationEntryChangedDateTime;
+      SortColumn sortByColumn = SortColumn.DateAsc;
 
       try {
         //Get data for Filter selections
@@ -843,15 +841,15 @@ namespace BradaTro.Web.UserControls {
                 // variant. Index 0 of the date order list is "latest on top", so the meaning of
                 // the plain date column is tied to that list order.
                 if (sortingDirection == 0)
-                  sortByColumn = SortColumn.ConfigurationEntryChangedDateTime; else sortByColumn = SortColumn.ConfigurationEntryChangedDateTimeD;
+                  sortByColumn = SortColumn.DateAsc; else sortByColumn = SortColumn.DateDesc;
                 break;
               case 1://User
                 if (sortingDirection == 0)
-                  sortByColumn = SortColumn.ConfigurationEntryModifierName; else sortByColumn = SortColumn.ConfigurationEntryModifierNameD;
+                  sortByColumn = SortColumn.UserNameAsc; else sortByColumn = SortColumn.UserNameDesc;
                 break;
               case 2://Config Section
                 if (sortingDirection == 0)
-                  sortByColumn = SortColumn.ConfigurationEntryConfigurationSection; else sortByColumn = SortColumn.ConfigurationEntryConfigurationSectionD;
+                  sortByColumn = SortColumn.SectionAsc; else sortByColumn = SortColumn.SectionDesc;
                 break;
             }
           } catch (Exception brEx) {

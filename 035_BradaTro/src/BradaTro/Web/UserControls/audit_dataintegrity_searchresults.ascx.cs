@@ -18,6 +18,7 @@ using System.Web.SessionState;
 using System.Web.Profile;
 using BradaTro.Ada.Security;
 using BradaTro.Store;
+using TraceEventType = Store.Audit.TraceEventType;
 
 namespace BradaTro.Web.UserControls
 {
@@ -1141,9 +1142,9 @@ namespace BradaTro.Web.UserControls
 			TraceEventType filterTableEvent = TraceEventType.None;
 			string filterTableDatabase = null;
 			string filterTableDatabaseUser = null;
-			TraceAction filterTableAction = TraceAction.Unknown;
+			TraceAction filterTableAction = TraceAction.None;
 			string filterTableHostName = null;
-			SortColumn filterTable = SortColumn.EventDate;
+			SortColumn filterTable = SortColumn.DateAsc;
 
 			try
 			{
@@ -1275,11 +1276,11 @@ namespace BradaTro.Web.UserControls
 							case 0:
 								if (sortorder == 0)
 								{
-									filterTable = SortColumn.EventDate;
+									filterTable = SortColumn.DateAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.EventDateDESC;
+									filterTable = SortColumn.DateDesc;
 								}
 								break;
 
@@ -1287,11 +1288,11 @@ namespace BradaTro.Web.UserControls
 							case 1:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.DbName;
+									filterTable = SortColumn.DatabaseNameAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.DbNameDESC;
+									filterTable = SortColumn.DatabaseNameDesc;
 								}
 								break;
 
@@ -1299,11 +1300,11 @@ namespace BradaTro.Web.UserControls
 							case 2:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.DbUser;
+									filterTable = SortColumn.UserNameAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.DbUserDESC;
+									filterTable = SortColumn.UserNameDesc;
 								}
 								break;
 
@@ -1311,11 +1312,11 @@ namespace BradaTro.Web.UserControls
 							case 3:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.Action;
+									filterTable = SortColumn.TraceActionAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.ActionDESC;
+									filterTable = SortColumn.TraceActionDesc;
 								}
 								break;
 
@@ -1323,11 +1324,11 @@ namespace BradaTro.Web.UserControls
 							case 4:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.HostName;
+									filterTable = SortColumn.HostNameAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.HostNameDESC;
+									filterTable = SortColumn.HostNameDesc;
 								}
 								break;
 						}
@@ -1710,8 +1711,8 @@ namespace BradaTro.Web.UserControls
 			DateTime? dtEnd = null;
 
 			TraceEventType filterTableEvent = TraceEventType.None;
-			TraceAction filterTableAction = TraceAction.Unknown;
-			SortColumn filterTable = SortColumn.EventDate;
+			TraceAction filterTableAction = TraceAction.None;
+			SortColumn filterTable = SortColumn.DateAsc;
 
 			List<DateTime> events = null;
 			#endregion
@@ -1835,11 +1836,11 @@ namespace BradaTro.Web.UserControls
 							case 0:
 								if (sortorder == 0)
 								{
-									filterTable = SortColumn.EventDate;
+									filterTable = SortColumn.DateAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.EventDateDESC;
+									filterTable = SortColumn.DateDesc;
 								}
 								break;
 
@@ -1847,11 +1848,11 @@ namespace BradaTro.Web.UserControls
 							case 1:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.DbName;
+									filterTable = SortColumn.DatabaseNameAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.DbNameDESC;
+									filterTable = SortColumn.DatabaseNameDesc;
 								}
 								break;
 
@@ -1859,11 +1860,11 @@ namespace BradaTro.Web.UserControls
 							case 2:
 								if (sortorder == 0) // A-Z
 								{
-                            filterTable = SortColumn.DbUserDESC;
+                            filterTable = SortColumn.UserNameDesc;
 								}
 								else
 								{
-                            filterTable = SortColumn.DbUser;
+                            filterTable = SortColumn.UserNameAsc;
 								}
 								break;
 
@@ -1871,11 +1872,11 @@ namespace BradaTro.Web.UserControls
 							case 3:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.Action;
+									filterTable = SortColumn.TraceActionAsc;
 								}
 								else
 								{
-									filterTable = SortColumn.Action;
+									filterTable = SortColumn.TraceActionAsc;
 								}
 								break;
 
@@ -1883,11 +1884,11 @@ namespace BradaTro.Web.UserControls
 							case 4:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.HostNameDESC;
+									filterTable = SortColumn.HostNameDesc;
 								}
 								else
 								{
-                            filterTable = SortColumn.EventTypeDESC;
+                            filterTable = SortColumn.HostNameDesc;
 								}
 								break;
 						}
@@ -1983,7 +1984,7 @@ namespace BradaTro.Web.UserControls
 								// learn whether the server holds any trace data at all. With none,
 								// the master table stays empty instead of listing every event
 								// type.
-								events = adr.GetDIDateData(server, null, null, null, TraceEventType.None, TraceAction.Unknown, null, null, filterTable, 0, 1, out total);
+								events = adr.GetDIDateData(server, null, null, null, TraceEventType.None, TraceAction.None, null, null, filterTable, 0, 1, out total);
 								if (total <= 0) bStop = true;
 							}
 
@@ -2534,7 +2535,7 @@ namespace BradaTro.Web.UserControls
 					// combo. updateDueToServerChange and the first-load check in Page_Load guard
 					// it. The "all" item's value is the name of TraceAction.Unknown, and every
 					// other value must be a TraceAction name for Enum.Parse to read it back.
-					comboFilterAction.Items.Add(new RadComboBoxItem(allActions, Enum.GetName(typeof(TraceAction), TraceAction.Unknown)));
+					comboFilterAction.Items.Add(new RadComboBoxItem(allActions, Enum.GetName(typeof(TraceAction), TraceAction.None)));
 					string[] actions = { "ServiceState", "Dbcc", "Schema", "DirectAccess", "BackupRestore", "TraceChange", 
 					"UpgradeSchema", "UpdateSchema", "CreateArchiveUser", "CreateBrowseUser"};
 					foreach(String action in actions)

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.Resources;
 using LANDETRO.Common;
 using Store.Audit;
-using Store.Audit.Base;
 using BradaTro.Store;
 using BradaTro.CS;
 using BradaTro.Ada.Security;
@@ -195,7 +194,7 @@ namespace BradaTro.Web.UserControls
                 catch (Exception ox)
                 {
 
-                    Trace.WriteLine("Warning: An exception occured from Page Load, attaching scripts to master file [ASCX]: " + ox.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured from Page Load, attaching scripts to master file [ASCX]: " + ox.Message, _cat);
                     // The rethrow sends the error to the outer catch, which shows the localized
                     // page-load message instead of the raw exception.
                     throw ox;
@@ -222,7 +221,7 @@ namespace BradaTro.Web.UserControls
                     catch (Exception ex)
                     {
 
-                        Trace.WriteLine("Warning: An exception occured from Page Load, attaching controls to Ajax [ASCX]: " + ex.Message, _cat);
+                        System.Diagnostics.Trace.WriteLine("Warning: An exception occured from Page Load, attaching controls to Ajax [ASCX]: " + ex.Message, _cat);
                         throw ex;
                     }
 
@@ -233,17 +232,17 @@ namespace BradaTro.Web.UserControls
                     }
                     catch (Exception ex)
                     {
-                        Trace.WriteLine("Warning: An exception occured, while creating querystring in PageLoad() [ASCX]: " + ex.Message, _cat);
+                        System.Diagnostics.Trace.WriteLine("Warning: An exception occured, while creating querystring in PageLoad() [ASCX]: " + ex.Message, _cat);
                         throw ex;
                     }
 
-                    Trace.WriteLine("Info; Pageload, Data loaded to printview [ASCX]", _cat);
+                    System.Diagnostics.Trace.WriteLine("Info; Pageload, Data loaded to printview [ASCX]", _cat);
                 }
 
             }
             catch (Exception ox)
             {
-                Trace.WriteLine("Warning: An exception occured from Page Load [ASCX]: " + ox.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured from Page Load [ASCX]: " + ox.Message, _cat);
                 DisplayException(new Exception(StringsProvider1.GetString("/common_auditing..ErrorOccuredWhileLoadingPage")));
 
             }
@@ -321,7 +320,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Warning: An exception occured while applying sorting and filtering event, saving values to viewstate [ASCX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured while applying sorting and filtering event, saving values to viewstate [ASCX]: " + ex.Message, _cat);
                     throw ex;
                 }
 
@@ -333,7 +332,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Warning: An exception occured while applying sorting and filtering event, populating data [ASCX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured while applying sorting and filtering event, populating data [ASCX]: " + ex.Message, _cat);
                     throw ex;
                 }
 
@@ -343,7 +342,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occured in btnApplySortingFiltering_Click() while applying sorting and filtering event [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured in btnApplySortingFiltering_Click() while applying sorting and filtering event [ASCX]: " + ex.Message, _cat);
                 DisplayException(new Exception(StringsProvider1.GetString("An error occurred while applying sorting and filtering conditions")));
 
             }
@@ -376,7 +375,7 @@ namespace BradaTro.Web.UserControls
                 }
                 else
                 {
-                    Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [ASCX]", _cat);
+                    System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [ASCX]", _cat);
                 }
 
                 //This is due to the fact that the print preview is not required in certain cases
@@ -418,7 +417,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: Exception while building the query string for the PrintPreview page. Invalid condition setupQueryString(). [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: Exception while building the query string for the PrintPreview page. Invalid condition setupQueryString(). [ASCX]: " + ex.Message, _cat);
 
                 // If the script cannot be built, the animated print button is swapped for the
                 // static image so no broken link is offered.
@@ -462,7 +461,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Warning: An exception occured while loading sorting infomation. An error occured for comboSortBy_SelectedIndexChanged() while comboOrder.DataBind() [ASCX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured while loading sorting infomation. An error occured for comboSortBy_SelectedIndexChanged() while comboOrder.DataBind() [ASCX]: " + ex.Message, _cat);
                     throw new Exception("An error occurred while while comboOrder.DataBind()");
                 }
             }
@@ -555,7 +554,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ox)
             {
-                Trace.WriteLine("Warning: An exception occured while comboFilterDateList_SelectedIndexChanged(). [ASCX]: " + ox.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while comboFilterDateList_SelectedIndexChanged(). [ASCX]: " + ox.Message, _cat);
             }
 
 
@@ -585,7 +584,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occured while RadDataleakagePreventionResultsGrid_PageIndexChanged(). [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while RadDataleakagePreventionResultsGrid_PageIndexChanged(). [ASCX]: " + ex.Message, _cat);
             }
 
 
@@ -737,7 +736,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception was found in AttachClientScript() [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception was found in AttachClientScript() [ASCX]: " + ex.Message, _cat);
 
             }
         }
@@ -808,7 +807,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ox)
             {
-                Trace.WriteLine("Warning: An exception occured while disableMenus()[ASCX]: " + ox.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while disableMenus()[ASCX]: " + ox.Message, _cat);
 
             }
 
@@ -843,7 +842,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occurred while setForPrintingView()[ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occurred while setForPrintingView()[ASCX]: " + ex.Message, _cat);
 
             }
 
@@ -863,7 +862,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occured while GetDateTimeValue() [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while GetDateTimeValue() [ASCX]: " + ex.Message, _cat);
                 return String.Empty;
             }
         }
@@ -880,7 +879,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occured while GetUserValue() [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while GetUserValue() [ASCX]: " + ex.Message, _cat);
                 return String.Empty;
             }
         }
@@ -912,7 +911,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("Warning: An exception occured while GetActionPerformedValue() [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while GetActionPerformedValue() [ASCX]: " + ex.Message, _cat);
                 return String.Empty;
             }
 
@@ -930,7 +929,7 @@ namespace BradaTro.Web.UserControls
             catch (Exception ex)
             {
 
-                Trace.WriteLine("Warning: An exception occured while GetAffectedEmailsValue() [ASCX]: " + ex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Warning: An exception occured while GetAffectedEmailsValue() [ASCX]: " + ex.Message, _cat);
                 return String.Empty;
             }
         }
@@ -976,7 +975,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Warning: An exception occured while loading the filterItemList LoadComboFilterInformation() [ASCX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured while loading the filterItemList LoadComboFilterInformation() [ASCX]: " + ex.Message, _cat);
                     throw new Exception("Exception while loading the filterItemList");
                 }
 
@@ -988,7 +987,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Warning: An exception occured while loading the filterDateItemList LoadComboFilterInformation() [ASCX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured while loading the filterDateItemList LoadComboFilterInformation() [ASCX]: " + ex.Message, _cat);
                     throw new Exception("Exception while loading the filterDateItemList");
                 }
 
@@ -998,7 +997,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Warning: An exception occured while loading the filterActionItemList LoadComboFilterInformation() [ASCX]: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Warning: An exception occured while loading the filterActionItemList LoadComboFilterInformation() [ASCX]: " + ex.Message, _cat);
                     throw new Exception("Exception while loading the filterActionItemList");
                 }
 
@@ -1125,8 +1124,8 @@ namespace BradaTro.Web.UserControls
 
                 // DataLeakPrevention is the all-actions value, so it is used both as the default
                 // and for filter action index 0.
-                AuditAction action = AuditAction.DataLeakPrevention;
-                SortColumn sortOption = SortColumn.DateDescending;
+                AuditAction action = AuditAction.None;
+                SortColumn sortOption = SortColumn.DateDesc;
 
                 //Determine values for Filtering
                 if (ViewState["filterchosen"] != null)
@@ -1202,7 +1201,7 @@ namespace BradaTro.Web.UserControls
                                     switch (int.Parse(ViewState["filteraction"].ToString()))
                                     {
                                         case 0:
-                                            action = AuditAction.DataLeakPrevention;
+                                            action = AuditAction.None;
                                             break;
                                         case 1:
                                             action = AuditAction.Forward;
@@ -1252,11 +1251,11 @@ namespace BradaTro.Web.UserControls
                                 // picked to match that.
                                 if (sortingOrder == 0)
                                 {
-                                    sortOption = SortColumn.DateDescending;
+                                    sortOption = SortColumn.DateDesc;
                                 }
                                 else
                                 {
-                                    sortOption = SortColumn.DateAscending;
+                                    sortOption = SortColumn.DateAsc;
                                 }
                                 break;
                             case 1:
@@ -1264,22 +1263,22 @@ namespace BradaTro.Web.UserControls
                                 // the date column where order 0 means descending.
                                 if (sortingOrder == 0)
                                 {
-                                    sortOption = SortColumn.UserNameAscending;
+                                    sortOption = SortColumn.UserNameAsc;
                                 }
                                 else
                                 {
-                                    sortOption = SortColumn.UserNameDescending;
+                                    sortOption = SortColumn.UserNameDesc;
 
                                 }
                                 break;
                             case 2:
                                 if (sortingOrder == 0)
                                 {
-                                    sortOption = SortColumn.ActionAscending;
+                                    sortOption = SortColumn.AuditActionAsc;
                                 }
                                 else
                                 {
-                                    sortOption = SortColumn.ActionDescending;
+                                    sortOption = SortColumn.AuditActionDesc;
                                 }
                                 break;
                             case 3:
@@ -1287,11 +1286,11 @@ namespace BradaTro.Web.UserControls
                                 {
                                     // Order 0 for affected emails shows "biggest on top" in
                                     // comboOrder, yet it maps to the ascending sort value.
-                                    sortOption = SortColumn.AffectedEmailsAscending;
+                                    sortOption = SortColumn.TotalMessagesAsc;
                                 }
                                 else
                                 {
-                                    sortOption = SortColumn.AffectedEmailsDescending;
+                                    sortOption = SortColumn.TotalMessagesDesc;
                                 }
                                 break;
                         }
@@ -1411,7 +1410,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ox)
             {
-                Trace.WriteLine("Error: an error occured at DisplayException(Exception se) [ASCX]: " + ox.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: an error occured at DisplayException(Exception se) [ASCX]: " + ox.Message, _cat);
             }
 
         }
@@ -1427,7 +1426,7 @@ namespace BradaTro.Web.UserControls
             try
             {
 
-                Trace.WriteLine("Error: " + strTitle + " [ASCX]: " + se.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: " + strTitle + " [ASCX]: " + se.Message, _cat);
                 DisplayException(new Exception(strMessageToBeDisplayed));
                 // In print view the menus are already hidden, so they are not touched again.
                 if (disableMenu && !blnPrintView)
@@ -1435,7 +1434,7 @@ namespace BradaTro.Web.UserControls
             }
             catch (Exception ox)
             {
-                Trace.WriteLine("Error: an error occured while displaying error message [ASCX]: " + ox.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: an error occured while displaying error message [ASCX]: " + ox.Message, _cat);
             }
         }
         #endregion

@@ -1320,7 +1320,7 @@ namespace BradaTro.Web.UserControls
             int sortingChosen = -1;  
             // Date is the sort used when no sort has been saved, or when the sort index is outside
             // 0 to 3.
-            SortColumn order = SortColumn.date;
+            SortColumn order = SortColumn.DateAsc;
 
             try
             {
@@ -1443,20 +1443,20 @@ namespace BradaTro.Web.UserControls
                         switch (sortingChosen)
                         {
                             case 0:
-                                if (sortingOrder == 0) order = SortColumn.date;
-                                else order = SortColumn.unique_date;
+                                if (sortingOrder == 0) order = SortColumn.DateAsc;
+                                else order = SortColumn.DateDesc;
                                 break;
                             case 1:
-                                if (sortingOrder == 0) order = SortColumn.db_name;
-                                else order = SortColumn.unique_db_name;
+                                if (sortingOrder == 0) order = SortColumn.DatabaseNameAsc;
+                                else order = SortColumn.DatabaseNameDesc;
                                 break;
                             case 2:
-                                if (sortingOrder == 0) order = SortColumn.rule_name;
-                                else order = SortColumn.unique_rule_name;
+                                if (sortingOrder == 0) order = SortColumn.RuleNameAsc;
+                                else order = SortColumn.RuleNameDesc;
                                 break;
                             case 3:
-                                if (sortingOrder == 0) order = SortColumn.num_messages_deleted;
-                                else order = SortColumn.unique_num_messages_deleted;
+                                if (sortingOrder == 0) order = SortColumn.TotalMessagesAsc;
+                                else order = SortColumn.TotalMessagesDesc;
                                 break;
                         }
                         #endregion

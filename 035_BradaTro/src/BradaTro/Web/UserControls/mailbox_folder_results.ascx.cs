@@ -20,22 +20,19 @@ using BradaTro;
 using Telerik.WebControls;
 using LANDETRO.Common;
 using System.Diagnostics;
-using ResourceHelper;
+using static ResourceHelper;
 using BradaTro.CS;
-using BradaTro.Store.Audit;
 using BradaTro.Web.Code;
 using Store.Audit;
 using BradaTro.Ada.Security;
-using Store.Audit.Base;
-using BradaTro.Store.Audit.Menus;
-using BradaTro.Store.Audit.AuditConstants;
 using BradaTro.Ada.Elements;
-using BradaTro.Web.Loader;
 using Store.Core;
 using Store.Dal;
 
 using Search.Query;
 using Search.Common;
+using MailHelper = BradaTro.Web.Code.MailHelper;
+using SortColumn = Store.Dal.SortColumn;
 
 namespace BradaTro.Web.UserControls
 {
@@ -780,7 +777,7 @@ namespace BradaTro.Web.UserControls
 			string selectedOrderDirection = "";
 
 			// default
-			SortColumn selectedOrder = SortColumn.Relevance;
+			SortColumn selectedOrder = SortColumn.ReceivedDateDesc;
 
 			int nNumOfHits = 0;
 			try
@@ -927,15 +924,15 @@ namespace BradaTro.Web.UserControls
                 /* Start the search logic */
 				selectedOrderField = (string)ViewState["comboSortBy"];
 				selectedOrderDirection = (string)ViewState["comboOrder"];
-				selectedOrder = SortColumn.Relevance;
+				selectedOrder = SortColumn.ReceivedDateDesc;
 
 				switch (selectedOrderField)
 				{
 					case "sentdate":
 						if (selectedOrderDirection == "DESC")
-							selectedOrder = SortColumn.SentDateMessageDesc;
+							selectedOrder = SortColumn.SentDateDesc;
 						else
-							selectedOrder = SortColumn.SentDateMessageAsc;
+							selectedOrder = SortColumn.SentDateAsc;
 						break;
 
 					case "subject":
@@ -967,7 +964,7 @@ namespace BradaTro.Web.UserControls
 						break;
 
 					default:
-						selectedOrder = SortColumn.Relevance;
+						selectedOrder = SortColumn.ReceivedDateDesc;
 						break;
 				}
 

@@ -869,7 +869,7 @@ namespace BradaTro.Web.UserControls
             int numberOfItemsToRetrieve = this.intNumberOfItemsPerPage;
             // This default, latest first, is used when no sort has been saved yet, and also for
             // any unknown sort index.
-            global::Store.Audit.SortColumn sortOption = global::Store.Audit.SortColumn.DateDescending;
+            global::Store.Audit.SortColumn sortOption = global::Store.Audit.SortColumn.DateDesc;
             global::Store.Audit.ImportData[] returnVal;
                 
             try
@@ -959,21 +959,21 @@ namespace BradaTro.Web.UserControls
                         {
                             case 0://Import Date
                                 if (sortingOrder == 0)//latest on top
-                                    sortOption = global::Store.Audit.SortColumn.DateDescending;
+                                    sortOption = global::Store.Audit.SortColumn.DateDesc;
                                 else//oldest on top
-                                    sortOption = global::Store.Audit.SortColumn.DateAscending;
+                                    sortOption = global::Store.Audit.SortColumn.DateAsc;
                                 break;
                             case 1://Archive Store
                                 if (sortingOrder == 0)//A-z Sort
-                                    sortOption = global::Store.Audit.SortColumn.DatabaseAscending;
+                                    sortOption = global::Store.Audit.SortColumn.DatabaseNameAsc;
                                 else//z-a Sort
-                                    sortOption = global::Store.Audit.SortColumn.DatabaseDescending;
+                                    sortOption = global::Store.Audit.SortColumn.DatabaseNameDesc;
                                 break;
                             case 2://Amount Imported
                                 if (sortingOrder == 0)//Biggest on top
-                                    sortOption = global::Store.Audit.SortColumn.TotalImportDescending;
+                                    sortOption = global::Store.Audit.SortColumn.TotalMessagesDesc;
                                 else//Smallest on top
-                                    sortOption = global::Store.Audit.SortColumn.TotalImportAscending;
+                                    sortOption = global::Store.Audit.SortColumn.TotalMessagesAsc;
                                 break;
                             default:
                                 break;

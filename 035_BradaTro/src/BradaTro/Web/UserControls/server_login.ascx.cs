@@ -8,7 +8,6 @@ namespace BradaTro.Web.UserControls {
 	using System.Web.UI.HtmlControls;
 	using System.Threading;
 
-	using BradaTro.Ada.Errors;
 
 	using LANDETRO.Common.Web.Localization;
 

@@ -1064,7 +1064,7 @@ namespace BradaTro.Web.UserControls
 				#region Setup the needed variables
 				// We need 4 values for the stored procedure
 				// 1) AuditAction
-                global::Store.Audit.AuditAction selectedAction = AuditAction.All;
+                global::Store.Audit.AuditAction selectedAction = AuditAction.None;
 
 				// 2) User, Null or Guid string value is valid
 				Guid selectedUser = new Guid();
@@ -1074,7 +1074,7 @@ namespace BradaTro.Web.UserControls
                 DateTime? dtRangeEnd = null;
 
                 // 4) Sort Column
-                global::Store.Audit.SortColumn sortChosenCol = SortColumn.TimestampDesc;
+                global::Store.Audit.SortColumn sortChosenCol = SortColumn.DateDesc;
 
 				// In case we are printing, contest the total number of items and return those
 				int intNumberOfItemsPerPageToBeReturned = this.intNumberOfItemsPerPage;
@@ -1213,21 +1213,21 @@ namespace BradaTro.Web.UserControls
 						{
 							case 0:
                                 if (intSortingOrder == 0)
-                                    sortChosenCol = SortColumn.TimestampDesc;
+                                    sortChosenCol = SortColumn.DateDesc;
 								else
-                                    sortChosenCol = SortColumn.TimestampAsc;
+                                    sortChosenCol = SortColumn.DateAsc;
 								break;
 							case 1:
                                 if (intSortingOrder == 0)
-                                    sortChosenCol = SortColumn.DisplayNameDesc;
+                                    sortChosenCol = SortColumn.UserNameDesc;
 								else
-                                    sortChosenCol = SortColumn.DisplayNameAsc;
+                                    sortChosenCol = SortColumn.UserNameAsc;
 								break;
 							case 2:
                                 if (intSortingOrder == 0)
-                                    sortChosenCol = SortColumn.ActionDesc;
+                                    sortChosenCol = SortColumn.AuditActionDesc;
 								else
-                                    sortChosenCol = SortColumn.ActionAsc;
+                                    sortChosenCol = SortColumn.AuditActionAsc;
 								break;
 						}
 					}
@@ -1887,7 +1887,7 @@ namespace BradaTro.Web.UserControls
 
 				#region Version 2
 				// The wanted actions are those that have aimed at browsing data from the client
-                comboFilterConfigSection.Items.Add(new RadComboBoxItem(this.StringsProvider1.GetString("/common_auditing..AllActions"), Enum.GetName(typeof(AuditAction), AuditAction.All)));
+                comboFilterConfigSection.Items.Add(new RadComboBoxItem(this.StringsProvider1.GetString("/common_auditing..AllActions"), Enum.GetName(typeof(AuditAction), AuditAction.None)));
 
                 foreach (string strName in Enum.GetNames(typeof(AuditAction)))
                 {
@@ -1915,7 +1915,7 @@ namespace BradaTro.Web.UserControls
                 // Ascending sort orders the items by their localized text, so the All entry is
                 // placed alphabetically too. The selection is set again by value afterwards.
                 comboFilterConfigSection.Sort = RadComboBoxSort.Ascending;
-                comboFilterConfigSection.SelectedValue = Enum.GetName(typeof(AuditAction), AuditAction.All);
+                comboFilterConfigSection.SelectedValue = Enum.GetName(typeof(AuditAction), AuditAction.None);
                 #endregion
 			}
 			catch (Exception ex)
@@ -2021,10 +2021,10 @@ namespace BradaTro.Web.UserControls
             int filterchosen;
 
             // configsection
-            AuditAction actionFilt = AuditAction.All;
+            AuditAction actionFilt = AuditAction.None;
 
             // sortdir
-            SortColumn sortingchosen = SortColumn.TimestampDesc;
+            SortColumn sortingchosen = SortColumn.DateDesc;
             int sortingOrder;
 			#endregion Variable declaration
 
@@ -2146,21 +2146,21 @@ namespace BradaTro.Web.UserControls
 						{
 							case 0:
                                 if (sortingOrder == 0)
-                                    sortingchosen = SortColumn.TimestampDesc;
+                                    sortingchosen = SortColumn.DateDesc;
 								else
-                                    sortingchosen = SortColumn.TimestampAsc;
+                                    sortingchosen = SortColumn.DateAsc;
 								break;
 							case 1:
                                 if (sortingOrder == 0)
-                                    sortingchosen = SortColumn.DisplayNameDesc;
+                                    sortingchosen = SortColumn.UserNameDesc;
                                 else
-                                    sortingchosen = SortColumn.DisplayNameAsc;
+                                    sortingchosen = SortColumn.UserNameAsc;
 								break;
 							case 2:
                                 if (sortingOrder == 0)
-                                    sortingchosen = SortColumn.ActionDesc;
+                                    sortingchosen = SortColumn.AuditActionDesc;
                                 else
-                                    sortingchosen = SortColumn.ActionAsc;
+                                    sortingchosen = SortColumn.AuditActionAsc;
 								break;
 						}
 					}

@@ -7,10 +7,6 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 	using System.Web;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using Mar6Admin.ManagementUI.Controls.Database;
-	using Mar6Admin.ManagementUI.Configuration;
-	using Log;
-	using LicenseControl;
         
 	/// <summary>
 	///		Summary description for dbselect.
@@ -74,7 +70,7 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 			// get the database names                        
 			if (Session["DatabaseDetails"] != null)
 			{
-				Store.Management.DatabaseDetails[] dbDetails = (Store.Management.DatabaseDetails[])Session["DatabaseDetails"];
+				global::Store.Management.DatabaseDetails[] dbDetails = (global::Store.Management.DatabaseDetails[])Session["DatabaseDetails"];
 
 				string[] dbLists = new string[dbDetails.Length];
 				for (int count = 0; count < dbDetails.Length; count++)

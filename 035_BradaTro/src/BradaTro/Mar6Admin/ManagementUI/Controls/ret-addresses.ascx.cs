@@ -11,8 +11,7 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
     using System.Collections;
     using System.Collections.Generic;
     using Microsoft.Win32;
-	using Mar6Admin.ManagementUI.Controls.RetentionPolicy;
-	using Store.Management;
+	using global::Store.Management;
 	using System.Runtime.InteropServices;
 	
 	/// <summary>
@@ -155,7 +154,7 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 			}
 
 			// add the external
-			listSender.Add(new BradaTro.CS.SimpleCondition(BradaTro.CS.PropertyType.FROM, BradaTro.CS.OperatorType.CONTAINS, val));
+			listSender.Add(new BradaTro.CS.SimpleCondition(BradaTro.CS.PropertyType.Sender, BradaTro.CS.OperatorType.LIKE, val));
 			listSender.Sort(new ValueComparer());
 			lstAddresses.DataSource = listSender;
 			lstAddresses.DataBind();
@@ -218,7 +217,7 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 		{
 			// The sender list is reloaded from the rule each time the page is shown. The grid is
 			// rebound only when it is empty, so rows already in the grid survive later displays.
-			listSender = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.FROM,hostPage.RuleConfig);
+			listSender = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.Sender,hostPage.RuleConfig);
 
 			// Only one input is visible at a time: the user picker for "user", and the address box
 			// for any other choice.
@@ -267,12 +266,12 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 			// deleted in the grid are therefore dropped from the rule, and an empty grid leaves no
 			// sender condition.
 			BradaTro.CS.Rule r = hostPage.RuleConfig;
-			hostPage.RetentionHelper.ClearConditions(BradaTro.CS.PropertyType.FROM, ref r);
+			hostPage.RetentionHelper.ClearConditions(BradaTro.CS.PropertyType.Sender, ref r);
 			//loop thru
 			GridItemCollection items = lstAddresses.Items;
 			foreach (GridItem item in items)
 			{
-				hostPage.RetentionHelper.AddCondition(BradaTro.CS.PropertyType.FROM, BradaTro.CS.OperatorType.CONTAINS, ((Hashtable)lstAddresses.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString(), ref r);
+				hostPage.RetentionHelper.AddCondition(BradaTro.CS.PropertyType.Sender, BradaTro.CS.OperatorType.LIKE, ((Hashtable)lstAddresses.MasterTableView.DataKeyValues[item.ItemIndex])["Value"].ToString(), ref r);
 			}
 			// The updated rule is written back to the host page so later wizard steps see the
 			// change.
@@ -288,11 +287,11 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 		private void PopulateSummary()
 		{
 			//	get all the Subject Conditions
-			List<BradaTro.CS.SimpleCondition> subConds = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.SUBJECT,hostPage.RuleConfig);
+			List<BradaTro.CS.SimpleCondition> subConds = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.Subject,hostPage.RuleConfig);
 			// get the body conditions            
-			List<BradaTro.CS.SimpleCondition> bodConds = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.BODY,hostPage.RuleConfig);
+			List<BradaTro.CS.SimpleCondition> bodConds = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.Body,hostPage.RuleConfig);
 			// get all the recipient conditions
-			List<BradaTro.CS.SimpleCondition> sndConds = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.TO,hostPage.RuleConfig);
+			List<BradaTro.CS.SimpleCondition> sndConds = hostPage.RetentionHelper.GetConditions(BradaTro.CS.PropertyType.Recipient,hostPage.RuleConfig);
 
             // summaryFormat wraps a single keyword. orFormat takes the text built so far as {0}
             // and the next keyword as {1}. For conditions a, b and c, the result is

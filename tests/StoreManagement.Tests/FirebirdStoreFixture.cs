@@ -1,0 +1,105 @@
+using System;
+using System.Configuration;
+using System.IO;
+using Store.Management;
+
+namespace StoreManagement.Tests
+{
+	/// <summary>
+	/// A configuration folder holding the shipped ManagementSettings.xml (its provider assembly
+	/// given by full path, as Assembly.LoadFrom needs it) and FBArchiveSchema.xml, plus a folder
+	/// for the store databases. Firebird runs embedded (libfbembed.so, see the README).
+	/// </summary>
+	public sealed class FirebirdStoreFixture : IDisposable
+	{
+		public const string AppId = "LANDETRO.MAR";
+
+		public string ConfigDir { get; private set; }
+		public string DataDir { get; private set; }
+
+		public FirebirdStoreFixture()
+		{
+			string root = Path.Combine(Path.GetTempPath(), "storemgmt-" + Guid.NewGuid().ToString("N"));
+			ConfigDir = Path.Combine(root, "Data");
+			DataDir = Path.Combine(root, "Stores");
+			Directory.CreateDirectory(ConfigDir);
+			Directory.CreateDirectory(DataDir);
+
+			string bin = Path.GetDirectoryName(typeof(ManagementHelper).Assembly.Location);
+			string settings = File.ReadAllText(Path.Combine(bin, "ManagementSettings.xml"));
+			settings = settings.Replace("<AssemblyName>Store.Management.dll</AssemblyName>",
+				"<AssemblyName>" + typeof(ManagementHelper).Assembly.Location + "</AssemblyName>");
+			File.WriteAllText(Path.Combine(ConfigDir, "ManagementSettings.xml"), settings);
+			File.Copy(Path.Combine(bin, "FBArchiveSchema.xml"), Path.Combine(ConfigDir, "FBArchiveSchema.xml"));
+
+			KeepAppSettings();
+			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+
+			// The embedded engine of this process keeps its lock files apart from other processes
+			// on the machine (default /tmp/firebird), so that an engine stuck elsewhere cannot hold
+			// this one up; each store file is opened by this process only. The folder outlives the
+			// fixtures, as the engine keeps using it until the process ends.
+			if (Environment.GetEnvironmentVariable("FIREBIRD_LOCK") == null)
+			{
+				string locks = Path.Combine(Path.GetTempPath(), "storemgmt-fblock-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+				Directory.CreateDirectory(locks);
+				Environment.SetEnvironmentVariable("FIREBIRD_LOCK", locks);
+			}
+		}
+
+		/// <summary>
+		/// Store.Dal's Firebird provider (behind the file-system store) reads SettingsDir. In the
+		/// test runner's application domain Mono's System.Web, once touched (by the configuration
+		/// cache of Store.Dal), replaces the configuration system and the test's appSettings are
+		/// lost: System.Web is touched here first, then the settings of the test's .dll.config are
+		/// put back.
+		/// </summary>
+		private static void KeepAppSettings()
+		{
+			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
+			Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+			foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
+			{
+				if (ConfigurationManager.AppSettings[setting.Key] == null)
+					ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
+			}
+			if (hosted || ConfigurationManager.AppSettings["SettingsDir"] == null)
+				throw new InvalidOperationException("The settings of StoreManagement.Tests.dll.config are not available.");
+		}
+
+		/// <summary>
+		/// The store connection string (Store.Dal Config XML) of a Firebird database file.
+		/// </summary>
+		public static string Connection(string file)
+		{
+			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
+				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>";
+		}
+
+		/// <summary>
+		/// The connection string of a file-system store: binaries under binPath, metadata in a
+		/// Firebird database file.
+		/// </summary>
+		public static string FileSystemConnection(string file, string binPath)
+		{
+			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
+				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase><FileSystem><BinPath>" + binPath +
+				"</BinPath><AuthenticationType>WindowsProcess</AuthenticationType></FileSystem></Config>";
+		}
+
+		public string NewStoreFile()
+		{
+			return Path.Combine(DataDir, Guid.NewGuid().ToString("N") + ".fdb");
+		}
+
+		public static SchemaDetails NewDetails()
+		{
+			return new SchemaDetails(MessageType.Eml, DatabaseType.FireBird, DatabaseType.None);
+		}
+
+		public void Dispose()
+		{
+			try { Directory.Delete(Path.GetDirectoryName(ConfigDir), true); } catch (IOException) { }
+		}
+	}
+}

@@ -1,0 +1,107 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization.Formatters;
+using System.Security.Principal;
+using System.Threading;
+using Store.Management;
+using Xunit;
+using StoreManagementObject = BradaTro.Store.Management;
+
+namespace StoreManagement.Tests
+{
+	/// <summary>
+	/// BradaTro.Store.Management published at tcp://127.0.0.1:port/StoreManagement, as the Store
+	/// remoting host publishes it, and called through a remoting proxy.
+	/// </summary>
+	public class StoreManagementRemotingTests : IClassFixture<FirebirdStoreFixture>
+	{
+		private readonly FirebirdStoreFixture fixture;
+
+		public StoreManagementRemotingTests(FirebirdStoreFixture fixture)
+		{
+			this.fixture = fixture;
+		}
+
+		private static int FreePort()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		private void WithProxy(Action<StoreManagementObject> test)
+		{
+			StoreManagementObject management = new StoreManagementObject();
+			management.Init(fixture.ConfigDir);
+			int port = FreePort();
+			Hashtable props = new Hashtable();
+			props["port"] = port;
+			props["bindTo"] = "127.0.0.1";
+			props["name"] = "storemanagement-test-" + port;
+			BinaryServerFormatterSinkProvider server = new BinaryServerFormatterSinkProvider();
+			server.TypeFilterLevel = TypeFilterLevel.Full;
+			TcpChannel channel = new TcpChannel(props, new BinaryClientFormatterSinkProvider(), server);
+			ChannelServices.RegisterChannel(channel, false);
+			IPrincipal previous = Thread.CurrentPrincipal;
+			try
+			{
+				RemotingServices.Marshal(management, "StoreManagement");
+				Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("admin"), new string[] { "Administrator", "System" });
+				test((StoreManagementObject)Activator.GetObject(typeof(StoreManagementObject),
+					string.Format("tcp://127.0.0.1:{0}/StoreManagement", port)));
+			}
+			finally
+			{
+				Thread.CurrentPrincipal = previous;
+				RemotingServices.Disconnect(management);
+				ChannelServices.UnregisterChannel(channel);
+			}
+		}
+
+		[Fact]
+		public void NewFirebirdStoreCreatedThroughStoreManagementVerifies()
+		{
+			WithProxy(delegate(StoreManagementObject proxy)
+			{
+				string conn = FirebirdStoreFixture.Connection(fixture.NewStoreFile());
+				SchemaDetails details = FirebirdStoreFixture.NewDetails();
+				Assert.True(proxy.CheckConnection(conn, details));
+				Assert.True(proxy.GetSchemaType(conn, ref details));
+				Assert.Equal(SchemaTypes.New, details.SchemaType);
+
+				Assert.True(proxy.CreateSchema(conn, ref details));
+				Assert.True(proxy.VerifySchema(conn, ref details, false));
+				Assert.True(proxy.GetSchemaType(conn, ref details));
+				Assert.Equal(SchemaTypes.Current, details.SchemaType);
+				Assert.Equal(0, proxy.GetDbStats(conn, details).MessagesCount);
+			});
+		}
+
+		[Fact]
+		public void StorePathsAreCreatedAndBrowsable()
+		{
+			WithProxy(delegate(StoreManagementObject proxy)
+			{
+				string store = Path.Combine(fixture.DataDir, "fs-" + Guid.NewGuid().ToString("N"));
+				Assert.True(proxy.VerifyBinPath(store, null, null, false, Guid.NewGuid().ToString()));
+				Dictionary<string, string[]> listing = proxy.GetFolders(store, true);
+				Assert.Equal(new string[] { "Binary" }, listing["Folders"]);
+				Assert.Empty(listing["Files"]);
+				Assert.NotEmpty(proxy.GetDrives());
+
+				string meta = Path.Combine(fixture.DataDir, "meta-" + Guid.NewGuid().ToString("N"), "store.fdb");
+				Assert.True(proxy.VerifyMetaPath(meta));
+				Assert.True(Directory.Exists(Path.GetDirectoryName(meta)));
+			});
+		}
+	}
+}
