@@ -4,4 +4,6 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build BradaTro.slnx -nologo -v q
-xvfb-run -a dotnet test BradaTro.slnx --no-build -nologo
+mkdir -p /tmp/wintools-tests-fblock
+# A test host that hangs (for example on a Firebird lock) fails its run after 15 minutes instead of stalling CI.
+xvfb-run -a dotnet test BradaTro.slnx --no-build -nologo --blame-hang-timeout 15m

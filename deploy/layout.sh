@@ -10,7 +10,7 @@ for dir in "$root"/deploy/*/; do
   component=$(basename "$dir")
   bin="$base/$component/Bin"
   data="$base/$component/Data"
-  mkdir -p "$bin" "$data"
+  mkdir -p "$bin" "$data" "$base/$component/Temp"
   cp -a "$root"/build/bin/. "$bin"/
   cp "$root/build/bin/ML.Svc.Host.exe" "$bin/BradaTro.$component.exe"
   cp "$root/build/bin/ML.Remoting.exe" "$bin/BradaTro.$component.Remoting.exe"
@@ -23,7 +23,7 @@ for dir in "$root"/deploy/*/; do
   # The services run as this machine's user.
   sed -i "s/__SERVICE_ACCOUNT__/$(id -un)/g" "$bin"/*.config
 done
-mkdir -p "$base/Pickup" "$base/Envelopes"
+mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
 # The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')
 # The configuration service's password key (16 random bytes), made once per machine.

@@ -235,6 +235,16 @@ namespace LANDETRO.Common.Win.Localization
         }
 
         /// <summary>
+        /// The culture named on the command line comes first; without one (or when it can't be
+        /// built) the product's registry Language value is used, and failing both the thread's
+        /// current culture.
+        /// </summary>
+        public bool ApplyCulture(string productCode, string cultureName)
+        {
+            return ApplyCulture(productCode, cultureName, LocalizationOrder.CultureNameThenRegistry);
+        }
+
+        /// <summary>
         /// Returns true only when the registry value or the given name was applied. In every other
         /// case the thread's current culture is re-applied and the result is false. An unknown
         /// order value also falls through to that default.
@@ -796,7 +806,7 @@ namespace LANDETRO.Common.Win.Localization
                 // Index 0 is the form, as in the size step. With PreserveFormLocation set, the
                 // form keeps where the user placed it while its children still take localized
                 // positions.
-                if (!preserveFormLocation || i != 0)
+                if (applyLocation && (!preserveFormLocation || i != 0))
                 {
                     // Apply localization information about the position
                     // Set the object location in case the object contained has type location

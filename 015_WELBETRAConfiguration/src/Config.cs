@@ -385,7 +385,7 @@ namespace WELBETRA.Configuration
                         // Stores of type e2kSA and read-only stores are never returned. Because
                         // UpdateInfo works from this list, it also drops such stores from the
                         // saved settings.
-                        if ( storeDb.DatabaseType == DatabaseType.e2kSA )
+                        if ( storeDb.DatabaseType == DatabaseType.BradaTro3 )
                             continue;
 
                         if (storeDb.ReadOnly == true)
@@ -397,7 +397,7 @@ namespace WELBETRA.Configuration
 
                         switch (storeDb.DatabaseType)
                         {
-                            case DatabaseType.MSSQL:
+                            case DatabaseType.MsSql:
                                 Store.Dal.ConfigParser.ParseMsSqlConfiguration(storeDb.ConfigArchive.OuterXml, out eConfig);
                                 location1 = string.Format("Server: {0}", eConfig.Server);
                                 location2 = string.Format("Database: {0}", eConfig.Database);
@@ -410,7 +410,7 @@ namespace WELBETRA.Configuration
 
                                 switch (storeDb.MetaEngine)
                                 {
-                                    case MetaDbEngine.MSSQL:
+                                    case MetaDbEngine.MsSql:
                                         Store.Dal.ConfigParser.ParseMsSqlConfiguration(storeDb.ConfigArchive.OuterXml, out eConfig);
                                         // For a file-system store, location1 already holds server
                                         // and database separated by ';'. The final Location then
@@ -419,7 +419,7 @@ namespace WELBETRA.Configuration
                                         storeType = "Microsoft Sql Server and File System";
                                         break;
 
-                                    case MetaDbEngine.SQLITE:
+                                    case MetaDbEngine.FireBird:
                                         Store.Dal.ConfigParser.ParseFBConfiguration(storeDb.ConfigArchive.OuterXml, out eConfig);
                                         location1 = string.Format("Database: {0}", eConfig.File);
                                         storeType = "Embedded";
@@ -427,7 +427,6 @@ namespace WELBETRA.Configuration
                                 }
                                 break;
 
-                            case DatabaseType.IMAP:
                             default:
                                 storeType = storeDb.DatabaseType.ToString();
                                 break;
@@ -518,12 +517,12 @@ namespace WELBETRA.Configuration
                 catch (IOException ex)
                 {
                     System.Diagnostics.Trace.WriteLine("Error: Load settings IO - " + ex.Message, CATEGORY);
-                    throw new WELBETRAException(WELBETRAError.CORE_E_CONFIG_UNABLE_TO_OPEN, ex);
+                    throw new WELBETRAException(WELBETRAError.ConfigurationFailed, ex);
                 }
                 catch (System.Xml.XmlException ex)
                 {
                     System.Diagnostics.Trace.WriteLine("Error: Load settings Format - " + ex.Message, CATEGORY);
-                    throw new WELBETRAException(WELBETRAError.CORE_E_CONFIG_UNABLE_TO_OPEN, ex);
+                    throw new WELBETRAException(WELBETRAError.ConfigurationFailed, ex);
                 }
                 finally
                 {

@@ -80,7 +80,7 @@ namespace WELBETRA.Worker {
 					using (FileEnumerator enumerator = new FileEnumerator(queuePath, "*.envelope")) {
 						// While the supervisor lock is above Stopped, this rechecks once a minute.
 						// Stop can still break out of it.
-						while ((stopLock.CurrentLock > LockState.Stopped) && (WaitHandle.WaitAny(new WaitHandle[] { workerMRE }, TimeSpan.FromMinutes(1), false) == WaitHandle.WaitTimeout)) {
+						while ((stopLock.CurrentLock > Lock.LockType.None) && (WaitHandle.WaitAny(new WaitHandle[] { workerMRE }, TimeSpan.FromMinutes(1), false) == WaitHandle.WaitTimeout)) {
 							Trace.WriteLine("Process is put to sleep as there is a lock [" + stopLock.CurrentLock + "]", Globals.CATEGORY);
 						}
 

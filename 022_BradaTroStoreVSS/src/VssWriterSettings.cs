@@ -70,8 +70,8 @@ namespace BradaTro.Store.VSS
                         // at least one file was added to it below.
                         Component compStore = new Component(VSS_COMPONENT_TYPE.VSS_CT_FILEGROUP, db.DatabaseName, db.Description, Component.RootPath("Stores"), true, true);
                         #region Firebird
-                        if (db.DatabaseType == DatabaseType.firebird_2_0
-                            || db.MetaEngine == MetaDbEngine.firebird_2_0)
+                        if (db.DatabaseType == DatabaseType.FireBird
+                            || db.MetaEngine == MetaDbEngine.FireBird)
                         {
                             SqlConfiguration config;
                             ConfigParser.ParseFBConfiguration(db.ConfigArchive.OuterXml, out config);
@@ -98,9 +98,9 @@ namespace BradaTro.Store.VSS
                         #region MS SQL + NTFS
                         // A store can match both this block and the one above when its meta engine
                         // is firebird_2_0, in which case this later path assignment wins.
-                        if (db.DatabaseType == DatabaseType.file_system)
+                        if (db.DatabaseType == DatabaseType.FS)
                         {
-                            if (db.MetaEngine == MetaDbEngine.mssql2k)
+                            if (db.MetaEngine == MetaDbEngine.MsSql)
                             {
                                 if (!mssqlntfsRoot)
                                 {

@@ -117,7 +117,7 @@ namespace HashGenerator
             InitializeComponent();
 
             // applies localization and RTL where needed
-            localizationProvider.ApplyCulture("MAR6", culture, LocalizationOrder.ResourceOnly);
+            localizationProvider.ApplyCulture("MAR6", culture, LocalizationOrder.CultureNameThenRegistry);
             // sets Wizard GUI language in automatic search
             wizard1.Culture = System.Threading.Thread.CurrentThread.CurrentUICulture;
 

@@ -530,7 +530,7 @@ namespace MA2Export.Forms
 			InitializeComponent();
 			// The form is registered with the provider inside InitializeComponent, so the culture
 			// can only be applied after it.
-			localizationProvider1.ApplyCulture("MAR6", cultureName, LANDETRO.Common.Win.Localization.LocalizationOrder.Default);
+			localizationProvider1.ApplyCulture("MAR6", cultureName, LANDETRO.Common.Win.Localization.LocalizationOrder.CultureNameThenRegistry);
 
             CGlobals.Trace("Culture:", Thread.CurrentThread.CurrentUICulture.Name);
 

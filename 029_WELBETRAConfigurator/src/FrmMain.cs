@@ -25,7 +25,7 @@ namespace WELBETRA.Configurator
         {
             InitializeComponent();
 
-            localizationProvider.ApplyCulture("MAR6", culture, LocalizationOrder.LocalizationThenDesigner);
+            localizationProvider.ApplyCulture("MAR6", culture, LocalizationOrder.CultureNameThenRegistry);
 
             int refreshInterval = 5;
             // TryParse leaves 0 when the setting is missing or not a number, so the check below

@@ -47,11 +47,11 @@ namespace WELBETRA.Supervisor {
 				}
 				catch (IOException ex) {
 					Trace.WriteLine("Error: Load settings IO - " + ex.Message, CATEGORY);
-					throw new WELBETRAException(WELBETRAError.ConfigFile, ex);
+					throw new WELBETRAException(WELBETRAError.ConfigurationFailed, ex);
 				}
 				catch (System.Xml.XmlException ex) {
 					Trace.WriteLine("Error: Load settings Format - " + ex.Message, CATEGORY);
-					throw new WELBETRAException(WELBETRAError.ConfigFile, ex);
+					throw new WELBETRAException(WELBETRAError.ConfigurationFailed, ex);
 				}
 				finally {
 					if (reader != null) {

@@ -106,7 +106,7 @@ namespace WELBETRA.Uploader
         try
         {
           // wait while we have a lock
-          while (stopLock.CurrentLock > Lock.USDCLock.Unlock)
+          while (stopLock.CurrentLock > Lock.LockType.None)
           {
             Trace.WriteLine("Process is put to sleep as there is a lock [" + stopLock.CurrentLock + "]", CATEGORY);
             // A stop signal ends this wait early; the loop condition then sees uploadMRE set and
@@ -240,7 +240,9 @@ namespace WELBETRA.Uploader
                   {
                     // begin transfer transaction
                     item.ExtraInfo = storeGuid;
-                    AgentTransaction transaction = dleAgent.BeginTransaction(item, Transaction.Current);
+                    // Mono cannot serialize a Transaction (and has no DTC to carry it to the Store's
+                    // process), so a remote agent gets none and commits in its own transaction.
+                    AgentTransaction transaction = dleAgent.BeginTransaction(item, RemotingServices.IsTransparentProxy(dleAgent) ? null : Transaction.Current);
                     // write object in blocs of 81920 bytes
                     formatter = new BinaryFormatter();
                     stream = new MemoryStream();

@@ -332,7 +332,7 @@ namespace Troubleshooter
                 // cast throws.
                 for (int Count = 1; Count < ((WizardSheet)(ParentForm)).Pages.Count - 1; Count++)
                 {
-                    sw.Write(((InternalWizardPage)((WizardSheet)(ParentForm)).Pages[Count]).AnswersString);
+                    sw.Write(((InternalWizardPage)((WizardSheet)(ParentForm)).Pages[Count]).OutputInformation);
                 }
 
                 sw.Flush();
@@ -1067,9 +1067,10 @@ namespace Troubleshooter
                             string[] MachineFiles = System.IO.Directory.GetFiles(Source,Wildcard);
                             for (int Count = 0; Count < MachineFiles.Length; Count++)
                             {
-                                // Pos is the index of the last backslash, so FinalFile keeps that
+                                // Pos is the index of the last backslash (or of the platform's own
+                                // directory separator, after a backslash in the configured path), so FinalFile keeps that
                                 // backslash; for C:\a\b.log, FinalFile is \b.log.
-                                int Pos = MachineFiles[Count].LastIndexOf(@"\");
+                                int Pos = MachineFiles[Count].LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar });
                                 string FinalFile = MachineFiles[Count].Substring(Pos, (MachineFiles[Count].Length - Pos));
                                  // Existing files in the destination are overwritten. FileCopy
                                  // catches its own errors, so one failed file does not stop the
@@ -2019,7 +2020,9 @@ namespace Troubleshooter
 						// Each continuation indent, as wide as the full path, is cut down by path
 						// length minus 15, leaving 15 spaces to match the first line; for a
 						// 40-character path, 25 spaces are removed each time.
-						while ((TestA = PassStr.IndexOf(nullStr)) > -1) 
+						// Only a path longer than 15 characters is cut: for a shorter one Remove would take
+						// nothing (and loop forever) or a negative count.
+						while (nullStr.Length > 15 && (TestA = PassStr.IndexOf(nullStr)) > -1) 
 						{
 							PassStr = PassStr.Remove(TestA,(nullStr.Length - 15));
 						}
@@ -2156,7 +2159,9 @@ namespace Troubleshooter
 						}
 
 						int TestA;
-						while ((TestA = PassStr.IndexOf(nullStr)) > -1) 
+						// Only a path longer than 15 characters is cut: for a shorter one Remove would take
+						// nothing (and loop forever) or a negative count.
+						while (nullStr.Length > 15 && (TestA = PassStr.IndexOf(nullStr)) > -1) 
 						{
 							PassStr = PassStr.Remove(TestA,(nullStr.Length - 15));
 						}

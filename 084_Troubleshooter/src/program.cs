@@ -16,10 +16,7 @@ using Microsoft.Win32;
 using Wizard.UI;
 using LANDETRO.Common.Win.Localization;
 using ProductSpecific;
-using LANDETRO.Common.Technical.Win;
-using LANDETRO.Common.Win.Controls;
 using Troubleshooter;
-using LANDETRO.Common.Win.Shortcuts;
 
 
 namespace Troubleshooter

@@ -366,7 +366,7 @@ namespace ArchiveStoresUpgrader
             this.localizationProvider.ApplyCulture(
                 "MAR6",
                 cultureName,
-                LocalizationOrder.FormFirst);
+                LocalizationOrder.CultureNameThenRegistry);
 
             this.autoStartUpgrade = autoStart;           
 

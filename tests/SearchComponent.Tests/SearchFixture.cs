@@ -1,0 +1,359 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Principal;
+using System.Threading;
+using System.Transactions;
+using System.Xml;
+using BradaTro.Ada.Security;
+using BradaTro.CS;
+using BradaTro.Enveloping;
+using DLE;
+using DLE.Base;
+using FirebirdSql.Data.FirebirdClient;
+using Store.Management;
+
+namespace SearchComponent.Tests
+{
+	/// <summary>
+	/// The Search component in one process: an archive store made by Store.Management (embedded
+	/// Firebird) with a few messages archived through DLE.Agent, the configuration service with
+	/// the store and its search index (Search section), Search.Query (its CreateIndex makes the
+	/// index folder, index.xml and the Firebird meta database) and the IndexScheduler plug-in
+	/// indexing the store on an interval schedule.
+	/// </summary>
+	public sealed class SearchFixture : IDisposable
+	{
+		public const string AppId = "LANDETRO.MAR";
+		/// <summary>
+		/// bob of the directory stand-in (stubs/ActiveDirectory/directory.xml) owns the archived
+		/// messages.
+		/// </summary>
+		public const string OwnerGuid = "0d2a5b7e-1c3f-4e6a-9b8d-000000000004";
+
+		public string Root { get; private set; }
+		public string ConfigDir { get; private set; }
+		public string StoreGuid { get; private set; }
+		public string IndexRoot { get; private set; }
+		public CSCoordinator Configuration { get; private set; }
+		public DLE.Agent Agent { get; private set; }
+		public Search.Management.Management Management { get; private set; }
+		public Search.Meta.MetaStore MetaStore { get; private set; }
+		public Search.Query.SearchQuery Query { get; private set; }
+		public Search.Indexer.IndexScheduler Scheduler { get; private set; }
+		private System.Runtime.Remoting.Channels.Tcp.TcpChannel remoting;
+
+		public SearchFixture()
+		{
+			// Embedded Firebird keeps its process-wide locks in /tmp/firebird, shared with every
+			// other process on the machine; a lock folder of its own keeps this run apart (its
+			// databases are its own). Set before the client library is loaded.
+			string locks = Path.Combine(Path.GetTempPath(), "search-tests-fblock");
+			Directory.CreateDirectory(locks);
+			Environment.SetEnvironmentVariable("FIREBIRD_LOCK", locks);
+			KeepAppSettings();
+			string bin = AppDomain.CurrentDomain.BaseDirectory;
+			// The components' traces, for a failing run.
+			System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(Path.Combine(bin, "trace.log")));
+			System.Diagnostics.Trace.AutoFlush = true;
+			Directory.SetCurrentDirectory(bin);
+			// The indexer spools large documents to "temp" under the working directory.
+			Directory.CreateDirectory(Path.Combine(bin, "temp"));
+
+			Root = Path.Combine(Path.GetTempPath(), "search-tests-" + Guid.NewGuid().ToString("N"));
+			ConfigDir = Path.Combine(Root, "Data");
+			Directory.CreateDirectory(ConfigDir);
+			File.Copy(Path.Combine(bin, "BradaTroSettings.xml"), Path.Combine(ConfigDir, "BradaTroSettings.xml"));
+			string management = File.ReadAllText(Path.Combine(bin, "ManagementSettings.xml"));
+			management = management.Replace("<AssemblyName>Store.Management.dll</AssemblyName>",
+				"<AssemblyName>" + typeof(ManagementHelper).Assembly.Location + "</AssemblyName>");
+			File.WriteAllText(Path.Combine(ConfigDir, "ManagementSettings.xml"), management);
+			File.Copy(Path.Combine(bin, "FBArchiveSchema.xml"), Path.Combine(ConfigDir, "FBArchiveSchema.xml"));
+			File.Copy(Path.Combine(bin, "search.core.xml"), Path.Combine(ConfigDir, "search.core.xml"));
+
+			Configuration = new CSCoordinator();
+			Configuration.Init(ConfigDir);
+			new AdaAuthentication().Init(ConfigDir);
+			UseSystemPrincipal();
+
+			string storeConfig = "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
+				+ "<File>" + Path.Combine(Root, "store.fdb") + "</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>";
+			ManagementHelper helper = new ManagementHelper(ConfigDir, AppId);
+			SchemaDetails details = new SchemaDetails(Store.Management.MessageType.Eml, Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
+			if (!helper.CheckConnection(storeConfig, details))
+				throw new InvalidOperationException("Store.Management cannot reach the store database.");
+			helper.GetSchemaDetails(storeConfig, ref details);
+			if (!helper.CreateSchema(storeConfig, ref details))
+				throw new InvalidOperationException("Store.Management did not create the store schema.");
+
+			StoreGuid = Guid.NewGuid().ToString();
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(storeConfig);
+			BradaTro.CS.Database db = new BradaTro.CS.Database();
+			db.Guid = StoreGuid;
+			db.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
+			db.MetaEngine = MetaDbEngine.FireBird;
+			db.MessageType = BradaTro.CS.MessageType.Eml;
+			db.Visible = true;
+			db.ConfigArchive = doc.DocumentElement;
+			db.ConfigBrowse = doc.DocumentElement;
+			CSDatabases store = new CSDatabases();
+			store.Databases = new BradaTro.CS.Database[] { db };
+			ActiveDatabase active = new ActiveDatabase();
+			active.DatabaseGuid = StoreGuid;
+			active.MessageType = BradaTro.CS.MessageType.Eml;
+			store.ActiveDatabases = new ActiveDatabase[] { active };
+			store.DistributedTransactions = false;
+			Configuration.Store = store;
+
+			// The store's search index, indexed every second.
+			IndexRoot = Path.Combine(Root, "Index");
+			CSSearch search = new CSSearch();
+			BradaTro.CS.IndexData index = new BradaTro.CS.IndexData();
+			index.DatabaseId = StoreGuid;
+			index.RootPath = IndexRoot;
+			index.Active = true;
+			search.DBData.Add(index);
+			search.SchedulerConfiguration.SetInterval(1000);
+			Configuration.Search = search;
+
+			// The Store service's components the indexer reads through (over /EmailRetrieval and
+			// /UpdatesNotification in the product; here in-process, their singletons initialised
+			// as the Store's remoting host does).
+			// MessageSource reads bodies through "new EmailMessageRetrieval()", which is a proxy
+			// only where the type is registered as a remoting client type: the store's instance
+			// is published on 127.0.0.1 the way the Store service does (/EmailRetrieval).
+			Store.Core.EmailMessageRetrieval retrieval = new Store.Core.EmailMessageRetrieval();
+			retrieval.Init(ConfigDir);
+			int port = FreePort();
+			System.Collections.IDictionary channel = new Hashtable();
+			channel["port"] = port;
+			channel["bindTo"] = "127.0.0.1";
+			channel["name"] = "search-tests";
+			remoting = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(channel,
+				new System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider(),
+				new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full });
+			System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(remoting, false);
+			System.Runtime.Remoting.RemotingServices.Marshal(retrieval, "EmailRetrieval");
+			System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownClientType(typeof(Store.Core.EmailMessageRetrieval),
+				"tcp://127.0.0.1:" + port + "/EmailRetrieval");
+			Store.UpdatesNotification.Updates.CreateInstance().Init(ConfigDir);
+
+			Agent = new DLE.Agent();
+			if (!Agent.Init(bin))
+				throw new InvalidOperationException("DLE.Agent did not initialise.");
+
+			// The Search service's remoting host starts its components (RSettings.xml) in this
+			// order: Management and MetaStore are used in-process through their singletons.
+			Management = new Search.Management.Management();
+			Management.Init(ConfigDir);
+			MetaStore = Search.Meta.MetaStore.CreateInstance();
+			MetaStore.Init(ConfigDir);
+			Query = new Search.Query.SearchQuery();
+			if (!Query.Init(ConfigDir))
+				throw new InvalidOperationException("Search.Query did not initialise.");
+			if (!Query.CreateIndex(new Guid(StoreGuid), IndexRoot))
+				throw new InvalidOperationException("Search.Query did not create the index.");
+		}
+
+		private static int FreePort()
+		{
+			System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		/// <summary>
+		/// Starts the indexer (once): IndexScheduler as the service host runs it.
+		/// </summary>
+		public void StartIndexer()
+		{
+			if (Scheduler != null)
+				return;
+			Scheduler = new Search.Indexer.IndexScheduler();
+			if (!Scheduler.Init(new TestServiceHost(ConfigDir)))
+				throw new InvalidOperationException("IndexScheduler did not initialise.");
+			if (!Scheduler.Start())
+				throw new InvalidOperationException("IndexScheduler did not start.");
+		}
+
+		/// <summary>
+		/// In the test runner's application domain, Mono's System.Web (first touched by the
+		/// configuration cache) replaces the configuration system and the test's appSettings are
+		/// lost. System.Web is touched here first, then the settings of the test's .dll.config are
+		/// put back.
+		/// </summary>
+		private static void KeepAppSettings()
+		{
+			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
+			System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
+			foreach (System.Configuration.KeyValueConfigurationElement setting in config.AppSettings.Settings)
+			{
+				if (System.Configuration.ConfigurationManager.AppSettings[setting.Key] == null)
+					System.Configuration.ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
+			}
+			if (hosted || System.Configuration.ConfigurationManager.AppSettings["SettingsDir"] == null)
+				throw new InvalidOperationException("The settings of SearchComponent.Tests.dll.config are not available.");
+		}
+
+		/// <summary>
+		/// The store, the DAL and the configuration service check these roles; FullAccess lets
+		/// the search see every owner's messages.
+		/// </summary>
+		public static void UseSystemPrincipal()
+		{
+			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("SearchComponent.Tests"), new string[] { "System", "Administrator", "FullAccess" });
+		}
+
+		/// <summary>
+		/// The principal of a directory user as the web application gets it (forms logon); the
+		/// search's meta filter works on it.
+		/// </summary>
+		public static AdaPrincipal Logon(string account, string password)
+		{
+			UseSystemPrincipal();
+			return AdaAuthentication.CreateInstance().Authenticate(new AdaFormsIdentity(account, password));
+		}
+
+		/// <summary>
+		/// Archives text messages (subject and body) through DLE.Agent's upload path, owned by
+		/// OwnerGuid; returns their store message ids in order.
+		/// </summary>
+		public int[] Archive(params string[] subjectAndBody)
+		{
+			Hashtable envelopes = new Hashtable();
+			for (int i = 0; i + 1 < subjectAndBody.Length; i += 2)
+				envelopes.Add("e" + i, NewEnvelope(subjectAndBody[i], subjectAndBody[i + 1]));
+			Hashtable refs;
+			using (TransactionScope scope = new TransactionScope())
+			{
+				DataItem item = new DataItem(AppId, "welbetra.eml");
+				item.ExtraInfo = StoreGuid;
+				AgentTransaction transaction = Agent.BeginTransaction(item, Transaction.Current);
+				using (MemoryStream stream = new MemoryStream())
+				{
+					new BinaryFormatter().Serialize(stream, envelopes);
+					transaction.WriteObjectStream(stream.ToArray());
+				}
+				if (!transaction.Transfer(out refs))
+					throw new InvalidOperationException("The store did not take the messages.");
+				scope.Complete();
+			}
+			int[] ids = new int[envelopes.Count];
+			for (int i = 0; i < ids.Length; i++)
+				ids[i] = (int)refs["e" + (i * 2)];
+			return ids;
+		}
+
+		private Envelope NewEnvelope(string subject, string body)
+		{
+			string dir = Path.Combine(Root, "queue-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			string source =
+				"From: Ann <ann@example.org>\r\n" +
+				"To: Bob <bob@example.org>\r\n" +
+				"Subject: " + subject + "\r\n" +
+				"Message-ID: " + messageId + "\r\n" +
+				"Date: Mon, 7 Dec 2026 10:00:00 +0000\r\n" +
+				"MIME-Version: 1.0\r\n" +
+				"Content-Type: text/plain; charset=utf-8\r\n" +
+				"\r\n" +
+				body + "\r\n";
+			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
+			File.WriteAllText(Path.Combine(dir, "m.body"), body);
+
+			Envelope envelope = new Envelope();
+			envelope.Archive = true;
+			envelope.Header = new EmailHeader();
+			envelope.Header.MessageId = messageId;
+			envelope.Header.Subject = subject;
+			envelope.Header.ThreadSubject = subject;
+			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
+			envelope.Header.MessageDate = new DateTime(2026, 12, 7, 10, 0, 0);
+			envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 1, 0);
+			envelope.Header.Size = source.Length;
+			envelope.Header.Priority = 1;
+			envelope.Header.Direction = EmailDirection.Inbound;
+			envelope.Header.Addresses.Add(Address("Ann", "ann@example.org", BradaTro.Enveloping.AddressType.From));
+			envelope.Header.Addresses.Add(Address("Bob", "bob@example.org", BradaTro.Enveloping.AddressType.To));
+			EmailUser owner = new EmailUser();
+			owner.Guid = OwnerGuid;
+			owner.UserName = "LANDETRO\\bob";
+			owner.EmailAddress = "bob@example.org";
+			owner.Type = BradaTro.Enveloping.AddressType.To;
+			envelope.Owners.Add(owner);
+			envelope.Body = new EmailBody();
+			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
+			envelope.Body.Charset = "utf-8";
+			envelope.Body.File = Path.Combine(dir, "m.body");
+			envelope.Source = new EmailSource();
+			envelope.Source.File = Path.Combine(dir, "m.eml");
+			return envelope;
+		}
+
+		private static BradaTro.Enveloping.EmailAddress Address(string name, string email, BradaTro.Enveloping.AddressType type)
+		{
+			BradaTro.Enveloping.EmailAddress address = new BradaTro.Enveloping.EmailAddress();
+			address.DisplayName = name;
+			address.Email = email;
+			address.Type = type;
+			return address;
+		}
+
+		public void Dispose()
+		{
+			if (Scheduler != null)
+			{
+				try { Scheduler.Stop(); } catch (Exception) { }
+			}
+			try { Query.UnInit(); } catch (Exception) { }
+			try { MetaStore.UnInit(); } catch (Exception) { }
+			try { Management.UnInit(); } catch (Exception) { }
+			try { System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(remoting); } catch (Exception) { }
+			FbConnection.ClearAllPools();
+			try { Directory.Delete(Root, true); } catch (IOException) { }
+		}
+	}
+
+	/// <summary>
+	/// The service host's side of a plug-in: its configuration folder and an event log.
+	/// </summary>
+	public sealed class TestServiceHost : ML.Svc.IServiceHost
+	{
+		private readonly string configDir;
+
+		public TestServiceHost(string configDir)
+		{
+			this.configDir = configDir;
+		}
+
+		public void LogEvent(string message, int eventId)
+		{
+			Console.WriteLine("event {0}: {1}", eventId, message);
+		}
+
+		public void LogException(string pluginName, Exception exception)
+		{
+			Console.WriteLine("{0}: {1}", pluginName, exception);
+		}
+
+		public void LogException(ML.Svc.IServicePlugin plugin, Exception exception)
+		{
+			Console.WriteLine("{0}: {1}", plugin.GetPluginName(), exception);
+		}
+
+		public string GetConfigDir()
+		{
+			return configDir;
+		}
+	}
+
+	[Xunit.CollectionDefinition("Search")]
+	public class SearchCollection : Xunit.ICollectionFixture<SearchFixture>
+	{
+	}
+}

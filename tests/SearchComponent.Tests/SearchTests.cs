@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using Search.Common;
+using Search.Query;
+using Xunit;
+
+namespace SearchComponent.Tests
+{
+	/// <summary>
+	/// Archived messages indexed by the IndexScheduler plug-in (full text in the dtSearch
+	/// stand-in, owners in the Firebird meta database) and searched through Search.Query, the
+	/// component published at /Query.
+	/// </summary>
+	[Collection("Search")]
+	public class SearchTests
+	{
+		private readonly SearchFixture search;
+
+		public SearchTests(SearchFixture search)
+		{
+			this.search = search;
+			SearchFixture.UseSystemPrincipal();
+		}
+
+		private SearchOptions Options(string field, string words)
+		{
+			SearchOptions so = new SearchOptions();
+			so.DBIds.Add(search.StoreGuid);
+			so.Fields.Add(new FieldOpt(field, words));
+			so.HitsPerPage = 50;
+			return so;
+		}
+
+		/// <summary>
+		/// Searches as the given user until the indexer has caught up with the expected hit count
+		/// (two minutes at most: the scheduler's first run waits ten seconds).
+		/// </summary>
+		private SearchEmailResults WaitFor(IPrincipal user, SearchOptions so, int hits)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			SearchEmailResults results = null;
+			while (watch.Elapsed < TimeSpan.FromMinutes(2))
+			{
+				results = As(user, so);
+				if (results != null && results.Hits.Count >= hits)
+					return results;
+				Thread.Sleep(1000);
+			}
+			return results;
+		}
+
+		private SearchEmailResults As(IPrincipal user, SearchOptions so)
+		{
+			IPrincipal previous = Thread.CurrentPrincipal;
+			Thread.CurrentPrincipal = user;
+			try
+			{
+				return search.Query.Search(so);
+			}
+			finally
+			{
+				Thread.CurrentPrincipal = previous;
+			}
+		}
+
+		[Fact]
+		public void ArchivedMessagesAreIndexedAndFoundByWordAndOwner()
+		{
+			int[] ids = search.Archive(
+				"Budget 2027", "quarterly forecast zebra",
+				"Minutes", "meeting notes zebra giraffe",
+				"Lunch", "sandwich order");
+			search.StartIndexer();
+			IPrincipal bob = SearchFixture.Logon("bob", "Bob#2026");
+			IPrincipal alice = SearchFixture.Logon("alice", "Alice#2026");
+
+			// bob owns the messages: the owner filter from the Firebird meta database lets them through.
+			SearchEmailResults byBody = WaitFor(bob, Options("body", "zebra"), 2);
+			Assert.NotNull(byBody);
+			Assert.Equal(new[] { ids[0], ids[1] }, byBody.Hits.Select(m => m.BradatroId).OrderBy(i => i).ToArray());
+			Assert.All(byBody.Hits, m => Assert.Equal(new Guid(search.StoreGuid), m.DatabaseId));
+
+			SimpleMessage lunch = Assert.Single(As(bob, Options("subject", "lunch")).Hits);
+			Assert.Equal(ids[2], lunch.BradatroId);
+			Assert.Equal("Lunch", lunch.Subject);
+
+			// alice owns none of them.
+			Assert.Empty(As(alice, Options("body", "zebra")).Hits);
+		}
+
+		[Fact]
+		public void MalformedRawQueryIsRefusedAsNotAnEmailQuery()
+		{
+			SearchOptions so = Options("body", "anything");
+			SearchOptions_ex sox = new SearchOptions_ex();
+			sox.UsePassThrough = true;
+			sox.RawQuery = "(subject __contains( invoice )";
+			// Until the indexer has built the index, the store is skipped and nothing is found.
+			search.StartIndexer();
+			Stopwatch watch = Stopwatch.StartNew();
+			SearchException error = null;
+			IPrincipal previous = Thread.CurrentPrincipal;
+			Thread.CurrentPrincipal = SearchFixture.Logon("bob", "Bob#2026");
+			try
+			{
+				while (error == null && watch.Elapsed < TimeSpan.FromMinutes(2))
+				{
+					try
+					{
+						// The overload with owner ids passes the search's errors on.
+						search.Query.Search(so, sox, null);
+						Thread.Sleep(1000);
+					}
+					catch (SearchException e)
+					{
+						error = e;
+					}
+				}
+			}
+			finally
+			{
+				Thread.CurrentPrincipal = previous;
+			}
+			Assert.NotNull(error);
+			Assert.Equal((int)SearchError.NotEmailQuery, error.GetMessageEventLogID());
+		}
+	}
+}

@@ -1,0 +1,43 @@
+using FirebirdSql.Data.FirebirdClient;
+using Store.Dal;
+using Xunit;
+
+namespace StoreDal.Tests
+{
+	public class ConfigParserTests
+	{
+		private const string Head = "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType><File>/data/store.fdb</File>";
+
+		[Fact]
+		public void FirebirdStoreWithAServerIsReachedOverTheNetworkWithItsLogin()
+		{
+			SqlConfiguration parsed;
+			FbConnectionStringBuilder cs = new FbConnectionStringBuilder(ConfigParser.ParseFBConfiguration(
+				Head + "<Login>ARCHIVER</Login><Password>secret</Password><Server>localhost</Server></SqlDatabase></Config>", out parsed));
+			Assert.Equal(FbServerType.Default, cs.ServerType);
+			Assert.Equal("localhost", cs.DataSource);
+			Assert.Equal("/data/store.fdb", cs.Database);
+			Assert.Equal("ARCHIVER", cs.UserID);
+			Assert.Equal("secret", cs.Password);
+		}
+
+		[Fact]
+		public void FirebirdStoreWithoutServerOrLoginIsEmbeddedAsSysdba()
+		{
+			SqlConfiguration parsed;
+			FbConnectionStringBuilder cs = new FbConnectionStringBuilder(ConfigParser.ParseFBConfiguration(
+				Head + "<Server></Server></SqlDatabase></Config>", out parsed));
+			Assert.Equal(FbServerType.Embedded, cs.ServerType);
+			Assert.Equal("SYSDBA", cs.UserID);
+			Assert.Equal("masterkey", cs.Password);
+		}
+
+		[Fact]
+		public void ConfigurationThatIsNoConfigIsRejected()
+		{
+			SqlConfiguration parsed;
+			Store.Exceptions.DalException error = Assert.Throws<Store.Exceptions.DalException>(() => ConfigParser.ParseFBConfiguration("<archive/>", out parsed));
+			Assert.Equal("ConfigurationParse", error.Message);
+		}
+	}
+}
