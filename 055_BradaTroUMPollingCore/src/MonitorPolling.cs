@@ -90,7 +90,7 @@ namespace BradaTro.UMPolling.Core
                     }
 
 					string exepath;
-					if (umcfg.ConnectionType == BradaTro.CS.ConnectionType.ExchangeWebServices)
+					if (umcfg.ConnectionType == BradaTro.CS.ConnectionType.EWS)
 					{
 						exepath= exename2;
 						loginType=0;

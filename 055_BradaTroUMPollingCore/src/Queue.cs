@@ -249,18 +249,18 @@ namespace BradaTro.UMPolling.Core
             if (s == null) throw new Exception("SQL in Resource MISSING " + resourceName);
             StreamReader reader = new StreamReader(s);
 
-            FbScript script = new FbScript(reader);
+            FbScript script = new FbScript(reader.ReadToEnd());
             script.Parse();
 
             FbConnection connection = new FbConnection(connectionString);
             connection.Open();
             FbTransaction t = connection.BeginTransaction();
-            foreach (string sql in script.Results)
+            foreach (FbStatement sql in script.Results)
             {
                 try
                 {
                     FbCommand command = new FbCommand();
-                    command.CommandText = sql;
+                    command.CommandText = sql.Text;
                     command.Connection = connection;
                     command.Transaction = t;
                     command.ExecuteNonQuery();
@@ -286,18 +286,18 @@ namespace BradaTro.UMPolling.Core
             if (s == null) throw new Exception("SQL in Resource MISSING");
             StreamReader reader = new StreamReader(s);
 
-            FbScript script = new FbScript(reader);
+            FbScript script = new FbScript(reader.ReadToEnd());
             script.Parse();
 
             FbConnection connection = new FbConnection(connectionString);
             connection.Open();
             FbTransaction t = connection.BeginTransaction();
-            foreach (string sql in script.Results)
+            foreach (FbStatement sql in script.Results)
             {
                 try
                 {
                     FbCommand command = new FbCommand();
-                    command.CommandText = sql;
+                    command.CommandText = sql.Text;
                     command.Connection = connection;
                     command.Transaction = t;
                     command.ExecuteNonQuery();

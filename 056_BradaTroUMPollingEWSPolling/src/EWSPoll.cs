@@ -7,7 +7,6 @@ using System.Threading;
 using BradaTro.UMPolling.Remote;
 using System.Diagnostics;
 using System.Configuration;
-using BradaTro.ConfigurationServices;
 using BradaTro.Ada.Elements;
 using System.IO;
 using BradaTro.UMPolling.ComputeHash;
@@ -188,7 +187,7 @@ namespace BradaTro.UMPolling.EWSPolling
                             using (AdaCallContext.Enter(false))
                             {
                                 sharedQueue.Add(new SharedQueueItem(_so.folderPath, _so.sourcekey,
-                                    _so.parentsourcekey, "", "", Operation.FolderRename, DateTime.Now, user, (FolderType)_so.folderType));
+                                    _so.parentsourcekey, "", "", Operation.FOLRename, DateTime.Now, user, (FolderType)_so.folderType));
                             }
                         }
                         else
@@ -199,7 +198,7 @@ namespace BradaTro.UMPolling.EWSPolling
                                 using (AdaCallContext.Enter(false))
                                 {
                                     sharedQueue.Add(new SharedQueueItem(so.folderPath, so.sourcekey,
-                                        so.parentsourcekey, "", "", Operation.FolderModified, DateTime.Now, user, (FolderType)so.folderType));
+                                        so.parentsourcekey, "", "", Operation.FOLUpdate, DateTime.Now, user, (FolderType)so.folderType));
                                 }
                             }
                         }
@@ -218,7 +217,7 @@ namespace BradaTro.UMPolling.EWSPolling
                     using (AdaCallContext.Enter(false))
                     {
                         sharedQueue.Add(new SharedQueueItem(so.folderPath, so.sourcekey,
-                            so.parentsourcekey, "", "", Operation.FolderModified, DateTime.Now, user, (FolderType)so.folderType));
+                            so.parentsourcekey, "", "", Operation.FOLUpdate, DateTime.Now, user, (FolderType)so.folderType));
                     }
                 }
 
@@ -316,7 +315,7 @@ namespace BradaTro.UMPolling.EWSPolling
                             using (AdaCallContext.Enter(false))
                             {
                                 sharedQueue.Add(new SharedQueueItem(so.folderPath, so.sourcekey,
-                                    so.parentsourcekey, "", "", Operation.FolderDeleted, DateTime.Now, user, (FolderType)so.folderType));
+                                    so.parentsourcekey, "", "", Operation.FOLDelete, DateTime.Now, user, (FolderType)so.folderType));
                             }
                         }
                         catch (System.Runtime.Remoting.RemotingException re)
@@ -644,20 +643,20 @@ namespace BradaTro.UMPolling.EWSPolling
 
                 string hashstr = computeHash.ComputeHashS(EmailFrom, subject, dateTimeSent2, dateTimeRcv2, MessageClass);
 
-                Operation op = Operation.ItemModified;
+                Operation op = Operation.ItemAdded;
 
                 // For new or changed items, the boolean read into ReadOrUnread picks between
-                // ItemNew and ItemModified. For the second list, it picks between
-                // ItemReceiptUpdate and ItemUpdateOther.
+                // ItemAddedRead and ItemAdded. For the second list, it picks between
+                // ReadStatusChange and UnreadStatusChange.
                 if (newItem)
                 {
                     debug("New " + MessageClass);
-                    op = (ReadOrUnread ? Operation.ItemNew : Operation.ItemModified);
+                    op = (ReadOrUnread ? Operation.ItemAddedRead : Operation.ItemAdded);
                 }
                 else
                 {
                     debug("ReadUpdateChange " + MessageClass);
-                    op = (ReadOrUnread ? Operation.ItemReceiptUpdate : Operation.ItemUpdateOther);
+                    op = (ReadOrUnread ? Operation.ReadStatusChange : Operation.UnreadStatusChange);
                 }
 
                 sqitmv.Add(new SharedQueueItem(syo.folderPath, EntryID, syo.sourcekey,
@@ -711,7 +710,7 @@ namespace BradaTro.UMPolling.EWSPolling
                             xf.Add(fex.ToLowerInvariant());
                         }
                     }
-                    else if (m.Type == BradaTro.CS.MailboxType._Smtp)
+                    else if (m.Type == BradaTro.CS.MailboxType.Email)
                     {
                         if (String.Equals(m.Data, email, StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -753,7 +752,7 @@ namespace BradaTro.UMPolling.EWSPolling
                             }
                         }
                     }
-                    else if (m.Type == BradaTro.CS.MailboxType._Guid)
+                    else if (m.Type == BradaTro.CS.MailboxType.User)
                     {
                         if (String.Equals(m.Data, userguid, StringComparison.InvariantCultureIgnoreCase))
                         {

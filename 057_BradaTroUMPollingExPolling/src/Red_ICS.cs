@@ -342,7 +342,7 @@ namespace BradaTro.UMPolling.ExPolling {
                     if (excludedFoldersSourceKeys.Contains(itemsourceKey)) {
                         debug("Exclude SysFolder " + subfolder.Name);
                     } else {
-                        FolderType remFolType = FolderType.UNKNOWN;
+                        FolderType remFolType = FolderType.Normal;
                         if (defaultfoldermap.ContainsKey(itemsourceKey)) {
                             remFolType = defaultfoldermap[itemsourceKey];
                         }
@@ -870,7 +870,7 @@ namespace BradaTro.UMPolling.ExPolling {
                         if (mailb.Data == "*") {
                             foreach (string s in fr.Folders)
                                 retList.Add(s.ToLowerInvariant());
-                        } else if (mailb.Type == MailboxType.EmailAddr) {
+                        } else if (mailb.Type == MailboxType.Email) {
                             if (String.Equals(mailb.Data, email, StringComparison.InvariantCultureIgnoreCase)) {
                                 foreach (string s in fr.Folders)
                                     retList.Add(s.ToLowerInvariant());
@@ -895,7 +895,7 @@ namespace BradaTro.UMPolling.ExPolling {
                                     error("EmailWildcard : "+eX.Message);
                                 }
                             }
-                        } else if (mailb.Type == MailboxType.Guid) {
+                        } else if (mailb.Type == MailboxType.User) {
                             if (String.Equals(mailb.Data, userguid, StringComparison.InvariantCultureIgnoreCase)) {
                                 foreach (string s in fr.Folders)
                                     retList.Add(s.ToLowerInvariant());
@@ -995,7 +995,7 @@ namespace BradaTro.UMPolling.ExPolling {
                 RDOFolder inboxFolder = store.GetDefaultFolder(rdoDefaultFolders.olFolderInbox);
                 object[] sourceKeys1 = (object[])inboxFolder.get_Fields(PR_SOURCE_KEY);
                 string inboxKey = mapiutils.HrArrayToString(sourceKeys1);
-                r.Add(inboxKey, FolderType.INBOX);
+                r.Add(inboxKey, FolderType.Inbox);
                 Marshal.FinalReleaseComObject(inboxFolder);
             } catch{
                 warning("Failed get DefaultFolder inbox");
@@ -1005,7 +1005,7 @@ namespace BradaTro.UMPolling.ExPolling {
                 RDOFolder sentFolder = store.GetDefaultFolder(rdoDefaultFolders.olFolderSentMail);
                 object[] sourceKeys1 = (object[])sentFolder.get_Fields(PR_SOURCE_KEY);
                 string sentKey = mapiutils.HrArrayToString(sourceKeys1);
-                r.Add(sentKey, FolderType.SENT);
+                r.Add(sentKey, FolderType.Sent);
                 Marshal.FinalReleaseComObject(sentFolder);
             } catch {
                 warning("Failed get DefaultFolder sent");
@@ -1015,7 +1015,7 @@ namespace BradaTro.UMPolling.ExPolling {
                     RDOFolder delFolder = store.GetDefaultFolder(rdoDefaultFolders.olFolderDeletedItems);
                     object[] sourceKeys1 = (object[])delFolder.get_Fields(PR_SOURCE_KEY);
                     string delKey = mapiutils.HrArrayToString(sourceKeys1);
-                    r.Add(delKey, FolderType.DELETED);
+                    r.Add(delKey, FolderType.DeletedItems);
                     Marshal.FinalReleaseComObject(delFolder);
                 } catch {
                     warning("Failed get DefaultFolder deleted");

@@ -16,7 +16,7 @@ namespace Store.Audit
     /// (messages imported and archived per store database) and the retention audit (messages
     /// removed per rule), written by the Store's back end and read by the audit reports. The
     /// connection is the audit database's configuration (Store.Dal Config XML, parsed as the Firebird
-    /// store provider does); the database file and its tables are made on first use. The user,
+    /// store provider does); the database file (on this machine, embedded or through the local server) and its tables are made on first use. The user,
     /// configuration and SQL Server trace audits need the MS SQL audit database.
     /// </summary>
     public class FBAuditProvider : IAuditProvider
@@ -211,10 +211,11 @@ namespace Store.Audit
             lock (schemaLock)
             {
                 FbConnectionStringBuilder builder = new FbConnectionStringBuilder(connectionString);
-                if (builder.ServerType == FbServerType.Embedded && !File.Exists(builder.Database))
+                if (!File.Exists(builder.Database))
                 {
                     Trace.WriteLine(string.Format("(FB) Creating audit database [{0}]", builder.Database), CATEGORY);
-                    FbConnection.CreateDatabase(connectionString);
+                    builder.Pooling = false;
+                    FbConnection.CreateDatabase(builder.ConnectionString);
                 }
 
                 using (FbConnection connection = new FbConnection(connectionString))

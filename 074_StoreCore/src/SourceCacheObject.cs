@@ -302,14 +302,15 @@ namespace Store.Core
         }
 
         /// <summary>
-        /// This takes no lock and does not rewind, so the headers are parsed from wherever the
-        /// shared source stream is positioned. The result is cached after the first call.
+        /// This takes no lock; the shared source stream is rewound first, as for the body and the
+        /// attachments. The result is cached after the first call.
         /// </summary>
         public String GetInternetHeader()
         {
             age = DateTime.Now;
             if (header == null)
             {
+                sourceStream.Position = 0;
                 MailSplitter ms = new MailSplitter(sourceStream);
                 header = ms.Headers;
                 ms.Close();

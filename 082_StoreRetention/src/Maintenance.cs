@@ -2,10 +2,8 @@ using System;
 using System.Xml.Serialization;
 using System.IO;
 using Store.Maintenance.Base;
-using BradaTro.ConfigurationServices;
 using BradaTro.Ada.Elements;
 using BradaTro.Ada.Security;
-using BradaTro.Store.Audit;
 using BradaTro.CS;
 using Store.Core;
 
@@ -176,7 +174,7 @@ namespace Store.Retention
         private string SaveXml(BradaTro.CS.Rule rule)
         {
             XmlSerializer mySerializer =
-                      new XmlSerializer(typeof(BradaTro.CS.Rule), "http://www.landetro.example/bradatro");
+                      new XmlSerializer(typeof(BradaTro.CS.Rule), "http://www.landetro.com/bradatro");
             StringWriter stringWriter = null;
 
             try

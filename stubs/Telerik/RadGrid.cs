@@ -219,13 +219,13 @@ namespace Telerik.WebControls
 		}
 
 		/// <summary>Item indexes of the selected master rows.</summary>
-		public ArrayList SelectedIndexes
+		public GridIndexCollection SelectedIndexes
 		{
 			get
 			{
-				ArrayList indexes = new ArrayList();
+				GridIndexCollection indexes = new GridIndexCollection(masterTableView);
 				foreach (GridItem item in SelectedItems)
-					indexes.Add(item.ItemIndex);
+					((ArrayList)indexes).Add(item.ItemIndex);
 				return indexes;
 			}
 		}

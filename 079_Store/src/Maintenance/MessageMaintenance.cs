@@ -6,7 +6,6 @@ using System.Timers;
 using System.Threading;
 using System.Configuration;
 
-using ML.Svc.Base;
 
 using Store.Maintenance.Base;
 using Store.Dal;

@@ -379,7 +379,7 @@ namespace Store.Maintenance
                     {
                         // we need to ignore Journal archive since this is a special database
                         // which contains a journal of transactions (it should not be maintained)
-                        if (stores.Databases[i].DatabaseType == DatabaseType.Journal) continue;
+                        if (stores.Databases[i].MessageType.ToString() == "Journal") continue; // BradaTro.CS has no Journal member yet (MessageType, as 001 uses)
 
                         // we need to ignore readonly databases, daily maintenance does not apply for those
                         if (stores.Databases[i].ReadOnly) continue;

@@ -509,7 +509,7 @@ namespace BradaTro.WebServices
                                 message = new SimpleMessage();
 
                                 message.ArchivedDate = results.NewMessages[i].ArchivedDate;
-                                message.HasAttachments = results.NewMessages[i].HasAttachments;
+                                message.HasAttachments = ((global::Store.Dal.Elements.Email.SimpleMessage)results.NewMessages[i]).HasAttachments;
                                 message.MessageId = results.NewMessages[i].MessageId;
                                 message.Priority = results.NewMessages[i].Priority;
                                 message.ReceivedDate = results.NewMessages[i].ReceivedDate;
@@ -519,9 +519,9 @@ namespace BradaTro.WebServices
                                 message.ThreadIndex = results.NewMessages[i].ThreadIndex;
                                 message.ThreadTopic = results.NewMessages[i].ThreadTopic;
                                 message.TimeStamp = results.NewMessages[i].TimeStamp;
-                                message.Sender = results.NewMessages[i].Sender;
-                                message.SenderName = results.NewMessages[i].SenderName;
-                                message.Recipients = results.NewMessages[i].Recipients;
+                                message.Sender = ((global::Store.Dal.Elements.Email.SimpleMessage)results.NewMessages[i]).Sender;
+                                message.SenderName = ((global::Store.Dal.Elements.Email.SimpleMessage)results.NewMessages[i]).SenderName;
+                                message.Recipients = ((global::Store.Dal.Elements.Email.SimpleMessage)results.NewMessages[i]).Recipients;
 
                                 if (results.NewMessages[i].TagCollection != null && results.NewMessages[i].TagCollection.Length > 0)
                                 {

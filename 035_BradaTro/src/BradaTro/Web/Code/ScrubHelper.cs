@@ -85,7 +85,7 @@ namespace BradaTro.Web.Code {
 			if(scrubber!=null) {
 				// Release until the wrapper's count reaches zero so the COM component is freed
 				// now, not when the garbage collector finalizes the wrapper.
-				while(Marshal.ReleaseComObject(scrubber)>0) {}
+				while(Marshal.IsComObject(scrubber) && Marshal.ReleaseComObject(scrubber)>0) {}
 				scrubber = null;
 			}
 			GC.SuppressFinalize(this);

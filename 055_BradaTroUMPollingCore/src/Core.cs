@@ -1,0 +1,150 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using BradaTro.UMPolling.Remote;
+using ML.Svc;
+
+namespace BradaTro.UMPolling.Core
+{
+	/// <summary>
+	/// The mailbox-sync plug-in of Core's attendant service (ASettings StartupObject
+	/// BradaTro.UMPolling.Core.Core): opens (or creates) the queue database, registers it with
+	/// UMRemote (/UMPolling) so the pollers' changes land in it, and runs MonitorPolling, which
+	/// keeps the poller of the configured connection type running.
+	/// </summary>
+	public class Core : IServicePlugin
+	{
+		const string _cat = "UMPoll";
+		const string QueueFileName = "UMPollingQueue.fdb";
+
+		private IServiceHost host;
+		private string queueFile;
+		private Queue1 queue;
+		private SharedQueue sharedQueue;
+		private MonitorPolling monitor;
+		private Thread monitorThread;
+		private volatile bool stopping;
+
+		public string GetPluginName()
+		{
+			return "UMPolling";
+		}
+
+		public bool Init(IServiceHost host)
+		{
+			this.host = host;
+			try
+			{
+				string dataDir = host != null ? host.GetConfigDir() : ConfigurationManager.AppSettings["SettingsDir"];
+				this.queueFile = ConfigurationManager.AppSettings["UMPollingQueueFile"];
+				if (String.IsNullOrEmpty(this.queueFile))
+					this.queueFile = Path.Combine(dataDir ?? AppDomain.CurrentDomain.BaseDirectory, QueueFileName);
+
+				if (Queue.CreateDatabase(this.queueFile))
+					Trace.WriteLine("Queue database created/upgraded: " + this.queueFile, _cat);
+
+				this.queue = new Queue1();
+				this.queue.Init(this.queueFile);
+				this.sharedQueue = new SharedQueue(this.queue);
+				return true;
+			}
+			catch (Exception ex)
+			{
+				Trace.WriteLine("error: Init " + ex.Message, _cat);
+				if (host != null)
+					host.LogException(this, ex);
+				return false;
+			}
+		}
+
+		public bool Start()
+		{
+			this.stopping = false;
+			this.monitorThread = new Thread(new ThreadStart(this.Run));
+			this.monitorThread.IsBackground = true;
+			this.monitorThread.Name = "UMPolling monitor";
+			this.monitorThread.Start();
+			return true;
+		}
+
+		public void Stop()
+		{
+			this.stopping = true;
+			if (this.monitor != null)
+			{
+				this.monitor.Terminate = true;
+				this.monitor.KillPollingProcess();
+			}
+			if (this.monitorThread != null && !this.monitorThread.Join(5000))
+				this.monitorThread.Abort();
+			this.monitorThread = null;
+
+			try
+			{
+				UMRemote.CreateInstance().UnregisterQueue();
+			}
+			catch (Exception ex)
+			{
+				Trace.WriteLine("warning: Unregister queue " + ex.Message, _cat);
+			}
+
+			if (this.queue != null)
+			{
+				this.queue.CloseAndPersist();
+				this.queue.UnInit();
+				this.queue = null;
+			}
+		}
+
+		/// <summary>
+		/// The queue this plug-in owns (the consumer's view: getItems, Remove, Age).
+		/// </summary>
+		public Queue1 ItemQueue
+		{
+			get { return this.queue; }
+		}
+
+		private void Run()
+		{
+			try
+			{
+				// The remoting host may start after this plug-in: retry until UMRemote takes the queue.
+				while (!this.stopping)
+				{
+					try
+					{
+						UMRemote.CreateInstance().RegisterQueue(this.sharedQueue);
+						break;
+					}
+					catch (Exception ex)
+					{
+						Trace.WriteLine("warning: UMRemote not reachable yet: " + ex.Message, _cat);
+						Thread.Sleep(10000);
+					}
+				}
+
+				ConfigContainer configContainer = new ConfigContainer();
+				while (!this.stopping && !configContainer.ConfigUM.Enabled)
+				{
+					Thread.Sleep(60000);
+				}
+				if (this.stopping)
+					return;
+
+				this.monitor = new MonitorPolling(configContainer);
+				this.monitor.StartPolling();
+			}
+			catch (ThreadAbortException)
+			{
+			}
+			catch (Exception ex)
+			{
+				Trace.WriteLine("error: " + ex.Message, _cat);
+				if (this.host != null)
+					this.host.LogException(this, ex);
+			}
+		}
+	}
+}

@@ -1,0 +1,146 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using BradaTro.Ada.Security;
+using BradaTro.CS;
+using Store.Dal;
+using Store.Dal.Elements;
+using Store.Dal.Elements.Email;
+using Store.Retention;
+using Xunit;
+using AddressType = Store.Dal.Elements.Email.AddressType;
+using BodyType = Store.Dal.Elements.Email.BodyType;
+using MessageType = BradaTro.CS.MessageType;
+
+namespace StoreRetention.Tests
+{
+	/// <summary>
+	/// The retention rules (the rule engine that Store.Core runs on archived messages) and the
+	/// daily retention job (Store.Retention.Maintenance, a Store.Maintenance plug-in) on a Firebird
+	/// store.
+	/// </summary>
+	[Collection("Retention")]
+	public class RetentionTests
+	{
+		private static readonly AdaToken FullAccess = new AdaToken(4242);
+		private readonly RetentionFixture store;
+
+		public RetentionTests(RetentionFixture store)
+		{
+			this.store = store;
+			RetentionFixture.UseSystemPrincipal();
+		}
+
+		private static BradaTro.CS.Rule SubjectRule(string guid, int priority, string subject, int retentionDays)
+		{
+			BradaTro.CS.Rule rule = new BradaTro.CS.Rule();
+			rule.Guid = guid;
+			rule.Description = "Subject " + subject;
+			rule.Enabled = true;
+			rule.Priority = priority;
+			rule.Condition = new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, subject);
+			rule.AddAction(new BradaTro.CS.Action(ActionType.Delete, null, null, retentionDays));
+			return rule;
+		}
+
+		private static CSRetention Retention(params BradaTro.CS.Rule[] rules)
+		{
+			Policy policy = new Policy();
+			policy.MessageType = MessageType.Eml;
+			policy.Enabled = true;
+			policy.Rules = rules;
+			CSRetention retention = new CSRetention();
+			retention.Enabled = true;
+			retention.Policies = new Policy[] { policy };
+			return retention;
+		}
+
+		private static DetailedMessage NewMessage(string subject)
+		{
+			DetailedMessage message = new DetailedMessage(0, "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX", DateTime.Now, DateTime.Now,
+				DateTime.Now.AddMinutes(-5), subject, subject, "<" + Guid.NewGuid().ToString("N") + "@example.org>", 2048, 0, false, false, 0);
+			message.AddressCollection = new Address[] {
+				new Address("Ann", "ann@example.org", AddressType.From),
+				new Address("Bob", "bob@example.org", AddressType.To) };
+			message.OwnerCollection = new Owner[] { new Owner("Bob", "EXAMPLE\\bob", true, AddressType.To) };
+			message.AttachmentCollection = new Attachment[0];
+			message.Direction = MessageDirection.Inbound;
+			return message;
+		}
+
+		private int Archive(FBEmailProvider provider, string subject, string ruleGuid)
+		{
+			int id;
+			DetailedMessage message = NewMessage(subject);
+			provider.BeginTransaction(TransactionOperation.StartUpload);
+			provider.SaveEmail(message, new Body(BodyType.Txt, "utf-8"), new MemoryStream(Encoding.UTF8.GetBytes("Hello Bob")), new Source(false, "sig"),
+				new MemoryStream(Encoding.UTF8.GetBytes("Subject: " + subject + "\r\n\r\nHello Bob")), null, true, out id);
+			// The retention rule the message is kept under, as the upload stores it.
+			if (ruleGuid != null)
+				Assert.True(provider.SavePolicy(id, ruleGuid));
+			provider.EndTransaction(TransactionOperation.Commit);
+			return id;
+		}
+
+		[Fact]
+		public void RuleWhoseConditionMatchesIsAllocatedToTheMessage()
+		{
+			string budgetRule = Guid.NewGuid().ToString();
+			string lunchRule = Guid.NewGuid().ToString();
+			CSRetention retention = Retention(SubjectRule(lunchRule, 2, "*lunch*", 30), SubjectRule(budgetRule, 1, "budget", 365));
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, retention, new CSCategory());
+			DetailedMessage budget = NewMessage("Re: budget 2027");
+			budget.MessageId = 1;
+			DetailedMessage lunch = NewMessage("Team lunches");
+			lunch.MessageId = 2;
+			DetailedMessage other = NewMessage("Budgets");
+			other.MessageId = 3;
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml, new DetailedMessage[] { budget, lunch, other }, false);
+
+			Assert.Equal(budgetRule, ((RetentionWrapper)result[1]).Rules[0].RuleGuid);
+			Assert.Equal(lunchRule, ((RetentionWrapper)result[2]).Rules[0].RuleGuid);
+			// "budget" stands as a whole word only, so "Budgets" is kept under no rule.
+			RuleDetails none = ((RetentionWrapper)result[3]).Rules[0];
+			Assert.Null(none.RuleGuid);
+			Assert.Equal(store.StoreGuid, none.DBGuid);
+		}
+
+		[Fact]
+		public void DailyRetentionDeletesTheMessagesOfItsRulesOnly()
+		{
+			string expiring = Guid.NewGuid().ToString();
+			string kept = Guid.NewGuid().ToString();
+			FBEmailProvider provider = new FBEmailProvider(store.StoreGuid, store.StoreConfig, store.StoreConfig);
+			int old1 = Archive(provider, "Old newsletter", expiring);
+			int old2 = Archive(provider, "Old offer", expiring);
+			int contract = Archive(provider, "Contract", kept);
+			int plain = Archive(provider, "No rule", null);
+			// Retention period 0 days: everything archived up to the end of today has expired.
+			store.Configuration.Retention = Retention(SubjectRule(expiring, 1, "*old*", 0), SubjectRule(kept, 2, "contract", 3650));
+
+			new Store.Retention.Maintenance(store.DataDir).PerformDailyMaintenance(MessageType.Eml, store.StoreGuid);
+
+			Assert.ThrowsAny<Exception>(() => provider.GetDetailedMessage(old1, FullAccess));
+			Assert.ThrowsAny<Exception>(() => provider.GetDetailedMessage(old2, FullAccess));
+			Assert.Equal("Contract", provider.GetDetailedMessage(contract, FullAccess).Subject);
+			Assert.Equal("No rule", provider.GetDetailedMessage(plain, FullAccess).Subject);
+		}
+
+		[Fact]
+		public void RetentionOnHoldDeletesNothing()
+		{
+			string expiring = Guid.NewGuid().ToString();
+			FBEmailProvider provider = new FBEmailProvider(store.StoreGuid, store.StoreConfig, store.StoreConfig);
+			int id = Archive(provider, "Old memo", expiring);
+			CSRetention retention = Retention(SubjectRule(expiring, 1, "*old*", 0));
+			retention.OnHold = true;
+			store.Configuration.Retention = retention;
+
+			new Store.Retention.Maintenance(store.DataDir).PerformDailyMaintenance(MessageType.Eml, store.StoreGuid);
+
+			Assert.Equal("Old memo", provider.GetDetailedMessage(id, FullAccess).Subject);
+		}
+	}
+}
