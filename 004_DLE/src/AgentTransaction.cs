@@ -148,7 +148,9 @@ namespace DLE
 			}
 			try
 			{
-				using ( TransactionScope scope = new TransactionScope( _xact))
+				// A caller in another process passes no transaction (Mono cannot serialize one); the
+				// transfer then runs in a transaction of its own.
+				using ( TransactionScope scope = _xact != null ? new TransactionScope( _xact) : new TransactionScope())
 				{
 					_objectsStream.Seek( 0, SeekOrigin.Begin);
 					IFormatter f = new BinaryFormatter();
