@@ -1,3 +1,4 @@
+using IPWorksSSL.Tests;
 using System;
 using System.Diagnostics;
 using System.IO;

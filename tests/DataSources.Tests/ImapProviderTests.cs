@@ -1,3 +1,4 @@
+using IPWorksSSL.Tests;
 using System;
 using System.Collections.Generic;
 using System.Linq;
