@@ -8,6 +8,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 base=${1:-$root/install}
 for dir in "$root"/deploy/*/; do
   component=$(basename "$dir")
+  [ "$component" = ASPNET ] && continue   # the web site: laid out below
   bin="$base/$component/Bin"
   data="$base/$component/Data"
   mkdir -p "$bin" "$data" "$base/$component/Temp"
@@ -23,6 +24,11 @@ for dir in "$root"/deploy/*/; do
   # The services run as this machine's user.
   sed -i "s/__SERVICE_ACCOUNT__/$(id -un)/g" "$bin"/*.config
 done
+# The web application (ASPNET): the site folder with web.config, remoting.config, the loader page and the markup,
+# and its bin/ with every built assembly (ASP.NET loads the code-behind and the host from there).
+site="$base/ASPNET"
+mkdir -p "$site/bin" && cp -a "$root/deploy/ASPNET/." "$site"/ && cp -a "$root"/build/bin/. "$site/bin"/
+sed -i "s#__SITE__#$site#g" "$site/web.config"
 mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
 # The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')

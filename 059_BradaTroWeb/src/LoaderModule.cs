@@ -188,7 +188,7 @@ namespace BradaTro.Web
 				throw new HttpException(404, "not found");
 			}
 
-			if (xmlString != null && xmlString != String.Empty && !isPageInCoreSet())
+			if (xmlString != null && !isPageInCoreSet())
 			{
 				// Reminder: subpath is in lower-case
 				string file = app.Server.MapPath(app.Request.FilePath);
@@ -378,7 +378,7 @@ namespace BradaTro.Web
 			
 			if (System.Configuration.ConfigurationManager.AppSettings["profileStorePath"] != null)
 			{
-				profileStorePath = app.Server.MapPath(System.Configuration.ConfigurationManager.AppSettings["profileStorePath"].ToLower());
+				profileStorePath = app.Server.MapPath(System.Configuration.ConfigurationManager.AppSettings["profileStorePath"]);
 			}
 
 			configObject.Add("profileStorePath", profileStorePath);
@@ -401,7 +401,7 @@ namespace BradaTro.Web
 			props.Add( prop1 );
 
 			SettingsPropertyValueCollection propVals = profileProv.GetPropertyValues(context, props);
-			if (propVals["xmlString"] != null)
+			if (propVals["xmlString"] != null && propVals["xmlString"].PropertyValue != null)
 			{
 				this.xmlString = propVals["xmlString"].PropertyValue.ToString();
 			}
@@ -409,7 +409,7 @@ namespace BradaTro.Web
 			{
 				this.xmlString = "";
 			}
-			if (propVals["Language"] != null)
+			if (propVals["Language"] != null && propVals["Language"].PropertyValue != null)
 			{
 				this.language = propVals["Language"].PropertyValue.ToString();
 			}

@@ -14,6 +14,8 @@ namespace Telerik.WebControls
 	/// raising AjaxRequest and runs ResponseScripts on the returned page. AjaxSettings are recorded
 	/// (a full postback refreshes every control anyway).
 	/// </summary>
+	[ParseChildren(true)]
+	[PersistChildren(false)]
 	public class RadAjaxManager : Control, IPostBackEventHandler
 	{
 		private static readonly object EventAjaxRequest = new object();

@@ -67,13 +67,13 @@ namespace BradaTro.Web
             }
 
             string path;
-            if (String.IsNullOrEmpty(Page.ClientQueryString))
+            if (String.IsNullOrEmpty(Page.ClientQueryString.TrimStart('?')))
             {
                 path = "{0}";
             }
             else
             {
-                string decodedQueryString = Server.UrlDecode(Page.ClientQueryString);
+                string decodedQueryString = Server.UrlDecode(Page.ClientQueryString.TrimStart('?'));
                 decodedQueryString = decodedQueryString.Split('?')[0];
                 if (decodedQueryString.StartsWith(Request.ApplicationPath, StringComparison.InvariantCultureIgnoreCase))
                 {// some times Context.Request.ApplicationPath.Length + 1 is out by one!!! In live HTTP for example
@@ -88,14 +88,14 @@ namespace BradaTro.Web
                         {
                             System.Diagnostics.Trace.WriteLine("NonFramed page, redirect: " + decodedQueryString, _cat);
                             Response.Clear();
-                            Response.Redirect(Server.UrlDecode(Page.ClientQueryString), true);
+                            Response.Redirect(Server.UrlDecode(Page.ClientQueryString.TrimStart('?')), true);
                             return;
                         }
                     }
                 }
                 path = "{0}?{1}";
             }
-            string src = String.Format(path, navigationPage, Server.UrlDecode(Page.ClientQueryString));
+            string src = String.Format(path, navigationPage, Server.UrlDecode(Page.ClientQueryString.TrimStart('?')));
             System.Diagnostics.Trace.WriteLine("Navigate to: " + src, _cat);
             NavigationFrame.Attributes["src"] = src;
         }
