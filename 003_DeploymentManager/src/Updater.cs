@@ -328,15 +328,15 @@ namespace DeploymentManager
 
 
             // Each CoreMode value turns on its own mix of three features: Core2 polling, data
-            // sources/CS, and UM polling. Active enables all three, while Passive and the other
+            // sources/CS, and UM polling. Full enables all three, while Passive and the other
             // values not listed leave them off.
-            bool core2Enable = (options.Core.Mode == CoreMode.Active || options.Core.Mode == CoreMode.PollingOnly || 
+            bool core2Enable = (options.Core.Mode == CoreMode.Full || options.Core.Mode == CoreMode.PollingOnly || 
             options.Core.Mode == CoreMode.ConfigAndPolling || options.Core.Mode == CoreMode.PollingAndUMPolling);
 
-            bool datasources = (options.Core.Mode == CoreMode.Active || options.Core.Mode == CoreMode.ConfigurationOnly ||
+            bool datasources = (options.Core.Mode == CoreMode.Full || options.Core.Mode == CoreMode.ConfigurationOnly ||
                 options.Core.Mode == CoreMode.ConfigAndPolling || options.Core.Mode == CoreMode.ConfigAndUMPolling);
 
-            bool umpolling = (options.Core.Mode == CoreMode.Active || options.Core.Mode == CoreMode.UMPollingOnly ||
+            bool umpolling = (options.Core.Mode == CoreMode.Full || options.Core.Mode == CoreMode.UMPollingOnly ||
                 options.Core.Mode == CoreMode.ConfigAndUMPolling || options.Core.Mode == CoreMode.PollingAndUMPolling);
 
             // disable DS polling and envelopes if core2 is disabled.

@@ -618,10 +618,10 @@ namespace eewiz2
                                 
                                 try
                                 {
-                                    // folderStatus is reused by ref for every folder. The totals
+                                    // folderStatus is set anew (out) for every folder. The totals
                                     // are added only when SaveEmails returns, so a folder that
                                     // throws adds nothing to the counters.
-                                    dal.SaveEmails(t.Tag, new EmailUpdateDelegate(UpdateProgressLabel), folderData, ref folderStatus);
+                                    dal.SaveEmails(t.Tag, new EmailUpdateDelegate(UpdateProgressLabel), folderData, out folderStatus);
                                     this.status_counter.Failed += folderStatus.Failed;
                                     this.status_counter.Processed += folderStatus.Processed;
                                     this.status_counter.Skipped += folderStatus.Skipped;

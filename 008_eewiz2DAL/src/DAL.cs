@@ -61,6 +61,9 @@ namespace eewiz2.DAL
                 outfile = new FileStream(convfile, FileMode.CreateNew, FileAccess.Write, FileShare.None);
 
                 StreamWriter sw = new StreamWriter(outfile);
+                // Header lines end in CRLF as in the RFC 822 text behind them (WriteLine would use the
+                // platform's line end).
+                sw.NewLine = "\r\n";
                 // Write Headers
                 foreach (string h in headers)
                 {
@@ -290,13 +293,13 @@ namespace eewiz2.DAL
 
 
                 if (store != null)
-                    Marshal.FinalReleaseComObject(store);
+                    if (Marshal.IsComObject(store)) Marshal.FinalReleaseComObject(store);
                 store = null;
 
                 if (session != null)
                 {
                     session.Logoff();
-                    Marshal.FinalReleaseComObject(session);
+                    if (Marshal.IsComObject(session)) Marshal.FinalReleaseComObject(session);
                 }
                 session = null;
             }
@@ -305,14 +308,14 @@ namespace eewiz2.DAL
             try
             {
 
-                Marshal.FinalReleaseComObject(mapi);
+                if (Marshal.IsComObject(mapi)) Marshal.FinalReleaseComObject(mapi);
                 mapi = null;
 
             }
             catch { }
             if (mapiutils != null)
             {
-                Marshal.FinalReleaseComObject(mapiutils);
+                if (Marshal.IsComObject(mapiutils)) Marshal.FinalReleaseComObject(mapiutils);
                 mapiutils = null;
             }
             Utilities.debug("ExchangeDAL UnInit OK");
@@ -394,12 +397,12 @@ namespace eewiz2.DAL
 
 
                         GetFolderDetails(item, ref newtree, newtree.fullPath, newtree.ID_Path, folderIds);
-                        Marshal.FinalReleaseComObject(item);
+                        if (Marshal.IsComObject(item)) Marshal.FinalReleaseComObject(item);
                     }
                 }
-                Marshal.FinalReleaseComObject(mapitable);
-                Marshal.FinalReleaseComObject(folder);
-                Marshal.FinalReleaseComObject(items);
+                if (Marshal.IsComObject(mapitable)) Marshal.FinalReleaseComObject(mapitable);
+                if (Marshal.IsComObject(folder)) Marshal.FinalReleaseComObject(folder);
+                if (Marshal.IsComObject(items)) Marshal.FinalReleaseComObject(items);
 
             }
             catch (UnauthorizedAccessException) { }
@@ -421,19 +424,19 @@ namespace eewiz2.DAL
                 object[] ksd = (object[])fol.get_Fields(PR_SOURCE_KEY);
                 string id = mapiutils.HrArrayToString(ksd);
                 folderIds.Add(id, "Inbox");
-                Marshal.FinalReleaseComObject(fol);
+                if (Marshal.IsComObject(fol)) Marshal.FinalReleaseComObject(fol);
 
                 fol = store.GetDefaultFolder(rdoDefaultFolders.olFolderSentMail);
                 ksd = (object[])fol.get_Fields(PR_SOURCE_KEY);
                 id = mapiutils.HrArrayToString(ksd);
                 folderIds.Add(id, "Sent");
-                Marshal.FinalReleaseComObject(fol);
+                if (Marshal.IsComObject(fol)) Marshal.FinalReleaseComObject(fol);
             }
             catch {/* Only Catch for PF mode, when default folders is PF folder */}
           
 
             GetFolderDetails(rootfol, ref tree, "", "",folderIds);
-            Marshal.FinalReleaseComObject(rootfol);
+            if (Marshal.IsComObject(rootfol)) Marshal.FinalReleaseComObject(rootfol);
 
 
             return tree;
@@ -566,13 +569,13 @@ namespace eewiz2.DAL
                 }
 
                 stat.Total++;
-                Marshal.FinalReleaseComObject(mail);
+                if (Marshal.IsComObject(mail)) Marshal.FinalReleaseComObject(mail);
 
 
             }
             Utilities.debug("Processing Folder ... OK");
-            Marshal.FinalReleaseComObject(items);
-            Marshal.FinalReleaseComObject(fol);
+            if (Marshal.IsComObject(items)) Marshal.FinalReleaseComObject(items);
+            if (Marshal.IsComObject(fol)) Marshal.FinalReleaseComObject(fol);
         }
         /// <summary>
         /// For a mailbox, h is ignored and the owner header is built from the logon address. Only
@@ -600,7 +603,7 @@ namespace eewiz2.DAL
             try
             {
                 RDOSession comm = new RDOSessionClass();
-                Marshal.FinalReleaseComObject(comm);
+                if (Marshal.IsComObject(comm)) Marshal.FinalReleaseComObject(comm);
                 return true;
             }
             catch
@@ -611,7 +614,7 @@ namespace eewiz2.DAL
                 try
                 {
                     RDOSession comm = new RDOSessionClass();
-                    Marshal.FinalReleaseComObject(comm);
+                    if (Marshal.IsComObject(comm)) Marshal.FinalReleaseComObject(comm);
                     return true;
                 }
                 catch(Exception e)
@@ -663,7 +666,7 @@ namespace eewiz2.DAL
             try
             {
                 if (mapiutils != null)
-                    Marshal.FinalReleaseComObject(mapiutils);
+                    if (Marshal.IsComObject(mapiutils)) Marshal.FinalReleaseComObject(mapiutils);
                 mapiutils = null;
             }
             catch { mapiutils = null; }
@@ -673,13 +676,13 @@ namespace eewiz2.DAL
             Utilities.debug("Uninit PSTDal");
             
             if (store != null)
-                Marshal.FinalReleaseComObject(store);
+                if (Marshal.IsComObject(store)) Marshal.FinalReleaseComObject(store);
             store = null;
 
             if (session != null)
             {
                 session.Logoff();
-                Marshal.FinalReleaseComObject(session);
+                if (Marshal.IsComObject(session)) Marshal.FinalReleaseComObject(session);
             }
             session = null;
 
@@ -764,11 +767,11 @@ namespace eewiz2.DAL
 
 
                     GetFolderDetails(item, ref newtree, newtree.fullPath, newtree.ID_Path, defFolders);
-                    Marshal.FinalReleaseComObject(item);
+                    if (Marshal.IsComObject(item)) Marshal.FinalReleaseComObject(item);
                 }
             }
-            Marshal.FinalReleaseComObject(folder);
-            Marshal.FinalReleaseComObject(items);
+            if (Marshal.IsComObject(folder)) Marshal.FinalReleaseComObject(folder);
+            if (Marshal.IsComObject(items)) Marshal.FinalReleaseComObject(items);
 
         }
         public override Tree GetFolders()
@@ -783,15 +786,15 @@ namespace eewiz2.DAL
             RDOFolder fol = store.GetDefaultFolder(rdoDefaultFolders.olFolderInbox);
             string id = fol.EntryID;
             defFolders.Add(id, "Inbox");
-            Marshal.FinalReleaseComObject(fol);
+            if (Marshal.IsComObject(fol)) Marshal.FinalReleaseComObject(fol);
             fol = store.GetDefaultFolder(rdoDefaultFolders.olFolderSentMail);
             id = fol.EntryID;
             defFolders.Add(id, "Sent");
-            Marshal.FinalReleaseComObject(fol);
+            if (Marshal.IsComObject(fol)) Marshal.FinalReleaseComObject(fol);
 
             GetFolderDetails(rootfol, ref tree, "", "", defFolders);
-            Marshal.FinalReleaseComObject(items);
-            Marshal.FinalReleaseComObject(rootfol);
+            if (Marshal.IsComObject(items)) Marshal.FinalReleaseComObject(items);
+            if (Marshal.IsComObject(rootfol)) Marshal.FinalReleaseComObject(rootfol);
 
             return tree;
 
@@ -859,7 +862,7 @@ namespace eewiz2.DAL
                             newProp.Value = 1;
                         }
 
-                        Marshal.FinalReleaseComObject(userProps);
+                        if (Marshal.IsComObject(userProps)) Marshal.FinalReleaseComObject(userProps);
                     }
                     catch (Exception e)
                     {
@@ -928,11 +931,11 @@ namespace eewiz2.DAL
                     Utilities.error("Failed: " + e.Message);
                 }
                 stat.Total++;
-                Marshal.FinalReleaseComObject(mail);
+                if (Marshal.IsComObject(mail)) Marshal.FinalReleaseComObject(mail);
 
             }
-            Marshal.FinalReleaseComObject(items);
-            Marshal.FinalReleaseComObject(fol);
+            if (Marshal.IsComObject(items)) Marshal.FinalReleaseComObject(items);
+            if (Marshal.IsComObject(fol)) Marshal.FinalReleaseComObject(fol);
         }
         public static EEWizDAL GetDal()
         {
@@ -945,7 +948,7 @@ namespace eewiz2.DAL
             try
             {
                 MAPIUtils comm = new MAPIUtilsClass();
-                Marshal.FinalReleaseComObject(comm);
+                if (Marshal.IsComObject(comm)) Marshal.FinalReleaseComObject(comm);
                 return true;
             }
             catch
@@ -956,7 +959,7 @@ namespace eewiz2.DAL
                 try
                 {
                     MAPIUtils comm = new MAPIUtilsClass();
-                    Marshal.FinalReleaseComObject(comm);
+                    if (Marshal.IsComObject(comm)) Marshal.FinalReleaseComObject(comm);
                     return true;
                 }
                 catch(Exception e)

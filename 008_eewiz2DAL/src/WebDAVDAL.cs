@@ -54,18 +54,18 @@ namespace eewiz2.DAL
         public override void Init(string path)
         {
             
-            eewiz2.Utilities.debug("WebDAV DAL Init");
+            Utilities.debug("WebDAV DAL Init");
 
             this.email = path;
             wdav = new WebDAV(url, user, pass, domain);
 
             bool usingForms = wdav.checkFormsAuthentication();
-            eewiz2.Utilities.debug("Using Forms Authentication: " + usingForms.ToString());
+            Utilities.debug("Using Forms Authentication: " + usingForms.ToString());
         }
 
         public override void UnInit()
         {
-            eewiz2.Utilities.debug("WebDAV DAL uninit");
+            Utilities.debug("WebDAV DAL uninit");
         }
 
         /// <summary>
@@ -74,14 +74,14 @@ namespace eewiz2.DAL
         /// </summary>
         public override Tree GetFolders()
         {
-            eewiz2.Utilities.debug("GetFolders WebDAV");
+            Utilities.debug("GetFolders WebDAV");
             
             Tree retTree = new Tree(url + " [" + email  + "]", 0, "", this.email, this);
 
             //This Funtion Makes the Tree
             GetFoldersInternal(ref retTree, "", wdav.RootURI, "");
             
-            eewiz2.Utilities.debug("GetFolders WebDAV...OK");
+            Utilities.debug("GetFolders WebDAV...OK");
             return retTree;
         }
 
@@ -93,7 +93,7 @@ namespace eewiz2.DAL
         private void GetFoldersInternal(ref Tree parentTree, string treepath, string href, string idPath)
         {
 
-            eewiz2.Utilities.debug(href);
+            Utilities.debug(href);
             string webDAVBody = @"<?xml version=""1.0""?>
                                     <D:searchrequest xmlns:D=""DAV:"" 
                                                      xmlns:f=""urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/"">
@@ -185,7 +185,7 @@ namespace eewiz2.DAL
                     }
                     catch (Exception exp)
                     {
-                        eewiz2.Utilities.error("Failed to get Sent/Inbox" + exp.Message);
+                        Utilities.error("Failed to get Sent/Inbox" + exp.Message);
                     }
 
 
@@ -230,7 +230,7 @@ namespace eewiz2.DAL
                 }
                 catch (Exception exp)
                 {
-                    eewiz2.Utilities.error("Error: " + exp.Message);
+                    Utilities.error("Error: " + exp.Message);
                 }
                 
             }
@@ -260,7 +260,7 @@ namespace eewiz2.DAL
         /// </summary>
         private List<WebDAVEml> getFolderContentsFromWebDAV(string folname, ref uint skipCount)
         {
-            eewiz2.Utilities.debug("GetFolderContents: " + folname);
+            Utilities.debug("GetFolderContents: " + folname);
             //Generic Type of our email Meta-data Set
             List<WebDAVEml> ret = new List<WebDAVEml>();
 
@@ -309,14 +309,14 @@ namespace eewiz2.DAL
                             bDate = DateTime.TryParse(dateNode[i].InnerText, out dt);
                             if (!bDate)
                             {
-                                eewiz2.Utilities.error("FailedConvert DateTime: " + dateNode[i].InnerText);
+                                Utilities.error("FailedConvert DateTime: " + dateNode[i].InnerText);
                                 ++skipCount;
                                 continue;
                             }
                         }
                         else
                         {
-                            eewiz2.Utilities.debug("NULL DateTime");
+                            Utilities.debug("NULL DateTime");
                             ++skipCount;
                             continue;
                         }
@@ -325,7 +325,7 @@ namespace eewiz2.DAL
                         // exactly at the cutoff is skipped.
                         if (cutoffTime <= dt)
                         {
-                            eewiz2.Utilities.debug("Skipping Date out of Range");
+                            Utilities.debug("Skipping Date out of Range");
                                 
                             ++skipCount;       
                             continue;
@@ -333,7 +333,7 @@ namespace eewiz2.DAL
                     }
                     catch (Exception exp)
                     {
-                        eewiz2.Utilities.error("DateTime error " + exp.Message);
+                        Utilities.error("DateTime error " + exp.Message);
                         // This path skips the message without adding to skipCount.
                         continue;
                     }
@@ -349,7 +349,7 @@ namespace eewiz2.DAL
             }
             catch(Exception exp)
             {
-                eewiz2.Utilities.error("getFolderContentsFromWebDAV " + exp);
+                Utilities.error("getFolderContentsFromWebDAV " + exp);
                 return null;
             }
 
@@ -364,7 +364,7 @@ namespace eewiz2.DAL
             */
             if (!processMarkItems)
             {
-                eewiz2.Utilities.debug("Getting ExtensionAttr " + ret.Count);
+                Utilities.debug("Getting ExtensionAttr " + ret.Count);
 
                 StringBuilder sbHrefs = new StringBuilder();
                 foreach (WebDAVEml item in ret)
@@ -491,7 +491,7 @@ namespace eewiz2.DAL
                         }
                         catch
                         {
-                            eewiz2.Utilities.debug("Failed to Check MSEXC_ITEM_PROCESSED_FLAG");
+                            Utilities.debug("Failed to Check MSEXC_ITEM_PROCESSED_FLAG");
                         }
 
 
@@ -509,7 +509,7 @@ namespace eewiz2.DAL
                 catch (Exception exp)
                 {
 
-                    eewiz2.Utilities.error("getFolderContentsFromWebDAV2 " + exp.Message);
+                    Utilities.error("getFolderContentsFromWebDAV2 " + exp.Message);
                     // If the mark check fails as a whole, the date-filtered list is returned
                     // unchanged.
                     return ret;
@@ -559,7 +559,7 @@ namespace eewiz2.DAL
 
 
 
-                        eewiz2.Utilities.debug("Processing: " + item.displayname);
+                        Utilities.debug("Processing: " + item.displayname);
 
 
                         upemailD(item.subject);
@@ -617,7 +617,7 @@ namespace eewiz2.DAL
                             MarkItem(item.href);
 
 
-                        eewiz2.Utilities.debug("Done");
+                        Utilities.debug("Done");
                         stat.Processed += 1;
 
                     }
@@ -626,7 +626,7 @@ namespace eewiz2.DAL
 
                         stat.Failed += 1;
 
-                        eewiz2.Utilities.error("Proccesing Exception: " + ex.Message);
+                        Utilities.error("Proccesing Exception: " + ex.Message);
                     }
 
                     stat.Total += 1;
@@ -658,7 +658,7 @@ namespace eewiz2.DAL
             }
             catch (Exception exp)
             {
-                eewiz2.Utilities.error("Failed to Patch : " + exp.Message);
+                Utilities.error("Failed to Patch : " + exp.Message);
             }
 
         }
@@ -683,7 +683,7 @@ namespace eewiz2.DAL
 
         public override void SetOption(string option, object value)
         {
-            eewiz2.Utilities.debug("SetOption: " + option);
+            Utilities.debug("SetOption: " + option);
             // test for options valid on WebDAV
             string o = value as string;
 

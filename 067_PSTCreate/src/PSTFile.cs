@@ -481,7 +481,8 @@ namespace PSTCreate
 
         public static void UnInit()
         {
-            Marshal.FinalReleaseComObject(_session);
+            if (_session != null && Marshal.IsComObject(_session))
+                Marshal.FinalReleaseComObject(_session);
             _session = null;
         }
 
@@ -536,6 +537,8 @@ namespace PSTCreate
                     }
                     catch (IOException)
                     {
+                        // Give the store time to let go of the file before the next attempt.
+                        System.Threading.Thread.Sleep(250);
                         continue;
                     }
                 } while (triedtimes <= 3);

@@ -27,7 +27,10 @@ namespace PSTCreate
         public void Dispose()
         {
             // After Dispose, folder is null and Name throws; the owning PSTFile keeps working.
-            Marshal.FinalReleaseComObject(folder);
+            // Only a COM folder is released (the Redemption stand-in hands out managed objects), and
+            // only once.
+            if (folder != null && Marshal.IsComObject(folder))
+                Marshal.FinalReleaseComObject(folder);
             folder = null;
             GC.SuppressFinalize(this);
         }

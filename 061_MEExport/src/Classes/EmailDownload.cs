@@ -6,8 +6,7 @@ using System.Threading;
 using System.IO;
 using System.Collections;
 using System.Net;
-using CDOEXLib;
-using ADODB;
+using MimeKit;
 
 namespace MEExport.Classes
 {
@@ -99,9 +98,11 @@ namespace MEExport.Classes
             CGlobals.Trace("CEmailDownload", "initialising...", _CAT);
 
 			m_szMachineName = Dns.GetHostName();
-            // Replaces the default of 200 with the BatchSize app setting. A missing key converts
-            // to 0, and the batch queries then use "top 0".
-            m_batchSize = Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings.Get("BatchSize"));
+            // Replaces the default of 200 with the BatchSize app setting; a missing key keeps the
+            // default (converting it gave 0, and the batch queries then used "top 0").
+            string batchSize = System.Configuration.ConfigurationSettings.AppSettings.Get("BatchSize");
+            if (!string.IsNullOrEmpty(batchSize))
+                m_batchSize = Convert.ToInt32(batchSize);
 
 			m_MRE_in = new ManualResetEvent(false);
 			m_MRE_out = new ManualResetEvent(false);
@@ -385,8 +386,10 @@ namespace MEExport.Classes
 			SqlConnection sqlConnection = new SqlConnection(m_connectionString);
 			SqlCommand[] sqlCommands = null;
 			InitSqlCommands(ref sqlCommands, ref sqlConnection, tableGroup);
-			CDOEXLib.Message mesgMessage;
-			ADODB.Stream bufferStream = null;
+			// CDOEX and ADODB (Exchange COM) cannot be had here: MimeKit builds the message.
+			MimeMessage mesgMessage;
+			BodyBuilder mesgBody;
+			MemoryStream bufferStream = null;
 
 			bool bCommitDl = true;
 			Queue qIDs = Queue.Synchronized(new Queue());
@@ -436,7 +439,8 @@ namespace MEExport.Classes
 							CGlobals.Trace("Download", string.Format("[{0}]", id), categoryName);
 							try
 							{
-								mesgMessage = new CDOEXLib.MessageClass();
+								mesgMessage = new MimeMessage();
+								mesgBody = new BodyBuilder();
 
 								CGlobals.Trace("Download()", "Building email header...", categoryName);
 
@@ -448,16 +452,14 @@ namespace MEExport.Classes
 								if(sqlReader.HasRows)
 								{
 									sqlReader.Read();
-									mesgMessage.From = sqlReader.GetString(0);
+									mesgMessage.Headers[HeaderId.From] = sqlReader.GetString(0);
 									mesgMessage.Subject = sqlReader.GetString(1);
 									// The date is written as text from SqlDateTime.ToString, so
 									// its format follows the current culture.
-									ADODB.Field f = mesgMessage.Fields["urn:schemas:mailheader:date"];
 									System.Data.SqlTypes.SqlDateTime dt = sqlReader.GetSqlDateTime(2);
-									f.Value = dt.ToString();
-									mesgMessage.Fields["urn:schemas:mailheader:thread-topic"].Value = sqlReader.GetString(3);
-									mesgMessage.Fields["urn:schemas:mailheader:x-priority"].Value = sqlReader.GetInt32(4);
-									mesgMessage.Fields.Update();
+									mesgMessage.Date = dt.Value;
+									mesgMessage.Headers["Thread-Topic"] = sqlReader.GetString(3);
+									mesgMessage.Headers["X-Priority"] = sqlReader.GetInt32(4).ToString();
 								}
 								sqlReader.Close();
 
@@ -473,7 +475,8 @@ namespace MEExport.Classes
 									szAddresses += sqlReader.GetString(0);
 								}
 								sqlReader.Close();
-								mesgMessage.To = szAddresses;
+								if(szAddresses.Length > 0)
+									mesgMessage.Headers[HeaderId.To] = szAddresses;
 
 								//Get attachment details...
 								CGlobals.Trace("Download()", "Getting attachments...", categoryName);
@@ -504,11 +507,7 @@ namespace MEExport.Classes
 										iReadBytes = 0; //reset to 0 for every attachment
 										// -1 appends the new part at the end of the attachment
 										// collection.
-										CDOEXLib.IBodyPart mpAttachmentPart = mesgMessage.Attachments.Add(-1);
-										mpAttachmentPart.Fields["urn:schemas:mailheader:content-type"].Value = String.Format("application/octet-stream; name={0}", attInfo.Filename);
-										mpAttachmentPart.Fields["urn:schemas:mailheader:content-disposition"].Value = String.Format("attachment; filename={0}", attInfo.Filename);
-										mpAttachmentPart.Fields.Update();
-										bufferStream = mpAttachmentPart.GetDecodedContentStream();
+										bufferStream = new MemoryStream();
 
 										if(!sqlReader.IsDBNull(0))
 										{
@@ -524,7 +523,7 @@ namespace MEExport.Classes
 												// + 37856, then 0.
 												if(iReadBytes == bBytes.Length)
 												{
-													bufferStream.Write(bBytes);
+													bufferStream.Write(bBytes, 0, bBytes.Length);
 													startIndex += iReadBytes;
 												}
 												else
@@ -532,7 +531,7 @@ namespace MEExport.Classes
 													//half buffer...
 													bBuffer = new byte[iReadBytes];
 													Array.Copy(bBytes, 0, bBuffer, 0, iReadBytes);
-													bufferStream.Write(bBuffer);
+													bufferStream.Write(bBuffer, 0, bBuffer.Length);
 													bBuffer = null;
 													startIndex += iReadBytes;
 												}
@@ -544,6 +543,9 @@ namespace MEExport.Classes
 										//important to flush it after finishing.. 
 										//so we can close the reader for the next attachment
 										bufferStream.Flush();
+										mesgBody.Attachments.Add(attInfo.Filename, bufferStream.ToArray(), new ContentType("application", "octet-stream"));
+										bufferStream.Close();
+										bufferStream = null;
 										sqlReader.Close();
 									}
 								}
@@ -564,16 +566,15 @@ namespace MEExport.Classes
 									switch(sqlReader.GetInt32(0))
 									{
 										case 1:{//TEXT body type
-											   ADODB.Stream textBody = null;
+											   MemoryStream textBody = null;
 											   try
 											   {
 											   iReadBytes = 0;// reset read bytes (for safety)
 											   // Assigning an empty body creates the body part
 											   // before its stream is opened.
-											   mesgMessage.TextBody = "";
-											   textBody = mesgMessage.TextBodyPart.GetDecodedContentStream();
+											   textBody = new MemoryStream();
 											   textBody.Position = 0;			
-											   textBody.Type = ADODB.StreamTypeEnum.adTypeBinary;
+
 											   bBytes = new byte[BUFFER_SIZE];
 											   long sIdx=0;
 											   do
@@ -582,7 +583,7 @@ namespace MEExport.Classes
 												   CGlobals.Trace("Download()", iReadBytes + "/" + BUFFER_SIZE, categoryName);
 												   if(iReadBytes == bBytes.Length)
 												   {
-													   textBody.Write(bBytes);
+													   textBody.Write(bBytes, 0, bBytes.Length);
 													   sIdx += iReadBytes;
 												   }
 												   else
@@ -590,35 +591,33 @@ namespace MEExport.Classes
 													   //half buffer...
 													   bBuffer = new byte[iReadBytes];
 													   Array.Copy(bBytes, 0, bBuffer, 0, iReadBytes);
-													   textBody.Write(bBuffer);
+													   textBody.Write(bBuffer, 0, bBuffer.Length);
 													   bBuffer = null;
 													   sIdx += iReadBytes;
 												   }
 											   }while(iReadBytes > 0);
 											   textBody.Flush();
+											   mesgBody.TextBody = Encoding.UTF8.GetString(textBody.ToArray());
 											   }//try
 											   catch(Exception ex){CGlobals.TraceError("Download() TEXT", ex.Message, categoryName);}
 											   finally
 											   {
 												   if(textBody!=null)
 												   {
-													   if(textBody.State == ADODB.ObjectStateEnum.adStateOpen)
-														   textBody.Close();
-													   while(System.Runtime.InteropServices.Marshal.ReleaseComObject(textBody)>0); 
+													   textBody.Close();
 												   }
 												   bBytes=null;
 											   }
 											   break;
 						}
 										default:{//HTML body type
-											   ADODB.Stream htmlBody = null;
+											   MemoryStream htmlBody = null;
 											   try
 											   {
 											   //this order is important. first set HTMLBody=""
-											   mesgMessage.HTMLBody = "";
-											   htmlBody = mesgMessage.HTMLBodyPart.GetDecodedContentStream();
+											   htmlBody = new MemoryStream();
 											   htmlBody.Position = 0;
-											   htmlBody.Type = ADODB.StreamTypeEnum.adTypeBinary; 
+
 											   CGlobals.Trace("Download()", "Body is in HTML format.", categoryName);
 											   iReadBytes = 0;// reset read bytes (for safety)
 											   long sIdx=0;
@@ -629,7 +628,7 @@ namespace MEExport.Classes
 												   CGlobals.Trace("Download()", iReadBytes + "/" + BUFFER_SIZE, categoryName);
 												   if(iReadBytes == bBytes.Length)
 												   {
-													   htmlBody.Write(bBytes);
+													   htmlBody.Write(bBytes, 0, bBytes.Length);
 													   sIdx += iReadBytes;
 												   }
 												   else
@@ -637,21 +636,20 @@ namespace MEExport.Classes
 													   //half buffer...
 													   bBuffer = new byte[iReadBytes];
 													   Array.Copy(bBytes, 0, bBuffer, 0, iReadBytes);
-													   htmlBody.Write(bBuffer);
+													   htmlBody.Write(bBuffer, 0, bBuffer.Length);
 													   bBuffer = null;
 													   sIdx += iReadBytes;
 												   }
 											   }while(iReadBytes > 0);
 											   htmlBody.Flush();
+											   mesgBody.HtmlBody = Encoding.UTF8.GetString(htmlBody.ToArray());
 											   }//try
 											   catch(Exception ex){CGlobals.TraceError("Download() HTML", ex.Message, categoryName);}
 											   finally
 											   {
 												   if(htmlBody!=null)
 												   {
-													   if(htmlBody.State == ADODB.ObjectStateEnum.adStateOpen)
-														   htmlBody.Close();
-													   while(System.Runtime.InteropServices.Marshal.ReleaseComObject(htmlBody)>0); 
+													   htmlBody.Close();
 												   }
 												   bBytes=null;
 											   }
@@ -662,13 +660,12 @@ namespace MEExport.Classes
 				sqlReader.Close();
 
 								CGlobals.Trace("Download()", "Saving e-mail.", categoryName);
-								bufferStream = mesgMessage.GetStream();
+								mesgMessage.Body = mesgBody.ToMessageBody();
 								// The file name is <host>_<id>_[<yyyyMMddHHmmss><IN|OUT>].raw, for
 								// example PC1_42_[20240101120000IN].raw. Any existing file with
 								// the same name is overwritten.
-								bufferStream.SaveToFile(Path.Combine(m_pDirectory, 
-									string.Format("{0}_{1}_[{2}{3}].raw", m_szMachineName, id, currentTime , tableGroupName)), 
-									SaveOptionsEnum.adSaveCreateOverWrite);
+								mesgMessage.WriteTo(Path.Combine(m_pDirectory, 
+									string.Format("{0}_{1}_[{2}{3}].raw", m_szMachineName, id, currentTime , tableGroupName)));
 								bCommitDl = true;
 
 							}
@@ -688,9 +685,7 @@ namespace MEExport.Classes
 							{
 								if(bufferStream != null)
 								{
-									if(bufferStream.State == ADODB.ObjectStateEnum.adStateOpen)
-										bufferStream.Close();
-									while(System.Runtime.InteropServices.Marshal.ReleaseComObject(bufferStream)>0);
+									bufferStream.Close();
 									bufferStream = null;
 								}
 								mesgMessage = null;

@@ -1,0 +1,78 @@
+// Stand-in for Redemption's RDOFolders (see MailStore.cs): the sub folders of a folder, 1-based,
+// in name order.
+using System;
+using System.Collections;
+using System.IO;
+
+namespace Redemption
+{
+	public class RDOFolders : IEnumerable
+	{
+		private readonly RDOFolder parent;
+
+		internal RDOFolders(RDOFolder parent)
+		{
+			this.parent = parent;
+		}
+
+		private string[] Names()
+		{
+			string[] dirs = Directory.GetDirectories(parent.FullPath);
+			for (int i = 0; i < dirs.Length; i++)
+				dirs[i] = Path.GetFileName(dirs[i]);
+			Array.Sort(dirs, StringComparer.OrdinalIgnoreCase);
+			return dirs;
+		}
+
+		private RDOFolder Child(string name)
+		{
+			return new RDOFolder(parent.Store, parent.Relative.Length == 0 ? name : parent.Relative + "/" + name);
+		}
+
+		public int Count
+		{
+			get { return Names().Length; }
+		}
+
+		public RDOFolder this[object Index]
+		{
+			get
+			{
+				string[] names = Names();
+				if (Index is string)
+				{
+					foreach (string name in names)
+						if (string.Equals(name, (string)Index, StringComparison.OrdinalIgnoreCase))
+							return Child(name);
+					throw MailStore.NotFound("folder " + Index);
+				}
+				int i = Convert.ToInt32(Index);
+				if (i < 1 || i > names.Length)
+					throw MailStore.NotFound("folder " + i);
+				return Child(names[i - 1]);
+			}
+		}
+
+		/// <summary>
+		/// Creates the sub folder Name (the folder type is not kept).
+		/// </summary>
+		public RDOFolder Add(string Name, object Type = null)
+		{
+			if (string.IsNullOrEmpty(Name) || Name.IndexOfAny(new char[] { '/', '\\', '\0' }) >= 0 || Name == "." || Name == "..")
+				throw new System.Runtime.InteropServices.COMException("MAPI_E_INVALID_PARAMETER: folder name " + Name,
+					unchecked((int)0x80070057));
+			RDOFolder folder = Child(Name);
+			if (Directory.Exists(folder.FullPath))
+				throw new System.Runtime.InteropServices.COMException("MAPI_E_COLLISION: folder " + Name + " exists",
+					unchecked((int)0x80040604));
+			Directory.CreateDirectory(folder.FullPath);
+			return folder;
+		}
+
+		public IEnumerator GetEnumerator()
+		{
+			foreach (string name in Names())
+				yield return Child(name);
+		}
+	}
+}

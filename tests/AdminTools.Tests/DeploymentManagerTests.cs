@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.ServiceProcess;
+using System.Xml;
+using System.Xml.Serialization;
+using DeploymentManager;
+using Xunit;
+
+namespace AdminTools.Tests
+{
+	/// <summary>
+	/// DeploymentManager.exe: the deployment options and applying them to an installed product
+	/// tree (a copy of deploy/).
+	/// </summary>
+	public class DeploymentManagerTests : IDisposable
+	{
+		private readonly string root = Path.Combine(Path.GetTempPath(), "deploy_" + Guid.NewGuid().ToString("N"));
+
+		public DeploymentManagerTests()
+		{
+			string deploy = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "deploy"));
+			foreach (string file in Directory.GetFiles(deploy, "*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(root, file.Substring(deploy.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(root, true);
+		}
+
+		private static string Value(string file, string xpath)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.Load(file);
+			return doc.SelectSingleNode(xpath).Value;
+		}
+
+		[Fact]
+		public void Options_SurviveTheSettingsFile()
+		{
+			DeploymentOptions options = new DeploymentOptions();
+			options.CoreEnable = CoreMode.ConfigurationOnly;
+			options.StoreRemotingPort = 9018;
+			XmlSerializer serializer = new XmlSerializer(typeof(DeploymentOptions));
+			StringWriter text = new StringWriter();
+			serializer.Serialize(text, options);
+
+			DeploymentOptions read = (DeploymentOptions)serializer.Deserialize(new StringReader(text.ToString()));
+			Assert.Equal(CoreMode.ConfigurationOnly, read.Core.Mode);
+			Assert.Equal(9018, read.Store.RemotingPort);
+			Assert.Equal(8019, read.SearchRemotingPort);
+		}
+
+		[Fact]
+		public void Process_WritesModesAndPortsIntoTheInstalledConfiguration()
+		{
+			DeploymentOptions options = new DeploymentOptions();
+			options.CoreEnable = CoreMode.ConfigurationOnly;
+			options.StoreRemotingPort = 9018;
+			Dictionary<Component, ServiceController> services = new Dictionary<Component, ServiceController>();
+			foreach (Component component in Enum.GetValues(typeof(Component)))
+				services[component] = null;
+
+			new Updater(options, Environment.MachineName, root, services).Process();
+
+			Assert.Equal("false", Value(Path.Combine(root, "Core2", "Data", "ASettings.xml"),
+				"//PlugIn[StartupObject='BradaTro.DS.DSScheduler']/@Enabled"));
+			Assert.Equal("9018", Value(Path.Combine(root, "Store", "Bin", "BradaTro.Store.Remoting.exe.config"),
+				"//channels/channel[@ref='tcp']/@port"));
+		}
+	}
+}
