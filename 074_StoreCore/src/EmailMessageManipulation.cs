@@ -203,8 +203,19 @@ namespace Store.Core
 
                 // access DAL to save policy
                 Dal.IDalEmailProvider dalRS = emailDalFactory.CreateConnection(databaseId.ToString(), Dal.DataStoreOperation.Archive);
-                // No transaction type is passed here, unlike the other write operations.
-                dalRS.SavePolicy(messageId, retentionRuleId);
+                // No transaction type is passed here, unlike the other write operations: the
+                // provider saves the policy in an upload transaction of its own.
+                dalRS.BeginTransaction(Dal.TransactionOperation.StartUpload);
+                try
+                {
+                    dalRS.SavePolicy(messageId, retentionRuleId);
+                    dalRS.EndTransaction(Dal.TransactionOperation.Commit);
+                }
+                catch
+                {
+                    dalRS.EndTransaction(Dal.TransactionOperation.Rollback);
+                    throw;
+                }
             }
         }
 

@@ -279,7 +279,7 @@ namespace Store.Management
                             //attempt to create a table
                             //if successful then the user has read/write privileges
 
-                            GenerateUserEvent(sqlC, true, Store.Audit.TraceAction.AddBradatroAction_CheckReadOnly);
+                            GenerateUserEvent(sqlC, true, Store.Audit.TraceAction.ReadOnly);
 
                             // The probe table is created inside a local transaction and always
                             // rolled back. Write access can then be tested without leaving an
@@ -310,7 +310,7 @@ namespace Store.Management
                             }
                         } finally {
                             Trace.WriteLine(string.Format("(MSSql) ReadOnly [{0}]", retValue), MsSqlSchemaProvider.CATEGORY);
-                            GenerateUserEvent(sqlC, false, Store.Audit.TraceAction.ExecReader);
+                            GenerateUserEvent(sqlC, false, Store.Audit.TraceAction.None);
                         }
                     }
                 }        
@@ -349,7 +349,7 @@ namespace Store.Management
                     sqlC.Open();
 
                     try {
-                        GenerateUserEvent(sqlC, true, Store.Audit.TraceAction.DumpFetch);
+                        GenerateUserEvent(sqlC, true, Store.Audit.TraceAction.VerifySchema);
                        
                         Trace.WriteLine("(MSSql) Getting list of supported tables ", CATEGORY);
 
@@ -635,7 +635,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlC, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlC, false, Store.Audit.TraceAction.None);
                     }
                 }
 
@@ -678,7 +678,7 @@ namespace Store.Management
 
                     try
                     {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckCreate);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.CreateSchema);
 
                         using (SqlTransaction trans = sqlConnection.BeginTransaction())
                         {
@@ -897,7 +897,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }                      
             }
@@ -944,7 +944,7 @@ namespace Store.Management
                     sqlConnection.Open();
 
                     try {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckUpgrade); 
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.UpgradeSchema); 
 
                         using (SqlTransaction trans = sqlConnection.BeginTransaction()) {
                             //determine where the upgrade version falls
@@ -1021,7 +1021,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
             }
@@ -1070,7 +1070,7 @@ namespace Store.Management
 
                     try
                     {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckUpdate);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.UpdateSchema);
 
                         using (SqlTransaction trans = sqlConnection.BeginTransaction())
                         {
@@ -1172,7 +1172,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
             }
@@ -1228,7 +1228,7 @@ namespace Store.Management
                     sqlConnection.Open();
 
                     try {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckDelete);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.DeleteSchema);
 
                         using (SqlTransaction trans = sqlConnection.BeginTransaction()) {
                             for (int i = 0; i < schemaConfiguration.Databases.Length; i++) {
@@ -1360,7 +1360,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
             }
@@ -1403,7 +1403,7 @@ namespace Store.Management
                 using (SqlConnection sqlConnection = this.sqlBuilder.CreateConnection(connectionString, true)) {
                     sqlConnection.Open();
                     try {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckUpdateTokens);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.UpdateTokens);
                         using (SqlTransaction trans = sqlConnection.BeginTransaction()) {
                             using (SqlCommand sqlCommand = this.sqlBuilder.PrepareCommand(sqlConnection,
                                 "dbo.DumpUsers" )) {
@@ -1447,7 +1447,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
             } catch (SqlException ex) {
@@ -1481,7 +1481,7 @@ namespace Store.Management
                 using (SqlConnection sqlConnection = this.sqlBuilder.CreateConnection(connectionString, true)) {
                     sqlConnection.Open();
                     try {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckFolderUpdate);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.UpdateFolders);
                         
                         using (SqlTransaction trans = sqlConnection.BeginTransaction())
                         {
@@ -1576,7 +1576,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
             } catch (SqlException ex) {
@@ -1610,7 +1610,7 @@ namespace Store.Management
 
 					try
 					{
-						GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckAddArchivingUser);
+						GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.CreateArchiveUser);
 
 						// The login is added directly, with no explicit transaction.
 						using (SqlCommand sqlCommand = this.sqlBuilder.PrepareCommand(sqlConnection, "dbo.AddArchivingLogin"))
@@ -1630,7 +1630,7 @@ namespace Store.Management
 					}
 					finally
 					{
-						GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+						GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
 					}
 				}
 			}
@@ -1672,7 +1672,7 @@ namespace Store.Management
 
 					try
 					{
-						GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckAddBrowsingUser);
+						GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.CreateBrowseUser);
 
 						using (SqlCommand sqlCommand = this.sqlBuilder.PrepareCommand(sqlConnection, "dbo.AddBrowsingLogin"))
 						{
@@ -1691,7 +1691,7 @@ namespace Store.Management
 					}
 					finally
 					{
-						GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+						GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
 					}
 				}
 			}
@@ -1752,7 +1752,7 @@ namespace Store.Management
                     sqlConnection.Open();
 
                     try {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.DumpEx);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.GetDatabases);
 
                         using (SqlCommand sqlCommand = this.sqlBuilder.PrepareCommand(sqlConnection,
                             "sp_databases")) {
@@ -1870,7 +1870,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
             } catch (SqlException ex) {
@@ -2013,7 +2013,7 @@ namespace Store.Management
 					sqlConnection.Open();
                     try
                     {
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.DumpUsers);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.CheckRole);
 
                         using (SqlCommand sqlCommand = this.sqlBuilder.PrepareCommand(sqlConnection,
                             "sp_helpsrvrolemember")) {
@@ -2068,7 +2068,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
 				}
 			} catch (SqlException ex) {
@@ -2105,7 +2105,7 @@ namespace Store.Management
 
                     try {
 
-                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.AddBradatroAction_CheckCreateDatabase);
+                        GenerateUserEvent(sqlConnection, true, Store.Audit.TraceAction.CreateDatabase);
 
                         SqlParameter param = new SqlParameter("@dbName", databaseName);
                         param.SqlDbType = SqlDbType.NVarChar;
@@ -2133,7 +2133,7 @@ namespace Store.Management
                     }
                     finally
                     {
-                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.ExecReader);
+                        GenerateUserEvent(sqlConnection, false, Store.Audit.TraceAction.None);
                     }
                 }
                        

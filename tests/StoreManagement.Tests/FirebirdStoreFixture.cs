@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using BradaTro.Ada.Security;
 using Store.Management;
 
 namespace StoreManagement.Tests
@@ -34,6 +35,7 @@ namespace StoreManagement.Tests
 
 			KeepAppSettings();
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+			Authentication();
 
 			// The embedded engine of this process keeps its lock files apart from other processes
 			// on the machine (default /tmp/firebird), so that an engine stuck elsewhere cannot hold
@@ -85,6 +87,29 @@ namespace StoreManagement.Tests
 			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
 				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase><FileSystem><BinPath>" + binPath +
 				"</BinPath><AuthenticationType>WindowsProcess</AuthenticationType></FileSystem></Config>";
+		}
+
+		private static AdaAuthentication authentication;
+
+		/// <summary>
+		/// The authentication component of this process (UpdateTokens hashes through it) over the
+		/// configuration service's shipped settings and the directory stand-in; made once, by the
+		/// first fixture, as its Init sets the domain's thread principal, which Mono refuses once
+		/// any thread has read its principal.
+		/// </summary>
+		public AdaAuthentication Authentication()
+		{
+			lock (typeof(FirebirdStoreFixture))
+			{
+				if (authentication == null)
+				{
+					File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BradaTroSettings.xml"), Path.Combine(ConfigDir, "BradaTroSettings.xml"));
+					new BradaTro.CS.CSCoordinator().Init(ConfigDir);
+					authentication = new AdaAuthentication();
+					authentication.Init(ConfigDir);
+				}
+				return authentication;
+			}
 		}
 
 		public string NewStoreFile()

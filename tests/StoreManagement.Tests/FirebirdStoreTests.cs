@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Security.Principal;
+using System.Threading;
+using BradaTro.Ada.Security;
 using BradaTro.Exceptions;
 using FirebirdSql.Data.FirebirdClient;
 using Store.Management;
@@ -32,7 +35,7 @@ namespace StoreManagement.Tests
 		/// <summary>
 		/// Opens the store's database directly, to damage it the way a test needs.
 		/// </summary>
-		private static void Execute(string conn, string sql)
+		private static object Execute(string conn, string sql)
 		{
 			string file = conn.Substring(conn.IndexOf("<File>") + 6);
 			FbConnectionStringBuilder b = new FbConnectionStringBuilder();
@@ -44,7 +47,7 @@ namespace StoreManagement.Tests
 			using (FbConnection fb = new FbConnection(b.ConnectionString))
 			{
 				fb.Open();
-				using (FbCommand cmd = new FbCommand(sql, fb)) cmd.ExecuteNonQuery();
+				using (FbCommand cmd = new FbCommand(sql, fb)) return cmd.ExecuteScalar();
 			}
 		}
 
@@ -107,6 +110,30 @@ namespace StoreManagement.Tests
 			helper.GetSchemaDetails(conn, ref details);
 			Assert.Equal(SchemaTypes.New, details.SchemaType);
 			Assert.Equal(-1, details.DbVersion);
+		}
+
+		[Fact]
+		public void UpdateTokensRehashesEveryUserAndFullAccess()
+		{
+			AdaAuthentication ada = fixture.Authentication();
+			SchemaDetails details;
+			string conn = CreateStore(out details);
+			Execute(conn, "INSERT INTO USERS (ID, NAME, HASH) VALUES (1, 'alice', 'stale')");
+			Execute(conn, "INSERT INTO USERS (ID, NAME, HASH) VALUES (2, 'bob', NULL)");
+
+			IPrincipal previous = Thread.CurrentPrincipal;
+			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("admin"), new string[] { "System", "Administrator", "FullAccess" });
+			try
+			{
+				Assert.True(helper.UpdateTokens(conn, details));
+				Assert.Equal(((long)ada.HashString("alice")).ToString(), Execute(conn, "SELECT HASH FROM USERS WHERE ID = 1"));
+				Assert.Equal(((long)ada.HashString("bob")).ToString(), Execute(conn, "SELECT HASH FROM USERS WHERE ID = 2"));
+				Assert.Equal(((long)ada.FullAccessToken).ToString(), Execute(conn, "SELECT HASH FROM USERS WHERE ID = 0 AND NAME = 'FULLACCESS'"));
+			}
+			finally
+			{
+				Thread.CurrentPrincipal = previous;
+			}
 		}
 
 		[Fact]

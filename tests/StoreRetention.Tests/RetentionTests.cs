@@ -122,8 +122,9 @@ namespace StoreRetention.Tests
 
 			new Store.Retention.Maintenance(store.DataDir).PerformDailyMaintenance(MessageType.Eml, store.StoreGuid);
 
-			Assert.ThrowsAny<Exception>(() => provider.GetDetailedMessage(old1, FullAccess));
-			Assert.ThrowsAny<Exception>(() => provider.GetDetailedMessage(old2, FullAccess));
+			// The store answers a message it no longer holds with null.
+			Assert.Null(provider.GetDetailedMessage(old1, FullAccess));
+			Assert.Null(provider.GetDetailedMessage(old2, FullAccess));
 			Assert.Equal("Contract", provider.GetDetailedMessage(contract, FullAccess).Subject);
 			Assert.Equal("No rule", provider.GetDetailedMessage(plain, FullAccess).Subject);
 		}

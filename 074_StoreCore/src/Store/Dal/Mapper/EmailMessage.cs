@@ -514,7 +514,7 @@ namespace Store.Dal.Mapper
             Trace.WriteLine("Get DetailedMessage", CATEGORY);
             if (Thread.CurrentPrincipal.IsInRole("FullAccess"))
             {
-                Message = emailProvider.GetDetailedMessage(messageId, new AdaToken[] { Store.Core.AdaHelper.FullAccessToken });
+                Message = emailProvider.GetDetailedMessage(messageId, Store.Core.AdaHelper.FullAccessToken);
             }
             else
             {

@@ -1,0 +1,296 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Transactions;
+using BradaTro.Ada.Security;
+using BradaTro.Enveloping;
+using DLE;
+using DLE.Base;
+using Store.Core;
+using Store.Dal;
+using Store.Dal.Elements;
+using Store.UpdatesNotification;
+using Xunit;
+
+namespace StoreCore.Tests
+{
+	/// <summary>
+	/// Changes to archived messages on the Firebird store: tags and not-spam, the Outlook-sync
+	/// folders (both through /EmailRetrieval's Store.Core object), deletes through
+	/// /EmailManipulation, and the timestamps /UpdatesNotification hands to the Outlook client.
+	/// Each test archives its own message, owned by Bob of the sample directory.
+	/// </summary>
+	[Collection("Store")]
+	public class ManipulationTests
+	{
+		private const string Bob = "0d2a5b7e-1c3f-4e6a-9b8d-000000000004";
+		private const string Carol = "0d2a5b7e-1c3f-4e6a-9b8d-000000000005";
+		private readonly StoreCoreFixture store;
+		private readonly Guid db;
+
+		public ManipulationTests(StoreCoreFixture store)
+		{
+			this.store = store;
+			db = new Guid(store.StoreGuid);
+			StoreCoreFixture.UseSystemPrincipal();
+		}
+
+		/// <summary>
+		/// Archives one plain message of Bob's through DLE.Agent and returns its id.
+		/// </summary>
+		private int Archive(string subject)
+		{
+			string dir = Path.Combine(store.Root, "m-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "m.eml"), "From: ann@example.org\r\nTo: bob@example.test\r\nSubject: " + subject + "\r\n\r\nHi\r\n");
+			File.WriteAllText(Path.Combine(dir, "m.body"), "Hi");
+			Envelope envelope = new Envelope();
+			envelope.Archive = true;
+			envelope.Header = new EmailHeader();
+			envelope.Header.MessageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			envelope.Header.Subject = subject;
+			envelope.Header.ThreadSubject = subject + Guid.NewGuid().ToString("N");
+			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
+			envelope.Header.MessageDate = envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 0, 0);
+			envelope.Header.Direction = EmailDirection.Inbound;
+			EmailUser owner = new EmailUser();
+			owner.Guid = Bob;
+			owner.UserName = "LANDETRO\\bob";
+			owner.EmailAddress = "bob@example.test";
+			owner.Type = BradaTro.Enveloping.AddressType.To;
+			envelope.Owners.Add(owner);
+			envelope.Body = new EmailBody();
+			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
+			envelope.Body.File = Path.Combine(dir, "m.body");
+			envelope.Source = new EmailSource();
+			envelope.Source.File = Path.Combine(dir, "m.eml");
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add("e", envelope);
+
+			using (TransactionScope scope = new TransactionScope())
+			{
+				DataItem item = new DataItem(StoreCoreFixture.AppId, "welbetra.eml");
+				item.ExtraInfo = store.StoreGuid;
+				AgentTransaction transaction = store.Agent.BeginTransaction(item, Transaction.Current);
+				using (MemoryStream stream = new MemoryStream())
+				{
+					new BinaryFormatter().Serialize(stream, envelopes);
+					transaction.WriteObjectStream(stream.ToArray());
+				}
+				Hashtable refs;
+				Assert.True(transaction.Transfer(out refs));
+				scope.Complete();
+				return (int)refs["e"];
+			}
+		}
+
+		private int[] TagIdsOf(int messageId)
+		{
+			int[] ids;
+			store.Retrieval.GetTags(db, messageId, Bob, out ids);
+			return ids;
+		}
+
+		private static EmailMessageManipulation Manipulation()
+		{
+			EmailMessageManipulation manipulation = new EmailMessageManipulation();
+			manipulation.Init(".");
+			return manipulation;
+		}
+
+		// ---- tags ----
+
+		[Fact]
+		public void TagIsAddedListedAssignedRemovedAndDeleted()
+		{
+			int id = Archive("Tagged");
+			Tag label = new Tag(TagType.User, "LABEL", "Important " + id);
+			int tagId = store.Retrieval.AddTag(db, null, label, Bob);
+			Assert.True(tagId > 0);
+			Assert.Equal(tagId, store.Retrieval.AddTag(db, null, label, Bob));
+
+			TagsCollection perStore;
+			Assert.Contains(label, store.Retrieval.ListAllTags(db, Bob, TagType.User, out perStore));
+			Assert.Equal(label, store.Retrieval.GetTagInfo(db, tagId));
+
+			store.Retrieval.AssignTag(db, id, tagId);
+			Assert.Contains(tagId, TagIdsOf(id));
+
+			store.Retrieval.RemoveTag(db, id, tagId);
+			Assert.DoesNotContain(tagId, TagIdsOf(id));
+
+			store.Retrieval.AssignTag(db, id, tagId);
+			store.Retrieval.DeleteTag(db, tagId);
+			Assert.DoesNotContain(tagId, TagIdsOf(id));
+			Assert.DoesNotContain(label, store.Retrieval.ListAllTags(db, Bob, TagType.User, out perStore));
+		}
+
+		[Fact]
+		public void MessageMarkedNotSpamLosesItsSpamTag()
+		{
+			int id = Archive("Not spam");
+			int spamTagId = store.Retrieval.AddTag(db, null, Tag.SpamTag, Bob);
+			store.Retrieval.AssignTag(db, id, spamTagId);
+
+			store.Retrieval.SetMessageNotSpam(db, id, spamTagId);
+
+			Assert.DoesNotContain(spamTagId, TagIdsOf(id));
+		}
+
+		// ---- Outlook-sync folders ----
+		// AddItemToFolder's match names the message; its tag id (audited as the folder id) is 0
+		// for a folder the store does not know yet.
+
+		[Fact]
+		public void ItemAddedToAFolderIsFoundReadRenamedAndRemoved()
+		{
+			int id = Archive("Filed");
+			string folderKey = Guid.NewGuid().ToString("N").PadRight(44, 'F');
+			string itemKey = Guid.NewGuid().ToString("N").PadRight(44, 'I');
+
+			BradaTroMatch match = store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, id, 0),
+				"Projects " + id, FolderType.Other, itemKey, folderKey, null, false);
+			Assert.True(match.ValidTagId);
+
+			Assert.Contains(store.Retrieval.ListAllFolders(Bob), f => f.FolderId == folderKey && f.FolderValue == "Projects " + id);
+			BradaTroMatch folder = Assert.Single(store.Retrieval.FindFolder(Bob, folderKey));
+			Assert.Equal(match.TagId, folder.TagId);
+			BradaTroMatch found = store.Retrieval.FindMatch(Bob, itemKey, folderKey, 0);
+			Assert.Equal(id, found.MessageId);
+
+			long unread = BobsTimestamp();
+			Assert.NotNull(store.Retrieval.UpdateReadStatus(Bob, itemKey, folderKey, true, 0));
+			Assert.True(BobsTimestamp() > unread);
+
+			store.Retrieval.RenameFolder(new BradaTroMatch[] { folder }, FolderType.Other, "Archive " + id, Bob, new List<Folder>());
+			Assert.Contains(store.Retrieval.ListAllFolders(Bob), f => f.FolderId == folderKey && f.FolderValue == "Archive " + id);
+
+			store.Retrieval.RemoveItemFromFolder(found);
+			Assert.Null(store.Retrieval.FindMatch(Bob, itemKey, folderKey, 0));
+		}
+
+		[Fact]
+		public void FolderIsEmptiedOfAllItsItems()
+		{
+			int first = Archive("First"), second = Archive("Second");
+			string folderKey = Guid.NewGuid().ToString("N").PadRight(44, 'F');
+			string key1 = Guid.NewGuid().ToString("N").PadRight(44, '1'), key2 = Guid.NewGuid().ToString("N").PadRight(44, '2');
+			store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, first, 0), "Bulk " + first, FolderType.Other, key1, folderKey, null, true);
+			store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, second, 0), "Bulk " + first, FolderType.Other, key2, folderKey, null, true);
+
+			store.Retrieval.RemoveAllMessagesFromFolder(store.Retrieval.FindFolder(Bob, folderKey));
+
+			Assert.Null(store.Retrieval.FindMatch(Bob, key1, folderKey, 0));
+			Assert.Null(store.Retrieval.FindMatch(Bob, key2, folderKey, 0));
+		}
+
+		/// <summary>
+		/// The Outlook add-in works as the user himself: the owner-checked procedures.
+		/// </summary>
+		[Fact]
+		public void OwnerTagsAndFilesHisMessageAsHimself()
+		{
+			int id = Archive("Mine");
+			string folderKey = Guid.NewGuid().ToString("N").PadRight(44, 'F');
+			string itemKey = Guid.NewGuid().ToString("N").PadRight(44, 'I');
+			AdaIdentity bob = new AdaIdentity("LANDETRO\\bob", "Bob Baker", AdaAuthentication.CreateInstance().HashString(Bob), Bob, "bob@example.test");
+			System.Threading.Thread.CurrentPrincipal = new AdaPrincipal(bob, new string[] { AdaRoles.User }, null);
+
+			int tagId = store.Retrieval.AddTag(db, null, new Tag(TagType.User, "LABEL", "Mine " + id), Bob);
+			store.Retrieval.AssignTag(db, id, tagId);
+			Assert.Contains(tagId, TagIdsOf(id));
+
+			BradaTroMatch filed = store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, id, 0), "Mine " + id, FolderType.Inbox, itemKey, folderKey, null, false);
+			Assert.Equal(id, store.Retrieval.FindMatch(Bob, itemKey, folderKey, 0).MessageId);
+			store.Retrieval.RemoveItemFromFolder(filed);
+			Assert.Null(store.Retrieval.FindMatch(Bob, itemKey, folderKey, 0));
+		}
+
+		// ---- deletes ----
+
+		[Fact]
+		public void DeletedMessageIsGone()
+		{
+			int id = Archive("Delete me");
+			EmailMessageManipulation manipulation = Manipulation();
+
+			manipulation.DeleteMessage(db, id);
+
+			Assert.Throws<Store.Exceptions.DalException>(() => store.Retrieval.GetMessage(db, id));
+		}
+
+		/// <summary>
+		/// The token-checked delete behind /EmailRetrieval's DeleteMessage reports 1 = deleted,
+		/// 0 = not found, -1 = not the caller's message.
+		/// </summary>
+		[Fact]
+		public void TokenCheckedDeleteReportsDeletedNotFoundAndRefused()
+		{
+			int bobs = Archive("Bob's"), other = Archive("Other");
+			IDalEmailProvider provider = DalEmailFactory.CreateInstance().CreateConnection(store.StoreGuid, DataStoreOperation.Browse);
+			AdaAuthentication ada = AdaAuthentication.CreateInstance();
+			AdaToken[] bob = { ada.HashString(Bob) }, carol = { ada.HashString(Carol) }, fullAccess = { ada.FullAccessToken };
+
+			Assert.Equal(-1, provider.DeleteMessage(bobs, TransactionType.Local, carol, false));
+			Assert.Equal(1, provider.DeleteMessage(bobs, TransactionType.Local, bob, false));
+			Assert.Equal(0, provider.DeleteMessage(bobs, TransactionType.Local, bob, false));
+			Assert.Equal(1, provider.DeleteMessage(other, TransactionType.Local, fullAccess, true));
+			Assert.Equal(0, provider.DeleteMessage(other, TransactionType.Local, fullAccess, true));
+		}
+
+		[Fact]
+		public void MessagesOfAnExpiredRetentionRuleAreDeleted()
+		{
+			int kept = Archive("Kept"), expired = Archive("Expired");
+			string rule = Guid.NewGuid().ToString();
+			EmailMessageManipulation manipulation = Manipulation();
+			manipulation.SetEmailPolicy(db, expired, rule);
+
+			Assert.Equal(1, manipulation.DeleteMessages(db, DateTime.Now.AddMinutes(1), rule));
+
+			Assert.Throws<Store.Exceptions.DalException>(() => store.Retrieval.GetMessage(db, expired));
+			Assert.Equal("Kept", store.Retrieval.GetMessage(db, kept).Subject);
+		}
+
+		// ---- /UpdatesNotification ----
+
+		/// <summary>
+		/// The Outlook client polls Bob's timestamp per store: it is read from the store for a
+		/// user not yet in the cache of a store the maintenance has announced.
+		/// </summary>
+		private long BobsTimestamp()
+		{
+			Updates updates = new Updates();
+			updates.UpdateDatabaseTimestamp(new DatabaseTimestamp(db, 1));
+			return updates.GetUserTimestamps(Bob).Cast<DatabaseTimestamp>().Single(t => t.DatabaseId == db).Timestamp;
+		}
+
+		[Fact]
+		public void UserTimestampMovesWithArchivingTaggingFilingUnfilingAndDeleting()
+		{
+			int id = Archive("Watched");
+			long archived = BobsTimestamp();
+			Assert.True(archived > 0);
+
+			int tagId = store.Retrieval.AddTag(db, null, new Tag(TagType.User, "LABEL", "Watched " + id), Bob);
+			store.Retrieval.AssignTag(db, id, tagId);
+			long tagged = BobsTimestamp();
+			Assert.True(tagged > archived);
+
+			BradaTroMatch match = store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, id, 0), "Watched " + id, FolderType.Other,
+				Guid.NewGuid().ToString("N").PadRight(44, 'I'), Guid.NewGuid().ToString("N").PadRight(44, 'F'), null, false);
+			long filed = BobsTimestamp();
+			Assert.True(filed > tagged);
+
+			store.Retrieval.RemoveItemFromFolder(match);
+			long unfiled = BobsTimestamp();
+			Assert.True(unfiled > filed);
+
+			Manipulation().DeleteMessage(db, id);
+			Assert.True(BobsTimestamp() > unfiled);
+		}
+	}
+}
