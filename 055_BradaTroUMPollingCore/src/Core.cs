@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.Remoting;
 using System.Threading;
 using BradaTro.UMPolling.Remote;
 using ML.Svc;
@@ -14,7 +15,7 @@ namespace BradaTro.UMPolling.Core
 	/// UMRemote (/UMPolling) so the pollers' changes land in it, and runs MonitorPolling, which
 	/// keeps the poller of the configured connection type running.
 	/// </summary>
-	public class Core : IServicePlugin
+	public class Core : MarshalByRefObject, IServicePlugin
 	{
 		const string _cat = "UMPoll";
 		const string QueueFileName = "UMPollingQueue.fdb";
@@ -26,6 +27,15 @@ namespace BradaTro.UMPolling.Core
 		private MonitorPolling monitor;
 		private Thread monitorThread;
 		private volatile bool stopping;
+		private readonly ManualResetEvent stopped = new ManualResetEvent(false);
+
+		/// <summary>
+		/// The service host calls the plug-in from another domain for as long as it runs.
+		/// </summary>
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
 
 		public string GetPluginName()
 		{
@@ -35,6 +45,16 @@ namespace BradaTro.UMPolling.Core
 		public bool Init(IServiceHost host)
 		{
 			this.host = host;
+			try
+			{
+				// The plug-in's domain reaches /CS and /UMPolling through the service's remoting
+				// configuration, and the remoting host calls back into SharedQueue over its channel.
+				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
+			}
+			catch (RemotingException ex)
+			{
+				Trace.WriteLine("warning: remoting configuration " + ex.Message, _cat);
+			}
 			try
 			{
 				string dataDir = host != null ? host.GetConfigDir() : ConfigurationManager.AppSettings["SettingsDir"];
@@ -62,6 +82,7 @@ namespace BradaTro.UMPolling.Core
 		public bool Start()
 		{
 			this.stopping = false;
+			this.stopped.Reset();
 			this.monitorThread = new Thread(new ThreadStart(this.Run));
 			this.monitorThread.IsBackground = true;
 			this.monitorThread.Name = "UMPolling monitor";
@@ -72,6 +93,7 @@ namespace BradaTro.UMPolling.Core
 		public void Stop()
 		{
 			this.stopping = true;
+			this.stopped.Set();
 			if (this.monitor != null)
 			{
 				this.monitor.Terminate = true;
@@ -121,14 +143,14 @@ namespace BradaTro.UMPolling.Core
 					catch (Exception ex)
 					{
 						Trace.WriteLine("warning: UMRemote not reachable yet: " + ex.Message, _cat);
-						Thread.Sleep(10000);
+						this.stopped.WaitOne(10000);
 					}
 				}
 
 				ConfigContainer configContainer = new ConfigContainer();
 				while (!this.stopping && !configContainer.ConfigUM.Enabled)
 				{
-					Thread.Sleep(60000);
+					this.stopped.WaitOne(60000);
 				}
 				if (this.stopping)
 					return;

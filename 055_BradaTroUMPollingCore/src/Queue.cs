@@ -323,6 +323,7 @@ namespace BradaTro.UMPolling.Core
             command.Connection = connection;
             command.CommandText = "SELECT VERNUM FROM VERSION";
             int v = Convert.ToInt32(command.ExecuteScalar());
+            connection.Close();
             if (v == Version)
             {
                 version = v;
@@ -343,6 +344,7 @@ namespace BradaTro.UMPolling.Core
             csb.Password = "masterkey";
             csb.Dialect = 3;
             csb.ServerType = FbServerType.Embedded;
+            csb.Pooling = false;
             return csb.ToString();
         }
     }

@@ -177,7 +177,7 @@ namespace BradaTro.UMPolling.ExPolling {
                 parentBytes = "ErrorUnavailable";
             }
             try {
-                Marshal.FinalReleaseComObject(folderParent);
+                if (Marshal.IsComObject(folderParent)) Marshal.FinalReleaseComObject(folderParent);
             } catch {
                 error("Error releasing folderParent");
             }
@@ -250,7 +250,7 @@ namespace BradaTro.UMPolling.ExPolling {
 
                 try
                 {
-                    Marshal.FinalReleaseComObject(subfolder);
+                    if (Marshal.IsComObject(subfolder)) Marshal.FinalReleaseComObject(subfolder);
                 }
                 catch
                 {
@@ -259,7 +259,7 @@ namespace BradaTro.UMPolling.ExPolling {
             }
             try
             {
-                Marshal.FinalReleaseComObject(folderFolders);
+                if (Marshal.IsComObject(folderFolders)) Marshal.FinalReleaseComObject(folderFolders);
             }
             catch
             {
@@ -319,7 +319,7 @@ namespace BradaTro.UMPolling.ExPolling {
                         var defSourceKeys = (object[])defaultFolder.get_Fields(PR_SOURCE_KEY);
                         var defsourceKey = mapiutils.HrArrayToString(defSourceKeys);
                         excludedFoldersSourceKeys.Add(defsourceKey);
-                        Marshal.FinalReleaseComObject(defaultFolder);
+                        if (Marshal.IsComObject(defaultFolder)) Marshal.FinalReleaseComObject(defaultFolder);
                     }
                 }
                 catch (Exception) {
@@ -350,20 +350,20 @@ namespace BradaTro.UMPolling.ExPolling {
                         GetFolders(subfolder, ref listSyncObjects, ref listFolderNamesExclude, s_queue, user, remFolType);
                     }
                 }
-                Marshal.FinalReleaseComObject(subfolder);
+                if (Marshal.IsComObject(subfolder)) Marshal.FinalReleaseComObject(subfolder);
             }
             try {
-                Marshal.FinalReleaseComObject(parentFolders);
+                if (Marshal.IsComObject(parentFolders)) Marshal.FinalReleaseComObject(parentFolders);
             } catch {
                 error("Release parentFolders failed");
             }
             try {
-                Marshal.FinalReleaseComObject(folderParent);
+                if (Marshal.IsComObject(folderParent)) Marshal.FinalReleaseComObject(folderParent);
             } catch {
                 error("Release folderParent failed");
             }
             try {
-                Marshal.FinalReleaseComObject(folder2);
+                if (Marshal.IsComObject(folder2)) Marshal.FinalReleaseComObject(folder2);
             } catch {
                 error("Release folder failed");
             }
@@ -438,7 +438,7 @@ namespace BradaTro.UMPolling.ExPolling {
                 _Session.LogonExchangeMailbox(emailaddr, serverExch);
                 RDOStores storesdedfault = _Session.Stores;
                 store = storesdedfault.DefaultStore;
-                Marshal.FinalReleaseComObject(storesdedfault);
+                if (Marshal.IsComObject(storesdedfault)) Marshal.FinalReleaseComObject(storesdedfault);
             }
 
             List<SyncObject> listSyncObjects = null;
@@ -497,17 +497,17 @@ namespace BradaTro.UMPolling.ExPolling {
                     if (eX.ErrorCode == -2147221233) {
                         warning("GetFolder Failed ... deleted?");
                         if (fol2 != null)
-                            Marshal.FinalReleaseComObject(fol2);
+                            if (Marshal.IsComObject(fol2)) Marshal.FinalReleaseComObject(fol2);
                         continue;
                     }
                     warning("GetFolder Failed " + eX.Message);
                     if (fol2 != null)
-                        Marshal.FinalReleaseComObject(fol2);
+                        if (Marshal.IsComObject(fol2)) Marshal.FinalReleaseComObject(fol2);
                     continue;
                 } catch (Exception) {
                     warning("GetFolder Failed!");
                     if (fol2 != null)
-                        Marshal.FinalReleaseComObject(fol2);
+                        if (Marshal.IsComObject(fol2)) Marshal.FinalReleaseComObject(fol2);
                     continue;
                 }
 
@@ -598,7 +598,7 @@ namespace BradaTro.UMPolling.ExPolling {
                                                 sendertype = obj_secsender.SMTPAddress;
                                                 if (string.IsNullOrEmpty(sendertype))
                                                     sendertype = null;
-                                                Marshal.FinalReleaseComObject(obj_secsender);
+                                                if (Marshal.IsComObject(obj_secsender)) Marshal.FinalReleaseComObject(obj_secsender);
                                                 obj_secsender = null;
                                             }
                                         } catch {
@@ -624,7 +624,7 @@ namespace BradaTro.UMPolling.ExPolling {
                                                 }
                                                 sendertype = itemSender.SMTPAddress;
                                                 try {
-                                                    Marshal.FinalReleaseComObject(itemSender);
+                                                    if (Marshal.IsComObject(itemSender)) Marshal.FinalReleaseComObject(itemSender);
                                                 } catch {
                                                     error("Failed to Release itemSender");
                                                 }
@@ -652,7 +652,7 @@ namespace BradaTro.UMPolling.ExPolling {
                                 }
                                 try {
                                     if (item != null) {
-                                        Marshal.FinalReleaseComObject(item);
+                                        if (Marshal.IsComObject(item)) Marshal.FinalReleaseComObject(item);
                                     }
                                 } catch {
                                     error("item release Failed");
@@ -660,7 +660,7 @@ namespace BradaTro.UMPolling.ExPolling {
                                 item = null;
                                 try {
                                     if (mailItem != null) {
-                                        Marshal.FinalReleaseComObject(mailItem);
+                                        if (Marshal.IsComObject(mailItem)) Marshal.FinalReleaseComObject(mailItem);
                                     }
                                 } catch {
                                     error("item.Item release failed");
@@ -676,9 +676,9 @@ namespace BradaTro.UMPolling.ExPolling {
                             } catch (ThreadAbortException) { throw; } catch (COMException eX) {
                                 try {
                                     if (item != null)
-                                        Marshal.FinalReleaseComObject(item);
+                                        if (Marshal.IsComObject(item)) Marshal.FinalReleaseComObject(item);
                                     if (mailItem != null)
-                                        Marshal.FinalReleaseComObject(mailItem);
+                                        if (Marshal.IsComObject(mailItem)) Marshal.FinalReleaseComObject(mailItem);
                                 } catch { }
                                 item = null;
                                 mailItem = null;
@@ -738,9 +738,9 @@ namespace BradaTro.UMPolling.ExPolling {
                     }
                     try {
 
-                        Marshal.FinalReleaseComObject(syncCollection);
-                        Marshal.FinalReleaseComObject(synchronizerFol2);
-                        Marshal.FinalReleaseComObject(fol2);
+                        if (Marshal.IsComObject(syncCollection)) Marshal.FinalReleaseComObject(syncCollection);
+                        if (Marshal.IsComObject(synchronizerFol2)) Marshal.FinalReleaseComObject(synchronizerFol2);
+                        if (Marshal.IsComObject(fol2)) Marshal.FinalReleaseComObject(fol2);
                     } catch {
                         error("failed to release sync");
                         fol2 = null;
@@ -788,11 +788,11 @@ namespace BradaTro.UMPolling.ExPolling {
             }
             try {
                 if (session != null) {
-                    Marshal.FinalReleaseComObject(session);
+                    if (Marshal.IsComObject(session)) Marshal.FinalReleaseComObject(session);
                 }
                 try {
                     if (sessobj != null) {
-                        Marshal.FinalReleaseComObject(sessobj);
+                        if (Marshal.IsComObject(sessobj)) Marshal.FinalReleaseComObject(sessobj);
                     }
                 } catch {
                     error("release MAPIOBJECT failed");
@@ -832,7 +832,7 @@ namespace BradaTro.UMPolling.ExPolling {
                     // DISPOSABLE NATIVE MEMBER(S)
                     if (mapiutils != null) {
                         try {
-                            Marshal.FinalReleaseComObject(mapiutils);
+                            if (Marshal.IsComObject(mapiutils)) Marshal.FinalReleaseComObject(mapiutils);
                         } catch {
                         }
                         mapiutils = null;
@@ -944,15 +944,15 @@ namespace BradaTro.UMPolling.ExPolling {
                 object sessobj = session.MAPIOBJECT;
                 session.Logoff();
                 try {
-                    Marshal.FinalReleaseComObject(inboxItems);
-                    Marshal.FinalReleaseComObject(inboxFolder);
+                    if (Marshal.IsComObject(inboxItems)) Marshal.FinalReleaseComObject(inboxItems);
+                    if (Marshal.IsComObject(inboxFolder)) Marshal.FinalReleaseComObject(inboxFolder);
                 } catch (Exception eX) {
                     error("Folder: " + eX.Message);
                 }
                 try {
-                    Marshal.FinalReleaseComObject(session);
+                    if (Marshal.IsComObject(session)) Marshal.FinalReleaseComObject(session);
                     session = null;
-                    Marshal.FinalReleaseComObject(sessobj);
+                    if (Marshal.IsComObject(sessobj)) Marshal.FinalReleaseComObject(sessobj);
                     sessobj = null;
                 } catch (Exception eX) {
                     error("Free session " + eX.Message);
@@ -996,7 +996,7 @@ namespace BradaTro.UMPolling.ExPolling {
                 object[] sourceKeys1 = (object[])inboxFolder.get_Fields(PR_SOURCE_KEY);
                 string inboxKey = mapiutils.HrArrayToString(sourceKeys1);
                 r.Add(inboxKey, FolderType.Inbox);
-                Marshal.FinalReleaseComObject(inboxFolder);
+                if (Marshal.IsComObject(inboxFolder)) Marshal.FinalReleaseComObject(inboxFolder);
             } catch{
                 warning("Failed get DefaultFolder inbox");
             }
@@ -1006,7 +1006,7 @@ namespace BradaTro.UMPolling.ExPolling {
                 object[] sourceKeys1 = (object[])sentFolder.get_Fields(PR_SOURCE_KEY);
                 string sentKey = mapiutils.HrArrayToString(sourceKeys1);
                 r.Add(sentKey, FolderType.Sent);
-                Marshal.FinalReleaseComObject(sentFolder);
+                if (Marshal.IsComObject(sentFolder)) Marshal.FinalReleaseComObject(sentFolder);
             } catch {
                 warning("Failed get DefaultFolder sent");
             }
@@ -1016,7 +1016,7 @@ namespace BradaTro.UMPolling.ExPolling {
                     object[] sourceKeys1 = (object[])delFolder.get_Fields(PR_SOURCE_KEY);
                     string delKey = mapiutils.HrArrayToString(sourceKeys1);
                     r.Add(delKey, FolderType.DeletedItems);
-                    Marshal.FinalReleaseComObject(delFolder);
+                    if (Marshal.IsComObject(delFolder)) Marshal.FinalReleaseComObject(delFolder);
                 } catch {
                     warning("Failed get DefaultFolder deleted");
                 }

@@ -27,7 +27,7 @@ namespace Store.Core
         private IPrincipal storePrincipal;
         private AddAuditEntryDelegate addAuditEntry;
 
-        private delegate void AddAuditEntryDelegate(string methodName, bool status, string inputParams, string metaData, bool checkRole);
+        private delegate void AddAuditEntryDelegate(string methodName, bool status, string inputParams, string metaData, bool checkRole, IPrincipal caller);
 
         /// <summary>
         /// ctor. 
@@ -65,8 +65,10 @@ namespace Store.Core
             // Returns at once; the work runs on a thread-pool thread through the delegate's
             // BeginInvoke. The EndAuditEntry callback must always call EndInvoke so the async
             // call's resources are released.
+            // The caller's principal goes along: Mono does not carry it to the thread of an
+            // asynchronous delegate call.
             this.addAuditEntry.BeginInvoke(
-                methodName, status, inputParams, metaData, checkRole
+                methodName, status, inputParams, metaData, checkRole, Thread.CurrentPrincipal
                 , new AsyncCallback(this.EndAuditEntry), null);
         }
 
@@ -153,8 +155,11 @@ namespace Store.Core
         /// <param name="inputParams">input parameters as string</param>
         /// <param name="metaData">meats data as string</param>
         /// <param name="checkRole">checks for the caller to be a priviledge application</param>
-        private void BeginAddAuditEntry(string methodName, bool status, string inputParams, string metaData, bool checkRole)
+        /// <param name="caller">the principal of the audited call</param>
+        private void BeginAddAuditEntry(string methodName, bool status, string inputParams, string metaData, bool checkRole, IPrincipal caller)
         {
+            IPrincipal threadPrincipal = Thread.CurrentPrincipal;
+            Thread.CurrentPrincipal = caller;
             try
             {
                 // With checkRole set, callers in the "System" or "SearchService" role are not
@@ -226,6 +231,10 @@ namespace Store.Core
                 }
 
                 Trace.WriteLine(error.ToString(), CATEGORY);
+            }
+            finally
+            {
+                Thread.CurrentPrincipal = threadPrincipal;
             }
         }
 

@@ -1180,6 +1180,11 @@ namespace Store.Core
 			ref Cookie cookie,
 			DateTime? startDate, DateTime? endDate, int maxCount)
 		{
+			// No cookie reads from the start to the end: a cookie with neither bound set, whose end
+			// the mapper sets to the latest change; it goes back to the caller like any other.
+			if( cookie == null )
+				cookie = new Cookie();
+
 			bool success = true;
 			string summary = string.Empty;
 			string meta = string.Format(
@@ -1525,6 +1530,9 @@ namespace Store.Core
 
 					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					Message msg = emailMapper.Load(dalEmailProvider, messageId);
+					// The provider gives no message for an id that is unknown or not the caller's.
+					if( msg == null )
+						throw new Store.Exceptions.DalException( Store.Exceptions.DalError.BadParam );
 					Trace.WriteLine( "<<GetMessage [" + msg.MessageId + ", " + msg.InetMessageId + "].", CATEGORY );
 					summary = AuditHelper.FormatMeta("inetId", msg.InetMessageId);
 
