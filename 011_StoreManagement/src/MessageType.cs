@@ -10,6 +10,8 @@ namespace Store.Management
         BradaTro3 = 2,
         Audit = 3,
         /// <summary>Journaled messages (a journaling store).</summary>
-        Journal = 4
+        Journal = 4,
+        /// <summary>A search indexing database (schema verified, no message tokens).</summary>
+        Indexing = 5
     }
 }

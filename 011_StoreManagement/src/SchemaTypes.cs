@@ -23,6 +23,10 @@ namespace Store.Management
         /// <summary>A BradaTro 3 journaling store at the same version.</summary>
         BradaTro3SameVersionJournal = 11,
         /// <summary>A BradaTro 3 store at the same version that the login may not attach.</summary>
-        BradaTro3InsufficientRights = 12
+        BradaTro3InsufficientRights = 12,
+        /// <summary>At the latest version, to be verified only (the bulk schema upgrader).</summary>
+        VerificationRequired = 13,
+        /// <summary>At the latest version with updates to apply (the bulk schema upgrader).</summary>
+        UpdateRequired = 14
     }
 }

@@ -760,8 +760,8 @@ namespace BradaTroBulkExport
 
             // The folder index sits in Folder_n, one level below the Styles folder, so its href
             // goes up one level; the footer sits beside Styles.
-            AddStyleXml(Path.GetFullPath(downloadPath), @"..\Styles", folderName, STYLESFILE);
-            AddStyleXml(Path.GetFullPath(parentPath), @"Styles", "footer.xml", STYLESFOOTER);
+            AddStyleXml(Path.GetFullPath(downloadPath), "../Styles", folderName, STYLESFILE);
+            AddStyleXml(Path.GetFullPath(parentPath), @"Styles", FOOTERXML, STYLESFOOTER);
         }
 
         /// <summary>

@@ -423,7 +423,9 @@ namespace BradaTroBulkExport
 		/// </summary>
 		private void EmailFrm_FormClosed(object sender, FormClosedEventArgs e)
 		{
-			((MainFrm)this.ParentForm).decrementCounter();
+			// While the MDI window itself closes, its children have no parent form any more.
+			if (this.MdiParent != null)
+				((MainFrm)this.MdiParent).decrementCounter();
 		}
 
 		private void findBtn_Click(object sender, EventArgs e)

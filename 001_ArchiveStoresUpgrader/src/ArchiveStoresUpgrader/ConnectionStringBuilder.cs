@@ -97,8 +97,7 @@ namespace ArchiveStoresUpgrader
             {
                 switch (databaseDetails.DatabaseType)
                 {
-                    case DatabaseType.MicrosoftSqlServer:
-                    case DatabaseType.MicrosoftSqlServerExpress:
+                    case BradaTro.CS.DatabaseType.MsSql:
                         // sqlConfig is also used by the FileSystem case below, because all
                         // sections of a C# switch share one scope.
                         SqlConfiguration sqlConfig;
@@ -115,35 +114,35 @@ namespace ArchiveStoresUpgrader
                             "</SqlDatabase>" +
                             "</Config>", sqlConfig.Server, sqlConfig.Database, databaseCredentials.User, databaseCredentials.Password);
                         break;
-                    case DatabaseType.Access:
+                    case BradaTro.CS.DatabaseType.Access:
                         // Operation not supported.
                         Trace.WriteLine("Warning - CreateConnectionString: DatabaseType Access not supported!", "Example MailArchiver Bulk Schema Upgrader");
                         break;
-                    case DatabaseType.FireBird:
+                    case BradaTro.CS.DatabaseType.FireBird:
                         // Operation not supported.
                         Trace.WriteLine("Warning - CreateConnectionString: DatabaseType FireBird not supported!", "Example MailArchiver Bulk Schema Upgrader");
                         break;
-                    case DatabaseType.MySql:
+                    case BradaTro.CS.DatabaseType.MySql:
                         // Operation not supported.
                         Trace.WriteLine("Warning - CreateConnectionString: DatabaseType MySql not supported!", "Example MailArchiver Bulk Schema Upgrader");
                         break;
-                    case DatabaseType.None:
+                    case BradaTro.CS.DatabaseType.None:
                         // Operation not supported.
                         Trace.WriteLine("Warning - CreateConnectionString: DatabaseType None not supported!", "Example MailArchiver Bulk Schema Upgrader");
                         break;
                     // File-system stores get a FileSystem section followed by a metadata-database
                     // section, chosen by MetaDBEngine.
-                    case DatabaseType.FileSystem:
+                    case BradaTro.CS.DatabaseType.FS:
                         FSConfiguration fsConfig = ConfigParser.ParseFSConfiguration(databaseDetails.ConfigurationNode);
                         switch (databaseDetails.MetaDBEngine)
                         {
-                            case MetaDbEngine.Microsoft:
+                            case MetaDbEngine.MsSql:
                                 ConfigParser.ParseMsSqlConfiguration(databaseDetails.ConfigurationNode, out sqlConfig);
                                 switch(fsConfig.AuthenticationType)
                                 {
                                     // WindowsService is written as WindowsProcess authentication,
                                     // and no file-system login is included.
-                                    case FSAuthentication.WindowsService:
+                                    case FSAuthentication.WindowsProcess:
                                         connectionString = string.Format("<Config xmlns=\"http://www.landetro.com/bradatro\">"+
                                             "<FileSystem>"+
                                             "<BinPath>{0}</BinPath>" +
@@ -185,11 +184,11 @@ namespace ArchiveStoresUpgrader
                                         break;
                                 }
                                 break;
-                            case MetaDbEngine.Firebird:
-                                FBConfiguration fbConfig;
+                            case MetaDbEngine.FireBird:
+                                SqlConfiguration fbConfig;
                                 ConfigParser.ParseFBConfiguration(databaseDetails.ConfigurationNode, out fbConfig);
-                                // Firebird metadata is addressed by file, so databaseCredentials
-                                // is not used on this path.
+                                // Firebird metadata is addressed by file; the embedded engine
+                                // still takes a login, the fixed one GetConnectionString gives.
                                 connectionString = string.Format("<Config xmlns=\"http://www.landetro.com/bradatro\">" +
                                     "<FileSystem>" +
                                     "<BinPath>{0}</BinPath>" +
@@ -197,8 +196,10 @@ namespace ArchiveStoresUpgrader
                                 connectionString += string.Format("</FileSystem>" +
                                     "<SqlDatabase xmlns=\"http://www.landetro.com/bradatro\">" +
                                     "<File>{0}</File>"+
+                                    "<Login>{1}</Login>" +
+                                    "<Password>{2}</Password>" +
                                     "</SqlDatabase>" +
-                                    "</Config>", fbConfig.File);
+                                    "</Config>", fbConfig.File, databaseCredentials.User, databaseCredentials.Password);
                                 break;
                             default:
                                 Trace.WriteLine("Warning - CreateConnectionString: MetaDBEngine not supported!", "Example MailArchiver Bulk Schema Upgrader");

@@ -133,18 +133,18 @@ namespace ArchiveStoresUpgrader
                 SchemaDetails schemaDetails = new SchemaDetails();
                 switch (dbType)
                 {
-                    case BradaTro.CS.DatabaseType.MsSQL:
-                        schemaDetails.DbType = Store.Management.DatabaseType.MSSQL;
+                    case BradaTro.CS.DatabaseType.MsSql:
+                        schemaDetails.DbType = Store.Management.DatabaseType.MsSql;
                         break;
                     // Shared archives are kept in SQL Server, the same as plain MsSQL stores.
-                    case BradaTro.CS.DatabaseType.SharedArchive:
-                        schemaDetails.DbType = Store.Management.DatabaseType.MSSQL;
+                    case BradaTro.CS.DatabaseType.BradaTro3:
+                        schemaDetails.DbType = Store.Management.DatabaseType.MsSql;
                         break;
-                    case BradaTro.CS.DatabaseType.ArchDbStore:
-                        schemaDetails.DbType = Store.Management.DatabaseType.MSAcess;
+                    case BradaTro.CS.DatabaseType.FS:
+                        schemaDetails.DbType = Store.Management.DatabaseType.FS;
                         break;
                     default:
-                        schemaDetails.DbType = Store.Management.DatabaseType.NotSpecified;
+                        schemaDetails.DbType = Store.Management.DatabaseType.None;
                         break;
                 }
 
@@ -152,18 +152,18 @@ namespace ArchiveStoresUpgrader
                 // Metadata engines other than OleDB and SQL are marked as NotSpecified.
                 switch (metaDBEngine)
                 {
-                    case BradaTro.CS.MetaDbEngine.MetaOleDB:
+                    case BradaTro.CS.MetaDbEngine.FireBird:
 
-                        schemaDetails.MetaEngine = Store.Management.DatabaseType.OleDb;
+                        schemaDetails.MetaEngine = Store.Management.DatabaseType.FireBird;
 
                         break;
-                    case BradaTro.CS.MetaDbEngine.MetaSQL:
+                    case BradaTro.CS.MetaDbEngine.MsSql:
 
-                        schemaDetails.MetaEngine = Store.Management.DatabaseType.MSSQL;
+                        schemaDetails.MetaEngine = Store.Management.DatabaseType.MsSql;
 
                         break;
                     default:
-                        schemaDetails.MetaEngine = Store.Management.DatabaseType.NotSpecified;
+                        schemaDetails.MetaEngine = Store.Management.DatabaseType.None;
                         break;
                 }
 
@@ -173,16 +173,16 @@ namespace ArchiveStoresUpgrader
                     case BradaTro.CS.MessageType.Journal:
                         schemaDetails.MsgType = Store.Management.MessageType.Journal;
                         break;
-                    case BradaTro.CS.MessageType.Email:
-                        schemaDetails.MsgType = Store.Management.MessageType.Email;
+                    case BradaTro.CS.MessageType.Eml:
+                        schemaDetails.MsgType = Store.Management.MessageType.Eml;
                         break;
                 }
 
                 // This runs after the message-type switch so that a shared archive always
                 // overrides the mapped message type.
-                if (dbType == BradaTro.CS.DatabaseType.SharedArchive)
+                if (dbType == BradaTro.CS.DatabaseType.BradaTro3)
                 {
-                    schemaDetails.MsgType = Store.Management.MessageType.SharedArchive;
+                    schemaDetails.MsgType = Store.Management.MessageType.BradaTro3;
                 }
 
                 dbSchemaDetails = schemaDetails;
@@ -208,12 +208,12 @@ namespace ArchiveStoresUpgrader
 
             try
             {
-                if (dbType == BradaTro.CS.DatabaseType.MsSQL)
+                if (dbType == BradaTro.CS.DatabaseType.MsSql)
                 {
                     bRequired = true;
                 }
-                else if ((dbType == BradaTro.CS.DatabaseType.ArchDbStore && (metaDBEngine == BradaTro.CS.MetaDbEngine.MetaSQL)) ||
-                        dbType == BradaTro.CS.DatabaseType.MessageArchive || (dbType == BradaTro.CS.DatabaseType.SharedArchive))
+                else if ((dbType == BradaTro.CS.DatabaseType.FS && (metaDBEngine == BradaTro.CS.MetaDbEngine.MsSql)) ||
+                        dbType == BradaTro.CS.DatabaseType.MsSql || (dbType == BradaTro.CS.DatabaseType.BradaTro3))
                 {
                     bRequired = true;
                 }

@@ -56,7 +56,7 @@ namespace ArchiveStoresUpgrader
                     // Reset for each entry so no value carries over from the previous source.
                     mailbox = string.Empty;
 
-                    if (kvpServerDetails.Value.Type == LocationType.ExchangeMapi)
+                    if (kvpServerDetails.Value.Type == LocationType.ExOleDb)
                     {
                         mailbox = kvpServerDetails.Value.MailBox;
                     }
@@ -181,7 +181,7 @@ namespace ArchiveStoresUpgrader
                         {
 
                             //load reference to the current location information based on its type
-                            if (localCache.DataSources.Locations[i].Type == LocationType.ExchangeMapi)
+                            if (localCache.DataSources.Locations[i].Type == LocationType.ExOleDb)
                             {
                                 // Exchange MAPI locations are parsed as ExOleDbLocation. Every
                                 // other type is parsed as an IMAP location.

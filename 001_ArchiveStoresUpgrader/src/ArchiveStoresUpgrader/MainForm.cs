@@ -470,7 +470,7 @@ namespace ArchiveStoresUpgrader
                         for (int i = 0; i < csCache.Store.Databases.Length; i++)
                         {
                             // Only Archive entries are taken from the store list.
-                            if (csCache.Store.Databases[i].MessageType == MessageType.Archive)
+                            if (csCache.Store.Databases[i].MessageType == MessageType.Eml)
                             {
                                 Guid databaseGuid = new Guid(csCache.Store.Databases[i].Guid);
                                 DBDetails dbDetails = new DBDetails(csCache.Store.Databases[i].DatabaseName, databaseGuid,
@@ -486,7 +486,7 @@ namespace ArchiveStoresUpgrader
                         for (int i = 0; i < csCache.Auditing.Databases.Length; i++)
                         {
                             // Only Auditing entries are taken from the auditing list.
-                            if (csCache.Auditing.Databases[i].MessageType == MessageType.Auditing)
+                            if (csCache.Auditing.Databases[i].MessageType == MessageType.Audit)
                             {
                                 Guid databaseGuid = new Guid(csCache.Auditing.Databases[i].Guid);
                                 // Auditing entries take their display name from the parsed SQL
@@ -509,7 +509,7 @@ namespace ArchiveStoresUpgrader
                         {
                             // Pool connections, like store entries, are taken only when they are
                             // Archive entries.
-                            if (csCache.PoolConnections.Databases[i].MessageType == MessageType.Archive)
+                            if (csCache.PoolConnections.Databases[i].MessageType == MessageType.Eml)
                             {
                                 Guid databaseGuid = new Guid(csCache.PoolConnections.Databases[i].Guid);
                                 DBDetails dbDetails = new DBDetails(csCache.PoolConnections.Databases[i].DatabaseName,
@@ -530,7 +530,7 @@ namespace ArchiveStoresUpgrader
 
                             // Ex2003 locations use the OLE DB location format. Every other
                             // location type is read as IMAP.
-                            if (csCache.DataSources.Locations[i].Type == LocationType.Ex2003)
+                            if (csCache.DataSources.Locations[i].Type == LocationType.ExOleDb)
                             {
                                 ExOleDbLocation exloc = ExOleDbLocation.LoadXml(csCache.DataSources.Locations[i].Config.OuterXml);
 
@@ -673,30 +673,30 @@ namespace ArchiveStoresUpgrader
                                 dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeAccess;
                                 break;
 
-                            case DatabaseType.Firebird:
+                            case DatabaseType.FireBird:
                                 dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeFireBird;
                                 break;
 
-                            case DatabaseType.FileSystem:
-                                if (database.Value.MetaDBEngine == MetaDbEngine.FileSystemFirebird)
+                            case DatabaseType.FS:
+                                if (database.Value.MetaDBEngine == MetaDbEngine.FireBird)
                                 {
                                     dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeFSFireBird;
                                 }
-                                else if (database.Value.MetaDBEngine == MetaDbEngine.FileSystemSqlServer)
+                                else if (database.Value.MetaDBEngine == MetaDbEngine.MsSql)
                                 {
                                     dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeFSMsSql;
                                 }
                                 break;
 
-                            case DatabaseType.BradaTroLegacy:
+                            case DatabaseType.BradaTro3:
                                 dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeBradaTro3;
                                 break;
 
-                            case DatabaseType.MSSQL:
+                            case DatabaseType.MsSql:
                                 dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeMsSql;
                                 break;
 
-                            case DatabaseType.MySQL:
+                            case DatabaseType.MySql:
                                 dbType = ArchiveStoresUpgrader.Properties.Resources.DBTypeMySql;
                                 break;
 
@@ -988,7 +988,7 @@ namespace ArchiveStoresUpgrader
                     // of them causes the Upgrade button to be enabled again.
                     switch (databaseDetails.DatabaseSchemaDetails.SchemaType)
                     {
-                        case Store.Management.SchemaTypes.LatestSchema:
+                        case Store.Management.SchemaTypes.Current:
 
                             // database is already in the latest schema, do verification
                             if (VerifySchema(connectionString, databaseDetails))
@@ -1134,7 +1134,7 @@ namespace ArchiveStoresUpgrader
 
                         // An unsupported database is still counted as handled, so it alone does
                         // not bring the Upgrade button back.
-                        case Store.Management.SchemaTypes.None:
+                        case Store.Management.SchemaTypes.NotSupported:
 
                             // database is not supported
                             Trace.WriteLine(
@@ -1150,7 +1150,7 @@ namespace ArchiveStoresUpgrader
 
                         // No status is written here, so the row keeps whatever text it already
                         // showed.
-                        case Store.Management.SchemaTypes.NoActionRequired:
+                        case Store.Management.SchemaTypes.ReadOnly:
 
                             Interlocked.Increment(ref this.upgradedDBCount);
 
@@ -1158,7 +1158,7 @@ namespace ArchiveStoresUpgrader
 
                         // A corrupt database is reported but not counted, so it always leaves the
                         // Upgrade button enabled after the run.
-                        case Store.Management.SchemaTypes.Corrupt:
+                        case Store.Management.SchemaTypes.Corrupted:
 
                             // database is corrupt, should no longer attempt to upgrade
                             Trace.WriteLine(
@@ -1170,7 +1170,7 @@ namespace ArchiveStoresUpgrader
 
                             break;
 
-                        case Store.Management.SchemaTypes.UpgradeRequired:
+                        case Store.Management.SchemaTypes.Upgradable:
 
                             // upgrade needed
                             if (!CheckSchemaVersion(connectionString, databaseDetails))

@@ -55,6 +55,6 @@ namespace ArchiveStoresUpgrader
         private string serverName = string.Empty;
         private bool active = false;
         private string dataSourceName = string.Empty;
-        private LocationType locationType = LocationType.DistributionList;
+        private LocationType locationType = LocationType.Imap;
     }
 }

@@ -39,6 +39,7 @@ namespace BradaTro.CS
         Eml,
         IM,
         Audit,
+        Journal,
     }
 
     /// <summary>
