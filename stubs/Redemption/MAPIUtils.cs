@@ -1,11 +1,17 @@
-// Stand-in for Redemption's MAPIUtils (see MailStore.cs): the helper the callers use.
+// Stand-in for Redemption's MAPIUtils (see MailStore.cs): the helpers the callers use.
 using System;
 using System.Collections;
 using System.Text;
 
 namespace Redemption
 {
-	public class MAPIUtils
+	public interface IMAPIUtils
+	{
+		string HrArrayToString(object Value);
+		void Cleanup();
+	}
+
+	public class MAPIUtils : IMAPIUtils
 	{
 		/// <summary>
 		/// The bytes of a binary property value (byte[] or an array of numbers) as upper-case hex.
@@ -18,6 +24,13 @@ namespace Redemption
 			foreach (object b in (IEnumerable)Value)
 				sb.Append(Convert.ToByte(b).ToString("X2"));
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// Releases Redemption's cached MAPI objects; the stand-in caches none.
+		/// </summary>
+		public void Cleanup()
+		{
 		}
 	}
 

@@ -1,16 +1,10 @@
 // Stand-in for Redemption's RDOFolder (see MailStore.cs): a folder of the store's tree on disk.
-using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace Redemption
 {
 	public class RDOFolder
 	{
-		/// <summary>PR_SOURCE_KEY.</summary>
-		private const int PR_SOURCE_KEY = 0x65E00102;
-
 		private readonly RDOStore store;
 		private readonly string relative;
 
@@ -20,9 +14,18 @@ namespace Redemption
 			this.relative = relative.Replace('\\', '/').Trim('/');
 		}
 
+		/// <summary>
+		/// The folder on disk; MAPI_E_NOT_FOUND when it is gone.
+		/// </summary>
 		internal string FullPath
 		{
-			get { return relative.Length == 0 ? store.Root : Path.Combine(store.Root, relative); }
+			get
+			{
+				string path = relative.Length == 0 ? store.Root : Path.Combine(store.Root, relative);
+				if (!Directory.Exists(path))
+					throw MailStore.NotFound("folder " + relative);
+				return path;
+			}
 		}
 
 		internal RDOStore Store
@@ -42,7 +45,18 @@ namespace Redemption
 
 		public string EntryID
 		{
-			get { return MailStore.ToEntryID(relative); }
+			get { return MailStore.EntryID(FullPath); }
+		}
+
+		public string StoreID
+		{
+			get { return store.EntryID; }
+		}
+
+		/// <summary>"\\Mailbox - address\Inbox\Sub"; the IPM root is "\\Mailbox - address".</summary>
+		public string FolderPath
+		{
+			get { return @"\\" + store.Name + (relative.Length == 0 ? "" : @"\" + relative.Replace('/', '\\')); }
 		}
 
 		/// <summary>
@@ -55,7 +69,7 @@ namespace Redemption
 				if (relative.Length == 0)
 					return null;
 				int slash = relative.LastIndexOf('/');
-				return new RDOFolder(store, slash < 0 ? "" : relative.Substring(0, slash));
+				return new RDOFolder2(store, slash < 0 ? "" : relative.Substring(0, slash));
 			}
 		}
 
@@ -70,20 +84,12 @@ namespace Redemption
 		}
 
 		/// <summary>
-		/// PR_SOURCE_KEY (a hash of the folder's path, as an array of bytes); other tags are null.
+		/// PR_SOURCE_KEY as an array of bytes; other tags are not kept (null).
 		/// </summary>
 		public object get_Fields(object PropTag)
 		{
-			if (PropTag is int && (int)PropTag == PR_SOURCE_KEY)
-			{
-				byte[] hash;
-				using (MD5 md5 = MD5.Create())
-					hash = md5.ComputeHash(Encoding.UTF8.GetBytes(store.Name + "/" + relative));
-				object[] key = new object[hash.Length];
-				for (int i = 0; i < hash.Length; i++)
-					key[i] = hash[i];
-				return key;
-			}
+			if (PropTag is int && (int)PropTag == MailStore.PR_SOURCE_KEY)
+				return MailStore.Binary(MailStore.FolderSourceKey(FullPath));
 			return null;
 		}
 	}

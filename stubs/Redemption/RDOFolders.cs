@@ -17,16 +17,15 @@ namespace Redemption
 
 		private string[] Names()
 		{
-			string[] dirs = Directory.GetDirectories(parent.FullPath);
+			string[] dirs = MailStore.SubFolders(parent.FullPath);
 			for (int i = 0; i < dirs.Length; i++)
 				dirs[i] = Path.GetFileName(dirs[i]);
-			Array.Sort(dirs, StringComparer.OrdinalIgnoreCase);
 			return dirs;
 		}
 
 		private RDOFolder Child(string name)
 		{
-			return new RDOFolder(parent.Store, parent.Relative.Length == 0 ? name : parent.Relative + "/" + name);
+			return new RDOFolder2(parent.Store, parent.Relative.Length == 0 ? name : parent.Relative + "/" + name);
 		}
 
 		public int Count
@@ -34,6 +33,10 @@ namespace Redemption
 			get { return Names().Length; }
 		}
 
+		/// <summary>
+		/// The sub folder at a 1-based index, or of a name (named _Item, as Item is the method below).
+		/// </summary>
+		[System.Runtime.CompilerServices.IndexerName("_Item")]
 		public RDOFolder this[object Index]
 		{
 			get
@@ -54,19 +57,27 @@ namespace Redemption
 		}
 
 		/// <summary>
+		/// As the indexer; the COM method hands the folder out as an object (IDispatch).
+		/// </summary>
+		public object Item(object Index)
+		{
+			return this[Index];
+		}
+
+		/// <summary>
 		/// Creates the sub folder Name (the folder type is not kept).
 		/// </summary>
 		public RDOFolder Add(string Name, object Type = null)
 		{
-			if (string.IsNullOrEmpty(Name) || Name.IndexOfAny(new char[] { '/', '\\', '\0' }) >= 0 || Name == "." || Name == "..")
+			if (string.IsNullOrEmpty(Name) || Name.IndexOfAny(new char[] { '/', '\\', '\0' }) >= 0 || Name.StartsWith("."))
 				throw new System.Runtime.InteropServices.COMException("MAPI_E_INVALID_PARAMETER: folder name " + Name,
 					unchecked((int)0x80070057));
-			RDOFolder folder = Child(Name);
-			if (Directory.Exists(folder.FullPath))
+			string path = Path.Combine(parent.FullPath, Name);
+			if (Directory.Exists(path))
 				throw new System.Runtime.InteropServices.COMException("MAPI_E_COLLISION: folder " + Name + " exists",
 					unchecked((int)0x80040604));
-			Directory.CreateDirectory(folder.FullPath);
-			return folder;
+			Directory.CreateDirectory(path);
+			return Child(Name);
 		}
 
 		public IEnumerator GetEnumerator()

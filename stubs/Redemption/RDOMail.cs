@@ -4,8 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using MimeKit;
+using MimeKit.Utils;
 
 namespace Redemption
 {
@@ -15,6 +17,10 @@ namespace Redemption
 		private const int PR_CONVERSATION_TOPIC = 0x0070001E;
 		private const int PR_CONVERSATION_INDEX = 0x00710102;
 		private const int PR_TRANSPORT_MESSAGE_HEADERS = 0x007D001F;
+		private const int PR_INTERNET_MESSAGE_ID = 0x1035001E;
+		private const int PR_SENDER_NAME = 0x0C1A001F;
+		private const int PR_SENDER_ADDRTYPE = 0x0C1E001F;
+		private const int PR_SENDER_EMAIL_ADDRESS = 0x0C1F001F;
 
 		private readonly string folder;
 		private string file;
@@ -66,7 +72,11 @@ namespace Redemption
 			get
 			{
 				if (content == null)
+				{
+					if (!File.Exists(file))
+						throw MailStore.NotFound("message " + Path.GetFileName(file));
 					content = File.ReadAllBytes(file);
+				}
 				return content;
 			}
 		}
@@ -118,11 +128,31 @@ namespace Redemption
 		}
 
 		/// <summary>
-		/// The Date header in local time; DateTime.MinValue when the message has none.
+		/// The Date header in local time; else the file's time, DateTime.MinValue for a new message.
 		/// </summary>
 		public DateTime SentOn
 		{
-			get { return Message.Headers.Contains(HeaderId.Date) ? Message.Date.LocalDateTime : DateTime.MinValue; }
+			get
+			{
+				DateTimeOffset date;
+				string value = Message.Headers[HeaderId.Date];
+				if (value != null && DateUtils.TryParse(value, out date))
+					return date.LocalDateTime;
+				return file == null ? DateTime.MinValue : File.GetLastWriteTime(file);
+			}
+		}
+
+		/// <summary>The date of the newest Received header in local time, else SentOn.</summary>
+		public DateTime ReceivedTime
+		{
+			get
+			{
+				DateTimeOffset date;
+				string received = Message.Headers[HeaderId.Received];
+				if (received != null && received.LastIndexOf(';') >= 0 && DateUtils.TryParse(received.Substring(received.LastIndexOf(';') + 1), out date))
+					return date.LocalDateTime;
+				return SentOn;
+			}
 		}
 
 		public string MessageClass
@@ -131,10 +161,51 @@ namespace Redemption
 			set { Props["MessageClass"] = value; }
 		}
 
+		/// <summary>
+		/// The read state kept in the side file; without one, a file named "*.seen.eml" is read.
+		/// </summary>
 		public bool UnRead
 		{
-			get { return string.Equals(Prop("UnRead"), "True", StringComparison.OrdinalIgnoreCase); }
+			get
+			{
+				string value = Prop("UnRead");
+				if (value == null)
+					return file == null || !MailStore.IsSeen(file);
+				return string.Equals(value, "True", StringComparison.OrdinalIgnoreCase);
+			}
 			set { Props["UnRead"] = value.ToString(); }
+		}
+
+		private MailboxAddress Address(HeaderId id)
+		{
+			InternetAddressList list;
+			string value = Message.Headers[id];
+			return value != null && InternetAddressList.TryParse(value, out list) ? list.Mailboxes.FirstOrDefault() : null;
+		}
+
+		private MailboxAddress SenderAddress
+		{
+			get { return Address(HeaderId.Sender) ?? Address(HeaderId.From); }
+		}
+
+		/// <summary>The author the message was sent for (From); null when it has none.</summary>
+		public RDOAddressEntry SentOnBehalfOf
+		{
+			get
+			{
+				MailboxAddress from = Address(HeaderId.From);
+				return from == null ? null : new RDOAddressEntry(from);
+			}
+		}
+
+		/// <summary>The sender (Sender, else From); null for a message never sent.</summary>
+		public RDOAddressEntry Sender
+		{
+			get
+			{
+				MailboxAddress sender = SenderAddress;
+				return sender == null ? null : new RDOAddressEntry(sender);
+			}
 		}
 
 		public int FlagIcon
@@ -149,8 +220,9 @@ namespace Redemption
 		}
 
 		/// <summary>
-		/// Subject, conversation topic and index and the transport headers come from the MIME
-		/// text; named properties (string tags) from the side file; anything else is null.
+		/// Subject, conversation topic and index, the transport headers, the Internet message id
+		/// and the PR_SENDER_* properties come from the MIME text; named properties (string tags)
+		/// from the side file; anything else is null.
 		/// </summary>
 		public object get_Fields(object PropTag)
 		{
@@ -170,6 +242,16 @@ namespace Redemption
 					catch (FormatException) { return null; }
 				case PR_TRANSPORT_MESSAGE_HEADERS:
 					return HeaderBlock();
+				case PR_INTERNET_MESSAGE_ID:
+					string id = Message.Headers[HeaderId.MessageId];
+					return string.IsNullOrEmpty(id) ? null : id.Trim();
+				case PR_SENDER_ADDRTYPE:
+					return SenderAddress == null ? null : "SMTP";
+				case PR_SENDER_EMAIL_ADDRESS:
+					return SenderAddress == null ? null : SenderAddress.Address;
+				case PR_SENDER_NAME:
+					MailboxAddress sender = SenderAddress;
+					return sender == null ? null : (string.IsNullOrEmpty(sender.Name) ? sender.Address : sender.Name);
 				default:
 					return null;
 			}

@@ -12,7 +12,7 @@ namespace Redemption
 
 		internal RDOPstStore(string pstPath, string displayName)
 			: base(Path.Combine(Path.GetTempPath(), "pst_" + Guid.NewGuid().ToString("N")),
-				string.IsNullOrEmpty(displayName) ? Path.GetFileNameWithoutExtension(pstPath) : displayName, true)
+				string.IsNullOrEmpty(displayName) ? Path.GetFileNameWithoutExtension(pstPath) : displayName, true, null)
 		{
 			this.pstPath = Path.GetFullPath(pstPath);
 			Directory.CreateDirectory(Root);

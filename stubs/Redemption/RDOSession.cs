@@ -1,5 +1,5 @@
 // Stand-in for Redemption's RDOSession (see MailStore.cs): logs on to a PST file or an Exchange
-// mailbox folder and opens .msg files.
+// mailbox folder, opens the other mailboxes of the same root and opens .msg files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,12 +40,28 @@ namespace Redemption
 		/// </summary>
 		public void LogonExchangeMailbox(string User, string ServerName)
 		{
-			root = MailStore.ExchangeRoot(ServerName);
-			string folder = Path.Combine(root, User.ToLowerInvariant());
-			if (!Directory.Exists(folder))
+			string exchangeRoot = MailStore.ExchangeRoot(ServerName);
+			string folder = MailStore.Mailbox(exchangeRoot, User);
+			if (folder == null)
 				throw new System.Runtime.InteropServices.COMException("MAPI_E_LOGON_FAILED: no mailbox " + User + " on " + ServerName,
 					MailStore.MAPI_E_LOGON_FAILED);
-			stores.Insert(0, new RDOStore(folder, "Mailbox - " + User, true));
+			root = exchangeRoot;
+			stores.Insert(0, new RDOStore(folder, "Mailbox - " + User, true, User));
+		}
+
+		/// <summary>
+		/// Another mailbox of the logged-on Exchange server; MAPI_E_NOT_FOUND when there is none.
+		/// </summary>
+		public RDOStore GetSharedMailbox(object Mailbox)
+		{
+			RDOStore own = Stores.DefaultStore;
+			string address = Convert.ToString(Mailbox);
+			if (own.Address != null && string.Equals(address, own.Address, StringComparison.OrdinalIgnoreCase))
+				return own;
+			string folder = root == null ? null : MailStore.Mailbox(root, address);
+			if (folder == null)
+				throw MailStore.NotFound("mailbox " + address);
+			return new RDOStore(folder, "Mailbox - " + address, true, address);
 		}
 
 		public RDOFolder GetDefaultFolder(rdoDefaultFolders FolderType)
@@ -71,6 +87,7 @@ namespace Redemption
 			foreach (RDOStore store in stores)
 				store.Close();
 			stores.Clear();
+			root = null;
 		}
 	}
 

@@ -46,7 +46,7 @@ namespace Redemption
 			string folder = root == null ? null : Path.Combine(root, "Public Folders");
 			if (folder == null || !Directory.Exists(folder))
 				throw MailStore.NotFound("public folders store");
-			return new RDOStore(folder, "Public Folders", false);
+			return new RDOStore(folder, "Public Folders", false, null);
 		}
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for Redemption's ICS folder synchronizer (IRDOFolderSynchronizer and its sync
-// collection and items; see MailboxFolders.cs): the changes of a mailbox folder since a sync state.
+// collection and items; see MailStore.cs): the changes of a mailbox folder since a sync state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,20 +47,21 @@ namespace Redemption
 		public IRDOSyncMessagesCollection SyncItems(object SyncData, object Restriction = null)
 		{
 			string path = this.folder.FullPath;
-			Dictionary<string, bool> seen = MailboxFolders.ParseState(SyncData as string);
+			Dictionary<string, bool> seen = MailStore.ParseState(SyncData as string);
 			if (seen == null)
-				throw new COMException("MAPI_E_CORRUPT_DATA: not a sync state of this folder", MailboxFolders.MAPI_E_CORRUPT_DATA);
+				throw new COMException("MAPI_E_CORRUPT_DATA: not a sync state of this folder", MailStore.MAPI_E_CORRUPT_DATA);
 
-			SortedDictionary<string, string> items = MailboxFolders.Items(path);
+			SortedDictionary<string, string> items = MailStore.Items(path);
 			List<IRDOSyncMessageItem> changes = new List<IRDOSyncMessageItem>();
 			foreach (KeyValuePair<string, string> entry in items)
 			{
-				bool read = MailboxFolders.IsRead(entry.Value);
+				RDOMail mail = RDOMail.FromFile(entry.Value);
+				bool read = !mail.UnRead;
 				bool wasRead;
 				bool known = seen.TryGetValue(entry.Key, out wasRead);
 				if (!known || wasRead != read)
 				{
-					changes.Add(new SyncMessageItem(rdoSyncItemKind.olSyncItemChanged, Key(path, entry.Key), !known, new RDOMail(entry.Value)));
+					changes.Add(new SyncMessageItem(rdoSyncItemKind.olSyncItemChanged, Key(path, entry.Key), !known, mail));
 					seen[entry.Key] = read;
 				}
 			}
@@ -69,12 +70,12 @@ namespace Redemption
 				changes.Add(new SyncMessageItem(rdoSyncItemKind.olSyncItemDeleted, Key(path, key), false, null));
 				seen.Remove(key);
 			}
-			return new SyncMessagesCollection(changes, MailboxFolders.WriteState(seen));
+			return new SyncMessagesCollection(changes, MailStore.WriteState(seen));
 		}
 
 		private static string Key(string folder, string itemKey)
 		{
-			return MailboxFolders.Hex(MailboxFolders.ItemSourceKey(folder, itemKey));
+			return MailStore.Hex(MailStore.ItemSourceKey(folder, itemKey));
 		}
 	}
 
@@ -98,7 +99,7 @@ namespace Redemption
 		public IRDOSyncMessageItem Item(int Index)
 		{
 			if (Index < 1 || Index > this.items.Count)
-				throw MailboxFolders.NotFound("sync item " + Index);
+				throw MailStore.NotFound("sync item " + Index);
 			return this.items[Index - 1];
 		}
 
@@ -143,7 +144,7 @@ namespace Redemption
 			get
 			{
 				if (this.item == null)
-					throw MailboxFolders.NotFound("deleted message " + this.sourceKey);
+					throw MailStore.NotFound("deleted message " + this.sourceKey);
 				return this.item;
 			}
 		}

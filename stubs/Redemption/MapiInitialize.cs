@@ -1,6 +1,7 @@
 // Stand-in for BradaTro.MapiInit, the maker's native shim around MAPIInitialize/MAPIUninitialize
-// (mapi32.dll, Windows and Outlook/Exchange MAPI only). The mailboxes of this stand-in
-// (see MailboxFolders.cs) need no MAPI subsystem: Init and UnInit only count the callers.
+// (mapi32.dll, Windows and Outlook/Exchange MAPI only); it ships in the Redemption stand-in's
+// assembly. The mailboxes of that stand-in (see MailStore.cs) need no MAPI subsystem: Init and
+// UnInit only count the callers.
 using System.Diagnostics;
 using System.Threading;
 
