@@ -43,25 +43,27 @@ namespace SearchComponent.Tests
 		public Search.Query.SearchQuery Query { get; private set; }
 		public Search.Indexer.IndexScheduler Scheduler { get; private set; }
 		private System.Runtime.Remoting.Channels.Tcp.TcpChannel remoting;
+		private FbConnection storeKeeper;
 
 		public SearchFixture()
 		{
-			// Embedded Firebird keeps its process-wide locks in /tmp/firebird, shared with every
-			// other process on the machine; a lock folder of its own keeps this run apart (its
-			// databases are its own). Set before the client library is loaded.
-			string locks = Path.Combine(Path.GetTempPath(), "search-tests-fblock");
+			Root = Path.Combine(Path.GetTempPath(), "search-tests-" + Guid.NewGuid().ToString("N"));
+			// Embedded Firebird keeps its lock and shared-memory files in /tmp/firebird, shared with
+			// every other process on the machine; a lock folder of this run's own keeps it apart
+			// from other runs and from files left by a run that was killed. Set before the client
+			// library is loaded.
+			string locks = Path.Combine(Root, "fblock");
 			Directory.CreateDirectory(locks);
 			Environment.SetEnvironmentVariable("FIREBIRD_LOCK", locks);
 			KeepAppSettings();
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
-			// The components' traces, for a failing run.
-			System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(Path.Combine(bin, "trace.log")));
+			// The components' traces, for a failing run (this run's only).
+			System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(new StreamWriter(Path.Combine(bin, "trace.log"), false)));
 			System.Diagnostics.Trace.AutoFlush = true;
 			Directory.SetCurrentDirectory(bin);
 			// The indexer spools large documents to "temp" under the working directory.
 			Directory.CreateDirectory(Path.Combine(bin, "temp"));
 
-			Root = Path.Combine(Path.GetTempPath(), "search-tests-" + Guid.NewGuid().ToString("N"));
 			ConfigDir = Path.Combine(Root, "Data");
 			Directory.CreateDirectory(ConfigDir);
 			File.Copy(Path.Combine(bin, "BradaTroSettings.xml"), Path.Combine(ConfigDir, "BradaTroSettings.xml"));
@@ -83,6 +85,7 @@ namespace SearchComponent.Tests
 			SchemaDetails details = new SchemaDetails(Store.Management.MessageType.Eml, Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
 			if (!helper.CheckConnection(storeConfig, details))
 				throw new InvalidOperationException("Store.Management cannot reach the store database.");
+			storeKeeper = Keep(Path.Combine(Root, "store.fdb"));
 			helper.GetSchemaDetails(storeConfig, ref details);
 			if (!helper.CreateSchema(storeConfig, ref details))
 				throw new InvalidOperationException("Store.Management did not create the store schema.");
@@ -155,6 +158,54 @@ namespace SearchComponent.Tests
 				throw new InvalidOperationException("Search.Query did not initialise.");
 			if (!Query.CreateIndex(new Guid(StoreGuid), IndexRoot))
 				throw new InvalidOperationException("Search.Query did not create the index.");
+		}
+
+		/// <summary>
+		/// Holds an embedded attachment to the store until Dispose. The embedded engine of
+		/// Firebird 3.0.11 (os_utils::openCreateSharedFile) loops for ever on fstat when it opens a
+		/// lock or monitoring file on a thread whose errno is left at EINTR, as Mono's thread pool
+		/// threads often are. A database's lock file is opened when it is started (first
+		/// attachment), its monitoring file on the first detach; clearing the store's connection
+		/// pool at the end detached its first (and last) attachments on thread pool threads, where
+		/// the run hung. With this attachment the store stays started and its files are opened
+		/// once, here, on a new thread (errno clear): a second connection opened and closed makes
+		/// the first detach. The meta database is not held: the indexer drops and recreates it.
+		/// </summary>
+		private static FbConnection Keep(string file)
+		{
+			FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
+			builder.Database = file;
+			builder.UserID = "SYSDBA";
+			builder.Password = "masterkey";
+			builder.ServerType = FbServerType.Embedded;
+			builder.Pooling = false;
+			FbConnection keeper = new FbConnection(builder.ConnectionString);
+			OnNewThread(delegate
+			{
+				keeper.Open();
+				using (FbConnection first = new FbConnection(builder.ConnectionString))
+				{
+					first.Open();
+				}
+			});
+			return keeper;
+		}
+
+		/// <summary>
+		/// Runs embedded Firebird work that may open its shared files on a thread of its own.
+		/// </summary>
+		private static void OnNewThread(ThreadStart work)
+		{
+			Exception error = null;
+			Thread thread = new Thread(delegate()
+			{
+				try { work(); }
+				catch (Exception e) { error = e; }
+			});
+			thread.Start();
+			thread.Join();
+			if (error != null)
+				throw new InvalidOperationException("Embedded Firebird failed.", error);
 		}
 
 		private static int FreePort()
@@ -314,7 +365,14 @@ namespace SearchComponent.Tests
 			try { MetaStore.UnInit(); } catch (Exception) { }
 			try { Management.UnInit(); } catch (Exception) { }
 			try { System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(remoting); } catch (Exception) { }
-			FbConnection.ClearAllPools();
+			// The store's pooled attachments are detached while the keeper holds the store, then
+			// the keeper's detach shuts it down.
+			OnNewThread(delegate
+			{
+				FbConnection.ClearAllPools();
+				if (storeKeeper != null)
+					storeKeeper.Dispose();
+			});
 			try { Directory.Delete(Root, true); } catch (IOException) { }
 		}
 	}

@@ -31,6 +31,10 @@ namespace Utilities.Tests
                 Assert.True(new FileInfo(f).Length > 80 * 1024);
                 Assert.True(HtmlFind.FindAnyInFile(f, new[] { "needle" }, false) > 0);
                 Assert.Equal(-1, HtmlFind.FindAnyInFile(f, new[] { "body" }, false));
+                var all = HtmlFind.FindAllInFile(f, new[] { "needle", "filler", "body" }, false);
+                Assert.Single(all["needle"]);
+                Assert.Equal(9000, all["filler"].Count);
+                Assert.False(all.ContainsKey("body"));
             }
         }
     }
