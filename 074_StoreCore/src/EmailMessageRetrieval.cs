@@ -3063,7 +3063,7 @@ namespace Store.Core
 				"db", mm.DatabaseId.ToString(),
 				"message", mm.MessageId,
 				"user", mm.UserGuid,
-				"folderId", mm.TagId,
+				"folderId", mm.ValidTagId ? mm.TagId : null,
 				"itemKey", itemKey);
 
 			Trace.WriteLine(String.Format(">>AddItemToFolder {0}", meta), CATEGORY);

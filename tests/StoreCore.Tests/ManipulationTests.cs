@@ -1,14 +1,8 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Transactions;
 using BradaTro.Ada.Security;
-using BradaTro.Enveloping;
-using DLE;
-using DLE.Base;
+using BradaTro.UMPolling.ComputeHash;
 using Store.Core;
 using Store.Dal;
 using Store.Dal.Elements;
@@ -39,52 +33,26 @@ namespace StoreCore.Tests
 		}
 
 		/// <summary>
-		/// Archives one plain message of Bob's through DLE.Agent and returns its id.
+		/// Archives one message of Bob's through DLE.Agent and returns its id.
 		/// </summary>
 		private int Archive(string subject)
 		{
-			string dir = Path.Combine(store.Root, "m-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			File.WriteAllText(Path.Combine(dir, "m.eml"), "From: ann@example.org\r\nTo: bob@example.test\r\nSubject: " + subject + "\r\n\r\nHi\r\n");
-			File.WriteAllText(Path.Combine(dir, "m.body"), "Hi");
-			Envelope envelope = new Envelope();
-			envelope.Archive = true;
-			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
-			envelope.Header.Subject = subject;
-			envelope.Header.ThreadSubject = subject + Guid.NewGuid().ToString("N");
-			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
-			envelope.Header.MessageDate = envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 0, 0);
-			envelope.Header.Direction = EmailDirection.Inbound;
-			EmailUser owner = new EmailUser();
-			owner.Guid = Bob;
-			owner.UserName = "LANDETRO\\bob";
-			owner.EmailAddress = "bob@example.test";
-			owner.Type = BradaTro.Enveloping.AddressType.To;
-			envelope.Owners.Add(owner);
-			envelope.Body = new EmailBody();
-			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
-			envelope.Body.File = Path.Combine(dir, "m.body");
-			envelope.Source = new EmailSource();
-			envelope.Source.File = Path.Combine(dir, "m.eml");
-			Hashtable envelopes = new Hashtable();
-			envelopes.Add("e", envelope);
+			string source;
+			return store.Archive(store.StoreGuid, store.NewEnvelope("ann@example.org", subject, "Hi", null, null, out source, Bob));
+		}
 
-			using (TransactionScope scope = new TransactionScope())
-			{
-				DataItem item = new DataItem(StoreCoreFixture.AppId, "welbetra.eml");
-				item.ExtraInfo = store.StoreGuid;
-				AgentTransaction transaction = store.Agent.BeginTransaction(item, Transaction.Current);
-				using (MemoryStream stream = new MemoryStream())
-				{
-					new BinaryFormatter().Serialize(stream, envelopes);
-					transaction.WriteObjectStream(stream.ToArray());
-				}
-				Hashtable refs;
-				Assert.True(transaction.Transfer(out refs));
-				scope.Complete();
-				return (int)refs["e"];
-			}
+		/// <summary>
+		/// The match the Outlook add-in looks up for an item of Bob's: by the hash of the message's
+		/// sender, subject, dates and Internet message id (as Store.Dal hashes it on upload, with
+		/// the CHSettings.xml of the settings folder). It names the message but no folder (tag).
+		/// </summary>
+		private BradaTroMatch MatchByHash(int id)
+		{
+			Store.Dal.Elements.Email.Message message = store.Retrieval.GetMessage(db, id);
+			ComputeHash hash = new ComputeHash();
+			hash.Init(".");
+			string sender = message.AddressCollection.Single(a => a.Type == Store.Dal.Elements.Email.AddressType.From).Email;
+			return store.Retrieval.FindMatch(Bob, hash.ComputeHashS(sender, message.Subject, message.SentDate, message.ReceivedDate, message.InetMessageId), message.SentDate, 0);
 		}
 
 		private int[] TagIdsOf(int messageId)
@@ -141,8 +109,8 @@ namespace StoreCore.Tests
 		}
 
 		// ---- Outlook-sync folders ----
-		// AddItemToFolder's match names the message; its tag id (audited as the folder id) is 0
-		// for a folder the store does not know yet.
+		// AddItemToFolder takes the match FindMatch finds by the message's hash: it names the
+		// message, with no tag (folder) id.
 
 		[Fact]
 		public void ItemAddedToAFolderIsFoundReadRenamedAndRemoved()
@@ -151,7 +119,7 @@ namespace StoreCore.Tests
 			string folderKey = Guid.NewGuid().ToString("N").PadRight(44, 'F');
 			string itemKey = Guid.NewGuid().ToString("N").PadRight(44, 'I');
 
-			BradaTroMatch match = store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, id, 0),
+			BradaTroMatch match = store.Retrieval.AddItemToFolder(MatchByHash(id),
 				"Projects " + id, FolderType.Other, itemKey, folderKey, null, false);
 			Assert.True(match.ValidTagId);
 
@@ -178,8 +146,8 @@ namespace StoreCore.Tests
 			int first = Archive("First"), second = Archive("Second");
 			string folderKey = Guid.NewGuid().ToString("N").PadRight(44, 'F');
 			string key1 = Guid.NewGuid().ToString("N").PadRight(44, '1'), key2 = Guid.NewGuid().ToString("N").PadRight(44, '2');
-			store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, first, 0), "Bulk " + first, FolderType.Other, key1, folderKey, null, true);
-			store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, second, 0), "Bulk " + first, FolderType.Other, key2, folderKey, null, true);
+			store.Retrieval.AddItemToFolder(MatchByHash(first), "Bulk " + first, FolderType.Other, key1, folderKey, null, true);
+			store.Retrieval.AddItemToFolder(MatchByHash(second), "Bulk " + first, FolderType.Other, key2, folderKey, null, true);
 
 			store.Retrieval.RemoveAllMessagesFromFolder(store.Retrieval.FindFolder(Bob, folderKey));
 
@@ -203,7 +171,7 @@ namespace StoreCore.Tests
 			store.Retrieval.AssignTag(db, id, tagId);
 			Assert.Contains(tagId, TagIdsOf(id));
 
-			BradaTroMatch filed = store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, id, 0), "Mine " + id, FolderType.Inbox, itemKey, folderKey, null, false);
+			BradaTroMatch filed = store.Retrieval.AddItemToFolder(MatchByHash(id), "Mine " + id, FolderType.Inbox, itemKey, folderKey, null, false);
 			Assert.Equal(id, store.Retrieval.FindMatch(Bob, itemKey, folderKey, 0).MessageId);
 			store.Retrieval.RemoveItemFromFolder(filed);
 			Assert.Null(store.Retrieval.FindMatch(Bob, itemKey, folderKey, 0));
@@ -280,7 +248,7 @@ namespace StoreCore.Tests
 			long tagged = BobsTimestamp();
 			Assert.True(tagged > archived);
 
-			BradaTroMatch match = store.Retrieval.AddItemToFolder(new BradaTroMatch(db, Bob, id, 0), "Watched " + id, FolderType.Other,
+			BradaTroMatch match = store.Retrieval.AddItemToFolder(MatchByHash(id), "Watched " + id, FolderType.Other,
 				Guid.NewGuid().ToString("N").PadRight(44, 'I'), Guid.NewGuid().ToString("N").PadRight(44, 'F'), null, false);
 			long filed = BobsTimestamp();
 			Assert.True(filed > tagged);

@@ -1,15 +1,9 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
-using System.Transactions;
 using BradaTro.Ada.Security;
-using BradaTro.Enveloping;
-using DLE;
-using DLE.Base;
 using Store.Core;
 using Store.Dal;
 using Store.Dal.Elements;
@@ -61,73 +55,14 @@ namespace StoreCore.Tests
 		}
 
 		/// <summary>
-		/// Archives one message from carol@example.org through DLE.Agent, owned by the given users.
+		/// Archives one message from carol@example.org through DLE.Agent, owned by the given users:
+		/// the topic with an attachment, or else the reply "RE: " + topic.
 		/// </summary>
 		private int Archive(string topic, string threadIndex, bool withAttachment, params string[] owners)
 		{
-			string dir = Path.Combine(store.Root, "r-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			string subject = withAttachment ? topic : "RE: " + topic;
-			string source = "From: Carol <carol@example.org>\r\nTo: ann@example.org\r\nSubject: " + subject + "\r\nMIME-Version: 1.0\r\n"
-				+ "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nSee the plan\r\n"
-				+ (withAttachment ? "--b\r\nContent-Type: text/plain; name=\"plan.txt\"\r\nContent-Disposition: attachment; filename=\"plan.txt\"\r\n\r\nStep one\r\n" : "")
-				+ "--b--\r\n";
-			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
-			File.WriteAllText(Path.Combine(dir, "m.body"), "See the plan");
-
-			Envelope envelope = new Envelope();
-			envelope.Archive = true;
-			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
-			envelope.Header.Subject = subject;
-			envelope.Header.ThreadSubject = topic;
-			envelope.Header.ThreadIndex = threadIndex;
-			envelope.Header.MessageDate = envelope.Header.ReceivedDate = new DateTime(2026, 12, 8, 9, 0, 0);
-			envelope.Header.Size = source.Length;
-			envelope.Header.Direction = EmailDirection.Inbound;
-			BradaTro.Enveloping.EmailAddress from = new BradaTro.Enveloping.EmailAddress();
-			from.DisplayName = "Carol";
-			from.Email = "carol@example.org";
-			from.Type = BradaTro.Enveloping.AddressType.From;
-			envelope.Header.Addresses.Add(from);
-			foreach (string guid in owners)
-			{
-				EmailUser owner = new EmailUser();
-				owner.Guid = guid;
-				owner.UserName = "EXAMPLE\\" + guid.Substring(0, 8);
-				owner.Type = BradaTro.Enveloping.AddressType.To;
-				envelope.Owners.Add(owner);
-			}
-			envelope.Body = new EmailBody();
-			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
-			envelope.Body.File = Path.Combine(dir, "m.body");
-			envelope.Source = new EmailSource();
-			envelope.Source.File = Path.Combine(dir, "m.eml");
-			if (withAttachment)
-			{
-				EmailAttachment attachment = new EmailAttachment();
-				attachment.Name = "plan.txt";
-				attachment.Size = 8;
-				envelope.Attachments.Add(attachment);
-			}
-			Hashtable envelopes = new Hashtable();
-			envelopes.Add("e", envelope);
-
-			using (TransactionScope scope = new TransactionScope())
-			{
-				DataItem item = new DataItem(StoreCoreFixture.AppId, "welbetra.eml");
-				item.ExtraInfo = store.StoreGuid;
-				AgentTransaction transaction = store.Agent.BeginTransaction(item, Transaction.Current);
-				using (MemoryStream stream = new MemoryStream())
-				{
-					new BinaryFormatter().Serialize(stream, envelopes);
-					transaction.WriteObjectStream(stream.ToArray());
-				}
-				Hashtable refs;
-				Assert.True(transaction.Transfer(out refs));
-				scope.Complete();
-				return (int)refs["e"];
-			}
+			string source;
+			return store.Archive(store.StoreGuid, store.NewEnvelope("carol@example.org", withAttachment ? topic : "RE: " + topic, "See the plan",
+				withAttachment ? "plan.txt" : null, threadIndex, out source, owners));
 		}
 
 		/// <summary>

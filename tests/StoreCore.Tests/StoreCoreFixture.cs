@@ -1,11 +1,18 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Principal;
 using System.Threading;
+using System.Transactions;
 using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
+using BradaTro.Enveloping;
+using DLE;
+using DLE.Base;
 using FirebirdSql.Data.FirebirdClient;
+using Xunit;
 
 namespace StoreCore.Tests
 {
@@ -17,7 +24,8 @@ namespace StoreCore.Tests
 	/// Firebird). Both are
 	/// registered with the configuration service of this process, the Firebird store as the active
 	/// one; DLE.Agent is initialised from the shipped AgentSettings.xml, so its resolver reads the
-	/// shipped SPSettings.xml.
+	/// shipped SPSettings.xml. The tests archive their messages through it with NewEnvelope and
+	/// Transfer (or Archive).
 	/// </summary>
 	public sealed class StoreCoreFixture : IDisposable
 	{
@@ -78,6 +86,109 @@ namespace StoreCore.Tests
 				throw new InvalidOperationException("DLE.Agent did not initialise.");
 			Retrieval = new Store.Core.EmailMessageRetrieval();
 			Retrieval.Init(configDir);
+		}
+
+		/// <summary>
+		/// An envelope as the WELBETRA enveloper writes it, its source and body files in a new
+		/// folder: an inbound message of 7 Dec 2026 from the given address with a plain-text body
+		/// and, when attachment names one, a text attachment reading "Step one". A subject "RE: x"
+		/// continues the thread "x"; without a thread index the message starts its own thread.
+		/// The owners are user guids.
+		/// </summary>
+		public Envelope NewEnvelope(string from, string subject, string body, string attachment, string threadIndex, out string source, params string[] owners)
+		{
+			string dir = Path.Combine(Root, "queue-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			source = "From: " + from + "\r\nTo: bob@example.org\r\nSubject: " + subject + "\r\nMessage-ID: " + messageId + "\r\n"
+				+ "Date: Mon, 7 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n"
+				+ "--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" + body + "\r\n"
+				+ (attachment == null ? "" : "--b1\r\nContent-Type: text/plain; name=\"" + attachment + "\"\r\nContent-Disposition: attachment; filename=\""
+					+ attachment + "\"\r\n\r\nStep one\r\n")
+				+ "--b1--\r\n";
+			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
+			File.WriteAllText(Path.Combine(dir, "m.body"), body);
+
+			Envelope envelope = new Envelope();
+			envelope.Archive = true;
+			envelope.Header = new EmailHeader();
+			envelope.Header.MessageId = messageId;
+			envelope.Header.Subject = subject;
+			envelope.Header.ThreadSubject = subject.StartsWith("RE: ") ? subject.Substring(4) : subject;
+			envelope.Header.ThreadIndex = threadIndex ?? "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
+			envelope.Header.MessageDate = new DateTime(2026, 12, 7, 10, 0, 0);
+			envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 1, 0);
+			envelope.Header.Size = source.Length;
+			envelope.Header.Direction = EmailDirection.Inbound;
+			BradaTro.Enveloping.EmailAddress sender = new BradaTro.Enveloping.EmailAddress();
+			sender.DisplayName = from;
+			sender.Email = from;
+			sender.Type = BradaTro.Enveloping.AddressType.From;
+			envelope.Header.Addresses.Add(sender);
+			foreach (string guid in owners)
+			{
+				EmailUser owner = new EmailUser();
+				owner.Guid = guid;
+				owner.UserName = "EXAMPLE\\" + guid.Substring(0, 8);
+				owner.Type = BradaTro.Enveloping.AddressType.To;
+				envelope.Owners.Add(owner);
+			}
+			envelope.Body = new EmailBody();
+			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
+			envelope.Body.Charset = "utf-8";
+			envelope.Body.File = Path.Combine(dir, "m.body");
+			envelope.Source = new EmailSource();
+			envelope.Source.File = Path.Combine(dir, "m.eml");
+			if (attachment != null)
+			{
+				EmailAttachment part = new EmailAttachment();
+				part.Name = attachment;
+				part.MimeType = "text/plain";
+				part.Size = 8;
+				envelope.Attachments.Add(part);
+			}
+			return envelope;
+		}
+
+		/// <summary>
+		/// One upload transaction through DLE.Agent as the WELBETRA uploader runs it: the
+		/// serialized table of envelopes goes in chunks to the agent, Transfer hands it to the
+		/// store's uploader, the scope completes. Returns the message ids by envelope name.
+		/// </summary>
+		public Hashtable Transfer(string itemType, string storeGuid, Hashtable envelopes)
+		{
+			using (TransactionScope scope = new TransactionScope())
+			{
+				DataItem item = new DataItem(AppId, itemType);
+				item.ExtraInfo = storeGuid;
+				AgentTransaction transaction = Agent.BeginTransaction(item, Transaction.Current);
+				Assert.NotNull(transaction);
+				using (MemoryStream stream = new MemoryStream())
+				{
+					new BinaryFormatter().Serialize(stream, envelopes);
+					byte[] data = stream.ToArray();
+					for (int offset = 0; offset < data.Length; offset += 4096)
+					{
+						byte[] chunk = new byte[Math.Min(4096, data.Length - offset)];
+						Array.Copy(data, offset, chunk, 0, chunk.Length);
+						transaction.WriteObjectStream(chunk);
+					}
+				}
+				Hashtable refs;
+				Assert.True(transaction.Transfer(out refs));
+				scope.Complete();
+				return refs;
+			}
+		}
+
+		/// <summary>
+		/// Archives one envelope into the given store and returns its message id.
+		/// </summary>
+		public int Archive(string storeGuid, Envelope envelope)
+		{
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add("e", envelope);
+			return (int)Transfer("welbetra.eml", storeGuid, envelopes)["e"];
 		}
 
 		/// <summary>

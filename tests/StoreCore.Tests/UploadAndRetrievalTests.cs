@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
-using System.Transactions;
 using BradaTro.Enveloping;
 using DLE;
 using DLE.Base;
@@ -31,106 +29,11 @@ namespace StoreCore.Tests
 		}
 
 		/// <summary>
-		/// An envelope of a message with one attachment, its body and source files in a new folder.
+		/// A message from Ann to the owner with one attachment.
 		/// </summary>
 		private Envelope NewEnvelope(string subject, out string source)
 		{
-			string dir = Path.Combine(store.Root, "queue-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
-			source =
-				"From: Ann <ann@example.org>\r\n" +
-				"To: Bob <bob@example.org>\r\n" +
-				"Subject: " + subject + "\r\n" +
-				"Message-ID: " + messageId + "\r\n" +
-				"Date: Mon, 7 Dec 2026 10:00:00 +0000\r\n" +
-				"MIME-Version: 1.0\r\n" +
-				"Content-Type: multipart/mixed; boundary=\"b1\"\r\n" +
-				"\r\n" +
-				"--b1\r\n" +
-				"Content-Type: text/plain; charset=utf-8\r\n" +
-				"\r\n" +
-				"Hello Bob\r\n" +
-				"--b1\r\n" +
-				"Content-Type: text/plain; name=\"notes.txt\"\r\n" +
-				"Content-Disposition: attachment; filename=\"notes.txt\"\r\n" +
-				"\r\n" +
-				"The notes\r\n" +
-				"--b1--\r\n";
-			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
-			File.WriteAllText(Path.Combine(dir, "m.body"), "Hello Bob");
-
-			Envelope envelope = new Envelope();
-			envelope.Archive = true;
-			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = messageId;
-			envelope.Header.Subject = subject;
-			envelope.Header.ThreadSubject = subject;
-			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
-			envelope.Header.MessageDate = new DateTime(2026, 12, 7, 10, 0, 0);
-			envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 1, 0);
-			envelope.Header.Size = source.Length;
-			envelope.Header.Priority = 1;
-			envelope.Header.Direction = EmailDirection.Inbound;
-			envelope.Header.Addresses.Add(Address("Ann", "ann@example.org", BradaTro.Enveloping.AddressType.From));
-			envelope.Header.Addresses.Add(Address("Bob", "bob@example.org", BradaTro.Enveloping.AddressType.To));
-			EmailUser owner = new EmailUser();
-			owner.Guid = OwnerGuid;
-			owner.UserName = "EXAMPLE\\bob";
-			owner.EmailAddress = "bob@example.org";
-			owner.Type = BradaTro.Enveloping.AddressType.To;
-			envelope.Owners.Add(owner);
-			envelope.Body = new EmailBody();
-			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
-			envelope.Body.Charset = "utf-8";
-			envelope.Body.File = Path.Combine(dir, "m.body");
-			envelope.Source = new EmailSource();
-			envelope.Source.File = Path.Combine(dir, "m.eml");
-			EmailAttachment attachment = new EmailAttachment();
-			attachment.Name = "notes.txt";
-			attachment.MimeType = "text/plain";
-			attachment.Size = 9;
-			envelope.Attachments.Add(attachment);
-			return envelope;
-		}
-
-		private static BradaTro.Enveloping.EmailAddress Address(string name, string email, BradaTro.Enveloping.AddressType type)
-		{
-			BradaTro.Enveloping.EmailAddress address = new BradaTro.Enveloping.EmailAddress();
-			address.DisplayName = name;
-			address.Email = email;
-			address.Type = type;
-			return address;
-		}
-
-		/// <summary>
-		/// One upload transaction as the WELBETRA uploader runs it: the table goes in chunks to the
-		/// agent, Transfer hands it to the store's uploader, the scope completes.
-		/// </summary>
-		private Hashtable Transfer(string itemType, string storeGuid, Hashtable envelopes)
-		{
-			using (TransactionScope scope = new TransactionScope())
-			{
-				DataItem item = new DataItem(StoreCoreFixture.AppId, itemType);
-				item.ExtraInfo = storeGuid;
-				AgentTransaction transaction = store.Agent.BeginTransaction(item, Transaction.Current);
-				Assert.NotNull(transaction);
-				using (MemoryStream stream = new MemoryStream())
-				{
-					new BinaryFormatter().Serialize(stream, envelopes);
-					byte[] data = stream.ToArray();
-					for (int offset = 0; offset < data.Length; offset += 4096)
-					{
-						byte[] chunk = new byte[Math.Min(4096, data.Length - offset)];
-						Array.Copy(data, offset, chunk, 0, chunk.Length);
-						transaction.WriteObjectStream(chunk);
-					}
-				}
-				Hashtable refs;
-				Assert.True(transaction.Transfer(out refs));
-				scope.Complete();
-				return refs;
-			}
+			return store.NewEnvelope("ann@example.org", subject, "Hello Bob", "notes.txt", null, out source, OwnerGuid);
 		}
 
 		private static string Read(Stream stream)
@@ -147,7 +50,7 @@ namespace StoreCore.Tests
 			envelopes.Add("q1.envelope", NewEnvelope("Budget", out source1));
 			envelopes.Add("q2.envelope", NewEnvelope("Minutes", out source2));
 
-			Hashtable refs = Transfer("welbetra.eml", store.StoreGuid, envelopes);
+			Hashtable refs = store.Transfer("welbetra.eml", store.StoreGuid, envelopes);
 			Assert.Equal(2, refs.Count);
 			int id = (int)refs["q1.envelope"];
 			Assert.True(id > 0);
@@ -178,7 +81,7 @@ namespace StoreCore.Tests
 			envelopes.Add("log-1", NewEnvelope("Journal", out source));
 
 			// The log submitter sends "EML" items without a store: the active store takes them.
-			Hashtable refs = Transfer("EML", null, envelopes);
+			Hashtable refs = store.Transfer("EML", null, envelopes);
 			int id = (int)refs["log-1"];
 			Assert.Equal("Journal", store.Retrieval.GetMessage(new Guid(store.StoreGuid), id).Subject);
 		}
@@ -189,7 +92,7 @@ namespace StoreCore.Tests
 			string source;
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add("msg-1", NewEnvelope("As Outlook item", out source));
-			int id = (int)Transfer("welbetra.eml", store.StoreGuid, envelopes)["msg-1"];
+			int id = (int)store.Transfer("welbetra.eml", store.StoreGuid, envelopes)["msg-1"];
 
 			int size = 1 << 20;
 			Source src;
@@ -205,13 +108,41 @@ namespace StoreCore.Tests
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add("fs-1", NewEnvelope("On disk", out source));
 
-			int id = (int)Transfer("welbetra.eml", store.FSStoreGuid, envelopes)["fs-1"];
+			int id = (int)store.Transfer("welbetra.eml", store.FSStoreGuid, envelopes)["fs-1"];
 
 			Assert.NotEmpty(Directory.GetFiles(store.FSBinPath, "*.bin", SearchOption.AllDirectories));
 			Guid db = new Guid(store.FSStoreGuid);
 			Assert.Equal("On disk", store.Retrieval.GetMessage(db, id).Subject);
 			Source src;
 			Assert.Equal(source, Read(store.Retrieval.GetSourceStream(db, id, out src)));
+		}
+
+		/// <summary>
+		/// On the file-system store the body comes from its database; the source (in chunks) and
+		/// the attachment and headers cut from it come from its folder.
+		/// </summary>
+		[Fact]
+		public void FileSystemStoreServesBodyAttachmentSourceAndHeaders()
+		{
+			string source;
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add("fs-2", NewEnvelope("Read from disk", out source));
+			int id = (int)store.Transfer("welbetra.eml", store.FSStoreGuid, envelopes)["fs-2"];
+			Guid db = new Guid(store.FSStoreGuid);
+
+			Assert.Equal("notes.txt", Assert.Single(store.Retrieval.GetMessage(db, id).AttachmentCollection).FileName);
+			Body body;
+			Assert.Equal("Hello Bob", Read(store.Retrieval.GetBodyStream(db, id, out body)));
+			int size = 1024;
+			string filename;
+			byte[] attachment = store.Retrieval.GetAttachmentStream(db, id, 0, 0, ref size, out filename);
+			Assert.Equal("Step one", Encoding.UTF8.GetString(attachment, 0, size).TrimEnd());
+			Assert.Contains("Subject: Read from disk", store.Retrieval.GetInternetHeaders(db, id));
+			// A chunk of the source; size comes back as the whole length, which callers page by.
+			size = 10;
+			Source src;
+			Assert.Equal(source.Substring(5, 10), Encoding.UTF8.GetString(store.Retrieval.GetSourceStream(db, id, 5, ref size, MessageFormat.eml, out src)));
+			Assert.Equal(source.Length, size);
 		}
 
 		[Fact]
@@ -221,7 +152,7 @@ namespace StoreCore.Tests
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add("lost-1", NewEnvelope("Nowhere", out source));
 
-			DataStoreCoreException ex = Assert.Throws<DataStoreCoreException>(() => Transfer("welbetra.eml", Guid.NewGuid().ToString(), envelopes));
+			DataStoreCoreException ex = Assert.Throws<DataStoreCoreException>(() => store.Transfer("welbetra.eml", Guid.NewGuid().ToString(), envelopes));
 			Assert.Equal((int)CoreError.UploadError, ex.GetMessageEventLogID());
 		}
 
