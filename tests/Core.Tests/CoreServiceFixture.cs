@@ -37,6 +37,12 @@ namespace Core.Tests
 			// The Enveloper scans the pickup folder every 6 seconds instead of every minute.
 			string enveloper = Path.Combine(BaseDir, "Core2", "Data", "ESettings.xml");
 			File.WriteAllText(enveloper, File.ReadAllText(enveloper).Replace("Interval=\"1\"", "Interval=\"0.1\""));
+			// The Store's maintenance passes every 3 seconds instead of every 10 minutes, and sees a change of the
+			// configuration within 2 seconds.
+			string maintenance = Path.Combine(BaseDir, "Store", "Data", "MaintenanceSettings.xml");
+			File.WriteAllText(maintenance, File.ReadAllText(maintenance).Replace("<Interval>10</Interval>", "<Interval>0.05</Interval>"));
+			string storeConfig = Path.Combine(BaseDir, "Store", "Bin", "BradaTro.Store.exe.config");
+			File.WriteAllText(storeConfig, File.ReadAllText(storeConfig).Replace("\"CScacheTimer\" value=\"30\"", "\"CScacheTimer\" value=\"2\""));
 			service = InstallTree.StartService(BaseDir, "Core", Port);
 			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
 			store = InstallTree.StartService(BaseDir, "Store", StorePort);
@@ -58,6 +64,24 @@ namespace Core.Tests
 		public string Url(int port, string uri)
 		{
 			return "tcp://127.0.0.1:" + port + "/" + uri;
+		}
+
+		/// <summary>
+		/// The Store component's /StoreManagement, which the administrator's new-store wizard uses.
+		/// </summary>
+		public BradaTro.Store.Management StoreManagement()
+		{
+			return (BradaTro.Store.Management)Activator.GetObject(typeof(BradaTro.Store.Management), Url(StorePort, "StoreManagement"));
+		}
+
+		/// <summary>
+		/// The connection (Store.Dal Config XML) of a new Firebird store file in the Store component's Data folder.
+		/// </summary>
+		public string NewFirebirdStoreConnection()
+		{
+			string file = Path.Combine(BaseDir, "Store", "Data", "archive-" + Guid.NewGuid().ToString("N") + ".fdb");
+			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
+				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>";
 		}
 
 		public void Dispose()

@@ -85,6 +85,14 @@ namespace Core.Tests
 			catch (InvalidOperationException)
 			{
 			}
+			catch (IOException)
+			{
+				// The component died: its standard input is gone.
+				if (!process.HasExited)
+				{
+					process.Kill();
+				}
+			}
 		}
 	}
 }

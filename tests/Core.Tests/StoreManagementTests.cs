@@ -23,11 +23,8 @@ namespace Core.Tests
 		[Fact]
 		public void StoreComponentCreatesAndVerifiesAFirebirdStore()
 		{
-			StoreManagementObject management = (StoreManagementObject)Activator.GetObject(typeof(StoreManagementObject),
-				core.Url(CoreServiceFixture.StorePort, "StoreManagement"));
-			string file = Path.Combine(core.BaseDir, "Store", "Data", "archive-" + Guid.NewGuid().ToString("N") + ".fdb");
-			string connection = "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
-				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>";
+			StoreManagementObject management = core.StoreManagement();
+			string connection = core.NewFirebirdStoreConnection();
 			SchemaDetails details = new SchemaDetails(MessageType.Eml, DatabaseType.FireBird, DatabaseType.None);
 
 			Assert.True(management.CheckConnection(connection, details));

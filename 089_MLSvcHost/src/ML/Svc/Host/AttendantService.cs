@@ -182,6 +182,7 @@ namespace ML.Svc.Host
 					? fullPath + ".config"
 					: AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 				loaded.Domain = AppDomain.CreateDomain(startupObject, null, setup);
+				loaded.Domain.DoCallBack(KeepAppSettings);
 				loaded.Plugin = (IServicePlugin)loaded.Domain.CreateInstanceFromAndUnwrap(fullPath, startupObject);
 				Trace.WriteLine("Plug-in loaded: " + startupObject + " from " + fullPath, _cat);
 				return loaded;
@@ -191,6 +192,31 @@ namespace ML.Svc.Host
 				LogException(startupObject, ex);
 				Unload(loaded);
 				return null;
+			}
+		}
+
+		/// <summary>
+		/// Under Mono, System.Web replaces the configuration system of every domain but the default one
+		/// when it is first touched (the Firebird client and HttpUtility touch it), and the plug-in's
+		/// appSettings are lost. Runs in the plug-in's domain: touches System.Web first, then puts the
+		/// settings of the domain's configuration file back.
+		/// </summary>
+		private static void KeepAppSettings()
+		{
+			if (Type.GetType("Mono.Runtime") == null)
+			{
+				return;
+			}
+			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
+			ExeConfigurationFileMap map = new ExeConfigurationFileMap();
+			map.ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+			foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
+			{
+				if (!hosted && ConfigurationManager.AppSettings[setting.Key] == null)
+				{
+					ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
+				}
 			}
 		}
 

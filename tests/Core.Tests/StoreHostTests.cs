@@ -1,0 +1,203 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Xml;
+using BradaTro.Ada.Security;
+using BradaTro.CS;
+using BradaTro.Enveloping;
+using DLE;
+using DLE.Base;
+using Store.Core;
+using Store.Dal.Elements;
+using Store.Dal.Elements.Email;
+using Store.UpdatesNotification;
+using Xunit;
+
+namespace Core.Tests
+{
+	[Collection("Core")]
+	public class StoreHostTests
+	{
+		private const string Bob = "0d2a5b7e-1c3f-4e6a-9b8d-000000000004";
+		private readonly CoreServiceFixture core;
+
+		public StoreHostTests(CoreServiceFixture core)
+		{
+			this.core = core;
+		}
+
+		private T Remote<T>(string uri)
+		{
+			return (T)Activator.GetObject(typeof(T), core.Url(CoreServiceFixture.StorePort, uri));
+		}
+
+		/// <summary>
+		/// The administrator makes a Firebird store with the new-store wizard and makes it the active store.
+		/// </summary>
+		private Guid CreateActiveStore()
+		{
+			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+			{
+				string connection = core.NewFirebirdStoreConnection();
+				Store.Management.SchemaDetails details = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml,
+					Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
+				BradaTro.Store.Management management = core.StoreManagement();
+				Assert.True(management.CheckConnection(connection, details));
+				Assert.True(management.GetSchemaType(connection, ref details));
+				Assert.True(management.CreateSchema(connection, ref details));
+
+				XmlDocument config = new XmlDocument();
+				config.LoadXml(connection);
+				Database db = new Database();
+				db.Guid = Guid.NewGuid().ToString();
+				db.DatabaseName = "Store host";
+				db.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
+				db.MetaEngine = MetaDbEngine.FireBird;
+				db.MessageType = BradaTro.CS.MessageType.Eml;
+				db.Visible = true;
+				db.ConfigArchive = config.DocumentElement;
+				db.ConfigBrowse = config.DocumentElement;
+				ActiveDatabase active = new ActiveDatabase();
+				active.DatabaseGuid = db.Guid;
+				active.MessageType = BradaTro.CS.MessageType.Eml;
+				CSDatabases databases = new CSDatabases();
+				databases.Databases = new Database[] { db };
+				databases.ActiveDatabases = new ActiveDatabase[] { active };
+				databases.DistributedTransactions = false;
+				((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS"))).Store = databases;
+				return new Guid(db.Guid);
+			}
+		}
+
+		/// <summary>
+		/// One message from Ann to Bob, in one upload transaction as the WELBETRA uploader runs it across processes.
+		/// </summary>
+		private int Upload(Guid db, string subject)
+		{
+			string dir = Path.Combine(core.BaseDir, "Envelopes", "store-host-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string source = "From: Ann <ann@example.org>\r\nTo: Bob Baker <bob@example.test>\r\nSubject: " + subject + "\r\n\r\nHello Bob\r\n";
+			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
+			File.WriteAllText(Path.Combine(dir, "m.body"), "Hello Bob");
+			Envelope envelope = new Envelope();
+			envelope.Archive = true;
+			envelope.Header = new EmailHeader();
+			envelope.Header.MessageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			envelope.Header.Subject = envelope.Header.ThreadSubject = subject;
+			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
+			envelope.Header.MessageDate = envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 0, 0);
+			envelope.Header.Size = source.Length;
+			envelope.Header.Direction = EmailDirection.Inbound;
+			BradaTro.Enveloping.EmailAddress from = new BradaTro.Enveloping.EmailAddress();
+			from.Email = "ann@example.org";
+			from.Type = BradaTro.Enveloping.AddressType.From;
+			envelope.Header.Addresses.Add(from);
+			EmailUser owner = new EmailUser();
+			owner.Guid = Bob;
+			owner.UserName = "LANDETRO\\bob";
+			owner.EmailAddress = "bob@example.test";
+			owner.Type = BradaTro.Enveloping.AddressType.To;
+			envelope.Owners.Add(owner);
+			envelope.Body = new EmailBody();
+			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
+			envelope.Body.File = Path.Combine(dir, "m.body");
+			envelope.Source = new EmailSource();
+			envelope.Source.File = Path.Combine(dir, "m.eml");
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add("m", envelope);
+
+			DataItem item = new DataItem("LANDETRO.MAR", "welbetra.eml");
+			item.ExtraInfo = db.ToString();
+			AgentTransaction transaction = Remote<Agent>("DLEAgent").BeginTransaction(item, null);
+			Assert.NotNull(transaction);
+			using (MemoryStream stream = new MemoryStream())
+			{
+				new BinaryFormatter().Serialize(stream, envelopes);
+				transaction.WriteObjectStream(stream.ToArray());
+			}
+			Hashtable refs;
+			Assert.True(transaction.Transfer(out refs));
+			return (int)refs["m"];
+		}
+
+		private static bool Knows(EmailMessageRetrieval retrieval, Guid db)
+		{
+			try
+			{
+				retrieval.GetMessagesCount(db, "ann@example.org", Bob);
+				return true;
+			}
+			catch (Store.Exceptions.DalException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Bob's timestamp of the store, as his Outlook client polls it, once the Store's maintenance has moved it past
+		/// the given one.
+		/// </summary>
+		private long TimestampAfter(Updates updates, Guid db, long previous)
+		{
+			long timestamp = previous;
+			for (int i = 0; i < 120 && timestamp <= previous; i++)
+			{
+				Thread.Sleep(500);
+				timestamp = updates.GetUserTimestamps(Bob).Cast<DatabaseTimestamp>().Single(t => t.DatabaseId == db).Timestamp;
+			}
+			Assert.True(timestamp > previous, "Bob's timestamp stayed at " + timestamp);
+			return timestamp;
+		}
+
+		/// <summary>
+		/// The Store component's host archives a message through /DLEAgent, serves it to its owner through /EmailRetrieval,
+		/// takes his tag, deletes it through /EmailManipulation, and its maintenance moves the owner's timestamp in
+		/// /UpdatesNotification at each change.
+		/// </summary>
+		[Fact]
+		public void MessageIsArchivedReadTaggedAndDeletedThroughTheStoreHost()
+		{
+			Guid db = CreateActiveStore();
+			EmailMessageRetrieval retrieval = Remote<EmailMessageRetrieval>("EmailRetrieval");
+			Updates updates = Remote<Updates>("UpdatesNotification");
+			AdaFormsIdentity bob = new AdaFormsIdentity("bob", "Bob#2026");
+			// The Store's configuration cache polls Core every 10 seconds: until then the store is unknown there.
+			using (new AdaCallContext(bob))
+			{
+				for (int i = 0; i < 60 && !Knows(retrieval, db); i++)
+				{
+					Thread.Sleep(500);
+				}
+				Assert.Equal(0, retrieval.GetMessagesCount(db, "ann@example.org", Bob));
+			}
+			int id = Upload(db, "Across the host");
+
+			long tagged;
+			using (new AdaCallContext(bob))
+			{
+				Assert.Equal(1, retrieval.GetMessagesCount(db, "ann@example.org", Bob));
+				Assert.Equal("Across the host", Assert.Single(retrieval.GetBulkDetailedMessages(db, new int[] { id })).Subject);
+				long archived = TimestampAfter(updates, db, 0);
+
+				int tagId = retrieval.AddTag(db, null, new Tag(TagType.User, "LABEL", "Host"), Bob);
+				retrieval.AssignTag(db, id, tagId);
+				int[] tags;
+				retrieval.GetTags(db, id, Bob, out tags);
+				Assert.Contains(tagId, tags);
+				tagged = TimestampAfter(updates, db, archived);
+			}
+
+			// The retention job's delete, as the Store's service account.
+			Remote<EmailMessageManipulation>("EmailManipulation").DeleteMessage(db, id);
+
+			using (new AdaCallContext(bob))
+			{
+				Assert.Equal(0, retrieval.GetMessagesCount(db, "ann@example.org", Bob));
+				TimestampAfter(updates, db, tagged);
+			}
+		}
+	}
+}
