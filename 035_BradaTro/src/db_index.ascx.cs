@@ -129,10 +129,14 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
 
         this.DataBind();
 
+        // A Search host that cannot answer leaves the path to be typed (the same message as a folder
+        // that cannot be read) instead of failing the wizard's page.
+        try
+        {
         using (var ctx = AdaCallContext.Enter(false))
         {
             if (string.IsNullOrEmpty(TXB_Filename.Text))
-                TXB_Filename.Text = string.Format("{0}Indexes\\{1}", query.GetRootFolder(), hostPage.DatabaseConfig.DatabaseName);
+                TXB_Filename.Text = string.Format("{0}Indexes{2}{1}", query.GetRootFolder(), hostPage.DatabaseConfig.DatabaseName, Path.DirectorySeparatorChar);
 
             if (RadTreeView1.Nodes.Count < 1)
             {
@@ -145,6 +149,13 @@ public class Pages_db_index : System.Web.UI.UserControl, IDatabaseWizardPage
                     node.ExpandMode = ExpandMode.ServerSideCallBack;
                 }
             }
+        }
+        }
+        catch (Exception e)
+        {
+            System.Diagnostics.Trace.WriteLine(string.Format("Error: DisplayPage: {0}", e.Message), this.hostPage.LogFile);
+            this.hostPage.ShowErrorMessage(this.StringsProvider1.GetString("/db_index_ascx..ErrorDeviceNotReady"));
+            IMG_Error.Visible = true;
         }
     }
 

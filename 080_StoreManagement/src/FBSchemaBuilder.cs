@@ -38,8 +38,10 @@ namespace Store.Management
 
                 // Set initial catalog        
                 builder["initial catalog"] = Path.GetFullPath(sqlConfig.File);                                                     
-                builder["user id"] = sqlConfig.Login;
-                builder.Password = sqlConfig.Password;
+                // Without a login (the store wizard gives none) the fixed SYSDBA credentials apply, as
+                // in the archive DAL's ConfigParser: the embedded engine has no trusted authentication.
+                builder["user id"] = string.IsNullOrEmpty(sqlConfig.Login) ? "SYSDBA" : sqlConfig.Login;
+                builder.Password = string.IsNullOrEmpty(sqlConfig.Login) ? "masterkey" : sqlConfig.Password;
  
                 // This makes the connection use the embedded Firebird server instead of a network
                 // server. Pooling is turned off, so each connection is opened and closed on its

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Web.UI;
@@ -16,7 +17,8 @@ namespace Telerik.WebControls
 	/// "ctrlid" = this control's ClientID. The page runs as a postback, this control raises Callback
 	/// on Load, and once the page's state is final the response is the new HTML of the
 	/// ControlsToUpdate (comma-separated IDs) plus ResponseScript, which the client puts in place and
-	/// runs. View state is not renewed by a callback.
+	/// runs, and the page's new view state, which the client puts in the form, so that what the
+	/// callback changed in the page's state reaches the next postback.
 	/// </summary>
 	public class RadCallback : Control
 	{
@@ -81,12 +83,23 @@ namespace Telerik.WebControls
 					// Controls that may only render inside the form are left as they are.
 				}
 			}
-			string json = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "updates", updates }, { "script", ResponseScript ?? "" } });
+			string json = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "updates", updates }, { "script", ResponseScript ?? "" }, { "viewstate", SavedViewState() } });
 			HttpResponse response = Context.Response;
 			response.Clear();
 			response.ContentType = "application/json";
 			response.Write(json);
 			response.End();
+		}
+
+		/// <summary>The __VIEWSTATE value the page saved (Mono: GetSavedViewState; .NET: ClientState).</summary>
+		private string SavedViewState()
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+			MethodInfo saved = typeof(Page).GetMethod("GetSavedViewState", flags, null, Type.EmptyTypes, null);
+			if (saved != null)
+				return saved.Invoke(Page, null) as string;
+			PropertyInfo clientState = typeof(Page).GetProperty("ClientState", flags);
+			return clientState != null ? clientState.GetValue(Page, null) as string : null;
 		}
 
 		protected override void OnPreRender(EventArgs e)
@@ -95,16 +108,19 @@ namespace Telerik.WebControls
 			if (Page == null)
 				return;
 			Page.ClientScript.RegisterClientScriptBlock(typeof(RadCallback), "RadCallback", ClientScript, true);
-			Page.ClientScript.RegisterStartupScript(typeof(RadCallback), ClientID,
-				"window['" + ClientID + "']=new RadCallbackObject('" + ClientID + "');", true);
 		}
 
+		/// <summary>
+		/// The client object is made where the control renders, so that startup scripts (registered
+		/// by the page before this control's PreRender) can already call MakeCallback.
+		/// </summary>
 		protected override void Render(HtmlTextWriter writer)
 		{
 			writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
 			writer.AddStyleAttribute(HtmlTextWriterStyle.Display, "none");
 			writer.RenderBeginTag(HtmlTextWriterTag.Span);
 			writer.RenderEndTag();
+			writer.Write("<script type=\"text/javascript\">window['" + ClientID + "']=new RadCallbackObject('" + ClientID + "');</script>");
 		}
 
 		private const string ClientScript = @"
@@ -117,6 +133,7 @@ RadCallbackObject.prototype.MakeCallback=function(ev,arg){
  x.onreadystatechange=function(){ if(x.readyState!=4) return; var r;
   try{ r=JSON.parse(x.responseText);}catch(e){ return; }
   for(var k in r.updates){ var el=document.getElementById(k); if(el) el.outerHTML=r.updates[k]; }
+  if(r.viewstate && f.elements['__VIEWSTATE']) f.elements['__VIEWSTATE'].value=r.viewstate;
   if(r.script) eval(r.script);
  };
  x.send(d);

@@ -12,7 +12,8 @@ namespace Telerik.WebControls
 	/// radopen(url, name) (see RadWindowManager) or at load with VisibleOnPageLoad. The page inside
 	/// finds its window as window.frameElement.radWindow (the usual GetRadWindow()), with Argument,
 	/// Close(returnValue), SetSize(w, h), SetTitle(t), Center() and BrowserWindow; Close calls the
-	/// function named by ClientCallBackFunction (or OnClientClose) as f(radWindow, returnValue).
+	/// function named by ClientCallBackFunction (or OnClientClose) as f(radWindow, returnValue), from the
+	/// opener's own task once the window is gone (the page inside may call Close).
 	/// </summary>
 	public class RadWindow : WebControl
 	{
@@ -82,12 +83,17 @@ namespace Telerik.WebControls
 			if (Page == null)
 				return;
 			RadWindowManager.RegisterScript(Page);
-			Page.ClientScript.RegisterStartupScript(typeof(RadWindow), ClientID, "RadWindowDefine(" + ClientDefinition + ");" +
-				(VisibleOnPageLoad ? "radopen(null,'" + Js(WindowName) + "');" : ""), true);
+			if (VisibleOnPageLoad)
+				Page.ClientScript.RegisterStartupScript(typeof(RadWindow), ClientID, "radopen(null,'" + Js(WindowName) + "');", true);
 		}
 
+		/// <summary>
+		/// The window is defined where it renders, so that startup scripts (registered by the page
+		/// before this control's PreRender, such as a popup opened by a click) find it.
+		/// </summary>
 		protected override void Render(HtmlTextWriter writer)
 		{
+			writer.Write("<script type=\"text/javascript\">RadWindowDefine(" + ClientDefinition + ");</script>");
 		}
 	}
 }

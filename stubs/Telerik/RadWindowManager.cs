@@ -72,8 +72,11 @@ RadWindowObject.prototype.Center=function(){ var b=this._b; b.style.left=Math.ma
 RadWindowObject.prototype.Show=function(){ this._o.style.display=''; };
 RadWindowObject.prototype.Hide=function(){ this._o.style.display='none'; };
 RadWindowObject.prototype.Close=function(ret){
- if(this._o.parentNode) this._o.parentNode.removeChild(this._o);
- var cb=this._d.callback; if(cb && typeof(window[cb])=='function') window[cb](this,ret);
+ var w=this, cb=this._d.callback, r=(ret && typeof(ret)=='object' && 'length' in ret)? Array.prototype.slice.call(ret) : ret;
+ setTimeout(function(){
+  if(w._o.parentNode) w._o.parentNode.removeChild(w._o);
+  if(cb && typeof(window[cb])=='function') window[cb](w,r);
+ },0);
 };
 function radopen(url,name){
  var d=RadWindowDefinitions[name]||{name:name||'RadWindow',url:'',title:'',modal:true,width:'600px',height:'400px',callback:''};

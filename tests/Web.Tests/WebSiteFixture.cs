@@ -6,6 +6,9 @@ using System.Net.Sockets;
 using System.Threading;
 using Core.Tests;
 
+// Every fixture starts a Core on its fixed remoting port (8017): the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Web.Tests
 {
 	/// <summary>
@@ -21,8 +24,18 @@ namespace Web.Tests
 		private readonly Process web;
 
 		public WebSiteFixture()
+			: this(null)
+		{
+		}
+
+		/// <summary>
+		/// prepare changes the laid-out tree (the settings in BaseDir) before Core and the site start.
+		/// </summary>
+		protected WebSiteFixture(Action<string> prepare)
 		{
 			BaseDir = InstallTree.LayOut();
+			if (prepare != null)
+				prepare(BaseDir);
 			core = InstallTree.StartService(BaseDir, "Core", CorePort);
 			int port = FreePort();
 			string site = Path.Combine(BaseDir, "ASPNET");

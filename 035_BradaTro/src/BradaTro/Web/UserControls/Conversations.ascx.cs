@@ -457,6 +457,9 @@ namespace BradaTro.Web.UserControls
                 }
             }
 
+            // Mono's page runs the end handler of the task on the pool thread that completes the call,
+            // while the page goes on to render without the list: the call is ended below, on the page's thread.
+            IAsyncResult started;
             using (BradaTro.Ada.Security.AdaCallContext.Enter(false))
             {
                 // prepare audit call
@@ -471,12 +474,12 @@ namespace BradaTro.Web.UserControls
                         asyncThreadsAll = new GetThreadsAllDelegate(t.GetThreadsAll);
                         // The service uses 1-based page numbers while the grid index is 0-based,
                         // hence the + 1.
-                        return asyncThreadsAll.BeginInvoke(new Guid(ConnectionId), RadConversationGrid.MasterTableView.CurrentPageIndex + 1, ThreadsPerPage, out total, cb, state) as IAsyncResult;
+                        started = asyncThreadsAll.BeginInvoke(new Guid(ConnectionId), RadConversationGrid.MasterTableView.CurrentPageIndex + 1, ThreadsPerPage, out total, null, state) as IAsyncResult;
                     }
                     else
                     {
                         asyncThreads = new GetThreadsDelegate(t.GetThreads);
-                        return asyncThreads.BeginInvoke(new Guid(ConnectionId), RadConversationGrid.MasterTableView.CurrentPageIndex + 1, ThreadsPerPage, userGuids, out total, cb, state) as IAsyncResult;
+                        started = asyncThreads.BeginInvoke(new Guid(ConnectionId), RadConversationGrid.MasterTableView.CurrentPageIndex + 1, ThreadsPerPage, userGuids, out total, null, state) as IAsyncResult;
                     }
                 }
                 catch (Exception se)
@@ -491,6 +494,9 @@ namespace BradaTro.Web.UserControls
                     System.Diagnostics.Trace.WriteLine("Begin thread list completed", _cat);
                 }
             }
+            started.AsyncWaitHandle.WaitOne();
+            EndThreadList(started);
+            return started;
         }
 
         private void TimeoutThreadList(IAsyncResult ar)
