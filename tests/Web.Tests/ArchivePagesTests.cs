@@ -1,24 +1,19 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Diagnostics;
-using System.Threading;
 using System.Web;
 using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.Enveloping;
-using Core.Tests;
 using DLE;
 using DLE.Base;
 using Xunit;
+using static Web.Tests.WebSiteFixture;
 
 namespace Web.Tests
 {
@@ -27,32 +22,21 @@ namespace Web.Tests
 	/// registered as the active store in the Core's configuration, and one message of alice's uploaded through
 	/// the Store's /DLEAgent as the WELBETRA uploader does.
 	/// </summary>
-	public class ArchiveSiteFixture : WebSiteFixture, IDisposable
+	public class ArchiveSiteFixture : WebSiteFixture
 	{
-		public const int StorePort = 8018;
 		public const string Subject = "Quarterly figures";
 		public const string Body = "The figures are attached below.";
 		public string StoreGuid { get; private set; }
 		public int MessageId { get; private set; }
-		private readonly Process store;
 
 		public ArchiveSiteFixture()
 		{
 			// The Store's remoting host runs alone (README): in the attendant service it runs in a plug-in
 			// domain, where Mono drops the domain's appSettings once anything starts System.Web (the Firebird
 			// client asks it for the hosting path), and the archive DAL reads its settings folder from them.
-			store = InstallTree.Run("mono", "BradaTro.Store.Remoting.exe", Path.Combine(BaseDir, "Store", "Bin"));
+			StartStore("BradaTro.Store.Remoting.exe");
 			try
 			{
-				WaitForStore();
-				if (ChannelServices.GetChannel("web-tests-client") == null)
-				{
-					IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
-					client.Next = new BinaryClientFormatterSinkProvider();
-					Hashtable properties = new Hashtable();
-					properties["name"] = "web-tests-client";
-					ChannelServices.RegisterChannel(new TcpClientChannel(properties, client), false);
-				}
 				using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 				{
 					StoreGuid = Guid.NewGuid().ToString();
@@ -64,30 +48,6 @@ namespace Web.Tests
 			{
 				Dispose();
 				throw;
-			}
-		}
-
-		private static T Remote<T>(int port, string uri)
-		{
-			return (T)Activator.GetObject(typeof(T), "tcp://127.0.0.1:" + port + "/" + uri);
-		}
-
-		private static void WaitForStore()
-		{
-			DateTime until = DateTime.Now.AddSeconds(60);
-			while (true)
-			{
-				try
-				{
-					using (new TcpClient("127.0.0.1", StorePort))
-						return;
-				}
-				catch (SocketException)
-				{
-					if (DateTime.Now > until)
-						throw new TimeoutException("The Store did not open port " + StorePort);
-					Thread.Sleep(250);
-				}
 			}
 		}
 
@@ -192,13 +152,6 @@ namespace Web.Tests
 			address.Type = type;
 			return address;
 		}
-
-		/// <summary>The site and Core, then the Store.</summary>
-		public new void Dispose()
-		{
-			base.Dispose();
-			InstallTree.Stop(store);
-		}
 	}
 
 	/// <summary>
@@ -217,71 +170,35 @@ namespace Web.Tests
 		[Fact]
 		public void A_user_browses_the_archived_message_and_reads_it()
 		{
-			CookieContainer cookies = new CookieContainer();
-			Assert.Equal(HttpStatusCode.OK, Send(cookies, "securitytest.ashx", "username=alice&password=" + Uri.EscapeDataString("Alice#2026")).Status);
+			CookieContainer cookies = site.SignIn("alice", "Alice#2026");
 
 			// The page comes without its content; the view master's Load request (a postback here) binds the list.
-			Result browse = Send(cookies, "browse.aspx", null);
-			Assert.Equal(HttpStatusCode.OK, browse.Status);
-			Result loaded = PostBack(cookies, "browse.aspx", browse, Regex.Match(browse.Body, @"__doPostBack\('([^']*AjaxManager1)'").Groups[1].Value, "Load");
-			Assert.Equal(HttpStatusCode.OK, loaded.Status);
+			Response browse = site.Get(cookies, "browse.aspx");
+			Assert.Equal(200, browse.Status);
+			Response loaded = PostBack(cookies, "browse.aspx", browse, Regex.Match(browse.Body, @"__doPostBack\('([^']*AjaxManager1)'").Groups[1].Value, "Load");
+			Assert.Equal(200, loaded.Status);
 			Assert.Contains(">" + ArchiveSiteFixture.Subject + "</span>", loaded.Body);
 
 			// The conversation opens into its e-mails, each opening the message view.
-			Result thread = PostBack(cookies, "browse.aspx", loaded, Regex.Match(loaded.Body, @"__doPostBack\(&#39;([^&]*ExpandButton)&#39;").Groups[1].Value, "");
+			Response thread = PostBack(cookies, "browse.aspx", loaded, Regex.Match(loaded.Body, @"__doPostBack\(&#39;([^&]*ExpandButton)&#39;").Groups[1].Value, "");
 			string link = HttpUtility.HtmlDecode(Regex.Match(thread.Body, @"openWindow\(&#39;(mailview\.aspx\?.*?)&#39;\)").Groups[1].Value);
 			string query = "?id=" + site.MessageId + "&connectionId=" + site.StoreGuid;
 			Assert.Equal("mailview.aspx" + query, link);
 
-			Result view = Send(cookies, link, null);
-			Assert.Equal(HttpStatusCode.OK, view.Status);
+			Response view = site.Get(cookies, link);
+			Assert.Equal(200, view.Status);
 			Assert.Contains(">" + ArchiveSiteFixture.Subject + "</span>", view.Body);
 			Assert.Contains("DisplayBodyIFrame('body.aspx" + query + "&noimages=true')", view.Body);
-			Assert.Contains(ArchiveSiteFixture.Body, Send(cookies, "body.aspx" + query + "&noimages=true", null).Body);
+			Assert.Contains(ArchiveSiteFixture.Body, site.Get(cookies, "body.aspx" + query + "&noimages=true").Body);
 		}
 
 		/// <summary>A postback of the page's form (its hidden fields) raising target's event with argument.</summary>
-		private Result PostBack(CookieContainer cookies, string path, Result page, string target, string argument)
+		private Response PostBack(CookieContainer cookies, string path, Response page, string target, string argument)
 		{
-			StringBuilder form = new StringBuilder("__EVENTTARGET=" + HttpUtility.UrlEncode(target) + "&__EVENTARGUMENT=" + HttpUtility.UrlEncode(argument));
-			foreach (Match hidden in Regex.Matches(page.Body, "<input type=\"hidden\" name=\"(__[A-Z]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-				if (hidden.Groups[1].Value != "__EVENTTARGET" && hidden.Groups[1].Value != "__EVENTARGUMENT")
-					form.Append("&" + hidden.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(hidden.Groups[2].Value)));
-			return Send(cookies, path, form.ToString());
-		}
-
-		private class Result
-		{
-			public HttpStatusCode Status;
-			public string Body;
-		}
-
-		private Result Send(CookieContainer cookies, string path, string form)
-		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(site.Url + path);
-			request.CookieContainer = cookies;
-			request.AllowAutoRedirect = false;
-			request.Timeout = 120000;
-			if (form != null)
-			{
-				byte[] body = Encoding.UTF8.GetBytes(form);
-				request.Method = "POST";
-				request.ContentType = "application/x-www-form-urlencoded";
-				using (Stream stream = request.GetRequestStream())
-					stream.Write(body, 0, body.Length);
-			}
-			HttpWebResponse response;
-			try
-			{
-				response = (HttpWebResponse)request.GetResponse();
-			}
-			catch (WebException ex) when (ex.Response != null)
-			{
-				response = (HttpWebResponse)ex.Response;
-			}
-			using (response)
-			using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-				return new Result { Status = response.StatusCode, Body = reader.ReadToEnd() };
+			Dictionary<string, string> form = Hidden(page.Body);
+			form["__EVENTTARGET"] = target;
+			form["__EVENTARGUMENT"] = argument;
+			return site.Post(cookies, path, Form(form));
 		}
 	}
 }

@@ -1,44 +1,20 @@
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
 using BradaTro.Ada.Security;
-using Core.Tests;
 using Xunit;
+using static Web.Tests.WebSiteFixture;
 
 namespace Web.Tests
 {
 	/// <summary>The site and Core, with the Store component, whose /StoreManagement the store wizard uses.</summary>
-	public class StoreWizardSiteFixture : WebSiteFixture, IDisposable
+	public class StoreWizardSiteFixture : WebSiteFixture
 	{
-		public const int StorePort = 8018;
-		private readonly Process store;
-
 		public StoreWizardSiteFixture()
 		{
-			try
-			{
-				store = InstallTree.StartService(BaseDir, "Store", StorePort);
-			}
-			catch
-			{
-				base.Dispose();
-				throw;
-			}
-		}
-
-		public new void Dispose()
-		{
-			base.Dispose();
-			InstallTree.Stop(store);
+			StartStore("BradaTro.Store.exe");
 		}
 	}
 
@@ -61,7 +37,7 @@ namespace Web.Tests
 		public void The_wizard_creates_a_Firebird_store_that_the_list_then_shows()
 		{
 			Send("remotingtest.ashx", null);
-			Assert.Contains("authenticated", Send("securitytest.ashx", "username=admin&password=" + Uri.EscapeDataString("Admin#2026")));
+			site.SignIn("admin", "Admin#2026", cookies);
 			string dir = Path.Combine(site.BaseDir, "Store", "Data", "Wizard");
 			string file = Path.Combine(dir, "Wizard.fdb");
 
@@ -122,18 +98,9 @@ namespace Web.Tests
 				"</AuthenticationType><File>" + file + "</File></SqlDatabase></Config>";
 			Store.Management.SchemaDetails details = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml,
 				Store.Management.DatabaseType.FS, Store.Management.DatabaseType.FireBird);
-			if (ChannelServices.GetChannel("web-tests-client") == null)
-			{
-				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
-				client.Next = new BinaryClientFormatterSinkProvider();
-				Hashtable properties = new Hashtable();
-				properties["name"] = "web-tests-client";
-				ChannelServices.RegisterChannel(new TcpClientChannel(properties, client), false);
-			}
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 			{
-				BradaTro.Store.Management management = (BradaTro.Store.Management)Activator.GetObject(typeof(BradaTro.Store.Management),
-					"tcp://127.0.0.1:" + StoreWizardSiteFixture.StorePort + "/StoreManagement");
+				BradaTro.Store.Management management = Remote<BradaTro.Store.Management>(StorePort, "StoreManagement");
 				Assert.True(management.GetSchemaType(connection, ref details));
 				Assert.Equal(Store.Management.SchemaTypes.Current, details.SchemaType);
 				Assert.True(management.VerifySchema(connection, ref details, false));
@@ -151,45 +118,9 @@ namespace Web.Tests
 			return Send(Wizard, Form(form));
 		}
 
-		private static Dictionary<string, string> Hidden(string body)
-		{
-			Dictionary<string, string> fields = new Dictionary<string, string>();
-			foreach (Match hidden in Regex.Matches(body, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-				fields[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
-			return fields;
-		}
-
-		private static string Form(Dictionary<string, string> fields)
-		{
-			return string.Join("&", fields.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value)));
-		}
-
 		private string Send(string path, string form)
 		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(site.Url + path);
-			request.CookieContainer = cookies;
-			request.AllowAutoRedirect = false;
-			request.Timeout = 120000;
-			if (form != null)
-			{
-				byte[] body = Encoding.UTF8.GetBytes(form);
-				request.Method = "POST";
-				request.ContentType = "application/x-www-form-urlencoded";
-				using (Stream stream = request.GetRequestStream())
-					stream.Write(body, 0, body.Length);
-			}
-			try
-			{
-				using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-				using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-					return reader.ReadToEnd();
-			}
-			catch (WebException ex) when (ex.Response != null)
-			{
-				// The error page's exception and message, so that a failing step says why.
-				using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8))
-					throw new InvalidOperationException(path + ": " + Regex.Replace(reader.ReadToEnd(), "(?s).*?<h1>(.*?)</h2>.*?<div class=\"details\">(.{0,1500}).*", "$1 $2"), ex);
-			}
+			return site.Page(cookies, path, form);
 		}
 	}
 }

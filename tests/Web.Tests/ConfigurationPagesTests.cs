@@ -1,16 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Web;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using Xunit;
+using static Web.Tests.WebSiteFixture;
 
 namespace Web.Tests
 {
@@ -28,7 +22,7 @@ namespace Web.Tests
 		{
 			this.site = site;
 			Send("remotingtest.ashx", null);
-			Assert.Contains("User LANDETRO\\admin authenticated", Send("securitytest.ashx", "username=admin&password=" + Uri.EscapeDataString("Admin#2026")));
+			site.SignIn("admin", "Admin#2026", cookies);
 		}
 
 		[Fact]
@@ -72,59 +66,18 @@ namespace Web.Tests
 		/// <summary>A section as the Core's configuration service (/CS) holds it, read as the administrator.</summary>
 		private T Read<T>(Func<CSCoordinator, T> section)
 		{
-			if (ChannelServices.GetChannel("web-tests-client") == null)
-			{
-				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
-				client.Next = new BinaryClientFormatterSinkProvider();
-				Hashtable properties = new Hashtable();
-				properties["name"] = "web-tests-client";
-				ChannelServices.RegisterChannel(new TcpClientChannel(properties, client), false);
-			}
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-				return section((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), "tcp://127.0.0.1:" + WebSiteFixture.CorePort + "/CS"));
-		}
-
-		/// <summary>What the browser posts back: the hidden fields, text boxes and ticked boxes of the page.</summary>
-		private static Dictionary<string, string> FormOf(string page)
-		{
-			Dictionary<string, string> form = new Dictionary<string, string>();
-			foreach (Match input in Regex.Matches(page, "<input ([^>]*)>"))
-			{
-				string attributes = input.Groups[1].Value;
-				string type = Regex.Match(attributes, "type=\"([^\"]*)\"").Groups[1].Value;
-				string name = Regex.Match(attributes, "name=\"([^\"]*)\"").Groups[1].Value;
-				string value = HttpUtility.HtmlDecode(Regex.Match(attributes, "value=\"([^\"]*)\"").Groups[1].Value);
-				if (type == "hidden" || type == "text" || ((type == "checkbox" || type == "radio") && attributes.Contains("checked")))
-					form[name] = value;
-			}
-			return form;
+				return section(Remote<CSCoordinator>(CorePort, "CS"));
 		}
 
 		private string Post(string path, Dictionary<string, string> form)
 		{
-			StringBuilder body = new StringBuilder();
-			foreach (KeyValuePair<string, string> field in form)
-				body.Append(body.Length > 0 ? "&" : "").Append(HttpUtility.UrlEncode(field.Key)).Append('=').Append(HttpUtility.UrlEncode(field.Value));
-			return Send(path, body.ToString());
+			return Send(path, Form(form));
 		}
 
 		private string Send(string path, string form)
 		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(site.Url + path);
-			request.CookieContainer = cookies;
-			request.AllowAutoRedirect = false;
-			request.Timeout = 120000;
-			if (form != null)
-			{
-				byte[] body = Encoding.UTF8.GetBytes(form);
-				request.Method = "POST";
-				request.ContentType = "application/x-www-form-urlencoded";
-				using (Stream stream = request.GetRequestStream())
-					stream.Write(body, 0, body.Length);
-			}
-			using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-			using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-				return reader.ReadToEnd();
+			return site.Page(cookies, path, form);
 		}
 	}
 }

@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Xml.Linq;
 using Xunit;
 
@@ -26,39 +24,39 @@ namespace Web.Tests
 		{
 			CookieContainer cookies = new CookieContainer();
 
-			Response aspnet = Get(cookies, "aspnettest.ashx");
+			Response aspnet = site.Get(cookies, "aspnettest.ashx");
 			Assert.Equal(200, aspnet.Status);
 			XElement userName = aspnet.Xml.Descendants("LocalizedStrings").Single(s => (string)s.Element("key") == "Username");
 			Assert.Equal("User name", (string)userName.Element("translation"));
 
-			Response remoting = Get(cookies, "remotingtest.ashx");
+			Response remoting = site.Get(cookies, "remotingtest.ashx");
 			Assert.Equal(200, remoting.Status);
 			Assert.Equal("Core service responding", remoting.Message);
 
 			// No forms ticket yet: the loader page is told to ask for the user's name and password.
-			Response security = Get(cookies, "securitytest.ashx");
+			Response security = site.Get(cookies, "securitytest.ashx");
 			Assert.Equal(420, security.Status);
 			Assert.Equal("DisplayLoginPopup('');", (string)security.Xml.Root.Element("Execute").Element("Script"));
 
-			security = Post(cookies, "securitytest.ashx", "username=admin&password=" + Uri.EscapeDataString("Admin#2026"));
+			security = site.Post(cookies, "securitytest.ashx", "username=admin&password=" + Uri.EscapeDataString("Admin#2026"));
 			Assert.Equal(200, security.Status);
 			Assert.Equal("User LANDETRO\\admin authenticated", security.Message);
 
-			Response settings = Get(cookies, "settingstest.ashx");
+			Response settings = site.Get(cookies, "settingstest.ashx");
 			Assert.Equal(200, settings.Status);
 			Assert.StartsWith("Configuration loaded: version ", settings.Message);
 			// Data sources, archive stores and search are skipped by web.config; no data source is active yet.
-			Assert.Equal(200, Get(cookies, "dstest.ashx").Status);
-			Assert.Equal(200, Get(cookies, "daltest.ashx").Status);
-			Assert.Equal(202, Get(cookies, "cachetest.ashx").Status);
-			Assert.Equal(200, Get(cookies, "searchtest.ashx").Status);
+			Assert.Equal(200, site.Get(cookies, "dstest.ashx").Status);
+			Assert.Equal(200, site.Get(cookies, "daltest.ashx").Status);
+			Assert.Equal(202, site.Get(cookies, "cachetest.ashx").Status);
+			Assert.Equal(200, site.Get(cookies, "searchtest.ashx").Status);
 
-			Response main = Get(cookies, "main.aspx");
+			Response main = site.Get(cookies, "main.aspx");
 			Assert.Equal(200, main.Status);
 			Assert.Contains("src=\"navigation.aspx\"", main.Body);
 
 			// The navigation tree of web.config's XMLPath, and the administrator's home page in the content frame.
-			Response navigation = Get(cookies, "navigation.aspx");
+			Response navigation = site.Get(cookies, "navigation.aspx");
 			Assert.Equal(200, navigation.Status);
 			Assert.Contains("Welcome LANDETRO\\admin", navigation.Body);
 			Assert.Contains("href=\"version.aspx\"", navigation.Body);
@@ -69,14 +67,14 @@ namespace Web.Tests
 		public void A_wrong_password_leaves_the_user_signed_out()
 		{
 			CookieContainer cookies = new CookieContainer();
-			Assert.Equal(200, Get(cookies, "remotingtest.ashx").Status);
+			Assert.Equal(200, site.Get(cookies, "remotingtest.ashx").Status);
 
-			Response security = Post(cookies, "securitytest.ashx", "username=admin&password=wrong");
+			Response security = site.Post(cookies, "securitytest.ashx", "username=admin&password=wrong");
 			Assert.Equal(420, security.Status);
 			Assert.Equal("Not authenticated", (string)security.Xml.Root.Element("Error").Element("Details"));
 
 			// Pages send a user who is not signed in to the loader page, with the page asked for as query.
-			Response main = Get(cookies, "main.aspx");
+			Response main = site.Get(cookies, "main.aspx");
 			Assert.Equal(302, main.Status);
 			Assert.Equal("/MailArchiver/default.htm?/MailArchiver/main.aspx", main.Location);
 		}
@@ -85,72 +83,13 @@ namespace Web.Tests
 		public void Pages_are_reached_only_through_the_navigation_tree()
 		{
 			CookieContainer cookies = new CookieContainer();
-			Get(cookies, "remotingtest.ashx");
-			Assert.Equal(200, Post(cookies, "securitytest.ashx", "username=alice&password=" + Uri.EscapeDataString("Alice#2026")).Status);
+			site.Get(cookies, "remotingtest.ashx");
+			site.SignIn("alice", "Alice#2026", cookies);
 
-			Assert.Equal(404, Get(cookies, "Pages/version.aspx").Status);
-			Assert.Equal(404, Get(cookies, "nosuchpage.aspx").Status);
+			Assert.Equal(404, site.Get(cookies, "Pages/version.aspx").Status);
+			Assert.Equal(404, site.Get(cookies, "nosuchpage.aspx").Status);
 			// A user who is not an administrator starts on the archive's home page.
-			Assert.Contains("src=\"productroot.aspx?nid=11\"", Get(cookies, "navigation.aspx").Body);
-		}
-
-		private class Response
-		{
-			public int Status;
-			public string Body;
-			public string Location;
-
-			public XDocument Xml
-			{
-				get { return XDocument.Parse(Body.TrimStart('\uFEFF')); }
-			}
-
-			/// <summary>The message of a passed self-test.</summary>
-			public string Message
-			{
-				get { return (string)Xml.Root.Element("Success").Element("Message"); }
-			}
-		}
-
-		private Response Get(CookieContainer cookies, string path)
-		{
-			return Send(cookies, path, null);
-		}
-
-		private Response Post(CookieContainer cookies, string path, string form)
-		{
-			return Send(cookies, path, form);
-		}
-
-		private Response Send(CookieContainer cookies, string path, string form)
-		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(site.Url + path);
-			request.CookieContainer = cookies;
-			request.AllowAutoRedirect = false;
-			request.Timeout = 120000;
-			if (form != null)
-			{
-				byte[] body = Encoding.UTF8.GetBytes(form);
-				request.Method = "POST";
-				request.ContentType = "application/x-www-form-urlencoded";
-				request.ContentLength = body.Length;
-				using (Stream stream = request.GetRequestStream())
-					stream.Write(body, 0, body.Length);
-			}
-			HttpWebResponse response;
-			try
-			{
-				response = (HttpWebResponse)request.GetResponse();
-			}
-			catch (WebException ex) when (ex.Response != null)
-			{
-				response = (HttpWebResponse)ex.Response;
-			}
-			using (response)
-			using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-			{
-				return new Response { Status = (int)response.StatusCode, Body = reader.ReadToEnd(), Location = response.Headers["Location"] };
-			}
+			Assert.Contains("src=\"productroot.aspx?nid=11\"", site.Get(cookies, "navigation.aspx").Body);
 		}
 	}
 }

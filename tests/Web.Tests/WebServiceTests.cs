@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Xml.Linq;
 using Xunit;
 
@@ -67,7 +66,7 @@ namespace Web.Tests
 		[Fact]
 		public void Store_lists_the_visible_archive_stores_and_marks_the_active_one()
 		{
-			CookieContainer cookies = SignIn("admin", "Admin#2026");
+			CookieContainer cookies = site.SignIn("admin", "Admin#2026");
 
 			XElement result = Call(cookies, "Store.asmx", StoreNs, "GetConnectionsList", null).Result;
 
@@ -82,22 +81,22 @@ namespace Web.Tests
 		[Fact]
 		public void Search_offers_a_manager_the_mailboxes_of_the_managed_group()
 		{
-			Assert.Equal(new[] { "LANDETRO\\alice", "LANDETRO\\bob", "LANDETRO\\carol" }, AllowedMailboxes(SignIn("alice", "Alice#2026")));
-			Assert.Equal(new[] { "LANDETRO\\bob" }, AllowedMailboxes(SignIn("bob", "Bob#2026")));
+			Assert.Equal(new[] { "LANDETRO\\alice", "LANDETRO\\bob", "LANDETRO\\carol" }, AllowedMailboxes(site.SignIn("alice", "Alice#2026")));
+			Assert.Equal(new[] { "LANDETRO\\bob" }, AllowedMailboxes(site.SignIn("bob", "Bob#2026")));
 		}
 
 		[Fact]
 		public void Outlook_connects_the_signed_in_user_and_refuses_a_wrong_password()
 		{
-			SoapResponse connect = Call(SignIn("alice", "Alice#2026"), "Outlook.asmx", OutlookNs, "Connect", null);
+			SoapResponse connect = Call(site.SignIn("alice", "Alice#2026"), "Outlook.asmx", OutlookNs, "Connect", null);
 			Assert.Equal(200, connect.Status);
 			Assert.Equal("Alice Archer", (string)connect.Result.Element(XName.Get("DisplayName", OutlookNs)));
 			Assert.Equal("0d2a5b7e-1c3f-4e6a-9b8d-000000000003", (string)connect.Result.Element(XName.Get("UserId", OutlookNs)));
 			Assert.Equal("LANDETRO\\alice", (string)connect.Result.Element(XName.Get("Name", OutlookNs)));
 
 			CookieContainer wrong = new CookieContainer();
-			Assert.Equal(420, Post(wrong, "securitytest.ashx", "application/x-www-form-urlencoded", "username=alice&password=wrong", null).Status);
-			HttpResult refused = Post(wrong, "Outlook.asmx", "text/xml; charset=utf-8", Envelope(OutlookNs, "Connect", null), OutlookNs + "/Connect");
+			Assert.Equal(420, site.Post(wrong, "securitytest.ashx", "username=alice&password=wrong").Status);
+			Response refused = site.Send(wrong, "Outlook.asmx", "text/xml; charset=utf-8", Envelope(OutlookNs, "Connect", null), OutlookNs + "/Connect");
 			Assert.Equal(420, refused.Status);
 			Assert.Equal("securitytest.ashx", refused.Body);
 		}
@@ -105,7 +104,7 @@ namespace Web.Tests
 		[Fact]
 		public void Send_restores_only_with_a_token_it_gave()
 		{
-			CookieContainer cookies = SignIn("admin", "Admin#2026");
+			CookieContainer cookies = site.SignIn("admin", "Admin#2026");
 			string token = Call(cookies, "Send.asmx", SearchNs, "GetSendToken", null).Result.Value;
 
 			// The token is accepted; the store is then looked up among the configured ones.
@@ -129,21 +128,6 @@ namespace Web.Tests
 			return Call(cookies, "Send.asmx", SearchNs, "SendOriginal",
 				"<connectionGuid>" + Guid.NewGuid() + "</connectionGuid><messageId>1</messageId><recipientEmail>bob@example.test</recipientEmail>" +
 				"<key>" + key + "</key><seqGuid>" + Guid.Empty + "</seqGuid>");
-		}
-
-		private CookieContainer SignIn(string user, string password)
-		{
-			CookieContainer cookies = new CookieContainer();
-			HttpResult signIn = Post(cookies, "securitytest.ashx", "application/x-www-form-urlencoded",
-				"username=" + user + "&password=" + Uri.EscapeDataString(password), null);
-			Assert.Equal(200, signIn.Status);
-			return cookies;
-		}
-
-		private class HttpResult
-		{
-			public int Status;
-			public string Body;
 		}
 
 		private class SoapResponse
@@ -180,37 +164,8 @@ namespace Web.Tests
 
 		private SoapResponse Call(CookieContainer cookies, string service, string ns, string method, string parameters)
 		{
-			HttpResult response = Post(cookies, service, "text/xml; charset=utf-8", Envelope(ns, method, parameters), ns + "/" + method);
+			Response response = site.Send(cookies, service, "text/xml; charset=utf-8", Envelope(ns, method, parameters), ns + "/" + method);
 			return new SoapResponse { Status = response.Status, Body = XDocument.Parse(response.Body).Root.Element(Soap + "Body") };
-		}
-
-		private HttpResult Post(CookieContainer cookies, string path, string contentType, string content, string soapAction)
-		{
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(site.Url + path);
-			request.CookieContainer = cookies;
-			request.AllowAutoRedirect = false;
-			request.Timeout = 120000;
-			request.Method = "POST";
-			request.ContentType = contentType;
-			if (soapAction != null)
-				request.Headers["SOAPAction"] = "\"" + soapAction + "\"";
-			byte[] body = Encoding.UTF8.GetBytes(content);
-			using (Stream stream = request.GetRequestStream())
-				stream.Write(body, 0, body.Length);
-			HttpWebResponse response;
-			try
-			{
-				response = (HttpWebResponse)request.GetResponse();
-			}
-			catch (WebException ex) when (ex.Response != null)
-			{
-				response = (HttpWebResponse)ex.Response;
-			}
-			using (response)
-			using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-			{
-				return new HttpResult { Status = (int)response.StatusCode, Body = reader.ReadToEnd() };
-			}
 		}
 	}
 }
