@@ -9,26 +9,10 @@ namespace DeploymentManager
 	/// MailArchiverSettings; the defaults match the DefaultValue attributes of DeploymentOptions.
 	/// </summary>
 	[Serializable]
-	public class CoreOptions
+	public class CoreOptions : ServiceOptions
 	{
 		[DefaultValue(CoreMode.Full)]
 		public CoreMode Mode { get; set; } = CoreMode.Full;
-
-		[DefaultValue(false)]
-		public bool DebugLogs { get; set; } = false;
-
-		[DefaultValue(@"DebugLogs\")]
-		public string DebugLogsPath { get; set; } = @"DebugLogs\";
-
-		[DefaultValue(@".\LocalSystem")]
-		public string ServiceUserName { get; set; } = @".\LocalSystem";
-
-		/// <summary>
-		/// Never written to the settings file: it is entered again before each apply.
-		/// </summary>
-		[XmlIgnore]
-		[DefaultValue("")]
-		public string ServicePassword { get; set; } = "";
 
 		[DefaultValue(true)]
 		public bool EnableMiscPlugins { get; set; } = true;

@@ -9,26 +9,10 @@ namespace DeploymentManager
 	/// MailArchiverSettings; the defaults match the DefaultValue attributes of DeploymentOptions.
 	/// </summary>
 	[Serializable]
-	public class SearchOptions
+	public class SearchOptions : ServiceOptions
 	{
 		[DefaultValue(SearchMode.Full)]
 		public SearchMode Mode { get; set; } = SearchMode.Full;
-
-		[DefaultValue(false)]
-		public bool DebugLogs { get; set; } = false;
-
-		[DefaultValue(@"DebugLogs\")]
-		public string DebugLogsPath { get; set; } = @"DebugLogs\";
-
-		[DefaultValue(@".\LocalSystem")]
-		public string ServiceUserName { get; set; } = @".\LocalSystem";
-
-		/// <summary>
-		/// Never written to the settings file: it is entered again before each apply.
-		/// </summary>
-		[XmlIgnore]
-		[DefaultValue("")]
-		public string ServicePassword { get; set; } = "";
 
 		[DefaultValue(8019)]
 		public int RemotingPort { get; set; } = 8019;

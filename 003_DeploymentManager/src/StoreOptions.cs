@@ -9,29 +9,13 @@ namespace DeploymentManager
 	/// MailArchiverSettings; the defaults match the DefaultValue attributes of DeploymentOptions.
 	/// </summary>
 	[Serializable]
-	public class StoreOptions
+	public class StoreOptions : ServiceOptions
 	{
 		[DefaultValue(StoreMode.Full)]
 		public StoreMode Mode { get; set; } = StoreMode.Full;
 
 		[DefaultValue(true)]
 		public bool RunMaintenance { get; set; } = true;
-
-		[DefaultValue(false)]
-		public bool DebugLogs { get; set; } = false;
-
-		[DefaultValue(@"DebugLogs\")]
-		public string DebugLogsPath { get; set; } = @"DebugLogs\";
-
-		[DefaultValue(@".\LocalSystem")]
-		public string ServiceUserName { get; set; } = @".\LocalSystem";
-
-		/// <summary>
-		/// Never written to the settings file: it is entered again before each apply.
-		/// </summary>
-		[XmlIgnore]
-		[DefaultValue("")]
-		public string ServicePassword { get; set; } = "";
 
 		[DefaultValue(8018)]
 		public int RemotingPort { get; set; } = 8018;
