@@ -15,7 +15,7 @@ namespace BradaTro.DS
 	/// deserialization fails.
 	/// </summary>
 	[Serializable()]
-	[XmlRootAttribute("ImapLocation", Namespace="http://www.vendor.example/bradatro", IsNullable=false)]
+	[XmlRootAttribute("ImapLocation", Namespace="http://www.landetro.com/bradatro", IsNullable=false)]
 	public class ImapLocation
 	{
 		#region Members

@@ -19,7 +19,7 @@ namespace DataSources.Tests
 
 		public static string ImapLocation(int port, string password)
 		{
-			return "<ImapLocation xmlns=\"http://www.vendor.example/bradatro\"><Server>127.0.0.1</Server><User>" + Dovecot.User +
+			return "<ImapLocation xmlns=\"http://www.landetro.com/bradatro\"><Server>127.0.0.1</Server><User>" + Dovecot.User +
 				"</User><Password>" + password + "</Password><Mailbox>INBOX</Mailbox><Port>" + port + "</Port><UseSSL>false</UseSSL></ImapLocation>";
 		}
 	}
