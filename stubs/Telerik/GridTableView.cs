@@ -76,6 +76,13 @@ namespace Telerik.WebControls
 			set { ViewState["Name"] = value; }
 		}
 
+		/// <summary>The text of the one row shown when the table has no rows (none when empty).</summary>
+		public string NoMasterRecordsText
+		{
+			get { return (string)ViewState["NoMasterRecordsText"] ?? ""; }
+			set { ViewState["NoMasterRecordsText"] = value; }
+		}
+
 		public string[] DataKeyNames
 		{
 			get { return (string[])ViewState["DataKeyNames"] ?? new string[0]; }
@@ -452,6 +459,17 @@ namespace Telerik.WebControls
 			}
 			if (useData)
 				ViewState["_keys"] = keys;
+
+			if (count == 0 && NoMasterRecordsText.Length > 0)
+			{
+				TableRow empty = new TableRow();
+				empty.CssClass = "GridNoRecords";
+				TableCell cell = new TableCell();
+				cell.ColumnSpan = Math.Max(1, span);
+				cell.Text = NoMasterRecordsText;
+				empty.Cells.Add(cell);
+				table.Rows.Add(empty);
+			}
 
 			if (AllowPaging)
 			{

@@ -47,6 +47,11 @@ namespace XspHost
 		public override string GetLocalAddress() { return req.LocalAddress; }
 		public override int GetLocalPort() { return req.LocalPort; }
 		public override string GetServerName() { return "127.0.0.1"; }
+		// A CGI gateway keeps Mono's HttpResponse from chunking a streamed body itself: the listener chunks it.
+		public override string GetServerVariable(string name)
+		{
+			return name == "GATEWAY_INTERFACE" ? "CGI/1.1" : base.GetServerVariable(name);
+		}
 		public override string GetFilePath() { return path; }
 		public override string GetPathInfo() { return string.Empty; }
 

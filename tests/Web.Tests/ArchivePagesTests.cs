@@ -89,15 +89,18 @@ namespace Web.Tests
 			Remote<CSCoordinator>(CorePort, "CS").Store = databases;
 		}
 
-		/// <summary>One message to alice, in one upload transaction of the agent (no distributed transaction).</summary>
-		private int Upload()
+		/// <summary>
+		/// One message to alice, in one upload transaction of the agent (no distributed transaction). mime: the
+		/// message's content (Content-Type header on) in place of the plain body, listing the attachments named.
+		/// </summary>
+		protected int Upload(string mime = null, params string[] attachments)
 		{
 			string dir = Path.Combine(BaseDir, "Envelopes", "archive-pages");
 			Directory.CreateDirectory(dir);
 			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.test>";
 			string source = "From: Bob <bob@example.test>\r\nTo: Alice Archer <alice@example.test>\r\nSubject: " + Subject + "\r\n" +
 				"Message-ID: " + messageId + "\r\nDate: Mon, 7 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\n" +
-				"Content-Type: text/plain; charset=utf-8\r\n\r\n" + Body + "\r\n";
+				(mime ?? "Content-Type: text/plain; charset=utf-8\r\n\r\n" + Body + "\r\n");
 			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
 			File.WriteAllText(Path.Combine(dir, "m.body"), Body);
 
@@ -127,6 +130,12 @@ namespace Web.Tests
 			envelope.Body.File = Path.Combine(dir, "m.body");
 			envelope.Source = new EmailSource();
 			envelope.Source.File = Path.Combine(dir, "m.eml");
+			foreach (string name in attachments)
+			{
+				EmailAttachment attachment = new EmailAttachment();
+				attachment.Name = name;
+				envelope.Attachments.Add(attachment);
+			}
 
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add("m", envelope);

@@ -1056,6 +1056,7 @@ namespace Mar6UI.Pages
 				}
 			}
 			RadDatabaseGrid.DataSource = indexData;
+			RadDatabaseGrid.DataBind();
 
 		}
 

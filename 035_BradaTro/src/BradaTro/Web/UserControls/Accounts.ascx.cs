@@ -209,7 +209,7 @@ namespace BradaTro.Web.UserControls
                         // Reads the connectionId field rather than the ConnectionId property, so
                         // the id must already have been set or loaded through the property during
                         // this request.
-                        ar = asyncCountAll.BeginInvoke(new Guid(connectionId), cb, state);
+                        ar = asyncCountAll.BeginInvoke(new Guid(connectionId), null, state);
                     }
                     else
                     {
@@ -227,7 +227,7 @@ namespace BradaTro.Web.UserControls
                         asyncCount = emr.GetMessagesCount;
                         // The ArrayList holds the identities' Guid values; ToArray(typeof(string))
                         // requires each one to be a string or it throws.
-                        ar = asyncCount.BeginInvoke(new Guid(connectionId), (string[])users.ToArray(typeof(string)), cb, state);
+                        ar = asyncCount.BeginInvoke(new Guid(connectionId), (string[])users.ToArray(typeof(string)), null, state);
                     }
 
                 }
@@ -243,6 +243,13 @@ namespace BradaTro.Web.UserControls
                 System.Diagnostics.Trace.WriteLine("Begin completed", _cat);
             }
 
+            // Mono's page runs the end handler of the task on the pool thread that completes the call,
+            // while the page goes on to render without the list: the call is ended here, on the page's thread.
+            if (ar != null)
+            {
+                ar.AsyncWaitHandle.WaitOne();
+                EndPopulateList(ar);
+            }
             return ar;
         }
 

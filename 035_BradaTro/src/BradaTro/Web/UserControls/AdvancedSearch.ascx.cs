@@ -1011,7 +1011,11 @@ namespace BradaTro.Web.UserControls
 				xdoc.XmlResolver = null;
 				String s = (String)Context.Profile.GetPropertyValue("xmlString");
 
-				xdoc.LoadXml(s);
+				// A user with no tree saved in the profile yet has no folders: the tree the loader read stands in.
+				if (String.IsNullOrEmpty(s))
+					xdoc = helper.Host.GetTree();
+				else
+					xdoc.LoadXml(s);
 				XmlNodeList list = xdoc.DocumentElement.SelectNodes("//SFHolder");
 
 				foreach (XmlNode node in list)

@@ -628,7 +628,16 @@ namespace BradaTro.Web.UserControls
 
 
                     SearchQuery sq = new SearchQuery();
-                    this.asyncSearch = new SearchDelegate(sq.Search);
+                    // Mono runs BeginInvoke of the proxy's method on a pool thread, outside this
+                    // thread's call context, so the search is made in the signed-in user's context there.
+                    BradaTro.Ada.Security.AdaPrincipal caller = System.Threading.Thread.CurrentPrincipal as BradaTro.Ada.Security.AdaPrincipal;
+                    this.asyncSearch = delegate (SearchOptions so, SearchOptions_ex sox, List<string> ownerids)
+                    {
+                        if (caller == null)
+                            return sq.Search(so, sox, ownerids);
+                        using (new BradaTro.Ada.Security.AdaCallContext(caller, false))
+                            return sq.Search(so, sox, ownerids);
+                    };
                     global::Search.Query.SearchOptions_ex Sep;
                     if (SearchExOptions == null)
                     {
@@ -643,7 +652,17 @@ namespace BradaTro.Web.UserControls
                     // The delegate runs sq.Search on a thread-pool thread. Sep is never null,
                     // because a default without pass-through or limit is used when no options were
                     // set.
-                    return asyncSearch.BeginInvoke(SearchParams, Sep, Owners, cb, state);
+                    // Mono's page goes on (PreRenderComplete, view state, render) once the search's
+                    // wait handle is set, which is before the callback has ended the task
+                    // (EndSearch binds the grid on the pool thread): the page waits for the end too.
+                    System.Threading.ManualResetEvent ended = new System.Threading.ManualResetEvent(false);
+                    IAsyncResult result = asyncSearch.BeginInvoke(SearchParams, Sep, Owners, delegate (IAsyncResult r)
+                    {
+                        try { cb(r); }
+                        finally { ended.Set(); }
+                    }, state);
+                    this.Page.PreRenderComplete += delegate { ended.WaitOne(this.Page.AsyncTimeout); };
+                    return result;
                 }
             }
             catch (Exception exc)
@@ -683,6 +702,10 @@ namespace BradaTro.Web.UserControls
             }
             //reload the culture incase asp prematurely ends the execution of this thread.
             LoaderModule.SetCultureFromBrowser(this.Context);
+            // Mono calls this on the pool thread that ran the search, where HttpContext.Current is
+            // not set: the strings (of an error message too) read it.
+            HttpContext current = HttpContext.Current;
+            HttpContext.Current = this.Context;
             try
             {
                 System.Diagnostics.Trace.WriteLine("End search", _cat);
@@ -725,6 +748,10 @@ namespace BradaTro.Web.UserControls
                 this.RadSearchGrid.DataSource = null;
                 this.RadSearchGrid.DataBind();
                 DisplayException(e);
+            }
+            finally
+            {
+                HttpContext.Current = current;
             }
         }
 

@@ -420,7 +420,11 @@ namespace BradaTro.Web.UserControls
                 // DTDs.
                 n.XmlResolver = null;
                 string xmlString = (string)Context.Profile.GetPropertyValue("xmlString");
-                n.LoadXml(xmlString);
+                // A user with no tree saved in the profile yet has no folders: the tree the loader read stands in.
+                if (string.IsNullOrEmpty(xmlString))
+                    n = _generalHelper.Host.GetTree();
+                else
+                    n.LoadXml(xmlString);
 
                 //NON survival critical validation
                 //check for folders with the same name, if exists send a warning to the user

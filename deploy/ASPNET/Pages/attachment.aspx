@@ -1,0 +1,3 @@
+<%@ Page Language="C#" AutoEventWireup="true" EnableViewState="false" Inherits="BradaTro.Web.MailAttachment" %><%-- One attachment of an archived message (MailAttachment), sent as a download by the page itself:
+     attachment.aspx?id=<message id>&connectionId=<store guid>&aid=<attachment index>; the message view links it.
+     No text outside the tags: it would follow the attachment bytes. --%><loc:StringsProvider ID="StringsProvider1" runat="server" />

@@ -1,0 +1,3 @@
+<%@ Page Language="C#" AutoEventWireup="true" EnableViewState="false" Inherits="BradaTro.Web.MessageSource" %><%-- The source of an archived message (MessageSource), sent as an .eml download (type=msg: .msg) by the page
+     itself: source.aspx?id=<message id>&connectionId=<store guid>[&download=manual][&type=msg]; the message view's
+     download buttons open it. No text outside the tags: it would follow the message. --%>

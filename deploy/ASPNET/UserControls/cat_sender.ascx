@@ -1,0 +1,37 @@
+<%@ Control Language="C#" AutoEventWireup="true" Inherits="Pages_cat_sender" %>
+<%@ Register Assembly="Telerik.WebControls" Namespace="Telerik.WebControls" TagPrefix="rad" %>
+<%-- Categorization policy wizard, step "sender": the senders (e-mail addresses or directory users, any of them matches). --%>
+<loc:StringsProvider ID="StringsProvider1" runat="server" />
+<p><asp:Label ID="lblTitle" runat="server" Text="Senders" /><br />
+	<asp:Label ID="lblDescription" runat="server" Text="The policy applies to e-mails from any of these senders (leave the list empty for any sender)." /></p>
+<p>
+	<rad:RadComboBox ID="ddlSender" runat="server" AutoPostBack="true" Width="120px" OnSelectedIndexChanged="ddlSender_SelectedIndexChanged" />
+	<asp:TextBox ID="txtSender" runat="server" CssClass="editbox" Width="260px" />
+	<rad:RadComboBox ID="comboSenders" runat="server" EnableLoadOnDemand="true" AllowCustomText="true" Width="260px" ExternalCallBackPage="~/usersstreamer.aspx" />
+	<asp:Button ID="btnAdd" runat="server" Text="Add" CssClass="button" />
+</p>
+<asp:Panel ID="Panel2" runat="server">
+<rad:RadGrid ID="lstAddresses" runat="server" AutoGenerateColumns="false" OnDeleteCommand="lstAddresses_DeleteCommand">
+	<MasterTableView DataKeyNames="Value" AutoGenerateColumns="false">
+		<Columns>
+			<rad:GridTemplateColumn HeaderText="">
+				<ItemTemplate><img src='<%# ResolveUrl(GetImage(Container.DataItem)) %>' alt="" onerror="this.style.display='none'" /></ItemTemplate>
+			</rad:GridTemplateColumn>
+			<rad:GridTemplateColumn HeaderText="Sender">
+				<ItemTemplate><%# HttpUtility.HtmlEncode(ResolveSender(Container.DataItem)) %></ItemTemplate>
+			</rad:GridTemplateColumn>
+			<rad:GridButtonColumn CommandName="Delete" Text="Remove" />
+		</Columns>
+	</MasterTableView>
+</rad:RadGrid>
+</asp:Panel>
+<asp:Panel ID="Panel1" runat="server" CssClass="summary">
+	<asp:Label ID="lblApplyRetentionPolicyIf" runat="server" Text="Apply the policy if:" /><br />
+	<asp:Label ID="lbSubject" runat="server" Text="the subject contains " /><asp:Label ID="lbSubjectSummary" runat="server" />
+	<asp:Label ID="lbAnd" runat="server" Text=" and " />
+	<asp:Label ID="lbBody" runat="server" Text="the body contains " /><asp:Label ID="lbBodySummary" runat="server" />
+	<asp:Label ID="lbBodyAnd" runat="server" Text=" and " />
+	<asp:Label ID="lbSender" runat="server" Text="the sender is " /><asp:Label ID="lbSenderSummary" runat="server" />
+	<asp:Label ID="lbSenderAnd" runat="server" Text=" and " />
+	<asp:Label ID="lbRecipient" runat="server" Text="a recipient is " /><asp:Label ID="lbRecipientSummary" runat="server" />
+</asp:Panel>

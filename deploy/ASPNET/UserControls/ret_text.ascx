@@ -1,0 +1,30 @@
+<%@ Control Language="C#" AutoEventWireup="true" Inherits="Pages_ret_text" %>
+<%@ Register Assembly="Telerik.WebControls" Namespace="Telerik.WebControls" TagPrefix="rad" %>
+<%-- Retention policy wizard, step "text": keywords of the subject (any of them matches). --%>
+<loc:StringsProvider ID="StringsProvider1" runat="server" />
+<p>The policy applies to e-mails whose subject contains any of these keywords (leave the list empty for any subject).</p>
+<p>
+	<asp:TextBox ID="txtSubject" runat="server" CssClass="editbox" Width="260px" />
+	<asp:Button ID="btnAdd" runat="server" Text="Add" CssClass="button" />
+	<asp:CheckBox ID="cbWholeWords" runat="server" Text="Match whole words only" AutoPostBack="true" />
+</p>
+<rad:RadGrid ID="lstSubject" runat="server" AutoGenerateColumns="false" OnDeleteCommand="lstKeywords_DeleteCommand">
+	<MasterTableView DataKeyNames="Value" AutoGenerateColumns="false">
+		<Columns>
+			<rad:GridTemplateColumn HeaderText="Subject keyword">
+				<ItemTemplate><%# HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(GetKeyword(Container.DataItem))) %></ItemTemplate>
+			</rad:GridTemplateColumn>
+			<rad:GridButtonColumn CommandName="Delete" Text="Remove" />
+		</Columns>
+	</MasterTableView>
+</rad:RadGrid>
+<asp:Panel ID="Panel1" runat="server" CssClass="summary">
+	<asp:Label ID="lblApplyRetentionPolicyIf" runat="server" Text="Apply the retention policy if:" /><br />
+	<asp:Label ID="lbSubject" runat="server" Text="the subject contains " /><asp:Label ID="lbSubjectSummary" runat="server" />
+	<asp:Label ID="lbAnd" runat="server" Text=" and " />
+	<asp:Label ID="lbBody" runat="server" Text="the body contains " /><asp:Label ID="lbBodySummary" runat="server" />
+	<asp:Label ID="lbBodyAnd" runat="server" Text=" and " />
+	<asp:Label ID="lbSender" runat="server" Text="the sender is " /><asp:Label ID="lbSenderSummary" runat="server" />
+	<asp:Label ID="lbSenderAnd" runat="server" Text=" and " />
+	<asp:Label ID="lbRecipient" runat="server" Text="a recipient is " /><asp:Label ID="lbRecipientSummary" runat="server" />
+</asp:Panel>
