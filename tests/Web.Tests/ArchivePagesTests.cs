@@ -182,10 +182,17 @@ namespace Web.Tests
 			CookieContainer cookies = site.SignIn("alice", "Alice#2026");
 
 			// The page comes without its content; the view master's Load request (a postback here) binds the list.
-			Response browse = site.Get(cookies, "browse.aspx");
-			Assert.Equal(200, browse.Status);
-			Response loaded = PostBack(cookies, "browse.aspx", browse, Regex.Match(browse.Body, @"__doPostBack\('([^']*AjaxManager1)'").Groups[1].Value, "Load");
-			Assert.Equal(200, loaded.Status);
+			// The services' configuration caches learn of the new store within their polling interval.
+			Response loaded = null;
+			for (DateTime until = DateTime.Now.AddSeconds(40); ; System.Threading.Thread.Sleep(2000))
+			{
+				Response browse = site.Get(cookies, "browse.aspx");
+				Assert.Equal(200, browse.Status);
+				loaded = PostBack(cookies, "browse.aspx", browse, Regex.Match(browse.Body, @"__doPostBack\('([^']*AjaxManager1)'").Groups[1].Value, "Load");
+				Assert.Equal(200, loaded.Status);
+				if (loaded.Body.Contains(">" + ArchiveSiteFixture.Subject + "</span>") || DateTime.Now > until)
+					break;
+			}
 			Assert.Contains(">" + ArchiveSiteFixture.Subject + "</span>", loaded.Body);
 
 			// The conversation opens into its e-mails, each opening the message view.
