@@ -31,10 +31,7 @@ namespace Web.Tests
 
 		public ArchiveSiteFixture()
 		{
-			// The Store's remoting host runs alone (README): in the attendant service it runs in a plug-in
-			// domain, where Mono drops the domain's appSettings once anything starts System.Web (the Firebird
-			// client asks it for the hosting path), and the archive DAL reads its settings folder from them.
-			StartStore("BradaTro.Store.Remoting.exe");
+			StartStore("BradaTro.Store.exe");
 			try
 			{
 				using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
