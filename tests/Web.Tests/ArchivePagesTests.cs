@@ -31,6 +31,9 @@ namespace Web.Tests
 
 		public ArchiveSiteFixture()
 		{
+			// The Store sees a change of the configuration within 2 seconds instead of 30.
+			string storeConfig = Path.Combine(BaseDir, "Store", "Bin", "BradaTro.Store.exe.config");
+			File.WriteAllText(storeConfig, File.ReadAllText(storeConfig).Replace("\"CScacheTimer\" value=\"30\"", "\"CScacheTimer\" value=\"2\""));
 			StartStore("BradaTro.Store.exe");
 			try
 			{
@@ -38,7 +41,18 @@ namespace Web.Tests
 				{
 					StoreGuid = Guid.NewGuid().ToString();
 					Register(CreateStore());
-					MessageId = Upload();
+					// Until the Store's configuration cache knows the new store, an upload fails.
+					for (DateTime until = DateTime.Now.AddSeconds(40); ; System.Threading.Thread.Sleep(1000))
+					{
+						try
+						{
+							MessageId = Upload();
+							break;
+						}
+						catch (Exception) when (DateTime.Now < until)
+						{
+						}
+					}
 				}
 			}
 			catch
