@@ -6,4 +6,5 @@ export MONO_IOMAP=all
 dotnet build BradaTro.slnx -nologo -v q
 mkdir -p /tmp/wintools-tests-fblock
 # A test host that hangs (for example on a Firebird lock) fails its run after 15 minutes instead of stalling CI.
-xvfb-run -a dotnet test BradaTro.slnx --no-build -nologo --blame-hang-timeout 15m
+# -m:1 runs the test projects one after another: Core.Tests and Web.Tests start the services on their fixed ports.
+xvfb-run -a dotnet test BradaTro.slnx --no-build -nologo -m:1 --blame-hang-timeout 15m
