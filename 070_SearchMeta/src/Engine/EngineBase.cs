@@ -113,12 +113,12 @@ namespace Search.Meta.Engine
             try
             {
                 //
-                // We will use service identity to enter this call
+                // We will use the caller's identity (the principal the Ada server sink set) to enter this call
                 //
-                AdaIdentity serviceIdentity = new AdaWindowsIdentity(System.Security.Principal.WindowsIdentity.GetCurrent());
-                // The call context is entered under the service's Windows identity before
-                // authentication; the full-access check and subordinate lookup depend on it.
-                using (AdaCallContext context = serviceIdentity.EnterCallContext(true))
+                // Authentication below sets the principal of this context on the thread; the
+                // full-access check and subordinate lookup depend on it (the service's own identity
+                // would search the service account's mail).
+                using (AdaCallContext context = AdaCallContext.Enter(true))
                 {
                     //
                     // Authenticate this call
@@ -261,10 +261,9 @@ namespace Search.Meta.Engine
             try
             {
                 //
-                // We will use service identity to enter this call
+                // We will use the caller's identity (the principal the Ada server sink set) to enter this call
                 //
-                AdaIdentity serviceIdentity = new AdaWindowsIdentity(System.Security.Principal.WindowsIdentity.GetCurrent());
-                using (AdaCallContext context = serviceIdentity.EnterCallContext(true))
+                using (AdaCallContext context = AdaCallContext.Enter(true))
                 {
                     //
                     // Authenticate this call
