@@ -1,8 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
+using Tests.Shared;
 
 namespace Ada.Tests
 {
@@ -27,96 +26,30 @@ namespace Ada.Tests
 
 		public RemoteHostFixture()
 		{
-			string root = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(root, "Directory.Build.props")))
-				root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-
 			BaseDir = Path.Combine(Path.GetTempPath(), "ada-remote-" + Guid.NewGuid().ToString("N"));
-			string bin = Path.Combine(BaseDir, "Bin");
-			string data = Path.Combine(BaseDir, "Data");
-			Directory.CreateDirectory(data);
-			Process.Start(new ProcessStartInfo("cp", "-a " + Path.Combine(root, "build", "bin") + "/. " + bin + "/") { UseShellExecute = false }).WaitForExit();
-			File.Copy(Path.Combine(bin, "ML.Remoting.exe"), Path.Combine(bin, "BradaTro.Core.Remoting.exe"));
-			File.WriteAllText(Path.Combine(bin, "BradaTro.Core.Remoting.exe.config"),
-@"<?xml version=""1.0"" encoding=""utf-8""?>
-<configuration>
-  <appSettings>
-    <add key=""SettingsDir"" value=""../Data"" />
-    <add key=""AdaEngine"" value=""ActiveDirectory.Standin.FileDirectoryEngine, ActiveDirectory.Standin"" />
+			CoreRemotingHost.LayOut(BaseDir, Port,
+@"<add key=""AdaEngine"" value=""ActiveDirectory.Standin.FileDirectoryEngine, ActiveDirectory.Standin"" />
     <add key=""AdaDirectoryFile"" value=""directory.xml"" />
     <add key=""AdminResolveInAda"" value=""true"" />
-    <add key=""CoreService"" value=""" + Environment.UserName + @""" />
-  </appSettings>
-  <system.runtime.remoting>
-    <application>
-      <channels>
-        <channel ref=""tcp"" port=""" + Port + @""" bindTo=""127.0.0.1"">
-          <serverProviders>
-            <formatter ref=""binary"" typeFilterLevel=""Full"" />
-            <provider type=""BradaTro.Ada.Security.AdaServerSinkProvider, BradaTro.Ada.Authentication"" />
-          </serverProviders>
-        </channel>
-      </channels>
-    </application>
-  </system.runtime.remoting>
-</configuration>");
-			File.WriteAllText(Path.Combine(data, "RSettings.xml"),
-@"<?xml version=""1.0"" encoding=""utf-8""?>
-<RemotingSettings>
-  <Remoting>
-    <ApplicationName>Core</ApplicationName>
-  </Remoting>
-  <Component Enabled=""true"">
-    <GCName>BradaTro.ConfigurationServices</GCName>
-    <RemotableObject>BradaTro.CS.CSCoordinator</RemotableObject>
-    <URI>CS</URI>
-  </Component>
-  <Component Enabled=""true"">
-    <GCName>BradaTro.Ada.Authentication</GCName>
-    <RemotableObject>BradaTro.Ada.Security.AdaAuthentication</RemotableObject>
-    <URI>ADA</URI>
-  </Component>
-</RemotingSettings>");
-			File.Copy(Path.Combine(root, "038_BradaTro", "BradaTroSettings.xml"), Path.Combine(data, "BradaTroSettings.xml"));
-			File.Copy(Path.Combine(root, "stubs", "ActiveDirectory", "directory.xml"), Path.Combine(data, "directory.xml"));
-
-			ProcessStartInfo info = new ProcessStartInfo("mono", "BradaTro.Core.Remoting.exe");
-			info.WorkingDirectory = bin;
-			info.UseShellExecute = false;
-			info.RedirectStandardInput = true;
-			info.EnvironmentVariables["MONO_IOMAP"] = "all";
-			host = Process.Start(info);
-			DateTime until = DateTime.Now.AddSeconds(60);
-			while (true)
+    <add key=""CoreService"" value=""" + Environment.UserName + @""" />",
+				@"<provider type=""BradaTro.Ada.Security.AdaServerSinkProvider, BradaTro.Ada.Authentication"" />",
+				CoreRemotingHost.Component("BradaTro.ConfigurationServices", "BradaTro.CS.CSCoordinator", "CS"),
+				CoreRemotingHost.Component("BradaTro.Ada.Authentication", "BradaTro.Ada.Security.AdaAuthentication", "ADA"));
+			File.Copy(Path.Combine(CoreRemotingHost.SuiteRoot, "stubs", "ActiveDirectory", "directory.xml"), Path.Combine(BaseDir, "Data", "directory.xml"));
+			try
 			{
-				try
-				{
-					using (new TcpClient("127.0.0.1", Port))
-						break;
-				}
-				catch (SocketException)
-				{
-					if (DateTime.Now > until)
-					{
-						Dispose();
-						throw new TimeoutException("the remoting host did not open port " + Port);
-					}
-					Thread.Sleep(250);
-				}
+				host = CoreRemotingHost.Start(BaseDir, Port);
+			}
+			catch (TimeoutException)
+			{
+				Directory.Delete(BaseDir, true);
+				throw;
 			}
 		}
 
 		public void Dispose()
 		{
-			try
-			{
-				host.StandardInput.WriteLine();
-				if (!host.WaitForExit(15000))
-					host.Kill();
-			}
-			catch (InvalidOperationException)
-			{
-			}
+			CoreRemotingHost.Stop(host);
 			Directory.Delete(BaseDir, true);
 		}
 	}

@@ -1,22 +1,15 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Serialization.Formatters;
-using System.Configuration;
 using System.IO;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using Store.Management;
+using Tests.Shared;
 using WinTools.Tests;
 using Xunit;
 
@@ -34,7 +27,7 @@ namespace ArchiveTools.Tests
 		[Fact]
 		public void AutostartVerifiesAFileSystemStoreAtTheLatestSchema()
 		{
-			KeepAppSettings();
+			TestDomain.KeepAppSettings();
 			string root = Path.Combine(Path.GetTempPath(), "upgrader-" + Guid.NewGuid().ToString("N"));
 			string configDir = Path.Combine(root, "Data");
 			Directory.CreateDirectory(configDir);
@@ -60,14 +53,8 @@ namespace ArchiveTools.Tests
 			// (a well-known client type, as its .exe.config gives it).
 			BradaTro.Store.Management management = new BradaTro.Store.Management();
 			management.Init(configDir);
-			int port = FreePort();
-			Hashtable props = new Hashtable();
-			props["port"] = port;
-			props["bindTo"] = "127.0.0.1";
-			props["name"] = "upgrader-test-" + port;
-			BinaryServerFormatterSinkProvider server = new BinaryServerFormatterSinkProvider();
-			server.TypeFilterLevel = TypeFilterLevel.Full;
-			ChannelServices.RegisterChannel(new TcpChannel(props, new BinaryClientFormatterSinkProvider(), server), false);
+			int port;
+			LoopbackRemoting.Register("upgrader-test", out port);
 			RemotingServices.Marshal(management, "StoreManagement");
 			typeof(BradaTro.Store.Management).GetField("INSTANCE", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			RemotingConfiguration.RegisterWellKnownClientType(typeof(BradaTro.Store.Management), string.Format("tcp://127.0.0.1:{0}/StoreManagement", port));
@@ -84,21 +71,9 @@ namespace ArchiveTools.Tests
 			helper.GetSchemaDetails(config, ref details);
 			Assert.True(helper.CreateSchema(config, ref details));
 
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(config);
-			BradaTro.CS.Database db = new BradaTro.CS.Database();
-			db.Guid = Guid.NewGuid().ToString();
+			BradaTro.CS.Database db = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FS, config);
 			db.DatabaseName = "FS archive";
-			db.DatabaseType = BradaTro.CS.DatabaseType.FS;
-			db.MetaEngine = MetaDbEngine.FireBird;
-			db.MessageType = BradaTro.CS.MessageType.Eml;
-			db.Visible = true;
-			db.ConfigArchive = doc.DocumentElement;
-			db.ConfigBrowse = doc.DocumentElement;
-			CSDatabases store = new CSDatabases();
-			store.Databases = new BradaTro.CS.Database[] { db };
-			store.ActiveDatabases = new ActiveDatabase[0];
-			configuration.Store = store;
+			configuration.Store = FirebirdTestStore.Stores(null, db);
 
 			// A domain logon: no domain credentials are asked for.
 			Environment.SetEnvironmentVariable("USERDNSDOMAIN", "EXAMPLE.COM");
@@ -123,31 +98,6 @@ namespace ArchiveTools.Tests
 			{
 				UiThread.Do(shown, () => shown.Dispose());
 				try { Directory.Delete(root, true); } catch (IOException) { }
-			}
-		}
-
-		private static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
-		/// <summary>
-		/// In the test runner's application domain, Mono's System.Web (touched by the configuration
-		/// cache) replaces the configuration system: it is touched first, then this test's settings
-		/// are put back.
-		/// </summary>
-		private static void KeepAppSettings()
-		{
-			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
-			System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-			foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
-			{
-				if (ConfigurationManager.AppSettings[setting.Key] == null)
-					ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
 			}
 		}
 	}

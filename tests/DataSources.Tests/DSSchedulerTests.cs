@@ -6,7 +6,7 @@ using System.Threading;
 using System.Xml;
 using BradaTro.CS;
 using BradaTro.DS;
-using ML.Svc;
+using Tests.Shared;
 using Xunit;
 
 namespace DataSources.Tests
@@ -75,7 +75,7 @@ namespace DataSources.Tests
 
 			Assert.Empty(Directory.GetFiles("pickup"));
 			Assert.Equal(1, server.Stored());
-			Assert.Null(host.Logged);
+			Assert.Empty(host.Logged);
 		}
 
 		/// <summary>
@@ -97,36 +97,6 @@ namespace DataSources.Tests
 			{
 				if (category == "DSScheduler" && message == "Licensing mode: Expired")
 					Expired.Set();
-			}
-		}
-
-		private class TestHost : MarshalByRefObject, IServiceHost
-		{
-			private readonly string configDir;
-			public Exception Logged;
-
-			public TestHost(string configDir)
-			{
-				this.configDir = configDir;
-			}
-
-			public void LogEvent(string Message, int EventID)
-			{
-			}
-
-			public void LogException(string PluginName, Exception Exception)
-			{
-				Logged = Exception;
-			}
-
-			public void LogException(IServicePlugin Plugin, Exception Exception)
-			{
-				Logged = Exception;
-			}
-
-			public string GetConfigDir()
-			{
-				return configDir;
 			}
 		}
 	}

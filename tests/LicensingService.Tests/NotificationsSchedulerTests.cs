@@ -5,8 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using BradaTro.Licensing;
-using ML.Svc;
 using MimeKit;
+using Tests.Shared;
 using Xunit;
 
 namespace LicensingService.Tests
@@ -85,14 +85,14 @@ namespace LicensingService.Tests
 			try
 			{
 				DateTime until = DateTime.Now.AddSeconds(20);
-				while (host.Logged == null && DateTime.Now < until)
+				while (host.Logged.Count == 0 && DateTime.Now < until)
 					Thread.Sleep(100);
 			}
 			finally
 			{
 				scheduler.Stop();
 			}
-			Assert.IsType<BradaTro.Exceptions.LicException>(host.Logged);
+			Assert.IsType<BradaTro.Exceptions.LicException>(host.Logged[0]);
 			Assert.Empty(Directory.GetFiles(PickupFolder));
 			Assert.Equal(new DateTime(0), fixture.Coordinator.Licensing.EvalExpiredSent);
 		}
@@ -104,42 +104,12 @@ namespace LicensingService.Tests
 			TestHost host = new TestHost(configDir);
 			NotificationsScheduler scheduler = new NotificationsScheduler();
 			Assert.False(scheduler.Init(host));
-			Assert.NotNull(host.Logged);
+			Assert.NotEmpty(host.Logged);
 		}
 
 		public void Dispose()
 		{
 			Directory.Delete(configDir, true);
-		}
-
-		private class TestHost : MarshalByRefObject, IServiceHost
-		{
-			private readonly string configDir;
-			public Exception Logged;
-
-			public TestHost(string configDir)
-			{
-				this.configDir = configDir;
-			}
-
-			public void LogEvent(string Message, int EventID)
-			{
-			}
-
-			public void LogException(string PluginName, Exception Exception)
-			{
-				Logged = Exception;
-			}
-
-			public void LogException(IServicePlugin Plugin, Exception Exception)
-			{
-				Logged = Exception;
-			}
-
-			public string GetConfigDir()
-			{
-				return configDir;
-			}
 		}
 	}
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using BradaTro.Enveloping;
 using BradaTro.Logging;
+using Tests.Shared;
 using Xunit;
 
 namespace Logging.Tests

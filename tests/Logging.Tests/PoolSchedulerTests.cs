@@ -7,6 +7,7 @@ using System.Threading;
 using System.Xml;
 using BradaTro.CS;
 using BradaTro.PoolBuilder;
+using Tests.Shared;
 using Xunit;
 
 namespace Logging.Tests

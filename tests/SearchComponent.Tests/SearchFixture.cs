@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Security.Principal;
 using System.Threading;
 using System.Transactions;
-using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.Enveloping;
@@ -13,6 +11,7 @@ using DLE;
 using DLE.Base;
 using FirebirdSql.Data.FirebirdClient;
 using Store.Management;
+using Tests.Shared;
 
 namespace SearchComponent.Tests
 {
@@ -55,7 +54,7 @@ namespace SearchComponent.Tests
 			string locks = Path.Combine(Root, "fblock");
 			Directory.CreateDirectory(locks);
 			Environment.SetEnvironmentVariable("FIREBIRD_LOCK", locks);
-			KeepAppSettings();
+			TestDomain.KeepAppSettings();
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			// The components' traces, for a failing run (this run's only).
 			System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(new StreamWriter(Path.Combine(bin, "trace.log"), false)));
@@ -77,10 +76,9 @@ namespace SearchComponent.Tests
 			Configuration = new CSCoordinator();
 			Configuration.Init(ConfigDir);
 			new AdaAuthentication().Init(ConfigDir);
-			UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 
-			string storeConfig = "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
-				+ "<File>" + Path.Combine(Root, "store.fdb") + "</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>";
+			string storeConfig = FirebirdTestStore.Config(Path.Combine(Root, "store.fdb"), true);
 			ManagementHelper helper = new ManagementHelper(ConfigDir, AppId);
 			SchemaDetails details = new SchemaDetails(Store.Management.MessageType.Eml, Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
 			if (!helper.CheckConnection(storeConfig, details))
@@ -91,24 +89,8 @@ namespace SearchComponent.Tests
 				throw new InvalidOperationException("Store.Management did not create the store schema.");
 
 			StoreGuid = Guid.NewGuid().ToString();
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(storeConfig);
-			BradaTro.CS.Database db = new BradaTro.CS.Database();
-			db.Guid = StoreGuid;
-			db.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
-			db.MetaEngine = MetaDbEngine.FireBird;
-			db.MessageType = BradaTro.CS.MessageType.Eml;
-			db.Visible = true;
-			db.ConfigArchive = doc.DocumentElement;
-			db.ConfigBrowse = doc.DocumentElement;
-			CSDatabases store = new CSDatabases();
-			store.Databases = new BradaTro.CS.Database[] { db };
-			ActiveDatabase active = new ActiveDatabase();
-			active.DatabaseGuid = StoreGuid;
-			active.MessageType = BradaTro.CS.MessageType.Eml;
-			store.ActiveDatabases = new ActiveDatabase[] { active };
-			store.DistributedTransactions = false;
-			Configuration.Store = store;
+			Configuration.Store = FirebirdTestStore.Stores(StoreGuid,
+				FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, storeConfig));
 
 			// The store's search index, indexed every second.
 			IndexRoot = Path.Combine(Root, "Index");
@@ -129,15 +111,8 @@ namespace SearchComponent.Tests
 			// is published on 127.0.0.1 the way the Store service does (/EmailRetrieval).
 			Store.Core.EmailMessageRetrieval retrieval = new Store.Core.EmailMessageRetrieval();
 			retrieval.Init(ConfigDir);
-			int port = FreePort();
-			System.Collections.IDictionary channel = new Hashtable();
-			channel["port"] = port;
-			channel["bindTo"] = "127.0.0.1";
-			channel["name"] = "search-tests";
-			remoting = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(channel,
-				new System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider(),
-				new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full });
-			System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(remoting, false);
+			int port;
+			remoting = LoopbackRemoting.Register("search-tests", out port);
 			System.Runtime.Remoting.RemotingServices.Marshal(retrieval, "EmailRetrieval");
 			System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownClientType(typeof(Store.Core.EmailMessageRetrieval),
 				"tcp://127.0.0.1:" + port + "/EmailRetrieval");
@@ -173,17 +148,12 @@ namespace SearchComponent.Tests
 		/// </summary>
 		private static FbConnection Keep(string file)
 		{
-			FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
-			builder.Database = file;
-			builder.UserID = "SYSDBA";
-			builder.Password = "masterkey";
-			builder.ServerType = FbServerType.Embedded;
-			builder.Pooling = false;
-			FbConnection keeper = new FbConnection(builder.ConnectionString);
+			string connection = FirebirdTestStore.ConnectionString(file, true);
+			FbConnection keeper = new FbConnection(connection);
 			OnNewThread(delegate
 			{
 				keeper.Open();
-				using (FbConnection first = new FbConnection(builder.ConnectionString))
+				using (FbConnection first = new FbConnection(connection))
 				{
 					first.Open();
 				}
@@ -208,15 +178,6 @@ namespace SearchComponent.Tests
 				throw new InvalidOperationException("Embedded Firebird failed.", error);
 		}
 
-		private static int FreePort()
-		{
-			System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
 		/// <summary>
 		/// Starts the indexer (once): IndexScheduler as the service host runs it.
 		/// </summary>
@@ -225,38 +186,10 @@ namespace SearchComponent.Tests
 			if (Scheduler != null)
 				return;
 			Scheduler = new Search.Indexer.IndexScheduler();
-			if (!Scheduler.Init(new TestServiceHost(ConfigDir)))
+			if (!Scheduler.Init(new TestHost(ConfigDir)))
 				throw new InvalidOperationException("IndexScheduler did not initialise.");
 			if (!Scheduler.Start())
 				throw new InvalidOperationException("IndexScheduler did not start.");
-		}
-
-		/// <summary>
-		/// In the test runner's application domain, Mono's System.Web (first touched by the
-		/// configuration cache) replaces the configuration system and the test's appSettings are
-		/// lost. System.Web is touched here first, then the settings of the test's .dll.config are
-		/// put back.
-		/// </summary>
-		private static void KeepAppSettings()
-		{
-			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
-			System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
-			foreach (System.Configuration.KeyValueConfigurationElement setting in config.AppSettings.Settings)
-			{
-				if (System.Configuration.ConfigurationManager.AppSettings[setting.Key] == null)
-					System.Configuration.ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
-			}
-			if (hosted || System.Configuration.ConfigurationManager.AppSettings["SettingsDir"] == null)
-				throw new InvalidOperationException("The settings of SearchComponent.Tests.dll.config are not available.");
-		}
-
-		/// <summary>
-		/// The store, the DAL and the configuration service check these roles; FullAccess lets
-		/// the search see every owner's messages.
-		/// </summary>
-		public static void UseSystemPrincipal()
-		{
-			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("SearchComponent.Tests"), new string[] { "System", "Administrator", "FullAccess" });
 		}
 
 		/// <summary>
@@ -265,7 +198,7 @@ namespace SearchComponent.Tests
 		/// </summary>
 		public static AdaPrincipal Logon(string account, string password)
 		{
-			UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 			return AdaAuthentication.CreateInstance().Authenticate(new AdaFormsIdentity(account, password));
 		}
 
@@ -301,9 +234,7 @@ namespace SearchComponent.Tests
 
 		private Envelope NewEnvelope(string subject, string body)
 		{
-			string dir = Path.Combine(Root, "queue-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			string messageId = TestEnvelope.NewMessageId();
 			string source =
 				"From: Ann <ann@example.org>\r\n" +
 				"To: Bob <bob@example.org>\r\n" +
@@ -314,45 +245,17 @@ namespace SearchComponent.Tests
 				"Content-Type: text/plain; charset=utf-8\r\n" +
 				"\r\n" +
 				body + "\r\n";
-			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
-			File.WriteAllText(Path.Combine(dir, "m.body"), body);
-
-			Envelope envelope = new Envelope();
-			envelope.Archive = true;
-			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = messageId;
-			envelope.Header.Subject = subject;
-			envelope.Header.ThreadSubject = subject;
-			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
-			envelope.Header.MessageDate = new DateTime(2026, 12, 7, 10, 0, 0);
-			envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 1, 0);
-			envelope.Header.Size = source.Length;
+			Envelope envelope = TestEnvelope.New(Root, messageId, subject, source, body);
 			envelope.Header.Priority = 1;
-			envelope.Header.Direction = EmailDirection.Inbound;
-			envelope.Header.Addresses.Add(Address("Ann", "ann@example.org", BradaTro.Enveloping.AddressType.From));
-			envelope.Header.Addresses.Add(Address("Bob", "bob@example.org", BradaTro.Enveloping.AddressType.To));
+			envelope.Header.Addresses.Add(TestEnvelope.Address("Ann", "ann@example.org", BradaTro.Enveloping.AddressType.From));
+			envelope.Header.Addresses.Add(TestEnvelope.Address("Bob", "bob@example.org", BradaTro.Enveloping.AddressType.To));
 			EmailUser owner = new EmailUser();
 			owner.Guid = OwnerGuid;
 			owner.UserName = "LANDETRO\\bob";
 			owner.EmailAddress = "bob@example.org";
 			owner.Type = BradaTro.Enveloping.AddressType.To;
 			envelope.Owners.Add(owner);
-			envelope.Body = new EmailBody();
-			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
-			envelope.Body.Charset = "utf-8";
-			envelope.Body.File = Path.Combine(dir, "m.body");
-			envelope.Source = new EmailSource();
-			envelope.Source.File = Path.Combine(dir, "m.eml");
 			return envelope;
-		}
-
-		private static BradaTro.Enveloping.EmailAddress Address(string name, string email, BradaTro.Enveloping.AddressType type)
-		{
-			BradaTro.Enveloping.EmailAddress address = new BradaTro.Enveloping.EmailAddress();
-			address.DisplayName = name;
-			address.Email = email;
-			address.Type = type;
-			return address;
 		}
 
 		public void Dispose()
@@ -374,39 +277,6 @@ namespace SearchComponent.Tests
 					storeKeeper.Dispose();
 			});
 			try { Directory.Delete(Root, true); } catch (IOException) { }
-		}
-	}
-
-	/// <summary>
-	/// The service host's side of a plug-in: its configuration folder and an event log.
-	/// </summary>
-	public sealed class TestServiceHost : ML.Svc.IServiceHost
-	{
-		private readonly string configDir;
-
-		public TestServiceHost(string configDir)
-		{
-			this.configDir = configDir;
-		}
-
-		public void LogEvent(string message, int eventId)
-		{
-			Console.WriteLine("event {0}: {1}", eventId, message);
-		}
-
-		public void LogException(string pluginName, Exception exception)
-		{
-			Console.WriteLine("{0}: {1}", pluginName, exception);
-		}
-
-		public void LogException(ML.Svc.IServicePlugin plugin, Exception exception)
-		{
-			Console.WriteLine("{0}: {1}", plugin.GetPluginName(), exception);
-		}
-
-		public string GetConfigDir()
-		{
-			return configDir;
 		}
 	}
 

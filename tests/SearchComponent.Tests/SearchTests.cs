@@ -6,6 +6,7 @@ using System.Security.Principal;
 using System.Threading;
 using Search.Common;
 using Search.Query;
+using Tests.Shared;
 using Xunit;
 
 namespace SearchComponent.Tests
@@ -23,7 +24,7 @@ namespace SearchComponent.Tests
 		public SearchTests(SearchFixture search)
 		{
 			this.search = search;
-			SearchFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 		}
 
 		private SearchOptions Options(string field, string words)

@@ -1,10 +1,9 @@
 using System;
 using System.IO;
-using System.Security.Principal;
-using System.Threading;
 using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
+using Tests.Shared;
 
 namespace StoreAudit.Tests
 {
@@ -23,7 +22,7 @@ namespace StoreAudit.Tests
 
 		public AuditFixture()
 		{
-			KeepAppSettings();
+			TestDomain.KeepAppSettings();
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			// The audit factory loads the provider assembly named in AuditSettings.xml from here.
 			Directory.SetCurrentDirectory(bin);
@@ -41,24 +40,16 @@ namespace StoreAudit.Tests
 			UsePrincipal();
 
 			StoreGuid = Guid.NewGuid().ToString();
-			Database db = new Database();
-			db.Guid = StoreGuid;
+			Database db = FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, null);
 			db.DatabaseName = "Sales";
-			db.DatabaseType = DatabaseType.FireBird;
-			db.MetaEngine = MetaDbEngine.FireBird;
-			db.MessageType = MessageType.Eml;
-			db.Visible = true;
-			CSDatabases store = new CSDatabases();
-			store.Databases = new Database[] { db };
-			Configuration.Store = store;
+			Configuration.Store = FirebirdTestStore.Stores(null, db);
 
 			// The audit database: a Firebird file on the local server (SYSDBA/masterkey), made by the
 			// audit provider on first use; the server process writes it, so it goes to the shared temp folder.
 			auditFile = Path.Combine(Path.GetTempPath(), "storeaudit-" + Guid.NewGuid().ToString("N") + ".fdb");
 			AuditGuid = Guid.NewGuid().ToString();
 			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
-				+ "<File>" + auditFile + "</File><Login>SYSDBA</Login><Password>masterkey</Password><Server>localhost</Server></SqlDatabase></Config>");
+			config.LoadXml(FirebirdTestStore.Config(auditFile, false));
 			AuditDatabase audit = new AuditDatabase();
 			audit.Guid = AuditGuid;
 			audit.DatabaseName = "Audit";
@@ -88,42 +79,12 @@ namespace StoreAudit.Tests
 		/// </summary>
 		public static void UsePrincipal()
 		{
-			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("StoreAudit.Tests"), new string[] { "User", "System", "Administrator", "FullAccess" });
-		}
-
-		/// <summary>
-		/// In the test runner's application domain, Mono's System.Web (first touched by the
-		/// configuration cache) replaces the configuration system and the test's appSettings are
-		/// lost. System.Web is touched here first, then the settings of the test's .dll.config are
-		/// put back.
-		/// </summary>
-		private static void KeepAppSettings()
-		{
-			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
-			System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
-			foreach (System.Configuration.KeyValueConfigurationElement setting in config.AppSettings.Settings)
-			{
-				if (System.Configuration.ConfigurationManager.AppSettings[setting.Key] == null)
-					System.Configuration.ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
-			}
-			if (hosted || System.Configuration.ConfigurationManager.AppSettings["SettingsDir"] == null)
-				throw new InvalidOperationException("The settings of StoreAudit.Tests.dll.config are not available.");
+			TestDomain.UsePrincipal("User", "System", "Administrator", "FullAccess");
 		}
 
 		public void Dispose()
 		{
-			FirebirdSql.Data.FirebirdClient.FbConnection.ClearAllPools();
-			try
-			{
-				FirebirdSql.Data.FirebirdClient.FbConnectionStringBuilder builder = new FirebirdSql.Data.FirebirdClient.FbConnectionStringBuilder();
-				builder.DataSource = "localhost";
-				builder.Database = auditFile;
-				builder.UserID = "SYSDBA";
-				builder.Password = "masterkey";
-				builder.Pooling = false;
-				FirebirdSql.Data.FirebirdClient.FbConnection.DropDatabase(builder.ConnectionString);
-			}
-			catch (FirebirdSql.Data.FirebirdClient.FbException) { }
+			FirebirdTestStore.DropDatabases(auditFile);
 			try { Directory.Delete(Root, true); } catch (IOException) { }
 		}
 	}

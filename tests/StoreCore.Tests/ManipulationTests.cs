@@ -7,6 +7,7 @@ using Store.Core;
 using Store.Dal;
 using Store.Dal.Elements;
 using Store.UpdatesNotification;
+using Tests.Shared;
 using Xunit;
 
 namespace StoreCore.Tests
@@ -29,7 +30,7 @@ namespace StoreCore.Tests
 		{
 			this.store = store;
 			db = new Guid(store.StoreGuid);
-			StoreCoreFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 		}
 
 		/// <summary>

@@ -9,6 +9,7 @@ using Store.Dal;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
 using Store.Exceptions;
+using Tests.Shared;
 using Xunit;
 
 namespace StoreCore.Tests
@@ -42,7 +43,7 @@ namespace StoreCore.Tests
 		{
 			this.store = store;
 			db = new Guid(store.StoreGuid);
-			StoreCoreFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 			if (archived == null || archived.Store != store)
 			{
 				Conversation conversation = new Conversation();
@@ -189,7 +190,7 @@ namespace StoreCore.Tests
 			}
 			finally
 			{
-				StoreCoreFixture.UseSystemPrincipal();
+				TestDomain.UseSystemPrincipal();
 				store.Retrieval.RemoveTag(db, c.Reply, tagId);
 			}
 		}

@@ -2,16 +2,13 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Security.Principal;
-using System.Threading;
 using System.Transactions;
-using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.Enveloping;
 using DLE;
 using DLE.Base;
-using FirebirdSql.Data.FirebirdClient;
+using Tests.Shared;
 using Xunit;
 
 namespace StoreCore.Tests
@@ -45,7 +42,7 @@ namespace StoreCore.Tests
 		public StoreCoreFixture()
 		{
 			// SettingsDir and TempPath are "." in App.config: the test folder.
-			KeepAppSettings();
+			TestDomain.KeepAppSettings();
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			Directory.SetCurrentDirectory(bin);
 
@@ -56,30 +53,21 @@ namespace StoreCore.Tests
 			Configuration = new CSCoordinator();
 			Configuration.Init(configDir);
 			new AdaAuthentication().Init(configDir);
-			UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 
 			// The server process writes the database files, so they go to the shared temp folder.
 			storeFile = Path.Combine(Path.GetTempPath(), "storecore-" + Guid.NewGuid().ToString("N") + ".fdb");
 			metaFile = Path.Combine(Path.GetTempPath(), "storecore-fs-" + Guid.NewGuid().ToString("N") + ".fdb");
-			CreateDatabase(storeFile);
-			CreateDatabase(metaFile);
-			string storeConfig = Config(storeFile, null);
+			FirebirdTestStore.CreateDatabase(storeFile, false);
+			FirebirdTestStore.CreateDatabase(metaFile, false);
 			FSBinPath = Path.Combine(Root, "fs");
 			Directory.CreateDirectory(FSBinPath);
-			string fsConfig = Config(metaFile, FSBinPath);
 
 			StoreGuid = Guid.NewGuid().ToString();
 			FSStoreGuid = Guid.NewGuid().ToString();
-			CSDatabases store = new CSDatabases();
-			store.Databases = new BradaTro.CS.Database[] {
-				Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, storeConfig),
-				Register(FSStoreGuid, BradaTro.CS.DatabaseType.FS, fsConfig) };
-			ActiveDatabase active = new ActiveDatabase();
-			active.DatabaseGuid = StoreGuid;
-			active.MessageType = BradaTro.CS.MessageType.Eml;
-			store.ActiveDatabases = new ActiveDatabase[] { active };
-			store.DistributedTransactions = false;
-			Configuration.Store = store;
+			Configuration.Store = FirebirdTestStore.Stores(StoreGuid,
+				FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, FirebirdTestStore.Config(storeFile, false)),
+				FirebirdTestStore.Register(FSStoreGuid, BradaTro.CS.DatabaseType.FS, FirebirdTestStore.Config(metaFile, false, FSBinPath)));
 
 			Agent = new DLE.Agent();
 			if (!Agent.Init(bin))
@@ -97,34 +85,19 @@ namespace StoreCore.Tests
 		/// </summary>
 		public Envelope NewEnvelope(string from, string subject, string body, string attachment, string threadIndex, out string source, params string[] owners)
 		{
-			string dir = Path.Combine(Root, "queue-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			string messageId = TestEnvelope.NewMessageId();
 			source = "From: " + from + "\r\nTo: bob@example.org\r\nSubject: " + subject + "\r\nMessage-ID: " + messageId + "\r\n"
 				+ "Date: Mon, 7 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n"
 				+ "--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" + body + "\r\n"
 				+ (attachment == null ? "" : "--b1\r\nContent-Type: text/plain; name=\"" + attachment + "\"\r\nContent-Disposition: attachment; filename=\""
 					+ attachment + "\"\r\n\r\nStep one\r\n")
 				+ "--b1--\r\n";
-			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
-			File.WriteAllText(Path.Combine(dir, "m.body"), body);
-
-			Envelope envelope = new Envelope();
-			envelope.Archive = true;
-			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = messageId;
-			envelope.Header.Subject = subject;
-			envelope.Header.ThreadSubject = subject.StartsWith("RE: ") ? subject.Substring(4) : subject;
-			envelope.Header.ThreadIndex = threadIndex ?? "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
-			envelope.Header.MessageDate = new DateTime(2026, 12, 7, 10, 0, 0);
-			envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 1, 0);
-			envelope.Header.Size = source.Length;
-			envelope.Header.Direction = EmailDirection.Inbound;
-			BradaTro.Enveloping.EmailAddress sender = new BradaTro.Enveloping.EmailAddress();
-			sender.DisplayName = from;
-			sender.Email = from;
-			sender.Type = BradaTro.Enveloping.AddressType.From;
-			envelope.Header.Addresses.Add(sender);
+			Envelope envelope = TestEnvelope.New(Root, messageId, subject, source, body);
+			if (subject.StartsWith("RE: "))
+				envelope.Header.ThreadSubject = subject.Substring(4);
+			if (threadIndex != null)
+				envelope.Header.ThreadIndex = threadIndex;
+			envelope.Header.Addresses.Add(TestEnvelope.Address(from, from, BradaTro.Enveloping.AddressType.From));
 			foreach (string guid in owners)
 			{
 				EmailUser owner = new EmailUser();
@@ -133,12 +106,6 @@ namespace StoreCore.Tests
 				owner.Type = BradaTro.Enveloping.AddressType.To;
 				envelope.Owners.Add(owner);
 			}
-			envelope.Body = new EmailBody();
-			envelope.Body.Type = BradaTro.Enveloping.BodyType.Txt;
-			envelope.Body.Charset = "utf-8";
-			envelope.Body.File = Path.Combine(dir, "m.body");
-			envelope.Source = new EmailSource();
-			envelope.Source.File = Path.Combine(dir, "m.eml");
 			if (attachment != null)
 			{
 				EmailAttachment part = new EmailAttachment();
@@ -191,101 +158,10 @@ namespace StoreCore.Tests
 			return (int)Transfer("welbetra.eml", storeGuid, envelopes)["e"];
 		}
 
-		/// <summary>
-		/// In the test runner's application domain, Mono's System.Web (first touched by the
-		/// configuration cache) replaces the configuration system and the test's appSettings are
-		/// lost. System.Web is touched here first, then the settings of the test's .dll.config are
-		/// put back.
-		/// </summary>
-		private static void KeepAppSettings()
-		{
-			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
-			System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
-			foreach (System.Configuration.KeyValueConfigurationElement setting in config.AppSettings.Settings)
-			{
-				if (System.Configuration.ConfigurationManager.AppSettings[setting.Key] == null)
-					System.Configuration.ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
-			}
-			if (hosted || System.Configuration.ConfigurationManager.AppSettings["SettingsDir"] == null)
-				throw new InvalidOperationException("The settings of StoreCore.Tests.dll.config are not available.");
-		}
-
-		/// <summary>
-		/// The store, the DAL and the configuration service check these roles.
-		/// </summary>
-		public static void UseSystemPrincipal()
-		{
-			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("StoreCore.Tests"), new string[] { "System", "Administrator", "FullAccess" });
-		}
-
-		/// <summary>
-		/// A store connection (Store.Dal Config XML) of a database on the local server, with the
-		/// binaries folder of a file-system store when binPath is given.
-		/// </summary>
-		private static string Config(string file, string binPath)
-		{
-			string fileSystem = binPath == null ? "" :
-				"<FileSystem><BinPath>" + binPath + "</BinPath><AuthenticationType>WindowsProcess</AuthenticationType></FileSystem>";
-			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
-				+ "<File>" + file + "</File><Login>SYSDBA</Login><Password>masterkey</Password><Server>localhost</Server></SqlDatabase>" + fileSystem + "</Config>";
-		}
-
-		private static string ConnectionString(string file)
-		{
-			FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
-			builder.DataSource = "localhost";
-			builder.Database = file;
-			builder.UserID = "SYSDBA";
-			builder.Password = "masterkey";
-			builder.Pooling = false;
-			return builder.ConnectionString;
-		}
-
-		/// <summary>
-		/// Creates the database and runs every statement of the schema file in document order
-		/// (generators, tables, keys, triggers, procedures), as Store.Management does.
-		/// </summary>
-		private static void CreateDatabase(string file)
-		{
-			FbConnection.CreateDatabase(ConnectionString(file));
-			XmlDocument schema = new XmlDocument();
-			schema.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FBArchiveSchema.xml"));
-			using (FbConnection connection = new FbConnection(ConnectionString(file)))
-			{
-				connection.Open();
-				foreach (XmlNode sql in schema.SelectNodes("//SQL"))
-				{
-					using (FbCommand command = new FbCommand(sql.InnerText, connection))
-					{
-						command.ExecuteNonQuery();
-					}
-				}
-			}
-		}
-
-		private static BradaTro.CS.Database Register(string guid, BradaTro.CS.DatabaseType type, string config)
-		{
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(config);
-			BradaTro.CS.Database db = new BradaTro.CS.Database();
-			db.Guid = guid;
-			db.DatabaseType = type;
-			db.MetaEngine = MetaDbEngine.FireBird;
-			db.MessageType = BradaTro.CS.MessageType.Eml;
-			db.Visible = true;
-			db.ConfigArchive = doc.DocumentElement;
-			db.ConfigBrowse = doc.DocumentElement;
-			return db;
-		}
-
 		public void Dispose()
 		{
 			try { Retrieval.UnInit(); } catch (Exception) { }
-			FbConnection.ClearAllPools();
-			foreach (string file in new string[] { storeFile, metaFile })
-			{
-				try { FbConnection.DropDatabase(ConnectionString(file)); } catch (FbException) { }
-			}
+			FirebirdTestStore.DropDatabases(storeFile, metaFile);
 			try { Directory.Delete(Root, true); } catch (IOException) { }
 		}
 	}

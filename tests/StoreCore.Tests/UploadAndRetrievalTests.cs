@@ -7,6 +7,7 @@ using DLE;
 using DLE.Base;
 using Store.Core;
 using Store.Dal.Elements.Email;
+using Tests.Shared;
 using Xunit;
 
 namespace StoreCore.Tests
@@ -25,7 +26,7 @@ namespace StoreCore.Tests
 		public UploadAndRetrievalTests(StoreCoreFixture store)
 		{
 			this.store = store;
-			StoreCoreFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 		}
 
 		/// <summary>

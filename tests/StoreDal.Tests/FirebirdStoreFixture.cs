@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using System.Security.Principal;
-using System.Threading;
-using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
-using FirebirdSql.Data.FirebirdClient;
+using Tests.Shared;
 
 namespace StoreDal.Tests
 {
@@ -32,7 +29,7 @@ namespace StoreDal.Tests
 		public FirebirdStoreFixture()
 		{
 			// SettingsDir and TempPath are "." in App.config: the test folder.
-			KeepAppSettings();
+			TestDomain.KeepAppSettings();
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 			// The embedded engine keeps its lock files in a folder of this run (default
 			// /tmp/firebird, shared with every other process). Set before the client library loads.
@@ -50,99 +47,18 @@ namespace StoreDal.Tests
 			Configuration = new CSCoordinator();
 			Configuration.Init(DataDir);
 			new AdaAuthentication().Init(DataDir);
-			UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 
 			string storeFile = Path.Combine(DataDir, "store.fdb");
 			string metaFile = Path.Combine(DataDir, "fs-meta.fdb");
-			CreateDatabase(storeFile);
-			CreateDatabase(metaFile);
+			FirebirdTestStore.CreateDatabase(storeFile, true);
+			FirebirdTestStore.CreateDatabase(metaFile, true);
 
-			StoreConfig = Config(storeFile, null);
-			FSConfig = Config(metaFile, BinDir);
+			StoreConfig = FirebirdTestStore.Config(storeFile, true);
+			FSConfig = FirebirdTestStore.Config(metaFile, true, BinDir);
 
 			StoreGuid = Guid.NewGuid().ToString();
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(StoreConfig);
-			Database db = new Database();
-			db.Guid = StoreGuid;
-			db.DatabaseType = DatabaseType.FireBird;
-			db.MetaEngine = MetaDbEngine.FireBird;
-			db.MessageType = MessageType.Eml;
-			db.Visible = true;
-			db.ConfigArchive = doc.DocumentElement;
-			db.ConfigBrowse = doc.DocumentElement;
-			CSDatabases store = new CSDatabases();
-			store.Databases = new Database[] { db };
-			Configuration.Store = store;
-		}
-
-		/// <summary>
-		/// In the test runner's application domain, Mono's System.Web (first touched by the
-		/// configuration cache, CSLocalCache) replaces the configuration system and the test's
-		/// appSettings are lost (a program's own .exe.config is not affected). System.Web is
-		/// touched here first, then the settings of StoreDal.Tests.dll.config are put back.
-		/// </summary>
-		private static void KeepAppSettings()
-		{
-			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
-			System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
-			foreach (System.Configuration.KeyValueConfigurationElement setting in config.AppSettings.Settings)
-			{
-				if (System.Configuration.ConfigurationManager.AppSettings[setting.Key] == null)
-					System.Configuration.ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
-			}
-			if (hosted || System.Configuration.ConfigurationManager.AppSettings["SettingsDir"] == null)
-				throw new InvalidOperationException("The settings of StoreDal.Tests.dll.config are not available.");
-		}
-
-		/// <summary>
-		/// The DAL and the configuration service check these roles.
-		/// </summary>
-		public static void UseSystemPrincipal()
-		{
-			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("StoreDal.Tests"), new string[] { "System", "Administrator", "FullAccess" });
-		}
-
-		private static string ConnectionString(string file)
-		{
-			FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
-			builder.ServerType = FbServerType.Embedded;
-			builder.Database = file;
-			builder.UserID = "SYSDBA";
-			builder.Password = "masterkey";
-			builder.Pooling = false;
-			return builder.ConnectionString;
-		}
-
-		private static string Config(string file, string binPath)
-		{
-			string fileSystem = binPath == null ? "" :
-				"<FileSystem><BinPath>" + binPath + "</BinPath><AuthenticationType>WindowsProcess</AuthenticationType></FileSystem>";
-			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
-				+ "<File>" + file + "</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase>"
-				+ fileSystem + "</Config>";
-		}
-
-		/// <summary>
-		/// Creates the database and runs every statement of the schema file in document order
-		/// (generators, tables, keys, triggers, procedures), as Store.Management does.
-		/// </summary>
-		private static void CreateDatabase(string file)
-		{
-			FbConnection.CreateDatabase(ConnectionString(file));
-			XmlDocument schema = new XmlDocument();
-			schema.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FBArchiveSchema.xml"));
-			using (FbConnection connection = new FbConnection(ConnectionString(file)))
-			{
-				connection.Open();
-				foreach (XmlNode sql in schema.SelectNodes("//SQL"))
-				{
-					using (FbCommand command = new FbCommand(sql.InnerText, connection))
-					{
-						command.ExecuteNonQuery();
-					}
-				}
-			}
+			Configuration.Store = FirebirdTestStore.Stores(null, FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig));
 		}
 
 		/// <summary>

@@ -6,6 +6,7 @@ using BradaTro.Ada.Security;
 using Store.Dal;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
+using Tests.Shared;
 using Xunit;
 
 namespace StoreDal.Tests
@@ -22,7 +23,7 @@ namespace StoreDal.Tests
 		public FirebirdStoreTests(FirebirdStoreFixture store)
 		{
 			this.store = store;
-			FirebirdStoreFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 		}
 
 		private static DetailedMessage NewMessage(string subject)

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Store.UpdatesNotification;
+using Tests.Shared;
 using Xunit;
 
 namespace StoreDal.Tests
@@ -18,7 +19,7 @@ namespace StoreDal.Tests
 		public UpdatesTests(FirebirdStoreFixture store)
 		{
 			this.store = store;
-			FirebirdStoreFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 		}
 
 		[Fact]

@@ -1,8 +1,8 @@
 using System;
-using System.Configuration;
 using System.IO;
 using BradaTro.Ada.Security;
 using Store.Management;
+using Tests.Shared;
 
 namespace StoreManagement.Tests
 {
@@ -33,7 +33,8 @@ namespace StoreManagement.Tests
 			File.WriteAllText(Path.Combine(ConfigDir, "ManagementSettings.xml"), settings);
 			File.Copy(Path.Combine(bin, "FBArchiveSchema.xml"), Path.Combine(ConfigDir, "FBArchiveSchema.xml"));
 
-			KeepAppSettings();
+			// Store.Dal's Firebird provider (behind the file-system store) reads SettingsDir.
+			TestDomain.KeepAppSettings();
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 			Authentication();
 
@@ -47,26 +48,6 @@ namespace StoreManagement.Tests
 				Directory.CreateDirectory(locks);
 				Environment.SetEnvironmentVariable("FIREBIRD_LOCK", locks);
 			}
-		}
-
-		/// <summary>
-		/// Store.Dal's Firebird provider (behind the file-system store) reads SettingsDir. In the
-		/// test runner's application domain Mono's System.Web, once touched (by the configuration
-		/// cache of Store.Dal), replaces the configuration system and the test's appSettings are
-		/// lost: System.Web is touched here first, then the settings of the test's .dll.config are
-		/// put back.
-		/// </summary>
-		private static void KeepAppSettings()
-		{
-			bool hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
-			Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-			foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
-			{
-				if (ConfigurationManager.AppSettings[setting.Key] == null)
-					ConfigurationManager.AppSettings.Set(setting.Key, setting.Value);
-			}
-			if (hosted || ConfigurationManager.AppSettings["SettingsDir"] == null)
-				throw new InvalidOperationException("The settings of StoreManagement.Tests.dll.config are not available.");
 		}
 
 		/// <summary>

@@ -1,16 +1,13 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Serialization.Formatters;
 using System.Security.Principal;
 using System.Threading;
 using Store.Management;
+using Tests.Shared;
 using Xunit;
 using StoreManagementObject = BradaTro.Store.Management;
 
@@ -29,28 +26,12 @@ namespace StoreManagement.Tests
 			this.fixture = fixture;
 		}
 
-		private static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		private void WithProxy(Action<StoreManagementObject> test)
 		{
 			StoreManagementObject management = new StoreManagementObject();
 			management.Init(fixture.ConfigDir);
-			int port = FreePort();
-			Hashtable props = new Hashtable();
-			props["port"] = port;
-			props["bindTo"] = "127.0.0.1";
-			props["name"] = "storemanagement-test-" + port;
-			BinaryServerFormatterSinkProvider server = new BinaryServerFormatterSinkProvider();
-			server.TypeFilterLevel = TypeFilterLevel.Full;
-			TcpChannel channel = new TcpChannel(props, new BinaryClientFormatterSinkProvider(), server);
-			ChannelServices.RegisterChannel(channel, false);
+			int port;
+			TcpChannel channel = LoopbackRemoting.Register("storemanagement-test", out port);
 			IPrincipal previous = Thread.CurrentPrincipal;
 			try
 			{

@@ -8,6 +8,7 @@ using Store.Dal;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
 using Store.Retention;
+using Tests.Shared;
 using Xunit;
 using AddressType = Store.Dal.Elements.Email.AddressType;
 using BodyType = Store.Dal.Elements.Email.BodyType;
@@ -29,7 +30,7 @@ namespace StoreRetention.Tests
 		public RetentionTests(RetentionFixture store)
 		{
 			this.store = store;
-			RetentionFixture.UseSystemPrincipal();
+			TestDomain.UseSystemPrincipal();
 		}
 
 		private static BradaTro.CS.Rule SubjectRule(string guid, int priority, string subject, int retentionDays)

@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using ML.Svc;
 
-namespace Logging.Tests
+namespace Tests.Shared
 {
 	/// <summary>
-	/// The service host a plug-in is given: its configuration folder, and the exceptions it logs.
+	/// The service host a plug-in is given: its configuration folder, and the exceptions it logs
+	/// (in order).
 	/// </summary>
 	public class TestHost : MarshalByRefObject, IServiceHost
 	{

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Xml;
+using BradaTro.CS;
+using FirebirdSql.Data.FirebirdClient;
+
+namespace Tests.Shared
+{
+	/// <summary>
+	/// Firebird store databases of the store components' test fixtures (SYSDBA/masterkey), either on
+	/// the local Firebird 3 server (127.0.0.1:3050; the server process writes the files) or opened
+	/// by the embedded engine of the test process, and their registration with the configuration
+	/// service.
+	/// </summary>
+	internal static class FirebirdTestStore
+	{
+		/// <summary>
+		/// A store connection (Store.Dal Config XML) of a database file, with the binaries folder of
+		/// a file-system store when binPath is given.
+		/// </summary>
+		public static string Config(string file, bool embedded, string binPath = null)
+		{
+			string fileSystem = binPath == null ? "" :
+				"<FileSystem><BinPath>" + binPath + "</BinPath><AuthenticationType>WindowsProcess</AuthenticationType></FileSystem>";
+			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
+				+ "<File>" + file + "</File><Login>SYSDBA</Login><Password>masterkey</Password>"
+				+ (embedded ? "" : "<Server>localhost</Server>") + "</SqlDatabase>" + fileSystem + "</Config>";
+		}
+
+		public static string ConnectionString(string file, bool embedded)
+		{
+			FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
+			if (embedded)
+				builder.ServerType = FbServerType.Embedded;
+			else
+				builder.DataSource = "localhost";
+			builder.Database = file;
+			builder.UserID = "SYSDBA";
+			builder.Password = "masterkey";
+			builder.Pooling = false;
+			return builder.ConnectionString;
+		}
+
+		/// <summary>
+		/// Creates the database and runs every statement of Store.Management's schema file (copied
+		/// to the test folder) in document order (generators, tables, keys, triggers, procedures),
+		/// as Store.Management does.
+		/// </summary>
+		public static void CreateDatabase(string file, bool embedded)
+		{
+			FbConnection.CreateDatabase(ConnectionString(file, embedded));
+			XmlDocument schema = new XmlDocument();
+			schema.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FBArchiveSchema.xml"));
+			using (FbConnection connection = new FbConnection(ConnectionString(file, embedded)))
+			{
+				connection.Open();
+				foreach (XmlNode sql in schema.SelectNodes("//SQL"))
+				{
+					using (FbCommand command = new FbCommand(sql.InnerText, connection))
+					{
+						command.ExecuteNonQuery();
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Clears the connection pools and drops the databases of the local server (those that are
+		/// there).
+		/// </summary>
+		public static void DropDatabases(params string[] files)
+		{
+			FbConnection.ClearAllPools();
+			foreach (string file in files)
+			{
+				try { FbConnection.DropDatabase(ConnectionString(file, false)); } catch (FbException) { }
+			}
+		}
+
+		/// <summary>
+		/// A visible Firebird-metadata store of e-mail messages with the given connection (Config
+		/// XML) for archiving and browsing, if any.
+		/// </summary>
+		public static Database Register(string guid, DatabaseType type, string config)
+		{
+			Database db = new Database();
+			db.Guid = guid;
+			db.DatabaseType = type;
+			db.MetaEngine = MetaDbEngine.FireBird;
+			db.MessageType = MessageType.Eml;
+			db.Visible = true;
+			if (config != null)
+			{
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml(config);
+				db.ConfigArchive = doc.DocumentElement;
+				db.ConfigBrowse = doc.DocumentElement;
+			}
+			return db;
+		}
+
+		/// <summary>
+		/// The configuration service's store section: the databases, the one of activeGuid (if
+		/// given) the active store of e-mail messages, no distributed transactions.
+		/// </summary>
+		public static CSDatabases Stores(string activeGuid, params Database[] databases)
+		{
+			CSDatabases store = new CSDatabases();
+			store.Databases = databases;
+			if (activeGuid != null)
+			{
+				ActiveDatabase active = new ActiveDatabase();
+				active.DatabaseGuid = activeGuid;
+				active.MessageType = MessageType.Eml;
+				store.ActiveDatabases = new ActiveDatabase[] { active };
+			}
+			store.DistributedTransactions = false;
+			return store;
+		}
+	}
+}
