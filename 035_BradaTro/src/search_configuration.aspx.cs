@@ -326,6 +326,8 @@ public class Pages_search_configuration : System.Web.UI.Page
 			
 			//Bind the grid to a populated collection.
 			this.RadDatabaseGrid.DataSource = indexData;
+			if (!this.Page.IsPostBack)
+				this.RadDatabaseGrid.DataBind();
 
 
 			// Controls are filled from settings only on the first load. On postback they keep the

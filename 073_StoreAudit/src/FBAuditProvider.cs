@@ -128,11 +128,12 @@ namespace Store.Audit
         {
             return (string)Execute(connectionString, delegate(FbConnection connection)
             {
-                using (FbCommand command = new FbCommand("SELECT FIRST 1 RULEXML FROM AUDITRETENTION WHERE DATABASENAME = @dbName AND RULENAME = @ruleName AND AUDITDATE <= @date ORDER BY AUDITDATE DESC", connection))
+                using (FbCommand command = new FbCommand("SELECT FIRST 1 RULEXML FROM AUDITRETENTION WHERE DATABASENAME = @dbName AND RULENAME = @ruleName AND AUDITDATE < @date ORDER BY AUDITDATE DESC", connection))
                 {
                     command.Parameters.Add("@dbName", FbDbType.VarChar).Value = (object)dbName ?? DBNull.Value;
                     command.Parameters.Add("@ruleName", FbDbType.VarChar).Value = (object)ruleName ?? DBNull.Value;
-                    command.Parameters.Add("@date", FbDbType.TimeStamp).Value = date;
+                    // The report's details view knows the day of the run only: the rule of the last run up to that day's end.
+                    command.Parameters.Add("@date", FbDbType.TimeStamp).Value = date.Date.AddDays(1);
                     object value = command.ExecuteScalar();
                     return value == null || value == DBNull.Value ? null : value.ToString();
                 }
@@ -294,13 +295,14 @@ namespace Store.Audit
         }
 
         /// <summary>
-        /// Reads one page of rows (startRowIndex counts from 0; maxRows 0 or less reads them all)
+        /// Reads one page of rows (startRowIndex counts from 1, as the audit reports ask for page * size + 1;
+        /// maxRows 0 or less reads them all)
         /// and returns the number of rows that match.
         /// </summary>
         private int Read(string connectionString, string columns, string table, List<string> conditions, Dictionary<string, object> parameters, SortColumn sortColumn, int startRowIndex, int maxRows, RowReader reader)
         {
             string where = conditions.Count == 0 ? string.Empty : " WHERE " + string.Join(" AND ", conditions.ToArray());
-            string rows = maxRows > 0 ? string.Format(" ROWS {0} TO {1}", Math.Max(startRowIndex, 0) + 1, Math.Max(startRowIndex, 0) + maxRows) : string.Empty;
+            string rows = maxRows > 0 ? string.Format(" ROWS {0} TO {1}", Math.Max(startRowIndex, 1), Math.Max(startRowIndex, 1) + maxRows - 1) : string.Empty;
             string query = "SELECT " + columns + " FROM " + table + where + " ORDER BY " + OrderBy(sortColumn, table == "AUDITRETENTION") + rows;
             return (int)Execute(connectionString, delegate(FbConnection connection)
             {

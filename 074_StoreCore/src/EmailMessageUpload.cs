@@ -97,6 +97,8 @@ namespace Store.Core
 			Store.Dal.Mapper.EmailMessage mapper = new Store.Dal.Mapper.EmailMessage();
 			Dictionary<string, IDalEmailProvider> providers = new Dictionary<string, IDalEmailProvider>(StringComparer.OrdinalIgnoreCase);
 			Hashtable refs = new Hashtable();
+			// E-mails archived per store, for the store audit (archived e-mails report).
+			Dictionary<string, int> archived = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
 			try
 			{
@@ -121,6 +123,9 @@ namespace Store.Core
 						}
 
 						messageId = Save(mapper, provider, envelope, target.Value);
+						int count;
+						archived.TryGetValue(target.Key, out count);
+						archived[target.Key] = count + 1;
 						Trace.WriteLine("Item [" + entry.Key + "] archived as message [" + messageId + "] in store [" + target.Key + "]", CATEGORY);
 					}
 
@@ -149,6 +154,12 @@ namespace Store.Core
 				throw Wrap(e);
 			}
 
+#if STORE_AUDIT
+			foreach (KeyValuePair<string, int> store in archived)
+			{
+				AuditHelper.AddAuditEntry(new Guid(store.Key), store.Value, Store.Audit.AuditSource.Archive);
+			}
+#endif
 			Trace.WriteLine("<<Upload: |" + refs.Count + "| item(s) done", CATEGORY);
 			return refs;
 		}

@@ -219,7 +219,7 @@ namespace Telerik.WebControls
 				return;
 			if (eventArgument[0] == 'e')
 			{
-				if (node.Expanded)
+				if (node.Expanded && node.Nodes.Count > 0)
 				{
 					node.Expanded = false;
 					return;
@@ -280,12 +280,13 @@ namespace Telerik.WebControls
 				{
 					writer.AddAttribute(HtmlTextWriterAttribute.Id, id + "_c_t");
 					writer.AddAttribute(HtmlTextWriterAttribute.Class, "TreeToggle");
-					bool toServer = serverExpand && (node.Nodes.Count == 0 || node.ExpandMode == ExpandMode.ServerSide) && !node.Expanded;
+					// A server-expanded node without children yet (Expanded from the tree's XML) asks the server too.
+					bool toServer = serverExpand && (node.Nodes.Count == 0 || (node.ExpandMode == ExpandMode.ServerSide && !node.Expanded));
 					writer.AddAttribute(HtmlTextWriterAttribute.Href, toServer
 						? Page.ClientScript.GetPostBackClientHyperlink(this, "e:" + node.Path, true)
 						: "javascript:RadTreeToggle('" + id + "_c')");
 					writer.RenderBeginTag(HtmlTextWriterTag.A);
-					writer.Write(node.Expanded ? "&#8722;" : "+");
+					writer.Write(node.Expanded && node.Nodes.Count > 0 ? "&#8722;" : "+");
 					writer.RenderEndTag();
 					writer.Write(" ");
 				}
@@ -316,7 +317,9 @@ namespace Telerik.WebControls
 					writer.AddAttribute(HtmlTextWriterAttribute.Title, node.ToolTip);
 				writer.AddAttribute(HtmlTextWriterAttribute.Class, node.Enabled ? "TreeNode" : "TreeNodeDisabled");
 				writer.RenderBeginTag(node.Enabled ? HtmlTextWriterTag.A : HtmlTextWriterTag.Span);
-				writer.WriteEncodedText(node.Text);
+				// The code gives node text as HTML (folder names with &nbsp;): its entities are shown as their
+				// characters, and the rest stays encoded, so a name can't bring markup in.
+				writer.WriteEncodedText(HttpUtility.HtmlDecode(node.Text));
 				writer.RenderEndTag();
 
 				if (node.Nodes.Count > 0)

@@ -82,7 +82,7 @@ namespace StoreAudit.Tests
 				Upload()._AddAuditTrail("LANDETRO.MAR", store, i * 10, new DateTime(2026, 3, i), AuditSource.Archive);
 
 			int total;
-			ArchiveData[] page = Retrieval().GetArchiveData(store, null, null, SortColumn.TotalMessagesAsc, 2, 2, out total);
+			ArchiveData[] page = Retrieval().GetArchiveData(store, null, null, SortColumn.TotalMessagesAsc, 3, 2, out total);
 
 			Assert.Equal(5, total);
 			Assert.Equal(new int[] { 30, 40 }, new int[] { page[0].TotalMessages, page[1].TotalMessages });

@@ -12,6 +12,7 @@ using BradaTro.CS;
 using BradaTro.Enveloping;
 using DLE;
 using DLE.Base;
+using Tests.Shared;
 using Xunit;
 using static Web.Tests.WebSiteFixture;
 
@@ -30,6 +31,13 @@ namespace Web.Tests
 		public int MessageId { get; private set; }
 
 		public ArchiveSiteFixture()
+			: this(null)
+		{
+		}
+
+		/// <summary>prepare changes the laid-out tree before the services start (as WebSiteFixture's).</summary>
+		protected ArchiveSiteFixture(Action<string> prepare)
+			: base(prepare)
 		{
 			// The Store sees a change of the configuration within 2 seconds instead of 30.
 			string storeConfig = Path.Combine(BaseDir, "Store", "Bin", "BradaTro.Store.exe.config");
@@ -106,41 +114,20 @@ namespace Web.Tests
 		/// </summary>
 		protected int Upload(string mime = null, params string[] attachments)
 		{
-			string dir = Path.Combine(BaseDir, "Envelopes", "archive-pages");
-			Directory.CreateDirectory(dir);
-			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.test>";
+			string messageId = TestEnvelope.NewMessageId();
 			string source = "From: Bob <bob@example.test>\r\nTo: Alice Archer <alice@example.test>\r\nSubject: " + Subject + "\r\n" +
 				"Message-ID: " + messageId + "\r\nDate: Mon, 7 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\n" +
 				(mime ?? "Content-Type: text/plain; charset=utf-8\r\n\r\n" + Body + "\r\n");
-			File.WriteAllText(Path.Combine(dir, "m.eml"), source);
-			File.WriteAllText(Path.Combine(dir, "m.body"), Body);
-
-			Envelope envelope = new Envelope();
-			envelope.Archive = true;
-			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = messageId;
-			envelope.Header.Subject = Subject;
-			envelope.Header.ThreadSubject = Subject;
-			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
-			envelope.Header.MessageDate = new DateTime(2026, 12, 7, 10, 0, 0);
-			envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 1, 0);
-			envelope.Header.Size = source.Length;
+			Envelope envelope = TestEnvelope.New(Path.Combine(BaseDir, "Envelopes"), messageId, Subject, source, Body);
 			envelope.Header.Priority = 1;
-			envelope.Header.Direction = EmailDirection.Inbound;
-			envelope.Header.Addresses.Add(Address("Bob", "bob@example.test", AddressType.From));
-			envelope.Header.Addresses.Add(Address("Alice Archer", "alice@example.test", AddressType.To));
+			envelope.Header.Addresses.Add(TestEnvelope.Address("Bob", "bob@example.test", AddressType.From));
+			envelope.Header.Addresses.Add(TestEnvelope.Address("Alice Archer", "alice@example.test", AddressType.To));
 			EmailUser owner = new EmailUser();
 			owner.Guid = "0d2a5b7e-1c3f-4e6a-9b8d-000000000003";
 			owner.UserName = "LANDETRO\\alice";
 			owner.EmailAddress = "alice@example.test";
 			owner.Type = AddressType.To;
 			envelope.Owners.Add(owner);
-			envelope.Body = new EmailBody();
-			envelope.Body.Type = BodyType.Txt;
-			envelope.Body.Charset = "utf-8";
-			envelope.Body.File = Path.Combine(dir, "m.body");
-			envelope.Source = new EmailSource();
-			envelope.Source.File = Path.Combine(dir, "m.eml");
 			foreach (string name in attachments)
 			{
 				EmailAttachment attachment = new EmailAttachment();
@@ -162,15 +149,6 @@ namespace Web.Tests
 			if (!transaction.Transfer(out refs))
 				throw new InvalidOperationException("The store did not take the message.");
 			return (int)refs["m"];
-		}
-
-		private static EmailAddress Address(string name, string email, AddressType type)
-		{
-			EmailAddress address = new EmailAddress();
-			address.DisplayName = name;
-			address.Email = email;
-			address.Type = type;
-			return address;
 		}
 	}
 

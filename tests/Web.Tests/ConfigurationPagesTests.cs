@@ -63,13 +63,6 @@ namespace Web.Tests
 			Assert.Equal(before, Read(cs => cs.Licensing).Key);
 		}
 
-		/// <summary>A section as the Core's configuration service (/CS) holds it, read as the administrator.</summary>
-		private T Read<T>(Func<CSCoordinator, T> section)
-		{
-			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-				return section(Remote<CSCoordinator>(CorePort, "CS"));
-		}
-
 		private string Post(string path, Dictionary<string, string> form)
 		{
 			return Send(path, Form(form));

@@ -151,13 +151,6 @@ namespace Web.Tests
 			return Send(Wizard, Form(form));
 		}
 
-		/// <summary>A section as the Core's configuration service (/CS) holds it, read as the administrator.</summary>
-		private T Read<T>(Func<CSCoordinator, T> section)
-		{
-			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-				return section(Remote<CSCoordinator>(CorePort, "CS"));
-		}
-
 		private string Send(string path, string form)
 		{
 			return site.Page(cookies, path, form);

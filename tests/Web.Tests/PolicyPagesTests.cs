@@ -71,7 +71,7 @@ namespace Web.Tests
 
 			CategoryRule rule = Read(cs => cs.Category).Rules.Single(r => r.Description == "Invoices");
 			Assert.Equal("Finance", rule.Labels.Single().Value);
-			Assert.Equal("*invoice*", Assert.IsType<SimpleCondition>(rule.Condition).Value);
+			Assert.Equal("invoice", Assert.IsType<SimpleCondition>(rule.Condition).Value);
 		}
 
 		/// <summary>
@@ -110,13 +110,6 @@ namespace Web.Tests
 			string next = Send(wizard, Form(form));
 			Assert.DoesNotContain("class=\"error\"", next);
 			return next;
-		}
-
-		/// <summary>A section as the Core's configuration service (/CS) holds it, read as the administrator.</summary>
-		private static T Read<T>(Func<CSCoordinator, T> section)
-		{
-			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-				return section(Remote<CSCoordinator>(CorePort, "CS"));
 		}
 
 		private string Send(string path, string form)

@@ -224,7 +224,10 @@ namespace Web.Tests
 				string attributes = input.Groups[1].Value;
 				string type = Regex.Match(attributes, "type=\"([^\"]*)\"").Groups[1].Value;
 				string name = Regex.Match(attributes, "name=\"([^\"]*)\"").Groups[1].Value;
-				string value = HttpUtility.HtmlDecode(Regex.Match(attributes, "value=\"([^\"]*)\"").Groups[1].Value);
+				// As a browser posts: "on" for a ticked box without a value, no disabled field.
+				string value = type == "checkbox" && !attributes.Contains("value=") ? "on" : HttpUtility.HtmlDecode(Regex.Match(attributes, "value=\"([^\"]*)\"").Groups[1].Value);
+				if (attributes.Contains("disabled=\"disabled\""))
+					continue;
 				if (type == "hidden" || (!hiddenOnly && (type == "text" || ((type == "checkbox" || type == "radio") && attributes.Contains("checked")))))
 					form[name] = value;
 			}
@@ -235,6 +238,13 @@ namespace Web.Tests
 		public static string Form(IEnumerable<KeyValuePair<string, string>> fields)
 		{
 			return string.Join("&", fields.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value)));
+		}
+
+		/// <summary>A section as the Core's configuration service (/CS) holds it, read as the administrator.</summary>
+		public static T Read<T>(Func<BradaTro.CS.CSCoordinator, T> section)
+		{
+			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+				return section(Remote<BradaTro.CS.CSCoordinator>(CorePort, "CS"));
 		}
 
 		/// <summary>

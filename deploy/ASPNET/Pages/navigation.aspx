@@ -44,6 +44,37 @@ function Load() {
 	if (query.length > 0 && !/^(javascript|data|vbscript):/i.test(query) && query.indexOf("//") < 0)
 		window.frames["ContentFrame"].location.replace(query);
 }
+// The content pages' requests to the tree. AjaxAction('Refresh') builds the tree again (the code-behind's Refresh):
+// the page is fetched anew and its tree and form state are taken over, while the content frame stays where it is.
+function AjaxAction(arg) {
+	if (arg != "Refresh" || !window.XMLHttpRequest || !window.DOMParser) return;
+	var x = new XMLHttpRequest();
+	x.open("GET", location.pathname, true);
+	x.onreadystatechange = function () {
+		if (x.readyState != 4 || x.status != 200) return;
+		var doc = new DOMParser().parseFromString(x.responseText, "text/html");
+		var tree = doc.getElementById("tree"), f = document.forms[0], g = doc.forms[0];
+		if (!tree || !f || !g) return;
+		document.getElementById("tree").innerHTML = tree.innerHTML;
+		for (var i = 0; i < g.elements.length; i++) {
+			var e = g.elements[i];
+			if (e.type == "hidden" && e.name && f.elements[e.name]) f.elements[e.name].value = e.value;
+		}
+	};
+	x.send(null);
+}
+// The tree built again and the page given (a tree URL, e.g. a new search folder) opened in the content frame.
+function RefreshAndOpenDirect(url) {
+	AjaxAction("Refresh");
+	if (url && !/^(javascript|data|vbscript):/i.test(url) && url.indexOf("//") < 0)
+		window.frames["ContentFrame"].location.href = url;
+}
+// A mailbox folder that is no longer archived: the tree built again and its mailbox opened instead.
+function SelectParentMailboxNode() {
+	var m = /[?&]path=([^|&%]*)/.exec(window.frames["ContentFrame"].location.search);
+	AjaxAction("Refresh");
+	if (m) window.frames["ContentFrame"].location.href = "mailboxroot.aspx?path=" + m[1];
+}
 </script>
 </head>
 <body>

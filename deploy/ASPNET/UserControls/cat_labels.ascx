@@ -5,6 +5,6 @@
 <p><asp:Label ID="lblTitle" runat="server" Text="Label" /><br />
 	<asp:Label ID="lblDescription" runat="server" Text="The label put on the e-mails this policy applies to (a new one, or one the other policies use):" /></p>
 <p>
-	<rad:RadComboBox ID="comboRetentionLabels" runat="server" AllowCustomText="true" Width="260px" OnSelectedIndexChanged="comboRetentionLabels_SelectedIndexChanged" />
+	<rad:RadComboBox ID="comboRetentionLabels" runat="server" AllowCustomText="true" EnableLoadOnDemand="true" ExternalCallBackPage="~/labelsstreamer.aspx" Width="260px" OnSelectedIndexChanged="comboRetentionLabels_SelectedIndexChanged" />
 	<asp:Image ID="imgError" runat="server" AlternateText="!" Visible="false" />
 </p>

@@ -42,7 +42,7 @@ namespace BradaTro.Web
 		protected override void OnPreInit(EventArgs e)
 		{
 			if (!AdaHelper.IsAdministrator) {
-             this.Page.MasterPageFile = "~/pages/view.master";
+             this.Page.MasterPageFile = "~/Pages/view.master";
              
 
 			}

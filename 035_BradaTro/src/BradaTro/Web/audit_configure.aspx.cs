@@ -919,7 +919,7 @@ namespace BradaTro.Web
             try
             {
                 connectionString = String.Format(
-                    "<Config xmlns=\"http://schemas.bradatro.example/bradatro\"><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>",
+                    "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>",
                     SqlConfigDbo.SqlConfiguration.Server,
                     noDb ? string.Empty : SqlConfigDbo.SqlConfiguration.Database,
                     login,

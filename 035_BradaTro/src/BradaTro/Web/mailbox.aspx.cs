@@ -189,7 +189,7 @@ namespace BradaTro.Web
 						{
 							if(xmlList[0] != null)
 							{
-								txtMailbox.Text = xmlList[0].Attributes["Name"].Value.Trim().Replace(" ", "&nbsp;");
+								txtMailbox.Text = HttpUtility.HtmlEncode(xmlList[0].Attributes["Name"].Value.Trim()).Replace(" ", "&nbsp;");
 							}
 							else
 							{

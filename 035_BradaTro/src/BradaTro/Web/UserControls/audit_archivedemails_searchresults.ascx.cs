@@ -986,7 +986,7 @@ namespace BradaTro.Web.UserControls
                     using (BradaTro.Ada.Security.AdaCallContext called = BradaTro.Ada.Security.AdaCallContext.Enter(true))
                     {
                         BradaTro.Store.AuditDataRetrieval asmxHandler = BradaTro.Store.AuditDataRetrieval.CreateInstance();
-                        serDBs = asmxHandler.GetImportFilters();
+                        serDBs = asmxHandler.GetArchiveFilters();
                     }
                 }
                 catch (Exception excOther) 

@@ -2743,7 +2743,8 @@ namespace BradaTro.Web.UserControls
 					if (auditHelper.Audit.PrimaryAuditDatabase == null || String.IsNullOrEmpty(auditHelper.Audit.PrimaryAuditDatabase.DbGuid))
 					{
 						comboServer.Enabled = false;
-						list.Add(new ServerDetails(StringsProvider1.GetString("/audit_dataintegrity_searchresults_ascx..SpecifyPrimaryServer"), null, null, false, null));
+						string prompt = StringsProvider1.GetString("/audit_dataintegrity_searchresults_ascx..SpecifyPrimaryServer");
+						list.Add(new ServerDetails(prompt, null, null, false, null) { ServerName = prompt });
 					}
 
 					foreach (ServerDetails server in auditHelper.GetServers(csHelper.Store))
