@@ -3,11 +3,8 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Reflection;
-using System.Runtime.Remoting;
 using System.Threading;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Services;
 using BradaTro.CS;
 using BradaTro.UMPolling.Remote;
 
@@ -28,14 +25,7 @@ namespace BradaTro.UMPolling.EWSPolling
 
 		static int Main(string[] args)
 		{
-			try
-			{
-				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
-			}
-			catch (Exception ex)
-			{
-				Trace.WriteLine("warning: remoting configuration " + ex.Message, _cat);
-			}
+			PollerHost.ConfigureRemoting(_cat);
 
 			if (args.Length > 0 && args[0] == UMRemote.TestArgument)
 			{
@@ -44,94 +34,11 @@ namespace BradaTro.UMPolling.EWSPolling
 				return (int)Test(user, password);
 			}
 
-			string mutexName = args.Length > 0 ? args[0] : null;
-			Mutex signal = null;
-			if (mutexName != null && mutexName != "-once")
-			{
-				if (!Mutex.TryOpenExisting(mutexName, out signal))
-				{
-					Trace.WriteLine("error: no mutex " + mutexName, _cat);
-					return 1;
-				}
-			}
-
-			int interval = ReadInt("UMPollingInterval", 300);
-			int folderRounds = ReadInt("UMPollingFolderRounds", 12);
-			int round = 0;
-			do
-			{
-				try
-				{
-					PollRound(round % folderRounds == 0);
-				}
-				catch (Exception ex)
-				{
-					Trace.WriteLine("error: " + ex.Message, _cat);
-				}
-				round++;
-			}
-			while (signal != null && !ParentGone(signal, interval));
+			Mutex signal;
+			if (!PollerHost.OpenSignal(args, _cat, out signal))
+				return 1;
+			PollerHost.Rounds(signal, _cat, PollRound);
 			return 0;
-		}
-
-		private static int ReadInt(string key, int defaultValue)
-		{
-			int value;
-			return Int32.TryParse(ConfigurationManager.AppSettings[key], out value) && value > 0 ? value : defaultValue;
-		}
-
-		/// <summary>
-		/// Waits one interval; true when the plug-in released (or abandoned) its mutex.
-		/// </summary>
-		private static bool ParentGone(Mutex signal, int seconds)
-		{
-			try
-			{
-				if (signal.WaitOne(seconds * 1000, false))
-				{
-					signal.ReleaseMutex();
-					return true;
-				}
-				return false;
-			}
-			catch (AbandonedMutexException)
-			{
-				return true;
-			}
-		}
-
-		private static string BaseDir
-		{
-			get
-			{
-				string bin = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-				return bin.Remove(bin.LastIndexOf(Path.DirectorySeparatorChar));
-			}
-		}
-
-		private static CSUMPolling ReadSettings()
-		{
-			using (AdaCallContext.Enter(false))
-			{
-				CSLocalCache csl = new CSLocalCache();
-				try
-				{
-					return csl.UMPolling ?? new CSUMPolling();
-				}
-				catch (Exception ex)
-				{
-					Trace.WriteLine("warning: CS " + ex.Message, _cat);
-					return csl.GetSafeUMPolling() ?? new CSUMPolling();
-				}
-			}
-		}
-
-		private static AdaIdentity[] Mailboxes()
-		{
-			using (AdaCallContext.Enter(false))
-			{
-				return Array.FindAll(AdaInformation.CreateInstance().GetAccounts(), a => !String.IsNullOrEmpty(a.PrimaryEmail));
-			}
 		}
 
 		/// <summary>
@@ -139,16 +46,16 @@ namespace BradaTro.UMPolling.EWSPolling
 		/// </summary>
 		internal static void PollRound(bool getFolders)
 		{
-			CSUMPolling settings = ReadSettings();
+			CSUMPolling settings = PollerHost.ReadSettings(_cat);
 			string host = ConfigurationManager.AppSettings["UMPollingExchangeHost"];
-			Directory.CreateDirectory(Path.Combine(BaseDir, "UMPolling"));
-			Directory.CreateDirectory(Path.Combine(BaseDir, "Data"));
+			Directory.CreateDirectory(Path.Combine(PollerHost.BaseDir, "UMPolling"));
+			Directory.CreateDirectory(Path.Combine(PollerHost.BaseDir, "Data"));
 
-			EWSPoll poll = new EWSPoll(host, settings.Username, settings.Password, EWSPollingSettings.Load(Path.Combine(BaseDir, "Data")));
+			EWSPoll poll = new EWSPoll(host, settings.Username, settings.Password, EWSPollingSettings.Load(Path.Combine(PollerHost.BaseDir, "Data")));
 			poll.csUMPolling = settings;
 			poll.sharedQueue = UMRemote.CreateInstance();
 
-			foreach (AdaIdentity account in Mailboxes())
+			foreach (AdaIdentity account in PollerHost.Mailboxes())
 			{
 				try
 				{
@@ -175,7 +82,7 @@ namespace BradaTro.UMPolling.EWSPolling
 			AdaIdentity[] mailboxes;
 			try
 			{
-				mailboxes = Mailboxes();
+				mailboxes = PollerHost.Mailboxes();
 			}
 			catch (Exception ex)
 			{

@@ -2,11 +2,8 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Runtime.Remoting;
 using System.Threading;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Services;
 using BradaTro.CS;
 using BradaTro.UMPolling.Remote;
 
@@ -29,14 +26,7 @@ namespace BradaTro.UMPolling.ExPolling
 
 		static int Main(string[] args)
 		{
-			try
-			{
-				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
-			}
-			catch (Exception ex)
-			{
-				Trace.WriteLine("warning: remoting configuration " + ex.Message, _cat);
-			}
+			PollerHost.ConfigureRemoting(_cat);
 
 			if (args.Length > 0 && args[0] == UMRemote.TestArgument)
 			{
@@ -45,74 +35,17 @@ namespace BradaTro.UMPolling.ExPolling
 				return (int)Test(user);
 			}
 
-			string mutexName = args.Length > 0 ? args[0] : null;
-			Mutex signal = null;
-			if (mutexName != null && mutexName != "-once")
+			Mutex signal;
+			if (!PollerHost.OpenSignal(args, _cat, out signal))
+				return 1;
+			string data = Path.Combine(PollerHost.BaseDir, "Data");
+			Directory.CreateDirectory(data);
+			using (Red_ICS poll = new Red_ICS(ExPollingSettings.Load(data)))
 			{
-				if (!Mutex.TryOpenExisting(mutexName, out signal))
-				{
-					Trace.WriteLine("error: no mutex " + mutexName, _cat);
-					return 1;
-				}
-			}
-
-			int interval = ReadInt("UMPollingInterval", 300);
-			int folderRounds = ReadInt("UMPollingFolderRounds", 12);
-			Directory.CreateDirectory(Path.Combine(BaseDir, "Data"));
-			using (Red_ICS poll = new Red_ICS(ExPollingSettings.Load(Path.Combine(BaseDir, "Data"))))
-			{
-				int round = 0;
-				do
-				{
-					try
-					{
-						PollRound(poll, round % folderRounds == 0);
-					}
-					catch (Exception ex)
-					{
-						Trace.WriteLine("error: " + ex.Message, _cat);
-					}
-					round++;
-				}
-				while (signal != null && !ParentGone(signal, interval));
+				PollerHost.Rounds(signal, _cat, getFolders => PollRound(poll, getFolders));
 				poll.CleanupSession();
 			}
 			return 0;
-		}
-
-		private static int ReadInt(string key, int defaultValue)
-		{
-			int value;
-			return Int32.TryParse(ConfigurationManager.AppSettings[key], out value) && value > 0 ? value : defaultValue;
-		}
-
-		/// <summary>
-		/// Waits one interval; true when the plug-in released (or abandoned) its mutex.
-		/// </summary>
-		private static bool ParentGone(Mutex signal, int seconds)
-		{
-			try
-			{
-				if (signal.WaitOne(seconds * 1000, false))
-				{
-					signal.ReleaseMutex();
-					return true;
-				}
-				return false;
-			}
-			catch (AbandonedMutexException)
-			{
-				return true;
-			}
-		}
-
-		private static string BaseDir
-		{
-			get
-			{
-				string bin = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-				return bin.Remove(bin.LastIndexOf(Path.DirectorySeparatorChar));
-			}
 		}
 
 		private static string ExchangeServer
@@ -120,39 +53,14 @@ namespace BradaTro.UMPolling.ExPolling
 			get { return ConfigurationManager.AppSettings["UMPollingExchangeHost"]; }
 		}
 
-		private static CSUMPolling ReadSettings()
-		{
-			using (AdaCallContext.Enter(false))
-			{
-				CSLocalCache csl = new CSLocalCache();
-				try
-				{
-					return csl.UMPolling ?? new CSUMPolling();
-				}
-				catch (Exception ex)
-				{
-					Trace.WriteLine("warning: CS " + ex.Message, _cat);
-					return csl.GetSafeUMPolling() ?? new CSUMPolling();
-				}
-			}
-		}
-
-		private static AdaIdentity[] Mailboxes()
-		{
-			using (AdaCallContext.Enter(false))
-			{
-				return Array.FindAll(AdaInformation.CreateInstance().GetAccounts(), a => !String.IsNullOrEmpty(a.PrimaryEmail));
-			}
-		}
-
 		/// <summary>
 		/// One round over every mailbox of the directory; the folders are walked when getFolders is set.
 		/// </summary>
 		internal static void PollRound(Red_ICS poll, bool getFolders)
 		{
-			CSUMPolling settings = ReadSettings();
+			CSUMPolling settings = PollerHost.ReadSettings(_cat);
 			ISharedQueue queue = UMRemote.CreateInstance();
-			foreach (AdaIdentity account in Mailboxes())
+			foreach (AdaIdentity account in PollerHost.Mailboxes())
 			{
 				try
 				{
@@ -177,7 +85,7 @@ namespace BradaTro.UMPolling.ExPolling
 			AdaIdentity[] mailboxes;
 			try
 			{
-				mailboxes = Mailboxes();
+				mailboxes = PollerHost.Mailboxes();
 			}
 			catch (Exception ex)
 			{
