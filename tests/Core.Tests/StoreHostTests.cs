@@ -14,6 +14,7 @@ using Store.Core;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
 using Store.UpdatesNotification;
+using Tests.Shared;
 using Xunit;
 
 namespace Core.Tests
@@ -49,25 +50,9 @@ namespace Core.Tests
 				Assert.True(management.GetSchemaType(connection, ref details));
 				Assert.True(management.CreateSchema(connection, ref details));
 
-				XmlDocument config = new XmlDocument();
-				config.LoadXml(connection);
-				Database db = new Database();
-				db.Guid = Guid.NewGuid().ToString();
+				Database db = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FireBird, connection);
 				db.DatabaseName = "Store host";
-				db.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
-				db.MetaEngine = MetaDbEngine.FireBird;
-				db.MessageType = BradaTro.CS.MessageType.Eml;
-				db.Visible = true;
-				db.ConfigArchive = config.DocumentElement;
-				db.ConfigBrowse = config.DocumentElement;
-				ActiveDatabase active = new ActiveDatabase();
-				active.DatabaseGuid = db.Guid;
-				active.MessageType = BradaTro.CS.MessageType.Eml;
-				CSDatabases databases = new CSDatabases();
-				databases.Databases = new Database[] { db };
-				databases.ActiveDatabases = new ActiveDatabase[] { active };
-				databases.DistributedTransactions = false;
-				((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS"))).Store = databases;
+				((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS"))).Store = FirebirdTestStore.Stores(db.Guid, db);
 				return new Guid(db.Guid);
 			}
 		}

@@ -87,25 +87,9 @@ namespace Web.Tests
 
 		private void Register(string connection)
 		{
-			XmlDocument config = new XmlDocument();
-			config.LoadXml(connection);
-			Database db = new Database();
-			db.Guid = StoreGuid;
+			Database db = FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, connection);
 			db.DatabaseName = "Archive 2026";
-			db.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
-			db.MetaEngine = MetaDbEngine.FireBird;
-			db.MessageType = BradaTro.CS.MessageType.Eml;
-			db.Visible = true;
-			db.ConfigArchive = config.DocumentElement;
-			db.ConfigBrowse = config.DocumentElement;
-			ActiveDatabase active = new ActiveDatabase();
-			active.DatabaseGuid = StoreGuid;
-			active.MessageType = BradaTro.CS.MessageType.Eml;
-			CSDatabases databases = new CSDatabases();
-			databases.Databases = new Database[] { db };
-			databases.ActiveDatabases = new ActiveDatabase[] { active };
-			databases.DistributedTransactions = false;
-			Remote<CSCoordinator>(CorePort, "CS").Store = databases;
+			Remote<CSCoordinator>(CorePort, "CS").Store = FirebirdTestStore.Stores(StoreGuid, db);
 		}
 
 		/// <summary>
