@@ -56,11 +56,12 @@ namespace Web.Tests
 		public void A_search_is_audited_through_the_Store_from_the_Search_services_domain()
 		{
 			// The domain the attendant service gives the remoting host (Search.Query's): its configuration file, the
-			// remoting configuration loaded from it as the host does (its channel on a free port: 8019 is taken).
+			// remoting configuration loaded from it as the host does (its channel on a free port: 8019 is taken). The domain
+			// loads this test's own copies of the assemblies: Mono shares an assembly's resolved references across domains.
 			string bin = Path.Combine(site.BaseDir, "Search", "Bin");
 			string config = Path.Combine(bin, "search-audit-test.config");
 			File.WriteAllText(config, File.ReadAllText(Path.Combine(bin, "BradaTro.Search.Remoting.exe.config")).Replace("port=\"8019\"", "port=\"0\""));
-			AppDomain domain = AppDomain.CreateDomain("Search audit", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = config });
+			AppDomain domain = AppDomain.CreateDomain("Search audit", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
 			try
 			{
 				SearchAuditProbe probe = (SearchAuditProbe)domain.CreateInstanceFromAndUnwrap(typeof(SearchAuditProbe).Assembly.Location, typeof(SearchAuditProbe).FullName);
