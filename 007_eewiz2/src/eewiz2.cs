@@ -929,13 +929,31 @@ namespace eewiz2
                 mailserver = "";
             } 
             
-            byte[] sid = (byte[])deUser.Properties["objectGuid"].Value;            
+            byte[] sid = ObjectGuid(deUser);            
             userGuid = ConvertHexToString(sid) ;
             userGuid = userGuid.ToLowerInvariant();          
             
             deObject = deUser;
             debug("GetUserProps... " + email + " " + mailserver);
             return true;
+        }
+        /// <summary>
+        /// The entry's objectGuid bytes. Mono's DirectoryEntry hands every attribute back as UTF-8
+        /// text, so they are read through the LDAP library it runs on.
+        /// </summary>
+        private static byte[] ObjectGuid(DirectoryEntry entry)
+        {
+            Novell.Directory.Ldap.LdapUrl url = new Novell.Directory.Ldap.LdapUrl(entry.Path);
+            Novell.Directory.Ldap.LdapConnection conn = new Novell.Directory.Ldap.LdapConnection();
+            try
+            {
+                conn.Connect(url.Host, url.Port);
+                return SupportClass.ToByteArray(conn.Read(url.getDN(), new string[] { "objectGUID" }).getAttribute("objectGUID").ByteValue);
+            }
+            finally
+            {
+                conn.Disconnect();
+            }
         }
         /// <summary>
         /// Writes each byte as two lowercase hex digits. For example, bytes 0x0A and 0xFF give
@@ -1292,11 +1310,11 @@ namespace eewiz2
                 {
                     debug("Resolving EmailAddress: "+ tBoxOwner.Text);
                     // resolve the email address;
-                    System.DirectoryServices.DirectorySearcher ds = new System.DirectoryServices.DirectorySearcher("(mail=" + EscapeLdapValue(tBoxOwner.Text) + ")");
+                    System.DirectoryServices.DirectorySearcher ds = new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry(), "(mail=" + EscapeLdapValue(tBoxOwner.Text) + ")");
                     System.DirectoryServices.SearchResult sr = ds.FindOne();
 
                     System.DirectoryServices.DirectoryEntry dsE = sr.GetDirectoryEntry();
-                    byte[] sid = (byte[])dsE.Properties["objectGuid"].Value;
+                    byte[] sid = ObjectGuid(dsE);
                     string userGuid = ConvertHexToString(sid);
                     userGuid = userGuid.ToLowerInvariant();     
                     debug("Resolving EmailAddress: " + userGuid);

@@ -7,10 +7,13 @@ namespace DsObjectPickerWrapper
 		public string Name { get; set; }
 
 		/// <summary>
-		/// The user principal name (or what was typed), which callers look the user up by.
+		/// The user's directory path (ldap://host:port/DN), which callers open the user's entry by.
 		/// </summary>
 		public string UPN { get; set; }
 
+		/// <summary>
+		/// The user's distinguished name.
+		/// </summary>
 		public string Mail { get; set; }
 	}
 }

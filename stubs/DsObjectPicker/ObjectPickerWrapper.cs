@@ -1,8 +1,11 @@
 // Stand-in for DsObjectPickerWrapper, a wrapper of the Windows directory object picker
 // (objsel.dll, IDsObjectPicker COM), which needs Windows and a domain and cannot be had here.
-// The picker is a plain dialog in which users are typed, one "user@domain" per line.
+// The picker is a plain dialog in which users are typed, one "user@domain" per line, each looked up by its mail
+// address in the directory (the local slapd standing in for Active Directory, stubs/ActiveDirectory/slapd.py,
+// reached as the caller's configuration names it).
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -44,14 +47,15 @@ namespace DsObjectPickerWrapper
 				Control owner = parent == IntPtr.Zero ? null : Control.FromHandle(parent);
 				if (dialog.ShowDialog(owner) != DialogResult.OK)
 					return null;
-				return Parse(names.Text);
+				return Find(names.Text);
 			}
 		}
 
 		/// <summary>
-		/// One object per non-empty line: UPN and Mail are the line, Name its part before '@'.
+		/// One object per non-empty line, the directory's user with that mail address: UPN is its LDAP
+		/// path, Mail its distinguished name, Name its cn. A line no user has is reported and left out.
 		/// </summary>
-		internal static ADObject[] Parse(string text)
+		internal static ADObject[] Find(string text)
 		{
 			List<ADObject> objects = new List<ADObject>();
 			foreach (string line in text.Split(new char[] { '\r', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries))
@@ -59,8 +63,14 @@ namespace DsObjectPickerWrapper
 				string upn = line.Trim();
 				if (upn.Length == 0)
 					continue;
-				int at = upn.IndexOf('@');
-				objects.Add(new ADObject { Name = at > 0 ? upn.Substring(0, at) : upn, UPN = upn, Mail = upn });
+				SearchResult user = new DirectorySearcher(new DirectoryEntry(), "(mail=" + upn + ")").FindOne();
+				if (user == null)
+				{
+					MessageBox.Show("No user was found for " + upn + ".", "Select Users", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+					continue;
+				}
+				string path = user.Path;
+				objects.Add(new ADObject { Name = (string)user.Properties["cn"][0], UPN = path, Mail = path.Substring(path.IndexOf('/', path.IndexOf("//") + 2) + 1) });
 			}
 			return objects.Count == 0 ? null : objects.ToArray();
 		}
