@@ -44,8 +44,8 @@ def main():
 			"access to * by * read", ""]))
 	with open(os.path.join(work, "users.ldif"), "w") as f:
 		f.write(ldif(os.path.join(HERE, "directory.xml")))
-	subprocess.check_call(["slapadd", "-q", "-f", conf, "-l", os.path.join(work, "users.ldif")])
-	subprocess.check_call(["slapd", "-f", conf, "-h", "ldap://127.0.0.1:%s/" % port])
+	subprocess.check_call(["/usr/sbin/slapadd", "-q", "-f", conf, "-l", os.path.join(work, "users.ldif")])
+	subprocess.check_call(["/usr/sbin/slapd", "-f", conf, "-h", "ldap://127.0.0.1:%s/" % port])
 
 
 if __name__ == "__main__":
