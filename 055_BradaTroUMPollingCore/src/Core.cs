@@ -13,12 +13,15 @@ namespace BradaTro.UMPolling.Core
 	/// The mailbox-sync plug-in of Core's attendant service (ASettings StartupObject
 	/// BradaTro.UMPolling.Core.Core): opens (or creates) the queue database, registers it with
 	/// UMRemote (/UMPolling) so the pollers' changes land in it, and runs MonitorPolling, which
-	/// keeps the poller of the configured connection type running.
+	/// keeps the poller of the configured connection type running once synchronisation is enabled,
+	/// while QueueProcessor applies the queued changes to the archive stores.
 	/// </summary>
 	public class Core : MarshalByRefObject, IServicePlugin
 	{
 		const string _cat = "UMPoll";
 		const string QueueFileName = "UMPollingQueue.fdb";
+		/// <summary>Milliseconds between two passes over the queue.</summary>
+		const int ProcessInterval = 10000;
 
 		private IServiceHost host;
 		private string queueFile;
@@ -26,6 +29,7 @@ namespace BradaTro.UMPolling.Core
 		private SharedQueue sharedQueue;
 		private MonitorPolling monitor;
 		private Thread monitorThread;
+		private Thread processorThread;
 		private volatile bool stopping;
 		private readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
@@ -87,6 +91,10 @@ namespace BradaTro.UMPolling.Core
 			this.monitorThread.IsBackground = true;
 			this.monitorThread.Name = "UMPolling monitor";
 			this.monitorThread.Start();
+			this.processorThread = new Thread(new ThreadStart(this.ProcessQueue));
+			this.processorThread.IsBackground = true;
+			this.processorThread.Name = "UMPolling queue";
+			this.processorThread.Start();
 			return true;
 		}
 
@@ -102,6 +110,9 @@ namespace BradaTro.UMPolling.Core
 			if (this.monitorThread != null && !this.monitorThread.Join(5000))
 				this.monitorThread.Abort();
 			this.monitorThread = null;
+			if (this.processorThread != null && !this.processorThread.Join(30000))
+				this.processorThread.Abort();
+			this.processorThread = null;
 
 			try
 			{
@@ -147,10 +158,12 @@ namespace BradaTro.UMPolling.Core
 					}
 				}
 
+				// Synchronisation may be enabled while Core runs: the settings are read again on each pass.
 				ConfigContainer configContainer = new ConfigContainer();
 				while (!this.stopping && !configContainer.ConfigUM.Enabled)
 				{
 					this.stopped.WaitOne(60000);
+					configContainer = new ConfigContainer();
 				}
 				if (this.stopping)
 					return;
@@ -166,6 +179,29 @@ namespace BradaTro.UMPolling.Core
 				Trace.WriteLine("error: " + ex.Message, _cat);
 				if (this.host != null)
 					this.host.LogException(this, ex);
+			}
+		}
+
+		/// <summary>
+		/// Applies the queued changes every ProcessInterval until the plug-in stops; a failed pass
+		/// (the Store not reachable) is traced and the next one follows.
+		/// </summary>
+		private void ProcessQueue()
+		{
+			QueueProcessor processor = new QueueProcessor(this.queue);
+			while (!this.stopped.WaitOne(ProcessInterval))
+			{
+				try
+				{
+					processor.Process();
+				}
+				catch (ThreadAbortException)
+				{
+				}
+				catch (Exception ex)
+				{
+					Trace.WriteLine("warning: queue " + ex.Message, _cat);
+				}
 			}
 		}
 	}

@@ -143,6 +143,11 @@ namespace BradaTro.UMPolling.Core
 
 					bool created=false;
 					string accname=String.Format(@"{0}\{1}",domain,userName);
+					if (Environment.OSVersion.Platform == PlatformID.Unix)
+						// Linux stand-in: no Windows accounts to grant the mutex to
+						signalMutex=new Mutex(true,mutexName,out created);
+					else
+					{
 					MutexSecurity security = new MutexSecurity();
 
 					//Allow the current account get full control over the mutex object
@@ -158,6 +163,7 @@ namespace BradaTro.UMPolling.Core
 					security.AddAccessRule(gfiaccess);
                 
 					signalMutex=new Mutex(true,mutexName,out created,security);
+					}
 					if (!created)
 						warning("MUTEX WAS NOT CREATED NEW");
 					try
@@ -194,7 +200,9 @@ namespace BradaTro.UMPolling.Core
 						//This step is just an additional check, which shoud not get triggered under normal scenario
 						signalMutex.WaitOne(0,false); 
 
-						if (loginType==0)
+						if (Environment.OSVersion.Platform == PlatformID.Unix)
+							StartChildProcess(exePath,runningDir,mutexName);
+						else if (loginType==0)
 							CreateProcess(exePath,runningDir,commandLine,userName);
 						else  if (loginType==1)
 							CreateProcessAsUser(admTokenhandle,exePath,runningDir,commandLine,userName);
@@ -241,6 +249,29 @@ namespace BradaTro.UMPolling.Core
 			stopEvent.Set();
 			stopEvent = new ManualResetEvent(false);
 
+		}
+
+		/// <summary>
+		/// Linux stand-in for the Windows logon and process calls: the poller runs as a child process
+		/// under the service's own account, with the mutex name as its argument. Mono keeps named
+		/// mutexes inside one process, so the poller takes the end of its standard input, closed here
+		/// on stop, for the release of the mutex (PollerHost.OpenSignal).
+		/// </summary>
+		void StartChildProcess(string exepath,string runningDir,string mutexName)
+		{
+			ManualResetEvent stop=stopEvent;
+			ProcessStartInfo info=new ProcessStartInfo(exepath,mutexName);
+			info.UseShellExecute=false;
+			info.WorkingDirectory=runningDir;
+			info.RedirectStandardInput=true;
+			using (Process process=Process.Start(info))
+			{
+				debug("Waiting for "+Path.GetFileName(exepath)+" to terminate");
+				while (!process.HasExited && !stop.WaitOne(1000,false))
+				{
+				}
+				process.StandardInput.Close();
+			}
 		}
 
 		void CreateProcessWithLogonW(string username, string domain, string password,string exepath,string runningDir,string commandLine)

@@ -36,13 +36,33 @@ namespace BradaTro.UMPolling
 
 		/// <summary>
 		/// The plug-in's mutex named by the first argument: null (one round) for none or "-once".
-		/// False when the named mutex does not exist.
+		/// False when the named mutex does not exist. On Linux, where Mono keeps named mutexes inside
+		/// one process, a mutex of this process held until the standard input ends stands in for it:
+		/// MonitorPolling closes the poller's input when it lets the poller go.
 		/// </summary>
 		internal static bool OpenSignal(string[] args, string category, out Mutex signal)
 		{
 			signal = null;
 			string mutexName = args.Length > 0 ? args[0] : null;
-			if (mutexName != null && mutexName != "-once" && !Mutex.TryOpenExisting(mutexName, out signal))
+			if (mutexName != null && mutexName != "-once" && Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				Mutex input = new Mutex(false);
+				ManualResetEvent held = new ManualResetEvent(false);
+				Thread reader = new Thread(delegate ()
+				{
+					input.WaitOne();
+					held.Set();
+					while (Console.In.ReadLine() != null)
+					{
+					}
+					input.ReleaseMutex();
+				});
+				reader.IsBackground = true;
+				reader.Start();
+				held.WaitOne();
+				signal = input;
+			}
+			else if (mutexName != null && mutexName != "-once" && !Mutex.TryOpenExisting(mutexName, out signal))
 			{
 				Trace.WriteLine("error: no mutex " + mutexName, category);
 				return false;
