@@ -43,6 +43,9 @@ namespace Core.Tests
 			File.WriteAllText(maintenance, File.ReadAllText(maintenance).Replace("<Interval>10</Interval>", "<Interval>0.05</Interval>"));
 			string storeConfig = Path.Combine(BaseDir, "Store", "Bin", "BradaTro.Store.exe.config");
 			File.WriteAllText(storeConfig, File.ReadAllText(storeConfig).Replace("\"CScacheTimer\" value=\"30\"", "\"CScacheTimer\" value=\"2\""));
+			// Core's plug-ins (mailbox sync) see a change of the configuration within 2 seconds too.
+			string coreConfig = Path.Combine(BaseDir, "Core", "Bin", "BradaTro.Core.exe.config");
+			File.WriteAllText(coreConfig, File.ReadAllText(coreConfig).Replace("\"CScacheTimer\" value=\"30\"", "\"CScacheTimer\" value=\"2\""));
 			service = InstallTree.StartService(BaseDir, "Core", Port);
 			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
 			store = InstallTree.StartService(BaseDir, "Store", StorePort);

@@ -22,7 +22,7 @@ namespace Core.Tests
 	[Collection("Core")]
 	public class StoreHostTests
 	{
-		private const string Bob = "0d2a5b7e-1c3f-4e6a-9b8d-000000000004";
+		internal const string Bob = "0d2a5b7e-1c3f-4e6a-9b8d-000000000004";
 		private readonly CoreServiceFixture core;
 
 		public StoreHostTests(CoreServiceFixture core)
@@ -32,13 +32,18 @@ namespace Core.Tests
 
 		private T Remote<T>(string uri)
 		{
+			return Remote<T>(core, uri);
+		}
+
+		internal static T Remote<T>(CoreServiceFixture core, string uri)
+		{
 			return (T)Activator.GetObject(typeof(T), core.Url(CoreServiceFixture.StorePort, uri));
 		}
 
 		/// <summary>
 		/// The administrator makes a Firebird store with the new-store wizard and makes it the active store.
 		/// </summary>
-		private Guid CreateActiveStore()
+		internal static Guid CreateActiveStore(CoreServiceFixture core)
 		{
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 			{
@@ -58,9 +63,10 @@ namespace Core.Tests
 		}
 
 		/// <summary>
-		/// One message from Ann to Bob, in one upload transaction as the WELBETRA uploader runs it across processes.
+		/// One message from Ann to Bob (sent at 2026-12-07 10:00), in one upload transaction as the WELBETRA uploader runs
+		/// it across processes.
 		/// </summary>
-		private int Upload(Guid db, string subject)
+		internal static int Upload(CoreServiceFixture core, Guid db, string subject, string messageId)
 		{
 			string dir = Path.Combine(core.BaseDir, "Envelopes", "store-host-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
@@ -70,7 +76,7 @@ namespace Core.Tests
 			Envelope envelope = new Envelope();
 			envelope.Archive = true;
 			envelope.Header = new EmailHeader();
-			envelope.Header.MessageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
+			envelope.Header.MessageId = messageId;
 			envelope.Header.Subject = envelope.Header.ThreadSubject = subject;
 			envelope.Header.ThreadIndex = "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX";
 			envelope.Header.MessageDate = envelope.Header.ReceivedDate = new DateTime(2026, 12, 7, 10, 0, 0);
@@ -96,7 +102,7 @@ namespace Core.Tests
 
 			DataItem item = new DataItem("LANDETRO.MAR", "welbetra.eml");
 			item.ExtraInfo = db.ToString();
-			AgentTransaction transaction = Remote<Agent>("DLEAgent").BeginTransaction(item, null);
+			AgentTransaction transaction = Remote<Agent>(core, "DLEAgent").BeginTransaction(item, null);
 			Assert.NotNull(transaction);
 			using (MemoryStream stream = new MemoryStream())
 			{
@@ -108,7 +114,7 @@ namespace Core.Tests
 			return (int)refs["m"];
 		}
 
-		private static bool Knows(EmailMessageRetrieval retrieval, Guid db)
+		internal static bool Knows(EmailMessageRetrieval retrieval, Guid db)
 		{
 			try
 			{
@@ -145,7 +151,7 @@ namespace Core.Tests
 		[Fact]
 		public void MessageIsArchivedReadTaggedAndDeletedThroughTheStoreHost()
 		{
-			Guid db = CreateActiveStore();
+			Guid db = CreateActiveStore(core);
 			EmailMessageRetrieval retrieval = Remote<EmailMessageRetrieval>("EmailRetrieval");
 			Updates updates = Remote<Updates>("UpdatesNotification");
 			AdaFormsIdentity bob = new AdaFormsIdentity("bob", "Bob#2026");
@@ -158,7 +164,7 @@ namespace Core.Tests
 				}
 				Assert.Equal(0, retrieval.GetMessagesCount(db, "ann@example.org", Bob));
 			}
-			int id = Upload(db, "Across the host");
+			int id = Upload(core, db, "Across the host", "<" + Guid.NewGuid().ToString("N") + "@example.org>");
 
 			long tagged;
 			using (new AdaCallContext(bob))
