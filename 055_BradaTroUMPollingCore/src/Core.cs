@@ -163,7 +163,8 @@ namespace BradaTro.UMPolling.Core
 				while (!this.stopping && !configContainer.ConfigUM.Enabled)
 				{
 					this.stopped.WaitOne(60000);
-					configContainer = new ConfigContainer();
+					configContainer.ConfigUM = null;
+					configContainer.ConfigDS = null;
 				}
 				if (this.stopping)
 					return;
@@ -188,7 +189,7 @@ namespace BradaTro.UMPolling.Core
 		/// </summary>
 		private void ProcessQueue()
 		{
-			QueueProcessor processor = new QueueProcessor(this.queue);
+			QueueProcessor processor = new QueueProcessor(this.ItemQueue);
 			while (!this.stopped.WaitOne(ProcessInterval))
 			{
 				try

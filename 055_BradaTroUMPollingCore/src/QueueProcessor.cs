@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
 using BradaTro.Ada.Security;
 using BradaTro.UMPolling.Remote;
 using Store.Core;
@@ -12,8 +14,9 @@ namespace BradaTro.UMPolling.Core
 	/// <summary>
 	/// The consumer of the mailbox-sync queue: applies the pollers' changes to the owners' archives
 	/// through the Store's /EmailRetrieval, folder changes first, then the e-mail changes. An item
-	/// is removed once applied; an e-mail whose message is not archived yet is aged and tried again
-	/// on a later pass (FindMatch then looks in every store), and given up past MaxRetries.
+	/// is removed once applied; one whose message is not archived yet (or that the Store refused)
+	/// is aged and tried again on a later pass (FindMatch then looks in every store), and given up
+	/// past MaxRetries.
 	/// </summary>
 	internal class QueueProcessor
 	{
@@ -44,8 +47,10 @@ namespace BradaTro.UMPolling.Core
 			{
 				foreach (QueueItem item in foldersUpdate)
 				{
-					ProcessFolder(retrieval, item);
-					this.queue.Remove(item.Key);
+					if (item.Retries > MaxRetries || Apply(retrieval, item, true))
+						this.queue.Remove(item.Key);
+					else
+						this.queue.Age(item.Key);
 				}
 				foreach (QueueItem item in emailsUpdate)
 				{
@@ -54,13 +59,37 @@ namespace BradaTro.UMPolling.Core
 						retrieval.NoMatch(item.UserGuid, item.Hash, item.Msg_ID, item.Received_DT);
 						this.queue.Remove(item.Key);
 					}
-					else if (ProcessEmail(retrieval, item))
+					else if (Apply(retrieval, item, false))
 						this.queue.Remove(item.Key);
 					else
 						this.queue.Age(item.Key);
 				}
 			}
 			Trace.WriteLine(String.Format("Processed {0} folder and {1} e-mail item(s)", foldersUpdate.Count, emailsUpdate.Count), _cat);
+		}
+
+		/// <summary>
+		/// False when the item is to be tried again: its message not archived (yet), or the Store
+		/// refused the change. An unreachable Store ends the pass, the items untouched.
+		/// </summary>
+		private static bool Apply(EmailMessageRetrieval retrieval, QueueItem item, bool folder)
+		{
+			try
+			{
+				if (folder)
+				{
+					ProcessFolder(retrieval, item);
+					return true;
+				}
+				return ProcessEmail(retrieval, item);
+			}
+			catch (Exception ex)
+			{
+				if (ex is RemotingException || ex is SocketException)
+					throw;
+				Trace.WriteLine(String.Format("warning: {0} {1}: {2}", item.Operation, item.FolderURL, ex.Message), _cat);
+				return false;
+			}
 		}
 
 		/// <summary>
