@@ -30,8 +30,12 @@ site="$base/ASPNET"
 mkdir -p "$site/bin" && cp -a "$root/deploy/ASPNET/." "$site"/ && cp -a "$root"/build/bin/. "$site/bin"/
 sed -i "s#__SITE__#$site#g" "$site/web.config"
 mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
+# The product's registry key name, which DeploymentManager's Updater reads from the base folder (its ProductPath).
+cp "$root/038_BradaTro/registrykey.ini" "$base"/
 # The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')
+# The Core service's folder (HKLM\<usekey>\Core\Path), where the Troubleshooter's File Versions collector reads BradaTro.Core.exe.
+(cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetStringVal("Core", "Path", "'"$(cd "$base/Core/Bin" && pwd)"'");')
 # The word-breaker languages Windows lists under HKLM\SYSTEM\CurrentControlSet\Control\ContentIndex\Language, which the
 # Search component offers as the search indexes' default language (SearchQuery.GetLanguages).
 csharp -e 'foreach (var l in new[] { "English_US:1033", "English_UK:2057", "German_Standard:1031", "French_Standard:1036", "Spanish_Modern:3082", "Italian_Standard:1040", "Dutch_Standard:1043" }) { var p = l.Split(":"[0]); using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\ContentIndex\Language\" + p[0])) k.SetValue("Locale", int.Parse(p[1])); }'

@@ -29,8 +29,8 @@ namespace DeploymentManager
 		[DefaultValue(@"tcp://localhost:8018/Store")]
 		public string StoreUrl { get; set; } = @"tcp://localhost:8018/Store";
 
-		[DefaultValue(@"tcp://localhost:8018/Store")]
-		public string UMSyncUrl { get; set; } = @"tcp://localhost:8018/Store";
+		[DefaultValue(@"tcp://localhost:8017/Core")]
+		public string UMSyncUrl { get; set; } = @"tcp://localhost:8017/Core";
 
 		[DefaultValue("tcp://localhost:8019/Search")]
 		public string SearchUrl { get; set; } = "tcp://localhost:8019/Search";

@@ -917,8 +917,8 @@ namespace DeploymentManager {
         /// This shares its display name with AspNetStoreUrl, so the grid shows two "Store service
         /// URL" rows in the AspNet category. Only the description tells them apart.
         /// </summary>
-        [DefaultValue(@"tcp://localhost:8018/Store")]
-        [Description("Use this field to setup the URL for the user mailbox synchronisation role. Leave this field to the default value if the data retrieval Store Service is running on this machine")]
+        [DefaultValue(@"tcp://localhost:8017/Core")]
+        [Description("Use this field to setup the URL for the user mailbox synchronisation role. Leave this field to the default value if the Core Service is running on this machine")]
         [XmlIgnore]
         [DisplayName("Store service URL")]
         [Category("AspNet")]

@@ -199,8 +199,6 @@ namespace DeploymentManager
 				try
 				{
 					service.Refresh();
-					if (service.StartType == ServiceStartMode.Disabled)
-						continue;
 					service.Start();
 				}
 				catch (Exception e)

@@ -167,7 +167,7 @@ namespace WELBETRA.Configurator
                     // Select the right item
                     if (storeName.CompareTo(string.Empty) == 0)
                     {
-                        cmbStoreName.SelectedItem = 0;
+                        cmbStoreName.SelectedIndex = 0;
                     }
                     else
                     {

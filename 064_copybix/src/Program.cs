@@ -108,10 +108,9 @@ namespace copybix
         {
             string[] items = path.Split(Path.DirectorySeparatorChar);
             // Joins the last two folder names and the file name with no separator, e.g.
-            // "src\2021\07\a.bin" becomes "202107a.bin". The path needs at least three
-            // separator-split parts, so a file only one level below a root of "." throws
-            // IndexOutOfRange.
-            return string.Format("{0}{1}{2}", items[items.Length-3], items[items.Length-2], items[items.Length-1]);
+            // "src\2021\07\a.bin" becomes "202107a.bin"; shallower paths keep all parts.
+            int start = Math.Max(0, items.Length - 3);
+            return string.Join("", items, start, items.Length - start);
         }
     }
 }

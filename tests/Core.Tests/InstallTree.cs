@@ -32,12 +32,13 @@ namespace Core.Tests
 			return target;
 		}
 
-		public static Process Run(string file, string arguments, string workingDirectory)
+		public static Process Run(string file, string arguments, string workingDirectory, bool output = false)
 		{
 			ProcessStartInfo info = new ProcessStartInfo(file, arguments);
 			info.WorkingDirectory = workingDirectory;
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
+			info.RedirectStandardOutput = output;
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
 			// Embedded Firebird keeps its lock files apart from other processes of this machine.
 			string locks = Path.GetFullPath(Path.Combine(workingDirectory, "..", "..", "firebird-lock"));

@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Xml;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace ML.Svc.Host
 {
@@ -44,6 +46,12 @@ namespace ML.Svc.Host
 				settingsDir = Path.Combine("..", "Data");
 			}
 
+			ManualResetEvent stop = new ManualResetEvent(false);
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				WaitForSignals(stop);
+			}
+
 			AttendantService service = new AttendantService(Path.GetFullPath(Path.Combine(binDir, settingsDir)));
 			if (!service.Start())
 			{
@@ -51,7 +59,6 @@ namespace ML.Svc.Host
 				return 1;
 			}
 
-			ManualResetEvent stop = new ManualResetEvent(false);
 			Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
 			{
 				e.Cancel = true;
@@ -72,6 +79,23 @@ namespace ML.Svc.Host
 
 			service.Stop();
 			return 0;
+		}
+
+		/// <summary>
+		/// Sets stop on SIGINT (Ctrl+C) and on SIGTERM (a service manager's stop). Console.CancelKeyPress
+		/// alone sees neither: Mono handles Ctrl+C only when standard input is a terminal, and the embedded
+		/// Firebird client, once a plug-in loads it, takes SIGINT and SIGTERM over without ending the process.
+		/// </summary>
+		private static void WaitForSignals(ManualResetEvent stop)
+		{
+			UnixSignal[] signals = new UnixSignal[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+			Thread waiter = new Thread(delegate()
+			{
+				UnixSignal.WaitAny(signals);
+				stop.Set();
+			});
+			waiter.IsBackground = true;
+			waiter.Start();
 		}
 
 		public AttendantService(string configDir)
@@ -160,6 +184,7 @@ namespace ML.Svc.Host
 					LogException(plugins[i].Name, ex);
 				}
 				Unload(plugins[i]);
+				LogEvent("Plug-in stopped: " + plugins[i].Name, 0);
 			}
 			plugins.Clear();
 		}
