@@ -76,5 +76,26 @@ namespace Utilities.Tests
                 Assert.True(File.Exists(Path.Combine(t.Root, "src/2021/08/.hidden/h.bin")));
             }
         }
+
+        [Fact]
+        public void MovebixNamesFilesOfARelativeSourceOneLevelDown()
+        {
+            using (var t = new TempTree())
+            {
+                t.File("in/a.bin", "a");
+                t.Dir("dst");
+                string cwd = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = t.Root;
+                try
+                {
+                    RunMain("movebix", "in", "dst");
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = cwd;
+                }
+                Assert.Equal(new[] { "ina.bin" }, Names(Path.Combine(t.Root, "dst")));
+            }
+        }
     }
 }

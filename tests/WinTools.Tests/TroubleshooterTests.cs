@@ -22,6 +22,7 @@ namespace WinTools.Tests
 		private readonly string suiteKey;
 		private readonly object oldProductPath;
 		private readonly object oldSuitePath;
+		private readonly object oldCorePath;
 
 		public TroubleshooterTests()
 		{
@@ -43,18 +44,22 @@ namespace WinTools.Tests
 			}
 			oldProductPath = SetPath(productKey, productDir + Path.DirectorySeparatorChar);
 			oldSuitePath = SetPath(suiteKey, productDir + Path.DirectorySeparatorChar);
+			// The File Versions collector reads Core's Path as deploy/layout.sh writes it (no Wow6432Node).
+			Directory.CreateDirectory(Path.Combine(productDir, "Core", "Bin"));
+			File.Copy(Path.Combine(bin, "Troubleshooter.exe"), Path.Combine(productDir, "Core", "Bin", "BradaTro.Core.exe"));
+			oldCorePath = SetPath(@"SOFTWARE\LANDETRO\MAR6\Core", Path.Combine(productDir, "Core", "Bin"), "Path");
 			Environment.CurrentDirectory = workDir;
 		}
 
-		private static object SetPath(string key, object value)
+		private static object SetPath(string key, object value, string name = "path")
 		{
 			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
 			{
-				object old = k.GetValue("path");
+				object old = k.GetValue(name);
 				if (value == null)
-					k.DeleteValue("path", false);
+					k.DeleteValue(name, false);
 				else
-					k.SetValue("path", value);
+					k.SetValue(name, value);
 				return old;
 			}
 		}
@@ -64,6 +69,7 @@ namespace WinTools.Tests
 			Environment.CurrentDirectory = oldDirectory;
 			SetPath(productKey, oldProductPath);
 			SetPath(suiteKey, oldSuitePath);
+			SetPath(@"SOFTWARE\LANDETRO\MAR6\Core", oldCorePath, "Path");
 			try { Directory.Delete(workDir, true); } catch (IOException) { }
 		}
 
@@ -131,6 +137,8 @@ namespace WinTools.Tests
 			Assert.Contains("Registry Settings", report);
 			Assert.Contains("User Provided Information", report);
 			Assert.Contains("Started after the upgrade", report);
+			Assert.Contains("File Versions", report);
+			Assert.Contains("BradaTro.Core.exe\t" + System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.Combine(productDir, "Core", "Bin", "BradaTro.Core.exe")).ProductVersion, report);
 			// The product's files are copied into the support folder.
 			Assert.True(File.Exists(Path.Combine(workDir, "support", "Core", "ASettings.xml")));
 		}
