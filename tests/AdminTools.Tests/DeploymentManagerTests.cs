@@ -72,6 +72,21 @@ namespace AdminTools.Tests
 				"//PlugIn[StartupObject='BradaTro.DS.DSScheduler']/@Enabled"));
 			Assert.Equal("9018", Value(Path.Combine(root, "Store", "Bin", "BradaTro.Store.Remoting.exe.config"),
 				"//channels/channel[@ref='tcp']/@port"));
+			// Mailbox synchronisation is published by Core.
+			Assert.Equal("tcp://localhost:8017/Core/UMPolling", Value(Path.Combine(root, "ASPNET", "remoting.config"),
+				"//wellknown[@type='BradaTro.UMPolling.Remote.UMRemote, BradaTro.UMPolling.Remote']/@url"));
+		}
+
+		[Fact]
+		public void Apply_StartServicesRunsUnderMono()
+		{
+			// Apply's last step: it starts the services it stopped (none where no service manager answers).
+			using (MainForm form = new MainForm(Path.Combine(root, "DeploymentSettings.xml")))
+			{
+				object started = typeof(MainForm).GetMethod("StartServices", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+					.Invoke(form, new object[] { new List<ServiceController>() });
+				Assert.Equal(true, started);
+			}
 		}
 	}
 }
