@@ -14,7 +14,7 @@ namespace ML.Svc.Host
 	/// The attendant service that each component runs as (BradaTro.&lt;Component&gt;.exe). It reads the
 	/// plug-ins from ASettings.xml in the configuration folder, loads each enabled one in its own
 	/// AppDomain with its own configuration file, calls Init and Start, and Stop when the service ends.
-	/// Here it runs as a console process: Enter or Ctrl+C stops it.
+	/// Here it runs as a console process: Enter, Ctrl+C or SIGTERM stops it.
 	/// </summary>
 	public class AttendantService : MarshalByRefObject, IServiceHost
 	{
