@@ -94,15 +94,18 @@ namespace Web.Tests
 
 		/// <summary>
 		/// One message to alice, in one upload transaction of the agent (no distributed transaction). mime: the
-		/// message's content (Content-Type header on) in place of the plain body, listing the attachments named.
+		/// message's content (Content-Type header on) in place of the plain body, listing the attachments named;
+		/// html: the body the enveloper took from it, an HTML one.
 		/// </summary>
-		protected int Upload(string mime = null, params string[] attachments)
+		protected int Upload(string mime = null, string html = null, params string[] attachments)
 		{
 			string messageId = TestEnvelope.NewMessageId();
 			string source = "From: Bob <bob@example.test>\r\nTo: Alice Archer <alice@example.test>\r\nSubject: " + Subject + "\r\n" +
 				"Message-ID: " + messageId + "\r\nDate: Mon, 7 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\n" +
 				(mime ?? "Content-Type: text/plain; charset=utf-8\r\n\r\n" + Body + "\r\n");
-			Envelope envelope = TestEnvelope.New(Path.Combine(BaseDir, "Envelopes"), messageId, Subject, source, Body);
+			Envelope envelope = TestEnvelope.New(Path.Combine(BaseDir, "Envelopes"), messageId, Subject, source, html ?? Body);
+			if (html != null)
+				envelope.Body.Type = BodyType.Html;
 			envelope.Header.Priority = 1;
 			envelope.Header.Addresses.Add(TestEnvelope.Address("Bob", "bob@example.test", AddressType.From));
 			envelope.Header.Addresses.Add(TestEnvelope.Address("Alice Archer", "alice@example.test", AddressType.To));

@@ -63,6 +63,14 @@ namespace Web.Tests
 			Assert.Equal(before, Read(cs => cs.Licensing).Key);
 		}
 
+		[Fact]
+		public void The_summary_shows_the_refused_licence_key()
+		{
+			string page = Send("summary.aspx", null);
+			Assert.Contains("The licence key is not valid or has expired.", page);
+			Assert.DoesNotContain("The licence key is valid.", page);
+		}
+
 		private string Post(string path, Dictionary<string, string> form)
 		{
 			return Send(path, Form(form));

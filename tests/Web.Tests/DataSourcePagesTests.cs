@@ -69,15 +69,8 @@ namespace Web.Tests
 		[Fact]
 		public void The_wizard_adds_an_IMAP_mail_server_to_the_configuration()
 		{
-			// Add opens the popup, which reads the page's hidden fields (GetConfigXml...) and posts them back.
-			Dictionary<string, string> page = Hidden(Send("datasources.aspx", null));
-			page[Content + "btnAdd"] = "Add...";
-			page = Hidden(Send("datasources.aspx", Form(page)));
-			Dictionary<string, string> popup = Hidden(Send(Wizard, null));
-			foreach (string field in new[] { "configXml", "configId", "configExchange" })
-				popup[field] = page[field];
-			popup["__EVENTTARGET"] = "__Page";
-			string step = Send(Wizard, Form(popup));
+			Dictionary<string, string> page;
+			string step = OpenWizard(out page);
 
 			// general (another mail server: IMAP), config, then the verify callback through Core2's /DSTests.
 			step = Next(step, "ctlWizardStepds_general$ServerType", "rbCustom");
@@ -117,6 +110,15 @@ namespace Web.Tests
 		}
 
 		[Fact]
+		public void The_Exchange_step_names_each_journal_mailbox_server()
+		{
+			Dictionary<string, string> page;
+			string step = Next(OpenWizard(out page), "ctlWizardStepds_general$ServerType", "rbExchange");
+			Assert.Contains("alice@example.test</td><td>Local server</td>", step);
+			Assert.Contains("bob@example.test</td><td>Remote server</td>", step);
+		}
+
+		[Fact]
 		public void The_summary_activates_an_inactive_mail_server()
 		{
 			XmlDocument config = new XmlDocument();
@@ -139,6 +141,22 @@ namespace Web.Tests
 			activated["ctl00$butSave"] = "Save";
 			Assert.Contains("The settings were saved.", Send("summary.aspx", Form(activated)));
 			Assert.True(Read(cs => cs.DataSources).Locations.Single().Active);
+		}
+
+		/// <summary>
+		/// Add on the mail servers page (page: its fields then) opens the popup, which reads the page's hidden fields
+		/// (GetConfigXml...) and posts them back; the popup's first step.
+		/// </summary>
+		private string OpenWizard(out Dictionary<string, string> page)
+		{
+			page = Hidden(Send("datasources.aspx", null));
+			page[Content + "btnAdd"] = "Add...";
+			page = Hidden(Send("datasources.aspx", Form(page)));
+			Dictionary<string, string> popup = Hidden(Send(Wizard, null));
+			foreach (string field in new[] { "configXml", "configId", "configExchange" })
+				popup[field] = page[field];
+			popup["__EVENTTARGET"] = "__Page";
+			return Send(Wizard, Form(popup));
 		}
 
 		/// <summary>Posts the wizard's step with the given field values and its Next button; the next step's page.</summary>

@@ -8,11 +8,12 @@ using Xunit;
 
 namespace Web.Tests
 {
-	/// <summary>The archive site with a second message of alice's, one with an attachment.</summary>
+	/// <summary>The archive site with a second message of alice's, an HTML one with an attachment.</summary>
 	public class MailboxSiteFixture : ArchiveSiteFixture
 	{
 		public const string AttachmentName = "figures.csv";
 		public const string AttachmentText = "quarter;revenue\r\nQ4;1200\r\n";
+		public const string HtmlBody = "<p>" + Body + "</p><img src=\"http://example.test/chart.png\"><script>alert(1)</script>";
 		public int AttachmentMessageId { get; private set; }
 
 		public MailboxSiteFixture()
@@ -21,10 +22,10 @@ namespace Web.Tests
 			{
 				using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 					AttachmentMessageId = Upload("Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n" +
-						"--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" + Body + "\r\n" +
+						"--b1\r\nContent-Type: text/html; charset=utf-8\r\n\r\n" + HtmlBody + "\r\n" +
 						"--b1\r\nContent-Type: text/csv; name=\"" + AttachmentName + "\"\r\nContent-Disposition: attachment; filename=\"" +
 						AttachmentName + "\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
-						Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(AttachmentText)) + "\r\n--b1--\r\n", AttachmentName);
+						Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(AttachmentText)) + "\r\n--b1--\r\n", HtmlBody, AttachmentName);
 			}
 			catch
 			{
@@ -98,6 +99,20 @@ namespace Web.Tests
 			string link = HttpUtility.HtmlDecode(Regex.Match(view, "href='[^']*/MailArchiver/(attachment\\.aspx\\?[^']*)'").Groups[1].Value);
 			Assert.Equal("attachment.aspx?id=" + site.AttachmentMessageId + "&connectionId=" + site.StoreGuid + "&aid=0", link);
 			Assert.Equal(MailboxSiteFixture.AttachmentText, site.Page(cookies, link, null));
+		}
+
+		[Fact]
+		public void The_body_of_an_HTML_message_comes_scrubbed_with_or_without_images_and_for_print()
+		{
+			CookieContainer cookies = site.SignIn("alice", "Alice#2026");
+			string body = "body.aspx?id=" + site.AttachmentMessageId + "&connectionId=" + site.StoreGuid;
+			foreach (string view in new[] { "", "&noimages=true", "&print=true" })
+			{
+				string html = site.Page(cookies, body + view, null);
+				Assert.Contains("<p>" + ArchiveSiteFixture.Body + "</p>", html);
+				Assert.DoesNotContain("<script>", html);
+				Assert.Equal(view != "&noimages=true", html.Contains("<img src=\"http://example.test/chart.png\">"));
+			}
 		}
 
 		[Fact]

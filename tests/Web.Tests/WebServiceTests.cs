@@ -108,13 +108,24 @@ namespace Web.Tests
 			string token = Call(cookies, "Send.asmx", SearchNs, "GetSendToken", null).Result.Value;
 
 			// The token is accepted; the store is then looked up among the configured ones.
-			SoapResponse known = SendOriginal(cookies, token);
+			SoapResponse known = SendCall(cookies, "SendOriginal", token, Guid.Empty);
 			Assert.Equal(500, known.Status);
 			Assert.Contains("Invalid/invisible connection guid", known.FaultString);
 
-			SoapResponse unknown = SendOriginal(cookies, Guid.NewGuid().ToString());
+			SoapResponse unknown = SendCall(cookies, "SendOriginal", Guid.NewGuid().ToString(), Guid.Empty);
 			Assert.Equal("soap:Client", unknown.FaultCode);
 			Assert.StartsWith("System.Web.Services.Protocols.SoapException: KEY", unknown.FaultString);
+		}
+
+		[Fact]
+		public void Send_takes_a_second_call_of_the_same_sequence()
+		{
+			CookieContainer cookies = site.SignIn("admin", "Admin#2026");
+			string token = Call(cookies, "Send.asmx", SearchNs, "GetSendToken", null).Result.Value;
+			Guid sequence = Guid.NewGuid();
+			// Each call keeps the sequence for ten minutes, then looks the store up.
+			for (int i = 0; i < 2; i++)
+				Assert.Contains("Invalid/invisible connection guid", SendCall(cookies, "SendEnveloped", token, sequence).FaultString);
 		}
 
 		private string[] AllowedMailboxes(CookieContainer cookies)
@@ -123,11 +134,11 @@ namespace Web.Tests
 			return users.Elements().Select(u => (string)u.Element(XName.Get("Name", SearchNs))).ToArray();
 		}
 
-		private SoapResponse SendOriginal(CookieContainer cookies, string key)
+		private SoapResponse SendCall(CookieContainer cookies, string method, string key, Guid seqGuid)
 		{
-			return Call(cookies, "Send.asmx", SearchNs, "SendOriginal",
+			return Call(cookies, "Send.asmx", SearchNs, method,
 				"<connectionGuid>" + Guid.NewGuid() + "</connectionGuid><messageId>1</messageId><recipientEmail>bob@example.test</recipientEmail>" +
-				"<key>" + key + "</key><seqGuid>" + Guid.Empty + "</seqGuid>");
+				"<key>" + key + "</key><seqGuid>" + seqGuid + "</seqGuid>");
 		}
 
 		private class SoapResponse

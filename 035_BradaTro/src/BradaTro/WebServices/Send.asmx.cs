@@ -72,6 +72,7 @@ namespace BradaTro.WebServices {
 			Trace.WriteLine("Parent Sequence Guid: " + seqGuid, _cat);
 			string cookieSeq = string.Format("pseq_{0}", seqGuid);
 
+			Context.Cache.Remove(cookieSeq);
 			Context.Cache.Insert(cookieSeq, seqGuid.ToString(), null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(10), CacheItemPriority.NotRemovable, null);
 
 			HttpCookie ck = new HttpCookie("pticket", cookieSeq);

@@ -479,10 +479,11 @@ namespace Mar6UI.Pages
 				bLicOK = CheckLicense(out isEvaluation, out isExpired, out isAboveLimit, out licensedUsers, out runningUsers,
 					out runningDays, out remainingDays, out isNFR, out evaluationPeriod, out graceDaysLeft);
 
-                // The status text is chosen from the CheckLicense outputs even when it returns
-                // false. In that case every flag is false, so a failed check shows the valid-key
-                // text.
-                if (isEvaluation)
+                if (!bLicOK)
+                {
+                    lblStatusValue.Text = "<font color=#ff0000>" + StringsProvider1.GetString("/licensing_aspx..InvalidLicKeyWarning") + "</font>";
+                }
+                else if (isEvaluation)
                 {
                     if (remainingDays == 0)
                     {
