@@ -110,18 +110,18 @@ namespace Store.Audit
 
         public Dictionary<string, string> GetImportFilters(string connectionString)
         {
-            return GetDatabases(connectionString, "SELECT DISTINCT DATABASEGUID, DATABASENAME FROM AUDITSTORE WHERE SOURCE = " + (int)AuditSource.Import);
+            return GetDatabases(connectionString, "SELECT DISTINCT DATABASEGUID, DATABASENAME FROM AUDITSTORE WHERE SOURCE = @source", AuditSource.Import);
         }
 
         public Dictionary<string, string> GetArchiveFilters(string connectionString)
         {
-            return GetDatabases(connectionString, "SELECT DISTINCT DATABASEGUID, DATABASENAME FROM AUDITSTORE WHERE SOURCE = " + (int)AuditSource.Archive);
+            return GetDatabases(connectionString, "SELECT DISTINCT DATABASEGUID, DATABASENAME FROM AUDITSTORE WHERE SOURCE = @source", AuditSource.Archive);
         }
 
         public void GetRetentionFilters(string connectionString, out Dictionary<string, string> dbDetails, out Dictionary<string, string> ruleDetails)
         {
-            dbDetails = GetDatabases(connectionString, "SELECT DISTINCT DATABASEGUID, DATABASENAME FROM AUDITRETENTION");
-            ruleDetails = GetDatabases(connectionString, "SELECT DISTINCT RULEGUID, RULENAME FROM AUDITRETENTION");
+            dbDetails = GetDatabases(connectionString, "SELECT DISTINCT DATABASEGUID, DATABASENAME FROM AUDITRETENTION", null);
+            ruleDetails = GetDatabases(connectionString, "SELECT DISTINCT RULEGUID, RULENAME FROM AUDITRETENTION", null);
         }
 
         public string GetRetentionRule(string connectionString, string dbName, string ruleName, DateTime date)
@@ -212,6 +212,9 @@ namespace Store.Audit
             lock (schemaLock)
             {
                 FbConnectionStringBuilder builder = new FbConnectionStringBuilder(connectionString);
+                // The tables are made and committed outside the caller's transaction (the upload's
+                // TransactionScope), so the first insert sees them.
+                builder.Enlist = false;
                 if (!File.Exists(builder.Database))
                 {
                     Trace.WriteLine(string.Format("(FB) Creating audit database [{0}]", builder.Database), CATEGORY);
@@ -219,7 +222,7 @@ namespace Store.Audit
                     FbConnection.CreateDatabase(builder.ConnectionString);
                 }
 
-                using (FbConnection connection = new FbConnection(connectionString))
+                using (FbConnection connection = new FbConnection(builder.ConnectionString))
                 {
                     connection.Open();
                     foreach (string ddl in SCHEMA)
@@ -241,24 +244,31 @@ namespace Store.Audit
             }
         }
 
-        private Dictionary<string, string> GetDatabases(string connectionString, string query)
+        /// <summary>
+        /// The databases (or rules) of the query by guid; source, when given, is its @source parameter.
+        /// </summary>
+        private Dictionary<string, string> GetDatabases(string connectionString, string query, AuditSource? source)
         {
             return (Dictionary<string, string>)Execute(connectionString, delegate(FbConnection connection)
             {
                 Dictionary<string, string> data = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
                 using (FbCommand command = new FbCommand(query, connection))
-                using (FbDataReader dr = command.ExecuteReader())
                 {
-                    while (dr.Read())
+                    if (source.HasValue)
+                        command.Parameters.Add("@source", FbDbType.SmallInt).Value = (short)source.Value;
+                    using (FbDataReader dr = command.ExecuteReader())
                     {
-                        string key = dr.GetString(0);
-                        string name = dr.IsDBNull(1) ? string.Empty : dr.GetString(1);
-                        string value;
-                        // A database renamed over time lists all its names, as the MS SQL reports do.
-                        if (data.TryGetValue(key, out value))
-                            data[key] = string.Format("{0}, {1}", value, name);
-                        else
-                            data.Add(key, name);
+                        while (dr.Read())
+                        {
+                            string key = dr.GetString(0);
+                            string name = dr.IsDBNull(1) ? string.Empty : dr.GetString(1);
+                            string value;
+                            // A database renamed over time lists all its names, as the MS SQL reports do.
+                            if (data.TryGetValue(key, out value))
+                                data[key] = string.Format("{0}, {1}", value, name);
+                            else
+                                data.Add(key, name);
+                        }
                     }
                 }
                 return data;
@@ -302,13 +312,18 @@ namespace Store.Audit
         private int Read(string connectionString, string columns, string table, List<string> conditions, Dictionary<string, object> parameters, SortColumn sortColumn, int startRowIndex, int maxRows, RowReader reader)
         {
             string where = conditions.Count == 0 ? string.Empty : " WHERE " + string.Join(" AND ", conditions.ToArray());
-            string rows = maxRows > 0 ? string.Format(" ROWS {0} TO {1}", Math.Max(startRowIndex, 1), Math.Max(startRowIndex, 1) + maxRows - 1) : string.Empty;
+            string rows = maxRows > 0 ? " ROWS @firstRow TO @lastRow" : string.Empty;
             string query = "SELECT " + columns + " FROM " + table + where + " ORDER BY " + OrderBy(sortColumn, table == "AUDITRETENTION") + rows;
             return (int)Execute(connectionString, delegate(FbConnection connection)
             {
                 using (FbCommand command = new FbCommand(query, connection))
                 {
                     AddParameters(command, parameters);
+                    if (maxRows > 0)
+                    {
+                        command.Parameters.Add("@firstRow", FbDbType.Integer).Value = Math.Max(startRowIndex, 1);
+                        command.Parameters.Add("@lastRow", FbDbType.Integer).Value = Math.Max(startRowIndex, 1) + maxRows - 1;
+                    }
                     using (FbDataReader dr = command.ExecuteReader())
                     {
                         while (dr.Read())

@@ -73,7 +73,7 @@ namespace ArchiveTools.Tests
 
 			BradaTro.CS.Database db = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FS, config);
 			db.DatabaseName = "FS archive";
-			configuration.Store = FirebirdTestStore.Stores(null, db);
+			FirebirdTestStore.SetStores(configuration, null, db);
 
 			// A domain logon: no domain credentials are asked for.
 			Environment.SetEnvironmentVariable("USERDNSDOMAIN", "EXAMPLE.COM");

@@ -52,7 +52,7 @@ namespace Core.Tests
 
 				Database db = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FireBird, connection);
 				db.DatabaseName = "Store host";
-				((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS"))).Store = FirebirdTestStore.Stores(db.Guid, db);
+				FirebirdTestStore.SetStores((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS")), db.Guid, db);
 				return new Guid(db.Guid);
 			}
 		}

@@ -33,7 +33,10 @@ namespace LicensingService.Tests
 				Path.Combine(DataDir, "BradaTroSettings.xml"));
 			Coordinator = new CSCoordinator();
 			Coordinator.Init(DataDir);
+			shippedKey = Coordinator.Licensing.Key;
 		}
+
+		private readonly string shippedKey;
 
 		public static void SetProductId()
 		{
@@ -44,12 +47,13 @@ namespace LicensingService.Tests
 		}
 
 		/// <summary>
-		/// Writes the licence key into the configuration, with both reminder stamps cleared.
+		/// Writes the licence key (the shipped one when key is null) into the configuration, with both
+		/// reminder stamps cleared.
 		/// </summary>
 		public void SetKey(string key)
 		{
 			CSLicensing licensing = new CSLicensing(Coordinator.Licensing);
-			licensing.Key = key;
+			licensing.Key = key ?? shippedKey;
 			licensing.EvalSent = new DateTime(0);
 			licensing.EvalExpiredSent = new DateTime(0);
 			Coordinator.Licensing = licensing;

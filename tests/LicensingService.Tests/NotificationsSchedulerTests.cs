@@ -40,7 +40,8 @@ namespace LicensingService.Tests
 		[Fact]
 		public void ExpiredLicenceSendsTheExpiryMailOnceAndStampsIt()
 		{
-			fixture.SetKey("evaluation");
+			// The shipped key.
+			fixture.SetKey(null);
 			NotificationsScheduler scheduler = new NotificationsScheduler();
 			Assert.True(scheduler.Init(new TestHost(configDir)));
 			Assert.True(scheduler.Start());

@@ -89,7 +89,7 @@ namespace SearchComponent.Tests
 				throw new InvalidOperationException("Store.Management did not create the store schema.");
 
 			StoreGuid = Guid.NewGuid().ToString();
-			Configuration.Store = FirebirdTestStore.Stores(StoreGuid,
+			FirebirdTestStore.SetStores(Configuration, StoreGuid,
 				FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, storeConfig));
 
 			// The store's search index, indexed every second.

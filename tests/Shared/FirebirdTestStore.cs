@@ -100,22 +100,17 @@ namespace Tests.Shared
 		}
 
 		/// <summary>
-		/// The configuration service's store section: the databases, the one of activeGuid (if
-		/// given) the active store of e-mail messages, no distributed transactions.
+		/// Puts the databases into the configuration service's store section; the one of activeGuid (if
+		/// given) becomes the active store of e-mail messages as databases.aspx makes it: the section's
+		/// entry for e-mail messages (as shipped) is repointed and the section saved.
 		/// </summary>
-		public static CSDatabases Stores(string activeGuid, params Database[] databases)
+		public static void SetStores(CSCoordinator configuration, string activeGuid, params Database[] databases)
 		{
-			CSDatabases store = new CSDatabases();
+			CSDatabases store = configuration.Store;
 			store.Databases = databases;
 			if (activeGuid != null)
-			{
-				ActiveDatabase active = new ActiveDatabase();
-				active.DatabaseGuid = activeGuid;
-				active.MessageType = MessageType.Eml;
-				store.ActiveDatabases = new ActiveDatabase[] { active };
-			}
-			store.DistributedTransactions = false;
-			return store;
+				Array.Find(store.ActiveDatabases, a => a.MessageType == MessageType.Eml).DatabaseGuid = activeGuid;
+			configuration.Store = store;
 		}
 	}
 }

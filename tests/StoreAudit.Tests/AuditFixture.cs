@@ -42,7 +42,7 @@ namespace StoreAudit.Tests
 			StoreGuid = Guid.NewGuid().ToString();
 			Database db = FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, null);
 			db.DatabaseName = "Sales";
-			Configuration.Store = FirebirdTestStore.Stores(null, db);
+			FirebirdTestStore.SetStores(Configuration, null, db);
 
 			// The audit database: a Firebird file on the local server (SYSDBA/masterkey), made by the
 			// audit provider on first use; the server process writes it, so it goes to the shared temp folder.

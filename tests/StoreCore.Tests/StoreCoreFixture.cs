@@ -65,7 +65,7 @@ namespace StoreCore.Tests
 
 			StoreGuid = Guid.NewGuid().ToString();
 			FSStoreGuid = Guid.NewGuid().ToString();
-			Configuration.Store = FirebirdTestStore.Stores(StoreGuid,
+			FirebirdTestStore.SetStores(Configuration, StoreGuid,
 				FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, FirebirdTestStore.Config(storeFile, false)),
 				FirebirdTestStore.Register(FSStoreGuid, BradaTro.CS.DatabaseType.FS, FirebirdTestStore.Config(metaFile, false, FSBinPath)));
 

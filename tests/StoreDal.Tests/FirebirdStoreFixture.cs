@@ -58,7 +58,7 @@ namespace StoreDal.Tests
 			FSConfig = FirebirdTestStore.Config(metaFile, true, BinDir);
 
 			StoreGuid = Guid.NewGuid().ToString();
-			Configuration.Store = FirebirdTestStore.Stores(null, FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig));
+			FirebirdTestStore.SetStores(Configuration, null, FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig));
 		}
 
 		/// <summary>

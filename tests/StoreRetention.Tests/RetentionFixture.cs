@@ -18,6 +18,8 @@ namespace StoreRetention.Tests
 		public string StoreGuid { get; private set; }
 		public string StoreConfig { get; private set; }
 		public CSCoordinator Configuration { get; private set; }
+		/// <summary>The retention section of the shipped settings, before any test changes it.</summary>
+		public CSRetention ShippedRetention { get; private set; }
 
 		private readonly string storeFile;
 
@@ -34,6 +36,7 @@ namespace StoreRetention.Tests
 			Configuration.Init(DataDir);
 			new AdaAuthentication().Init(DataDir);
 			TestDomain.UseSystemPrincipal();
+			ShippedRetention = new CSRetention(Configuration.Retention);
 
 			storeFile = Path.Combine(Path.GetTempPath(), "storeretention-" + Guid.NewGuid().ToString("N") + ".fdb");
 			FirebirdTestStore.CreateDatabase(storeFile, false);
@@ -42,7 +45,7 @@ namespace StoreRetention.Tests
 			StoreGuid = Guid.NewGuid().ToString();
 			Database db = FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig);
 			db.DatabaseName = "Sales";
-			Configuration.Store = FirebirdTestStore.Stores(StoreGuid, db);
+			FirebirdTestStore.SetStores(Configuration, StoreGuid, db);
 
 			new Store.Core.EmailMessageManipulation().Init(DataDir);
 		}

@@ -45,15 +45,13 @@ namespace StoreRetention.Tests
 			return rule;
 		}
 
-		private static CSRetention Retention(params BradaTro.CS.Rule[] rules)
+		/// <summary>
+		/// The shipped retention section with the rules in its e-mail policy, as the retention wizard saves them.
+		/// </summary>
+		private CSRetention Retention(params BradaTro.CS.Rule[] rules)
 		{
-			Policy policy = new Policy();
-			policy.MessageType = MessageType.Eml;
-			policy.Enabled = true;
-			policy.Rules = rules;
-			CSRetention retention = new CSRetention();
-			retention.Enabled = true;
-			retention.Policies = new Policy[] { policy };
+			CSRetention retention = new CSRetention(store.ShippedRetention);
+			retention.Policies[0].Rules = rules;
 			return retention;
 		}
 

@@ -89,7 +89,7 @@ namespace Web.Tests
 		{
 			Database db = FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, connection);
 			db.DatabaseName = "Archive 2026";
-			Remote<CSCoordinator>(CorePort, "CS").Store = FirebirdTestStore.Stores(StoreGuid, db);
+			FirebirdTestStore.SetStores(Remote<CSCoordinator>(CorePort, "CS"), StoreGuid, db);
 		}
 
 		/// <summary>

@@ -1,20 +1,45 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using BradaTro.Ada.Security;
+using Core.Tests;
 using Xunit;
 using static Web.Tests.WebSiteFixture;
 
 namespace Web.Tests
 {
-	/// <summary>The site and Core, with the Store component, whose /StoreManagement the store wizard uses.</summary>
-	public class StoreWizardSiteFixture : WebSiteFixture
+	/// <summary>
+	/// The site and Core, with the Store component, whose /StoreManagement the store wizard uses, and the Search
+	/// component, whose /Query gives the wizard's index step its root folder.
+	/// </summary>
+	public class StoreWizardSiteFixture : WebSiteFixture, IDisposable
 	{
+		private Process search;
+
 		public StoreWizardSiteFixture()
 		{
 			StartStore("BradaTro.Store.exe");
+			try
+			{
+				search = InstallTree.StartService(BaseDir, "Search", SearchSiteFixture.SearchPort);
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
+		}
+
+		void IDisposable.Dispose()
+		{
+			if (search != null)
+				InstallTree.Stop(search);
+			search = null;
+			Dispose();
 		}
 	}
 
@@ -74,7 +99,10 @@ namespace Web.Tests
 			state.Remove("ctrlevent");
 			state["btnNext"] = "Next";
 			step = Send(Wizard, Form(state));
-			step = Next(step, "ctlWizardStepindex$TXB_Filename", Path.Combine(site.BaseDir, "Search", "Data", "Indexes", "Wizard"));
+			// The index step opens with the index folder under the Search component's root.
+			string index = Path.Combine(site.BaseDir, "Search", "Bin", "Indexes", "Wizard");
+			Assert.Contains("value=\"" + index + "\"", step);
+			step = Next(step, "ctlWizardStepindex$TXB_Filename", index);
 			Assert.Contains("Type: Firebird database and file system", step);
 			Dictionary<string, string> finish = Hidden(step);
 			finish["btnFinish"] = "Finish";
@@ -106,6 +134,17 @@ namespace Web.Tests
 				Assert.True(management.VerifySchema(connection, ref details, false));
 			}
 			Assert.Contains("Guid=\"" + details.DbGuid + "\"", File.ReadAllText(Path.Combine(site.BaseDir, "Core", "Data", "BradaTroSettings.xml")));
+
+			// Picked as the active archive store (the combo posts back) and saved, it stays picked.
+			Dictionary<string, string> pick = Hidden(Send("databases.aspx", null));
+			pick["ctl00$plhContent$ActiveDatabaseList$index"] = "0";
+			pick["ctl00$plhContent$ActiveDatabaseList$value"] = details.DbGuid;
+			pick["__EVENTTARGET"] = "ctl00$plhContent$ActiveDatabaseList";
+			Dictionary<string, string> picked = Hidden(Send("databases.aspx", Form(pick)));
+			picked["ctl00$butSave"] = "Save";
+			Assert.Contains("The settings were saved.", Send("databases.aspx", Form(picked)));
+			Assert.Equal(details.DbGuid, Read(cs => cs.Store.GetActiveDatabase(BradaTro.CS.MessageType.Eml)), true);
+			Assert.Equal(details.DbGuid, Hidden(Send("databases.aspx", null))["ctl00$plhContent$ActiveDatabaseList$value"], true);
 		}
 
 		/// <summary>Posts the wizard's step with the given field values and its Next button; the next step's page.</summary>

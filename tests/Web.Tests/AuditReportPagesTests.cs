@@ -29,11 +29,10 @@ namespace Web.Tests
 				CSCoordinator cs = Remote<CSCoordinator>(CorePort, "CS");
 				cs.Auditing = Auditing(Path.Combine(BaseDir, "Store", "Data", "audit.fdb"));
 				cs.Retention = Retention(3650);
-				// Until the Store's configuration cache knows the audit database, its audit is off (no filters).
-				BradaTro.Store.AuditDataRetrieval audit = Remote<BradaTro.Store.AuditDataRetrieval>(StorePort, "AuditRetrieval");
-				for (DateTime until = DateTime.Now.AddSeconds(60); audit.GetArchiveFilters() == null && DateTime.Now < until; )
-					System.Threading.Thread.Sleep(1000);
 			}
+			// The Store's configuration cache (2 seconds) knows the audit database by then; nothing has read it, so the
+			// upload's audit is the database's first use.
+			System.Threading.Thread.Sleep(10000);
 			// The message is archived under the rule; then the rule is shortened, and the retention job deletes it.
 			Upload();
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))

@@ -34,7 +34,7 @@ namespace Web.Tests
 				Database(ns, ActiveStore, "FireBird", true, "Archive 2026"),
 				Database(ns, OtherStore, "FS", true, "Archive 2025"),
 				Database(ns, HiddenStore, "FireBird", false, "Hidden archive"));
-			store.Element(ns + "ActiveDatabases").Add(new XElement(ns + "ActiveDatabase", new XAttribute("Type", "Eml"), new XAttribute("Guid", ActiveStore)));
+			store.Element(ns + "ActiveDatabases").Element(ns + "ActiveDatabase").SetAttributeValue("Guid", ActiveStore);
 			settings.Save(file);
 		}
 
