@@ -180,6 +180,7 @@ namespace Store.Core
 								// A null ExtraInfo is stored as an empty string, so DestStoreGuid
 								// is never null.
 								dsUpload.DestStoreGuid = xact.ExtraInfo == null ? String.Empty : xact.ExtraInfo;
+								dsUpload.ItemType = xact.Type;
 							}
 							else
 							{
@@ -211,6 +212,7 @@ namespace Store.Core
 												providerInfo = new DataStorageProviderInfo(t);
 												dataStoreProviderTable.Add(strKey, providerInfo);
 												dsUpload.DestStoreGuid = xact.ExtraInfo == null ? String.Empty : xact.ExtraInfo;
+												dsUpload.ItemType = xact.Type;
 
 												System.Diagnostics.Trace.WriteLine("Provider is added to the cache.", CATEGORY);
 											}

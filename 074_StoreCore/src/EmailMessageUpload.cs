@@ -37,7 +37,14 @@ namespace Store.Core
 		/// </summary>
 		private const string DELETE_DATABASE = "65046387-ED06-429b-B4D1-65A9D1A4FB05";
 
+		/// <summary>
+		/// The item type of the WELBETRA uploader's .bix uploads, the bulk imports; the log submitter
+		/// sends "EML" (SPSettings.xml).
+		/// </summary>
+		private const string IMPORT_TYPE = "welbetra.eml";
+
 		private string destStoreGuid = string.Empty;
+		private string itemType = string.Empty;
 
 		#region IStoreUpload Members
 
@@ -45,6 +52,12 @@ namespace Store.Core
 		{
 			get { return destStoreGuid; }
 			set { destStoreGuid = value; }
+		}
+
+		public string ItemType
+		{
+			get { return itemType; }
+			set { itemType = value; }
 		}
 
 		/// <summary>
@@ -157,7 +170,8 @@ namespace Store.Core
 #if STORE_AUDIT
 			foreach (KeyValuePair<string, int> store in archived)
 			{
-				AuditHelper.AddAuditEntry(new Guid(store.Key), store.Value, Store.Audit.AuditSource.Archive);
+				AuditHelper.AddAuditEntry(new Guid(store.Key), store.Value, string.Compare(itemType, IMPORT_TYPE, StringComparison.OrdinalIgnoreCase) == 0 ?
+					Store.Audit.AuditSource.Import : Store.Audit.AuditSource.Archive);
 			}
 #endif
 			Trace.WriteLine("<<Upload: |" + refs.Count + "| item(s) done", CATEGORY);

@@ -10,5 +10,14 @@ namespace Store.Core
             get;
             set;
         }
+
+        /// <summary>
+        /// Type of the DLE data item being uploaded (SPSettings.xml's provider type).
+        /// </summary>
+        string ItemType
+        {
+            get;
+            set;
+        }
     }
 }

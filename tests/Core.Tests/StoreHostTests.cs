@@ -38,7 +38,7 @@ namespace Core.Tests
 		/// <summary>
 		/// The administrator makes a Firebird store with the new-store wizard and makes it the active store.
 		/// </summary>
-		private Guid CreateActiveStore()
+		internal Guid CreateActiveStore()
 		{
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 			{

@@ -93,8 +93,9 @@ namespace Web.Tests
 		}
 
 		/// <summary>
-		/// One message to alice, in one upload transaction of the agent (no distributed transaction). mime: the
-		/// message's content (Content-Type header on) in place of the plain body, listing the attachments named.
+		/// One message to alice, in one upload transaction of the agent as Core's logging step sends it (item type EML, no
+		/// distributed transaction). mime: the message's content (Content-Type header on) in place of the plain body,
+		/// listing the attachments named.
 		/// </summary>
 		protected int Upload(string mime = null, params string[] attachments)
 		{
@@ -121,7 +122,7 @@ namespace Web.Tests
 
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add("m", envelope);
-			DataItem item = new DataItem("LANDETRO.MAR", "welbetra.eml");
+			DataItem item = new DataItem("LANDETRO.MAR", "EML");
 			item.ExtraInfo = StoreGuid;
 			AgentTransaction transaction = Remote<Agent>(StorePort, "DLEAgent").BeginTransaction(item, null);
 			using (MemoryStream stream = new MemoryStream())
