@@ -29,7 +29,7 @@ done
 site="$base/ASPNET"
 mkdir -p "$site/bin" && cp -a "$root/deploy/ASPNET/." "$site"/ && cp -a "$root"/build/bin/. "$site/bin"/
 sed -i "s#__SITE__#$site#g" "$site/web.config"
-mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
+mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Pickup" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
 # The product's registry key name, which DeploymentManager's Updater reads from the base folder (its ProductPath).
 cp "$root/038_BradaTro/registrykey.ini" "$base"/
 # The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
