@@ -975,7 +975,8 @@ public partial class Pages_databases : System.Web.UI.Page
     {
         BradaTro.CS.Database db = (BradaTro.CS.Database)j;
 
-        if (db != null)
+        // The configuration service withholds the archive XML from a caller who is not an administrator
+        if (db != null && db.ConfigArchive != null)
         {
             StringBuilder sb = new StringBuilder();
             // The archive XML is deserialised into a Config for every row bound. A server of "" is

@@ -1,4 +1,5 @@
 using System;
+using BradaTro.Ada.Security;
 using BradaTro.CS;
 using Xunit;
 
@@ -21,8 +22,10 @@ namespace Core.Tests
 			Assert.Equal("administrator@localhost", other.AdminEmail);
 			DateTime before = cs.GetTimestamp(CSType.Other);
 
+			// A change needs the Administrator role.
 			other.AdminEmail = "archive-admin@localhost";
-			cs.Other = other;
+			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+				cs.Other = other;
 
 			Assert.Equal("archive-admin@localhost", cs.Other.AdminEmail);
 			Assert.True(cs.GetTimestamp(CSType.Other) > before);

@@ -106,6 +106,9 @@ namespace Web.Tests
 				Assert.True(management.VerifySchema(connection, ref details, false));
 			}
 			Assert.Contains("Guid=\"" + details.DbGuid + "\"", File.ReadAllText(Path.Combine(site.BaseDir, "Core", "Data", "BradaTroSettings.xml")));
+
+			// A user who is not an administrator gets the list without the locations the service withholds.
+			Assert.Contains("<td>Wizard</td><td></td>", site.Page(site.SignIn("alice", "Alice#2026"), "databases.aspx", null));
 		}
 
 		/// <summary>Posts the wizard's step with the given field values and its Next button; the next step's page.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
@@ -28,8 +29,20 @@ namespace Web.Tests
 		[Fact]
 		public void Saving_the_general_settings_writes_them_to_the_configuration_service()
 		{
+			// A user's save is refused by the service's role demand: the settings file stays as it was.
+			string file = Path.Combine(site.BaseDir, "Core", "Data", "BradaTroSettings.xml");
+			string before = File.ReadAllText(file);
+			CookieContainer user = new CookieContainer();
+			site.Get(user, "remotingtest.ashx");
+			site.SignIn("alice", "Alice#2026", user);
+			Dictionary<string, string> form = FormOf(site.Page(user, "generalinfo.aspx", null));
+			form[Content + "adminEmailValue"] = "alice@example.test";
+			form["ctl00$butSave"] = "Save";
+			Assert.Contains("DisplayWarning(\"", site.Page(user, "generalinfo.aspx", Form(form)));
+			Assert.Equal(before, File.ReadAllText(file));
+
 			Assert.Contains("href=\"generalinfo.aspx\"", Send("navigation.aspx", null));
-			Dictionary<string, string> form = FormOf(Send("generalinfo.aspx", null));
+			form = FormOf(Send("generalinfo.aspx", null));
 			form[Content + "adminEmailValue"] = "archive.admin@example.test";
 			form[Content + "smtpServerValue"] = "127.0.0.1";
 			form[Content + "portValue"] = "2525";

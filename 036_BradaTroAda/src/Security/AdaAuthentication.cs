@@ -340,8 +340,8 @@ namespace BradaTro.Ada.Security
         /// </summary>
         public AdaToken FullAccessToken
         {
-            // Each PrincipalPermission demand is evaluated separately, so the caller must hold all
-            // three roles, not any one of them.
+            // The PrincipalPermission demands are combined, so a caller in any one of the three
+            // roles passes.
             [PrincipalPermissionAttribute(SecurityAction.Demand, Role = "Administrator")]
             [PrincipalPermissionAttribute(SecurityAction.Demand, Role = "System")]
             [PrincipalPermissionAttribute(SecurityAction.Demand, Role = "FullAccess")]

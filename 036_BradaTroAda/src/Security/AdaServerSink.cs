@@ -3,13 +3,16 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Messaging;
 using System.Security;
 using System.Security.Cryptography;
+using System.Security.Permissions;
 using System.Security.Principal;
 using System.Threading;
 using BradaTro.Exceptions;
+using Mono.Cecil;
 
 namespace BradaTro.Ada.Security
 {
@@ -24,6 +27,8 @@ namespace BradaTro.Ada.Security
         private ReaderWriterLock contextLock;
         private TimeSpan ticketTtl;
         private bool disposed = false;
+        private static Dictionary<MethodBase, IPermission> declaredDemands = new Dictionary<MethodBase, IPermission>();
+        private static Dictionary<Module, ModuleDefinition> modules = new Dictionary<Module, ModuleDefinition>();
 
         /// <summary>
         /// Default sink constructor
@@ -189,6 +194,12 @@ namespace BradaTro.Ada.Security
                 // Mark the new user as the thread principal
                 Thread.CurrentPrincipal = resolved;
 
+                // The called method's declared role demands, made against that principal
+                if (requestMsg is IMethodCallMessage)
+                {
+                    DemandDeclared(((IMethodCallMessage)requestMsg).MethodBase);
+                }
+
                 // Process the request
                 result = this.nextSink.ProcessMessage(sinkStack, requestMsg, requestHeaders, requestStream, out responseMsg,
                                                       out responseHeaders, out responseStream);
@@ -353,6 +364,73 @@ namespace BradaTro.Ada.Security
                 Trace.WriteLine("Warning: Authentication failed: " + ex, _cat);
                 throw new SecurityException("Warning: Authentication failed", ex);
             }
+        }
+
+        /// <summary>
+        /// Demands the PrincipalPermission attributes (SecurityAction.Demand) declared on the method, or on its
+        /// class when the method declares none, of the current principal: Mono's runtime makes no declarative
+        /// demand. The attributes of one member make one demand, met by any of them.
+        /// </summary>
+        /// <param name="method">The called method</param>
+        private static void DemandDeclared(MethodBase method)
+        {
+            IPermission demand;
+            lock (declaredDemands)
+            {
+                if (!declaredDemands.TryGetValue(method, out demand))
+                {
+                    // The attributes are kept as declarative security in the metadata, which reflection does not read
+                    ModuleDefinition module;
+                    if (!modules.TryGetValue(method.Module, out module))
+                    {
+                        module = File.Exists(method.Module.FullyQualifiedName) ?
+                            ModuleDefinition.ReadModule(method.Module.FullyQualifiedName, new ReaderParameters { InMemory = true }) : null;
+                        modules[method.Module] = module;
+                    }
+                    MethodDefinition definition = module == null ? null : module.LookupToken(method.MetadataToken) as MethodDefinition;
+                    if (definition != null)
+                    {
+                        demand = DeclaredDemand(definition) ?? DeclaredDemand(definition.DeclaringType);
+                    }
+                    declaredDemands[method] = demand;
+                }
+            }
+            if (demand != null)
+            {
+                demand.Demand();
+            }
+        }
+
+        /// <summary>
+        /// The union of the member's PrincipalPermission demands, null when it declares none
+        /// </summary>
+        /// <param name="member">Method or class</param>
+        /// <returns>The demand</returns>
+        private static IPermission DeclaredDemand(ISecurityDeclarationProvider member)
+        {
+            IPermission demand = null;
+            foreach (SecurityDeclaration declaration in member.SecurityDeclarations)
+            {
+                if (declaration.Action != Mono.Cecil.SecurityAction.Demand)
+                {
+                    continue;
+                }
+                foreach (Mono.Cecil.SecurityAttribute attribute in declaration.SecurityAttributes)
+                {
+                    if (attribute.AttributeType.FullName != typeof(PrincipalPermissionAttribute).FullName)
+                    {
+                        continue;
+                    }
+                    PrincipalPermissionAttribute principal = new PrincipalPermissionAttribute(System.Security.Permissions.SecurityAction.Demand);
+                    foreach (Mono.Cecil.CustomAttributeNamedArgument property in attribute.Properties)
+                    {
+                        typeof(PrincipalPermissionAttribute).GetProperty(property.Name).SetValue(principal, property.Argument.Value, null);
+                    }
+                    IPermission permission = principal.CreatePermission();
+                    demand = demand == null ? permission : demand.Union(permission);
+                }
+            }
+            return demand;
         }
 
         /// <summary>
