@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Text;
 using BradaTroBulkExport.BradatroSearchSvc;
 using BradaTroBulkExport.BradaTroStoreSvc;
 
@@ -9,8 +11,8 @@ namespace BradaTroBulkExport
 {
     /// <summary>
     /// The tool's connection to one MailArchiver web application: the search service (search.asmx)
-    /// and the store service (Store.asmx) at the application's URL, called with the user's
-    /// credentials and one cookie container (the session), which the downloads of source.aspx share.
+    /// and the store service (Store.asmx) at the application's URL, called with one cookie container
+    /// (the forms sign-in and the session), which the downloads of source.aspx share.
     /// Holds the results of the last search: SearchResults, Total and the grid table Messages.
     /// </summary>
     public class Connection
@@ -26,47 +28,35 @@ namespace BradaTroBulkExport
         private ConnectionName[] connections;
         private int total;
         private string version;
+        private string url;
+        private string userName;
+        private string password;
 
         /// <summary>
         /// url is the web application's address (for example http://127.0.0.1:8080/MailArchiver);
-        /// userName may be DOMAIN\user. With currentUser the logged-on user's credentials are sent.
+        /// userName may be DOMAIN\user. With currentUser the logged-on user's credentials are sent,
+        /// else the user signs in with the site's forms sign-in (Version).
         /// </summary>
         public Connection(string url, string userName, string password, bool currentUser)
         {
-            ICredentials credentials;
-            if (currentUser)
-            {
-                credentials = CredentialCache.DefaultCredentials;
-            }
-            else
-            {
-                string domain = null;
-                string user = userName;
-                int bound = userName.IndexOf('\\');
-                if (bound >= 0)
-                {
-                    domain = userName.Substring(0, bound);
-                    user = userName.Substring(bound + 1);
-                }
-                credentials = new NetworkCredential(user, password, domain);
-            }
+            this.url = url.TrimEnd('/');
+            this.userName = userName;
+            this.password = password;
+            ICredentials credentials = currentUser ? CredentialCache.DefaultCredentials : null;
 
             search = new Search();
-            search.Url = url.TrimEnd('/') + "/search.asmx";
+            search.Url = this.url + "/search.asmx";
             search.Credentials = credentials;
-            search.PreAuthenticate = true;
             search.CookieContainer = cookie;
 
             store = new Store();
-            store.Url = url.TrimEnd('/') + "/Store.asmx";
+            store.Url = this.url + "/Store.asmx";
             store.Credentials = credentials;
-            store.PreAuthenticate = true;
             store.CookieContainer = cookie;
 
             send = new BradatroSendSvc.Send();
-            send.Url = url.TrimEnd('/') + "/Send.asmx";
+            send.Url = this.url + "/Send.asmx";
             send.Credentials = credentials;
-            send.PreAuthenticate = true;
             send.CookieContainer = cookie;
 
             CreateMsgTable();
@@ -81,7 +71,8 @@ namespace BradaTroBulkExport
         }
 
         /// <summary>
-        /// Connects to the search service; its answer is the service's version.
+        /// Signs in (unless the logged-on user's credentials are sent) and connects to the search
+        /// service; its answer is the service's version.
         /// </summary>
         public string Version
         {
@@ -89,10 +80,36 @@ namespace BradaTroBulkExport
             {
                 if (version == null)
                 {
+                    if (search.Credentials == null)
+                    {
+                        SignIn();
+                    }
                     version = search.Connect();
                 }
                 return version;
             }
+        }
+
+        /// <summary>
+        /// The site's forms sign-in: username and password posted to securitytest.ashx, whose forms
+        /// cookie the services and the downloads send with each call. A refused sign-in throws.
+        /// </summary>
+        private void SignIn()
+        {
+            byte[] form = Encoding.UTF8.GetBytes("username=" + Uri.EscapeDataString(userName) + "&password=" + Uri.EscapeDataString(password ?? ""));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url + "/securitytest.ashx");
+            request.CookieContainer = cookie;
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            request.ContentLength = form.Length;
+            using (Stream stream = request.GetRequestStream())
+            {
+                stream.Write(form, 0, form.Length);
+            }
+            using (request.GetResponse())
+            {
+            }
+            Trace.WriteLine("Signed in as " + userName, CATEGORY);
         }
 
         /// <summary>

@@ -113,6 +113,9 @@ namespace BradaTroBulkExport
                         }
                         parent.BeginInvoke(new progressDelegate(parent.UpdateProgressBar), new object[] { i + 1 });
                     }
+                    // Dispose deletes a PST that was not closed: a stopped run leaves none
+                    if (!stop)
+                        pst.Close();
                 }
 
                 index.DownloadCountFrom = exported > 0 ? 1 : 0;
