@@ -145,6 +145,9 @@ namespace Web.Tests
 			Assert.Contains("The settings were saved.", Send("databases.aspx", Form(picked)));
 			Assert.Equal(details.DbGuid, Read(cs => cs.Store.GetActiveDatabase(BradaTro.CS.MessageType.Eml)), true);
 			Assert.Equal(details.DbGuid, Hidden(Send("databases.aspx", null))["ctl00$plhContent$ActiveDatabaseList$value"], true);
+
+			// A user who is not an administrator gets the list without the locations the service withholds.
+			Assert.Contains("<td>Wizard</td><td></td>", site.Page(site.SignIn("alice", "Alice#2026"), "databases.aspx", null));
 		}
 
 		/// <summary>Posts the wizard's step with the given field values and its Next button; the next step's page.</summary>
