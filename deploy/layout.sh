@@ -30,6 +30,8 @@ site="$base/ASPNET"
 mkdir -p "$site/bin" && cp -a "$root/deploy/ASPNET/." "$site"/ && cp -a "$root"/build/bin/. "$site/bin"/
 sed -i "s#__SITE__#$site#g" "$site/web.config"
 mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
+# The SMTP sender's mail folders (Core's app settings SMTPPickupFolder, SMTPQueueFolder, SMTPRetryFolder).
+mkdir -p "$base/Core/Mail/Pickup" "$base/Core/Mail/Queue" "$base/Core/Mail/Retry"
 # The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')
 # The word-breaker languages Windows lists under HKLM\SYSTEM\CurrentControlSet\Control\ContentIndex\Language, which the

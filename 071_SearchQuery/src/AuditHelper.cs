@@ -100,8 +100,7 @@ namespace Search.Query {
         /// Records one search in the audit trail of the Store service (/AuditUpload): the stores,
         /// field and range conditions and the query that ran as input, the owners searched, the
         /// hit count and any error as meta data. The entry is sent without waiting; a failure is
-        /// only traced, so auditing never breaks a search. Without BradaTro.Store.Audit in the
-        /// build the entry is traced only.
+        /// only traced, so auditing never breaks a search.
         /// </summary>
         internal static void LogSearchRequest(SearchOptions so, SearchOptions_ex sox, _searchresults sr, List<string> ownerids, Exception error)
         {
@@ -138,8 +137,6 @@ namespace Search.Query {
                     addAuditTrail = new AddAuditTrailDelegate(global::BradaTro.Store.AuditDataUpload.AddAuditTrail);
                 }
                 addAuditTrail.BeginInvoke(APP_ID, userName, userDisplayName, userGuid, "Search", error == null, inputData, metaData, new AsyncCallback(EndAddAuditTrail), null);
-#else
-                Trace.WriteLine(String.Format("audit: {0} [{1}] Search status={2} in=[{3}] meta=[{4}]", APP_ID, userName, error == null, inputData, metaData), _cat);
 #endif
             }
             catch (Exception e)

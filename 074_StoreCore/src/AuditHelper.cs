@@ -193,9 +193,6 @@ namespace Store.Core
 
 #if STORE_AUDIT
                         AuditDataUpload.AddAuditTrail(APP_ID, userName, userDisplayName, userGuid, methodName, status, inputParams, metaData);
-#else
-                        // Store.Audit and BradaTro.Store.Audit are not built yet: the entry is traced only.
-                        Trace.WriteLine(string.Format("audit: {0} [{1}] {2} status={3} in=[{4}] meta=[{5}]", APP_ID, userName, methodName, status, inputParams, metaData), CATEGORY);
 #endif
                     }
                     finally

@@ -1530,9 +1530,6 @@ namespace Store.Core
 
 					IDalEmailProvider dalEmailProvider = emailDalFactory.CreateConnection( databaseId.ToString(), DataStoreOperation.Browse );
 					Message msg = emailMapper.Load(dalEmailProvider, messageId);
-					// The provider gives no message for an id that is unknown or not the caller's.
-					if( msg == null )
-						throw new Store.Exceptions.DalException( Store.Exceptions.DalError.BadParam );
 					Trace.WriteLine( "<<GetMessage [" + msg.MessageId + ", " + msg.InetMessageId + "].", CATEGORY );
 					summary = AuditHelper.FormatMeta("inetId", msg.InetMessageId);
 

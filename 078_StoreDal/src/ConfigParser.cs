@@ -111,35 +111,16 @@ namespace Store.Dal
                 FbConnectionStringBuilder parser = new FbConnectionStringBuilder();
                 parser["initial catalog"] = fbSqlConfig.File;
 
-                // The configuration's login and password are used when given; without them the
-                // fixed SYSDBA credentials apply.
-                if (!String.IsNullOrEmpty(fbSqlConfig.Login))
-                {
-                    parser["user id"] = fbSqlConfig.Login;
-                    parser.Password = fbSqlConfig.Password;
-                }
-                else
-                {
-                    parser["user id"] = "SYSDBA";
-                    parser.Password = "masterkey";
-                }
-
-                // A configured server (host, host/port) is reached over the network; without one
-                // the file is opened by the embedded engine, loaded from the client library named
-                // by the FBClientLibrary setting when it is set.
+                // Embedded server type paired with fixed credentials; the configuration supplies
+                // only the database file, never a login.
+                parser["user id"] = "SYSDBA";
+                parser.Password = "masterkey";
+                parser.ServerType = FbServerType.Embedded;
+                // A configured server (host, host/port) is reached over the network instead.
                 if (!String.IsNullOrEmpty(fbSqlConfig.Server))
                 {
                     parser.ServerType = FbServerType.Default;
                     parser.DataSource = fbSqlConfig.Server;
-                }
-                else
-                {
-                    parser.ServerType = FbServerType.Embedded;
-                    string clientLibrary = ConfigurationManager.AppSettings["FBClientLibrary"];
-                    if (!String.IsNullOrEmpty(clientLibrary))
-                    {
-                        parser.ClientLibrary = clientLibrary;
-                    }
                 }
                 bool fbPooling = true;
                 // A missing or unparsable FBConnectionStringBuilder setting leaves pooling on;

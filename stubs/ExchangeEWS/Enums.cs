@@ -14,8 +14,6 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 
 	public enum FolderQueryTraversalType { Shallow, Deep, SoftDeleted }
 
-	public enum ItemQueryTraversalType { Shallow, SoftDeleted, Associated }
-
 	public enum UnindexedFieldURIType
 	{
 		folderFolderId, folderDisplayName, itemItemId, itemSubject, itemDateTimeReceived, itemDateTimeSent, messageIsRead

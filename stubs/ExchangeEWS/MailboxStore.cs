@@ -113,8 +113,6 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 			string id = FolderId(folder);
 			result.FolderId = new FolderIdType { Id = id, ChangeKey = "1" };
 			result.DisplayName = folder == this.mailbox ? "Top of Information Store" : Path.GetFileName(folder);
-			if (folder != this.mailbox)
-				result.ParentFolderId = new FolderIdType { Id = FolderId(Path.GetDirectoryName(folder)) };
 			result.UnreadCount = Directory.GetFiles(folder, "*.eml").Count(f => !f.EndsWith(SeenSuffix, StringComparison.OrdinalIgnoreCase));
 			List<ExtendedPropertyType> properties = new List<ExtendedPropertyType>();
 			foreach (PathToExtendedFieldType path in Requested(shape == null ? null : shape.AdditionalProperties))
@@ -215,17 +213,14 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 			item.ItemId = new ItemIdType { Id = itemId, ChangeKey = "1" };
 			item.Subject = headers[HeaderId.Subject];
 			item.IsRead = IsRead(file);
-			item.IsReadSpecified = true;
 
 			DateTimeOffset date;
 			string dateHeader = headers[HeaderId.Date];
 			item.DateTimeSent = dateHeader != null && DateUtils.TryParse(dateHeader, out date) ? date.UtcDateTime : File.GetLastWriteTimeUtc(file);
-			item.DateTimeSentSpecified = true;
 			item.DateTimeReceived = item.DateTimeSent;
 			string received = headers[HeaderId.Received];
 			if (received != null && received.LastIndexOf(';') >= 0 && DateUtils.TryParse(received.Substring(received.LastIndexOf(';') + 1), out date))
 				item.DateTimeReceived = date.UtcDateTime;
-			item.DateTimeReceivedSpecified = true;
 
 			List<ExtendedPropertyType> properties = new List<ExtendedPropertyType>();
 			foreach (PathToExtendedFieldType path in Requested(shape == null ? null : shape.AdditionalProperties))
@@ -343,7 +338,6 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 			message.ResponseCode = ResponseCodeType.NoError;
 			message.SyncState = WriteState(seen);
 			message.IncludesLastItemInRange = complete;
-			message.IncludesLastItemInRangeSpecified = true;
 			message.Changes = new SyncFolderItemsChangesType { Items = changes.ToArray(), ItemsElementName = kinds.ToArray() };
 			return message;
 		}

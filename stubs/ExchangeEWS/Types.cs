@@ -26,7 +26,6 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 	public abstract class BaseFolderType
 	{
 		public FolderIdType FolderId;
-		public FolderIdType ParentFolderId;
 		public string DisplayName;
 		public ExtendedPropertyType[] ExtendedProperty;
 	}
@@ -38,12 +37,10 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 		public ItemIdType ItemId;
 		public string Subject;
 		public DateTime DateTimeSent;
-		public bool DateTimeSentSpecified;
 		public DateTime DateTimeReceived;
-		public bool DateTimeReceivedSpecified;
 		public ExtendedPropertyType[] ExtendedProperty;
 	}
-	public class MessageType : ItemType { public bool IsRead; public bool IsReadSpecified; }
+	public class MessageType : ItemType { public bool IsRead; }
 
 	public abstract class AlternateIdBaseType { public IdFormatType Format; }
 	public class AlternateIdType : AlternateIdBaseType { public string Id; public string Mailbox; }
@@ -74,7 +71,6 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 	public class GetFolderResponseType : BaseResponseMessageType { }
 
 	// GetItem
-	public class BaseItemIdType { }
 	public class GetItemType { public ItemResponseShapeType ItemShape; public ItemIdType[] ItemIds; }
 	public class ArrayOfRealItemsType { public ItemType[] Items; }
 	public class ItemInfoResponseMessageType : ResponseMessageType { public ArrayOfRealItemsType Items; }
@@ -97,7 +93,6 @@ namespace BradaTro.UMPolling.EWSPolling.ExchangeEWS
 	{
 		public string SyncState;
 		public bool IncludesLastItemInRange;
-		public bool IncludesLastItemInRangeSpecified;
 		public SyncFolderItemsChangesType Changes;
 	}
 	public class SyncFolderItemsResponseType : BaseResponseMessageType { }

@@ -138,9 +138,6 @@ namespace Telerik.WebControls
 
 		public string ImageUrl { get; set; } = "";
 
-		/// <summary>When set, the browser asks for confirmation before the command is sent.</summary>
-		public string ConfirmText { get; set; } = "";
-
 		public GridButtonColumnType ButtonType { get; set; } = GridButtonColumnType.LinkButton;
 
 		protected override string DefaultUniqueName
@@ -167,10 +164,7 @@ namespace Telerik.WebControls
 			button.CommandArgument = CommandArgument;
 			button.Text = Text;
 			button.CausesValidation = false;
-			WebControl control = (WebControl)button;
-			if (!string.IsNullOrEmpty(ConfirmText))
-				control.Attributes["onclick"] = "if(!confirm('" + HttpUtility.JavaScriptStringEncode(ConfirmText) + "'))return false;";
-			cell.Controls.Add(control);
+			cell.Controls.Add((WebControl)button);
 		}
 
 		public override void DataBindCell(TableCell cell, GridItem item)
@@ -190,14 +184,7 @@ namespace Telerik.WebControls
 		{
 			CommandName = RadGrid.EditCommandName;
 			Text = "Edit";
-		}
-
-		public string EditText
-		{
-			get { return Text; }
-			set { Text = value; }
-		}
-	}
+		}	}
 
 	/// <summary>The columns of a table view, addressable by position or UniqueName.</summary>
 	public class GridColumnCollection : IList

@@ -72,13 +72,6 @@ namespace Telerik.WebControls
 
 	public delegate void GridDetailTableDataBindEventHandler(object source, GridDetailTableDataBindEventArgs e);
 
-	/// <summary>NeedDataSource: the handler sets the table's DataSource; the grid binds it.</summary>
-	public class GridNeedDataSourceEventArgs : EventArgs
-	{
-	}
-
-	public delegate void GridNeedDataSourceEventHandler(object source, GridNeedDataSourceEventArgs e);
-
 	public enum GridItemType
 	{
 		Header,

@@ -12,25 +12,17 @@ namespace Telerik.WebControls
 	public class GridClientSettings
 	{
 		private readonly GridClientEvents clientEvents = new GridClientEvents();
-		private readonly GridSelectingSettings selecting = new GridSelectingSettings();
 
 		[PersistenceMode(PersistenceMode.InnerProperty)]
 		public GridClientEvents ClientEvents
 		{
 			get { return clientEvents; }
-		}
-
-		[PersistenceMode(PersistenceMode.InnerProperty)]
-		public GridSelectingSettings Selecting
-		{
-			get { return selecting; }
-		}
-	}
+		}	}
 
 	/// <summary>
 	/// Names of client functions. The plain grid posts back instead of calling back, so OnRequestStart
-	/// runs before a grid postback and OnRequestEnd is kept for the page; OnRowClick and
-	/// OnRowDblClick are called with the row's item index.
+	/// runs before a grid postback and OnRequestEnd is kept for the page; OnRowClick is called
+	/// with the row's item index.
 	/// </summary>
 	[TypeConverter(typeof(ExpandableObjectConverter))]
 	public class GridClientEvents
@@ -38,16 +30,7 @@ namespace Telerik.WebControls
 		public string OnRequestStart { get; set; }
 		public string OnRequestEnd { get; set; }
 		public string OnRowClick { get; set; }
-		public string OnRowDblClick { get; set; }
 	}
-
-	/// <summary>Row selection: with AllowRowSelect a click on a row selects it (posted with the form).</summary>
-	[TypeConverter(typeof(ExpandableObjectConverter))]
-	public class GridSelectingSettings
-	{
-		public bool AllowRowSelect { get; set; }
-	}
-
 	/// <summary>Tooltips of the expand/collapse buttons of a hierarchical grid.</summary>
 	[TypeConverter(typeof(ExpandableObjectConverter))]
 	public class GridHierarchySettings

@@ -196,7 +196,7 @@ namespace Telerik.WebControls
 			selected.Remove(itemIndex);
 			if (value && itemIndex >= 0)
 			{
-				if (OwnerGrid != null && !OwnerGrid.AllowMultiRowSelection)
+				if (OwnerGrid != null)
 					selected.Clear();
 				selected.Add(itemIndex);
 			}
@@ -280,7 +280,7 @@ namespace Telerik.WebControls
 			DataBind();
 		}
 
-		/// <summary>Gets fresh data and binds again: NeedDataSource for the master, DetailTableDataBind for a detail table.</summary>
+		/// <summary>Binds again: the master through its grid, a detail table through DetailTableDataBind.</summary>
 		public void Rebind()
 		{
 			if (ParentItem == null)

@@ -59,24 +59,9 @@ namespace Telerik.WebControls
 			return items.IndexOf(item);
 		}
 
-		public RadComboBoxItem FindItemByValue(string value)
-		{
-			return items.Find(i => i.Value == value);
-		}
-
-		public RadComboBoxItem FindItemByText(string text)
-		{
-			return items.Find(i => i.Text == text);
-		}
-
 		public int FindItemIndexByValue(string value)
 		{
 			return items.FindIndex(i => i.Value == value);
-		}
-
-		public int FindItemIndexByText(string text)
-		{
-			return items.FindIndex(i => i.Text == text);
 		}
 
 		internal void Sort(IComparer<RadComboBoxItem> comparer)

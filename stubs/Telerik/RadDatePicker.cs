@@ -11,20 +11,13 @@ namespace Telerik.WebControls
 {
 	/// <summary>
 	/// Date entry rendered as an HTML date input (yyyy-MM-dd). SelectedDate keeps its time of day
-	/// when only the date is changed; it survives postbacks and changes raise SelectedDateChanged.
+	/// when only the date is changed; it survives postbacks.
 	/// </summary>
 	public class RadDatePicker : WebControl, IPostBackDataHandler
 	{
-		private static readonly object EventSelectedDateChanged = new object();
 		private readonly RadCalendar calendar = new RadCalendar();
 
 		public RadDatePicker() : base(HtmlTextWriterTag.Input) { }
-
-		public event EventHandler SelectedDateChanged
-		{
-			add { Events.AddHandler(EventSelectedDateChanged, value); }
-			remove { Events.RemoveHandler(EventSelectedDateChanged, value); }
-		}
 
 		[PersistenceMode(PersistenceMode.InnerProperty)]
 		public RadCalendar Calendar
@@ -70,9 +63,6 @@ namespace Telerik.WebControls
 
 		void IPostBackDataHandler.RaisePostDataChangedEvent()
 		{
-			EventHandler handler = (EventHandler)Events[EventSelectedDateChanged];
-			if (handler != null)
-				handler(this, EventArgs.Empty);
 		}
 
 		protected override void OnPreRender(EventArgs e)

@@ -35,7 +35,6 @@ namespace Telerik.WebControls
 		private static readonly object EventDetailTableDataBind = new object();
 		private static readonly object EventEditCommand = new object();
 		private static readonly object EventDeleteCommand = new object();
-		private static readonly object EventNeedDataSource = new object();
 
 		private readonly GridTableView masterTableView;
 		private readonly GridClientSettings clientSettings = new GridClientSettings();
@@ -107,12 +106,6 @@ namespace Telerik.WebControls
 			remove { Events.RemoveHandler(EventDeleteCommand, value); }
 		}
 
-		public event GridNeedDataSourceEventHandler NeedDataSource
-		{
-			add { Events.AddHandler(EventNeedDataSource, value); }
-			remove { Events.RemoveHandler(EventNeedDataSource, value); }
-		}
-
 		public object DataSource
 		{
 			get { return masterTableView.DataSource; }
@@ -123,12 +116,6 @@ namespace Telerik.WebControls
 		{
 			get { return masterTableView.DataSourceID; }
 			set { masterTableView.DataSourceID = value; }
-		}
-
-		public string DataMember
-		{
-			get { return masterTableView.DataMember; }
-			set { masterTableView.DataMember = value; }
 		}
 
 		public bool AllowPaging
@@ -177,12 +164,6 @@ namespace Telerik.WebControls
 		{
 			get { return masterTableView.AutoGenerateColumns; }
 			set { masterTableView.AutoGenerateColumns = value; }
-		}
-
-		public bool AllowMultiRowSelection
-		{
-			get { return (bool)(ViewState["AllowMultiRowSelection"] ?? false); }
-			set { ViewState["AllowMultiRowSelection"] = value; }
 		}
 
 		/// <summary>Kept for the page; the plain grid always works by full postbacks.</summary>
@@ -237,13 +218,10 @@ namespace Telerik.WebControls
 			masterTableView.DataBind();
 		}
 
-		/// <summary>Raises NeedDataSource (when handled) and binds the master table again.</summary>
+		/// <summary>Binds the master table again.</summary>
 		public void Rebind()
 		{
 			EnsureChildControls();
-			GridNeedDataSourceEventHandler handler = (GridNeedDataSourceEventHandler)Events[EventNeedDataSource];
-			if (handler != null)
-				handler(this, new GridNeedDataSourceEventArgs());
 			masterTableView.DataBind();
 		}
 
@@ -343,12 +321,10 @@ namespace Telerik.WebControls
 			GridPageChangedEventHandler handler = (GridPageChangedEventHandler)Events[EventPageIndexChanged];
 			if (handler != null)
 				handler(this, new GridPageChangedEventArgs(e.Item, e.CommandSource, e, page));
-			// A detail table gets its page from DetailTableDataBind; the master table from NeedDataSource,
-			// or from the PageIndexChanged handler when there is none.
+			// A detail table gets its page from DetailTableDataBind; the master table from the
+			// PageIndexChanged handler.
 			if (table.ParentItem != null)
 				table.Rebind();
-			else if (Events[EventNeedDataSource] != null)
-				Rebind();
 		}
 
 		bool IPostBackDataHandler.LoadPostData(string postDataKey, NameValueCollection postCollection)
@@ -376,29 +352,22 @@ namespace Telerik.WebControls
 			if (Page == null)
 				return;
 			Page.RegisterRequiresPostBack(this);
-			bool rowSelect = clientSettings.Selecting.AllowRowSelect;
 			string onRowClick = clientSettings.ClientEvents.OnRowClick;
-			string onRowDblClick = clientSettings.ClientEvents.OnRowDblClick;
 			foreach (GridDataItem item in masterTableView.Items)
 			{
 				if (item.Selected)
 					item.CssClass += " SelectedRow";
 				string click = "";
-				if (rowSelect)
-					click += "RadGridSelectRow('" + ClientID + "'," + item.ItemIndex + "," + (AllowMultiRowSelection ? "true" : "false") + ",this);";
 				if (!string.IsNullOrEmpty(onRowClick))
 					click += onRowClick + "(" + item.ItemIndex + ");";
 				if (click.Length > 0)
 					item.Attributes["onclick"] = click + item.Attributes["onclick"];
-				if (!string.IsNullOrEmpty(onRowDblClick))
-					item.Attributes["ondblclick"] = onRowDblClick + "(" + item.ItemIndex + ");" + item.Attributes["ondblclick"];
 			}
 			if (!string.IsNullOrEmpty(clientSettings.ClientEvents.OnRequestStart))
 				Page.ClientScript.RegisterOnSubmitStatement(typeof(RadGrid), ClientID + "_requestStart",
 					"if(typeof(" + clientSettings.ClientEvents.OnRequestStart + ")=='function'){try{" + clientSettings.ClientEvents.OnRequestStart + "(null,{});}catch(e){}}");
 			if (!string.IsNullOrEmpty(AjaxUrl) && Page.Form != null)
 				Page.Form.Action = AjaxUrl;
-			Page.ClientScript.RegisterClientScriptBlock(typeof(RadGrid), "RadGrid", SelectScript, true);
 		}
 
 		protected override void AddAttributesToRender(HtmlTextWriter writer)
@@ -421,17 +390,5 @@ namespace Telerik.WebControls
 			writer.RenderEndTag();
 			base.RenderContents(writer);
 		}
-
-		private const string SelectScript = @"
-function RadGridSelectRow(id,index,multi,row){
- var f=document.getElementById(id+'_selected'); var list=f.value?f.value.split(','):[];
- var pos=list.indexOf(String(index));
- if(pos>=0){ list.splice(pos,1); row.className=row.className.replace(/\s*SelectedRow/g,''); }
- else {
-  if(!multi){ list=[]; var rows=row.parentNode.children; for(var i=0;i<rows.length;i++) rows[i].className=rows[i].className.replace(/\s*SelectedRow/g,''); }
-  list.push(String(index)); row.className+=' SelectedRow';
- }
- f.value=list.join(',');
-}";
 	}
 }

@@ -38,9 +38,6 @@ namespace Telerik.WebControls
 		public void Clear() { nodes.Clear(); }
 		public int IndexOf(RadTreeNode node) { return nodes.IndexOf(node); }
 
-		public RadTreeNode FindNodeByValue(string value) { return nodes.Find(n => n.Value == value); }
-		public RadTreeNode FindNodeByText(string text) { return nodes.Find(n => n.Text == text); }
-
 		int IList.Add(object value) { Add((RadTreeNode)value); return nodes.Count - 1; }
 		bool IList.Contains(object value) { return nodes.Contains(value as RadTreeNode); }
 		int IList.IndexOf(object value) { return nodes.IndexOf(value as RadTreeNode); }

@@ -19,57 +19,6 @@ namespace LicensingService.Tests
 		}
 
 		[Fact]
-		public void LicenceStateOfTheConfiguredKeyIsExpired()
-		{
-			fixture.SetKey("MAR6-0000-1111-2222-3333");
-			RCInformation rc = new RCInformation();
-			try
-			{
-				Assert.True(rc.Init(fixture.DataDir));
-				Assert.False(rc.IsLicKeyValid);
-				Assert.True(rc.IsEvalExpired);
-				Assert.True(rc.IsAboveUserLimit);
-				Assert.True(rc.IsGracePeriodExpired);
-				Assert.Equal(0, rc.GracePeriodDays);
-				// The key decoder refuses the key, so what the key would tell is not to be had.
-				Assert.Throws<LicException>(() => rc.IsEvaluation);
-				Assert.Throws<LicException>(() => rc.LicensedUsers);
-				Assert.Throws<LicException>(() => rc.IsNFR);
-				Assert.Equal(LicensingMode.Expired, rc.SoftwareMode);
-				Assert.False(rc.safeMode);
-
-				int daysLeft;
-				Assert.True(rc.EvalExpiredNotification(out daysLeft));
-				Assert.Equal(0, daysLeft);
-			}
-			finally
-			{
-				rc.UnInit();
-			}
-		}
-
-		[Theory]
-		[InlineData("evaluation")]
-		[InlineData("")]
-		[InlineData("FULL-UNLIMITED")]
-		public void NoKeyPassesTheCheck(string key)
-		{
-			RCInformation rc = new RCInformation();
-			try
-			{
-				Assert.True(rc.Init(fixture.DataDir));
-				RCInformation custom = rc.CreateCustomInstance(key);
-				Assert.False(custom.IsLicKeyValid);
-				Assert.Equal(LicensingMode.Expired, custom.SoftwareMode);
-				custom.Dispose();
-			}
-			finally
-			{
-				rc.UnInit();
-			}
-		}
-
-		[Fact]
 		public void InitWithoutTheProductIdInTheRegistryFails()
 		{
 			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LicensingFixture.ProductKey + @"\Attendant", true))

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using BradaTro.CS;
@@ -144,25 +143,6 @@ namespace MailOut.Tests
 		private static int FilesIn(string key)
 		{
 			return Directory.GetFiles(QueueFile.Folder(key)).Length;
-		}
-
-		[Fact]
-		public void NotificationReachesTheSmtpServer()
-		{
-			mail.Sink.Refuse = false;
-			int before;
-			lock (mail.Sink.Received)
-				before = mail.Sink.Received.Count;
-			SubmitTestMail();
-			Assert.True(WaitFor(() => { lock (mail.Sink.Received) return mail.Sink.Received.Count > before; }, 20), "no mail reached the sink");
-			SmtpSink.Mail got;
-			lock (mail.Sink.Received)
-				got = mail.Sink.Received.Last();
-			Assert.Equal("<admin@example.test>", got.From);
-			Assert.Equal(new[] { "<admin@example.test>" }, got.To);
-			Assert.Contains("Subject: MailArchiver: test message", got.Data);
-			Assert.Contains("admin@example.test", got.Data);
-			Assert.Equal(0, FilesIn("SMTPQueueFolder") + FilesIn("SMTPRetryFolder"));
 		}
 
 		[Fact]

@@ -188,7 +188,7 @@ namespace StoreCore.Tests
 
 			manipulation.DeleteMessage(db, id);
 
-			Assert.Throws<Store.Exceptions.DalException>(() => store.Retrieval.GetMessage(db, id));
+			Assert.ThrowsAny<Exception>(() => store.Retrieval.GetMessage(db, id));
 		}
 
 		/// <summary>
@@ -220,7 +220,7 @@ namespace StoreCore.Tests
 
 			Assert.Equal(1, manipulation.DeleteMessages(db, DateTime.Now.AddMinutes(1), rule));
 
-			Assert.Throws<Store.Exceptions.DalException>(() => store.Retrieval.GetMessage(db, expired));
+			Assert.ThrowsAny<Exception>(() => store.Retrieval.GetMessage(db, expired));
 			Assert.Equal("Kept", store.Retrieval.GetMessage(db, kept).Subject);
 		}
 

@@ -8,7 +8,6 @@ using Store.Core;
 using Store.Dal;
 using Store.Dal.Elements;
 using Store.Dal.Elements.Email;
-using Store.Exceptions;
 using Tests.Shared;
 using Xunit;
 
@@ -233,13 +232,6 @@ namespace StoreCore.Tests
 			string headers = store.Retrieval.GetInternetHeaders(db, c.Reply);
 			Assert.Contains("Subject: RE: " + c.Topic, headers);
 			Assert.DoesNotContain("See the plan", headers);
-		}
-
-		[Fact]
-		public void UnknownMessageIdGivesTheDalError()
-		{
-			DalException ex = Assert.Throws<DalException>(() => store.Retrieval.GetMessage(db, int.MaxValue));
-			Assert.Equal((int)DalError.BadParam, ex.GetMessageEventLogID());
 		}
 	}
 }

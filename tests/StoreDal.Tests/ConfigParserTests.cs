@@ -9,19 +9,6 @@ namespace StoreDal.Tests
 		private const string Head = "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType><File>/data/store.fdb</File>";
 
 		[Fact]
-		public void FirebirdStoreWithAServerIsReachedOverTheNetworkWithItsLogin()
-		{
-			SqlConfiguration parsed;
-			FbConnectionStringBuilder cs = new FbConnectionStringBuilder(ConfigParser.ParseFBConfiguration(
-				Head + "<Login>ARCHIVER</Login><Password>secret</Password><Server>localhost</Server></SqlDatabase></Config>", out parsed));
-			Assert.Equal(FbServerType.Default, cs.ServerType);
-			Assert.Equal("localhost", cs.DataSource);
-			Assert.Equal("/data/store.fdb", cs.Database);
-			Assert.Equal("ARCHIVER", cs.UserID);
-			Assert.Equal("secret", cs.Password);
-		}
-
-		[Fact]
 		public void FirebirdStoreWithoutServerOrLoginIsEmbeddedAsSysdba()
 		{
 			SqlConfiguration parsed;

@@ -7,9 +7,8 @@ using Tests.Shared;
 namespace StoreDal.Tests
 {
 	/// <summary>
-	/// A Firebird store for the DAL tests: two new database files opened by the embedded engine
-	/// (libfbembed.so resolving to Firebird's client library, see the README), one for a Firebird
-	/// store and one as the metadata database of a file-system store, both made from
+	/// A Firebird store for the DAL tests: a new database file opened by the embedded engine
+	/// (libfbembed.so resolving to Firebird's client library, see the README), made from
 	/// Store.Management's FBArchiveSchema.xml; the
 	/// configuration service in this process (from the shipped settings) with the Firebird store
 	/// registered, and the authentication component that hashes owners' names.
@@ -19,10 +18,8 @@ namespace StoreDal.Tests
 		public const string FullAccessHash = "4242";
 
 		public string DataDir { get; private set; }
-		public string BinDir { get; private set; }
 		public string StoreGuid { get; private set; }
 		public string StoreConfig { get; private set; }
-		public string FSConfig { get; private set; }
 		public CSCoordinator Configuration { get; private set; }
 
 
@@ -41,8 +38,7 @@ namespace StoreDal.Tests
 			}
 
 			DataDir = Path.Combine(Path.GetTempPath(), "storedal-tests-" + Guid.NewGuid().ToString("N"));
-			BinDir = Path.Combine(DataDir, "bin");
-			Directory.CreateDirectory(BinDir);
+			Directory.CreateDirectory(DataDir);
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BradaTroSettings.xml"), Path.Combine(DataDir, "BradaTroSettings.xml"));
 			Configuration = new CSCoordinator();
 			Configuration.Init(DataDir);
@@ -50,12 +46,9 @@ namespace StoreDal.Tests
 			TestDomain.UseSystemPrincipal();
 
 			string storeFile = Path.Combine(DataDir, "store.fdb");
-			string metaFile = Path.Combine(DataDir, "fs-meta.fdb");
 			FirebirdTestStore.CreateDatabase(storeFile, true);
-			FirebirdTestStore.CreateDatabase(metaFile, true);
 
 			StoreConfig = FirebirdTestStore.Config(storeFile, true);
-			FSConfig = FirebirdTestStore.Config(metaFile, true, BinDir);
 
 			StoreGuid = Guid.NewGuid().ToString();
 			Configuration.Store = FirebirdTestStore.Stores(null, FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig));

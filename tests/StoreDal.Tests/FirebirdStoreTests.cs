@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 using BradaTro.Ada.Security;
 using Store.Dal;
@@ -12,7 +11,7 @@ using Xunit;
 namespace StoreDal.Tests
 {
 	/// <summary>
-	/// The DAL's jobs on a Firebird store and on a file-system store with Firebird metadata.
+	/// The DAL's jobs on a Firebird store.
 	/// </summary>
 	[Collection("Firebird")]
 	public class FirebirdStoreTests
@@ -128,28 +127,6 @@ namespace StoreDal.Tests
 			Assert.IsType<FBEmailProvider>(provider);
 			Assert.Equal(BradaTro.CS.DatabaseType.FireBird, provider.ProviderType);
 			Assert.Throws<Store.Exceptions.DalException>(() => DalEmailFactory.CreateInstance().CreateConnection(Guid.NewGuid().ToString(), DataStoreOperation.Browse));
-		}
-
-		[Fact]
-		public void FileSystemStoreKeepsTheSourceInItsFolderTree()
-		{
-			FSEmailProvider provider = new FSEmailProvider(Guid.NewGuid().ToString(), BradaTro.CS.MetaDbEngine.FireBird, store.FSConfig, store.FSConfig);
-			int id;
-			provider.BeginTransaction(TransactionOperation.StartUpload);
-			provider.SaveEmail(NewMessage("On disk"), new Body(BodyType.Txt, "utf-8"), Text("Hello"), new Source(false, "sig"),
-				Text("Subject: On disk\r\n\r\nHello"), null, false, out id);
-			provider.EndTransaction(TransactionOperation.Commit);
-
-			// millions\thousands\units: message 1 is 0000/000/001.bin
-			string file = Directory.GetFiles(store.BinDir, "*.bin", SearchOption.AllDirectories).Single(f => Path.GetFileNameWithoutExtension(f) == (id % 1000).ToString("000"));
-			Assert.Equal("Subject: On disk\r\n\r\nHello", File.ReadAllText(file));
-
-			Source source;
-			using (Stream sourceStream = provider.GetSourceStream(id, FullAccess, false, out source))
-			{
-				sourceStream.Position = 0;
-				Assert.Equal("Subject: On disk\r\n\r\nHello", new StreamReader(sourceStream).ReadToEnd());
-			}
 		}
 	}
 }

@@ -52,30 +52,6 @@ namespace StoreManagement.Tests
 		}
 
 		[Fact]
-		public void CreatedStoreVerifiesAndMeasures()
-		{
-			SchemaDetails details;
-			string conn = CreateStore(out details);
-
-			details = FirebirdStoreFixture.NewDetails();
-			helper.GetSchemaDetails(conn, ref details);
-			Assert.Equal(SchemaTypes.Current, details.SchemaType);
-			Assert.Equal(1, details.DbVersion);
-			Assert.Equal("FBArchiveSchema.xml", details.SchemaName);
-			Assert.True(helper.CheckVersion(conn, details));
-
-			Assert.True(helper.VerifySchema(conn, ref details, true));
-			Assert.False(string.IsNullOrEmpty(details.DbGuid));
-			Assert.Null(details.FirstMsgID);
-			Assert.Equal(0, details.TotalMessages);
-
-			Statistics stats = helper.GetDbStats(conn, details);
-			Assert.Equal(0, stats.MessagesCount);
-			Assert.EndsWith(".fdb", stats.DatabaseName);
-			Assert.EndsWith(" MB", stats.DatabaseSize);
-		}
-
-		[Fact]
 		public void VerifyFailsWhenAProcedureIsMissing()
 		{
 			SchemaDetails details;

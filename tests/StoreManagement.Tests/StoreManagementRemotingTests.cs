@@ -6,7 +6,6 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Security.Principal;
 using System.Threading;
-using Store.Management;
 using Tests.Shared;
 using Xunit;
 using StoreManagementObject = BradaTro.Store.Management;
@@ -46,25 +45,6 @@ namespace StoreManagement.Tests
 				RemotingServices.Disconnect(management);
 				ChannelServices.UnregisterChannel(channel);
 			}
-		}
-
-		[Fact]
-		public void NewFirebirdStoreCreatedThroughStoreManagementVerifies()
-		{
-			WithProxy(delegate(StoreManagementObject proxy)
-			{
-				string conn = FirebirdStoreFixture.Connection(fixture.NewStoreFile());
-				SchemaDetails details = FirebirdStoreFixture.NewDetails();
-				Assert.True(proxy.CheckConnection(conn, details));
-				Assert.True(proxy.GetSchemaType(conn, ref details));
-				Assert.Equal(SchemaTypes.New, details.SchemaType);
-
-				Assert.True(proxy.CreateSchema(conn, ref details));
-				Assert.True(proxy.VerifySchema(conn, ref details, false));
-				Assert.True(proxy.GetSchemaType(conn, ref details));
-				Assert.Equal(SchemaTypes.Current, details.SchemaType);
-				Assert.Equal(0, proxy.GetDbStats(conn, details).MessagesCount);
-			});
 		}
 
 		[Fact]

@@ -40,10 +40,9 @@ namespace BradaTro.Smtp
 		#endregion
 
 		#region Settings
-		// Defaults of SMTPSettings.xml, kept when there is no settings file to read.
-		private int _iPollInterval = 10;
-		private int _iRetryInterval = 300;
-		private int _iRetryAttempts = 10;
+		private int _iPollInterval;
+		private int _iRetryInterval;
+		private int _iRetryAttempts;
 		#endregion
 
 		private IServiceHost _host;
@@ -126,11 +125,10 @@ namespace BradaTro.Smtp
 				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
 				_host = host;
 
-				// default host case; without a host the settings folder is the app setting SettingsDir
-				string sConfigDir = (null != host) ? host.GetConfigDir() : ConfigurationManager.AppSettings["SettingsDir"];
-				if(null != sConfigDir)
+				// default host case
+				if(null != host)
 				{
-					string sConfig = Path.Combine(sConfigDir, "SMTPSettings.xml");
+					string sConfig = Path.Combine(host.GetConfigDir(), "SMTPSettings.xml");
 					SMTPSettings settings = new SMTPSettings();
 					settings.ReadXml(sConfig);
 					SMTPSettings.SettingsRow row = (SMTPSettings.SettingsRow) settings.Settings.Rows[0];
@@ -154,9 +152,6 @@ namespace BradaTro.Smtp
 				_sPickupFolder = Path.GetFullPath(ConfigurationManager.AppSettings["SMTPPickupFolder"]);
 				_sRetryFolder = Path.GetFullPath(ConfigurationManager.AppSettings["SMTPRetryFolder"]);
 				_sQueueFolder = Path.GetFullPath(ConfigurationManager.AppSettings["SMTPQueueFolder"]);
-				Directory.CreateDirectory(_sPickupFolder);
-				Directory.CreateDirectory(_sRetryFolder);
-				Directory.CreateDirectory(_sQueueFolder);
 
 				// trace moments
 				Trace.WriteLine("Init: SMTP folders:", _cat);
@@ -412,10 +407,7 @@ namespace BradaTro.Smtp
 							Trace.WriteLine("ERROR: Process: " + sMessage, _cat);
 
 							// log exception on data service
-							if(null != _host)
-							{
-								_host.LogException(this, new SMTPException(SMTPError.ConnectFailed, new ApplicationException(e.Message)));
-							}
+							_host.LogException(this, new SMTPException(SMTPError.ConnectFailed, new ApplicationException(e.Message)));
 
 							// skip this run
 							bContinue = false;
@@ -534,10 +526,7 @@ namespace BradaTro.Smtp
 					sBase, iFailed);
 				Trace.WriteLine("ERROR: Process: " + sMessage, _cat);
 				file.Delete();
-				if(null != _host)
-				{
-					_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException(sMessage)));
-				}
+				_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException(sMessage)));
 				return;
 			}
 
@@ -640,10 +629,7 @@ namespace BradaTro.Smtp
 			Trace.WriteLine(string.Format("ERROR: SMTP: err [{1}], desc [{0}]", e.Description, e.ErrorCode), _cat);
 
 			// log exception on data service
-			if(null != _host)
-			{
-				_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException("SMTP: " + e.Description)));
-			}
+			_host.LogException(this, new SMTPException(SMTPError.Unknown, new ApplicationException("SMTP: " + e.Description)));
 		}
 		#endregion
 

@@ -65,7 +65,7 @@ namespace BradaTro.Web
 				<script language=JavaScript>
                     function WindowCallback(radWindow, returnValue)
                     {{
-                        //alert('{0}');
+                        alert('{0}');                        
 						if(document.getElementsByName('{0}')!=null)
 							document.getElementsByName('{0}')[0].value = returnValue;
 						{1};

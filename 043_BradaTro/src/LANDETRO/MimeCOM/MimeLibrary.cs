@@ -5,8 +5,8 @@ using System.Runtime.InteropServices.ComTypes;
 namespace LANDETRO.MimeCOM
 {
 	/// <summary>
-	/// Routes each call to the 32-bit or 64-bit native build, since a process can only load a DLL
-	/// matching its own bitness.
+	/// Hands each call to the stand-in of the native mimecom.dll over MimeKit (stubs/MimeCOM); the
+	/// native 32-bit and 64-bit entry points are declared but not called.
 	/// </summary>
 	public class MimeLibrary
 	{
@@ -44,8 +44,7 @@ namespace LANDETRO.MimeCOM
 		private static extern void Uninit64(IntPtr context);
 
 		/// <summary>
-		/// Pass a context obtained from InitW; a 4-byte pointer means a 32-bit process, anything
-		/// else takes the x64 build.
+		/// Pass a context obtained from InitW.
 		/// </summary>
 		public static IMimeMessage CreateMimeMessage(IntPtr context)
 		{
@@ -54,7 +53,7 @@ namespace LANDETRO.MimeCOM
 		}
 
 		/// <summary>
-		/// The out context must later be released through Uninit with the same bitness.
+		/// The out context must later be released through Uninit.
 		/// </summary>
 		public static void InitW(String TempPath, out IntPtr context)
 		{
