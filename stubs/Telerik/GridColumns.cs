@@ -184,7 +184,8 @@ namespace Telerik.WebControls
 		{
 			CommandName = RadGrid.EditCommandName;
 			Text = "Edit";
-		}	}
+		}
+	}
 
 	/// <summary>The columns of a table view, addressable by position or UniqueName.</summary>
 	public class GridColumnCollection : IList

@@ -17,7 +17,8 @@ namespace Telerik.WebControls
 		public GridClientEvents ClientEvents
 		{
 			get { return clientEvents; }
-		}	}
+		}
+	}
 
 	/// <summary>
 	/// Names of client functions. The plain grid posts back instead of calling back, so OnRequestStart
@@ -31,6 +32,7 @@ namespace Telerik.WebControls
 		public string OnRequestEnd { get; set; }
 		public string OnRowClick { get; set; }
 	}
+
 	/// <summary>Tooltips of the expand/collapse buttons of a hierarchical grid.</summary>
 	[TypeConverter(typeof(ExpandableObjectConverter))]
 	public class GridHierarchySettings
