@@ -32,6 +32,8 @@ sed -i "s#__SITE__#$site#g" "$site/web.config"
 mkdir -p "$base/Pickup" "$base/Envelopes" "$base/WELBETRA/Pickup" "$base/WELBETRA/Queue" "$base/WELBETRA/Unclassified"
 # The product's registry key name, which DeploymentManager's Updater reads from the base folder (its ProductPath).
 cp "$root/038_BradaTro/registrykey.ini" "$base"/
+# The SMTP sender's mail folders (Core's app settings SMTPPickupFolder, SMTPQueueFolder, SMTPRetryFolder).
+mkdir -p "$base/Core/Mail/Pickup" "$base/Core/Mail/Queue" "$base/Core/Mail/Retry"
 # The product type of the licence service (HKLM\<usekey>\Attendant\Param: 6, the archiver).
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')
 # The Core service's folder (HKLM\<usekey>\Core\Path), where the Troubleshooter's File Versions collector reads BradaTro.Core.exe.
