@@ -3,28 +3,28 @@ using System.Xml.Serialization;
 
 namespace Store.Management
 {
-	/// <summary>
-	/// A database role of a schema, created by its steps.
-	/// </summary>
-	[Serializable]
-	public class Role
-	{
-		private string name;
-		private Step[] steps = new Step[0];
+    /// <summary>
+    /// A database role of a schema, created by its steps.
+    /// </summary>
+    [Serializable]
+    public class Role
+    {
+        private string name;
+        private Step[] steps = new Step[0];
 
-		[XmlAttribute("Name")]
-		public string Name
-		{
-			get { return name; }
-			set { name = value; }
-		}
+        [XmlAttribute("Name")]
+        public string Name
+        {
+            get { return name; }
+            set { name = value; }
+        }
 
-		[XmlArray("Steps")]
-		[XmlArrayItem("Step")]
-		public Step[] Steps
-		{
-			get { return steps; }
-			set { steps = value ?? new Step[0]; }
-		}
-	}
+        [XmlArray("Steps")]
+        [XmlArrayItem("Step")]
+        public Step[] Steps
+        {
+            get { return steps; }
+            set { steps = value ?? new Step[0]; }
+        }
+    }
 }

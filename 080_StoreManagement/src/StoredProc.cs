@@ -3,27 +3,27 @@ using System.Xml.Serialization;
 
 namespace Store.Management
 {
-	/// <summary>
-	/// A stored procedure of a schema, created by one SQL block.
-	/// </summary>
-	[Serializable]
-	public class StoredProc
-	{
-		private string name;
-		private SQL sql;
+    /// <summary>
+    /// A stored procedure of a schema, created by one SQL block.
+    /// </summary>
+    [Serializable]
+    public class StoredProc
+    {
+        private string name;
+        private SQL sql;
 
-		[XmlAttribute("Name")]
-		public string Name
-		{
-			get { return name; }
-			set { name = value; }
-		}
+        [XmlAttribute("Name")]
+        public string Name
+        {
+            get { return name; }
+            set { name = value; }
+        }
 
-		[XmlElement("SQL")]
-		public SQL SQL
-		{
-			get { return sql; }
-			set { sql = value; }
-		}
-	}
+        [XmlElement("SQL")]
+        public SQL SQL
+        {
+            get { return sql; }
+            set { sql = value; }
+        }
+    }
 }

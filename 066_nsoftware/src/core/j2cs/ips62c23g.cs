@@ -9,12 +9,12 @@ class ips62c23g {
   private StringBuilder text = new StringBuilder();
 
   internal ips62c23g a(String value) {
-    text.Append(value);
-    return this;
+	text.Append(value);
+	return this;
   }
 
   internal ips62c23f a() {
-    return ips62c23f.a(text.ToString());
+	return ips62c23f.a(text.ToString());
   }
 }
 }

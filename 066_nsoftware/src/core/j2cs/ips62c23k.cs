@@ -11,27 +11,27 @@ class ips62c23k {
   protected internal Stream jv;
 
   internal ips62c23k() {
-    jv = new MemoryStream();
+	jv = new MemoryStream();
   }
 
   internal ips62c23k(Stream stream) {
-    jv = stream;
+	jv = stream;
   }
 
   /// <summary>Writes data.</summary>
   internal virtual void a(byte[] data) {
-    jv.Write(data, 0, data.Length);
+	jv.Write(data, 0, data.Length);
   }
 
   /// <summary>Closes the stream.</summary>
   internal virtual void d() {
-    jv.Close();
+	jv.Close();
   }
 
   /// <summary>The bytes written to a memory stream.</summary>
   internal byte[] e() {
-    MemoryStream memory = jv as MemoryStream;
-    return memory != null ? memory.ToArray() : new byte[0];
+	MemoryStream memory = jv as MemoryStream;
+	return memory != null ? memory.ToArray() : new byte[0];
   }
 }
 }

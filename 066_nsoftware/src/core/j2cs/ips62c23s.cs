@@ -8,12 +8,12 @@ namespace nsoftware.core.j2cs {
 class ips62c23s {
   /// <summary>The local host name.</summary>
   internal static object a() {
-    try {
-      return Dns.GetHostName();
-    }
-    catch (Exception e) {
-      throw new System.IO.IOException(e.Message, e);
-    }
+	try {
+	  return Dns.GetHostName();
+	}
+	catch (Exception e) {
+	  throw new System.IO.IOException(e.Message, e);
+	}
   }
 }
 }
