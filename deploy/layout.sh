@@ -9,6 +9,8 @@ base=${1:-$root/install}
 for dir in "$root"/deploy/*/; do
   component=$(basename "$dir")
   [ "$component" = ASPNET ] && continue   # the web site: laid out below
+  # VSS: only the VSS writer's settings (Data), which DeploymentManager's Updater keeps.
+  if [ "$component" = VSS ]; then mkdir -p "$base/VSS/Data" && cp -a "$dir/Data/." "$base/VSS/Data"/; continue; fi
   bin="$base/$component/Bin"
   data="$base/$component/Data"
   mkdir -p "$bin" "$data" "$base/$component/Temp"

@@ -6,6 +6,8 @@ using System.IO;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using System.Xml.Serialization;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace DeploymentManager
 {
@@ -127,14 +129,8 @@ namespace DeploymentManager
 			Cursor = Cursors.WaitCursor;
 			try
 			{
-				Dictionary<Component, ServiceController> services = Services(Environment.MachineName);
-				SetStatus(Properties.Resources.Progress_StopServices);
-				List<ServiceController> stopped = StopServices(services);
-				SetStatus(Properties.Resources.Progress_ApplyChanges);
-				bool result = new Updater(options, Environment.MachineName, ProductPath, services).Process();
-				SetStatus(Properties.Resources.Progress_StartServices);
-				bool started = StartServices(stopped);
-				SetStatus(result ? Properties.Resources.Progress_ChangesApplied : Properties.Resources.Progress_Updates_Fail);
+				bool started;
+				bool result = Apply(out started);
 				if (!result || !started)
 					MessageBox.Show(this, result ? Properties.Resources.Progress_StartServices_Fail : Properties.Resources.Progress_ProcessMsgDesc_Fail,
 						Properties.Resources.Progress_ProcessMsgTitle_Fail, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -143,6 +139,25 @@ namespace DeploymentManager
 			{
 				Cursor = Cursors.Default;
 			}
+		}
+
+		/// <summary>
+		/// Stops the installed services (and the components running as console processes where no
+		/// service control manager answers), runs the Updater and starts what was stopped again.
+		/// Returns the Updater's result; started is false when something could not be started.
+		/// </summary>
+		private bool Apply(out bool started)
+		{
+			Dictionary<Component, ServiceController> services = Services(Environment.MachineName);
+			SetStatus(Properties.Resources.Progress_StopServices);
+			List<ServiceController> stopped = StopServices(services);
+			List<Component> stoppedHosts = StopHosts(services);
+			SetStatus(Properties.Resources.Progress_ApplyChanges);
+			bool result = new Updater(options, Environment.MachineName, ProductPath, services).Process();
+			SetStatus(Properties.Resources.Progress_StartServices);
+			started = StartServices(stopped) & StartHosts(stoppedHosts);
+			SetStatus(result ? Properties.Resources.Progress_ChangesApplied : Properties.Resources.Progress_Updates_Fail);
+			return result;
 		}
 
 		/// <summary>
@@ -204,6 +219,108 @@ namespace DeploymentManager
 				catch (Exception e)
 				{
 					Trace.WriteLine(string.Format(Properties.Resources.Error_CannotStartService_Format, service.ServiceName) + " " + e.Message, _cat);
+					result = false;
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The console program of a component: &lt;product&gt;/&lt;Component&gt;/Bin/BradaTro.&lt;Component&gt;.exe,
+		/// which runs as "mono BradaTro.&lt;Component&gt;.exe" from its Bin folder where there are no services.
+		/// </summary>
+		private static string HostPath(Component component)
+		{
+			return Path.GetFullPath(Path.Combine(Path.Combine(Path.Combine(ProductPath, component.ToString()), "Bin"), "BradaTro." + component + ".exe"));
+		}
+
+		/// <summary>
+		/// Stands in for the service control manager on Unix, where the components of this
+		/// installation without a service run as console processes: each such process (found in /proc
+		/// by its command line and working folder) is sent SIGTERM, on which the service host stops,
+		/// and waited for. Returns the components stopped.
+		/// </summary>
+		private static List<Component> StopHosts(Dictionary<Component, ServiceController> services)
+		{
+			List<Component> stopped = new List<Component>();
+			if (Environment.OSVersion.Platform != PlatformID.Unix)
+				return stopped;
+			foreach (KeyValuePair<Component, ServiceController> service in services)
+			{
+				if (service.Value != null)
+					continue;
+				string exe = HostPath(service.Key);
+				foreach (string proc in Directory.GetDirectories("/proc"))
+				{
+					int pid;
+					if (!int.TryParse(Path.GetFileName(proc), out pid) || !RunsHost(proc, exe))
+						continue;
+					try
+					{
+						if (Syscall.kill(pid, Signum.SIGTERM) != 0)
+							throw new IOException(Stdlib.GetLastError().ToString());
+						DateTime until = DateTime.Now.AddMinutes(2);
+						while (Directory.Exists(proc) && RunsHost(proc, exe))
+						{
+							if (DateTime.Now > until)
+								throw new System.TimeoutException();
+							System.Threading.Thread.Sleep(250);
+						}
+						stopped.Add(service.Key);
+					}
+					catch (Exception e)
+					{
+						Trace.WriteLine(string.Format(Properties.Resources.Error_CannotStopService_Format, exe) + " " + e.Message, _cat);
+					}
+				}
+			}
+			return stopped;
+		}
+
+		/// <summary>
+		/// Whether the process of a /proc folder runs exe: one of its arguments, taken from its working
+		/// folder, names it.
+		/// </summary>
+		private static bool RunsHost(string proc, string exe)
+		{
+			try
+			{
+				string cwd = UnixPath.ReadLink(Path.Combine(proc, "cwd"));
+				foreach (string argument in File.ReadAllText(Path.Combine(proc, "cmdline")).Split('\0'))
+				{
+					if (argument.EndsWith(Path.GetFileName(exe)) && Path.GetFullPath(Path.Combine(cwd, argument)) == exe)
+						return true;
+				}
+			}
+			catch (Exception)
+			{
+				// Gone, or another user's process.
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Starts the components StopHosts stopped again as the README starts them: mono
+		/// BradaTro.&lt;Component&gt;.exe in its Bin folder, with the environment of this program and
+		/// standard input closed (the service host then runs until SIGTERM or Ctrl+C).
+		/// </summary>
+		private static bool StartHosts(List<Component> components)
+		{
+			bool result = true;
+			foreach (Component component in components)
+			{
+				string exe = HostPath(component);
+				try
+				{
+					ProcessStartInfo info = new ProcessStartInfo("mono", Path.GetFileName(exe));
+					info.WorkingDirectory = Path.GetDirectoryName(exe);
+					info.UseShellExecute = false;
+					info.RedirectStandardInput = true;
+					Process.Start(info).StandardInput.Close();
+				}
+				catch (Exception e)
+				{
+					Trace.WriteLine(string.Format(Properties.Resources.Error_CannotStartService_Format, exe) + " " + e.Message, _cat);
 					result = false;
 				}
 			}

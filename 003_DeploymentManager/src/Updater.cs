@@ -587,11 +587,13 @@ namespace DeploymentManager
             Trace.WriteLine("UpdateServiceParams, account: " + accountName + " enabled:" + enabled, _cat);
 
             // The indexer throws KeyNotFoundException if the component has no entry, and that
-            // happens outside the try; an entry present but null returns false.
+            // happens outside the try; an entry present but null returns false, except on Unix,
+            // where a component without a service runs as a console process of the user who
+            // starts it and has no account or start mode to set.
             ServiceController service = services[component];
 
 			if (service == null)
-				return false;
+				return Environment.OSVersion.Platform == PlatformID.Unix;
 			
 			try 
             {
