@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.ServiceProcess;
+using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
+using Core.Tests;
 using DeploymentManager;
 using Xunit;
 
@@ -75,6 +79,50 @@ namespace AdminTools.Tests
 			// Mailbox synchronisation is published by Core.
 			Assert.Equal("tcp://localhost:8017/Core/UMPolling", Value(Path.Combine(root, "ASPNET", "remoting.config"),
 				"//wellknown[@type='BradaTro.UMPolling.Remote.UMRemote, BradaTro.UMPolling.Remote']/@url"));
+		}
+
+		[Fact]
+		public void Apply_OnTheInstallTreeRestartsCoreAndSucceeds()
+		{
+			// As the README runs it: from the install base, with Core running as a console process.
+			string tree = InstallTree.LayOut();
+			string current = Directory.GetCurrentDirectory();
+			Process core = InstallTree.StartService(tree, "Core", 8017);
+			MethodInfo stopHosts = typeof(MainForm).GetMethod("StopHosts", BindingFlags.Static | BindingFlags.NonPublic);
+			Dictionary<Component, ServiceController> none = new Dictionary<Component, ServiceController>();
+			foreach (Component component in Enum.GetValues(typeof(Component)))
+				none[component] = null;
+			// Apply starts Core again with this process's environment: give it the tree's own, as InstallTree.Run does.
+			Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(tree, "tmp"));
+			Environment.SetEnvironmentVariable("FIREBIRD_LOCK", Path.Combine(tree, "firebird-lock"));
+			try
+			{
+				Directory.SetCurrentDirectory(tree);
+				using (MainForm form = new MainForm(null))
+				{
+					object[] started = new object[1];
+					Assert.Equal(true, typeof(MainForm).GetMethod("Apply", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, started));
+					Assert.Equal(true, started[0]);
+				}
+				Assert.True(core.HasExited, "Core still runs");
+				// The new Core serves its own clients at the address Apply wrote (Core's ipc port).
+				Assert.Equal("ipc://MAR6/Core/CS", Value(Path.Combine(tree, "Core", "Bin", "BradaTro.Core.exe.config"),
+					"//wellknown[@type='BradaTro.CS.CSCoordinator, BradaTro.ConfigurationServices']/@url"));
+				DateTime until = DateTime.Now.AddSeconds(60);
+				while (!File.Exists(Path.Combine(tree, "tmp", "MAR6")) && DateTime.Now < until)
+					Thread.Sleep(250);
+				Assert.True(File.Exists(Path.Combine(tree, "tmp", "MAR6")), "no ipc port");
+			}
+			finally
+			{
+				// Stops the Core Apply started, through Apply's own stop.
+				stopHosts.Invoke(null, new object[] { none });
+				Directory.SetCurrentDirectory(current);
+				Environment.SetEnvironmentVariable("TMPDIR", null);
+				Environment.SetEnvironmentVariable("FIREBIRD_LOCK", null);
+				InstallTree.Stop(core);
+				Directory.Delete(tree, true);
+			}
 		}
 
 		[Fact]

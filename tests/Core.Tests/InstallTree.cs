@@ -44,6 +44,10 @@ namespace Core.Tests
 			string locks = Path.GetFullPath(Path.Combine(workingDirectory, "..", "..", "firebird-lock"));
 			Directory.CreateDirectory(locks);
 			info.EnvironmentVariables["FIREBIRD_LOCK"] = locks;
+			// So does Core's ipc port (Mono: the unix socket <temp folder>/MAR6).
+			string temp = Path.GetFullPath(Path.Combine(workingDirectory, "..", "..", "tmp"));
+			Directory.CreateDirectory(temp);
+			info.EnvironmentVariables["TMPDIR"] = temp;
 			return Process.Start(info);
 		}
 
