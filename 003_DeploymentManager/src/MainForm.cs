@@ -257,8 +257,7 @@ namespace DeploymentManager
 						continue;
 					try
 					{
-						if (Syscall.kill(pid, Signum.SIGTERM) != 0)
-							throw new IOException(Stdlib.GetLastError().ToString());
+						Terminate(pid);
 						DateTime until = DateTime.Now.AddMinutes(2);
 						while (Directory.Exists(proc) && RunsHost(proc, exe))
 						{
@@ -275,6 +274,15 @@ namespace DeploymentManager
 				}
 			}
 			return stopped;
+		}
+
+		/// <summary>
+		/// Sends a process SIGTERM (apart from StopHosts, so that Mono.Posix is loaded on Unix only).
+		/// </summary>
+		private static void Terminate(int pid)
+		{
+			if (Syscall.kill(pid, Signum.SIGTERM) != 0)
+				throw new IOException(Stdlib.GetLastError().ToString());
 		}
 
 		/// <summary>
