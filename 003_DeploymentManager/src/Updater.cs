@@ -580,7 +580,7 @@ namespace DeploymentManager
 
         /// <summary>
         /// Applies the account, password and start mode through the service handle. A missing
-        /// service or any exception returns false instead of throwing.
+        /// service (except on Unix) or any exception returns false instead of throwing.
         /// </summary>
         private bool UpdateServiceParams(Component component, string accountName, string password, bool enabled)
         {
