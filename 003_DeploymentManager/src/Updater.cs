@@ -580,18 +580,20 @@ namespace DeploymentManager
 
         /// <summary>
         /// Applies the account, password and start mode through the service handle. A missing
-        /// service or any exception returns false instead of throwing.
+        /// service (except on Unix) or any exception returns false instead of throwing.
         /// </summary>
         private bool UpdateServiceParams(Component component, string accountName, string password, bool enabled)
         {
             Trace.WriteLine("UpdateServiceParams, account: " + accountName + " enabled:" + enabled, _cat);
 
             // The indexer throws KeyNotFoundException if the component has no entry, and that
-            // happens outside the try; an entry present but null returns false.
+            // happens outside the try; an entry present but null returns false, except on Unix,
+            // where a component without a service runs as a console process of the user who
+            // starts it and has no account or start mode to set.
             ServiceController service = services[component];
 
 			if (service == null)
-				return false;
+				return Environment.OSVersion.Platform == PlatformID.Unix;
 			
 			try 
             {
