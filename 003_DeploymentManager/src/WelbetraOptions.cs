@@ -4,17 +4,17 @@ using System.Xml.Serialization;
 
 namespace DeploymentManager
 {
-	/// <summary>
-	/// The settings of the WELBETRA component on this machine, serialized as a child element of
-	/// MailArchiverSettings; the defaults match the DefaultValue attributes of DeploymentOptions.
-	/// </summary>
-	[Serializable]
-	public class WelbetraOptions : ServiceOptions
-	{
-		[DefaultValue(WelbetraMode.Full)]
-		public WelbetraMode Mode { get; set; } = WelbetraMode.Full;
+    /// <summary>
+    /// The settings of the WELBETRA component on this machine, serialized as a child element of
+    /// MailArchiverSettings; the defaults match the DefaultValue attributes of DeploymentOptions.
+    /// </summary>
+    [Serializable]
+    public class WelbetraOptions : ServiceOptions
+    {
+        [DefaultValue(WelbetraMode.Full)]
+        public WelbetraMode Mode { get; set; } = WelbetraMode.Full;
 
-		[DefaultValue(8020)]
-		public int RemotingPort { get; set; } = 8020;
-	}
+        [DefaultValue(8020)]
+        public int RemotingPort { get; set; } = 8020;
+    }
 }
