@@ -8,6 +8,7 @@ using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.Utilities;
 using Store.Audit;
+using Tests.Shared;
 using Store.Core;
 using WELBETRA.Configuration;
 using Xunit;
@@ -40,7 +41,7 @@ namespace Core.Tests
 			using (new AdaCallContext(admin))
 			{
 				((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS"))).Auditing =
-					Auditing(Path.Combine(core.BaseDir, "Store", "Data", "audit.fdb"));
+					FirebirdTestStore.Auditing(Path.Combine(core.BaseDir, "Store", "Data", "audit.fdb"));
 				// Until the Store's configuration cache knows the audit database, its audit is off (no filters).
 				for (int i = 0; i < 60 && audit.GetArchiveFilters() == null; i++)
 					Thread.Sleep(1000);
@@ -93,26 +94,5 @@ namespace Core.Tests
 			}
 		}
 
-		/// <summary>
-		/// The configuration service's auditing section with one Firebird audit database, the primary one.
-		/// </summary>
-		private static CSAuditing Auditing(string file)
-		{
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
-				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>");
-			AuditDatabase audit = new AuditDatabase();
-			audit.Guid = Guid.NewGuid().ToString();
-			audit.DatabaseName = "Audit";
-			audit.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
-			audit.MetaEngine = MetaDbEngine.FireBird;
-			audit.Enabled = true;
-			audit.ConfigArchive = audit.ConfigBrowse = config.DocumentElement;
-			CSAuditing auditing = new CSAuditing();
-			auditing.Enabled = true;
-			auditing.Databases = new AuditDatabase[] { audit };
-			auditing.PrimaryAuditDatabase = new PrimaryAuditDatabase(audit.Guid);
-			return auditing;
-		}
 	}
 }

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
+using Tests.Shared;
 using Xunit;
 using static Web.Tests.WebSiteFixture;
 
@@ -27,7 +28,7 @@ namespace Web.Tests
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 			{
 				CSCoordinator cs = Remote<CSCoordinator>(CorePort, "CS");
-				cs.Auditing = Auditing(Path.Combine(BaseDir, "Store", "Data", "audit.fdb"));
+				cs.Auditing = FirebirdTestStore.Auditing(Path.Combine(BaseDir, "Store", "Data", "audit.fdb"));
 				cs.Retention = Retention(3650);
 			}
 			// The Store's configuration cache (2 seconds) knows the audit database by then; nothing has read it, so the
@@ -50,25 +51,6 @@ namespace Web.Tests
 			settings.Save(file);
 		}
 
-		private static CSAuditing Auditing(string file)
-		{
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
-				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>");
-			AuditDatabase audit = new AuditDatabase();
-			audit.Guid = Guid.NewGuid().ToString();
-			audit.DatabaseName = "Audit";
-			audit.DatabaseType = DatabaseType.FireBird;
-			audit.MetaEngine = MetaDbEngine.FireBird;
-			audit.Enabled = true;
-			audit.ConfigArchive = config.DocumentElement;
-			audit.ConfigBrowse = config.DocumentElement;
-			CSAuditing auditing = new CSAuditing();
-			auditing.Enabled = true;
-			auditing.Databases = new AuditDatabase[] { audit };
-			auditing.PrimaryAuditDatabase = new PrimaryAuditDatabase(audit.Guid);
-			return auditing;
-		}
 
 		private static readonly string RuleGuid = Guid.NewGuid().ToString();
 
