@@ -4,7 +4,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build BradaTro.slnx -nologo -v q
-mkdir -p /tmp/wintools-tests-fblock
+# WinTools.Tests' embedded Firebird lock folder (its runsettings), new for each run: a stale lock file left by a
+# killed run makes the embedded engine spin.
+rm -rf /tmp/wintools-tests-fblock && mkdir -p /tmp/wintools-tests-fblock
 # A test host that hangs (for example on a Firebird lock) fails its run after 15 minutes instead of stalling CI.
 # -m:1 runs the test projects one after another: Core.Tests and Web.Tests start the services on their fixed ports.
 xvfb-run -a dotnet test BradaTro.slnx --no-build -nologo -m:1 --blame-hang-timeout 15m
