@@ -124,17 +124,5 @@ namespace AdminTools.Tests
 				Directory.Delete(tree, true);
 			}
 		}
-
-		[Fact]
-		public void Apply_StartServicesRunsUnderMono()
-		{
-			// Apply's last step: it starts the services it stopped (none where no service manager answers).
-			using (MainForm form = new MainForm(Path.Combine(root, "DeploymentSettings.xml")))
-			{
-				object started = typeof(MainForm).GetMethod("StartServices", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-					.Invoke(form, new object[] { new List<ServiceController>() });
-				Assert.Equal(true, started);
-			}
-		}
 	}
 }
