@@ -116,12 +116,6 @@ namespace Store.Dal
                 parser["user id"] = "SYSDBA";
                 parser.Password = "masterkey";
                 parser.ServerType = FbServerType.Embedded;
-                // A configured server (host, host/port) is reached over the network instead.
-                if (!String.IsNullOrEmpty(fbSqlConfig.Server))
-                {
-                    parser.ServerType = FbServerType.Default;
-                    parser.DataSource = fbSqlConfig.Server;
-                }
                 bool fbPooling = true;
                 // A missing or unparsable FBConnectionStringBuilder setting leaves pooling on;
                 // TryParse sets the out value to false on failure, so it is reset here.

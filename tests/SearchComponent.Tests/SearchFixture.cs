@@ -78,7 +78,7 @@ namespace SearchComponent.Tests
 			new AdaAuthentication().Init(ConfigDir);
 			TestDomain.UseSystemPrincipal();
 
-			string storeConfig = FirebirdTestStore.Config(Path.Combine(Root, "store.fdb"), true);
+			string storeConfig = FirebirdTestStore.Config(Path.Combine(Root, "store.fdb"));
 			ManagementHelper helper = new ManagementHelper(ConfigDir, AppId);
 			SchemaDetails details = new SchemaDetails(Store.Management.MessageType.Eml, Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
 			if (!helper.CheckConnection(storeConfig, details))
@@ -148,7 +148,7 @@ namespace SearchComponent.Tests
 		/// </summary>
 		private static FbConnection Keep(string file)
 		{
-			string connection = FirebirdTestStore.ConnectionString(file, true);
+			string connection = FirebirdTestStore.ConnectionString(file);
 			FbConnection keeper = new FbConnection(connection);
 			OnNewThread(delegate
 			{

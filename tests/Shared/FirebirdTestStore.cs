@@ -7,10 +7,9 @@ using FirebirdSql.Data.FirebirdClient;
 namespace Tests.Shared
 {
 	/// <summary>
-	/// Firebird store databases of the store components' test fixtures (SYSDBA/masterkey), either on
-	/// the local Firebird 3 server (127.0.0.1:3050; the server process writes the files) or opened
-	/// by the embedded engine of the test process, and their registration with the configuration
-	/// service.
+	/// Firebird store databases of the store components' test fixtures (SYSDBA/masterkey), opened
+	/// by the embedded engine of the test process as the stores are, and their registration with
+	/// the configuration service.
 	/// </summary>
 	internal static class FirebirdTestStore
 	{
@@ -18,22 +17,18 @@ namespace Tests.Shared
 		/// A store connection (Store.Dal Config XML) of a database file, with the binaries folder of
 		/// a file-system store when binPath is given.
 		/// </summary>
-		public static string Config(string file, bool embedded, string binPath = null)
+		public static string Config(string file, string binPath = null)
 		{
 			string fileSystem = binPath == null ? "" :
 				"<FileSystem><BinPath>" + binPath + "</BinPath><AuthenticationType>WindowsProcess</AuthenticationType></FileSystem>";
 			return "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>"
-				+ "<File>" + file + "</File><Login>SYSDBA</Login><Password>masterkey</Password>"
-				+ (embedded ? "" : "<Server>localhost</Server>") + "</SqlDatabase>" + fileSystem + "</Config>";
+				+ "<File>" + file + "</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase>" + fileSystem + "</Config>";
 		}
 
-		public static string ConnectionString(string file, bool embedded)
+		public static string ConnectionString(string file)
 		{
 			FbConnectionStringBuilder builder = new FbConnectionStringBuilder();
-			if (embedded)
-				builder.ServerType = FbServerType.Embedded;
-			else
-				builder.DataSource = "localhost";
+			builder.ServerType = FbServerType.Embedded;
 			builder.Database = file;
 			builder.UserID = "SYSDBA";
 			builder.Password = "masterkey";
@@ -46,12 +41,12 @@ namespace Tests.Shared
 		/// to the test folder) in document order (generators, tables, keys, triggers, procedures),
 		/// as Store.Management does.
 		/// </summary>
-		public static void CreateDatabase(string file, bool embedded)
+		public static void CreateDatabase(string file)
 		{
-			FbConnection.CreateDatabase(ConnectionString(file, embedded));
+			FbConnection.CreateDatabase(ConnectionString(file));
 			XmlDocument schema = new XmlDocument();
 			schema.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FBArchiveSchema.xml"));
-			using (FbConnection connection = new FbConnection(ConnectionString(file, embedded)))
+			using (FbConnection connection = new FbConnection(ConnectionString(file)))
 			{
 				connection.Open();
 				foreach (XmlNode sql in schema.SelectNodes("//SQL"))
@@ -61,19 +56,6 @@ namespace Tests.Shared
 						command.ExecuteNonQuery();
 					}
 				}
-			}
-		}
-
-		/// <summary>
-		/// Clears the connection pools and drops the databases of the local server (those that are
-		/// there).
-		/// </summary>
-		public static void DropDatabases(params string[] files)
-		{
-			FbConnection.ClearAllPools();
-			foreach (string file in files)
-			{
-				try { FbConnection.DropDatabase(ConnectionString(file, false)); } catch (FbException) { }
 			}
 		}
 

@@ -44,12 +44,11 @@ namespace StoreAudit.Tests
 			db.DatabaseName = "Sales";
 			FirebirdTestStore.SetStores(Configuration, null, db);
 
-			// The audit database: a Firebird file on the local server (SYSDBA/masterkey), made by the
-			// audit provider on first use; the server process writes it, so it goes to the shared temp folder.
-			auditFile = Path.Combine(Path.GetTempPath(), "storeaudit-" + Guid.NewGuid().ToString("N") + ".fdb");
+			// The audit database: an embedded Firebird file, made by the audit provider on first use.
+			string auditFile = Path.Combine(Root, "audit.fdb");
 			AuditGuid = Guid.NewGuid().ToString();
 			XmlDocument config = new XmlDocument();
-			config.LoadXml(FirebirdTestStore.Config(auditFile, false));
+			config.LoadXml(FirebirdTestStore.Config(auditFile));
 			AuditDatabase audit = new AuditDatabase();
 			audit.Guid = AuditGuid;
 			audit.DatabaseName = "Audit";
@@ -67,8 +66,6 @@ namespace StoreAudit.Tests
 
 		public string AuditGuid { get; private set; }
 
-		private readonly string auditFile;
-
 		public string AuditFolder
 		{
 			get { return Path.Combine(Root, "Audit"); }
@@ -84,7 +81,6 @@ namespace StoreAudit.Tests
 
 		public void Dispose()
 		{
-			FirebirdTestStore.DropDatabases(auditFile);
 			try { Directory.Delete(Root, true); } catch (IOException) { }
 		}
 	}

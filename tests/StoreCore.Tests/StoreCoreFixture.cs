@@ -14,10 +14,8 @@ using Xunit;
 namespace StoreCore.Tests
 {
 	/// <summary>
-	/// Two stores on the local Firebird 3 server (127.0.0.1:3050, SYSDBA/masterkey), built from
-	/// Store.Management's shipped schema file as Store.Management does (every statement in document
-	/// order; its own provider only runs the embedded engine, which does not shut down in a Mono
-	/// test host): a Firebird store and a file-system store (binaries in a folder, metadata in
+	/// Two embedded Firebird stores, built from Store.Management's shipped schema file as
+	/// Store.Management does (every statement in document order): a Firebird store and a file-system store (binaries in a folder, metadata in
 	/// Firebird). Both are
 	/// registered with the configuration service of this process, the Firebird store as the active
 	/// one; DLE.Agent is initialised from the shipped AgentSettings.xml, so its resolver reads the
@@ -55,19 +53,18 @@ namespace StoreCore.Tests
 			new AdaAuthentication().Init(configDir);
 			TestDomain.UseSystemPrincipal();
 
-			// The server process writes the database files, so they go to the shared temp folder.
-			storeFile = Path.Combine(Path.GetTempPath(), "storecore-" + Guid.NewGuid().ToString("N") + ".fdb");
-			metaFile = Path.Combine(Path.GetTempPath(), "storecore-fs-" + Guid.NewGuid().ToString("N") + ".fdb");
-			FirebirdTestStore.CreateDatabase(storeFile, false);
-			FirebirdTestStore.CreateDatabase(metaFile, false);
+			storeFile = Path.Combine(Root, "store.fdb");
+			metaFile = Path.Combine(Root, "meta.fdb");
+			FirebirdTestStore.CreateDatabase(storeFile);
+			FirebirdTestStore.CreateDatabase(metaFile);
 			FSBinPath = Path.Combine(Root, "fs");
 			Directory.CreateDirectory(FSBinPath);
 
 			StoreGuid = Guid.NewGuid().ToString();
 			FSStoreGuid = Guid.NewGuid().ToString();
 			FirebirdTestStore.SetStores(Configuration, StoreGuid,
-				FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, FirebirdTestStore.Config(storeFile, false)),
-				FirebirdTestStore.Register(FSStoreGuid, BradaTro.CS.DatabaseType.FS, FirebirdTestStore.Config(metaFile, false, FSBinPath)));
+				FirebirdTestStore.Register(StoreGuid, BradaTro.CS.DatabaseType.FireBird, FirebirdTestStore.Config(storeFile)),
+				FirebirdTestStore.Register(FSStoreGuid, BradaTro.CS.DatabaseType.FS, FirebirdTestStore.Config(metaFile, FSBinPath)));
 
 			Agent = new DLE.Agent();
 			if (!Agent.Init(bin))
@@ -161,7 +158,6 @@ namespace StoreCore.Tests
 		public void Dispose()
 		{
 			try { Retrieval.UnInit(); } catch (Exception) { }
-			FirebirdTestStore.DropDatabases(storeFile, metaFile);
 			try { Directory.Delete(Root, true); } catch (IOException) { }
 		}
 	}

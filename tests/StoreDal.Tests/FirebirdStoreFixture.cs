@@ -46,9 +46,9 @@ namespace StoreDal.Tests
 			TestDomain.UseSystemPrincipal();
 
 			string storeFile = Path.Combine(DataDir, "store.fdb");
-			FirebirdTestStore.CreateDatabase(storeFile, true);
+			FirebirdTestStore.CreateDatabase(storeFile);
 
-			StoreConfig = FirebirdTestStore.Config(storeFile, true);
+			StoreConfig = FirebirdTestStore.Config(storeFile);
 
 			StoreGuid = Guid.NewGuid().ToString();
 			FirebirdTestStore.SetStores(Configuration, null, FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig));

@@ -7,7 +7,7 @@ using Tests.Shared;
 namespace StoreRetention.Tests
 {
 	/// <summary>
-	/// A Firebird store on the local Firebird 3 server (127.0.0.1:3050, SYSDBA/masterkey) made
+	/// An embedded Firebird store made
 	/// from Store.Management's FBArchiveSchema.xml, registered as the active store with the
 	/// configuration service of this process, and the store's manipulation component initialised
 	/// as the Store's remoting host does.
@@ -20,8 +20,6 @@ namespace StoreRetention.Tests
 		public CSCoordinator Configuration { get; private set; }
 		/// <summary>The retention section of the shipped settings, before any test changes it.</summary>
 		public CSRetention ShippedRetention { get; private set; }
-
-		private readonly string storeFile;
 
 		public RetentionFixture()
 		{
@@ -38,9 +36,9 @@ namespace StoreRetention.Tests
 			TestDomain.UseSystemPrincipal();
 			ShippedRetention = new CSRetention(Configuration.Retention);
 
-			storeFile = Path.Combine(Path.GetTempPath(), "storeretention-" + Guid.NewGuid().ToString("N") + ".fdb");
-			FirebirdTestStore.CreateDatabase(storeFile, false);
-			StoreConfig = FirebirdTestStore.Config(storeFile, false);
+			string storeFile = Path.Combine(DataDir, "store.fdb");
+			FirebirdTestStore.CreateDatabase(storeFile);
+			StoreConfig = FirebirdTestStore.Config(storeFile);
 
 			StoreGuid = Guid.NewGuid().ToString();
 			Database db = FirebirdTestStore.Register(StoreGuid, DatabaseType.FireBird, StoreConfig);
@@ -52,7 +50,6 @@ namespace StoreRetention.Tests
 
 		public void Dispose()
 		{
-			FirebirdTestStore.DropDatabases(storeFile);
 			try { Directory.Delete(DataDir, true); } catch (IOException) { }
 		}
 	}
