@@ -32,8 +32,6 @@ namespace StoreCore.Tests
 		public string FSBinPath { get; private set; }
 		public CSCoordinator Configuration { get; private set; }
 
-		private readonly string storeFile;
-		private readonly string metaFile;
 		public DLE.Agent Agent { get; private set; }
 		public Store.Core.EmailMessageRetrieval Retrieval { get; private set; }
 
@@ -53,8 +51,8 @@ namespace StoreCore.Tests
 			new AdaAuthentication().Init(configDir);
 			TestDomain.UseSystemPrincipal();
 
-			storeFile = Path.Combine(Root, "store.fdb");
-			metaFile = Path.Combine(Root, "meta.fdb");
+			string storeFile = Path.Combine(Root, "store.fdb");
+			string metaFile = Path.Combine(Root, "meta.fdb");
 			FirebirdTestStore.CreateDatabase(storeFile);
 			FirebirdTestStore.CreateDatabase(metaFile);
 			FSBinPath = Path.Combine(Root, "fs");
