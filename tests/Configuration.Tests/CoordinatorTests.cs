@@ -34,7 +34,8 @@ namespace Configuration.Tests
 			Assert.Equal(SchedulerConf.SchedulerMethod.Immediate, c.Search.SchedulerConfiguration.Method);
 			Assert.Equal("false", c.PoolConnections.Enabled);
 			Assert.Empty(c.Category.Rules);
-			Assert.False(c.Auditing.Enabled);
+			Assert.True(c.Auditing.Enabled);
+			Assert.Equal(DatabaseType.FireBird, Assert.Single(c.Auditing.Databases).DatabaseType);
 			Assert.False(c.UMPolling.Enabled);
 		}
 

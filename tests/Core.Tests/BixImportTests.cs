@@ -29,7 +29,7 @@ namespace Core.Tests
 		/// <summary>
 		/// WELBETRA, started from the install tree beside Core, Core2 and the Store, takes a .bix file dropped into its
 		/// pickup folder through its .bix plug-in, Enveloper, Worker and Transfer into the store the Configurator assigns
-		/// the message's year to; the Store audits the upload as a bulk import.
+		/// the message's year to; the Store audits the upload as a bulk import in the shipped audit database.
 		/// </summary>
 		[Fact]
 		public void BixFileInWelbetrasPickupIsArchivedAndAuditedAsImport()
@@ -38,14 +38,6 @@ namespace Core.Tests
 			AdaFormsIdentity admin = new AdaFormsIdentity("admin", "Admin#2026");
 			BradaTro.Store.AuditDataRetrieval audit = (BradaTro.Store.AuditDataRetrieval)Activator.GetObject(
 				typeof(BradaTro.Store.AuditDataRetrieval), core.Url(CoreServiceFixture.StorePort, "AuditRetrieval"));
-			using (new AdaCallContext(admin))
-			{
-				((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS"))).Auditing =
-					FirebirdTestStore.Auditing(Path.Combine(core.BaseDir, "Store", "Data", "audit.fdb"));
-				// Until the Store's configuration cache knows the audit database, its audit is off (no filters).
-				for (int i = 0; i < 60 && audit.GetArchiveFilters() == null; i++)
-					Thread.Sleep(1000);
-			}
 			string enveloper = Path.Combine(core.BaseDir, "WELBETRA", "Data", "ESettings.xml");
 			File.WriteAllText(enveloper, File.ReadAllText(enveloper).Replace("Interval=\"1\"", "Interval=\"0.1\""));
 			Process welbetra = InstallTree.StartService(core.BaseDir, "WELBETRA", WelbetraPort);

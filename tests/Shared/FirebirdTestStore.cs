@@ -94,28 +94,5 @@ namespace Tests.Shared
 				Array.Find(store.ActiveDatabases, a => a.MessageType == MessageType.Eml).DatabaseGuid = activeGuid;
 			configuration.Store = store;
 		}
-
-		/// <summary>
-		/// The configuration service's auditing section with one Firebird audit database, the primary one.
-		/// </summary>
-		public static CSAuditing Auditing(string file)
-		{
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + file +
-				"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>");
-			AuditDatabase audit = new AuditDatabase();
-			audit.Guid = Guid.NewGuid().ToString();
-			audit.DatabaseName = "Audit";
-			audit.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
-			audit.MetaEngine = MetaDbEngine.FireBird;
-			audit.Enabled = true;
-			audit.ConfigArchive = config.DocumentElement;
-			audit.ConfigBrowse = config.DocumentElement;
-			CSAuditing auditing = new CSAuditing();
-			auditing.Enabled = true;
-			auditing.Databases = new AuditDatabase[] { audit };
-			auditing.PrimaryAuditDatabase = new PrimaryAuditDatabase(audit.Guid);
-			return auditing;
-		}
 	}
 }

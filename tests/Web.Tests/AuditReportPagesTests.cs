@@ -13,10 +13,10 @@ using static Web.Tests.WebSiteFixture;
 namespace Web.Tests
 {
 	/// <summary>
-	/// The archive site with a Firebird audit database (embedded file) as the primary audit database, a message
-	/// archived under a retention policy that is then shortened to 0 days, and the Store's daily maintenance (the
-	/// retention job) due 75 seconds after the services start: the store audit of the archiving, and the retention
-	/// audit of the run that deletes the message.
+	/// The archive site with the shipped auditing section (a Firebird audit database, the Store's Data/audit.fdb, made on
+	/// first use), a message archived under a retention policy that is then shortened to 0 days, and the Store's daily
+	/// maintenance (the retention job) due 75 seconds after the services start: the store audit of the archiving, and
+	/// the retention audit of the run that deletes the message.
 	/// </summary>
 	public class AuditReportSiteFixture : ArchiveSiteFixture
 	{
@@ -26,16 +26,19 @@ namespace Web.Tests
 			: base(DailyRetentionSoon)
 		{
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+				Remote<CSCoordinator>(CorePort, "CS").Retention = Retention(3650);
+			// The message is archived under the rule once the Store's configuration cache (2 seconds) has it (the store
+			// keeps the rule of each message); then the rule is shortened, and the retention job deletes it.
+			Store.Core.EmailMessageRetrieval retrieval = Remote<Store.Core.EmailMessageRetrieval>(StorePort, "EmailRetrieval");
+			for (DateTime until = DateTime.Now.AddSeconds(40); ; System.Threading.Thread.Sleep(1000))
 			{
-				CSCoordinator cs = Remote<CSCoordinator>(CorePort, "CS");
-				cs.Auditing = FirebirdTestStore.Auditing(Path.Combine(BaseDir, "Store", "Data", "audit.fdb"));
-				cs.Retention = Retention(3650);
+				int id = Upload();
+				using (new AdaCallContext(new AdaFormsIdentity("alice", "Alice#2026")))
+				{
+					if (retrieval.GetMessage(new Guid(StoreGuid), id).RuleId == RuleGuid || DateTime.Now > until)
+						break;
+				}
 			}
-			// The Store's configuration cache (2 seconds) knows the audit database by then; nothing has read it, so the
-			// upload's audit is the database's first use.
-			System.Threading.Thread.Sleep(10000);
-			// The message is archived under the rule; then the rule is shortened, and the retention job deletes it.
-			Upload();
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 				Remote<CSCoordinator>(CorePort, "CS").Retention = Retention(0);
 		}
