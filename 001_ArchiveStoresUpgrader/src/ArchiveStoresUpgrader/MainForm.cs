@@ -485,8 +485,10 @@ namespace ArchiveStoresUpgrader
                         //Auditing...
                         for (int i = 0; i < csCache.Auditing.Databases.Length; i++)
                         {
-                            // Only Auditing entries are taken from the auditing list.
-                            if (csCache.Auditing.Databases[i].MessageType == MessageType.Audit)
+                            // Only Auditing entries on SQL Server are taken from the auditing list (a Firebird
+                            // audit database is made and kept by the Store).
+                            if (csCache.Auditing.Databases[i].MessageType == MessageType.Audit
+                                && csCache.Auditing.Databases[i].DatabaseType == BradaTro.CS.DatabaseType.MsSql)
                             {
                                 Guid databaseGuid = new Guid(csCache.Auditing.Databases[i].Guid);
                                 // Auditing entries take their display name from the parsed SQL
