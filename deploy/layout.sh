@@ -40,6 +40,9 @@ mkdir -p "$base/Core/Mail/Pickup" "$base/Core/Mail/Queue" "$base/Core/Mail/Retry
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetIntVal("Attendant", "Param", 6);')
 # The Core service's folder (HKLM\<usekey>\Core\Path), where the Troubleshooter's File Versions collector reads BradaTro.Core.exe.
 (cd "$root/build/bin" && csharp -r:BradaTro.Utilities.dll -e 'using (var r = new BradaTro.Utilities.LANDETRORegistry("'"$root"'/038_BradaTro/registrykey.ini")) r.SetStringVal("Core", "Path", "'"$(cd "$base/Core/Bin" && pwd)"'");')
+# The product and suite folders as the installer registers them (HKLM\SOFTWARE\LANDETRO\MAR6 and HKLM\SOFTWARE\LANDETRO,
+# value path), where the Troubleshooter finds the product; as it reads them, below Wow6432Node in a 64-bit process.
+csharp -e 'var s = IntPtr.Size == 8 ? @"SOFTWARE\Wow6432Node\LANDETRO" : @"SOFTWARE\LANDETRO"; using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(s)) k.SetValue("path", "'"$(cd "$base/.." && pwd)/"'"); using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(s + @"\MAR6")) k.SetValue("path", "'"$(cd "$base" && pwd)/"'");'
 # The word-breaker languages Windows lists under HKLM\SYSTEM\CurrentControlSet\Control\ContentIndex\Language, which the
 # Search component offers as the search indexes' default language (SearchQuery.GetLanguages).
 csharp -e 'foreach (var l in new[] { "English_US:1033", "English_UK:2057", "German_Standard:1031", "French_Standard:1036", "Spanish_Modern:3082", "Italian_Standard:1040", "Dutch_Standard:1043" }) { var p = l.Split(":"[0]); using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\ContentIndex\Language\" + p[0])) k.SetValue("Locale", int.Parse(p[1])); }'
