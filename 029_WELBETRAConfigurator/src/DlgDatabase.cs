@@ -167,7 +167,11 @@ namespace WELBETRA.Configurator
                     // Select the right item
                     if (storeName.CompareTo(string.Empty) == 0)
                     {
-                        cmbStoreName.SelectedIndex = 0;
+                        // An empty list has no first entry: it is reported below.
+                        if (cmbStoreName.Items.Count > 0)
+                        {
+                            cmbStoreName.SelectedIndex = 0;
+                        }
                     }
                     else
                     {

@@ -75,6 +75,14 @@ namespace WELBETRA.Tests
 	/// </summary>
 	public class DomainRunner : MarshalByRefObject
 	{
+		/// <summary>
+		/// Core's configuration service at url, as the WELBETRA remoting host's client entry names it.
+		/// </summary>
+		public void UseCore(string url)
+		{
+			System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownClientType(typeof(BradaTro.CS.CSCoordinator), url);
+		}
+
 		public void InitConfig(string dataDir)
 		{
 			WELBETRA.Configuration.Config.CreateInstance().Init(dataDir);
