@@ -155,7 +155,7 @@ namespace DeploymentManager
             SetStatus(Properties.Resources.Progress_ApplyChanges);
             bool result = new Updater(options, Environment.MachineName, ProductPath, services).Process();
             SetStatus(Properties.Resources.Progress_StartServices);
-            started = StartServices(stopped) & StartHosts(stoppedHosts);
+            started = StartServices(stopped) & StartHosts(stoppedHosts, options.Core.RemotingPort);
             SetStatus(result ? Properties.Resources.Progress_ChangesApplied : Properties.Resources.Progress_Updates_Fail);
             return result;
         }
@@ -238,18 +238,23 @@ namespace DeploymentManager
         /// Stands in for the service control manager on Unix, where the components of this
         /// installation without a service run as console processes: each such process (found in /proc
         /// by its command line and working folder) is sent SIGTERM, on which the service host stops,
-        /// and waited for. Returns the components stopped.
+        /// and waited for. Like the service control manager with dependent services, it stops the
+        /// components that use Core before Core (WELBETRA's Supervisor writes its lock through Core
+        /// on stopping): in the reverse order of Component. Returns the components stopped.
         /// </summary>
         private static List<Component> StopHosts(Dictionary<Component, ServiceController> services)
         {
             List<Component> stopped = new List<Component>();
             if (Environment.OSVersion.Platform != PlatformID.Unix)
                 return stopped;
-            foreach (KeyValuePair<Component, ServiceController> service in services)
+            List<Component> components = new List<Component>(services.Keys);
+            components.Sort();
+            components.Reverse();
+            foreach (Component component in components)
             {
-                if (service.Value != null)
+                if (services[component] != null)
                     continue;
-                string exe = HostPath(service.Key);
+                string exe = HostPath(component);
                 foreach (string proc in Directory.GetDirectories("/proc"))
                 {
                     int pid;
@@ -265,7 +270,7 @@ namespace DeploymentManager
                                 throw new System.TimeoutException();
                             System.Threading.Thread.Sleep(250);
                         }
-                        stopped.Add(service.Key);
+                        stopped.Add(component);
                     }
                     catch (Exception e)
                     {
@@ -310,12 +315,15 @@ namespace DeploymentManager
         /// <summary>
         /// Starts the components StopHosts stopped again as the README starts them: mono
         /// BradaTro.&lt;Component&gt;.exe in its Bin folder, with the environment of this program and
-        /// standard input closed (the service host then runs until SIGTERM or Ctrl+C).
+        /// standard input closed (the service host then runs until SIGTERM or Ctrl+C). Core, stopped
+        /// last, starts first, and the others only once it serves on corePort.
         /// </summary>
-        private static bool StartHosts(List<Component> components)
+        private static bool StartHosts(List<Component> components, int corePort)
         {
             bool result = true;
-            foreach (Component component in components)
+            List<Component> order = new List<Component>(components);
+            order.Reverse();
+            foreach (Component component in order)
             {
                 string exe = HostPath(component);
                 try
@@ -324,7 +332,10 @@ namespace DeploymentManager
                     info.WorkingDirectory = Path.GetDirectoryName(exe);
                     info.UseShellExecute = false;
                     info.RedirectStandardInput = true;
-                    Process.Start(info).StandardInput.Close();
+                    Process process = Process.Start(info);
+                    process.StandardInput.Close();
+                    if (component == Component.Core && !Serves(process, corePort))
+                        throw new System.TimeoutException("Core does not serve on port " + corePort);
                 }
                 catch (Exception e)
                 {
@@ -333,6 +344,28 @@ namespace DeploymentManager
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// Waits up to two minutes until a port of 127.0.0.1 takes connections; false when the process
+        /// ends first or the time is up.
+        /// </summary>
+        private static bool Serves(Process process, int port)
+        {
+            DateTime until = DateTime.Now.AddMinutes(2);
+            while (!process.HasExited && DateTime.Now < until)
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                        return true;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    System.Threading.Thread.Sleep(250);
+                }
+            }
+            return false;
         }
     }
 }

@@ -84,10 +84,19 @@ namespace AdminTools.Tests
 		[Fact]
 		public void Apply_OnTheInstallTreeRestartsCoreAndSucceeds()
 		{
-			// As the README runs it: from the install base, with Core running as a console process.
+			// As the README runs it: from the install base, with Core and WELBETRA running as console processes.
 			string tree = InstallTree.LayOut();
 			string current = Directory.GetCurrentDirectory();
+			string remoting = Path.Combine(tree, "WELBETRA", "Bin", "BradaTro.WELBETRA.Remoting.exe.config");
+			XmlDocument config = new XmlDocument();
+			config.Load(remoting);
+			XmlElement ttl = config.CreateElement("add");
+			ttl.SetAttribute("key", "AdaTicketTTL");
+			ttl.SetAttribute("value", "0");
+			config.SelectSingleNode("/configuration/appSettings").AppendChild(ttl);
+			config.Save(remoting);
 			Process core = InstallTree.StartService(tree, "Core", 8017);
+			Process welbetra = InstallTree.StartService(tree, "WELBETRA", 8020);
 			MethodInfo stopHosts = typeof(MainForm).GetMethod("StopHosts", BindingFlags.Static | BindingFlags.NonPublic);
 			Dictionary<Component, ServiceController> none = new Dictionary<Component, ServiceController>();
 			foreach (Component component in Enum.GetValues(typeof(Component)))
@@ -105,6 +114,10 @@ namespace AdminTools.Tests
 					Assert.Equal(true, started[0]);
 				}
 				Assert.True(core.HasExited, "Core still runs");
+				// WELBETRA's Supervisor writes its stop lock through Core (authenticated anew on each call):
+				// stopped before Core, it does so and ends cleanly.
+				Assert.True(welbetra.HasExited, "WELBETRA still runs");
+				Assert.Equal(0, welbetra.ExitCode);
 				// The new Core serves its own clients at the address Apply wrote (Core's ipc port).
 				Assert.Equal("ipc://MAR6/Core/CS", Value(Path.Combine(tree, "Core", "Bin", "BradaTro.Core.exe.config"),
 					"//wellknown[@type='BradaTro.CS.CSCoordinator, BradaTro.ConfigurationServices']/@url"));
@@ -120,6 +133,7 @@ namespace AdminTools.Tests
 				Directory.SetCurrentDirectory(current);
 				Environment.SetEnvironmentVariable("TMPDIR", null);
 				Environment.SetEnvironmentVariable("FIREBIRD_LOCK", null);
+				InstallTree.Stop(welbetra);
 				InstallTree.Stop(core);
 				Directory.Delete(tree, true);
 			}
