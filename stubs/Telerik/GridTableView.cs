@@ -565,7 +565,12 @@ namespace Telerik.WebControls
 				OwnerGrid.RaiseItemDataBound(new GridItemEventArgs(item));
 		}
 
-		/// <summary>Only the table is rendered; this control adds no element of its own.</summary>
+		/// <summary>
+		/// Only the table is rendered; this control adds no element of its own. A radio button in a row's template
+		/// is alone in its group (the row is its naming container), and Mono's RadioButton validates what its group
+		/// posts even when that is nothing (a row not picked): beside the value each radio registers for event
+		/// validation as it renders, its group is registered without a value.
+		/// </summary>
 		protected override void Render(HtmlTextWriter writer)
 		{
 			EnsureChildControls();
@@ -575,6 +580,28 @@ namespace Telerik.WebControls
 				table.ID = null;
 				writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
 				RenderChildren(writer);
+				if (Page != null)
+					foreach (GridDataItem item in items)
+						RegisterRadioGroups(item);
+			}
+		}
+
+		/// <summary>Registers the group (the name it posts under) of each radio button in the row's cells.</summary>
+		private void RegisterRadioGroups(Control parent)
+		{
+			foreach (Control control in parent.Controls)
+			{
+				if (control is GridTableView)
+					continue;
+				RadioButton radio = control as RadioButton;
+				if (radio != null && radio.Visible)
+				{
+					string name = radio.UniqueID;
+					if (radio.GroupName.Length > 0)
+						name = name.Substring(0, name.LastIndexOf('$') + 1) + radio.GroupName;
+					Page.ClientScript.RegisterForEventValidation(name);
+				}
+				RegisterRadioGroups(control);
 			}
 		}
 	}
