@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -77,30 +78,7 @@ namespace Web.Tests
 			step = Next(step, "ctlWizardStepds_config$Provider", "rbImap", "ctlWizardStepds_config$txtImapServer", "127.0.0.1",
 				"ctlWizardStepds_config$txtImapPort", site.Imap.Port.ToString(), "ctlWizardStepds_config$txtImapLogin", Dovecot.User,
 				"ctlWizardStepds_config$txtImapPassword", Dovecot.Password, "ctlWizardStepds_config$txtImapFolder", "INBOX");
-			Dictionary<string, string> state = Hidden(step);
-			state["ctrlid"] = "ctlWizardStepds_verify_RadCallback";
-			state["ctrlevent"] = Regex.Match(step, "MakeCallback\\('ctlWizardStepds_verify_RadCallback', '(\\w+)'").Groups[1].Value;
-			string answer = Send(Wizard, Form(state));
-			// The answer's script says how the test went; its html the progress text (the error when it failed).
-			Assert.True(Regex.Unescape(Regex.Match(answer, "\"script\":\"([^\"]*)\"").Groups[1].Value) == "finished=true;", answer);
-			state["__VIEWSTATE"] = Regex.Unescape(Regex.Match(answer, "\"viewstate\":\"([^\"]*)\"").Groups[1].Value);
-			state.Remove("ctrlid");
-			state.Remove("ctrlevent");
-			state["btnNext"] = "Next";
-			step = Send(Wizard, Form(state));
-			Assert.Contains("Mail server: 127.0.0.1", step);
-			Dictionary<string, string> finish = Hidden(step);
-			finish["btnFinish"] = "Finish";
-			Match returned = Regex.Match(Send(Wizard, Form(finish)), "radWindow.Close\\('([^']*)'\\)");
-			Assert.True(returned.Success);
-
-			// The popup's return value goes back to the page (WindowCallback), and Save stores the list.
-			page["ctl00_plhContent_newdbs"] = returned.Groups[1].Value;
-			page["__EVENTTARGET"] = "__Page";
-			page.Remove(Content + "btnAdd");
-			Dictionary<string, string> added = Hidden(Send("datasources.aspx", Form(page)));
-			added["ctl00$butSave"] = "Save";
-			Assert.Contains("The settings were saved.", Send("datasources.aspx", Form(added)));
+			VerifyFinishAndSave(step, "Mail server: 127.0.0.1", page);
 
 			Location location = Read(cs => cs.DataSources).Locations.Single(l => l.Type == LocationType.Imap && l.DatasourceName.StartsWith(Dovecot.User + "-"));
 			Assert.Equal(LocationType.Imap, location.Type);
@@ -110,12 +88,24 @@ namespace Web.Tests
 		}
 
 		[Fact]
-		public void The_Exchange_step_names_each_journal_mailbox_server()
+		public void The_wizard_adds_an_Exchange_journal_mailbox_to_the_configuration()
 		{
+			// alice's mailbox as the ADODB stand-in serves it to Core2 (ExchangeStoreRoot: its Bin folder).
+			Directory.CreateDirectory(Path.Combine(site.BaseDir, "Core2", "Bin", "backofficestorage", "landetro.test", "MBX", "alice"));
 			Dictionary<string, string> page;
 			string step = Next(OpenWizard(out page), "ctlWizardStepds_general$ServerType", "rbExchange");
 			Assert.Contains("alice@example.test</td><td>Local server</td>", step);
 			Assert.Contains("bob@example.test</td><td>Remote server</td>", step);
+
+			// Next posts the ticked row (alice's) and the other rows' radios, each alone in its group, with nothing.
+			Dictionary<string, string> form = FormOf(step);
+			form["btnNext"] = "Next";
+			step = Next(Send(Wizard, Form(form)), "ctlWizardStepds_config$Provider", "rbExOleDb");
+			VerifyFinishAndSave(step, "Mail server: MAIL01", page);
+
+			Location location = Read(cs => cs.DataSources).Locations.Single(l => l.Type == LocationType.ExOleDb);
+			Assert.Equal("LDAP://CN=Alice Archer,CN=Users,DC=landetro,DC=test", location.DatasourceName);
+			Assert.Contains("<Mailbox>alice@example.test</Mailbox>", location.Config.OuterXml);
 		}
 
 		[Fact]
@@ -157,6 +147,37 @@ namespace Web.Tests
 				popup[field] = page[field];
 			popup["__EVENTTARGET"] = "__Page";
 			return Send(Wizard, Form(popup));
+		}
+
+		/// <summary>
+		/// The verify step: its callback tests the connection through Core2's /DSTests, then Next to the summary
+		/// (holding summary), Finish, and the popup's return value back on the page (WindowCallback), which Save stores.
+		/// </summary>
+		private void VerifyFinishAndSave(string step, string summary, Dictionary<string, string> page)
+		{
+			Dictionary<string, string> state = Hidden(step);
+			state["ctrlid"] = "ctlWizardStepds_verify_RadCallback";
+			state["ctrlevent"] = Regex.Match(step, "MakeCallback\\('ctlWizardStepds_verify_RadCallback', '(\\w+)'").Groups[1].Value;
+			string answer = Send(Wizard, Form(state));
+			// The answer's script says how the test went; its html the progress text (the error when it failed).
+			Assert.True(Regex.Unescape(Regex.Match(answer, "\"script\":\"([^\"]*)\"").Groups[1].Value) == "finished=true;", answer);
+			state["__VIEWSTATE"] = Regex.Unescape(Regex.Match(answer, "\"viewstate\":\"([^\"]*)\"").Groups[1].Value);
+			state.Remove("ctrlid");
+			state.Remove("ctrlevent");
+			state["btnNext"] = "Next";
+			step = Send(Wizard, Form(state));
+			Assert.Contains(summary, step);
+			Dictionary<string, string> finish = Hidden(step);
+			finish["btnFinish"] = "Finish";
+			Match returned = Regex.Match(Send(Wizard, Form(finish)), "radWindow.Close\\('([^']*)'\\)");
+			Assert.True(returned.Success);
+
+			page["ctl00_plhContent_newdbs"] = returned.Groups[1].Value;
+			page["__EVENTTARGET"] = "__Page";
+			page.Remove(Content + "btnAdd");
+			Dictionary<string, string> added = Hidden(Send("datasources.aspx", Form(page)));
+			added["ctl00$butSave"] = "Save";
+			Assert.Contains("The settings were saved.", Send("datasources.aspx", Form(added)));
 		}
 
 		/// <summary>Posts the wizard's step with the given field values and its Next button; the next step's page.</summary>
