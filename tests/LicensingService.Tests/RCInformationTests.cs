@@ -61,7 +61,8 @@ namespace LicensingService.Tests
 		}
 
 		/// <summary>
-		/// Sees RCInformation's "Settings changed" trace, written when it rebuilds its checker.
+		/// Sees RCInformation's "Recount users" trace, written once the rebuilt checker has replaced the
+		/// old one, which the rebuild releases itself: the instance is not released before that.
 		/// </summary>
 		private class RebuildListener : TraceListener
 		{
@@ -77,7 +78,7 @@ namespace LicensingService.Tests
 
 			public override void WriteLine(string message, string category)
 			{
-				if (category == "RC Info" && message == "Settings changed")
+				if (category == "RC Info" && message == "Recount users")
 					Rebuilt.Set();
 			}
 		}
