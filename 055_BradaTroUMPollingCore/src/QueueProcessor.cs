@@ -15,14 +15,20 @@ namespace BradaTro.UMPolling.Core
 	/// The consumer of the mailbox-sync queue: applies the pollers' changes to the owners' archives
 	/// through the Store's /EmailRetrieval, folder changes first, then the e-mail changes. An item
 	/// is removed once applied; one whose message is not archived yet (or that the Store refused)
-	/// is aged and tried again on a later pass (FindMatch then looks in every store), and given up
-	/// past MaxRetries.
+	/// is aged and tried again on a later pass (FindMatch then looks in every store). A folder item
+	/// is given up past MaxRetries; an e-mail item, whose message reaches the store through the
+	/// logging step minutes after it lands in a mailbox, is tried on every pass MaxRetries times,
+	/// then every RetrySpacing-th pass, and given up once it was queued more than GiveUpAfter ago.
 	/// </summary>
 	internal class QueueProcessor
 	{
 		const string _cat = "UMPoll";
-		/// <summary>The passes an e-mail item is tried again before it is given up.</summary>
+		/// <summary>The passes an item is tried again one after the other.</summary>
 		const int MaxRetries = 10;
+		/// <summary>Past MaxRetries an e-mail item is tried on every RetrySpacing-th pass only.</summary>
+		const int RetrySpacing = 3;
+		/// <summary>How long after it was queued (LASTCHECKED) an e-mail item is tried before it is given up.</summary>
+		static readonly TimeSpan GiveUpAfter = TimeSpan.FromHours(1);
 
 		private readonly Queue queue;
 
@@ -54,11 +60,13 @@ namespace BradaTro.UMPolling.Core
 				}
 				foreach (QueueItem item in emailsUpdate)
 				{
-					if (item.Retries > MaxRetries)
+					if (item.Retries > MaxRetries && DateTime.Now - item.LastChecked > GiveUpAfter)
 					{
 						retrieval.NoMatch(item.UserGuid, item.Hash, item.Msg_ID, item.Received_DT);
 						this.queue.Remove(item.Key);
 					}
+					else if (item.Retries > MaxRetries && item.Retries % RetrySpacing != 0)
+						this.queue.Age(item.Key);
 					else if (Apply(retrieval, item, false))
 						this.queue.Remove(item.Key);
 					else
