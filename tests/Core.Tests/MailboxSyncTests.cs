@@ -106,8 +106,8 @@ namespace Core.Tests
 			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
 			File.WriteAllText(Path.Combine(Mailbox("Later"), "1.eml"), Message("Read later", messageId));
 
-			// The item's age in the queue, not an event, decides here: 11 passes of 10 seconds from its first.
-			Thread.Sleep(TimeSpan.FromSeconds(130));
+			// The item's age in the queue, not an event, decides here: past its first pass and 11 more 10 seconds apart.
+			Thread.Sleep(TimeSpan.FromSeconds(140));
 			StoreHostTests.Upload(core, db, "Read later", messageId);
 
 			using (new AdaCallContext(bob))
