@@ -19,7 +19,7 @@ namespace Core.Tests
 		public const int Core2Port = 8014;
 		public const int StorePort = 8018;
 		public string BaseDir { get; private set; }
-		private readonly Process service;
+		private Process service;
 		private readonly Process core2;
 		private readonly Process store;
 
@@ -46,17 +46,17 @@ namespace Core.Tests
 			// Core's plug-ins (mailbox sync) see a change of the configuration within 2 seconds too.
 			string coreConfig = Path.Combine(BaseDir, "Core", "Bin", "BradaTro.Core.exe.config");
 			File.WriteAllText(coreConfig, File.ReadAllText(coreConfig).Replace("\"CScacheTimer\" value=\"30\"", "\"CScacheTimer\" value=\"2\""));
+			// The mailbox pollers poll every 2 seconds instead of every 5 minutes, walk the folders every round and
+			// queue the messages taken out of a folder.
+			foreach (string poller in new string[] { "ExPolling", "EWSPolling" })
+			{
+				string pollerConfig = Path.Combine(BaseDir, "Core", "Bin", "BradaTro.UMPolling." + poller + ".exe.config");
+				File.WriteAllText(pollerConfig, File.ReadAllText(pollerConfig).Replace("\"UMPollingInterval\" value=\"300\"", "\"UMPollingInterval\" value=\"2\"")
+					.Replace("\"UMPollingFolderRounds\" value=\"12\" />", "\"UMPollingFolderRounds\" value=\"1\" />\r\n    <add key=\"UMPollingSkipDeleted\" value=\"false\" />"));
+			}
 			service = InstallTree.StartService(BaseDir, "Core", Port);
 			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
 			store = InstallTree.StartService(BaseDir, "Store", StorePort);
-			RegisterClientChannel();
-		}
-
-		/// <summary>
-		/// The client channel of this process, carrying the caller's identity on every call.
-		/// </summary>
-		public static void RegisterClientChannel()
-		{
 			if (ChannelServices.GetChannel("core-client") == null)
 			{
 				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);
@@ -65,6 +65,16 @@ namespace Core.Tests
 				properties["name"] = "core-client";
 				ChannelServices.RegisterChannel(new TcpClientChannel(properties, client), false);
 			}
+		}
+
+		/// <summary>
+		/// Stops Core's service and starts it again, as an administrator restarts it for a setting its plug-ins read once
+		/// (the mailbox poller's connection type).
+		/// </summary>
+		public void RestartCore()
+		{
+			InstallTree.Stop(service);
+			service = InstallTree.StartService(BaseDir, "Core", Port);
 		}
 
 		public string Url(string uri)

@@ -131,7 +131,7 @@ namespace Core.Tests
 		/// Bob's timestamp of the store, as his Outlook client polls it, once the Store's maintenance has moved it past
 		/// the given one.
 		/// </summary>
-		private long TimestampAfter(Updates updates, Guid db, long previous)
+		internal static long TimestampAfter(Updates updates, Guid db, long previous)
 		{
 			long timestamp = previous;
 			for (int i = 0; i < 120 && timestamp <= previous; i++)
