@@ -163,6 +163,9 @@ namespace Core.Tests
 					Thread.Sleep(500);
 				}
 				Assert.Equal(0, retrieval.GetMessagesCount(db, "ann@example.org", Bob));
+				// His Outlook client polls before the mail comes, so the maintenance pass after the upload finds him in the
+				// updates cache (a first poll during the store's first pass can miss that pass's timestamps).
+				updates.GetUserTimestamps(Bob);
 			}
 			int id = Upload(core, db, "Across the host", "<" + Guid.NewGuid().ToString("N") + "@example.org>");
 
