@@ -47,7 +47,7 @@ namespace Core.Tests
 
 		private void MessageMovedToAFolderIsFiled(ConnectionType connectionType, string folder, string subject)
 		{
-			Guid db = ActiveStore();
+			Guid db = StoreHostTests.KnownActiveStore(core);
 			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
 			StoreHostTests.Upload(core, db, subject, messageId);
 			File.WriteAllText(Path.Combine(Mailbox(folder), "1.eml"), Message(subject, messageId));
@@ -65,7 +65,7 @@ namespace Core.Tests
 		[Fact]
 		public void ChangesToAnInboxMessageReachTheStore()
 		{
-			Guid db = ActiveStore();
+			Guid db = StoreHostTests.KnownActiveStore(core);
 			Updates updates = StoreHostTests.Remote<Updates>(core, "UpdatesNotification");
 			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
 			StoreHostTests.Upload(core, db, "Invoice", messageId);
@@ -101,7 +101,7 @@ namespace Core.Tests
 		[Fact]
 		public void AMessageArchivedAfterTheQueuesFirstPassesIsStillFiled()
 		{
-			Guid db = ActiveStore();
+			Guid db = StoreHostTests.KnownActiveStore(core);
 			EnableSynchronisation(ConnectionType.MAPI);
 			string messageId = "<" + Guid.NewGuid().ToString("N") + "@example.org>";
 			File.WriteAllText(Path.Combine(Mailbox("Later"), "1.eml"), Message("Read later", messageId));
@@ -114,23 +114,6 @@ namespace Core.Tests
 			{
 				Assert.Equal("Read later", Assert.Single(FolderMessages(db, "Later", true)).Subject);
 			}
-		}
-
-		/// <summary>
-		/// A new active store, once the Store knows it.
-		/// </summary>
-		private Guid ActiveStore()
-		{
-			Guid db = StoreHostTests.CreateActiveStore(core);
-			EmailMessageRetrieval retrieval = StoreHostTests.Remote<EmailMessageRetrieval>(core, "EmailRetrieval");
-			using (new AdaCallContext(bob))
-			{
-				for (int i = 0; i < 60 && !StoreHostTests.Knows(retrieval, db); i++)
-				{
-					Thread.Sleep(500);
-				}
-			}
-			return db;
 		}
 
 		/// <summary>

@@ -114,7 +114,27 @@ namespace Core.Tests
 			return (int)refs["m"];
 		}
 
-		internal static bool Knows(EmailMessageRetrieval retrieval, Guid db)
+		/// <summary>
+		/// A new active store once the Store knows it (its configuration cache polls Core every 10 seconds), with Bob's
+		/// Outlook client polling his timestamps from then on, so that the maintenance pass after an upload finds him in
+		/// the updates cache (a first poll during the store's first pass can miss that pass's timestamps).
+		/// </summary>
+		internal static Guid KnownActiveStore(CoreServiceFixture core)
+		{
+			Guid db = CreateActiveStore(core);
+			EmailMessageRetrieval retrieval = Remote<EmailMessageRetrieval>(core, "EmailRetrieval");
+			using (new AdaCallContext(new AdaFormsIdentity("bob", "Bob#2026")))
+			{
+				for (int i = 0; i < 60 && !Knows(retrieval, db); i++)
+				{
+					Thread.Sleep(500);
+				}
+				Remote<Updates>(core, "UpdatesNotification").GetUserTimestamps(Bob);
+			}
+			return db;
+		}
+
+		private static bool Knows(EmailMessageRetrieval retrieval, Guid db)
 		{
 			try
 			{
@@ -151,21 +171,13 @@ namespace Core.Tests
 		[Fact]
 		public void MessageIsArchivedReadTaggedAndDeletedThroughTheStoreHost()
 		{
-			Guid db = CreateActiveStore(core);
+			Guid db = KnownActiveStore(core);
 			EmailMessageRetrieval retrieval = Remote<EmailMessageRetrieval>("EmailRetrieval");
 			Updates updates = Remote<Updates>("UpdatesNotification");
 			AdaFormsIdentity bob = new AdaFormsIdentity("bob", "Bob#2026");
-			// The Store's configuration cache polls Core every 10 seconds: until then the store is unknown there.
 			using (new AdaCallContext(bob))
 			{
-				for (int i = 0; i < 60 && !Knows(retrieval, db); i++)
-				{
-					Thread.Sleep(500);
-				}
 				Assert.Equal(0, retrieval.GetMessagesCount(db, "ann@example.org", Bob));
-				// His Outlook client polls before the mail comes, so the maintenance pass after the upload finds him in the
-				// updates cache (a first poll during the store's first pass can miss that pass's timestamps).
-				updates.GetUserTimestamps(Bob);
 			}
 			int id = Upload(core, db, "Across the host", "<" + Guid.NewGuid().ToString("N") + "@example.org>");
 
