@@ -4,6 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build BradaTro.slnx -nologo -v q
+# Every process that loads the embedded Firebird engine runs with its fstat loop mended (stubs/Firebird).
+export LD_PRELOAD="$PWD/build/bin/libfbfstat64.so"
 # WinTools.Tests' embedded Firebird lock folder (its runsettings), new for each run: a stale lock file left by a
 # killed run makes the embedded engine spin.
 rm -rf /tmp/wintools-tests-fblock && mkdir -p /tmp/wintools-tests-fblock

@@ -245,7 +245,7 @@ namespace HashGenerator
                 wizard1.CancelEnabled = false;
 
                 // get the server type of the db, in connection string' point of view
-                connectionString = string.Format("User=SYSDBA;Password=masterkey;Database={0};ServerType=1;Pooling=false;", this.tbFdbPath.Text);
+                connectionString = string.Format("User=SYSDBA;Password=masterkey;Database={0};ServerType=1;", this.tbFdbPath.Text);
 
                 // Only one background operation can run at a time. running is set only when this
                 // call actually started one.

@@ -57,6 +57,14 @@ namespace Core.Tests
 			service = InstallTree.StartService(BaseDir, "Core", Port);
 			core2 = InstallTree.StartService(BaseDir, "Core2", Core2Port);
 			store = InstallTree.StartService(BaseDir, "Store", StorePort);
+			RegisterClientChannel();
+		}
+
+		/// <summary>
+		/// The client channel of this process, carrying the caller's identity on every call.
+		/// </summary>
+		public static void RegisterClientChannel()
+		{
 			if (ChannelServices.GetChannel("core-client") == null)
 			{
 				IClientChannelSinkProvider client = new AdaClientSinkProvider(null, null);

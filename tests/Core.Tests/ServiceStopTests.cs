@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using BradaTro.Ada.Security;
+using BradaTro.CS;
+using Tests.Shared;
 using Xunit;
 
 namespace Core.Tests
@@ -9,18 +12,27 @@ namespace Core.Tests
 	/// Core's attendant service, started from its own install tree (on another port than the Core collection's),
 	/// stops on SIGTERM as a service manager stops it and on SIGINT as Ctrl+C does: every plug-in stopped, the
 	/// mailbox-sync plug-in among them, which has loaded the embedded Firebird client by then, and the process ended.
+	/// The Store component (on another port too) stops the same way once its daily maintenance has run.
 	/// </summary>
 	public class ServiceStopTests : IDisposable
 	{
 		private const int Port = 8027;
+		private const int StorePort = 8028;
 		private readonly string baseDir = InstallTree.LayOut();
+		private readonly string maintenance;
 
 		public ServiceStopTests()
 		{
-			foreach (string config in Directory.GetFiles(Path.Combine(baseDir, "Core", "Bin"), "BradaTro.Core*.config"))
+			foreach (string component in new string[] { "Core", "Store" })
 			{
-				File.WriteAllText(config, File.ReadAllText(config).Replace("8017", Port.ToString()));
+				foreach (string config in Directory.GetFiles(Path.Combine(baseDir, component, "Bin"), "BradaTro.*.config"))
+				{
+					File.WriteAllText(config, File.ReadAllText(config).Replace("8017", Port.ToString()).Replace("8018", StorePort.ToString()));
+				}
 			}
+			// The Store's maintenance passes every 3 seconds; its daily run is due at the first pass.
+			maintenance = Path.Combine(baseDir, "Store", "Data", "MaintenanceSettings.xml");
+			File.WriteAllText(maintenance, File.ReadAllText(maintenance).Replace("<Interval>10</Interval>", "<Interval>0.05</Interval>"));
 		}
 
 		public void Dispose()
@@ -53,6 +65,70 @@ namespace Core.Tests
 				{
 					core.Kill();
 				}
+			}
+		}
+	
+		/// <summary>
+		/// The administrator makes two Firebird stores with the new-store wizard's calls; the Store, started again, runs
+		/// its daily maintenance over them (and writes the next day's time back), then stops on Enter as from its
+		/// console, or on SIGTERM.
+		/// </summary>
+		[Theory]
+		[InlineData(null)]
+		[InlineData("TERM")]
+		public void StoreStopsAfterItsDailyRun(string signal)
+		{
+			Process core = InstallTree.StartService(baseDir, "Core", Port);
+			Process store = null;
+			try
+			{
+				string daily = File.ReadAllText(maintenance);
+				File.WriteAllText(maintenance, daily.Replace("2000-01-01", "2100-01-01"));
+				store = InstallTree.StartService(baseDir, "Store", StorePort);
+				CoreServiceFixture.RegisterClientChannel();
+				using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+				{
+					BradaTro.Store.Management management = (BradaTro.Store.Management)Activator.GetObject(typeof(BradaTro.Store.Management),
+						"tcp://127.0.0.1:" + StorePort + "/StoreManagement");
+					Database[] stores = new Database[2];
+					for (int i = 0; i < stores.Length; i++)
+					{
+						string connection = FirebirdTestStore.Config(Path.Combine(baseDir, "Store", "Data", "archive" + i + ".fdb"));
+						Store.Management.SchemaDetails details = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml,
+							Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
+						Assert.True(management.CheckConnection(connection, details));
+						Assert.True(management.GetSchemaType(connection, ref details));
+						Assert.True(management.CreateSchema(connection, ref details));
+						stores[i] = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FireBird, connection);
+					}
+					FirebirdTestStore.SetStores((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), "tcp://127.0.0.1:" + Port + "/CS"),
+						stores[0].Guid, stores);
+				}
+				InstallTree.Stop(store);
+				File.WriteAllText(maintenance, daily);
+				store = InstallTree.StartService(baseDir, "Store", StorePort);
+				for (int i = 0; i < 240 && File.ReadAllText(maintenance).Contains("2000-01-01"); i++)
+				{
+					System.Threading.Thread.Sleep(250);
+				}
+				Assert.DoesNotContain("2000-01-01", File.ReadAllText(maintenance));
+				if (signal == null)
+				{
+					store.StandardInput.WriteLine();
+				}
+				else
+				{
+					Process.Start("kill", "-s " + signal + " " + store.Id).WaitForExit();
+				}
+				Assert.True(store.WaitForExit(15000), "The Store still runs after its daily maintenance and " + (signal ?? "Enter"));
+			}
+			finally
+			{
+				if (store != null && !store.HasExited)
+				{
+					store.Kill();
+				}
+				InstallTree.Stop(core);
 			}
 		}
 	}

@@ -1,53 +1,22 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Xml;
-using BradaTro.Ada.Security;
-using BradaTro.CS;
 using Xunit;
 using static Web.Tests.WebSiteFixture;
 
 namespace Web.Tests
 {
 	/// <summary>
-	/// The site with the Store component and auditing on, to a Firebird audit database: the reports read it through the
-	/// Store's /AuditRetrieval.
+	/// The site with the Store component and the shipped auditing section (a Firebird audit database, the Store's
+	/// Data/audit.fdb): the reports read it through the Store's /AuditRetrieval.
 	/// </summary>
 	public class AuditSiteFixture : WebSiteFixture
 	{
 		public AuditSiteFixture()
 		{
-			// The Store sees a change of the configuration within 2 seconds instead of 30.
-			string storeConfig = Path.Combine(BaseDir, "Store", "Bin", "BradaTro.Store.exe.config");
-			File.WriteAllText(storeConfig, File.ReadAllText(storeConfig).Replace("\"CScacheTimer\" value=\"30\"", "\"CScacheTimer\" value=\"2\""));
 			StartStore("BradaTro.Store.exe");
-			try
-			{
-				XmlDocument config = new XmlDocument();
-				config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>" + Path.Combine(BaseDir, "Store", "Data", "audit.fdb") +
-					"</File><Login>SYSDBA</Login><Password>masterkey</Password></SqlDatabase></Config>");
-				AuditDatabase audit = new AuditDatabase();
-				audit.Guid = Guid.NewGuid().ToString();
-				audit.DatabaseName = "Audit";
-				audit.DatabaseType = BradaTro.CS.DatabaseType.FireBird;
-				audit.MessageType = BradaTro.CS.MessageType.Audit;
-				audit.Enabled = true;
-				audit.ConfigArchive = config.DocumentElement;
-				audit.ConfigBrowse = config.DocumentElement;
-				CSAuditing auditing = new CSAuditing();
-				auditing.Enabled = true;
-				auditing.Databases = new AuditDatabase[] { audit };
-				using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-					Remote<CSCoordinator>(CorePort, "CS").Auditing = auditing;
-			}
-			catch
-			{
-				Dispose();
-				throw;
-			}
 		}
 	}
 
@@ -105,14 +74,13 @@ namespace Web.Tests
 		}
 
 		[Fact]
-		public void The_data_integrity_report_offers_the_audit_database_server_but_no_primary_one()
+		public void The_data_integrity_report_chooses_the_primary_audit_database_server()
 		{
-			// The SQL Server trace data are read per server; without a primary audit database the server menu is
-			// disabled and nothing is chosen, so the list stays empty.
+			// The SQL Server trace data are read per server; the server menu is enabled with the shipped primary audit
+			// database's server chosen, and the Firebird audit database has no trace data, so the list stays empty.
 			string page = Load("auditing_dataintegrity.aspx", "(localhost)");
-			string servers = Regex.Match(page, "(?s)<span disabled=\"disabled\" id=\"[^\"]*comboServer\".*?</select>").Value;
-			Assert.Contains("(localhost)", servers);
-			Assert.Matches("<option value=\"\" selected=\"selected\">\\s*No primary audit database: choose one in the auditing settings.\\s*</option>", servers);
+			string servers = Regex.Match(page, "(?s)<span id=\"[^\"]*comboServer\".*?</select>").Value;
+			Assert.Matches("<option value=\"84db3f43-6a15-4ba7-ad0d-426c3c0f1a48\" selected=\"selected\">\\s*\\(localhost\\)\\s*</option>", servers);
 			Assert.Contains("No e-mails found.", page);
 		}
 

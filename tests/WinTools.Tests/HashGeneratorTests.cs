@@ -127,7 +127,7 @@ namespace WinTools.Tests
 		{
 			string missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".fdb");
 			Assert.False(new CGenerateHashFb().CheckVersion(
-				string.Format("User=SYSDBA;Password=masterkey;Database={0};ServerType=1;Pooling=false;", missing)));
+				string.Format("User=SYSDBA;Password=masterkey;Database={0};ServerType=1;", missing)));
 		}
 	}
 }
