@@ -93,13 +93,8 @@ namespace Core.Tests
 					Database[] stores = new Database[2];
 					for (int i = 0; i < stores.Length; i++)
 					{
-						string connection = FirebirdTestStore.Config(Path.Combine(baseDir, "Store", "Data", "archive" + i + ".fdb"));
-						Store.Management.SchemaDetails details = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml,
-							Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
-						Assert.True(management.CheckConnection(connection, details));
-						Assert.True(management.GetSchemaType(connection, ref details));
-						Assert.True(management.CreateSchema(connection, ref details));
-						stores[i] = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FireBird, connection);
+						stores[i] = StoreHostTests.CreateFirebirdStore(management,
+							FirebirdTestStore.Config(Path.Combine(baseDir, "Store", "Data", "archive" + i + ".fdb")));
 					}
 					FirebirdTestStore.SetStores((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), "tcp://127.0.0.1:" + Port + "/CS"),
 						stores[0].Guid, stores);

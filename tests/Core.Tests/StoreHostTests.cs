@@ -47,19 +47,25 @@ namespace Core.Tests
 		{
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
 			{
-				string connection = core.NewFirebirdStoreConnection();
-				Store.Management.SchemaDetails details = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml,
-					Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
-				BradaTro.Store.Management management = core.StoreManagement();
-				Assert.True(management.CheckConnection(connection, details));
-				Assert.True(management.GetSchemaType(connection, ref details));
-				Assert.True(management.CreateSchema(connection, ref details));
-
-				Database db = FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FireBird, connection);
+				Database db = CreateFirebirdStore(core.StoreManagement(), core.NewFirebirdStoreConnection());
 				db.DatabaseName = "Store host";
 				FirebirdTestStore.SetStores((CSCoordinator)Activator.GetObject(typeof(CSCoordinator), core.Url("CS")), db.Guid, db);
 				return new Guid(db.Guid);
 			}
+		}
+
+		/// <summary>
+		/// A Firebird store made with the new-store wizard's calls through the Store's /StoreManagement, as Core's
+		/// configuration lists it (not yet saved there).
+		/// </summary>
+		internal static Database CreateFirebirdStore(BradaTro.Store.Management management, string connection)
+		{
+			Store.Management.SchemaDetails details = new Store.Management.SchemaDetails(Store.Management.MessageType.Eml,
+				Store.Management.DatabaseType.FireBird, Store.Management.DatabaseType.None);
+			Assert.True(management.CheckConnection(connection, details));
+			Assert.True(management.GetSchemaType(connection, ref details));
+			Assert.True(management.CreateSchema(connection, ref details));
+			return FirebirdTestStore.Register(Guid.NewGuid().ToString(), BradaTro.CS.DatabaseType.FireBird, connection);
 		}
 
 		/// <summary>

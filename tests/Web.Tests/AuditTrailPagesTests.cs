@@ -85,8 +85,8 @@ namespace Web.Tests
 		}
 
 		/// <summary>
-		/// The report after the view master's Load request, once it shows expected (a warning by default): the services'
-		/// configuration caches learn of the audit database within their polling interval (until then the list is empty).
+		/// The report after the view master's Load request, once it shows expected (a warning by default), asked again
+		/// every 2 seconds for up to 40 seconds.
 		/// </summary>
 		private string Load(string path, string expected = "DisplayWarning(\"")
 		{
