@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using Tests.Shared;
@@ -101,7 +102,18 @@ namespace Core.Tests
 				}
 				InstallTree.Stop(store);
 				File.WriteAllText(maintenance, daily);
-				store = InstallTree.StartService(baseDir, "Store", StorePort);
+				// Started without waiting for its port: the wait for the daily run below covers its start. Its output
+				// (each plug-in's start and stop) is kept for the message of a failed stop.
+				store = InstallTree.Run("mono", "BradaTro.Store.exe", Path.Combine(baseDir, "Store", "Bin"), true);
+				StringBuilder output = new StringBuilder();
+				store.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e)
+				{
+					lock (output)
+					{
+						output.AppendLine(e.Data);
+					}
+				};
+				store.BeginOutputReadLine();
 				for (int i = 0; i < 240 && File.ReadAllText(maintenance).Contains("2000-01-01"); i++)
 				{
 					System.Threading.Thread.Sleep(250);
@@ -115,7 +127,11 @@ namespace Core.Tests
 				{
 					Process.Start("kill", "-s " + signal + " " + store.Id).WaitForExit();
 				}
-				Assert.True(store.WaitForExit(15000), "The Store still runs after its daily maintenance and " + (signal ?? "Enter"));
+				bool stopped = store.WaitForExit(15000);
+				lock (output)
+				{
+					Assert.True(stopped, "The Store still runs after its daily maintenance and " + (signal ?? "Enter") + "; its output:\n" + output);
+				}
 			}
 			finally
 			{
