@@ -11,4 +11,5 @@ export LD_PRELOAD="$PWD/build/bin/libfbfstat64.so"
 rm -rf /tmp/wintools-tests-fblock && mkdir -p /tmp/wintools-tests-fblock
 # A test host that hangs (for example on a Firebird lock) fails its run after 15 minutes instead of stalling CI.
 # -m:1 runs the test projects one after another: Core.Tests and Web.Tests start the services on their fixed ports.
-xvfb-run -a dotnet test BradaTro.slnx --no-build -nologo -m:1 --blame-hang-timeout 15m
+# -noreset: Xvfb otherwise resets when its last client leaves and refuses a WinForms host's quick second connection.
+xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test BradaTro.slnx --no-build -nologo -m:1 --blame-hang-timeout 15m
