@@ -271,8 +271,15 @@ namespace ArchiveStoresUpgrader
                     if (threadPool[i].ThreadState != System.Threading.ThreadState.Unstarted)
                     {
                         // Each worker gets up to 3000 ms to finish. With four workers, closing can
-                        // wait about 4 × 3000 ms = 12 s before the last abort.
-                        if (!threadPool[i].Join(3000))
+                        // wait about 4 × 3000 ms = 12 s before the last abort. Messages are pumped
+                        // during the wait so the workers' Invoke calls can complete.
+                        Stopwatch waitTimer = Stopwatch.StartNew();
+                        while (!threadPool[i].Join(50) && waitTimer.ElapsedMilliseconds < 3000)
+                        {
+                            Application.DoEvents();
+                        }
+
+                        if (!threadPool[i].Join(0))
                         {
                             Trace.WriteLine(
                                 string.Format(
