@@ -45,8 +45,12 @@ namespace copybix
 
                             Console.WriteLine("copying {0} -> {1}", filepath, dest);
                             // File.Copy without overwrite throws if the destination name already
-                            // exists, which ends the run.
-                            File.Copy(filepath, dest);
+                            // exists, so such a file is reported and skipped.
+                            if (File.Exists(dest)) {
+                                Console.WriteLine("skipping {0}: {1} already exists", filepath, dest);
+                            } else {
+                                File.Copy(filepath, dest);
+                            }
                         }
                     } else {
                         // Skips every entry starting with a dot, which includes the "." and ".."
