@@ -369,9 +369,9 @@ namespace DeploymentManager
                 result &= DeleteProductConfigEntry(Component.Core2, "ServerTag");
             }
             // PollingInterval is divided by 60.0 before it is written, so a value of 90 becomes
-            // "1.5". ToString uses the current culture, so some locales write a comma decimal
-            // separator.
-            string pollingInterval = (options.Core.PollingInterval / 60.0).ToString();
+            // "1.5". ToString uses the invariant culture, so the decimal separator is always a
+            // period.
+            string pollingInterval = (options.Core.PollingInterval / 60.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
             result &= UpdateConfigXmlExisting(GetDataSourcesConfig(Component.Core2), "//Settings/@Interval", pollingInterval);
 
             // The enveloper and logging settings files are namespaced, so their queries use the
