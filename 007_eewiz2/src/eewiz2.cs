@@ -1000,10 +1000,10 @@ namespace eewiz2
         {
             if (cBoxPublicFolder.Checked )
             {
-                tBoxURL.Text = tBoxURL.Text.Replace("exchange", "public");
+                tBoxURL.Text = ReplaceInUrlPath(tBoxURL.Text, "exchange", "public");
             }else
             {
-                tBoxURL.Text = tBoxURL.Text.Replace("public", "exchange");  
+                tBoxURL.Text = ReplaceInUrlPath(tBoxURL.Text, "public", "exchange");  
             }
 
             if (!cBoxCurrUser.Checked)
@@ -1020,6 +1020,15 @@ namespace eewiz2
                                 
             }
             ValidateExchangeForm();
+        }
+
+        private static string ReplaceInUrlPath(string url, string oldValue, string newValue)
+        {
+            int start = url.IndexOf("://");
+            start = start < 0 ? 0 : start + 3;
+            int pathStart = url.IndexOf('/', start);
+            if (pathStart < 0) return url;
+            return url.Substring(0, pathStart) + url.Substring(pathStart).Replace(oldValue, newValue);
         }
 
         private void wPageOwner_Show(object sender, EventArgs e)
