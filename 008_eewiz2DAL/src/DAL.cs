@@ -481,6 +481,7 @@ namespace eewiz2.DAL
                         stat.Skipped++;
                         stat.Total++;
                         Utilities.debug("Item not an Email....Skipping " + mClass);
+                        if (Marshal.IsComObject(mail)) Marshal.FinalReleaseComObject(mail);
                         continue;
                     }
 
@@ -493,6 +494,7 @@ namespace eewiz2.DAL
                         Utilities.debug("Email out of datetime range...Skipping");
                         stat.Skipped++;
                         stat.Total++;
+                        if (Marshal.IsComObject(mail)) Marshal.FinalReleaseComObject(mail);
                         continue;
                     }
 
