@@ -175,9 +175,9 @@ namespace eewiz2.DAL
                    formFields =
                         String.Format("destination={0}&flags=0&forcedownlevel=0&trusted=0&username={1}\\{2}&password={3}&isUtf8=1",
                         path,
-                        loginCredentials.Domain,
-                        loginCredentials.UserName,
-                        loginCredentials.Password);
+                        Uri.EscapeDataString(loginCredentials.Domain),
+                        Uri.EscapeDataString(loginCredentials.UserName),
+                        Uri.EscapeDataString(loginCredentials.Password));
                     formFields = encodeString(formFields);
                 }
                 else
@@ -186,8 +186,8 @@ namespace eewiz2.DAL
                         String.Format("destination={0}&flags=0&forcedownlevel=0&trusted=0&username={2}&password={3}&isUtf8=1",
                         path,
                         loginCredentials.Domain,
-                        loginCredentials.UserName,
-                        loginCredentials.Password);
+                        Uri.EscapeDataString(loginCredentials.UserName),
+                        Uri.EscapeDataString(loginCredentials.Password));
                     formFields = encodeString(formFields);
 
                 }
@@ -512,12 +512,12 @@ namespace eewiz2.DAL
             strm.Seek(0, SeekOrigin.Begin);
         }
 
-        //This for working with Self-Signed Certificates.
-        //an overload of callback for allowing self-signed certificates.
+        //Certificate validation callback.
+        //Accepts only certificates that pass standard validation.
         private static bool CheckCert(object sender, X509Certificate certificate,
                                  X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         #region Properties
