@@ -743,6 +743,8 @@ namespace LANDETRO.Common.Web.Localization
                 try
                 {
                     m_assembly = System.Reflection.Assembly.LoadWithPartialName(defAssembly);
+                    if (m_assembly == null)
+                        m_assembly = System.Reflection.Assembly.GetCallingAssembly();
                 }
                 catch (Exception ex)
                 {
