@@ -294,7 +294,13 @@ namespace LANDETRO.Common.Web.Localization
             }
             set
             {
-                this.settings[index] = (StringsProviderSetting)value;
+                StringsProviderSetting item = (StringsProviderSetting)value;
+                this.settings[index] = item;
+                if (this._isTrackingViewState)
+                {
+                    ((IStateManager)item).TrackViewState();
+                    this._saveAll = true;
+                }
             }
         }
 
