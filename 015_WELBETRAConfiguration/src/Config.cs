@@ -550,6 +550,7 @@ namespace WELBETRA.Configuration
             if (dbs != null)
             {
                 StreamWriter sw = null;
+                Exception writeError = null;
                 try
                 {
                     XmlSerializer xmlDecoder = new XmlSerializer(tempDbs.GetType());
@@ -562,12 +563,13 @@ namespace WELBETRA.Configuration
                     this.Updated = false;
 
                     // Subscribers are notified only after a successful write. Any failure is
-                    // traced and swallowed, and nothing is raised to the caller.
+                    // traced and raised to the caller once the lists have been pruned.
                     this.OnSettingsChanged(new EventArgs());
                 }
                 catch (Exception ex)
                 {
                     System.Diagnostics.Trace.WriteLine(string.Format("error: Write() failed - {0}", ex.Message), Config.CATEGORY);
+                    writeError = ex;
                 }
                 finally
                 {
@@ -580,6 +582,8 @@ namespace WELBETRA.Configuration
                 // Runs even when the write failed, so stores that no longer exist are pruned from
                 // both lists.
                 UpdateInfo();
+                if (writeError != null)
+                    throw new WELBETRAException(WELBETRAError.ConfigurationFailed, writeError);
             }
         }
 
