@@ -110,9 +110,14 @@ namespace WELBETRA.Worker {
 								Envelope evn = Envelope.Load(currentFileName);
 								// Compression is skipped when the envelope is already marked
 								// compressed or an .emc file already exists, so a retried file is
-								// not compressed twice. If Load returns null, the evn.Header
-								// access below throws, and the outer catch drops the rest of this
-								// scan.
+								// not compressed twice. An envelope that cannot be loaded is
+								// skipped, so the files behind it are still handled.
+								if (evn == null) {
+									Trace.WriteLine(entry.cFileName + " could not be loaded and is skipped.", Globals.CATEGORY);
+									++counter;
+									enumerator.MoveNext();
+									continue;
+								}
 								if (evn != null && evn.Source.Compressed == false && File.Exists(Path.ChangeExtension(Path.Combine(queuePath, evn.Source.File), "emc")) == false) {
 									//  Compress the file.
 									compressed = Compressor.Compress(Path.Combine(queuePath, evn.Source.File));
@@ -157,9 +162,10 @@ namespace WELBETRA.Worker {
                                        
                                         prefix = dateFolder;
 									
-										// currentFileName is a full path, so this check only looks
-										// at the prefix joined directly onto that path.
-										if (File.Exists(prefix + currentFileName)) {
+										// The check looks for the prefixed names the envelope and
+										// .eml file are moved to below.
+										if (File.Exists(Path.Combine(queuePath, prefix + Path.GetFileName(Path.ChangeExtension(currentFileName, "envelope." + queueNo)))) ||
+											File.Exists(Path.Combine(queuePath, prefix + Path.GetFileName(Path.ChangeExtension(currentFileName, "eml"))))) {
 											prefix += Guid.NewGuid();
 										}
 
