@@ -322,12 +322,12 @@ namespace HashGenerator
                 // Connects to master because no database has been chosen yet. This only proves the
                 // server and credentials work.
                 connectionString = string.Format("Initial Catalog=master;Data Source={0};Integrated Security=SSPI;",
-                         cmbSQLServer.Text.Trim());
+                         GetServerName().Trim());
             }
             else
             {
                 connectionString = string.Format("Initial Catalog=master;Data Source={0};User ID={1};Password={2};",
-                        cmbSQLServer.Text.Trim(), tbUserID.Text.Trim(), tbPassword.Text.Trim());
+                        GetServerName().Trim(), tbUserID.Text.Trim(), tbPassword.Text.Trim());
             }
 
             if (!backgroundWorker.IsBusy)
@@ -375,12 +375,12 @@ namespace HashGenerator
                 if (rbWindowsLogin.Checked)
                 {
                     connectionString = string.Format("Initial Catalog={0};Data Source={1};Integrated Security=SSPI;",
-                            cmbDatabase.Text.Trim(), cmbSQLServer.Text.Trim());
+                            cmbDatabase.Text.Trim(), GetServerName().Trim());
                 }
                 else
                 {
                     connectionString = string.Format("Initial Catalog={0};Data Source={1};User ID={2};Password={3};",
-                            cmbDatabase.Text.Trim(), cmbSQLServer.Text.Trim(), tbUserID.Text.Trim(), tbPassword.Text.Trim());
+                            cmbDatabase.Text.Trim(), GetServerName().Trim(), tbUserID.Text.Trim(), tbPassword.Text.Trim());
                 }
             }
         }
@@ -747,7 +747,7 @@ namespace HashGenerator
             wizard1.BackEnabled = false;
             wizard1.CancelEnabled = false;
             this.cmbDatabase.Items.Clear();
-            this.dbList = new CDBList(this.cmbSQLServer.Text,
+            this.dbList = new CDBList(GetServerName(),
                 this.rbWindowsLogin.Checked == true ? null : tbUserID.Text.Trim(),
                 this.rbWindowsLogin.Checked == true ? null : tbPassword.Text.Trim());
             if (!backgroundWorker.IsBusy)
