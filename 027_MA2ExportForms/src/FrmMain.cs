@@ -957,24 +957,37 @@ namespace MA2Export.Forms
         //==========================================================================
         private void Download()
         {
-			CGlobals.Trace("Download() >> ", String.Format("Downloading messages from {0}", m_cmbMA2DB.Text.Trim()));
+			// Control values are read on the UI thread, since this method runs on its own thread.
+			string db = null, server = null, user = null, password = null, spf = null;
+			bool windowsLogin = false;
+			this.Invoke((MethodInvoker)delegate
+			{
+				db              = m_cmbMA2DB.Text.Trim();
+				server          = m_cmbSQLServer.Text.Trim();
+				user            = m_tbUserID.Text.Trim();
+				password        = m_tbPassword.Text.Trim();
+				spf             = m_tbSPF.Text.Trim();
+				windowsLogin    = m_rbWindowsLogin.Checked;
+			});
 
-            m_download.SPF              = m_tbSPF.Text.Trim();
+			CGlobals.Trace("Download() >> ", String.Format("Downloading messages from {0}", db));
+
+            m_download.SPF              = spf;
 			// Builds the connection string from the current controls. Windows login uses SSPI; SQL
 			// login embeds the typed user and password.
 			string connectionString		= null;
 
 			//--- Windows authentication
-			if( m_rbWindowsLogin.Checked )
+			if( windowsLogin )
 				connectionString	= String.Format( "Initial Catalog={0};Data Source={1};Integrated Security=SSPI;",
-													m_cmbMA2DB.Text.Trim(),
-													m_cmbSQLServer.Text.Trim() );
+													db,
+													server );
 			else
 				connectionString	= String.Format("Initial Catalog={0};Data Source={1};User ID={2};Password={3};",
-													m_cmbMA2DB.Text.Trim(),
-													m_cmbSQLServer.Text.Trim(),
-													m_tbUserID.Text.Trim(),
-													m_tbPassword.Text.Trim() );
+													db,
+													server,
+													user,
+													password );
 
             m_download.ConnectionString = connectionString;
 
@@ -984,8 +997,11 @@ namespace MA2Export.Forms
                 m_download.Start();
             else
             {
-                CGlobals.ErrorMessage(this, "An abnormal error is encounterd.");  
-                SetNavButtons(NavigationButtons.NONE);
+                this.Invoke((MethodInvoker)delegate
+                {
+                    CGlobals.ErrorMessage(this, "An abnormal error is encounterd.");  
+                    SetNavButtons(NavigationButtons.NONE);
+                });
             }
 		}
 
