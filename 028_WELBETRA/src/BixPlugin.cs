@@ -227,9 +227,16 @@ namespace WELBETRA
                                 {
                                     inputFile  = Path.Combine(pickupPath, dir.cFileName);
                                     outputFile = Path.ChangeExtension(inputFile, "raw");
-                                    // File.Move throws if the .raw file already exists, which ends
-                                    // this pass through the outer catch.
-                                    File.Move(inputFile, outputFile);
+                                    // File.Move throws if the .raw file already exists; that only
+                                    // skips this file, so the rest of the batch is still renamed.
+                                    try
+                                    {
+                                        File.Move(inputFile, outputFile);
+                                    }
+                                    catch(Exception ex)
+                                    {
+                                        Trace.WriteLine("error: Failed to rename " + inputFile + " - " + ex.Message, CATEGORY);
+                                    }
                                 }
                             }
                             else
