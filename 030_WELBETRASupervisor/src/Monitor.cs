@@ -57,7 +57,7 @@ namespace WELBETRA.Supervisor {
 
 					// The delegate sets the backup lock during VSS participation, and the pass
 					// still runs inside that scope.
-					using(this.vssWriterListener.CheckVssParticipation(del)) {
+					using(this.vssWriterListener != null ? (IDisposable)this.vssWriterListener.CheckVssParticipation(del) : null) {
 						// No stores takes precedence over the folder checks, which only log while
 						// it holds.
 						if (CheckStores()) { //no need to check anything else
@@ -203,7 +203,7 @@ namespace WELBETRA.Supervisor {
 			try {
 				try {
 					// A failure here is only logged; vssWriterListener stays null and Process then
-					// fails each pass inside its own catch.
+					// runs its checks without VSS participation.
 					vssWriterListener = new VssWriterListener(CATEGORY, "LANDETRO.MailArchiver.WELBETRA");
 				}
 				catch (Exception ex) {
