@@ -236,6 +236,7 @@ namespace WELBETRA.Uploader
                   // The scope timeout is built with TimeSpan.FromMinutes, so the
                   // TransactionTimeout value is read as minutes even though it is held in
                   // transactionSeconds; a setting of 30 gives a 30 minute scope.
+                  bool transferred = false;
                   using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, TimeSpan.FromMinutes(transactionSeconds)))
                   {
                     // begin transfer transaction
@@ -272,9 +273,8 @@ namespace WELBETRA.Uploader
                       if (envelopesTransfered > 0)
                         Trace.WriteLine(" Transfer complete.", CATEGORY);
                       Trace.WriteLine(" Deleting transferred messages from queue.", CATEGORY);
-                      // transfer was successful, delete the envelopes
-                      foreach (DictionaryEntry de in fileList)
-                        DeleteFiles(de.Key.ToString());
+                      // transfer was successful, envelopes are deleted once the transaction commits
+                      transferred = true;
 
                       // complete transaction
                       scope.Complete();
@@ -289,6 +289,12 @@ namespace WELBETRA.Uploader
                         config.SetStoreActivity(new Guid(storeGuid), WELBETRA_Uploader_Resources.MessageTransferFailed);
                       }
                     }
+                  }
+                  // transaction committed, delete the envelopes
+                  if (transferred)
+                  {
+                    foreach (DictionaryEntry de in fileList)
+                      DeleteFiles(de.Key.ToString());
                   }
                 }
                 finally
