@@ -297,7 +297,7 @@ public class ArchiveStoresHelper
                                                 ? null
                                                 : updateConfig.Login,
                                     null,
-                                    string.IsNullOrEmpty(browseConfig.Login) || updateConfig.Login.Equals(browseConfig.Login, StringComparison.InvariantCultureIgnoreCase)
+                                    string.IsNullOrEmpty(browseConfig.Login) || string.Equals(updateConfig.Login, browseConfig.Login, StringComparison.InvariantCultureIgnoreCase)
                                                 ? null
                                                 : browseConfig.Login,
                                     null,
@@ -334,7 +334,7 @@ public class ArchiveStoresHelper
                                                 ? null
                                                 : updateConfig.Login,
                                     null,
-                                    string.IsNullOrEmpty(browseConfig.Login) || updateConfig.Login.Equals(browseConfig.Login, StringComparison.InvariantCultureIgnoreCase)
+                                    string.IsNullOrEmpty(browseConfig.Login) || string.Equals(updateConfig.Login, browseConfig.Login, StringComparison.InvariantCultureIgnoreCase)
                                                 ? null
                                                 : browseConfig.Login,
                                     null,
