@@ -108,9 +108,8 @@ public class AuditHelper
                     server.TracePath = AuditDatabases[i].TracePath;
                     server.Guid = AuditDatabases[i].Guid;
                     retVal.Add(server);
-                    // Dictionary.Add throws on a repeated Server; the catch below then ends the
-                    // whole scan and returns only the servers collected so far, unsorted.
-                    dupCheck.Add(config.Server, config.ServerName);
+                    // A repeated Server keeps a single key, holding the latest ServerName.
+                    dupCheck[config.Server] = config.ServerName;
                 }
             }
 
