@@ -109,9 +109,9 @@ namespace BradaTro.Mar6Admin.ManagementUI.Controls
 						{
 							foreach  (ListItem itm in dbList.Items)
 							{
-								// Matching is by prefix of the item text, and the first item that
-								// starts with the configured name is selected.
-								if (itm.Text.StartsWith(hostPage.SqlConfigDbo.SqlConfiguration.Database.Trim()))
+								// Matching is by the item text without the size, and the first item
+								// whose name equals the configured name is selected.
+								if (itm.Text.Substring(0, itm.Text.LastIndexOf("(") - 1) == hostPage.SqlConfigDbo.SqlConfiguration.Database.Trim())
 								{
 									itm.Selected = true;
                                     break;
