@@ -539,7 +539,7 @@ namespace BradaTro.Web.Code
 				if (xdFile == "Conversations")
 				{
 					XmlNodeList MetaDataNodes = myNodeList.Item(i).ChildNodes;
-					for (int i2 = 0; i2 < myNodeList.Count; i2++)
+					for (int i2 = 0; i2 < MetaDataNodes.Count; i2++)
 					{
 						xdFile = MetaDataNodes.Item(i2).Attributes["Name"].Value.ToString();
 						if (xdFile == "Mailboxes")
@@ -550,7 +550,7 @@ namespace BradaTro.Web.Code
 								if (mailNodes.Item(i3).Attributes != null && mailNodes.Item(i3).Attributes["Page"].Value!=null)
 								{
 									xdFile = mailNodes.Item(i3).Attributes["Page"].Value.ToString();
-									if (xdFile.IndexOf(usrGuid)>-1){
+									if (xdFile.IndexOf(usrGuid, StringComparison.OrdinalIgnoreCase)>-1){
 										blnIsFound=true;
 									}
 								}
@@ -602,7 +602,7 @@ namespace BradaTro.Web.Code
 				if (xdFile == "Conversations")
 				{
 					XmlNodeList MetaDataNodes = myNodeList.Item(i).ChildNodes;
-					for (int i2 = 0; i2 < myNodeList.Count; i2++)
+					for (int i2 = 0; i2 < MetaDataNodes.Count; i2++)
 					{
 						xdFile = MetaDataNodes.Item(i2).Attributes["Name"].Value.ToString();
 						if (xdFile == "Mailboxes")
@@ -613,7 +613,7 @@ namespace BradaTro.Web.Code
 								if (mailNodes.Item(i3).Attributes != null && mailNodes.Item(i3).Attributes["Page"].Value !=null)
 								{
 									xdFile = mailNodes.Item(i3).Attributes["Page"].Value.ToString();
-									if (xdFile.IndexOf(usrGuid)>-1){
+									if (xdFile.IndexOf(usrGuid, StringComparison.OrdinalIgnoreCase)>-1){
 										//does exits
 										blnIsFound=true;
 									}
@@ -716,7 +716,7 @@ namespace BradaTro.Web.Code
 				if (xdFile == "Conversations")
 				{
 					XmlNodeList MetaDataNodes = myNodeList.Item(i).ChildNodes;
-					for (int i2 = 0; i2 < myNodeList.Count; i2++)
+					for (int i2 = 0; i2 < MetaDataNodes.Count; i2++)
 					{
 						xdFile = MetaDataNodes.Item(i2).Attributes["Name"].Value.ToString();
 						if (xdFile == "Mailboxes")
@@ -734,7 +734,7 @@ namespace BradaTro.Web.Code
 									}
 								}
 							}
-							i2 = myNodeList.Count;  // since outer loop is iterator
+							i2 = MetaDataNodes.Count;  // since outer loop is iterator
 						}
 					}
 					i = myNodeList.Count;  // since outer loop is iterator and avoid subnode node count(longer time process)
