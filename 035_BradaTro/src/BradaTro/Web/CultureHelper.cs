@@ -89,7 +89,7 @@ namespace BradaTro.Web
 
 				// help is available for English, German, Italian and Spanish.
 				// Help for the startup guide pages ("/user/") should always be English
-				if (!strHelpLink.Contains("/user/") && !lang.Equals("de", StringComparison.InvariantCultureIgnoreCase) && !lang.Equals("es", StringComparison.InvariantCultureIgnoreCase) && !lang.Equals("it", StringComparison.InvariantCultureIgnoreCase))
+				if (strHelpLink.Contains("/user/") || (!lang.Equals("de", StringComparison.InvariantCultureIgnoreCase) && !lang.Equals("es", StringComparison.InvariantCultureIgnoreCase) && !lang.Equals("it", StringComparison.InvariantCultureIgnoreCase)))
 				{
 					// Any language other than de, es or it, and any "/user/" link, falls back to
 					// English.
