@@ -54,6 +54,7 @@ namespace BradaTro.Web
 
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             try
             {
                 this.StringsProvider1.BeginInit();
