@@ -278,7 +278,7 @@ namespace BradaTro.Web
             //select DB
             if (selectedIdx != -1 && selectedIdx < comboDB.Items.Count)
                 comboDB.SelectedIndex = selectedIdx;
-            else
+            else if (comboDB.Items.Count > 0)
                 comboDB.SelectedIndex = 0;
 
 		    return visibleCount;
@@ -306,7 +306,7 @@ namespace BradaTro.Web
             // before it binds.
             AccountsGrid.ConnectionId = comboDB.SelectedValue;
             //copy the grid name too in case the user only lists the accounts
-            AccountsGrid.ConnectionName = comboDB.SelectedItem.Text; //connection name
+            AccountsGrid.ConnectionName = comboDB.SelectedItem != null ? comboDB.SelectedItem.Text : ""; //connection name
             AccountsGrid.DataBind();
         }
 		#endregion grid control
