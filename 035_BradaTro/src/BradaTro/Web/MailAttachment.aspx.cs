@@ -272,6 +272,11 @@ namespace BradaTro.Web
 						{
 							Response.BinaryWrite(binAtt);   
 						}
+						else
+						{
+							System.Diagnostics.Trace.WriteLine("Warning: attachment chunk not returned", _cat);
+							break;
+						}
 						
 						alreadyReadSize = alreadyReadSize + binAtt.Length;
 
