@@ -221,7 +221,7 @@ namespace BradaTro.Web
 				{
 					Response.ContentEncoding = System.Text.Encoding.GetEncoding(destCodePage);
 				}
-				catch (NotSupportedException ex)
+				catch (Exception ex)
 				{
 					System.Diagnostics.Trace.WriteLine("Warning: encoding not supported " + ex.Message, _cat);
 					Response.ContentEncoding = System.Text.Encoding.Default;
@@ -236,7 +236,7 @@ namespace BradaTro.Web
 				{
 					reader = new StreamReader(ss, System.Text.Encoding.GetEncoding(sourceCodePage));
 				}
-				catch (NotSupportedException ex)
+				catch (Exception ex)
 				{
 					System.Diagnostics.Trace.WriteLine("Warning: encoding not supported " + ex.Message, _cat);
 					reader = new StreamReader(ss, System.Text.Encoding.Default);
