@@ -478,6 +478,23 @@ namespace BradaTro.Web
 		}
 
 		/// <summary>
+		/// Returns the text as the body of a quoted JavaScript string literal. Quotes, backslashes,
+		/// markup characters and control characters are written as \u escapes.
+		/// </summary>
+		private static string JsStringEscape(string s)
+		{
+			StringBuilder sb = new StringBuilder();
+			foreach (char c in s)
+			{
+				if (c == '\\' || c == '"' || c == '\'' || c == '<' || c == '>' || c == '&' || c < ' ' || c == '\u2028' || c == '\u2029')
+					sb.AppendFormat("\\u{0:x4}", (int)c);
+				else
+					sb.Append(c);
+			}
+			return sb.ToString();
+		}
+
+		/// <summary>
 		/// Method that reads email message from database and refresh screen
 		/// </summary>
 		protected void Refresh()
@@ -755,8 +772,8 @@ namespace BradaTro.Web
 					// matches index n of inlineImagesUrls on the client.
 					foreach (string key in inlineImages.Keys)
 					{
-						keyList.AppendFormat("\"{0}\",", key);
-						urlList.AppendFormat("\"{0}\",", inlineImages[key]);
+						keyList.AppendFormat("\"{0}\",", JsStringEscape(key));
+						urlList.AppendFormat("\"{0}\",", JsStringEscape(inlineImages[key]));
 					}
 
 					//remove trailling comma
