@@ -75,9 +75,10 @@ namespace BradaTro.Web
             {
                 string decodedQueryString = Server.UrlDecode(Page.ClientQueryString.TrimStart('?'));
                 decodedQueryString = decodedQueryString.Split('?')[0];
-                if (decodedQueryString.StartsWith(Request.ApplicationPath, StringComparison.InvariantCultureIgnoreCase))
+                string appPath = Request.ApplicationPath.TrimEnd('/') + "/";
+                if (decodedQueryString.StartsWith(appPath, StringComparison.InvariantCultureIgnoreCase))
                 {// some times Context.Request.ApplicationPath.Length + 1 is out by one!!! In live HTTP for example
-                    decodedQueryString = decodedQueryString.Remove(0, Request.ApplicationPath.Length + 1).ToLower();
+                    decodedQueryString = decodedQueryString.Remove(0, appPath.Length).ToLower();
                 }
                 if (!String.IsNullOrEmpty(ConfigurationManager.AppSettings["NonFramedFiles"]))
                 {
