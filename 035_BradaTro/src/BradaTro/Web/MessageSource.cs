@@ -347,10 +347,10 @@ namespace BradaTro.Web
 				            outputStream = Response.OutputStream;
 			            }
 
-			            if (messageSize > 0)
+			            if (messageSize > 0 && !forceDecompress)
 			            {
-				            // Content-Length is the stored size. With decompression on the server,
-				            // the bytes sent can exceed it.
+				            // Content-Length is the stored size. It is left out when the server
+				            // decompresses, since the bytes sent can exceed it.
 				            Response.AppendHeader("Content-Length", size.ToString());
 			            }
 
