@@ -373,9 +373,8 @@ namespace BradaTro.Web
                     this.plhResults.Visible = true;
                     // The raw stored XML is handed on unchanged as auditing information.
                     ResultsList.AuditingInfo = node.InnerXml;
-                    // holder.Query is used here without the null check made above, so a stored
-                    // folder with no query throws at this point and is caught below.
-                    if (holder.Query.Sort)
+                    // A stored folder with no query has no sort settings.
+                    if (holder.Query != null && holder.Query.Sort)
                     {
                         ResultsList.Sort = true;
                         ResultsList.SortField = holder.Query.SortField;
@@ -384,7 +383,7 @@ namespace BradaTro.Web
 
                     // SetResultEmpty is decided from the folder lists of the holder and of the
                     // query:
-                    if (holder.Query.SearchQuery == null)
+                    if (holder.Query == null || holder.Query.SearchQuery == null)
                     {
                         System.Diagnostics.Trace.WriteLine("holder_Query_SearchQuery is null", _cat);
                         if (holder.Folders == null)
@@ -482,7 +481,7 @@ namespace BradaTro.Web
 
                     // Binding comes last so that every option set above, including the sort
                     // fields, is in place when the search runs.
-                    ResultsList.DataBind2(holder.Query.Sort);
+                    ResultsList.DataBind2(holder.Query != null && holder.Query.Sort);
                     System.Diagnostics.Trace.WriteLine("Done", _cat);
                 }
                 catch (Exception se)
