@@ -184,8 +184,8 @@ namespace BradaTro.Web.UserControls
             this.Page.AsyncTimeout = TimeSpan.FromMinutes(10);
 
 
-            // Returning null from here leaves the page with no result to wait on; the error has
-            // already been passed to DisplayException.
+            // On an error an already completed result is returned so the page ends the task; the
+            // error has already been passed to DisplayException.
             IAsyncResult ar;
             try
             {
@@ -236,7 +236,8 @@ namespace BradaTro.Web.UserControls
             {
                 System.Diagnostics.Trace.WriteLine("Error: BeginPopulateList " + se, _cat);
                 DisplayException(se);
-                ar = null;
+                ar = new FailedResult(state);
+                if (cb != null) cb(ar);
             }
             finally
             {
@@ -253,6 +254,29 @@ namespace BradaTro.Web.UserControls
             return ar;
         }
 
+        private sealed class FailedResult : IAsyncResult
+        {
+            private readonly object state;
+            private ManualResetEvent handle;
+
+            public FailedResult(object state) { this.state = state; }
+
+            public object AsyncState { get { return state; } }
+
+            public WaitHandle AsyncWaitHandle
+            {
+                get
+                {
+                    if (handle == null) handle = new ManualResetEvent(true);
+                    return handle;
+                }
+            }
+
+            public bool CompletedSynchronously { get { return true; } }
+
+            public bool IsCompleted { get { return true; } }
+        }
+
         void TimeoutPopulateList(IAsyncResult ar)
         {
             System.Diagnostics.Trace.WriteLine("Warning: Timeout accounts list bind", _cat);
@@ -267,6 +291,7 @@ namespace BradaTro.Web.UserControls
         /// </summary>
         void EndPopulateList(IAsyncResult ar)
         {
+            if (ar is FailedResult) return;
 
             // If the browser has gone, the counts are neither resolved nor audited; Response.End
             // stops the request here.
