@@ -322,6 +322,9 @@ namespace BradaTro.Web.UserControls
 
                 if ((!Page.IsPostBack) && (!blnPrintView))
                 {
+                    allDatabases = StringsProvider1.GetString("/common_auditing..AllDatabases");
+                    allRules = StringsProvider1.GetString("/common_auditing..AllRules");
+
                     // The sort combos and store/policy lists are loaded before the filter combos.
                     LoadComboSortInformation();
                     LoadComboFilterInformation();
