@@ -234,6 +234,7 @@ namespace BradaTro.Web.UserControls
                     #region InitialiseComboBoxInformation
                     try
                     {
+                        allDatabases = StringsProvider1.GetString("/common_auditing..AllDatabases");
                         LoadComboSortInformation();
                         LoadComboFilterInformation();
                     }
@@ -293,6 +294,7 @@ namespace BradaTro.Web.UserControls
                 // The grid reloads from page 0 because a new filter or sort can change how many
                 // pages there are. The print link is rebuilt after the new state is saved, so it
                 // matches what the grid shows.
+                RadBulkImportResultsGrid.MasterTableView.CurrentPageIndex = 0;
                 PopulateImportData(0);
                 setupQueryString();
             }
