@@ -160,6 +160,8 @@ namespace BradaTro.Web.UserControls {
 				TXB_Login.CssClass = "editbox";
 				TXB_Password.CssClass = "editbox";
 				AuthenticationType = SqlAuthentication.SqlServer;
+				Login = TXB_Login.Text;
+				Password = TXB_Password.Text;
 			} else {
 				TXB_Login.CssClass = "editbox editbox_disabled";
 				TXB_Password.CssClass = "editbox editbox_disabled";
