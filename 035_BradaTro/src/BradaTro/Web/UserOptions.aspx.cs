@@ -100,10 +100,10 @@ namespace BradaTro.Web
 				// re-shown after a postback that left either combo different from the state
 				// recorded on first load.
 				var rppSelected = comboResultsPP.SelectedIndex;
-				// Assumes both ViewState entries were stored on first load; a postback whose first
-				// load was skipped by the rcbID check would leave them null and the cast would
-				// throw.
-				if ((rppSelected != (int)ViewState["comboResultsPP"]) || (comboLanguages.SelectedIndex != (int)ViewState["comboLanguages"]))
+				// Both ViewState entries are stored together on first load; when that load was
+				// skipped by the rcbID check they are null and the comparison is skipped.
+				if (ViewState["comboResultsPP"] != null && ViewState["comboLanguages"] != null &&
+					((rppSelected != (int)ViewState["comboResultsPP"]) || (comboLanguages.SelectedIndex != (int)ViewState["comboLanguages"])))
 				{
 					ClientScript.RegisterStartupScript(typeof(string), "GetDisplayUnsavedItemsScript", "<script>" + vm.GetDisplayUnsavedItemsScript() + "</script>");
 				}
