@@ -67,6 +67,7 @@ namespace BradaTro.Web
         /// </summary>
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             try
             {   
                 ((ISupportInitialize)StringsProvider1).BeginInit();
