@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Security;
 using System.Text;
 using System.Web;
 using System.Web.UI;
@@ -910,8 +911,7 @@ namespace BradaTro.Web
         }
 
         /// <summary>
-        /// The values are inserted without XML escaping. Only '&amp;' is escaped afterwards, so
-        /// '&lt;' in a password would still break the XML. On error the result is empty.
+        /// The values are XML-escaped before they are inserted. On error the result is empty.
         /// </summary>
         public string GetConnectionString(SqlAuthentication authentication, string login, string password, bool noDb)
         {
@@ -920,17 +920,17 @@ namespace BradaTro.Web
             {
                 connectionString = String.Format(
                     "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>",
-                    SqlConfigDbo.SqlConfiguration.Server,
-                    noDb ? string.Empty : SqlConfigDbo.SqlConfiguration.Database,
-                    login,
-                    password,
+                    SecurityElement.Escape(SqlConfigDbo.SqlConfiguration.Server),
+                    noDb ? string.Empty : SecurityElement.Escape(SqlConfigDbo.SqlConfiguration.Database),
+                    SecurityElement.Escape(login),
+                    SecurityElement.Escape(password),
                     authentication.ToString());
             }
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine("Error: GetconnectionString: " + e.Message, LogFile);
             }
-            return connectionString.Replace("&", "&amp;");
+            return connectionString;
         }
         #endregion
         
