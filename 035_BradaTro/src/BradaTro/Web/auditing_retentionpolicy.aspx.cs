@@ -135,6 +135,7 @@ namespace BradaTro.Web
 				// trace.
 				this.DisplayException(firstException, this.StringsProvider1.GetString("/common_auditing..ErrorOccuredWhileInitialisingPage"), "an error occured in initialization");
 			}
+			base.OnInit(e);
 		}
 
 		#endregion
