@@ -68,6 +68,7 @@ namespace BradaTro.Web
         /// </summary>
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             try
             {
                 this.StringsProvider1.BeginInit();
