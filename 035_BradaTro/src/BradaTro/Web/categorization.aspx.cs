@@ -232,9 +232,8 @@ namespace BradaTro.Web
 
             if (e.CommandName == "Delete")
             {
-                // Uses the selected row rather than e.Item, so a row must be selected or the index
-                // throws.
-                string ruleGuid = ((System.Collections.Hashtable)gridRules.MasterTableView.DataKeyValues[gridRules.SelectedItems[0].ItemIndex])["Guid"].ToString();
+                // Uses the row whose command was clicked.
+                string ruleGuid = ((System.Collections.Hashtable)gridRules.MasterTableView.DataKeyValues[e.Item.ItemIndex])["Guid"].ToString();
                 category.DeleteRule(ruleGuid);
                 StoreAndRebind();
             }
@@ -245,11 +244,11 @@ namespace BradaTro.Web
         }
 
         /// <summary>
-        /// Opens the window for the currently selected rule.
+        /// Opens the window for the rule in the clicked row.
         /// </summary>
         protected void gridRules_EditCommand(object source, GridCommandEventArgs e)
         {
-			string ruleGuid = ((System.Collections.Hashtable)gridRules.MasterTableView.DataKeyValues[gridRules.SelectedItems[0].ItemIndex])["Guid"].ToString();
+			string ruleGuid = ((System.Collections.Hashtable)gridRules.MasterTableView.DataKeyValues[e.Item.ItemIndex])["Guid"].ToString();
 			int ruleIndex = category.FindByGuid(ruleGuid);
             if (ruleIndex < 0)
                 throw new ArgumentOutOfRangeException();
