@@ -455,7 +455,7 @@ namespace BradaTro.Web
           case (ViewMaster.PageAction.Refresh):
 						System.Diagnostics.Trace.WriteLine("Full refresh", _cat);
 						mhelp=new MailHelper(this.Context);                                   // Instantiate MailHelper
-						mhelp.GetMailboxGUIDFromURL(Request.RawUrl);                    // Get mailbox GUID from URL
+						mhelp.setMailboxXMLValue(mhelp.GetMailboxGUIDFromURL(Request.RawUrl), null); // Get mailbox GUID from URL and clear cached XML
 						mhelp=null;                                                     // Destroy mailhelper
 						System.Diagnostics.Trace.WriteLine("Info: XML file in cache is cleared ", _cat);
 						Refresh();
