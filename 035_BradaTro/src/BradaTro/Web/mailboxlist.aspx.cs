@@ -110,6 +110,7 @@ public class mailboxlist : System.Web.UI.Page
             if (!this.Page.IsPostBack && !this.Page.ClientQueryString.StartsWith("rcbID", StringComparison.InvariantCultureIgnoreCase) /*rcbID=RCB237252*/)
             {
                 Refresh();
+                strMailboxViewLabel = chkMailboxUserNameStyle.Checked ? "full" : "partial";
                 AdaIdentity userInfo = (AdaIdentity)AdaHelper.CurrentUser.Identity;
                 // The style from the first load is stored once as the baseline. The comparison
                 // below treats any difference from it as an unsaved change.
@@ -319,6 +320,7 @@ public class mailboxlist : System.Web.UI.Page
                 
                 this.Context.Profile.SetPropertyValue("MailboxUserNameStyle", strMailboxViewLabel);
                 System.Diagnostics.Trace.WriteLine("Saved", _cat);
+                this.ViewState["MailboxUserNameStyle"] = strMailboxViewLabel;
 
                 //
                 // Now save the list of mailboxes if something changed
@@ -377,6 +379,7 @@ public class mailboxlist : System.Web.UI.Page
                     this.ClientScript.RegisterStartupScript(typeof(string), "populateFields", "<script>UpdateTree();</script>");
                 }
                 
+                this.ViewState["ChangedMailbox"] = false;
                 System.Diagnostics.Trace.WriteLine("Saved Mailbox", _cat);
                 vm.DisplaySaveSuccess();
             }
