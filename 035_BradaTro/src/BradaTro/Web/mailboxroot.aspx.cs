@@ -499,7 +499,7 @@ namespace BradaTro.Web
 							}
 							else
 							{
-								newNode.Value = parentNode.Value + "\\" + addQuotesForSearch(System.Web.HttpUtility.HtmlDecode(GetFolderName(childNode, false)));
+								newNode.Value = parentNode.Value + "\\" + addQuotesForSearch(System.Web.HttpUtility.HtmlDecode(GetFolderName(childNode, false).Replace("&nbsp;"," ")));
 							}
 						}
 						else
