@@ -326,9 +326,8 @@ namespace BradaTro.Web
             switch (e.CommandName)
             {
                 case "Delete":
-                    // Delete acts on the first selected row, not necessarily the row whose command
-                    // was clicked.
-                    string uidDel = ((Hashtable)gridRules.MasterTableView.DataKeyValues[gridRules.SelectedItems[0].ItemIndex])["Guid"].ToString();
+                    // Delete acts on the row whose command was clicked.
+                    string uidDel = ((Hashtable)gridRules.MasterTableView.DataKeyValues[e.Item.ItemIndex])["Guid"].ToString();
                     retention.DeleteRule(uidDel);
 
                     StoreAndRebind();
@@ -352,7 +351,7 @@ namespace BradaTro.Web
             //directly off the hidden field itself.
 
             //Read out the selected rules guid
-            string guid = ((Hashtable)gridRules.MasterTableView.DataKeyValues[gridRules.SelectedItems[0].ItemIndex])["Guid"].ToString();
+            string guid = ((Hashtable)gridRules.MasterTableView.DataKeyValues[e.Item.ItemIndex])["Guid"].ToString();
             int index = retention.FindByGuid(guid);
             if (index < 0)
                 throw new ArgumentOutOfRangeException();
