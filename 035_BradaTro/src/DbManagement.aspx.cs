@@ -426,7 +426,7 @@ public class Pages_DbManagement : System.Web.UI.Page
                             Config dbconfig = Config.LoadXml(pdb.ConfigArchive.OuterXml);
                             sqlconfig = dbconfig.SqlConfiguration;
 
-                            if (audits.TryGetValue(sqlconfig.ServerName, out ad))
+                            if (audits.TryGetValue(string.IsNullOrEmpty(sqlconfig.ServerName) ? "(localhost)" : sqlconfig.ServerName, out ad))
                             {
                                 // Audit change for the SQL server of the removed store. It always
                                 // uses Windows impersonation and sends an empty login and
@@ -661,8 +661,8 @@ public class Pages_DbManagement : System.Web.UI.Page
             // The posted value is a comma-separated list read by position: [0] the store XML, [1]
             // the index or auditing XML, [2] the grid id, [3] the audit data. Each part is Base64
             // of UTF-16 text, matching the Encoding.Unicode used when the page sends data out. A
-            // value with fewer than four parts throws here, and the catch below only traces the
-            // error.
+            // value with fewer than four parts throws here, and the catch below traces and
+            // displays the error.
             byte[] b = Convert.FromBase64String(result[3]);
             xmlData = Encoding.Unicode.GetString(b);
 
@@ -719,9 +719,8 @@ public class Pages_DbManagement : System.Web.UI.Page
                 // whatever value the dialog sent.
                 index.Active = false;
 
-                // The index is keyed by the configId hidden field posted with this form. For an
-                // added store that field was registered empty.
-                this.csPoolDatabases.UpdateIndex(index, Request.Form["configId"]);
+                // The index is keyed by the Guid of the store returned from the dialog.
+                this.csPoolDatabases.UpdateIndex(index, pdb.Guid);
                 this.StoreAndRebind();
             }
             else
@@ -741,6 +740,9 @@ public class Pages_DbManagement : System.Web.UI.Page
 		catch(Exception ex)
 		{
 			System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to update settings: {0}",ex.Message), _cat);
+			BradaTro.Web.ConfigurationViewMaster vm = this.Master as BradaTro.Web.ConfigurationViewMaster;
+			if (vm != null)
+				vm.DisplayException(ex);
 		}
 	}
 
