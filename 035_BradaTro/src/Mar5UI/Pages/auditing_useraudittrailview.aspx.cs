@@ -323,7 +323,7 @@ namespace Mar5UI.Pages
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI);
                         else
@@ -345,7 +345,7 @@ namespace Mar5UI.Pages
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI_0 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_0 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_0);
                         else
@@ -367,7 +367,7 @@ namespace Mar5UI.Pages
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI_1 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_1 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_1);
                         else
@@ -388,7 +388,7 @@ namespace Mar5UI.Pages
                         phForwardedTo.Visible = false;
                         phMessageId.Visible = false;
                         phLinkToEmail.Visible = true;
-                        string strURI_2 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_2 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_2);
                         else
@@ -414,7 +414,7 @@ namespace Mar5UI.Pages
                         phArchiveStore.Visible = true;
                         lblArchiveStoreValue.Text = getArchiveStoreValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI_3 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_3 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_3);
                         else
@@ -428,7 +428,7 @@ namespace Mar5UI.Pages
                         phAttachementName.Visible = true;
 
                         long lngFileSize = long.Parse(getValue(arr2DKeyValueMetaData, "size"));
-                        string strAttachemntViewURI = String.Format("{0}/attachment.aspx?id={1}&connectionId={2}&aid={3}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData), getValue(arr2DKeyValueMetaData, "aid"));
+                        string strAttachemntViewURI = String.Format("{0}/attachment.aspx?id={1}&connectionId={2}&aid={3}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData), HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "aid")).Replace("'", "%27"));
                         if (blnArchiveStoreExists)
                             lblAttachementNameValue.Text = String.Format("<a href='{0}' target='_top'>{1} ({2})</a>", strAttachemntViewURI, HttpUtility.HtmlEncode(getValue(arr2DKeyValueMetaData, "fname")), getReadableFileSize(lngFileSize));
                         else
@@ -443,7 +443,7 @@ namespace Mar5UI.Pages
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI_4 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_4 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
 
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_4);
@@ -470,7 +470,7 @@ namespace Mar5UI.Pages
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI_5 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_5 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_5);
                         else
@@ -494,7 +494,7 @@ namespace Mar5UI.Pages
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        string strURI_6 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, getValue(arr2DKeyValueMetaData, "id"), getDBGUIdValue(objActionData));
+                        string strURI_6 = String.Format("{0}/mailview.aspx?id={1}&connectionId={2}", Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arr2DKeyValueMetaData, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (blnArchiveStoreExists)
                             lblLinkToEmailValue.Text = String.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>Click to view Email</a>", strURI_6);
                         else
