@@ -145,7 +145,7 @@ namespace Mar5UI.Pages
                     else
                     {
 
-                        lblTraceDetail.Text = getSQLServerTrace(strServer, intTraceID);
+                        lblTraceDetail.Text = Server.HtmlEncode(getSQLServerTrace(strServer, intTraceID));
                         lblTraceDetail.Visible = true;
                         lblTrace.Text = "Microsoft SQL Server Trace";
                         RadDataIntegrityDataGrid.Visible = false;
