@@ -313,6 +313,7 @@ namespace Mar5UI.UserControls
                 else
                 {
                     System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [" + _subcat + "]", _cat);
+                    strQuerystring = "";
                 }
 
                 // Check if printpreview should be disabled
@@ -325,8 +326,8 @@ namespace Mar5UI.UserControls
                     if ((((int)ViewState["filterchosen"] == 0) && ((int)ViewState["filterdaterange"] > 0)) || (((int)ViewState["filterchosen"] == 1) && ViewState["filterconfiguser"].ToString() != String.Empty) || (((int)ViewState["filterchosen"] == 2) && ViewState["filteraffecteduser"].ToString() != String.Empty) || (((int)ViewState["filterchosen"] == 3) && ((int)ViewState["filterpermission"] > 0)))
                     {
                         // From here on, strQuerystring holds JavaScript for the page to run, not a
-                        // bare query string. Calling setupQueryString twice would wrap an already
-                        // wrapped script.
+                        // bare query string. Each call to setupQueryString rebuilds it from
+                        // ViewState.
                         strQuerystring = string.Format("window.open('{0}', '_blank', 'toolbar=no, menubar=yes, status=yes, scrollbars=yes, resizable=yes')", "auditing_accesscontrol_printview.aspx?" + strQuerystring);
                     }
                     else
@@ -338,7 +339,7 @@ namespace Mar5UI.UserControls
                 {
                     // No filter has been applied yet, for example on first load, so the print
                     // button goes to the warning page. If the ViewState date was also missing,
-                    // strQuerystring may still hold its earlier value and end up embedded here.
+                    // strQuerystring is empty here.
                     strQuerystring = string.Format("openPrintPreviewPopupWindow('auditing_printpreview_warning.aspx?prntPg=1&{0}');", strQuerystring);
                 }
             }
