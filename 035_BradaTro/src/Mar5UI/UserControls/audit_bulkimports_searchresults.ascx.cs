@@ -306,6 +306,7 @@ namespace Mar5UI.UserControls
                 #endregion PUTTING IN THE STATES
 
                 // A new filter or sort always starts again at the first page.
+                RadBulkImportResultsGrid.MasterTableView.CurrentPageIndex = 0;
                 PopulateImportData(0);
 
                 // reinitialize the querystring
