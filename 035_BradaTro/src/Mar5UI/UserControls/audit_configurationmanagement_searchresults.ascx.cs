@@ -260,7 +260,7 @@ namespace Mar5UI.UserControls
 
                     // The date picker defaults to today, and this is the date saved when the user
                     // applies a filter.
-                    txtDate.SelectedDate = DateTime.Now;
+                    txtDate.SelectedDate = DateTime.Today;
                 }
             }
             catch (Exception se)
@@ -377,7 +377,8 @@ namespace Mar5UI.UserControls
                 {
                     // The order list must line up with the sort column: date uses newest/oldest
                     // wording, and user and section use A/Z wording. Order index 0 maps to the
-                    // ascending SortColumn in getAllConfigurationData.
+                    // descending date column or the ascending user and section columns in
+                    // getAllConfigurationData.
                     case 0:
                         comboOrder.DataSource = oldLateOrderItemList;
                         break;
@@ -1002,9 +1003,9 @@ namespace Mar5UI.UserControls
                             // Order index 0 is the first entry of the matching order list.
                             case 0:
                                 if (sortOrder == 0)
-                                    sortby = SortColumn.Date;
-                                else
                                     sortby = SortColumn.DateDesc;
+                                else
+                                    sortby = SortColumn.Date;
                                 break;
 
                             case 1:
