@@ -363,6 +363,7 @@ namespace Mar5UI.UserControls
                 else
                 {
                     System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [ASCX]", _cat);
+                    strQuerystring = "";
                 }
 
                 if (ViewState["filterchosen"] != null)
