@@ -1224,15 +1224,12 @@ namespace Mar6UI.Pages
 				db.MessageType = pdb.MessageType;
 				db.MetaEngine = pdb.MetaEngine;
 
-				// Pool databases are looked up in the archive store index list, not the pool index
-				// list. If no entry matches, configIndex stays empty. If there are several
-				// matches, the last one wins.
-				foreach (BradaTro.CS.IndexData d in csDatabases.Indexes.DBData)
+				// Pool databases are looked up in the pool index list. If no entry matches,
+				// configIndex stays empty.
+				int poolIndexPos = csPoolDatabases.FindIndexByGuid(guid);
+				if (poolIndexPos != -1)
 				{
-					if (d.DatabaseId.Equals(guid, StringComparison.InvariantCultureIgnoreCase))
-					{
-						indexPath = d.RootPath;
-					}
+					indexPath = ((BradaTro.CS.IndexData)csPoolDatabases.GetIndexes()[poolIndexPos]).RootPath;
 				}
 			}
 			else
