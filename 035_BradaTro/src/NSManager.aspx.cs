@@ -49,11 +49,10 @@ public class DbManagementHelper
                 return csPoolDatabases.Databases;
             }
         }
-        // Writes are dropped when there is no pool or its Databases array is null. An empty array
-        // can still be replaced.
+        // Writes are dropped when there is no pool. A null or empty array can still be replaced.
         set
         {
-            if ((csPoolDatabases == null) || (csPoolDatabases.Databases == null))
+            if (csPoolDatabases == null)
             {
                 return;
             }
@@ -81,10 +80,10 @@ public class DbManagementHelper
                 return csPoolDatabases.Indexes;
             }
         }
-        // Writes are dropped when there is no pool or its Indexes array is null.
+        // Writes are dropped when there is no pool.
         set
         {
-            if ((csPoolDatabases == null) || (csPoolDatabases.Indexes == null))
+            if (csPoolDatabases == null)
             {
                 return;
             }
