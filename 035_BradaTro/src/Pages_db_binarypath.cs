@@ -250,7 +250,7 @@ public class Pages_db_binarypath : System.Web.UI.UserControl, IDatabaseWizardPag
 							DatabaseDetails databaseDetails = databases[i];
 							// A new database whose folder already holds dbGuid.txt would reuse
 							// another database's binary files, so that path is refused.
-							if (databaseDetails.DbName.Equals(text, StringComparison.InvariantCultureIgnoreCase) && databaseDetails.NewDb && File.Exists(Path.Combine(this.tbBinaryPath.Text, "dbGuid.txt")))
+							if (databaseDetails.DbName.Equals(text, StringComparison.InvariantCultureIgnoreCase) && databaseDetails.NewDb && File.Exists(Path.Combine(this.hostPage.SqlConfigDbo.FileSystem.BinaryPath, "dbGuid.txt")))
 							{
 								this.hostPage.ShowErrorMessage(this.StringsProvider1.GetString("/db_binarypath_ascx..ErrorBinaryPathIncorrect"));
 								this.imgPathError.Visible = true;
