@@ -493,7 +493,7 @@ public class RetentionBL
         foreach (Condition cond in root.Conditions)
         {
             //if cast is not null, this is a ')or(' type clause (we discard the ')o(' at this point
-            ComplexCondition complexCond = (ComplexCondition)cond;
+            ComplexCondition complexCond = cond as ComplexCondition;
             
             if (complexCond != null && complexCond.Conditions.Length != 0)
             {
@@ -523,13 +523,13 @@ public class RetentionBL
         List<SimpleCondition> senderConditions = this.GetConditions(PropertyType.Sender, rule);
         List<SimpleCondition> recipientConditions = this.GetConditions(PropertyType.Recipient, rule);
 
-        Action action = this.GetAction(rule.Actions[0].Type, rule);      
+        Action action = (rule.Actions != null && rule.Actions.Length > 0) ? this.GetAction(rule.Actions[0].Type, rule) : null;      
 
         LANDETRO.Common.Web.Localization.StringsProvider strProvider = new LANDETRO.Common.Web.Localization.StringsProvider();
         strProvider.BeginInit();
         strProvider.EndInit();
 
-        if (action.RetentionPeriod > 0)
+        if (action != null && action.RetentionPeriod > 0)
             summaryString = string.Format("<b>{0}</b><br/><br/>",string.Format(strProvider.GetString("/ret_review_ascx..conditionsDaysFormat"),action.RetentionPeriod));
         
 
@@ -539,7 +539,7 @@ public class RetentionBL
             {
                 if (i == 0)
                 {
-                    summaryString = string.Format(strProvider.GetString("/common_policy..SubjectContains") + "' {0}'", this.DisplayKeyword(subjectConditions[i].Value));
+                    summaryString = string.Format("{0}" + strProvider.GetString("/common_policy..SubjectContains") + "' {1}'", summaryString, this.DisplayKeyword(subjectConditions[i].Value));
                 }
                 else
                 {
