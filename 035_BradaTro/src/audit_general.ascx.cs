@@ -75,7 +75,7 @@ public class Pages_audit_general : System.Web.UI.UserControl, IAuditWizardPage
     {
         var sqlCfg = hostPage.SqlConfigDbo;
         string serverName = (string.IsNullOrEmpty(Request.QueryString["server"])) ? "(localhost)" : Request.QueryString["server"];
-        if ((!serverName.Equals("(localhost)", StringComparison.InvariantCultureIgnoreCase)) || (!serverName.Equals("(local)", StringComparison.InvariantCultureIgnoreCase)))
+        if ((!serverName.Equals("(localhost)", StringComparison.InvariantCultureIgnoreCase)) && (!serverName.Equals("(local)", StringComparison.InvariantCultureIgnoreCase)))
             sqlCfg.SqlConfiguration.Server = serverName.Replace('(', ' ').Replace(')', ' ').Replace("\\ ", "\\").Replace("&rsquo;", "'").Trim();
         // The settings object is assigned back through the host property so the host receives the
         // update.
