@@ -68,6 +68,8 @@ public partial class Pages_audit_load : System.Web.UI.UserControl, IAuditWizardP
                 //Test db connection
                 if (hostPage.StoreManagement.CheckConnection(connectionString, hostPage.SchemaDetails) == true)
                     RegisterCallback("StopTraces");
+                else
+                    RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/audit_load_ascx..ErrorCheckConnectionFailedFormat"), unknownError));
             }
         }
         catch (Exception ex)
