@@ -25,11 +25,11 @@ public partial class Pages_audit_review : System.Web.UI.UserControl, IAuditWizar
         lblTracePath.Text = hostPage.DatabaseConfig.Enabled && !string.IsNullOrEmpty(hostPage.DatabaseConfig.TracePath) ?
             string.Format(StringsProvider1.GetString("/audit_review_ascx..TraceFileLocationFormat"), hostPage.DatabaseConfig.TracePath) :
             string.Format(StringsProvider1.GetString("/audit_review_ascx..TraceFileLocationFormat"), StringsProvider1.GetString("/audit_review_ascx..NotSpecified"));
-        // The choice of text depends on "serverName" but the shown name comes from "Server"; the
+        // Both the choice of text and the shown name come from "serverName"; the
         // value is HTML-encoded because it is written into the label as markup.
         lblServer.Text = string.IsNullOrEmpty(Request.QueryString["serverName"]) ?
             string.Format(StringsProvider1.GetString("/audit_review_ascx..MsServerFormat"), "(localhost)") :
-            string.Format(StringsProvider1.GetString("/audit_review_ascx..MsServerFormat"), Server.HtmlEncode(Request.QueryString["Server"]));
+            string.Format(StringsProvider1.GetString("/audit_review_ascx..MsServerFormat"), Server.HtmlEncode(Request.QueryString["serverName"]));
         // The archive configuration XML is parsed again on every display to read the auditing
         // database name.
         lblDatabase.Text = string.Format(StringsProvider1.GetString("/audit_review_ascx..AuditingDbNameFormat"), 
