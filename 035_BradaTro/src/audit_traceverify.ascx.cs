@@ -156,6 +156,10 @@ public class Pages_audit_traceverfiy : System.Web.UI.UserControl, IAuditWizardPa
                                     parseSuccessful = BradaTro.Store.AuditDataUpload.EnableTrace( connectionString, hostPage.AuditType );
                                 }
                             }
+                            else
+                            {
+                                parseSuccessful = false;
+                            }
                         }
                     }
                 }
@@ -172,8 +176,8 @@ public class Pages_audit_traceverfiy : System.Web.UI.UserControl, IAuditWizardPa
 
                         foreach ( ArchiveStore store in stores )
                         {
-                            archiveUsers = ( !string.IsNullOrEmpty( store.ArcUser ) ) ? string.Format( @"<Config xmlns=""http://www.landetro.com/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>", this.hostPage.SqlConfigDbo.SqlConfiguration.Server, store.DbName, store.ArcUser, store.ArcPassword, SqlAuthentication.SqlServer ) : null;
-                            browseUsers = ( !string.IsNullOrEmpty( store.BrowseUser ) ) ? string.Format( @"<Config xmlns=""http://www.landetro.com/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>", this.hostPage.SqlConfigDbo.SqlConfiguration.Server, store.DbName, store.BrowseUser, store.BrowsePassword, SqlAuthentication.SqlServer ) : null;
+                            archiveUsers = ( !string.IsNullOrEmpty( store.ArcUser ) ) ? string.Format( @"<Config xmlns=""http://www.landetro.com/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>", System.Security.SecurityElement.Escape( this.hostPage.SqlConfigDbo.SqlConfiguration.Server ), System.Security.SecurityElement.Escape( store.DbName ), System.Security.SecurityElement.Escape( store.ArcUser ), System.Security.SecurityElement.Escape( store.ArcPassword ), SqlAuthentication.SqlServer ) : null;
+                            browseUsers = ( !string.IsNullOrEmpty( store.BrowseUser ) ) ? string.Format( @"<Config xmlns=""http://www.landetro.com/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>", System.Security.SecurityElement.Escape( this.hostPage.SqlConfigDbo.SqlConfiguration.Server ), System.Security.SecurityElement.Escape( store.DbName ), System.Security.SecurityElement.Escape( store.BrowseUser ), System.Security.SecurityElement.Escape( store.BrowsePassword ), SqlAuthentication.SqlServer ) : null;
 
                             using ( AuditCallContext.SetAuditData( Guid.NewGuid(), null, null, hostPage.TraceEnabled, this.hostPage.AuditType ) )
                             {
