@@ -307,7 +307,7 @@ public partial class Pages_auditing : System.Web.UI.Page
                     Session["AuditStores"] = archiveStores;
                 }
 
-                RadServerGrid.MasterTableView.DetailTables[0].DataSource = archiveStores;
+                e.DetailTableView.DataSource = archiveStores;
             }
         }
         else
