@@ -301,9 +301,8 @@ public class Pages_database_auditing : System.Web.UI.Page
 						stores.EnableServerTrace(this.Context, this.ViewState, sl.ServerName, connectionString, this.CsDatabases.ArchiveStores, this.CsPoolDatabases.DbManagement, ref auditing);
 						sl.TracesModified = true;
 						flag = true;
-						// This stores the object itself, not its XML. SaveViewState then
-						// overwrites it with XML only if the backing field is non-null.
-						ViewState["csAuditing"] = auditing;
+						// The setter updates the backing field and stores its XML in ViewState.
+						CsAuditing = auditing;
 					}
 					catch (Exception ex)
 					{
