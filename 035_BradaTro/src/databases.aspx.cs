@@ -513,7 +513,7 @@ public partial class Pages_databases : System.Web.UI.Page
                             sqlConfig = Config.LoadXml(deleteDb.ConfigBrowse.OuterXml).SqlConfiguration;
                             // Keyed by server name, with an empty name stored as "(localhost)", so
                             // the lookup matches only servers present in the auditing settings.
-                            if (sqlDb.TryGetValue(sqlConfig.ServerName, out details))
+                            if (sqlDb.TryGetValue((string.IsNullOrEmpty(sqlConfig.ServerName) ? "(localhost)" : sqlConfig.ServerName), out details))
                             {
                                 xml = "<Config xmlns=\"http://www.landetro.com/bradatro\">" +
                                     "<SqlDatabase>" +
