@@ -184,24 +184,22 @@ public partial class Pages_db_serverselect : UserControl, IDatabaseWizardPage
                         //Configuration
                         string newConfigXml = null;
 
+                        //Check for impersonation identity
+                        if (!this.hostPage.StoreManagement.CheckServerRoleMemeber(configXml, userIdentity, this.hostPage.SchemaDetails, true))
+                        {
+                            // Empty DB, login and password with WindowsImpersonation, so
+                            // the audit connection uses the impersonated Windows identity
+                            // on the same server.
+                            newConfigXml = string.Format(@"<Config xmlns=""http://www.vendor.example/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>", this.hostPage.SqlConfigDbo.SqlConfiguration.Server, string.Empty, string.Empty, string.Empty, SqlAuthentication.WindowsImpersonation);
+                        }
+
                         foreach (var data in this.hostPage.AuditData)
                         {
                             // There is at most one AuditData entry per server, matched
                             // case-insensitively; the first match ends the loop.
                             if (data.Server.Equals(serverName, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                //Check for impersonation identity
-                                if (this.hostPage.StoreManagement.CheckServerRoleMemeber(configXml, userIdentity, this.hostPage.SchemaDetails, true))
-                                {
-                                    data.Config = configXml;
-                                }
-                                else
-                                {
-                                    // Empty DB, login and password with WindowsImpersonation, so
-                                    // the audit connection uses the impersonated Windows identity
-                                    // on the same server.
-                                    newConfigXml = string.Format(@"<Config xmlns=""http://www.vendor.example/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>", this.hostPage.SqlConfigDbo.SqlConfiguration.Server, string.Empty, string.Empty, string.Empty, SqlAuthentication.WindowsImpersonation);
-                                }
+                                data.Config = string.IsNullOrEmpty(newConfigXml) ? configXml : newConfigXml;
 
                                 found = true;
                                 break;
@@ -233,8 +231,9 @@ public partial class Pages_db_serverselect : UserControl, IDatabaseWizardPage
         }
         catch (Exception exception)
         {
-            // General errors show a message but leave result true, so the page still validates.
+            // General errors show a message and fail validation.
             hostPage.ShowErrorMessage(this.StringsProvider1.GetString("/db_serverselect_ascx..ErrorOccured") + exception.Message);
+            result = false;
         }
 
         if (!result)
