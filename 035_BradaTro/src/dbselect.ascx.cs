@@ -139,11 +139,11 @@ public class Pages_audit_dbselect : System.Web.UI.UserControl, IAuditWizardPage
                     {
                         foreach (ListItem itm in dbList.Items)
                         {
-                            // Matching is by prefix, so a configured name that is a prefix of an
-                            // earlier entry selects that entry. The list text is HTML-encoded
+                            // Matching is by the name followed by the " (" size suffix, so only
+                            // the entry for that exact name is selected. The list text is HTML-encoded
                             // while the configured name is not, so names that change when encoded
                             // may not match.
-                            if (itm.Text.StartsWith(hostPage.SqlConfigDbo.SqlConfiguration.Database))
+                            if (itm.Text.StartsWith(hostPage.SqlConfigDbo.SqlConfiguration.Database + " ("))
                             {
                                 itm.Selected = true;
                                 break;
