@@ -162,8 +162,6 @@ public class Pages_audit_dbverify : System.Web.UI.UserControl, IAuditWizardPage
             using (AdaCallContext yyy = AdaCallContext.Enter(false))
             using (AuditCallContext xxx = AuditCallContext.SetAuditData(Guid.NewGuid(), db, null, hostPage.DatabaseConfig.Enabled, hostPage.AuditType))
             {
-                // When this returns false, no next step and no error are registered, so the client
-                // receives no script.
                 if (hostPage.StoreManagement.CreateDatabase(connectionString, db, hostPage.SchemaDetails))
                 {
                     // Config is read, changed and assigned back, so the host page stores the
@@ -179,6 +177,10 @@ public class Pages_audit_dbverify : System.Web.UI.UserControl, IAuditWizardPage
                     // the connection check runs.
                     connectionString = hostPage.GetConnectionString(hostPage.SqlConfigDbo.SqlConfiguration.AuthenticationType, hostPage.SqlConfigDbo.SqlConfiguration.Login, hostPage.SqlConfigDbo.SqlConfiguration.Password, false);
                     this.RegisterCallback("CheckConnection");
+                }
+                else
+                {
+                    RegisterFinishedCallback(true, string.Format("Create Database Failed: {0}", unknownError));
                 }
             }
         }
@@ -197,11 +199,13 @@ public class Pages_audit_dbverify : System.Web.UI.UserControl, IAuditWizardPage
         {
             using (AdaCallContext cc = AdaCallContext.Enter(false))
             {
-                // A false return ends the chain with no error message, the same as in the other
-                // steps guarded by if.
                 if (hostPage.StoreManagement.CheckConnection(connectionString, hostPage.SchemaDetails))
                 {
                     this.RegisterCallback("GetSchemaType");
+                }
+                else
+                {
+                    RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/audit_dbverify_ascx..ErrorCheckConnectionFailedFormat"), unknownError));
                 }
             }
         }
@@ -269,6 +273,10 @@ public class Pages_audit_dbverify : System.Web.UI.UserControl, IAuditWizardPage
                     // Stored back even when the chain stops, so later steps and pages see the
                     // detected schema type.
                     hostPage.SchemaDetails = schemaDetails;
+                }
+                else
+                {
+                    RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/audit_dbverify_ascx..ErrorGetSchemaTypeFailedFormat"), unknownError));
                 }
             }
         }
@@ -425,6 +433,10 @@ public class Pages_audit_dbverify : System.Web.UI.UserControl, IAuditWizardPage
                     {
                         this.RegisterCallback("TestArchivingUser");
                     }
+                }
+                else
+                {
+                    this.RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/audit_dbverify_ascx..ErrorSettingUpServerTraceFailedFormat"), unknownError));
                 }
             }
         }
