@@ -214,10 +214,8 @@ public class exch_folders : System.Web.UI.UserControl, IExchangeWizardPage
                 }
                 else
                 {
-                    // Later entries are read from listFolder while the first comes from folders.
-                    // These are the same only when DisplayPage has assigned RuleConfig.Folders to
-                    // listFolder.
-                    lblFolderSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), lblFolderSummary.Text, listFolder[i]);
+                    // Later entries are read from folders, the same list as the first entry.
+                    lblFolderSummary.Text = string.Format(StringsProvider1.GetString("/common_policy..FormatOR"), lblFolderSummary.Text, folders[i]);
                 }
             }
 
