@@ -334,6 +334,8 @@ public partial class Pages_Exchange : System.Web.UI.Page
                     csUMPolling = ExchangeHelper.LoadXml(this.ViewState["umpolling"].ToString());  
                 }
 
+                // Copies the posted form values into the model before any event handler runs.
+                this.SetDetails();  
                 // A non-empty value means the configure popup returned a rule before this
                 // postback.
                 if (Request.Form[pbControl] != null)
@@ -344,8 +346,6 @@ public partial class Pages_Exchange : System.Web.UI.Page
                         this.pbXml_TextChanged(null, null);
                     }
                 }
-                // Copies the posted form values into the model before any event handler runs.
-                this.SetDetails();  
                 // Sets the box to the stored password, not the posted text, so the PreRender mask
                 // always reflects what is saved.
                 this.tbPassword.Text = csUMPolling.UMPolling.Password;
@@ -398,7 +398,7 @@ public partial class Pages_Exchange : System.Web.UI.Page
                     }
                     folderList.Add(csUMPolling.GetFolderRules()[index]);
                     // The detail table shows just the one parent rule.
-                    this.RadFolderRuleGrid.MasterTableView.DetailTables[0].DataSource = folderList;
+                    e.DetailTableView.DataSource = folderList;
                 }
             }
 
