@@ -487,10 +487,10 @@ public class NameComparer : IComparer<InternalLocation>
                 break;
         }
 
-        // x is checked before y. When both are "not enabled", the result is 1, not 0.
+        // x is checked before y. When both are "not enabled", the result is 0.
         if (xName.Equals(serverJournalingNotEnabled, StringComparison.InvariantCultureIgnoreCase))
         {
-            return 1;
+            return yName.Equals(serverJournalingNotEnabled, StringComparison.InvariantCultureIgnoreCase) ? 0 : 1;
         }
         if (yName.Equals(serverJournalingNotEnabled, StringComparison.InvariantCultureIgnoreCase))
         {
