@@ -105,12 +105,12 @@ public partial class Pages_ret_text : System.Web.UI.UserControl, IRetentionWizar
         }
         else
         {
-            // In substring mode the typed text is wrapped in asterisks, so an empty text box still
-            // yields "**" and gets past the empty check below.
+            // In substring mode the typed text is wrapped in asterisks; the empty check below
+            // looks at the typed text itself.
             keyword = string.Format("*{0}*", this.txtSubject.Text);
         }
 
-        if (!string.IsNullOrEmpty(keyword))
+        if (!string.IsNullOrEmpty(this.txtSubject.Text))
         {
             GridItemCollection sitems = this.lstSubject.Items;
 
