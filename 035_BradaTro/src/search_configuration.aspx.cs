@@ -529,7 +529,7 @@ public class Pages_search_configuration : System.Web.UI.Page
 
             // If several index entries share the GUID, the last match wins. If none match, the
             // path stays empty.
-            foreach (IndexData p in this.csDatabases.Indexes.DBData)
+            foreach (IndexData p in this.indexData)
             {
                 if (p.DatabaseId.Equals(guid, StringComparison.InvariantCultureIgnoreCase))
                 {
