@@ -35,9 +35,14 @@ namespace BradaTro.CS
 
 			doc.XmlResolver = null;
 
-			doc.LoadXml(info.GetString("config"));
-			
-			this.config = doc.DocumentElement;
+			string configXml = info.GetString("config");
+
+			if (configXml != null)
+			{
+				doc.LoadXml(configXml);
+
+				this.config = doc.DocumentElement;
+			}
 			
 			this.active = info.GetBoolean("active"); 
 
@@ -50,14 +55,14 @@ namespace BradaTro.CS
 
 		/// <summary>
 		/// Config is stored as markup text, because an XmlElement cannot be serialized directly; a
-		/// null config throws here.
+		/// null config is stored as null.
 		/// </summary>
 		[SecurityPermissionAttribute(SecurityAction.Demand, SerializationFormatter=true)]
 		public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			info.AddValue("type",	(int)type);
 			
-			info.AddValue("config", config.OuterXml.ToString()); 
+			info.AddValue("config", config == null ? null : config.OuterXml); 
 			
 			info.AddValue("active", active); 
 				
