@@ -482,7 +482,11 @@ namespace BradaTro.CS
                             if (!archiving.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Archiving))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                archiving[GetRole()] = holder.Archiving;
+                                // A new map is filled and then published, so readers outside the
+                                // lock never see a map while it is being changed.
+                                Dictionary<string, CSArchiving> updated = new Dictionary<string, CSArchiving>(archiving);
+                                updated[GetRole()] = holder.Archiving;
+                                archiving = updated;
                                 // Marked clean only after the new value is stored, so the recorded
                                 // time is not earlier than the value being served.
                                 SetDirtyFlag(CSType.Archiving, false);
@@ -524,7 +528,9 @@ namespace BradaTro.CS
                         // Dirty for every role, so the next read of any role fetches the server's
                         // copy again instead of serving the value just assigned.
                         SetDirtyFlag(CSType.Archiving, true);
-                        archiving[GetRole()] = value;
+                        Dictionary<string, CSArchiving> updated = new Dictionary<string, CSArchiving>(archiving);
+                        updated[GetRole()] = value;
+                        archiving = updated;
                         SafeStoreSection(archiving[GetRole()], CSType.Archiving.ToString());
                     }
                 }
