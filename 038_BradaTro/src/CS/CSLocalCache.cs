@@ -65,7 +65,10 @@ namespace BradaTro.CS
             {
                 // This is invoked asynchronously, so the holder's notifying thread does not wait
                 // on subscribers.
-                SettingsChanged.BeginInvoke(this, e, null, null);
+                foreach (SettingsChangedEventHandler handler in this.SettingsChanged.GetInvocationList())
+                {
+                    handler.BeginInvoke(this, e, null, null);
+                }
             }
         }
 
