@@ -24,7 +24,10 @@ namespace BradaTro.CS
             {
                 // This is raised asynchronously with this object as sender, so the coordinator
                 // does not wait on subscribers.
-                SettingsChanged.BeginInvoke(this, e, null, null);
+                foreach (SettingsChangedEventHandler handler in this.SettingsChanged.GetInvocationList())
+                {
+                    handler.BeginInvoke(this, e, null, null);
+                }
             }
         }
 
