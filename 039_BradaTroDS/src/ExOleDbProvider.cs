@@ -231,7 +231,7 @@ namespace BradaTro.DS
 				rs.CacheSize = 10;
 				rs.CursorLocation = ADODB.CursorLocationEnum.adUseServer;
 				Trace.WriteLine("Executing: " + sql, _cat);
-				rs.Open(sql, cn, ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockBatchOptimistic, (int)ADODB.ExecuteOptionEnum.adAsyncFetch);
+				rs.Open(sql, cn, ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockOptimistic, (int)ADODB.ExecuteOptionEnum.adAsyncFetch);
 				Trace.WriteLine("executed command", _cat);
 
 				//------------------------------------------------
