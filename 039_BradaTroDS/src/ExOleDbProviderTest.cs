@@ -50,6 +50,10 @@ namespace BradaTro.DS
 			}
 			catch (DSException fileDSException)
 			{
+				if (mailboxHttp == null || mailboxHttp.Length == 0)
+				{
+					throw;
+				}
 				Trace.WriteLine("Warning: File schema failed, trying http schema. Message:" + fileDSException.Message, _cat);
 				TestHttp();
 			}
@@ -83,7 +87,8 @@ namespace BradaTro.DS
             }
             else
             {
-                Trace.WriteLine("Warning: file URL is empty, ignoring", _cat);
+                Trace.WriteLine("Warning: file URL is empty, trying http schema", _cat);
+                TestHttp();
             }
 		}
 
