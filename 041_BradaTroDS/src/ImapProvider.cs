@@ -80,7 +80,7 @@ namespace BradaTro.DS
 		/// </summary>
 		private string EscapeCredentials(string s)
 		{
-			string ret = "\"" + s.Replace("\"", "\\\"") + "\"";
+			string ret = "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			return ret;
 		}
 
@@ -270,9 +270,23 @@ namespace BradaTro.DS
 				Trace.WriteLine("Process: finished processing messages, committing changes...", _cat);
 				// Closing the mailbox commits deletions on the server. This runs even when
 				// processing failed partway.
-				imap.CloseMailbox();
+				try
+				{
+					imap.CloseMailbox();
+				}
+				catch (Exception ex)
+				{
+					Trace.WriteLine("ERROR: Process: failed to close mailbox: " + ex.Message, _cat);
+				}
 				Trace.WriteLine("Process: disconnecting...", _cat);
-				imap.Disconnect();
+				try
+				{
+					imap.Disconnect();
+				}
+				catch (Exception ex)
+				{
+					Trace.WriteLine("ERROR: Process: failed to disconnect: " + ex.Message, _cat);
+				}
 				imap.Dispose();
 				// The IMAP component is disposed here, so an instance can run Process only once.
 				imap = null;
@@ -315,6 +329,8 @@ namespace BradaTro.DS
 					//get the next chunk
 					nextRetPosition += DownloadChunkSize;
 				}
+				if (iNumBytesRetrieved < 0)
+					throw new ApplicationException("failed to extract message data");
 				_stage = DownloadStage.StageDontCare;
 
 				//finish the operation
@@ -350,7 +366,10 @@ namespace BradaTro.DS
 			try
 			{
 				_stage = DownloadStage.StageMessageDownloadOnePiece;
+				iNumBytesRetrieved = -1;
 				imap.Command = "fetch " + imap.MessageSet + " rfc822";
+				if (iNumBytesRetrieved < 0)
+					throw new ApplicationException("failed to extract message data");
 
 				//finish the operation
 				if (!_bStopNow)
@@ -412,6 +431,7 @@ namespace BradaTro.DS
 					catch (Exception exc)
 					{
 						Trace.WriteLine("ERROR: exception while extracting data: " + exc.Message, _cat);
+						iNumBytesRetrieved = -1;
 					}
 				}
 				else if (_stage == DownloadStage.StageMessageSize)
@@ -464,6 +484,7 @@ namespace BradaTro.DS
 					catch (Exception exc)
 					{
 						Trace.WriteLine("ERROR: exception while extracting data in one piece: " + exc.Message, _cat);
+						iNumBytesRetrieved = -1;
 					}
 					// The stage is reset after the first untagged line, whether or not it matched.
 					_stage = DownloadStage.StageDontCare;
