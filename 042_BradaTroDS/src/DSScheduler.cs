@@ -526,6 +526,7 @@ namespace BradaTro.DS
                 rwlTreads.AcquireReaderLock(TimeSpan.FromSeconds(10d));
                 try
                 {
+                    lock (threadsList)
                     foreach (Thread worker in threadsList.Keys)
                     {
                         if (worker.Name == Thread.CurrentThread.Name)
