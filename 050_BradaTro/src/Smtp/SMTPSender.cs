@@ -294,6 +294,7 @@ namespace BradaTro.Smtp
 						// queue the move throws.
 						string sNewFile = Path.ChangeExtension(Path.Combine(_sQueueFolder, file.Name), 
 							".queued");
+						bool bExisted = File.Exists(sNewFile);
 						try
 						{
 							File.Move(file.FullName, sNewFile);
@@ -303,9 +304,10 @@ namespace BradaTro.Smtp
 							Trace.WriteLine(string.Format(
 								"ERROR: Preprocess: failed to preprocess file[{0}], err[{1}]",
 								file.FullName, e.Message), _cat);
-							// Removes any target left by the failed move; File.Delete does not
-							// throw when the file does not exist.
-							File.Delete(sNewFile);
+							// Removes a target left by the failed move, never one already queued;
+							// File.Delete does not throw when the file does not exist.
+							if(!bExisted)
+								File.Delete(sNewFile);
 						}
 					}
 				}
@@ -407,7 +409,8 @@ namespace BradaTro.Smtp
 							Trace.WriteLine("ERROR: Process: " + sMessage, _cat);
 
 							// log exception on data service
-							_host.LogException(this, new SMTPException(SMTPError.ConnectFailed, new ApplicationException(e.Message)));
+							if(null != _host)
+								_host.LogException(this, new SMTPException(SMTPError.ConnectFailed, new ApplicationException(e.Message)));
 
 							// skip this run
 							bContinue = false;
