@@ -332,6 +332,8 @@ namespace BradaTro.Store
             return valid;
         }
 
+        [PrincipalPermission(SecurityAction.Demand, Role = "System")]
+        [PrincipalPermission(SecurityAction.Demand, Role = "Administrator")]
         public bool VerifyMetaPath(string path)
         {
             bool valid = false;
