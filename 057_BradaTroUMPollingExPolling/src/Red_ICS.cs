@@ -708,7 +708,7 @@ namespace BradaTro.UMPolling.ExPolling {
                         // All changes of one folder go to the queue in one call. On a
                         // RemotingException the session is closed and prevData is not saved, so
                         // the same changes come back on the next poll. On any other failure the
-                        // log is the only trace, and the sync state below is still advanced.
+                        // folder is reported as failed and the sync state below is not advanced.
                         if (LSharedQueueItemList.Count > 0) {
 
                             //Add Items to RemoteQueue
@@ -723,6 +723,7 @@ namespace BradaTro.UMPolling.ExPolling {
                                 throw;
                             } catch (ThreadAbortException) { throw; } catch (Exception eX) {
                                 error("Failed to Add " + eX.Message);
+                                throw;
                             }
                         }
 
