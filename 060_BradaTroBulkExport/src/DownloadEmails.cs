@@ -325,6 +325,8 @@ namespace BradaTroBulkExport
 
                 lock (syncEmailQueue.SyncRoot)
                 {
+                    syncEmailQueue.Clear();
+
                     // counter is the number of hits already handled (downloaded or failed), so the
                     // batch starts at msg[counter]; with files = 5000, the second batch takes
                     // msg[5000] to msg[9999].
@@ -455,7 +457,7 @@ namespace BradaTroBulkExport
 
                 Interlocked.Increment(ref iterator);
             }
-            while (counter != msg.Length && !stop);
+            while (counter < msg.Length && !stop);
 
             // Finish is skipped after Stop, since Stop reports the end to the form itself.
             syncEmailQueue = null;
