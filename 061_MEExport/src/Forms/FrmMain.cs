@@ -773,7 +773,7 @@ namespace MEExport.Forms
                     Cursor                      = System.Windows.Forms.Cursors.WaitCursor;
 
                     // The export runs on its own thread so the wizard keeps responding. Download
-                    // reads the server, login, database and folder straight from the controls.
+                    // reads the server, login, database and folder from the controls on the UI thread.
                     // PAUSE, RESUME, DISABLE and NONE all disable Back, so those pages are not
                     // reopened while it runs.
                     Thread thread               = new Thread( new ThreadStart( Download ) );
@@ -971,27 +971,39 @@ namespace MEExport.Forms
         {
             // This runs on the export thread started by SetTab(5). The index tables are prepared
             // before Start, and Start is skipped if that fails.
+            string db = null, server = null, user = null, password = null, spf = null;
+            bool windowsLogin = false;
+            Invoke( (MethodInvoker)delegate
+            {
+                db = m_cmbMEDB.Text.Trim();
+                server = m_cmbSqlServer.Text.Trim();
+                user = m_tbUserID.Text.Trim();
+                password = m_tbPassword.Text.Trim();
+                spf = m_tbSPF.Text.Trim();
+                windowsLogin = m_rbWindowsLogin.Checked;
+            } );
+
             CGlobals.Trace( "Download() >> ", string.Format( "Downloading messages from {0}",
-                m_cmbMEDB.Text.Trim() ) );
+                db ) );
 
             // set export details
-            m_download.SPF = m_tbSPF.Text.Trim();
+            m_download.SPF = spf;
 
             // setup connection string
             string connectionString = null;
 
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-            builder.InitialCatalog = m_cmbMEDB.Text.Trim();
-            builder.DataSource = m_cmbSqlServer.Text.Trim();
+            builder.InitialCatalog = db;
+            builder.DataSource = server;
 
-            if ( m_rbWindowsLogin.Checked )
+            if ( windowsLogin )
             {
                 builder.IntegratedSecurity = true;
             }
             else
             {
-                builder.UserID = m_tbUserID.Text.Trim();
-                builder.Password = m_tbPassword.Text.Trim();
+                builder.UserID = user;
+                builder.Password = password;
             }
 
             connectionString = builder.ConnectionString;
@@ -1005,8 +1017,11 @@ namespace MEExport.Forms
             }
             else
             {
-                CGlobals.ErrorMessage( this, "An abnormal error is encounterd." );
-                SetNavButtons( NavigationButtons.NONE );
+                BeginInvoke( (MethodInvoker)delegate
+                {
+                    CGlobals.ErrorMessage( this, "An abnormal error is encounterd." );
+                    SetNavButtons( NavigationButtons.NONE );
+                } );
             }
         }
 
