@@ -71,18 +71,19 @@ namespace MEExport.Forms
             m_szDB = EscapeIdentifier(db);
             // A null user selects Windows authentication. Any other value logs in with the given
             // user and password. A null db leaves Initial Catalog empty.
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.InitialCatalog = (db == null) ? "" : db;
+            builder.DataSource = (server == null) ? "" : server;
             if (user == null)
             {
-                this.m_connectionString = String.Format(
-                    "Initial Catalog={0};Data Source={1};Integrated Security=SSPI;",
-                    (db == null) ? "" : db, server);
+                builder.IntegratedSecurity = true;
             }
             else
             {
-                this.m_connectionString = String.Format(
-                    "Initial Catalog={0};Data Source={1};User ID={2};Password={3};",
-                    (db == null) ? "" : db, server, user, password);
+                builder.UserID = user;
+                builder.Password = (password == null) ? "" : password;
             }
+            this.m_connectionString = builder.ConnectionString;
         }
 
         // Escape a name used inside a bracketed identifier
