@@ -343,7 +343,7 @@ namespace ML.Remoting
                         assm = Assembly.Load(component.GCName);
                     }
                 }
-                catch (IOException ex)
+                catch (Exception ex)
                 {
                     System.Diagnostics.Trace.WriteLine("Warning-LoadComponents. Assembly not found: " + AssemblyName + "\r\n" + ex.Message, _cat);
                     if (hsParent != null)
