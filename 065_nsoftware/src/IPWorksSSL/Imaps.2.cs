@@ -416,7 +416,7 @@ namespace nsoftware.IPWorksSSL {
                 if (invoker != null && invoker.InvokeRequired) {
                     IAsyncResult result = invoker.BeginInvoke(handler, new object[] { this, args });
                     while (!result.IsCompleted) {
-                        Monitor.Wait(this, 10);
+                        result.AsyncWaitHandle.WaitOne(10, false);
                     }
                     // EndInvoke rethrows, on this thread, any exception the handler threw on the
                     // control's thread, so the catch below sees it just as it would on the direct
