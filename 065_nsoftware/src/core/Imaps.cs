@@ -760,16 +760,16 @@ namespace nsoftware.core
         #region Methods
         internal void Release()
         {
-            // The provider is released before the key is destroyed.
-            if (providerHandle != IntPtr.Zero)
-            {
-                SecurityInterop.CryptReleaseContext(providerHandle, 0);
-                providerHandle = IntPtr.Zero;
-            }
+            // The key is destroyed before the provider is released.
             if (keyHandle != IntPtr.Zero)
             {
                 SecurityInterop.CryptDestroyKey(keyHandle);
                 keyHandle = IntPtr.Zero;
+            }
+            if (providerHandle != IntPtr.Zero)
+            {
+                SecurityInterop.CryptReleaseContext(providerHandle, 0);
+                providerHandle = IntPtr.Zero;
             }
         }
 
@@ -826,6 +826,7 @@ namespace nsoftware.core
     {
         private ips62c31bk blob;
         private Byte[] buffer = new Byte[0];
+        private GCHandle bufferHandle;
 
         internal NativeBlob()
         {
@@ -835,12 +836,21 @@ namespace nsoftware.core
             blob.a = 0;
         }
 
+        ~NativeBlob()
+        {
+            if (bufferHandle.IsAllocated)
+                bufferHandle.Free();
+        }
+
         internal unsafe void Allocate(int A_0)
         {
+            if (bufferHandle.IsAllocated)
+                bufferHandle.Free();
             buffer = new Byte[(uint)A_0];
+            bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 
-            // The pin ends when the fixed block exits, so blob.b can point to memory that has
-            // since been moved by the GC. A_0 must be positive, because element 0 is pinned.
+            // The pinned handle keeps the buffer in place after the fixed block exits, so blob.b
+            // stays valid until the next Allocate. A_0 must be positive, because element 0 is pinned.
             fixed (byte* bufferPtr = &buffer[0])
             {
                 blob.b = (IntPtr)bufferPtr;
