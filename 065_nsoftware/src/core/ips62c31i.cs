@@ -319,9 +319,9 @@ namespace nsoftware.core {
             if ((IntPtr) fx != IntPtr.Zero) {
                 char[] sb = new char[1001];
                 fixed(char* sbCharPtr = &sb[0]) {			
-                    // The buffer holds 1001 chars but 2000 is passed as its size; on failure fs
+                    // The buffer holds 1001 chars and that size is passed; on failure fs
                     // stays empty.
-                    if (ips62c31as.CertNameToStr((*fx).a, ref ((*(*fx).d).g), 536870915, sbCharPtr, 2000) != 0) {
+                    if (ips62c31as.CertNameToStr((*fx).a, ref ((*(*fx).d).g), 536870915, sbCharPtr, sb.Length) != 0) {
                         fs = new string(sbCharPtr);
                     }
                 }
@@ -850,7 +850,7 @@ namespace nsoftware.core {
                         if (firewallReply[9] == 0x32) { //first reply code digit
                             onPlainConnected();
                         }
-                        else if (firewallReply[9] == 0x34) {
+                        else {
                             throw new ips62c31e(118, j2cs.ips62c31b.a(j2cs.ips62c31b.a(j2cs.ips62c31b.a("Firewall error. "), ips62c31a.e(firewallReply)), j2cs.ips62c31b.a("."))); 
                         }
                     }
