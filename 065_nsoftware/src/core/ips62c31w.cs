@@ -485,6 +485,13 @@ internal partial class ips62c31w : ips62c31x {
       // While bytes are still queued or the handshake runs, the send is parked and completes later
       // through the continuation.
       if (ag < ah || kq) {
+        byte[] queued = new byte[ah + size];
+        if (ah > 0) {
+          System.Array.Copy(aa, 0, queued, 0, ah);
+        }
+        System.Array.Copy(buffer, offset, queued, ah, size);
+        aa = queued;
+        ah += size;
         s = callback;
         u = new ips62c31b8(state);
         return u;
