@@ -7,7 +7,7 @@ class JavaFileInputStream : ips62c31a {
     try {
       // Opens an existing file only. A missing path throws FileNotFoundException, which is an
       // IOException.
-      lo = new FileStream(path, FileMode.Open);
+      lo = new FileStream(path, FileMode.Open, FileAccess.Read);
     }
     catch (UnauthorizedAccessException ex) {
       throw new IOException(ex.Message);
