@@ -215,10 +215,10 @@ internal static extern int GetLastError();
   }
 
   /// <summary>
-  /// The fixed 512-byte size with byte packing reserves space beyond the declared fields. Changing
-  /// Pack or Size shifts every offset after the first field.
+  /// The fixed 512-byte size reserves space beyond the declared fields. Default packing keeps the
+  /// pointer fields naturally aligned, matching the native offsets on both 32-bit and 64-bit.
   /// </summary>
-  [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 512)]
+  [StructLayout(LayoutKind.Sequential, Size = 512)]
   internal struct KeyProviderInfo {
     internal unsafe char* ContainerName;
     internal unsafe char* ProviderName;
