@@ -76,10 +76,20 @@ namespace PSTCreate
                 if (newPST && File.Exists(filename))
                     File.Delete(filename);
 
+                bool existed = File.Exists(filename);
                 //create session
                 session = new RDOSession();
-                // The 2 is passed through unchanged as the store format argument.
-                session.LogonPstStore(filename, 2, name, password, enc);
+                try
+                {
+                    // The 2 is passed through unchanged as the store format argument.
+                    session.LogonPstStore(filename, 2, name, password, enc);
+                }
+                catch
+                {
+                    // A file that was already there is kept when logon fails.
+                    savedPst = existed;
+                    throw;
+                }
             }
             finally
             {
