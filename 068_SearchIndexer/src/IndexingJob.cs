@@ -1258,7 +1258,7 @@ namespace Search.Indexer
                     {
                         if (!ProcessTags())
                         {
-                            // Tag and delete failures do not block the timestamp update. Those
+                            // Tag failures do not block the timestamp update. Those
                             // changes are not fetched again once the cookie moves past them.
                             Trace.WriteLine("Warning: tagging failure. Will continue", CAT);
                         }
@@ -1270,7 +1270,9 @@ namespace Search.Indexer
                     {
                         if (!ProcessDeletes())
                         {
-                            Trace.WriteLine("Warning: de-indexing failure. Will continue", CAT);
+                            Trace.WriteLine("Warning: de-indexing failure, TS will not be updated. Exit", CAT);
+                            // Don't update time stamp in archive if de-indexing failed
+                            return;
                         }
                         updated = true;
                     }
