@@ -146,6 +146,8 @@ namespace Search.Indexer
                 }
                 catch (Exception ex)
                 {
+                    if (ah.StopEvent.WaitOne(0, true))
+                        throw;
                     Trace.WriteLine("Error: exception processing zipfile " + ex, _cat);
                     return false;
                 }
@@ -171,6 +173,8 @@ namespace Search.Indexer
             }
             catch (Exception ex)
             {
+                if (ah.StopEvent.WaitOne(0, true))
+                    throw;
                 Trace.WriteLine("Error: exception processing zipfile " + ex, _cat);
                 return false;
             }
@@ -284,7 +288,9 @@ namespace Search.Indexer
                     catch (Exception ex)
                     {
                         // A failure on one entry, including a nested archive, is logged and the
-                        // loop moves on to the next entry.
+                        // loop moves on to the next entry, unless a stop has been requested.
+                        if (ah.StopEvent.WaitOne(0, true))
+                            throw;
                         Trace.WriteLine("Warning: Failed to extract individual file. Will continue " + ex, _cat);
                     }
                 }
