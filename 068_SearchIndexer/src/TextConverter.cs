@@ -147,8 +147,9 @@ namespace Search.Indexer
             Trace.WriteLine($"Convert string to Unicode text using type HTML, length: {input.Length}", _cat);
             try
             {
-                // InputTypeId is not reset here, so the type set by the last byte or file call
-                // stays on the converter.
+                // InputTypeId is set here, so the type set by the last byte or file call
+                // does not carry over.
+                fc.InputTypeId = HTML_INPUTTYPE;
                 fc.TimeoutSeconds = maxTimeout;
                 fc.InputText = input;
                 // Unlike the byte path, this forces Unicode output for text already passed as a
@@ -254,8 +255,9 @@ namespace Search.Indexer
                 Trace.WriteLine("Convert file to Unicode file using default type, infile: " + filename + ", outfile:" + outputfilename, _cat);
 
                 fc.TimeoutSeconds = maxTimeout;
-                // InputTypeId is not set, so the type from the last byte or file call still
-                // applies.
+                // InputTypeId is set to the default type, so the type from the last call does
+                // not apply.
+                fc.InputTypeId = DEFAULT_INPUTTYPE;
                 fc.InputFile = filename;
                 fc.Flags = ConvertToUnicodeFlags;
                 fc.OutputFormat = UnicodeTextOutputFormat;
