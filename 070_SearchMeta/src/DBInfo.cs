@@ -98,11 +98,11 @@ namespace Search.Meta
 
                 if (ret == 0)
                 {
-                    // Lifted comparison: when one value is null, > is false, so null always sorts
-                    // as smaller (−2), and two nulls count as equal.
+                    // Nullable.Compare: a null value always sorts as smaller than a non-null one
+                    // (−2), and two nulls count as equal.
                     if (FirstMessage != other.FirstMessage)
                     {
-                        ret = FirstMessage > other.FirstMessage ? 2 : -2;
+                        ret = Nullable.Compare(FirstMessage, other.FirstMessage) > 0 ? 2 : -2;
                     }
                 }
 
@@ -110,7 +110,7 @@ namespace Search.Meta
                 {
                     if (LastMessage != other.LastMessage)
                     {
-                        ret = LastMessage > other.LastMessage ? 3 : -3;
+                        ret = Nullable.Compare(LastMessage, other.LastMessage) > 0 ? 3 : -3;
                     }
                 }
 
