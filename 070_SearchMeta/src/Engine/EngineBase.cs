@@ -197,8 +197,13 @@ namespace Search.Meta.Engine
                             string userId = myGuid;
                             if (users != null && (users.Length == 1))
                             {
-                                // Single user passed, use that
-                                userId = users[0];
+                                // Single user passed, use the one that passed the access check
+                                if (userList.Count == 0)
+                                {
+                                    searchFilterInfo.SetAllNone();
+                                    return searchFilterInfo;
+                                }
+                                userId = userList[0];
                             }
                             // Quotes are doubled and the id wrapped in single quotes because the
                             // cache receives it as an SQL literal. Example: O'Neil becomes
