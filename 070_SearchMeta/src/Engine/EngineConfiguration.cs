@@ -330,17 +330,16 @@ namespace Search.Meta.Engine
         }
 
         /// <summary>
-        /// Calls Equals on the string members, so a null Server, Login, Password, DB or File in
-        /// this object throws. The configurations built here set empty strings, not null.
+        /// The string members are compared with string.Equals, so null values are allowed.
         /// </summary>
         public bool Equals(EngineConfiguration other)
         {            
             return  StoreGuid.Equals(other.StoreGuid) &&             
-                    Server.Equals(other.Server) &&
-                    Login.Equals(other.Login) &&
-                    Password.Equals(other.Password) &&
-                    DB.Equals(other.DB) &&
-                    File.Equals(other.File) &&
+                    string.Equals(Server, other.Server) &&
+                    string.Equals(Login, other.Login) &&
+                    string.Equals(Password, other.Password) &&
+                    string.Equals(DB, other.DB) &&
+                    string.Equals(File, other.File) &&
                     AuthenticationType.Equals(other.AuthenticationType) &&
                     UserInstance.Equals(other.UserInstance);
         }
