@@ -146,9 +146,9 @@ namespace Search.Meta
                 {
                     foreach (string user in users)
                     {
-                        // Matches keys ending in |'user'. The user name is not upper-cased here,
-                        // so it only matches stored keys when it is already upper case.
-                        if (enumerator.Key.ToString().EndsWith(string.Format("{0}'{1}'", KEY_SEPARATOR, user)))
+                        // Matches keys ending in |'user'. The user name is upper-cased here to
+                        // match the stored keys.
+                        if (enumerator.Key.ToString().EndsWith(string.Format("{0}'{1}'", KEY_SEPARATOR, user.ToUpper())))
                         {
                             items.Add(enumerator.Key.ToString());
                             // One match is enough; stop checking other users for this key.
@@ -349,6 +349,13 @@ namespace Search.Meta
 								else
 								{
 									Trace.WriteLine( "GetSearchFilter: Index and item has been added to cache by another thread.", CATEGORY );
+									item = cache.Get( key ) as MetaCacheItem;
+									if(item == null)
+									{
+										item = new MetaCacheItem( si, new object() );
+										cache.Add( key, item, new CacheDependency( null, new string[] {key_index} ), Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes( itemSlidingExpiration ), CacheItemPriority.NotRemovable, onRemove);
+										Trace.WriteLine( "GetSearchFilter: Item added to cache.", CATEGORY );
+									}
 								}
 							}
 							finally
