@@ -101,9 +101,11 @@ namespace Search.Meta
         {
             StringBuilder sb = new StringBuilder();
             StringBuilder temp = new StringBuilder();
+            StringBuilder which = new StringBuilder();
             for (int i = 0; i < tags.Length; i++)
             {
                 temp.AppendFormat("((TAGNAME = @TAGNAME{0}) AND (TAGTYPE = @TAGTYPE{0}) AND (TAGVALUE = @TAGVALUE{0})) OR ", i);
+                which.AppendFormat(" WHEN ((TAGNAME = @TAGNAME{0}) AND (TAGTYPE = @TAGTYPE{0}) AND (TAGVALUE = @TAGVALUE{0})) THEN {0}", i);
             }
             // Ends the OR chain with a false term, so the trailing " OR " stays valid and an empty
             // tag list matches nothing.
@@ -114,15 +116,15 @@ namespace Search.Meta
             {
                 // Rows whose tag USRID is -1 or -2 match for any owner, and messages owned by
                 // RETENTION or EVERYONE are included. For AND, a document must match at least
-                // tags.Length rows, e.g. 3 tags need COUNT >= 3; more owners per message can also
-                // raise the count.
-                sb.AppendFormat("SELECT IDX.DOCID, 0 SUBINDEX FROM (IDX_TAGS_MSG INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG.TAGID) INNER JOIN IDX ON IDX_TAGS_MSG.MID = IDX.MID INNER JOIN IDX_OWNERS ON IDX.MID = IDX_OWNERS.MID INNER JOIN IDX_USERS ON IDX_USERS.USRID = IDX_OWNERS.USRID WHERE ((IDX_TAGS.USRID = IDX_OWNERS.USRID)OR(IDX_TAGS.USRID = -2)OR(IDX_TAGS.USRID = -1)) AND ({0}) AND IDX_USERS.GUID IN ({1},'RETENTION','EVERYONE'){2} ", temp.ToString(), users, orOperation ? String.Empty : String.Format("GROUP BY IDX.DOCID HAVING COUNT(IDX.DOCID) >= {0}", tags.Length));
+                // tags.Length of the requested tags, e.g. 3 tags need COUNT >= 3; extra owners per
+                // message, or their own copies of a tag, do not raise the count.
+                sb.AppendFormat("SELECT IDX.DOCID, 0 SUBINDEX FROM (IDX_TAGS_MSG INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG.TAGID) INNER JOIN IDX ON IDX_TAGS_MSG.MID = IDX.MID INNER JOIN IDX_OWNERS ON IDX.MID = IDX_OWNERS.MID INNER JOIN IDX_USERS ON IDX_USERS.USRID = IDX_OWNERS.USRID WHERE ((IDX_TAGS.USRID = IDX_OWNERS.USRID)OR(IDX_TAGS.USRID = -2)OR(IDX_TAGS.USRID = -1)) AND ({0}) AND IDX_USERS.GUID IN ({1},'RETENTION','EVERYONE'){2} ", temp.ToString(), users, orOperation ? String.Empty : String.Format("GROUP BY IDX.DOCID HAVING COUNT(DISTINCT CASE{1} END) >= {0}", tags.Length, which));
                 for (int i = 1; i <= EngineBase.MAX_SUBINDEX; i++)
                 {
                     // Each sub-index repeats the main query against its suffixed tables, e.g.
                     // IDX_2, IDX_OWNERS_2, IDX_TAGS_MSG_2, tagged with its own SUBINDEX number.
                     sb.AppendLine();
-                    sb.AppendFormat(" UNION SELECT IDX_{0}.DOCID, {0} SUBINDEX FROM (IDX_TAGS_MSG_{0} INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG_{0}.TAGID) INNER JOIN IDX_{0} ON IDX_TAGS_MSG_{0}.MID = IDX_{0}.MID INNER JOIN IDX_OWNERS_{0} ON IDX_{0}.MID = IDX_OWNERS_{0}.MID INNER JOIN IDX_USERS ON IDX_USERS.USRID = IDX_OWNERS_{0}.USRID WHERE ((IDX_TAGS.USRID = IDX_OWNERS_{0}.USRID)OR(IDX_TAGS.USRID = -2)OR(IDX_TAGS.USRID = -1)) AND ({1}) AND IDX_USERS.GUID IN ({2},'RETENTION','EVERYONE'){3} ", i, temp.ToString(), users, orOperation ? String.Empty : String.Format("GROUP BY IDX_{0}.DOCID HAVING COUNT(IDX_{0}.DOCID) >= {1}", i, tags.Length));
+                    sb.AppendFormat(" UNION SELECT IDX_{0}.DOCID, {0} SUBINDEX FROM (IDX_TAGS_MSG_{0} INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG_{0}.TAGID) INNER JOIN IDX_{0} ON IDX_TAGS_MSG_{0}.MID = IDX_{0}.MID INNER JOIN IDX_OWNERS_{0} ON IDX_{0}.MID = IDX_OWNERS_{0}.MID INNER JOIN IDX_USERS ON IDX_USERS.USRID = IDX_OWNERS_{0}.USRID WHERE ((IDX_TAGS.USRID = IDX_OWNERS_{0}.USRID)OR(IDX_TAGS.USRID = -2)OR(IDX_TAGS.USRID = -1)) AND ({1}) AND IDX_USERS.GUID IN ({2},'RETENTION','EVERYONE'){3} ", i, temp.ToString(), users, orOperation ? String.Empty : String.Format("GROUP BY IDX_{0}.DOCID HAVING COUNT(DISTINCT CASE{2} END) >= {1}", i, tags.Length, which));
                 }
             }
             else
