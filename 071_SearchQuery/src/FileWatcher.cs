@@ -36,6 +36,7 @@ namespace Search.Query
             this.path = path;
             fileWatcher = new FileSystemWatcher(this.path);
             fileWatcher.Filter = "*.tmp";
+            fileWatcher.IncludeSubdirectories = true;
             cache = indexCache;
 
         }
