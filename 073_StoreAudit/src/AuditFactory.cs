@@ -213,7 +213,7 @@ namespace Store.Audit
                         catch (ApplicationException ae)
                         {
                             // After an upgrade timeout, auditProviderInfo is still null, so the
-                            // return at the end of the method throws NullReferenceException.
+                            // method returns no provider.
                             Trace.WriteLine("Upgrade request timed out: " + ae.Message, CATEGORY);
                         }
                     }
@@ -238,7 +238,7 @@ namespace Store.Audit
             }
             // Cache hits are not refreshed. A provider in frequent use is still evicted once its
             // lifetime passes, and it is reloaded on the next call.
-            return auditProviderInfo.AuditProvider;
+            return auditProviderInfo == null ? null : auditProviderInfo.AuditProvider;
         }
 
         /// <summary>
