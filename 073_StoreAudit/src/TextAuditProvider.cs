@@ -84,8 +84,9 @@ namespace Store.Audit
                         if (mutex != null)
                         {
                             // Blocks with no timeout. An AbandonedMutexException from a holder
-                            // that died leaves holdLock false, so the mutex is not released here.
-                            holdLock = mutex.WaitOne();
+                            // that died still grants ownership, so the mutex is released here.
+                            try { holdLock = mutex.WaitOne(); }
+                            catch (AbandonedMutexException) { holdLock = true; }
 
                             try
                             {
