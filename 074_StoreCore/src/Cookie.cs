@@ -113,9 +113,14 @@ namespace Store.Core
 
         public override int GetHashCode()
         {
-            // Reference-based hash: equal cookies may hash differently, so they do not work as
-            // dictionary keys by value.
-            return base.GetHashCode();
+            // Value-based hash over the same fields that Equals compares.
+            unchecked
+            {
+                int hash = this.isTimestamp ? 1 : 0;
+                hash = hash * 31 + this.ticketNumber.GetHashCode();
+                hash = hash * 31 + this.timestamp.GetHashCode();
+                return hash;
+            }
         }
 
         public override string ToString()
