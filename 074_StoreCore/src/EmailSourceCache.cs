@@ -148,13 +148,30 @@ namespace Store.Core
             // a candidate for removal.
             DateTime expired = DateTime.Now.AddMinutes(cacheObjectLifeTime * -1);
 
-            // This first pass reads the dictionary without the lock.
-            foreach (KeyValuePair<String, SourceCacheObject> pair in cache)
+            // This first pass reads the dictionary under the reader lock.
+            try
             {
-                if (pair.Value.Age < expired)
+                rwl.AcquireReaderLock(rwlTimeout);
+                try
                 {
-                    removalIndex.Add(pair.Key);
+                    foreach (KeyValuePair<String, SourceCacheObject> pair in cache)
+                    {
+                        if (pair.Value.Age < expired)
+                        {
+                            removalIndex.Add(pair.Key);
+                        }
+                    }
                 }
+                finally
+                {
+                    rwl.ReleaseReaderLock();
+                }
+            }
+            catch (ApplicationException appException)
+            {
+                Trace.WriteLine("warning: Cache houskeeping cannot aquire read lock. - " +
+                    appException.Message, CATEGORY);
+                return;
             }
 
             if (removalIndex.Count > 0)
@@ -321,7 +338,7 @@ namespace Store.Core
 
                         // When offset and size are both zero for a small body, size is still zero
                         // here, so the sizing below sets count to the full length instead.
-                        int count = ReadLength(totalsize, offset, size);
+                        int count = (offset == 0 && size == 0) ? totalsize : ReadLength(totalsize, offset, size);
                         byte[] data = new byte[count];
                         if (count > 0)
                             stream.Position = offset;
