@@ -76,15 +76,18 @@ namespace Store.Dal.Elements {
     #region IComparable Members
 
     /// <summary>
-    /// Returns only 0 or -1, so this is an equality test rather than an ordering; a null argument
+    /// Orders by FolderId, then FolderName, then FolderValue (ordinal); a null argument
     /// throws.
     /// </summary>
     public int CompareTo(object obj) {
       int ret = -1;
       if(obj.GetType() == typeof(Folder)) {
         Folder folder = (Folder)obj;
-        if(this.folderId == folder.FolderId && this.folderName == folder.FolderName && this.folderValue == folder.FolderValue)
-          ret = 0;
+        ret = string.CompareOrdinal(this.folderId, folder.FolderId);
+        if(ret == 0)
+          ret = string.CompareOrdinal(this.folderName, folder.FolderName);
+        if(ret == 0)
+          ret = string.CompareOrdinal(this.folderValue, folder.FolderValue);
       }
       return ret;
     }
@@ -94,7 +97,7 @@ namespace Store.Dal.Elements {
     #region IEquatable<Folder> Members
 
     /// <summary>
-    /// Ignores FolderValue, so two folders can be Equal while CompareTo returns -1; a null argument
+    /// Ignores FolderValue, so two folders can be Equal while CompareTo returns nonzero; a null argument
     /// throws.
     /// </summary>
     public bool Equals(Folder other) {
