@@ -85,15 +85,18 @@ namespace Store.Dal.Elements {
     #region IComparable Members
 
     /// <summary>
-    /// Returns only 0 for equal or -1 otherwise, so it gives no ordering; it serves as an equality
-    /// test.
+    /// Orders tags by type, then name, then value; returns 0 only for equal tags, so it also
+    /// serves as an equality test.
     /// </summary>
     public int CompareTo(object obj) {
       int ret = -1;
       if(obj.GetType() == typeof(Tag)) {
         Tag tag = (Tag)obj;
-        if(this.tagId == tag.Name && this.tagType == tag.Type && this.tagValue == tag.tagValue)
-          ret = 0;
+        ret = this.tagType.CompareTo(tag.Type);
+        if(ret == 0)
+          ret = string.CompareOrdinal(this.tagId, tag.Name);
+        if(ret == 0)
+          ret = string.CompareOrdinal(this.tagValue, tag.tagValue);
       }
       return ret;
     }
