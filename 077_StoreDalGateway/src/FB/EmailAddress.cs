@@ -214,7 +214,8 @@ namespace Store.Dal.Gateway.FB
 
         private FbCommand PrepareGetBulkAddresses()
         {
-            if (this.getAddressesCommand == null)
+            if (this.getAddressesCommand == null ||
+                this.getAddressesCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESADDRFA") != 0)
             {
                 this.getAddressesCommand = this.sqlConnection.CreateCommand();
                 this.getAddressesCommand.CommandText = "GETBULKMESSAGEUPDATESADDRFA";
@@ -235,7 +236,8 @@ namespace Store.Dal.Gateway.FB
         }
         private FbCommand PrepareGetNormalAddresses()
         {
-            if (this.getAddressesCommand == null)
+            if (this.getAddressesCommand == null ||
+                this.getAddressesCommand.CommandText.CompareTo("GETMESSAGEUPDATESADDRFA") != 0)
             {
                 this.getAddressesCommand = this.sqlConnection.CreateCommand();
                 this.getAddressesCommand.CommandText = "GETMESSAGEUPDATESADDRFA";
@@ -285,7 +287,8 @@ namespace Store.Dal.Gateway.FB
 
         private FbCommand PrepareBulkGetOwners()
         {
-            if (this.getOwnersCommand == null)
+            if (this.getOwnersCommand == null ||
+                this.getOwnersCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESOWNERSFA") != 0)
             {
                 this.getOwnersCommand = this.sqlConnection.CreateCommand();
                 this.getOwnersCommand.CommandText = "GETBULKMESSAGEUPDATESOWNERSFA";
@@ -304,7 +307,8 @@ namespace Store.Dal.Gateway.FB
         }
         private FbCommand PrepareNormalGetOwners()
         {
-            if (this.getOwnersCommand == null)
+            if (this.getOwnersCommand == null ||
+                this.getOwnersCommand.CommandText.CompareTo("GETMESSAGEUPDATESOWNERSFA") != 0)
             {
                 this.getOwnersCommand = this.sqlConnection.CreateCommand();
                 this.getOwnersCommand.CommandText = "GETMESSAGEUPDATESOWNERSFA";
@@ -466,12 +470,12 @@ namespace Store.Dal.Gateway.FB
 
                     while (rdr.Read())
                     {
-                        // USERNAME has no null check here, unlike the range readers below, which
-                        // map NULL to null. Only a PRIMARY value of exactly "1" counts as primary;
+                        // As in the range readers below, a NULL USERNAME is passed on as null.
+                        // Only a PRIMARY value of exactly "1" counts as primary;
                         // anything else reads as not primary.
                         Dal.Elements.Email.Owner owner = new Dal.Elements.Email.Owner(
                             rdr.GetString(nLogo),
-                            rdr.GetString(uLogo),
+                            (rdr.IsDBNull(uLogo) == true) ? null : rdr.GetString(uLogo),
                             (rdr.GetString(pLogo).CompareTo("1") == 0));
 
                         if (primaryOwnersOnly)
