@@ -144,12 +144,12 @@ namespace Store.Dal.Gateway.FB
     }
 
     /// <summary>
-    /// Builds the command only when none is cached yet. Its date parameters accept DBNull for an
-    /// open range.
+    /// Builds the command when none is cached or the cached one runs another procedure. Its date
+    /// parameters accept DBNull for an open range.
     /// </summary>
     private FbCommand PrepareBulkReadAttachmentsCollection()
     {
-      if (getAttachmentsCollectionsCommand == null)
+      if (getAttachmentsCollectionsCommand == null || getAttachmentsCollectionsCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESATTACHFA") != 0)
       {
         getAttachmentsCollectionsCommand = sqlConnection.CreateCommand();
         getAttachmentsCollectionsCommand.CommandText = "GETBULKMESSAGEUPDATESATTACHFA";
@@ -166,12 +166,12 @@ namespace Store.Dal.Gateway.FB
     }
 
     /// <summary>
-    /// Builds the command only when none is cached yet. Its date parameters accept DBNull for an
-    /// open range.
+    /// Builds the command when none is cached or the cached one runs another procedure. Its date
+    /// parameters accept DBNull for an open range.
     /// </summary>
     private FbCommand PrepareNormalReadAttachmentsCollection()
     {
-      if (getAttachmentsCollectionsCommand == null)
+      if (getAttachmentsCollectionsCommand == null || getAttachmentsCollectionsCommand.CommandText.CompareTo("GETMESSAGEUPDATESATTACHFA") != 0)
       {
         getAttachmentsCollectionsCommand = sqlConnection.CreateCommand();
         getAttachmentsCollectionsCommand.CommandText = "GETMESSAGEUPDATESATTACHFA";
