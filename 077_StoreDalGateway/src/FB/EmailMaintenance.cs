@@ -95,8 +95,8 @@ namespace Store.Dal.Gateway.FB
             try
             {
                 maintenanceCommand = this.sqlConnection.CreateCommand();
-                // No CommandTimeout is assigned here, so this call runs with the provider's
-                // default rather than commandTimeout.
+                // The configured commandTimeout is applied here instead of the provider's default.
+                maintenanceCommand.CommandTimeout = this.commandTimeout;
                 maintenanceCommand.CommandText = "MAINTENANCE";
                 maintenanceCommand.CommandType = CommandType.StoredProcedure;
                 maintenanceCommand.ExecuteNonQuery();
