@@ -151,8 +151,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetMessage(bool fullAccess)
         {
             if (getMessageCommand == null || 
-                (getMessageCommand.CommandText.CompareTo("BROWSEEMAILMESSAGEHEADERSFA") != 0 && (!fullAccess)) ||
-                (getMessageCommand.CommandText.CompareTo("BROWSEEMAILMESSAGEHEADERS") != 0 && (fullAccess))
+                (getMessageCommand.CommandText.CompareTo("BROWSEEMAILMESSAGEHEADERSFA") != 0 && (fullAccess)) ||
+                (getMessageCommand.CommandText.CompareTo("BROWSEEMAILMESSAGEHEADERS") != 0 && (!fullAccess))
                 )
             {
                 getMessageCommand = sqlConnection.CreateCommand();
@@ -179,8 +179,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetDetailedMessage(bool fullAccess)
         {
             if (getDetailedMessageCommand == null ||
-                (getDetailedMessageCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGEHDRFA") != 0 && (!fullAccess)) ||
-                (getDetailedMessageCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGEHDR") != 0 && (fullAccess))
+                (getDetailedMessageCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGEHDRFA") != 0 && (fullAccess)) ||
+                (getDetailedMessageCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGEHDR") != 0 && (!fullAccess))
                 )
             {
                 getDetailedMessageCommand = sqlConnection.CreateCommand();
@@ -213,8 +213,8 @@ namespace Store.Dal.Gateway.FB
         {
            
             if (getFolderMessagesCommand == null ||
-                (getFolderMessagesCommand.CommandText.CompareTo("BROWSEMESSAGESTAGSFA") != 0 && (!fullAccess)) ||
-                (getFolderMessagesCommand.CommandText.CompareTo("BROWSEMESSAGESTAGS") != 0 && (fullAccess))
+                (getFolderMessagesCommand.CommandText.CompareTo("BROWSEMESSAGESTAGSFA") != 0 && (fullAccess)) ||
+                (getFolderMessagesCommand.CommandText.CompareTo("BROWSEMESSAGESTAGS") != 0 && (!fullAccess))
                 )
             {
                 getFolderMessagesCommand = sqlConnection.CreateCommand();
@@ -246,8 +246,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetDetailedMessages(bool fullAccess)
         {
             if (getDetailedMessagesCommand == null ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGESHDRFA") != 0 && (!fullAccess)) ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGESHDR") != 0 && (fullAccess))
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGESHDRFA") != 0 && (fullAccess)) ||
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETDETAILEDEMAILMESSAGESHDR") != 0 && (!fullAccess))
                 )
             {
                 getDetailedMessagesCommand = sqlConnection.CreateCommand();
@@ -276,8 +276,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetBulkMessageUpdates(bool fullAccess)
         {
             if (getDetailedMessagesCommand == null ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESHEADERSFA") != 0 && (!fullAccess)) ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESHEADERS") != 0 && (fullAccess))
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESHEADERSFA") != 0 && (fullAccess)) ||
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESHEADERS") != 0 && (!fullAccess))
                 )
             {
                 getDetailedMessagesCommand = sqlConnection.CreateCommand();
@@ -308,8 +308,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetMessageUpdates(bool fullAccess)
         {
             if (getDetailedMessagesCommand == null ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETMESSAGEUPDATESHDRFA") != 0 && (!fullAccess)) ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETMESSAGEUPDATESHDR") != 0 && (fullAccess))
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETMESSAGEUPDATESHDRFA") != 0 && (fullAccess)) ||
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETMESSAGEUPDATESHDR") != 0 && (!fullAccess))
                 )
             {
                 getDetailedMessagesCommand = sqlConnection.CreateCommand();
@@ -340,8 +340,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetDeletedMessageUpdates(bool fullAccess)
         {
             if (getDetailedMessagesCommand == null ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETDELETEDMESSAGEUPDATESFA") != 0 && (!fullAccess)) ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETDELETEDMESSAGEUPDATES") != 0 && (fullAccess))
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETDELETEDMESSAGEUPDATESFA") != 0 && (fullAccess)) ||
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETDELETEDMESSAGEUPDATES") != 0 && (!fullAccess))
                 )
             {
                 getDetailedMessagesCommand = sqlConnection.CreateCommand();
@@ -372,8 +372,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareGetTagUpdates(bool fullAccess)
         {
             if (getDetailedMessagesCommand == null ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETTAGUPDATESFA") != 0 && (!fullAccess)) ||
-                (getDetailedMessagesCommand.CommandText.CompareTo("GETTAGUPDATES") != 0 && (fullAccess))
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETTAGUPDATESFA") != 0 && (fullAccess)) ||
+                (getDetailedMessagesCommand.CommandText.CompareTo("GETTAGUPDATES") != 0 && (!fullAccess))
                 )
             {
                 getDetailedMessagesCommand = sqlConnection.CreateCommand();
@@ -420,8 +420,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareChangeReadState(bool fullAccess)
         {
             if (changeReadStateCommand == null ||
-                (changeReadStateCommand.CommandText.CompareTo("CHANGEREADSTATEFA") != 0 && (!fullAccess)) ||
-                (changeReadStateCommand.CommandText.CompareTo("CHANGEREADSTATE") != 0 && (fullAccess))
+                (changeReadStateCommand.CommandText.CompareTo("CHANGEREADSTATEFA") != 0 && (fullAccess)) ||
+                (changeReadStateCommand.CommandText.CompareTo("CHANGEREADSTATE") != 0 && (!fullAccess))
                 )
             {
                 changeReadStateCommand = sqlConnection.CreateCommand();
@@ -455,8 +455,8 @@ namespace Store.Dal.Gateway.FB
         private FbCommand PrepareAddItemToFolder(bool fullAccess)
         {
             if (addItemToFolderCommand == null ||
-                (addItemToFolderCommand.CommandText.CompareTo("ADDITEMTOFOLDERFA") != 0 && (!fullAccess)) ||
-                (addItemToFolderCommand.CommandText.CompareTo("ADDITEMTOFOLDER") != 0 && (fullAccess))
+                (addItemToFolderCommand.CommandText.CompareTo("ADDITEMTOFOLDERFA") != 0 && (fullAccess)) ||
+                (addItemToFolderCommand.CommandText.CompareTo("ADDITEMTOFOLDER") != 0 && (!fullAccess))
                 )
             {
                 addItemToFolderCommand = sqlConnection.CreateCommand();
@@ -590,7 +590,7 @@ namespace Store.Dal.Gateway.FB
             // treat only "1" as true.
             command.Parameters["@ENCRYPTED"].Value = (encrypted) ? '1' : '0';
             command.Parameters["@SIGNED"].Value = (signed) ? '1' : '0';
-            command.Parameters["@RECIPIENTS"].Value = recipients;
+            command.Parameters["@RECIPIENTS"].Value = Globals.Truncate(recipients, command.Parameters["@RECIPIENTS"].Size);
 
             // Without an archive date, the local clock time is stored (DateTime.Now, not UTC).
             if (archiveDate.HasValue)
@@ -1463,6 +1463,7 @@ namespace Store.Dal.Gateway.FB
                 if (tag != null)
                     tag.Dispose();
 
+                getDetailedMessageCommand = null;
             }
 
             return detailedMessage;
@@ -1953,7 +1954,6 @@ namespace Store.Dal.Gateway.FB
                     if (!rdr.HasRows)
                     {
                         Trace.WriteLine("Warning: (FB) GetDetailedMessages. No Deleted Messages", "EmailMessageGateway");
-                        return null;
                     }
                     
                     Trace.WriteLine(" (FB) GetDetailedMessages. Deleted Messages", "EmailMessageGateway");
@@ -1992,7 +1992,6 @@ namespace Store.Dal.Gateway.FB
                     if (!rdr.HasRows)
                     {
                         Trace.WriteLine("Warning: (FB) GetDetailedMessages. No Tag Updates", "EmailMessageGateway");
-                        return null;
                     }
                     
                     Trace.WriteLine(" (FB) GetDetailedMessages. Tag Updates", "EmailMessageGateway");
