@@ -147,13 +147,14 @@ namespace Store.Dal.Gateway.FB
             if ((this.browseSourceCommand == null ) && 
                 (this.sqlConnection != null ) || 
                 (this.browseSourceCommand.CommandText.CompareTo("BROWSEEMAILSOURCEFA") != 0 &&
-                fullAccess == false) ||
-                (this.browseSourceCommand.CommandText.CompareTo("BROWSEEMAILSOURCE") != 0 &&
-                fullAccess == true)) 
+                fullAccess == true) ||
+                (this.browseSourceCommand.CommandText.CompareTo("BrowseEmailSource") != 0 &&
+                fullAccess == false)) 
             {  
                 
                 // The two browse procedures take different hash parameters, so a command built for
                 // one access mode cannot serve the other.
+                if (this.browseSourceCommand != null) this.browseSourceCommand.Dispose();
                 this.browseSourceCommand = sqlConnection.CreateCommand();
                 
                 if (fullAccess)
@@ -220,6 +221,7 @@ namespace Store.Dal.Gateway.FB
 			currentAddCmd.Parameters["@COMPRESSED"].Value =
 				(compressed ? '1' : '0');
 			currentAddCmd.Parameters["@SIGNATURE"].Value = signature;
+			currentAddCmd.Parameters["@DATA"].Value = DBNull.Value;
 			            
 			currentAddCmd.ExecuteNonQuery();            
             return;	
