@@ -99,8 +99,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareSetMessageTag(bool fullAccess)
 		{
 			if (setMessageTagCommand == null ||
-				 (setMessageTagCommand.CommandText.CompareTo("SETEMAILTAGFA") != 0 && fullAccess == false) ||
-				 (setMessageTagCommand.CommandText.CompareTo("SETEMAILTAG") != 0 && fullAccess))
+				 (setMessageTagCommand.CommandText.CompareTo("SetEmailTag") != 0 && fullAccess == false) ||
+				 (setMessageTagCommand.CommandText.CompareTo("SETEMAILTAGFA") != 0 && fullAccess))
 			{
 				setMessageTagCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -124,8 +124,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareRemoveMessageTag(bool fullAccess)
 		{
 			if (removeMessageTagCommand == null ||
-				(removeMessageTagCommand.CommandText.CompareTo("REMOVEEMAILTAGFA") != 0 && fullAccess == false) ||
-				(removeMessageTagCommand.CommandText.CompareTo("REMOVEEMAILTAG") != 0 && fullAccess))
+				(removeMessageTagCommand.CommandText.CompareTo("REMOVEEMAILTAG") != 0 && fullAccess == false) ||
+				(removeMessageTagCommand.CommandText.CompareTo("REMOVEEMAILTAGFA") != 0 && fullAccess))
 			{
 				removeMessageTagCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -149,8 +149,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareRemoveMessageSpamTag(bool fullAccess)
 		{
 			if (removeMessageSpamTagCommand == null ||
-				(removeMessageSpamTagCommand.CommandText.CompareTo("REMOVEEMAILSPAMTAGFA") != 0 && fullAccess == false) ||
-				(removeMessageSpamTagCommand.CommandText.CompareTo("REMOVEEMAILSPAMTAG") != 0 && fullAccess))
+				(removeMessageSpamTagCommand.CommandText.CompareTo("REMOVEEMAILSPAMTAG") != 0 && fullAccess == false) ||
+				(removeMessageSpamTagCommand.CommandText.CompareTo("REMOVEEMAILSPAMTAGFA") != 0 && fullAccess))
 			{
 				removeMessageSpamTagCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -177,8 +177,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareGetMessageTag(bool fullAccess)
 		{
 			if (getMessageTagsCommand == null ||
-				 (getMessageTagsCommand.CommandText.CompareTo("GETEMAILTAGFA") != 0 && fullAccess == false) ||
-				 (getMessageTagsCommand.CommandText.CompareTo("GETEMAILTAG") != 0 && fullAccess))
+				 (getMessageTagsCommand.CommandText.CompareTo("GETEMAILTAG") != 0 && fullAccess == false) ||
+				 (getMessageTagsCommand.CommandText.CompareTo("GETEMAILTAGFA") != 0 && fullAccess))
 			{
 				getMessageTagsCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -205,8 +205,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareGetMessagesTags(bool fullAccess)
 		{
 			if (getMessagesTagsCommand == null ||
-				(getMessagesTagsCommand.CommandText.CompareTo("GETEMAILMESSAGESTAGSFA") != 0 && fullAccess == false) ||
-				(getMessagesTagsCommand.CommandText.CompareTo("GETEMAILMESSAGESTAGS") != 0 && fullAccess))
+				(getMessagesTagsCommand.CommandText.CompareTo("GETEMAILMESSAGESTAGS") != 0 && fullAccess == false) ||
+				(getMessagesTagsCommand.CommandText.CompareTo("GETEMAILMESSAGESTAGSFA") != 0 && fullAccess))
 			{
 				getMessagesTagsCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -236,8 +236,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareGetBulkMessagesTags(bool fullAccess)
 		{
 			if (getMessagesTagsCommand == null ||
-				 (getMessagesTagsCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESTAGSFA") != 0 && fullAccess == false) ||
-				 (getMessagesTagsCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESTAGS") != 0 && fullAccess))
+				 (getMessagesTagsCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESTAGS") != 0 && fullAccess == false) ||
+				 (getMessagesTagsCommand.CommandText.CompareTo("GETBULKMESSAGEUPDATESTAGSFA") != 0 && fullAccess))
 			{
 				getMessagesTagsCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -266,8 +266,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareGetNormalMessagesTags(bool fullAccess)
 		{
 			if (getMessagesTagsCommand == null ||
-				 (getMessagesTagsCommand.CommandText.CompareTo("GETMESSAGEUPDATESTAGSFA") != 0 && fullAccess == false) ||
-				 (getMessagesTagsCommand.CommandText.CompareTo("GETMESSAGEUPDATESTAGS") != 0 && fullAccess))
+				 (getMessagesTagsCommand.CommandText.CompareTo("GETMESSAGEUPDATESTAGS") != 0 && fullAccess == false) ||
+				 (getMessagesTagsCommand.CommandText.CompareTo("GETMESSAGEUPDATESTAGSFA") != 0 && fullAccess))
 			{
 				getMessagesTagsCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -294,8 +294,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareRemoveMessagesFromFolder(bool fullAccess)
 		{
 			if (removeMessagesFromFolderSqlCommand == null ||
-				(removeMessagesFromFolderSqlCommand.CommandText.CompareTo("REMOVEALLMESSAGESFROMFOLDERFA") != 0 && fullAccess == false) ||
-				(removeMessagesFromFolderSqlCommand.CommandText.CompareTo("REMOVEALLMESSAGESFROMFOLDER") != 0 && fullAccess))
+				(removeMessagesFromFolderSqlCommand.CommandText.CompareTo("REMOVEALLMESSAGESFROMFOLDER") != 0 && fullAccess == false) ||
+				(removeMessagesFromFolderSqlCommand.CommandText.CompareTo("REMOVEALLMESSAGESFROMFOLDERFA") != 0 && fullAccess))
 			{
 				removeMessagesFromFolderSqlCommand = fbConnection.CreateCommand();
 				if (fullAccess)
@@ -318,8 +318,8 @@ namespace Store.Dal.Gateway.FB
 		FbCommand PrepareRemoveItemFromFolder(bool fullAccess)
 		{
 			if (removeItemFromFolderSqlCommand == null ||
-				(removeItemFromFolderSqlCommand.CommandText.CompareTo("REMOVEITEMFROMFOLDERFA") != 0 && fullAccess == false) ||
-				(removeItemFromFolderSqlCommand.CommandText.CompareTo("REMOVEITEMFROMFOLDER") != 0 && fullAccess))
+				(removeItemFromFolderSqlCommand.CommandText.CompareTo("REMOVEITEMFROMFOLDER") != 0 && fullAccess == false) ||
+				(removeItemFromFolderSqlCommand.CommandText.CompareTo("REMOVEITEMFROMFOLDERFA") != 0 && fullAccess))
 			{
 				removeItemFromFolderSqlCommand = fbConnection.CreateCommand();
 				if (fullAccess)
