@@ -382,7 +382,7 @@ namespace Store.Dal.Gateway.FB {
             using(FbCommand command = new FbCommand("ADDTRANSACTION", this.sqlConnection)) {
                 command.CommandType = CommandType.StoredProcedure;
                 command.CommandTimeout = this.commandTimeout;
-                command.Parameters.Add("@ID", SqlDbType.BigInt);
+                command.Parameters.Add("@ID", FbDbType.BigInt);
                 command.Parameters["@ID"].Direction = ParameterDirection.Output;
 
                 command.ExecuteNonQuery();
