@@ -149,8 +149,8 @@ namespace Store.Dal.Gateway.FB
             // previous call still set, so callers must assign every parameter they rely on. The
             // same pattern is used by every Prepare method below.
             if (addTagCommand == null
-                || (addTagCommand.CommandText.CompareTo("ADDTAGFA") != 0 && fullAccess == false)
-                || (addTagCommand.CommandText.CompareTo("ADDTAG") != 0 && fullAccess == true))
+                || (addTagCommand.CommandText.CompareTo("ADDTAG") != 0 && fullAccess == false)
+                || (addTagCommand.CommandText.CompareTo("ADDTAGFA") != 0 && fullAccess == true))
             {
                 addTagCommand = sqlConnection.CreateCommand();
                 // The hash parameter is added first in both modes, so the parameters that follow
@@ -197,8 +197,8 @@ namespace Store.Dal.Gateway.FB
         FbCommand PrepareDeleteTagCommand(bool fullAccess)
         {
             if (deleteTagCommand == null
-                || (deleteTagCommand.CommandText.CompareTo("DELETETAGFA") != 0 && fullAccess == false)
-                || (deleteTagCommand.CommandText.CompareTo("DELETETAG") != 0 && fullAccess == true))
+                || (deleteTagCommand.CommandText.CompareTo("DELETETAG") != 0 && fullAccess == false)
+                || (deleteTagCommand.CommandText.CompareTo("DELETETAGFA") != 0 && fullAccess == true))
             {
                 deleteTagCommand = sqlConnection.CreateCommand();
                 if (fullAccess == true)
@@ -226,8 +226,8 @@ namespace Store.Dal.Gateway.FB
         FbCommand PrepareListAllTagCommand(bool fullAccess)
         {
             if (listAllTagsCommand == null
-                || (listAllTagsCommand.CommandText.CompareTo("GETUSERTAGSFA") != 0 && fullAccess == false)
-                || (listAllTagsCommand.CommandText.CompareTo("GETUSERTAGS") != 0 && fullAccess == true))
+                || (listAllTagsCommand.CommandText.CompareTo("GETUSERTAGS") != 0 && fullAccess == false)
+                || (listAllTagsCommand.CommandText.CompareTo("GETUSERTAGSFA") != 0 && fullAccess == true))
             {
                 listAllTagsCommand = sqlConnection.CreateCommand();
                 if (fullAccess == true)
@@ -257,8 +257,8 @@ namespace Store.Dal.Gateway.FB
         FbCommand PrepareListAllFoldersCommand(bool fullAccess)
         {
             if (listAllFoldersCommand == null
-                || (listAllFoldersCommand.CommandText.CompareTo("GETUSERFOLDERSFA") != 0 && fullAccess == false)
-                || (listAllFoldersCommand.CommandText.CompareTo("GETUSERFOLDERS") != 0 && fullAccess == true))
+                || (listAllFoldersCommand.CommandText.CompareTo("GETUSERFOLDERS") != 0 && fullAccess == false)
+                || (listAllFoldersCommand.CommandText.CompareTo("GETUSERFOLDERSFA") != 0 && fullAccess == true))
             {
                 listAllFoldersCommand = sqlConnection.CreateCommand();
                 if (fullAccess == true)
@@ -287,8 +287,8 @@ namespace Store.Dal.Gateway.FB
         FbCommand PrepareGetTagInfoCommand(bool fullAccess)
         {
             if (getTagInfoCommand == null
-                || (getTagInfoCommand.CommandText.CompareTo("GETTAGINFOFA") != 0 && fullAccess == false)
-                || (getTagInfoCommand.CommandText.CompareTo("GETTAGINFO") != 0 && fullAccess == true))
+                || (getTagInfoCommand.CommandText.CompareTo("GETTAGINFO") != 0 && fullAccess == false)
+                || (getTagInfoCommand.CommandText.CompareTo("GETTAGINFOFA") != 0 && fullAccess == true))
             {
                 getTagInfoCommand = sqlConnection.CreateCommand();
                 if (fullAccess == true)
@@ -316,8 +316,8 @@ namespace Store.Dal.Gateway.FB
         FbCommand PrepareGetTagCollection(bool fullAccess)
         {
             if (getTagsCommand == null
-                || (getTagsCommand.CommandText.CompareTo("GETEMAILMESSAGETAGSFA") != 0 && fullAccess == false)
-                || (getTagsCommand.CommandText.CompareTo("GETEMAILMESSAGETAGS") != 0 && fullAccess == true))
+                || (getTagsCommand.CommandText.CompareTo("GETEMAILMESSAGETAGS") != 0 && fullAccess == false)
+                || (getTagsCommand.CommandText.CompareTo("GETEMAILMESSAGETAGSFA") != 0 && fullAccess == true))
             {
                 getTagsCommand = sqlConnection.CreateCommand();
                 if (fullAccess == true)
@@ -344,8 +344,8 @@ namespace Store.Dal.Gateway.FB
         FbCommand PrepareRenameMessageTag(bool fullAccess)
         {
             if (renameTagSqlCommand == null
-                || (renameTagSqlCommand.CommandText.CompareTo("RENAMETAGFA") != 0 && fullAccess == false)
-                || (renameTagSqlCommand.CommandText.CompareTo("RENAMETAG") != 0 && fullAccess == true))
+                || (renameTagSqlCommand.CommandText.CompareTo("RENAMETAG") != 0 && fullAccess == false)
+                || (renameTagSqlCommand.CommandText.CompareTo("RENAMETAGFA") != 0 && fullAccess == true))
             {
                 renameTagSqlCommand = sqlConnection.CreateCommand();
                 if (fullAccess == true)
@@ -585,7 +585,10 @@ namespace Store.Dal.Gateway.FB
                 // when a transaction is supplied.
                 for (int i = 0; i < tagOwners.Length; i++)
                 {
-                    command.Parameters["@USERNAME"].Value = tagOwners[i].OwnerGuid;
+                    command.Parameters["@TAGID"].Value = DBNull.Value;
+                    command.Parameters["@USERGUID"].Value = tagOwners[i].OwnerGuid;
+                    command.Parameters["@USERHASH"].Value = DBNull.Value;
+                    command.Parameters["@USERNAME"].Value = DBNull.Value;
                     command.Parameters["@TAGTYPE"].Value = (short)tagOwners[i].TagDetails.Type;
                     command.Parameters["@TAGNAME"].Value = tagOwners[i].TagDetails.Name;
                     command.Parameters["@TAGVALUE"].Value = tagOwners[i].TagDetails.Value;
