@@ -450,6 +450,10 @@ namespace Store.Dal.Gateway.FS
 							} 
 							while (counter > 0);
 							
+							zip.Close();
+							fileStreamEncrypt.Close();
+							fileStream.Close();
+
 							// Keeps the finally block from closing the temp stream that is being
 							// returned.
 							isRetVal = true;
