@@ -586,10 +586,10 @@ namespace Store.Dal.Gateway.MsSql
 		/// </summary>
 		private void PrepareBrowseCommands(bool fullAccess)
 		{
-			// The commands are built once and then reused. The fullAccess value of the first call
-			// fixes which procedure and which hash parameter they carry for the life of this
-			// object.
-			if (sqlConnection != null && browseBodySqlCommand == null)
+			// The commands are built once and then reused. A call with a different fullAccess
+			// value rebuilds them with the matching procedure and hash parameter.
+			if (sqlConnection != null && (browseBodySqlCommand == null ||
+				browseBodySqlCommand.Parameters.Contains("@hash") != fullAccess))
 			{
 				browseBodySqlCommand = sqlConnection.CreateCommand();
 				if (fullAccess)
@@ -611,7 +611,8 @@ namespace Store.Dal.Gateway.MsSql
 				browseBodySqlCommand.Parameters["@length"].Direction = ParameterDirection.Output;
 			}
 
-			if (sqlReadConnection != null && readBodySqlCommand == null)
+			if (sqlReadConnection != null && (readBodySqlCommand == null ||
+				readBodySqlCommand.Parameters.Contains("@hash") != fullAccess))
 			{
 				readBodySqlCommand = sqlReadConnection.CreateCommand();
 				if (fullAccess)
