@@ -89,6 +89,7 @@ namespace Store.Dal.Gateway.MsSql
 				addRuleSqlCommand = sqlConnection.CreateCommand();
 				addRuleSqlCommand.CommandText = "dbo.AddEmailRetention";
 				addRuleSqlCommand.CommandType = System.Data.CommandType.StoredProcedure;
+				addRuleSqlCommand.CommandTimeout = commandTimeout;
 				addRuleSqlCommand.Parameters.Add("@id", System.Data.SqlDbType.Int);
 				addRuleSqlCommand.Parameters.Add("@ruleId", System.Data.SqlDbType.VarChar,255);
 			}
@@ -104,6 +105,7 @@ namespace Store.Dal.Gateway.MsSql
 				removeRuleSqlCommand = sqlConnection.CreateCommand();
 				removeRuleSqlCommand.CommandText = "dbo.RemoveEmailRetention";
 				removeRuleSqlCommand.CommandType = System.Data.CommandType.StoredProcedure;
+				removeRuleSqlCommand.CommandTimeout = commandTimeout;
 				removeRuleSqlCommand.Parameters.Add("@id", System.Data.SqlDbType.Int);
 			}
 		}
@@ -118,6 +120,7 @@ namespace Store.Dal.Gateway.MsSql
 				removeRulesSqlCommand = sqlConnection.CreateCommand();
 				removeRulesSqlCommand.CommandText = "dbo.RemoveInvalidRules";
 				removeRulesSqlCommand.CommandType = System.Data.CommandType.StoredProcedure;
+				removeRulesSqlCommand.CommandTimeout = commandTimeout;
 				// The whole rule list goes to the procedure as one string of up to 7000
 				// characters.
 				removeRulesSqlCommand.Parameters.Add("@ruleList", System.Data.SqlDbType.VarChar, 7000);
@@ -134,6 +137,7 @@ namespace Store.Dal.Gateway.MsSql
 				setRetentionTagsSqlCommand = sqlConnection.CreateCommand();
 				setRetentionTagsSqlCommand.CommandText = "dbo.SetEmailRetentionTags";
 				setRetentionTagsSqlCommand.CommandType = System.Data.CommandType.StoredProcedure;
+				setRetentionTagsSqlCommand.CommandTimeout = commandTimeout;
 				setRetentionTagsSqlCommand.Parameters.Add("@ruleId", System.Data.SqlDbType.NVarChar, 255);
 				setRetentionTagsSqlCommand.Parameters.Add("@retentionDate", System.Data.SqlDbType.DateTime);
 				setRetentionTagsSqlCommand.Parameters.Add("@tagType", System.Data.SqlDbType.SmallInt);
