@@ -445,11 +445,11 @@ namespace Store.Dal.Gateway.MsSql
                 uploadSourceSqlCommand.Parameters.Add("@pointer", SqlDbType.Binary, 16);
                 uploadSourceSqlCommand.Parameters.Add("@isFirstChunk", SqlDbType.Bit);
                 uploadSourceSqlCommand.Parameters.Add("@data", SqlDbType.Image);
+            }
 
-                if (transaction != null) {
-                    addSourceSqlCommand.Transaction = transaction;
-                    uploadSourceSqlCommand.Transaction = transaction;
-                }
+            if (addSourceSqlCommand != null) {
+                addSourceSqlCommand.Transaction = transaction;
+                uploadSourceSqlCommand.Transaction = transaction;
             }
         }
 
