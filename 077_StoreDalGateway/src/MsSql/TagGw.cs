@@ -289,7 +289,7 @@ namespace Store.Dal.Gateway.MsSql
 				
 				// tag details
 				renameTagSqlCommand.Parameters.Add("@tagType", SqlDbType.SmallInt);
-                renameTagSqlCommand.Parameters.Add("@tagName", SqlDbType.VarChar, 100);
+                renameTagSqlCommand.Parameters.Add("@tagName", SqlDbType.NVarChar, 100);
                 renameTagSqlCommand.Parameters.Add("@tagValue", SqlDbType.NVarChar, 500);
             }
 
@@ -405,7 +405,10 @@ namespace Store.Dal.Gateway.MsSql
                 // adding for everyone
                 for (int i = 0; i < tagOwners.Length; i++)
                 {
-                    cmd.Parameters["@userName"].Value = tagOwners[i].OwnerGuid;
+                    cmd.Parameters["@tagId"].Value = DBNull.Value;
+                    cmd.Parameters["@userGuid"].Value = tagOwners[i].OwnerGuid;
+                    cmd.Parameters["@userHash"].Value = DBNull.Value;
+                    cmd.Parameters["@userName"].Value = DBNull.Value;
                     cmd.Parameters["@tagType"].Value = (short)tagOwners[i].TagDetails.Type;
                     cmd.Parameters["@tagName"].Value = tagOwners[i].TagDetails.Name;
                     cmd.Parameters["@tagValue"].Value = tagOwners[i].TagDetails.Value;
