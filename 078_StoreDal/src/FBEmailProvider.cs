@@ -468,18 +468,6 @@ namespace Store.Dal
                                                                 transaction);
                             }
 
-                            // This runs for every folder tag after the branch above, so each
-                            // folder gets a second AddItemToFolder call with the fifth argument
-                            // set to true.
-                            emailGateway.AddItemToFolder(messageId,
-                                                            generatedTag,
-                                                            string.Empty,
-                                                            message.TagCollection[i].FolderId,
-                                                            true,
-                                                            message.TagCollection[i].FolderId.StartsWith("S_", StringComparison.InvariantCultureIgnoreCase),
-                                                            new AdaToken[] { fullAccess },
-                                                            true,
-                                                            transaction);
                         }
                     }
                 }
