@@ -234,7 +234,7 @@ namespace Store.Maintenance
             Trace.WriteLine("Daily maintenance next schedule is for " + dailyMaintenance.ToString("dd-MMM-yyyy"), CATEGORY);
 
             //start the daily maintenance thread
-            dailyProcess = new Thread(new ThreadStart(DailyProcess));
+            dailyProcess = new Thread(new ThreadStart(StartupDailyProcess));
             dailyProcess.Name = "Daily maintenance thread";
             dailyProcess.Start();
             return true;
@@ -289,6 +289,8 @@ namespace Store.Maintenance
         }
 
         bool safeMode = true;
+
+        private readonly object dailyLock = new object();
 
         #endregion
 
@@ -359,8 +361,27 @@ namespace Store.Maintenance
             }
         }
 
+        private void StartupDailyProcess()
+        {
+            try
+            {
+                DailyProcess();
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine("error: DailyProcess failed - " + e.Message, CATEGORY);
+                if (host != null)
+                    host.LogException(GetPluginName(), new MSEx.MaintenanceException(MSEx.MaintenanceError.MaintenanceFailed, e));
+            }
+        }
+
         private void DailyProcess()
         {
+            // Only one daily pass runs at a time; a caller that finds one running returns at once.
+            if (!Monitor.TryEnter(dailyLock))
+                return;
+            try
+            {
             DateTime now = DateTime.Now;
             // Returns at once until the stored time is reached. After that, it runs on every call
             // until the time is moved forward.
@@ -479,6 +500,11 @@ namespace Store.Maintenance
                         Trace.WriteLine(string.Format("Since Configuration Services are running in safe mode, daily maintenance was skipped.  It will retry in {0} minute(s).", dailyMaintenanceLoopInterval), CATEGORY);
                     }
                 }
+            }
+            }
+            finally
+            {
+                Monitor.Exit(dailyLock);
             }
         }
 
