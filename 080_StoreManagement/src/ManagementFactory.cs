@@ -139,8 +139,8 @@ namespace Store.Management
 
             try
             {
-                // If the reader lock times out, ApplicationException is caught below, spInfo stays
-                // null and the return line throws NullReferenceException.
+                // If the reader lock times out, ApplicationException is caught below, logged and
+                // rethrown to the caller.
                 rwLock.AcquireReaderLock(rwLockTimeout);
                 try
                 {
@@ -281,12 +281,13 @@ namespace Store.Management
                         }
                         catch (ApplicationException appEx)
                         {
-                            // If the upgrade times out, spInfo stays null, and the return line
-                            // then throws NullReferenceException.
+                            // If the upgrade times out, the exception is logged and rethrown to
+                            // the caller.
                             System.Diagnostics.Trace.WriteLine(
                                         "Upgrade request timed out: " + appEx.Message,
                                         CATEGORY
                             );
+                            throw;
                         }
                     }
                     else
@@ -309,9 +310,9 @@ namespace Store.Management
                             "Failed to get reader lock: " + appEx.Message,
                             CATEGORY
                 );
+                throw;
             }
-            // spInfo is null here if a lock timed out, and its SchemaProvider is null if the
-            // provider class was not found.
+            // SchemaProvider is null here if the provider class was not found.
             return spInfo.SchemaProvider;
         }
 
