@@ -177,7 +177,7 @@ namespace Store.Management
                                 // id, the batch returns -1, so the loop moves on to the next
                                 // candidate schema.
                                 strCmd = string.Format(@"IF EXISTS(SELECT name FROM sysobjects WHERE  name = @table AND type = 'U')" +
-                                    "if (select count(*) from {0} where id = @id) > 0 select version from {0} where id = @id" +
+                                    "if (select count(*) from {0} where id = @id) > 0 select version from {0} where id = @id " +
                                     @"else select -1 " +
                                     @"else select -1", QuoteIdentifier(schemaSettings[j].VersionTable));
 
@@ -2118,7 +2118,9 @@ namespace Store.Management
                             // dynamic SQL.
                             cmd.CommandText = "DECLARE @databaseName sysname " +
                                 "SELECT @databaseName = QUOTENAME(@dbName) " +
-                                "EXEC('IF NOT EXISTS (SELECT * FROM master..sysdatabases WHERE name = ''' + @dbName + ''') CREATE DATABASE ' + @databaseName)";
+                                "DECLARE @dbLiteral nvarchar(258) " +
+                                "SELECT @dbLiteral = QUOTENAME(@dbName, '''') " +
+                                "EXEC('IF NOT EXISTS (SELECT * FROM master..sysdatabases WHERE name = ' + @dbLiteral + ') CREATE DATABASE ' + @databaseName)";
 
                             cmd.CommandType = CommandType.Text;
                             cmd.Parameters.Add(param);
