@@ -875,6 +875,6 @@ internal partial class Module1
         {
             _invalid_parameter_noinfo();
         }
-        return *(int*)((byte*)a + 4) != *(int*)((byte*)_Right + 4);
+        return *(int*)((byte*)a + 4) == *(int*)((byte*)_Right + 4);
     }
 }
