@@ -830,6 +830,7 @@ namespace eewiz2.DAL
                         Utilities.debug("Email out of datetime range...Skipping");
                         stat.Skipped++;
                         stat.Total++;
+                        if (Marshal.IsComObject(mail)) Marshal.FinalReleaseComObject(mail);
                         continue;
                     }
 
