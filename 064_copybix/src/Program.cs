@@ -72,9 +72,16 @@ namespace copybix
                             target = Path.Combine(destination, GetFileName(Path.Combine(path, item.cFileName)));
 
                             Console.WriteLine("moving {0} -> {1}", source, target);
-                            // File.Move throws if the target already exists, so two source files
-                            // that flatten to the same name stop the whole run.
-                            File.Move(source, target);
+                            // File.Move throws if the target already exists, so such a file is
+                            // reported and left in place.
+                            if (File.Exists(target))
+                            {
+                                Console.WriteLine("skipping {0}: {1} already exists", source, target);
+                            }
+                            else
+                            {
+                                File.Move(source, target);
+                            }
 
                             // The lock file is checked only after a move, so one file is always
                             // moved before pausing; polling every five seconds until the file is
