@@ -45,6 +45,18 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void CopybixSkipsAnExistingDestinationNameAndCopiesTheRest()
+        {
+            using (var t = MakeTree())
+            {
+                t.File("dst/202107a.bin", "old");
+                RunMain("copybix", Path.Combine(t.Root, "src"), Path.Combine(t.Root, "dst"));
+                Assert.Equal(new[] { "202107a.bin", "202107a.bix", "202108c.bin" }, Names(Path.Combine(t.Root, "dst")));
+                Assert.Equal("old", File.ReadAllText(Path.Combine(t.Root, "dst", "202107a.bin")));
+            }
+        }
+
+        [Fact]
         public void CopybixRejectsMissingDestination()
         {
             using (var t = MakeTree())
