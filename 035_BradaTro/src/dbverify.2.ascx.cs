@@ -164,11 +164,13 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
         {
             using (AdaCallContext adaCallContext = AdaCallContext.Enter(false) ) 
             {
-                // A false result without an exception ends the chain silently, with neither
-                // success nor error registered.
                 if (hostPage.StoreManagement.CheckConnection(connectionString, hostPage.SchemaDetails))
                 {
                     RegisterCallback("GetSchemaType");
+                }
+                else
+                {
+                    RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/db_dbverify_ascx..ErrorCheckConnectionFail"), StringsProvider1.GetString("/db_dbverify_ascx..ErrorUnknownError")));
                 }
             }
         }
@@ -242,10 +244,12 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
                                 RegisterFinishedCallback(true, StringsProvider1.GetString("/db_dbverify_ascx..ExistingDBCorrupt") + nouse);
                                 break;
                         }
-                        // Written back only when GetSchemaType returns true. A false result
-                        // without an exception leaves the progress text at "checking" and starts
-                        // no further callback.
+                        // Written back only when GetSchemaType returns true.
                         hostPage.SchemaDetails = details;
+                    }
+                    else
+                    {
+                        RegisterFinishedCallback(true, string.Format(StringsProvider1.GetString("/db_dbverify_ascx..GetSchemaTypeFail"), StringsProvider1.GetString("/db_dbverify_ascx..ErrorUnknownError")));
                     }
                 }
             }
