@@ -129,11 +129,11 @@ namespace Search.Meta
             }
             else
             {
-                sb.AppendFormat("SELECT IDX.DOCID, 0 SUBINDEX FROM (IDX_TAGS_MSG INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG.TAGID) INNER JOIN IDX ON IDX_TAGS_MSG.MID = IDX.MID WHERE ({0}) {1} ", temp.ToString(), orOperation ? String.Empty : String.Format("GROUP BY IDX.DOCID HAVING COUNT(IDX.DOCID) >= {0}", tags.Length));
+                sb.AppendFormat("SELECT IDX.DOCID, 0 SUBINDEX FROM (IDX_TAGS_MSG INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG.TAGID) INNER JOIN IDX ON IDX_TAGS_MSG.MID = IDX.MID WHERE ({0}) {1} ", temp.ToString(), orOperation ? String.Empty : String.Format("GROUP BY IDX.DOCID HAVING COUNT(DISTINCT CASE{1} END) >= {0}", tags.Length, which));
                 for (int i = 1; i <= EngineBase.MAX_SUBINDEX; i++)
                 {
                     sb.AppendLine();
-                    sb.AppendFormat(" UNION SELECT IDX_{0}.DOCID, {0} SUBINDEX FROM (IDX_TAGS_MSG_{0} INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG_{0}.TAGID) INNER JOIN IDX_{0} ON IDX_TAGS_MSG_{0}.MID = IDX_{0}.MID WHERE ({1}) {2} ", i, temp.ToString(), orOperation ? String.Empty : String.Format("GROUP BY IDX_{0}.DOCID HAVING COUNT(IDX_{0}.DOCID) >= {1}", i, tags.Length));
+                    sb.AppendFormat(" UNION SELECT IDX_{0}.DOCID, {0} SUBINDEX FROM (IDX_TAGS_MSG_{0} INNER JOIN IDX_TAGS ON IDX_TAGS.TAGID = IDX_TAGS_MSG_{0}.TAGID) INNER JOIN IDX_{0} ON IDX_TAGS_MSG_{0}.MID = IDX_{0}.MID WHERE ({1}) {2} ", i, temp.ToString(), orOperation ? String.Empty : String.Format("GROUP BY IDX_{0}.DOCID HAVING COUNT(DISTINCT CASE{2} END) >= {1}", i, tags.Length, which));
                 }
             }
             return sb.ToString();
