@@ -53,10 +53,10 @@ internal interface ICodeHandler {
   void Handle(int code);
 }
 /// <summary>
-/// Fixed at 512 bytes with one-byte packing, so native code sees one exact layout whatever the
-/// fields add up to.
+/// Fixed at 512 bytes; default packing keeps the pointer fields naturally aligned, matching the
+/// native offsets on both 32-bit and 64-bit.
 /// </summary>
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1, Size = 512)]
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 512)]
 internal struct NativeDescriptor {
   internal unsafe char* name;
   internal unsafe char* value;
