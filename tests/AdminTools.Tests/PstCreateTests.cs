@@ -72,6 +72,23 @@ namespace AdminTools.Tests
 		}
 
 		[Fact]
+		public void FailedLogon_KeepsTheExistingFile()
+		{
+			string pst = Path.Combine(dir, "existing.pst");
+			File.WriteAllText(pst, "not a personal folders file");
+			OpenAndDrop(pst);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.True(File.Exists(pst));
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void OpenAndDrop(string pst)
+		{
+			Assert.ThrowsAny<Exception>(() => new PSTFile("Export", pst));
+		}
+
+		[Fact]
 		public void ConvertEmlToMsgAndBack_KeepsTheMessage()
 		{
 			string msg = Path.Combine(dir, "five.msg");
