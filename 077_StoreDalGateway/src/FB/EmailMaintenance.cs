@@ -120,6 +120,7 @@ namespace Store.Dal.Gateway.FB
             try
             {
                 maintenanceCommand = this.sqlConnection.CreateCommand();
+                maintenanceCommand.CommandTimeout = this.commandTimeout;
                 maintenanceCommand.CommandText = "MAINTENANCEBODIES";
                 maintenanceCommand.CommandType = CommandType.StoredProcedure;
                 // The cutoff is local time minus the given days. For example, days = 30 on a run
