@@ -75,8 +75,6 @@ namespace Store.Dal.Gateway.FB
 
                 addPolicyCommand.CommandText = "ADDEMAILRETENTION";
                 addPolicyCommand.CommandType = CommandType.StoredProcedure;
-                // Only this command receives the configured timeout; the other commands keep the
-                // provider default.
                 addPolicyCommand.CommandTimeout = this.commandTimeout;
                 addPolicyCommand.Parameters.Add("@ID", FbDbType.Integer);
                 addPolicyCommand.Parameters.Add("@RULEID", FbDbType.VarChar, 255);
@@ -96,6 +94,7 @@ namespace Store.Dal.Gateway.FB
 
                 setRetentionTagsSqlCommand.CommandText = "SETEMAILRETENTIONTAGS";
                 setRetentionTagsSqlCommand.CommandType = CommandType.StoredProcedure;
+                setRetentionTagsSqlCommand.CommandTimeout = this.commandTimeout;
                 setRetentionTagsSqlCommand.Parameters.Add("@RULEID", FbDbType.VarChar, 255);
                 setRetentionTagsSqlCommand.Parameters.Add("@RETENTIONDATE", FbDbType.TimeStamp);
                 setRetentionTagsSqlCommand.Parameters.Add("@TAGTYPE", FbDbType.SmallInt);
@@ -116,6 +115,7 @@ namespace Store.Dal.Gateway.FB
 
                 removeRuleSqlCommand.CommandText = "REMOVEEMAILRETENTION";
                 removeRuleSqlCommand.CommandType = CommandType.StoredProcedure;
+                removeRuleSqlCommand.CommandTimeout = this.commandTimeout;
                 removeRuleSqlCommand.Parameters.Add("@ID", FbDbType.Integer);
             }
             return removeRuleSqlCommand;
@@ -126,6 +126,7 @@ namespace Store.Dal.Gateway.FB
                 removeRulesSqlCommand = sqlConnection.CreateCommand();
                 removeRulesSqlCommand.CommandText = "REMOVEINVALIDRULES";
                 removeRulesSqlCommand.CommandType = CommandType.StoredProcedure;
+                removeRulesSqlCommand.CommandTimeout = this.commandTimeout;
                 removeRulesSqlCommand.Parameters.Add("@RULELIST", FbDbType.VarChar, 4000);
             }
 
