@@ -364,6 +364,7 @@ namespace Store.Dal.Gateway.FB
                 renameTagSqlCommand.Parameters.Add("@TAGTYPE", FbDbType.SmallInt);
                 renameTagSqlCommand.Parameters.Add("@TAGNAME", FbDbType.VarChar, 100);
                 renameTagSqlCommand.Parameters.Add("@TAGVALUE", FbDbType.VarChar, 500);
+                renameTagSqlCommand.Parameters["@TAGNAME"].Charset = FbCharset.Utf8;
                 renameTagSqlCommand.Parameters["@TAGVALUE"].Charset = FbCharset.Utf8;
             }
             return renameTagSqlCommand;
