@@ -583,7 +583,9 @@ namespace BradaTro.CS
                             if (!security.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Security))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                security[GetRole()] = holder.Security;
+                                Dictionary<string, CSSecurity> updated = new Dictionary<string, CSSecurity>(security);
+                                updated[GetRole()] = holder.Security;
+                                security = updated;
                                 SetDirtyFlag(CSType.Security, false);
 
                                 SafeStoreSection(security[GetRole()], CSType.Security.ToString());
@@ -616,7 +618,9 @@ namespace BradaTro.CS
                     lock (typeof(CSSecurity))
                     {
                         SetDirtyFlag(CSType.Security, true);
-                        security[GetRole()] = value;
+                        Dictionary<string, CSSecurity> updated = new Dictionary<string, CSSecurity>(security);
+                        updated[GetRole()] = value;
+                        security = updated;
                         SafeStoreSection(security[GetRole()], CSType.Security.ToString());
                     }
                 }
@@ -667,7 +671,9 @@ namespace BradaTro.CS
                             if (!dataSources.ContainsKey(GetRole()) || GetDirtyFlag(CSType.DataSources))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                dataSources[GetRole()] = holder.DataSources;
+                                Dictionary<string, CSDataSources> updated = new Dictionary<string, CSDataSources>(dataSources);
+                                updated[GetRole()] = holder.DataSources;
+                                dataSources = updated;
                                 SetDirtyFlag(CSType.DataSources, false);
 
                                 SafeStoreSection(dataSources[GetRole()], CSType.DataSources.ToString());
@@ -700,7 +706,9 @@ namespace BradaTro.CS
                     lock (typeof(CSDataSources))
                     {
                         SetDirtyFlag(CSType.DataSources, true);
-                        dataSources[GetRole()] = value;
+                        Dictionary<string, CSDataSources> updated = new Dictionary<string, CSDataSources>(dataSources);
+                        updated[GetRole()] = value;
+                        dataSources = updated;
                         SafeStoreSection(dataSources[GetRole()], CSType.DataSources.ToString());
                     }
                 }
@@ -751,7 +759,9 @@ namespace BradaTro.CS
                             if (!licensing.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Licensing))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                licensing[GetRole()] = holder.Licensing;
+                                Dictionary<string, CSLicensing> updated = new Dictionary<string, CSLicensing>(licensing);
+                                updated[GetRole()] = holder.Licensing;
+                                licensing = updated;
                                 SetDirtyFlag(CSType.Licensing, false);
 
                                 SafeStoreSection(licensing[GetRole()], CSType.Licensing.ToString());
@@ -784,7 +794,9 @@ namespace BradaTro.CS
                     lock (typeof(CSLicensing))
                     {
                         SetDirtyFlag(CSType.Licensing, true);
-                        licensing[GetRole()] = value;
+                        Dictionary<string, CSLicensing> updated = new Dictionary<string, CSLicensing>(licensing);
+                        updated[GetRole()] = value;
+                        licensing = updated;
                         SafeStoreSection(licensing[GetRole()], CSType.Licensing.ToString());
                     }
                 }
@@ -838,7 +850,9 @@ namespace BradaTro.CS
                             if (!other.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Other))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                other[GetRole()] = holder.Other;
+                                Dictionary<string, CSOther> updated = new Dictionary<string, CSOther>(other);
+                                updated[GetRole()] = holder.Other;
+                                other = updated;
                                 SetDirtyFlag(CSType.Other, false);
 
                                 SafeStoreSection(other[GetRole()], CSType.Other.ToString());
@@ -871,7 +885,9 @@ namespace BradaTro.CS
                     lock (typeof(CSOther))
                     {
                         SetDirtyFlag(CSType.Other, true);
-                        other[GetRole()] = value;
+                        Dictionary<string, CSOther> updated = new Dictionary<string, CSOther>(other);
+                        updated[GetRole()] = value;
+                        other = updated;
                         SafeStoreSection(other[GetRole()], CSType.Other.ToString());
                     }
                 }
@@ -923,7 +939,9 @@ namespace BradaTro.CS
                             if (!store.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Store))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                store[GetRole()] = holder.Store;
+                                Dictionary<string, CSDatabases> updated = new Dictionary<string, CSDatabases>(store);
+                                updated[GetRole()] = holder.Store;
+                                store = updated;
                                 SetDirtyFlag(CSType.Store, false);
 
                                 SafeStoreSection(store[GetRole()], CSType.Store.ToString());
@@ -956,7 +974,9 @@ namespace BradaTro.CS
                     lock (typeof(CSDatabases))
                     {
                         SetDirtyFlag(CSType.Store, true);
-                        store[GetRole()] = value;
+                        Dictionary<string, CSDatabases> updated = new Dictionary<string, CSDatabases>(store);
+                        updated[GetRole()] = value;
+                        store = updated;
                         SafeStoreSection(store[GetRole()], CSType.Store.ToString());
                     }
                 }
@@ -1007,7 +1027,9 @@ namespace BradaTro.CS
                             if (!retention.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Retention))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                retention[GetRole()] = holder.Retention;
+                                Dictionary<string, CSRetention> updated = new Dictionary<string, CSRetention>(retention);
+                                updated[GetRole()] = holder.Retention;
+                                retention = updated;
                                 SetDirtyFlag(CSType.Retention, false);
 
                                 SafeStoreSection(retention[GetRole()], CSType.Retention.ToString());
@@ -1040,7 +1062,9 @@ namespace BradaTro.CS
                     lock (typeof(CSRetention))
                     {
                         SetDirtyFlag(CSType.Retention, true);
-                        retention[GetRole()] = value;
+                        Dictionary<string, CSRetention> updated = new Dictionary<string, CSRetention>(retention);
+                        updated[GetRole()] = value;
+                        retention = updated;
                         SafeStoreSection(retention[GetRole()], CSType.Retention.ToString());
                     }
                 }
@@ -1091,7 +1115,9 @@ namespace BradaTro.CS
                             if (!search.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Search))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                search[GetRole()] = holder.Search;
+                                Dictionary<string, CSSearch> updated = new Dictionary<string, CSSearch>(search);
+                                updated[GetRole()] = holder.Search;
+                                search = updated;
                                 SetDirtyFlag(CSType.Search, false);
 
                                 SafeStoreSection(search[GetRole()], CSType.Search.ToString());
@@ -1124,7 +1150,9 @@ namespace BradaTro.CS
                     lock (typeof(CSSearch))
                     {
                         SetDirtyFlag(CSType.Search, true);
-                        search[GetRole()] = value;
+                        Dictionary<string, CSSearch> updated = new Dictionary<string, CSSearch>(search);
+                        updated[GetRole()] = value;
+                        search = updated;
                         SafeStoreSection(search[GetRole()], CSType.Search.ToString());
                     }
                 }
@@ -1177,7 +1205,9 @@ namespace BradaTro.CS
                             if (!pool.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Pool))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                pool[GetRole()] = holder.PoolConnections;
+                                Dictionary<string, CSDbPool> updated = new Dictionary<string, CSDbPool>(pool);
+                                updated[GetRole()] = holder.PoolConnections;
+                                pool = updated;
                                 SetDirtyFlag(CSType.Pool, false);
 
                                 SafeStoreSection(pool[GetRole()], CSType.Pool.ToString());
@@ -1210,7 +1240,9 @@ namespace BradaTro.CS
                     lock (typeof(CSDbPool))
                     {
                         SetDirtyFlag(CSType.Pool, true);
-                        pool[GetRole()] = value;
+                        Dictionary<string, CSDbPool> updated = new Dictionary<string, CSDbPool>(pool);
+                        updated[GetRole()] = value;
+                        pool = updated;
                         SafeStoreSection(pool[GetRole()], CSType.Pool.ToString());
                     }
                 }
@@ -1261,7 +1293,9 @@ namespace BradaTro.CS
                             if (!category.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Category))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                category[GetRole()] = holder.Category;
+                                Dictionary<string, CSCategory> updated = new Dictionary<string, CSCategory>(category);
+                                updated[GetRole()] = holder.Category;
+                                category = updated;
                                 SetDirtyFlag(CSType.Category, false);
 
                                 SafeStoreSection(category[GetRole()], CSType.Category.ToString());
@@ -1294,7 +1328,9 @@ namespace BradaTro.CS
                     lock (typeof(CSCategory))
                     {
                         SetDirtyFlag(CSType.Category, true);
-                        category[GetRole()] = value;
+                        Dictionary<string, CSCategory> updated = new Dictionary<string, CSCategory>(category);
+                        updated[GetRole()] = value;
+                        category = updated;
                         SafeStoreSection(category[GetRole()], CSType.Category.ToString());
                     }
                 }
@@ -1345,7 +1381,9 @@ namespace BradaTro.CS
                             if (!auditing.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Auditing))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                auditing[GetRole()] = holder.Auditing;
+                                Dictionary<string, CSAuditing> updated = new Dictionary<string, CSAuditing>(auditing);
+                                updated[GetRole()] = holder.Auditing;
+                                auditing = updated;
                                 SetDirtyFlag(CSType.Auditing, false);
 
                                 SafeStoreSection(auditing[GetRole()], CSType.Auditing.ToString());
@@ -1378,7 +1416,9 @@ namespace BradaTro.CS
                     lock (typeof(CSAuditing))
                     {
                         SetDirtyFlag(CSType.Auditing, true);
-                        auditing[GetRole()] = value;
+                        Dictionary<string, CSAuditing> updated = new Dictionary<string, CSAuditing>(auditing);
+                        updated[GetRole()] = value;
+                        auditing = updated;
                         SafeStoreSection(auditing[GetRole()], CSType.Auditing.ToString());
                     }
                 }
@@ -1429,7 +1469,9 @@ namespace BradaTro.CS
                             if (!umPolling.ContainsKey(GetRole()) || GetDirtyFlag(CSType.UMPolling))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                umPolling[GetRole()] = holder.UMPolling;
+                                Dictionary<string, CSUMPolling> updated = new Dictionary<string, CSUMPolling>(umPolling);
+                                updated[GetRole()] = holder.UMPolling;
+                                umPolling = updated;
                                 SetDirtyFlag(CSType.UMPolling, false);
 
                                 SafeStoreSection(umPolling[GetRole()], CSType.UMPolling.ToString());
@@ -1462,7 +1504,9 @@ namespace BradaTro.CS
                     lock (typeof(CSUMPolling))
                     {
                         SetDirtyFlag(CSType.UMPolling, true);
-                        umPolling[GetRole()] = value;
+                        Dictionary<string, CSUMPolling> updated = new Dictionary<string, CSUMPolling>(umPolling);
+                        updated[GetRole()] = value;
+                        umPolling = updated;
                         SafeStoreSection(umPolling[GetRole()], CSType.UMPolling.ToString());
                     }
                 }
