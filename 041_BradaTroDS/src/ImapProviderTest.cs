@@ -26,7 +26,7 @@ namespace BradaTro.DS
 
 		private string EscapeCredentials(string s)
 		{
-			string ret = "\"" + s.Replace("\"", "\\\"") + "\"";
+			string ret = "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			return ret;
 		}
 
