@@ -71,7 +71,7 @@ namespace BradaTro.DS
 					Trace.WriteLine("Loading builder from: " + assemblyPath, _cat);
 					asm = Assembly.LoadFrom(assemblyPath);
 				}
-				catch (IOException ioe)
+				catch (Exception ioe)
 				{
 					Trace.WriteLine("Warning: Cannot load provider buider, IO: " + ioe.Message, _cat);
 					continue;
