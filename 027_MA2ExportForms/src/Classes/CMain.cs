@@ -116,8 +116,10 @@ namespace MA2Export.Classes
                 CGlobals.Trace("Reading Culture from Registry : ", culture);
             }
 
-            // rm is assigned only inside the Resource getter. An empty culture gives the invariant
+            // rm is created here if the Resource getter has not run yet. An empty culture gives the invariant
             // culture.
+            if (rm == null)
+                rm = new ResourceManager("MA2Export.AppResources", Assembly.GetExecutingAssembly());
             resource = rm.GetResourceSet(new CultureInfo(culture), true, false);
             
             Application.Run(new MA2Export.Forms.FrmMain(culture));
