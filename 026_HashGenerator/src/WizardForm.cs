@@ -321,13 +321,13 @@ namespace HashGenerator
             {
                 // Connects to master because no database has been chosen yet. This only proves the
                 // server and credentials work.
-                connectionString = string.Format("Initial Catalog=master;Data Source={0};Integrated Security=SSPI;",
-                         GetServerName().Trim());
+                connectionString = new SqlConnectionStringBuilder { InitialCatalog = "master",
+                         DataSource = GetServerName().Trim(), IntegratedSecurity = true }.ConnectionString;
             }
             else
             {
-                connectionString = string.Format("Initial Catalog=master;Data Source={0};User ID={1};Password={2};",
-                        GetServerName().Trim(), tbUserID.Text.Trim(), tbPassword.Text.Trim());
+                connectionString = new SqlConnectionStringBuilder { InitialCatalog = "master",
+                        DataSource = GetServerName().Trim(), UserID = tbUserID.Text.Trim(), Password = tbPassword.Text.Trim() }.ConnectionString;
             }
 
             if (!backgroundWorker.IsBusy)
@@ -374,13 +374,13 @@ namespace HashGenerator
                 // same credentials as the connection check.
                 if (rbWindowsLogin.Checked)
                 {
-                    connectionString = string.Format("Initial Catalog={0};Data Source={1};Integrated Security=SSPI;",
-                            cmbDatabase.Text.Trim(), GetServerName().Trim());
+                    connectionString = new SqlConnectionStringBuilder { InitialCatalog = cmbDatabase.Text.Trim(),
+                            DataSource = GetServerName().Trim(), IntegratedSecurity = true }.ConnectionString;
                 }
                 else
                 {
-                    connectionString = string.Format("Initial Catalog={0};Data Source={1};User ID={2};Password={3};",
-                            cmbDatabase.Text.Trim(), GetServerName().Trim(), tbUserID.Text.Trim(), tbPassword.Text.Trim());
+                    connectionString = new SqlConnectionStringBuilder { InitialCatalog = cmbDatabase.Text.Trim(),
+                            DataSource = GetServerName().Trim(), UserID = tbUserID.Text.Trim(), Password = tbPassword.Text.Trim() }.ConnectionString;
                 }
             }
         }
