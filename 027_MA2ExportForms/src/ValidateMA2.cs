@@ -34,11 +34,11 @@ namespace MA2Export.Forms
       m_szDB = db;
 
       if (null == user)
-        m_connectionString = string.Format("Initial Catalog={0};Data Source={1};Integrated Security=SSPI;",
-                                            null == db ? "" : db, server);
+        m_connectionString = new SqlConnectionStringBuilder { InitialCatalog = null == db ? "" : db,
+                                            DataSource = null == server ? "" : server, IntegratedSecurity = true }.ConnectionString;
       else
-        m_connectionString = string.Format("Initial Catalog={0};Data Source={1};User ID={2};Password={3};",
-                                            null == db ? "" : db, server, user, password);
+        m_connectionString = new SqlConnectionStringBuilder { InitialCatalog = null == db ? "" : db,
+                                            DataSource = null == server ? "" : server, UserID = user, Password = null == password ? "" : password }.ConnectionString;
     }
 
     // escapes a name for use inside [ ] brackets
