@@ -68,13 +68,13 @@ namespace MEExport.Classes
             {
                 // Connecting to master lets sp_databases run and lets the three-part names reach
                 // any database.
-                connStr = "Data Source=" + server + ";Initial Catalog=master;" +
-                            "Integrated Security=SSPI;";
+                connStr = new SqlConnectionStringBuilder { DataSource = server ?? "", InitialCatalog = "master",
+                            IntegratedSecurity = true }.ConnectionString;
             }
             else
             {
-                connStr = "Data Source=" + server + ";Initial Catalog=master;" +
-                          "User ID=" + user + ";Password=" + password + ";";
+                connStr = new SqlConnectionStringBuilder { DataSource = server ?? "", InitialCatalog = "master",
+                          UserID = user, Password = password ?? "" }.ConnectionString;
             }
             m_connection = new SqlConnection(connStr);
             PopulateDatabaseNames();
