@@ -979,15 +979,14 @@ namespace MA2Export.Forms
 
 			//--- Windows authentication
 			if( windowsLogin )
-				connectionString	= String.Format( "Initial Catalog={0};Data Source={1};Integrated Security=SSPI;",
-													db,
-													server );
+				connectionString	= new System.Data.SqlClient.SqlConnectionStringBuilder { InitialCatalog = db,
+													DataSource = server,
+													IntegratedSecurity = true }.ConnectionString;
 			else
-				connectionString	= String.Format("Initial Catalog={0};Data Source={1};User ID={2};Password={3};",
-													db,
-													server,
-													user,
-													password );
+				connectionString	= new System.Data.SqlClient.SqlConnectionStringBuilder { InitialCatalog = db,
+													DataSource = server,
+													UserID = user,
+													Password = password }.ConnectionString;
 
             m_download.ConnectionString = connectionString;
 
