@@ -60,5 +60,20 @@ namespace Configuration.Tests
 			Assert.Equal("/var/audit", audit2.TracePath);
 			Assert.Equal(MessageType.Audit, audit2.MessageType);
 		}
+
+		[Fact]
+		public void LocationWithoutConfigIsRemoted()
+		{
+			// The data sources wizard starts a location with no config yet.
+			Location location = new Location();
+			location.Active = true;
+			location.Type = LocationType.ExOleDb;
+			location.DatasourceName = "MAIL02";
+
+			Location remoted = RoundTrip(location);
+			Assert.Null(remoted.Config);
+			Assert.Equal("MAIL02", remoted.DatasourceName);
+			Assert.Equal(LocationType.ExOleDb, remoted.Type);
+		}
 	}
 }
