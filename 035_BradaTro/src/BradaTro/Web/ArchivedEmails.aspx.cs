@@ -65,6 +65,7 @@ namespace BradaTro.Web
         /// </summary>
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             try
             {
                 //Init Localization
