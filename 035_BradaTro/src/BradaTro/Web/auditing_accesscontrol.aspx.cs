@@ -60,6 +60,7 @@ namespace BradaTro.Web
 
 		protected override void OnInit(EventArgs e)
 		{
+			base.OnInit(e);
 			try
 			{
 				((System.ComponentModel.ISupportInitialize)(this.StringsProvider1)).BeginInit();
