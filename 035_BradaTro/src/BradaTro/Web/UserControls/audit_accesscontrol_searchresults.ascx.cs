@@ -356,6 +356,7 @@ namespace BradaTro.Web.UserControls
                 }
 
                 //get requested and show
+                RadAccessControlResultsGrid.MasterTableView.CurrentPageIndex = 0;
                 PopulateImportData(0);
 
                 //set print querystring
