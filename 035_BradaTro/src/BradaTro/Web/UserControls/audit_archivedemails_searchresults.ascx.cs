@@ -388,6 +388,7 @@ namespace BradaTro.Web.UserControls
 
 
                 // Show the After requests have been applied at the Datagrid - page 0
+                RadArchivedEmailsResultsGrid.MasterTableView.CurrentPageIndex = 0;
                 PopulateImportData(0);
 
                 // prepare the query string
