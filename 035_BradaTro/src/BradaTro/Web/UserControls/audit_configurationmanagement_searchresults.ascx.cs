@@ -293,6 +293,7 @@ namespace BradaTro.Web.UserControls {
           throw exc;
         }
         //get data and bind data grid
+        RadRetentionResultsGrid.MasterTableView.CurrentPageIndex = 0;
         PopulateImportData(0);
         //generate new querystring
         setupQueryString();
