@@ -512,6 +512,7 @@ namespace BradaTro.Web.UserControls
 				try
 				{
 					// Applying filters always starts again at the first master page.
+					RadDataIntegrityResultsGrid.MasterTableView.CurrentPageIndex = 0;
 					PopulateImportData(0);
 				}
 				catch (Exception ex)
