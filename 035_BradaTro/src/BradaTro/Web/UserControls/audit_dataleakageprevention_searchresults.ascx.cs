@@ -328,6 +328,7 @@ namespace BradaTro.Web.UserControls
                 try
                 {
                     // Applying a new filter always goes back to the first page.
+                    RadDataleakagePreventionResultsGrid.MasterTableView.CurrentPageIndex = 0;
                     PopulateImportData(0);
                 }
                 catch (Exception ex)
