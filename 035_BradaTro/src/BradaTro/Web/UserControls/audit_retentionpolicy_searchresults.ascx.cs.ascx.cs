@@ -398,6 +398,7 @@ namespace BradaTro.Web.UserControls
                 try
                 {
                     // Applying a new filter or sort always restarts at page 0.
+                    RadRetentionResultsGrid.MasterTableView.CurrentPageIndex = 0;
                     PopulateImportData(0);
                 }
                 catch (Exception ex)
