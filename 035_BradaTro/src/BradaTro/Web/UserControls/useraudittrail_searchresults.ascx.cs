@@ -519,6 +519,7 @@ namespace BradaTro.Web.UserControls
 				}
 				try
 				{
+					RadUserAuditTrailResultsGrid.MasterTableView.CurrentPageIndex = 0;
 					PopulateImportData(0);
 				}
 				catch (Exception innerBindEx)
