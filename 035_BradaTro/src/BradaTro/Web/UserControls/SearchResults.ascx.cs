@@ -669,14 +669,39 @@ namespace BradaTro.Web.UserControls
             {
                 System.Diagnostics.Trace.WriteLine("Error: begin Search: " + exc, _cat);
                 DisplayException(exc);
-                // A null IAsyncResult is returned after the exception has already been reported to
-                // listeners.
-                return null;
+                // An already completed result is returned after the exception has already been
+                // reported to listeners, so the page ends the task.
+                IAsyncResult failed = new FailedResult(state);
+                if (cb != null) cb(failed);
+                return failed;
             }
             finally
             {
                 System.Diagnostics.Trace.WriteLine("Begin search completed", _cat);
             }
+        }
+
+        private sealed class FailedResult : IAsyncResult
+        {
+            private readonly object state;
+            private System.Threading.ManualResetEvent handle;
+
+            public FailedResult(object state) { this.state = state; }
+
+            public object AsyncState { get { return state; } }
+
+            public System.Threading.WaitHandle AsyncWaitHandle
+            {
+                get
+                {
+                    if (handle == null) handle = new System.Threading.ManualResetEvent(true);
+                    return handle;
+                }
+            }
+
+            public bool CompletedSynchronously { get { return true; } }
+
+            public bool IsCompleted { get { return true; } }
         }
 
         //End Async Search
@@ -693,6 +718,8 @@ namespace BradaTro.Web.UserControls
 
         void EndSearch(IAsyncResult ar)
         {
+            if (ar is FailedResult) return;
+
             // If the client has disconnected, the response is ended before the results are read.
             // In that case the search is not audited.
             if (!this.Response.IsClientConnected)
