@@ -486,8 +486,10 @@ namespace BradaTro.Web.UserControls
                 {
                     System.Diagnostics.Trace.WriteLine("Error: " + se, _cat);
                     DisplayException(se);
-                    // Returning null means no asynchronous operation was started.
-                    return null;
+                    // An already completed result means no asynchronous operation was started.
+                    started = new FailedResult(state);
+                    if (cb != null) cb(started);
+                    return started;
                 }
                 finally
                 {
@@ -497,6 +499,29 @@ namespace BradaTro.Web.UserControls
             started.AsyncWaitHandle.WaitOne();
             EndThreadList(started);
             return started;
+        }
+
+        private sealed class FailedResult : IAsyncResult
+        {
+            private readonly object state;
+            private System.Threading.ManualResetEvent handle;
+
+            public FailedResult(object state) { this.state = state; }
+
+            public object AsyncState { get { return state; } }
+
+            public System.Threading.WaitHandle AsyncWaitHandle
+            {
+                get
+                {
+                    if (handle == null) handle = new System.Threading.ManualResetEvent(true);
+                    return handle;
+                }
+            }
+
+            public bool CompletedSynchronously { get { return true; } }
+
+            public bool IsCompleted { get { return true; } }
         }
 
         private void TimeoutThreadList(IAsyncResult ar)
@@ -510,6 +535,8 @@ namespace BradaTro.Web.UserControls
 
         private void EndThreadList(IAsyncResult ar)
         {
+            if (ar is FailedResult) return;
+
             // If the browser has already gone, the response ends here and the results are neither
             // cached nor audited.
             if (!(Response.IsClientConnected))
