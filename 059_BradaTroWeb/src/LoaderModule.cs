@@ -86,7 +86,7 @@ namespace BradaTro.Web
 				app.Response.Redirect(url, true);
 			}
 			// Get the subpath of the request
-			subPath = app.Request.FilePath.Remove(0, app.Request.ApplicationPath.Length + 1).ToLower();
+			subPath = app.Request.FilePath.Remove(0, app.Request.ApplicationPath.TrimEnd('/').Length + 1).ToLower();
 			System.Web.HttpContext.Current.Items.Add("original_url", app.Request.RawUrl);
 
 			// Take note if this is a remote call
