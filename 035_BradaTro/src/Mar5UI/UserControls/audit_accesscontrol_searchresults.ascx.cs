@@ -284,6 +284,7 @@ namespace Mar5UI.UserControls
                 }
 
                 // Applying a filter always returns to the first page.
+                RadAccessControlResultsGrid.MasterTableView.CurrentPageIndex = 0;
                 PopulateImportData(0);
                 // The print link is rebuilt after the data load, so it reflects the filter just
                 // applied.
