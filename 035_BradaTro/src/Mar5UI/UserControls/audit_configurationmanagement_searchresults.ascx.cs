@@ -304,6 +304,7 @@ namespace Mar5UI.UserControls
                 }
 
                 // Applying a filter always returns to the first page.
+                RadRetentionResultsGrid.MasterTableView.CurrentPageIndex = 0;
                 PopulateImportData(0);
                 setupQueryString();
             }
