@@ -354,6 +354,7 @@ namespace Mar5UI.UserControls
                 try
                 {
                     // Populate the datagrid for the filtering //
+                    RadDataIntegrityResultsGrid.MasterTableView.CurrentPageIndex = 0;
                     PopulateImportData(0);
                 }
                 catch (Exception ex)
