@@ -315,6 +315,7 @@ namespace Mar5UI.UserControls
                 try
                 {
                     // Applying a new filter or sort always goes back to the first page.
+                    RadDataleakagePreventionResultsGrid.MasterTableView.CurrentPageIndex = 0;
                     PopulateImportData(0);
                 }
                 catch (Exception ie)
