@@ -377,6 +377,7 @@ namespace Mar5UI.UserControls
                 try
                 {
                     // Applying new conditions always returns to the first page.
+                    RadRetentionResultsGrid.MasterTableView.CurrentPageIndex = 0;
                     PopulateImportData(0);
                 }
                 catch (Exception se3)
