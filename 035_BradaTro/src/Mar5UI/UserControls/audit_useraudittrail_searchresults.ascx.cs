@@ -400,6 +400,7 @@ namespace Mar5UI.UserControls
                 try
                 {
                     // Applying filters always goes back to the first page.
+                    RadUserAuditTrailResultsGrid.MasterTableView.CurrentPageIndex = 0;
                     this.PopulateImportData(0);
                 }
                 catch (Exception ex)
