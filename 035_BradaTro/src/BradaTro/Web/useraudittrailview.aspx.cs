@@ -400,7 +400,7 @@ namespace BradaTro.Web
                         // The message id is URL-encoded, but the connection id is not. It is Guid
                         // text, which holds no characters needing encoding. The same URL shape
                         // repeats in each link-producing case.
-                        string url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        string url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                         {
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));
@@ -423,7 +423,7 @@ namespace BradaTro.Web
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}",this.Context.Request.ApplicationPath,HttpUtility.UrlEncode(getValue(arrMeta,"id")),getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}",this.Context.Request.ApplicationPath,HttpUtility.UrlEncode(getValue(arrMeta,"id")).Replace("'", "%27"),getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>",url,StringsProvider1.GetString(this, "ClickToViewEmail"));
                         else
@@ -444,7 +444,7 @@ namespace BradaTro.Web
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));
                         else
@@ -464,7 +464,7 @@ namespace BradaTro.Web
                         phForwardedTo.Visible = false;
                         phMessageId.Visible = false;
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));
                         else
@@ -488,7 +488,7 @@ namespace BradaTro.Web
                         phArchiveStore.Visible = true;
                         lblArchiveStoreValue.Text = getArchiveStoreValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));
                         else
@@ -521,7 +521,7 @@ namespace BradaTro.Web
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));                            
                         else
@@ -544,7 +544,7 @@ namespace BradaTro.Web
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));
                         else
@@ -567,7 +567,7 @@ namespace BradaTro.Web
                         phMessageId.Visible = true;
                         lblMessageIdValue.Text = getInetMsgIdValue(objActionData);
                         phLinkToEmail.Visible = true;
-                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")), getDBGUIdValue(objActionData));
+                        url = string.Format("{0}/mailview.aspx?id={1}&connectionId={2}", this.Context.Request.ApplicationPath, HttpUtility.UrlEncode(getValue(arrMeta, "id")).Replace("'", "%27"), getDBGUIdValue(objActionData));
                         if (foundAStore)
                             lblLinkToEmailValue.Text = string.Format("<a href='javascrtipt:void(0)' onmousedown=\"javascript:openFullWindow('{0}')\" target='_blank'>{1}</a>", url, StringsProvider1.GetString(this, "ClickToViewEmail"));
                         else
