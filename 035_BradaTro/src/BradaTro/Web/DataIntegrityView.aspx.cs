@@ -165,7 +165,7 @@ namespace BradaTro.Web {
 					RadDataIntegrityDataGrid.DataBind();
 				} else {
 					string res = getSQLServerTrace(strServer, traceId);
-					lblTraceDetail.Text = res;
+					lblTraceDetail.Text = HttpUtility.HtmlEncode(res);
 					lblTraceDetail.Visible = true;
 					RadDataIntegrityDataGrid.Visible = false;
 				}
