@@ -1023,11 +1023,11 @@ namespace BradaTro.Web
 						@"<FileSystem><BinPath>{0}</BinPath><Login>{1}</Login><Password>{2}</Password><AuthenticationType>{3}</AuthenticationType></FileSystem>" +
 						@"<SqlDatabase xmlns=""http://www.landetro.com/bradatro""><AuthenticationType>SqlServer</AuthenticationType><File>{4}</File></SqlDatabase>" +
 						@"</Config>", 
-						this.SqlConfigDbo.FileSystem.BinaryPath,
-						this.SqlConfigDbo.FileSystem.Login,
-						this.SqlConfigDbo.FileSystem.Password,
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.FileSystem.BinaryPath),
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.FileSystem.Login),
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.FileSystem.Password),
 						this.SqlConfigDbo.FileSystem.AuthenticationType.ToString(),
-						this.SqlConfigDbo.SqlConfiguration.File
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.SqlConfiguration.File)
 						);
 				}
 				else if ((this.DatabaseConfig.DatabaseType== BradaTro.CS.DatabaseType.FS) &&
@@ -1037,14 +1037,14 @@ namespace BradaTro.Web
 						@"<FileSystem><BinPath>{0}</BinPath><Login>{1}</Login><Password>{2}</Password><AuthenticationType>{3}</AuthenticationType></FileSystem>" +
 						@"<SqlDatabase xmlns=""http://www.landetro.com/bradatro""><Server>{4}</Server><DB>{5}</DB><Login>{6}</Login><Password>{7}</Password><AuthenticationType>{8}</AuthenticationType></SqlDatabase>" +
 						@"</Config>", 
-						this.SqlConfigDbo.FileSystem.BinaryPath,
-						this.SqlConfigDbo.FileSystem.Login,
-						this.SqlConfigDbo.FileSystem.Password,
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.FileSystem.BinaryPath),
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.FileSystem.Login),
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.FileSystem.Password),
 						this.SqlConfigDbo.FileSystem.AuthenticationType.ToString(),
-						this.SqlConfigDbo.SqlConfiguration.Server,
-						noDb?string.Empty:this.SqlConfigDbo.SqlConfiguration.Database,
-						login,
-						password,
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.SqlConfiguration.Server),
+						noDb?string.Empty:System.Security.SecurityElement.Escape(this.SqlConfigDbo.SqlConfiguration.Database),
+						System.Security.SecurityElement.Escape(login),
+						System.Security.SecurityElement.Escape(password),
 						authentication.ToString());
 				}
 				else
@@ -1052,10 +1052,10 @@ namespace BradaTro.Web
 					connection= string.Format(@"<Config xmlns=""http://www.landetro.com/bradatro"">" +
 						@"<SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase>" +
 						@"</Config>", 
-						this.SqlConfigDbo.SqlConfiguration.Server,
-						noDb?string.Empty:this.SqlConfigDbo.SqlConfiguration.Database,
-						login,
-						password,
+						System.Security.SecurityElement.Escape(this.SqlConfigDbo.SqlConfiguration.Server),
+						noDb?string.Empty:System.Security.SecurityElement.Escape(this.SqlConfigDbo.SqlConfiguration.Database),
+						System.Security.SecurityElement.Escape(login),
+						System.Security.SecurityElement.Escape(password),
 						authentication.ToString());
 				}
 			}
@@ -1063,9 +1063,8 @@ namespace BradaTro.Web
 			{
 				System.Diagnostics.Trace.WriteLine("Error: GetconnectionString: " + ex.Message, LogFile);
 			}
-			// Only "&" is escaped, and it is escaped over the whole text. The templates contain no
-			// "&", so this affects only the values inserted into them.
-			return connection.Replace("&","&amp;"); 
+			// The inserted values are XML-escaped above.
+			return connection;
 		}
 
 
