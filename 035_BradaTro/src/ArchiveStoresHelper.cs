@@ -49,7 +49,7 @@ public class ArchiveStoresHelper
         }
         set
         {
-            if (null == csDatabases || null == csDatabases.Databases)
+            if (null == csDatabases)
             {
                 return;
             }
