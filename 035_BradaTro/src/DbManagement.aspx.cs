@@ -399,9 +399,8 @@ public class Pages_DbManagement : System.Web.UI.Page
                     string sAuditableConfig = string.Empty;
                     SqlConfiguration sqlconfig = null;
 
-                    // The command acts on the first selected grid row, not on the row whose button
-                    // raised it. If nothing is selected this throws.
-                    guid = gridPoolDbs.MasterTableView.DataKeyValues[gridPoolDbs.SelectedItems[0].ItemIndex]["Guid"].ToString();
+                    // The command acts on the row whose button raised it.
+                    guid = gridPoolDbs.MasterTableView.DataKeyValues[e.Item.ItemIndex]["Guid"].ToString();
                     i = this.csPoolDatabases.FindByGuid(guid);
 
                     // If the row's Guid is no longer in the pool, for example after an earlier
@@ -473,7 +472,7 @@ public class Pages_DbManagement : System.Web.UI.Page
                 }
             case "Stats":
                 {
-                    guid = gridPoolDbs.MasterTableView.DataKeyValues[gridPoolDbs.SelectedItems[0].ItemIndex]["Guid"].ToString();
+                    guid = gridPoolDbs.MasterTableView.DataKeyValues[e.Item.ItemIndex]["Guid"].ToString();
                     i = this.csPoolDatabases.FindByGuid(guid);
 
                     if (i < 0)
@@ -519,7 +518,7 @@ public class Pages_DbManagement : System.Web.UI.Page
 	{
         this.SetSessionDetails();
 
-        string guid = gridPoolDbs.MasterTableView.DataKeyValues[gridPoolDbs.SelectedItems[0].ItemIndex]["Guid"].ToString();
+        string guid = gridPoolDbs.MasterTableView.DataKeyValues[e.Item.ItemIndex]["Guid"].ToString();
         int i = this.csPoolDatabases.FindByGuid(guid);
 
         if (i < 0)
