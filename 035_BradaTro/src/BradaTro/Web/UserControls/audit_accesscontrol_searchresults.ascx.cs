@@ -400,6 +400,7 @@ namespace BradaTro.Web.UserControls
                 else
                 {
                     System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [ASCX]", _cat);
+                    strQuerystring = "";
                 }
                 if (ViewState["filterchosen"] != null)
                 {
