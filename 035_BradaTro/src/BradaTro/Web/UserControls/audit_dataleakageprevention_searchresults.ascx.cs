@@ -377,6 +377,7 @@ namespace BradaTro.Web.UserControls
                 else
                 {
                     System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [ASCX]", _cat);
+                    strQuerystring = "";
                 }
 
                 //This is due to the fact that the print preview is not required in certain cases
