@@ -428,6 +428,7 @@ namespace BradaTro.Web.UserControls
                 else
                 {
                     System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [" + _subcat + "]: ", _cat);
+                    strQuerystring = "";
                 }
 
                 if (this.ViewState["filterchosen"] != null)
