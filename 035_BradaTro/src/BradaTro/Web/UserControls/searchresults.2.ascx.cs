@@ -327,6 +327,7 @@ namespace BradaTro.Web.UserControls
                 else
                 {
                     System.Diagnostics.Trace.WriteLine("Info: Filter date was not found in the viewstate to generate the querystring. Invalid condition setupQueryString(). [ASCX]: ", _cat);
+                    strQuerystring = "";
                 }
                 #region PrintButtonAssignment
                 // Before the user first applies sorting or filtering, nothing is in ViewState, so
