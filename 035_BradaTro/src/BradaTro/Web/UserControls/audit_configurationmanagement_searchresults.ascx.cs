@@ -305,6 +305,7 @@ namespace BradaTro.Web.UserControls {
     private void setupQueryString() {
       try {
         //set up query string
+        strQuerystring = "";
         if (ViewState["filterdate"] != null) {
           strQuerystring = "filterdateD={0}&filterdateM={1}&filterdateY={2}&filterchosen={3}&filterdaterange={4}&filteruser={5}&filtersection={6}&sortingchosen={7}&sortingorder={8}";
           // Day, month and year are passed as separate numbers, so the print page never has to
