@@ -299,7 +299,7 @@ namespace BradaTro.Web.UserControls
 
                     // The date picker starts at the current day, so a date filter always has a
                     // value to send.
-                    txtDate.SelectedDate = DateTime.Now;
+                    txtDate.SelectedDate = DateTime.Today;
                 }
             }
             catch (Exception ex)
