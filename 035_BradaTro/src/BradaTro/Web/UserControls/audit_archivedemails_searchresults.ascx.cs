@@ -336,7 +336,7 @@ namespace BradaTro.Web.UserControls
 
                     // The date picker defaults to today, so the date filter always has a value to
                     // send.
-                    txtDate.SelectedDate = DateTime.Now;
+                    txtDate.SelectedDate = DateTime.Today;
                 }
             }
             catch (Exception se)
