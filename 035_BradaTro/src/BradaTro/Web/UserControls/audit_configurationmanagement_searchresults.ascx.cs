@@ -256,7 +256,7 @@ namespace BradaTro.Web.UserControls {
             throw new Exception(StringsProvider1.GetString("/common_auditing..ErrorOccuredWhileLoadingInfoToComboBoxes"));
           }
           setupQueryString();
-          txtDate.SelectedDate = DateTime.Now;
+          txtDate.SelectedDate = DateTime.Today;
         }
 
       } catch (Exception init_ex) {
@@ -799,9 +799,8 @@ namespace BradaTro.Web.UserControls {
                   DateTime dt = (DateTime)ViewState["filterdate"];
                   switch (datefilterindex) {
                     case 0: fltDateFrom = null; fltDateTo = null; break; //filter by Any
-                    // "Is exactly" covers the chosen instant up to 24 hours later. The picker is
-                    // set to DateTime.Now on first load, so the window starts at that time of day,
-                    // not at midnight, unless the picker gives a date-only value.
+                    // "Is exactly" covers the chosen day from midnight, the picker's time of day
+                    // (set to DateTime.Today on first load), up to 24 hours later.
                     case 1: fltDateFrom = dt; fltDateTo = dt.AddDays(1.0); break; //filter by "is exactly"
                     // "Is before" uses a fixed early lower bound in place of an open range, so the
                     // query always gets both ends.
