@@ -349,7 +349,7 @@ namespace BradaTro.Web.UserControls
 
 					// The date picker starts on the current date. The value is only read when a
 					// filter is applied.
-					txtDate.SelectedDate = DateTime.Now;
+					txtDate.SelectedDate = DateTime.Today;
 				}
 
 				// Setup scripts for JavaScript events
