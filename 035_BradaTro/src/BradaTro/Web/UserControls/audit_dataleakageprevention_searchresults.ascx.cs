@@ -268,8 +268,8 @@ namespace BradaTro.Web.UserControls
                     LoadComboFilterInformation();
                     //Build a querystring for the printview.
                     setupQueryString();
-                    //Set default date to now
-                    txtDate.SelectedDate = DateTime.Now;
+                    //Set default date to today
+                    txtDate.SelectedDate = DateTime.Today;
 
                 }
 
