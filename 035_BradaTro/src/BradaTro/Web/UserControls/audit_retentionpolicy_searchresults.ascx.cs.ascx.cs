@@ -334,7 +334,7 @@ namespace BradaTro.Web.UserControls
                     setupQueryString();
 
                     // The date picker defaults to today.
-                    txtDate.SelectedDate = DateTime.Now;
+                    txtDate.SelectedDate = DateTime.Today;
 
                 }
             }
