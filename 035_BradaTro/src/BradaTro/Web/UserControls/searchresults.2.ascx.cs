@@ -249,7 +249,7 @@ namespace BradaTro.Web.UserControls
 
                     setupQueryString();
                     //Defines filter date to current date for default filtering option (Import Date - Any)
-                    this.txtDate.SelectedDate = DateTime.Now;                 
+                    this.txtDate.SelectedDate = DateTime.Today;                 
 
                 }
             }
