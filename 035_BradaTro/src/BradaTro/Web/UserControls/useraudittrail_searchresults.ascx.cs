@@ -371,7 +371,7 @@ namespace BradaTro.Web.UserControls
                     }
 
                     // Setting the date on the inbuilt calendar
-                    txtDate.SelectedDate = DateTime.Now;
+                    txtDate.SelectedDate = DateTime.Today;
                 }
 			}
 			catch (Exception ex)
