@@ -3778,7 +3778,7 @@ namespace Store.Audit
                                 // The drop runs through a nested EXEC so that USE master applies
                                 // only inside it. This connection stays on the audit database for
                                 // the rest of the transaction.
-                                command.CommandText = "DECLARE @procedureName sysname SELECT @procedureName = QUOTENAME(@procName) EXEC('USE master IF EXISTS (SELECT * FROM sysobjects WHERE name = N'''+@procName+''' AND type = ''P'') DROP PROCEDURE [dbo].'+@procedureName)"; //pass parameter
+                                command.CommandText = "DECLARE @procedureName sysname SELECT @procedureName = QUOTENAME(@procName) DECLARE @procLiteral nvarchar(256) SELECT @procLiteral = REPLACE(@procName, '''', '''''') EXEC('USE master IF EXISTS (SELECT * FROM sysobjects WHERE name = N'''+@procLiteral+''' AND type = ''P'') DROP PROCEDURE [dbo].'+@procedureName)"; //pass parameter
                                 command.CommandType = CommandType.Text;
                                 command.Parameters.Add(pp);
                                 command.Transaction = tran;
@@ -3917,7 +3917,7 @@ namespace Store.Audit
                         using (SqlCommand command = sqlConnection.CreateCommand())
                         {
                             //register or unregister the BradaTroAuditCreateTrace procedure with SQL Startup process                            
-                            command.CommandText = "DECLARE @procedureName sysname SELECT @procedureName = QUOTENAME(@procName) " + string.Format("EXEC('USE master IF EXISTS (SELECT * FROM sysobjects WHERE name = N'''+@procName+''' AND type = ''P'') exec sp_procoption '''+@procedureName+''', N''startup'', N''{0}'' ')", enable.ToString());
+                            command.CommandText = "DECLARE @procedureName sysname SELECT @procedureName = QUOTENAME(@procName) DECLARE @procLiteral nvarchar(256) SELECT @procLiteral = REPLACE(@procName, '''', '''''') DECLARE @procedureLiteral nvarchar(520) SELECT @procedureLiteral = REPLACE(@procedureName, '''', '''''') " + string.Format("EXEC('USE master IF EXISTS (SELECT * FROM sysobjects WHERE name = N'''+@procLiteral+''' AND type = ''P'') exec sp_procoption '''+@procedureLiteral+''', N''startup'', N''{0}'' ')", enable.ToString());
                             command.CommandType = CommandType.Text;
                             command.Parameters.Add(pp);
                             command.ExecuteNonQuery();
