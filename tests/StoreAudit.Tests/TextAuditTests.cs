@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BradaTro.Store;
 using Store.Audit;
 using Store.Dal.Elements.Email;
@@ -52,6 +53,23 @@ namespace StoreAudit.Tests
 			Assert.StartsWith("Date,Time,Milliseconds,User,Message ID", lines[0]);
 			string entry = lines.Last(l => l.Length > 0);
 			Assert.Equal(",\"EXAMPLE\\bob\",\"42\",\"<budget@example.org>\",\"Budget\",\"ann@example.org\",\"bob@example.org;cy@example.org\",\"2026-03-05,14:07:09\",\"View\",\"Success\"", entry.Substring(entry.IndexOf(",\"")));
+		}
+
+		[Fact]
+		public void EntryIsWrittenAfterAWriterDiedHoldingTheFileLock()
+		{
+			// A writer that ended without releasing the database's lock leaves it abandoned.
+			Mutex held = null;
+			Thread writer = new Thread(() => { held = new Mutex(false, "Mutex_Sales"); held.WaitOne(); });
+			writer.Start();
+			writer.Join();
+			AuditDataUpload upload = new AuditDataUpload();
+			upload.Init(fixture.ConfigDir);
+
+			upload.AddAuditTrail("EXAMPLE\\bob", 43, Message("After abandon"), AuditAction.View, "Success", fixture.StoreGuid);
+
+			Assert.Contains("\"After abandon\"", File.ReadAllLines(AuditFile()).Last(l => l.Length > 0));
+			GC.KeepAlive(held);
 		}
 
 		[Fact]
