@@ -254,29 +254,6 @@ namespace BradaTro.Web.UserControls
             return ar;
         }
 
-        private sealed class FailedResult : IAsyncResult
-        {
-            private readonly object state;
-            private ManualResetEvent handle;
-
-            public FailedResult(object state) { this.state = state; }
-
-            public object AsyncState { get { return state; } }
-
-            public WaitHandle AsyncWaitHandle
-            {
-                get
-                {
-                    if (handle == null) handle = new ManualResetEvent(true);
-                    return handle;
-                }
-            }
-
-            public bool CompletedSynchronously { get { return true; } }
-
-            public bool IsCompleted { get { return true; } }
-        }
-
         void TimeoutPopulateList(IAsyncResult ar)
         {
             System.Diagnostics.Trace.WriteLine("Warning: Timeout accounts list bind", _cat);

@@ -501,29 +501,6 @@ namespace BradaTro.Web.UserControls
             return started;
         }
 
-        private sealed class FailedResult : IAsyncResult
-        {
-            private readonly object state;
-            private System.Threading.ManualResetEvent handle;
-
-            public FailedResult(object state) { this.state = state; }
-
-            public object AsyncState { get { return state; } }
-
-            public System.Threading.WaitHandle AsyncWaitHandle
-            {
-                get
-                {
-                    if (handle == null) handle = new System.Threading.ManualResetEvent(true);
-                    return handle;
-                }
-            }
-
-            public bool CompletedSynchronously { get { return true; } }
-
-            public bool IsCompleted { get { return true; } }
-        }
-
         private void TimeoutThreadList(IAsyncResult ar)
         {
             System.Diagnostics.Trace.WriteLine("Warning: Timeout thread list", _cat);

@@ -681,29 +681,6 @@ namespace BradaTro.Web.UserControls
             }
         }
 
-        private sealed class FailedResult : IAsyncResult
-        {
-            private readonly object state;
-            private System.Threading.ManualResetEvent handle;
-
-            public FailedResult(object state) { this.state = state; }
-
-            public object AsyncState { get { return state; } }
-
-            public System.Threading.WaitHandle AsyncWaitHandle
-            {
-                get
-                {
-                    if (handle == null) handle = new System.Threading.ManualResetEvent(true);
-                    return handle;
-                }
-            }
-
-            public bool CompletedSynchronously { get { return true; } }
-
-            public bool IsCompleted { get { return true; } }
-        }
-
         //End Async Search
         void TimeoutSearch(IAsyncResult ar)
         {
