@@ -378,6 +378,17 @@ namespace BradaTro.CS
         //*************
         // Internal helpers
         //*************
+        /// <summary>
+        /// A copy of the map with the current caller's entry set to value, for the caller to publish in place of
+        /// the map.
+        /// </summary>
+        private Dictionary<string, T> WithRoleValue<T>(Dictionary<string, T> map, T value)
+        {
+            Dictionary<string, T> updated = new Dictionary<string, T>(map);
+            updated[GetRole()] = value;
+            return updated;
+        }
+
         private string GetRole()
         {
             // Cache key for the current caller. Only ASP.NET requests carrying an AdaPrincipal are
@@ -484,9 +495,7 @@ namespace BradaTro.CS
                                 holder = CSCoordinator.CreateInstance();
                                 // A new map is filled and then published, so readers outside the
                                 // lock never see a map while it is being changed.
-                                Dictionary<string, CSArchiving> updated = new Dictionary<string, CSArchiving>(archiving);
-                                updated[GetRole()] = holder.Archiving;
-                                archiving = updated;
+                                archiving = WithRoleValue(archiving, holder.Archiving);
                                 // Marked clean only after the new value is stored, so the recorded
                                 // time is not earlier than the value being served.
                                 SetDirtyFlag(CSType.Archiving, false);
@@ -528,9 +537,7 @@ namespace BradaTro.CS
                         // Dirty for every role, so the next read of any role fetches the server's
                         // copy again instead of serving the value just assigned.
                         SetDirtyFlag(CSType.Archiving, true);
-                        Dictionary<string, CSArchiving> updated = new Dictionary<string, CSArchiving>(archiving);
-                        updated[GetRole()] = value;
-                        archiving = updated;
+                        archiving = WithRoleValue(archiving, value);
                         SafeStoreSection(archiving[GetRole()], CSType.Archiving.ToString());
                     }
                 }
@@ -583,9 +590,7 @@ namespace BradaTro.CS
                             if (!security.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Security))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSSecurity> updated = new Dictionary<string, CSSecurity>(security);
-                                updated[GetRole()] = holder.Security;
-                                security = updated;
+                                security = WithRoleValue(security, holder.Security);
                                 SetDirtyFlag(CSType.Security, false);
 
                                 SafeStoreSection(security[GetRole()], CSType.Security.ToString());
@@ -618,9 +623,7 @@ namespace BradaTro.CS
                     lock (typeof(CSSecurity))
                     {
                         SetDirtyFlag(CSType.Security, true);
-                        Dictionary<string, CSSecurity> updated = new Dictionary<string, CSSecurity>(security);
-                        updated[GetRole()] = value;
-                        security = updated;
+                        security = WithRoleValue(security, value);
                         SafeStoreSection(security[GetRole()], CSType.Security.ToString());
                     }
                 }
@@ -671,9 +674,7 @@ namespace BradaTro.CS
                             if (!dataSources.ContainsKey(GetRole()) || GetDirtyFlag(CSType.DataSources))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSDataSources> updated = new Dictionary<string, CSDataSources>(dataSources);
-                                updated[GetRole()] = holder.DataSources;
-                                dataSources = updated;
+                                dataSources = WithRoleValue(dataSources, holder.DataSources);
                                 SetDirtyFlag(CSType.DataSources, false);
 
                                 SafeStoreSection(dataSources[GetRole()], CSType.DataSources.ToString());
@@ -706,9 +707,7 @@ namespace BradaTro.CS
                     lock (typeof(CSDataSources))
                     {
                         SetDirtyFlag(CSType.DataSources, true);
-                        Dictionary<string, CSDataSources> updated = new Dictionary<string, CSDataSources>(dataSources);
-                        updated[GetRole()] = value;
-                        dataSources = updated;
+                        dataSources = WithRoleValue(dataSources, value);
                         SafeStoreSection(dataSources[GetRole()], CSType.DataSources.ToString());
                     }
                 }
@@ -759,9 +758,7 @@ namespace BradaTro.CS
                             if (!licensing.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Licensing))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSLicensing> updated = new Dictionary<string, CSLicensing>(licensing);
-                                updated[GetRole()] = holder.Licensing;
-                                licensing = updated;
+                                licensing = WithRoleValue(licensing, holder.Licensing);
                                 SetDirtyFlag(CSType.Licensing, false);
 
                                 SafeStoreSection(licensing[GetRole()], CSType.Licensing.ToString());
@@ -794,9 +791,7 @@ namespace BradaTro.CS
                     lock (typeof(CSLicensing))
                     {
                         SetDirtyFlag(CSType.Licensing, true);
-                        Dictionary<string, CSLicensing> updated = new Dictionary<string, CSLicensing>(licensing);
-                        updated[GetRole()] = value;
-                        licensing = updated;
+                        licensing = WithRoleValue(licensing, value);
                         SafeStoreSection(licensing[GetRole()], CSType.Licensing.ToString());
                     }
                 }
@@ -850,9 +845,7 @@ namespace BradaTro.CS
                             if (!other.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Other))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSOther> updated = new Dictionary<string, CSOther>(other);
-                                updated[GetRole()] = holder.Other;
-                                other = updated;
+                                other = WithRoleValue(other, holder.Other);
                                 SetDirtyFlag(CSType.Other, false);
 
                                 SafeStoreSection(other[GetRole()], CSType.Other.ToString());
@@ -885,9 +878,7 @@ namespace BradaTro.CS
                     lock (typeof(CSOther))
                     {
                         SetDirtyFlag(CSType.Other, true);
-                        Dictionary<string, CSOther> updated = new Dictionary<string, CSOther>(other);
-                        updated[GetRole()] = value;
-                        other = updated;
+                        other = WithRoleValue(other, value);
                         SafeStoreSection(other[GetRole()], CSType.Other.ToString());
                     }
                 }
@@ -939,9 +930,7 @@ namespace BradaTro.CS
                             if (!store.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Store))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSDatabases> updated = new Dictionary<string, CSDatabases>(store);
-                                updated[GetRole()] = holder.Store;
-                                store = updated;
+                                store = WithRoleValue(store, holder.Store);
                                 SetDirtyFlag(CSType.Store, false);
 
                                 SafeStoreSection(store[GetRole()], CSType.Store.ToString());
@@ -974,9 +963,7 @@ namespace BradaTro.CS
                     lock (typeof(CSDatabases))
                     {
                         SetDirtyFlag(CSType.Store, true);
-                        Dictionary<string, CSDatabases> updated = new Dictionary<string, CSDatabases>(store);
-                        updated[GetRole()] = value;
-                        store = updated;
+                        store = WithRoleValue(store, value);
                         SafeStoreSection(store[GetRole()], CSType.Store.ToString());
                     }
                 }
@@ -1027,9 +1014,7 @@ namespace BradaTro.CS
                             if (!retention.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Retention))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSRetention> updated = new Dictionary<string, CSRetention>(retention);
-                                updated[GetRole()] = holder.Retention;
-                                retention = updated;
+                                retention = WithRoleValue(retention, holder.Retention);
                                 SetDirtyFlag(CSType.Retention, false);
 
                                 SafeStoreSection(retention[GetRole()], CSType.Retention.ToString());
@@ -1062,9 +1047,7 @@ namespace BradaTro.CS
                     lock (typeof(CSRetention))
                     {
                         SetDirtyFlag(CSType.Retention, true);
-                        Dictionary<string, CSRetention> updated = new Dictionary<string, CSRetention>(retention);
-                        updated[GetRole()] = value;
-                        retention = updated;
+                        retention = WithRoleValue(retention, value);
                         SafeStoreSection(retention[GetRole()], CSType.Retention.ToString());
                     }
                 }
@@ -1115,9 +1098,7 @@ namespace BradaTro.CS
                             if (!search.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Search))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSSearch> updated = new Dictionary<string, CSSearch>(search);
-                                updated[GetRole()] = holder.Search;
-                                search = updated;
+                                search = WithRoleValue(search, holder.Search);
                                 SetDirtyFlag(CSType.Search, false);
 
                                 SafeStoreSection(search[GetRole()], CSType.Search.ToString());
@@ -1150,9 +1131,7 @@ namespace BradaTro.CS
                     lock (typeof(CSSearch))
                     {
                         SetDirtyFlag(CSType.Search, true);
-                        Dictionary<string, CSSearch> updated = new Dictionary<string, CSSearch>(search);
-                        updated[GetRole()] = value;
-                        search = updated;
+                        search = WithRoleValue(search, value);
                         SafeStoreSection(search[GetRole()], CSType.Search.ToString());
                     }
                 }
@@ -1205,9 +1184,7 @@ namespace BradaTro.CS
                             if (!pool.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Pool))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSDbPool> updated = new Dictionary<string, CSDbPool>(pool);
-                                updated[GetRole()] = holder.PoolConnections;
-                                pool = updated;
+                                pool = WithRoleValue(pool, holder.PoolConnections);
                                 SetDirtyFlag(CSType.Pool, false);
 
                                 SafeStoreSection(pool[GetRole()], CSType.Pool.ToString());
@@ -1240,9 +1217,7 @@ namespace BradaTro.CS
                     lock (typeof(CSDbPool))
                     {
                         SetDirtyFlag(CSType.Pool, true);
-                        Dictionary<string, CSDbPool> updated = new Dictionary<string, CSDbPool>(pool);
-                        updated[GetRole()] = value;
-                        pool = updated;
+                        pool = WithRoleValue(pool, value);
                         SafeStoreSection(pool[GetRole()], CSType.Pool.ToString());
                     }
                 }
@@ -1293,9 +1268,7 @@ namespace BradaTro.CS
                             if (!category.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Category))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSCategory> updated = new Dictionary<string, CSCategory>(category);
-                                updated[GetRole()] = holder.Category;
-                                category = updated;
+                                category = WithRoleValue(category, holder.Category);
                                 SetDirtyFlag(CSType.Category, false);
 
                                 SafeStoreSection(category[GetRole()], CSType.Category.ToString());
@@ -1328,9 +1301,7 @@ namespace BradaTro.CS
                     lock (typeof(CSCategory))
                     {
                         SetDirtyFlag(CSType.Category, true);
-                        Dictionary<string, CSCategory> updated = new Dictionary<string, CSCategory>(category);
-                        updated[GetRole()] = value;
-                        category = updated;
+                        category = WithRoleValue(category, value);
                         SafeStoreSection(category[GetRole()], CSType.Category.ToString());
                     }
                 }
@@ -1381,9 +1352,7 @@ namespace BradaTro.CS
                             if (!auditing.ContainsKey(GetRole()) || GetDirtyFlag(CSType.Auditing))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSAuditing> updated = new Dictionary<string, CSAuditing>(auditing);
-                                updated[GetRole()] = holder.Auditing;
-                                auditing = updated;
+                                auditing = WithRoleValue(auditing, holder.Auditing);
                                 SetDirtyFlag(CSType.Auditing, false);
 
                                 SafeStoreSection(auditing[GetRole()], CSType.Auditing.ToString());
@@ -1416,9 +1385,7 @@ namespace BradaTro.CS
                     lock (typeof(CSAuditing))
                     {
                         SetDirtyFlag(CSType.Auditing, true);
-                        Dictionary<string, CSAuditing> updated = new Dictionary<string, CSAuditing>(auditing);
-                        updated[GetRole()] = value;
-                        auditing = updated;
+                        auditing = WithRoleValue(auditing, value);
                         SafeStoreSection(auditing[GetRole()], CSType.Auditing.ToString());
                     }
                 }
@@ -1469,9 +1436,7 @@ namespace BradaTro.CS
                             if (!umPolling.ContainsKey(GetRole()) || GetDirtyFlag(CSType.UMPolling))
                             {
                                 holder = CSCoordinator.CreateInstance();
-                                Dictionary<string, CSUMPolling> updated = new Dictionary<string, CSUMPolling>(umPolling);
-                                updated[GetRole()] = holder.UMPolling;
-                                umPolling = updated;
+                                umPolling = WithRoleValue(umPolling, holder.UMPolling);
                                 SetDirtyFlag(CSType.UMPolling, false);
 
                                 SafeStoreSection(umPolling[GetRole()], CSType.UMPolling.ToString());
@@ -1504,9 +1469,7 @@ namespace BradaTro.CS
                     lock (typeof(CSUMPolling))
                     {
                         SetDirtyFlag(CSType.UMPolling, true);
-                        Dictionary<string, CSUMPolling> updated = new Dictionary<string, CSUMPolling>(umPolling);
-                        updated[GetRole()] = value;
-                        umPolling = updated;
+                        umPolling = WithRoleValue(umPolling, value);
                         SafeStoreSection(umPolling[GetRole()], CSType.UMPolling.ToString());
                     }
                 }
