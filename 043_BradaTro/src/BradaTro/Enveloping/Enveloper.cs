@@ -733,10 +733,10 @@ namespace BradaTro.Enveloping
                 if (!SaveBody(workMsg, sPath, _bEncodeStream, ref env))
                 {
                     Trace.WriteLine("ERROR: Process: failed to save body", _cat);
-                    if (workMsg != null)
+                    if (workMsg != null && workMsg != msg)
                     {
                         // When the message is not enveloped, workMsg and msg are the same object,
-                        // so this release and the next one both drop references on one RCW.
+                        // which is released once, below.
                         MimeLibrary.Release(workMsg);
                     }
                     if (msg != null)
@@ -753,7 +753,7 @@ namespace BradaTro.Enveloping
                 if (!EnumerateAttachments(workMsg, ref env))
                 {
                     Trace.WriteLine("ERROR: Process: failed to enumerate attachments", _cat);
-                    if (workMsg != null)
+                    if (workMsg != null && workMsg != msg)
                     {
                         MimeLibrary.Release(workMsg);
                     }
@@ -773,7 +773,7 @@ namespace BradaTro.Enveloping
                 if (!FillHeaderData(msg, workMsg, bEnvelopedMessage, ref env, out envAddrs, bImported))
                 {
                     Trace.WriteLine("ERROR: Process: failed to fill header data", _cat);
-                    if (workMsg != null)
+                    if (workMsg != null && workMsg != msg)
                     {
                         MimeLibrary.Release(workMsg);
                     }
@@ -791,7 +791,7 @@ namespace BradaTro.Enveloping
                 if (!ResolveOwnersAndDirection(ref env, envAddrs))
                 {
                     Trace.WriteLine("ERROR: Process: failed to resolve owners", _cat);
-                    if (workMsg != null)
+                    if (workMsg != null && workMsg != msg)
                     {
                         MimeLibrary.Release(workMsg);
                     }
@@ -837,7 +837,7 @@ namespace BradaTro.Enveloping
                 catch (Exception ex)
                 {
                     Trace.WriteLine(string.Format("ERROR: Process: failed to save raw content, err[{0}]", ex.Message), _cat);
-                    if (workMsg != null)
+                    if (workMsg != null && workMsg != msg)
                     {
                         MimeLibrary.Release(workMsg);
                     }
@@ -851,7 +851,7 @@ namespace BradaTro.Enveloping
 
                 Trace.WriteLine("Process: raw content copied", _cat);
 
-                if (workMsg != null)
+                if (workMsg != null && workMsg != msg)
                 {
                     MimeLibrary.Release(workMsg);
                 }
