@@ -76,6 +76,19 @@ namespace Configuration.Tests
 		}
 
 		[Fact]
+		public void ChangedSectionMovesItsTimestampWithNoSubscriber()
+		{
+			CSCoordinator c = new CSCoordinator();
+			c.Init(ConfigurationFixture.NewDataDir());
+			DateTime before = c.GetTimestamp(CSType.Other);
+			Thread.Sleep(20);
+
+			c.Other = new CSOther(c.Other);
+
+			Assert.True(c.GetTimestamp(CSType.Other) > before);
+		}
+
+		[Fact]
 		public void RetentionAndCategoryRulesSurviveSaveAndFullCopy()
 		{
 			string dir = ConfigurationFixture.NewDataDir();
