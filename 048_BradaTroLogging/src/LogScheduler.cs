@@ -784,6 +784,8 @@ namespace BradaTro.Logging
 				Trace.WriteLine("Error: CRITICAL, failed to start batch processing: " + e.Message, _cat);
 				if (hsParent != null)
 					hsParent.LogException(this, new LoggingException(LogError.Unknown, e));
+				if (pool != null)
+					pool.Release();
 				return;
 			}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using BradaTro.Enveloping;
 using BradaTro.Logging;
@@ -75,6 +76,30 @@ namespace Logging.Tests
 			Assert.True(File.Exists(body));
 			File.Delete(envelopeFile);
 			File.Delete(body);
+		}
+
+		[Fact]
+		public void BatchThatCannotReadTheSettingsStillEndsThePass()
+		{
+			// Never started: no configuration cache, so reading the archiving settings fails with
+			// an error other than a configuration error.
+			string folder = Path.Combine(configDir, "queue");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "m1.envelope"), "");
+			LogScheduler scheduler = new LogScheduler();
+			ManualResetEvent stop = new ManualResetEvent(false);
+			typeof(LogScheduler).GetField("sourceDir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scheduler, folder);
+			typeof(LogScheduler).GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scheduler, stop);
+			MethodInfo pass = typeof(LogScheduler).GetMethod("ProcessQueueFolder", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			Thread worker = new Thread(() => pass.Invoke(scheduler, null));
+			worker.Start();
+			bool ended = worker.Join(TimeSpan.FromSeconds(10));
+			stop.Set();
+			worker.Join();
+
+			Assert.True(ended);
+			Assert.True(File.Exists(Path.Combine(folder, "m1.envelope")));
 		}
 	}
 }
