@@ -114,6 +114,7 @@ namespace MA2Export.Classes
             }
 
             UpdateEmailCount();
+            m_count = 0;
             m_MREStop.Reset();
 
             m_thread = new Thread(new ThreadStart(DownloadProcess));

@@ -151,6 +151,7 @@ namespace MEExport.Classes
 				// Sets m_total, which the worker loops compare against m_count. This must run
 				// before StartDownload.
 				UpdateEmailCount();
+				m_count = 0;
 
 				m_MRE_in.Reset();
 				m_MRE_out.Reset();
