@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Remoting;
+using System.Runtime.Serialization;
 using System.IO;
 using System.Security.Principal;
 using System.Threading;
@@ -17,6 +18,28 @@ namespace ArchiveTools.Tests
 {
 	public class SchemaUpgraderTests
 	{
+		/// <summary>
+		/// The configuration the upgrader builds for an MS SQL store keeps a login and password
+		/// holding XML's special characters as they were typed.
+		/// </summary>
+		[Fact]
+		public void ConnectionStringKeepsALoginAndPasswordWithAnAmpersand()
+		{
+			Assembly upgrader = typeof(ArchiveStoresUpgrader.MainForm).Assembly;
+			object details = Activator.CreateInstance(upgrader.GetType("ArchiveStoresUpgrader.DBDetails"), "Archive", Guid.NewGuid(),
+				BradaTro.CS.DatabaseType.MsSql, BradaTro.CS.MetaDbEngine.None, "<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><Server>sql1</Server><DB>Archive</DB><Login>browse</Login><Password>secret</Password>" +
+				"<AuthenticationType>SqlServer</AuthenticationType></SqlDatabase></Config>", BradaTro.CS.MessageType.Eml);
+			Type builderType = upgrader.GetType("ArchiveStoresUpgrader.ConnectionStringBuilder");
+			object builder = FormatterServices.GetUninitializedObject(builderType);
+			string config = (string)builderType.GetMethod("CreateConnectionString", BindingFlags.Instance | BindingFlags.NonPublic)
+				.Invoke(builder, new object[] { details, new ArchiveStoresUpgrader.Credentials("R&D", "p&ss<word") });
+
+			Store.Dal.SqlConfiguration sql;
+			Store.Dal.ConfigParser.ParseMsSqlConfiguration(config, out sql);
+			Assert.Equal("R&D", sql.Login);
+			Assert.Equal("p&ss<word", sql.Password);
+		}
+
 		/// <summary>
 		/// The bulk schema upgrader started with /autostart, beside the configuration service of this
 		/// process and the Store's management service over remoting: it lists the file-system

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
+using System.Security;
 using System.Security.Principal;
 using Store.Dal;
 using Store.Management;
@@ -112,7 +113,7 @@ namespace ArchiveStoresUpgrader
                             "<Password>{3}</Password>" +
                             "<AuthenticationType>SqlServer</AuthenticationType>" +
                             "</SqlDatabase>" +
-                            "</Config>", sqlConfig.Server, sqlConfig.Database, databaseCredentials.User, databaseCredentials.Password);
+                            "</Config>", SecurityElement.Escape(sqlConfig.Server), SecurityElement.Escape(sqlConfig.Database), SecurityElement.Escape(databaseCredentials.User), SecurityElement.Escape(databaseCredentials.Password));
                         break;
                     case BradaTro.CS.DatabaseType.Access:
                         // Operation not supported.
@@ -146,7 +147,7 @@ namespace ArchiveStoresUpgrader
                                         connectionString = string.Format("<Config xmlns=\"http://www.landetro.com/bradatro\">"+
                                             "<FileSystem>"+
                                             "<BinPath>{0}</BinPath>" +
-                                            "<Authentication>WindowsProcess</Authentication>", fsConfig.BinaryPath);
+                                            "<Authentication>WindowsProcess</Authentication>", SecurityElement.Escape(fsConfig.BinaryPath));
                                         // FileSystem must be closed before SqlDatabase opens; both
                                         // sit inside Config.
                                         connectionString += string.Format("</FileSystem>" +
@@ -155,7 +156,7 @@ namespace ArchiveStoresUpgrader
                                             "<DB>{1}</DB>" +
                                             "<Login>{2}</Login>" +
                                             "<Password>{3}</Password>" +
-                                            "<AuthenticationType>SqlServer</AuthenticationType>", sqlConfig.Server, sqlConfig.Database, databaseCredentials.User, databaseCredentials.Password);
+                                            "<AuthenticationType>SqlServer</AuthenticationType>", SecurityElement.Escape(sqlConfig.Server), SecurityElement.Escape(sqlConfig.Database), SecurityElement.Escape(databaseCredentials.User), SecurityElement.Escape(databaseCredentials.Password));
                                         connectionString += "</SqlDatabase>" +
                                             "</Config>";
                                         break;
@@ -168,14 +169,14 @@ namespace ArchiveStoresUpgrader
                                             "<BinPath>{0}</BinPath>" +
                                             "<Authentication>WindowsCredentials</Authentication>" +
                                             "<Login>{1}</Login>" +
-                                            "<Password>{2}</Password>", fsConfig.BinaryPath,fsConfig.Login,fsConfig.Password);
+                                            "<Password>{2}</Password>", SecurityElement.Escape(fsConfig.BinaryPath),SecurityElement.Escape(fsConfig.Login),SecurityElement.Escape(fsConfig.Password));
                                         connectionString += string.Format("</FileSystem>" +
                                             "<SqlDatabase xmlns=\"http://www.landetro.com/bradatro\">" +
                                             "<Server>{0}</Server>" +
                                             "<DB>{1}</DB>" +
                                             "<Login>{2}</Login>" +
                                             "<Password>{3}</Password>" +
-                                            "<AuthenticationType>SqlServer</AuthenticationType>", sqlConfig.Server, sqlConfig.Database, databaseCredentials.User, databaseCredentials.Password);
+                                            "<AuthenticationType>SqlServer</AuthenticationType>", SecurityElement.Escape(sqlConfig.Server), SecurityElement.Escape(sqlConfig.Database), SecurityElement.Escape(databaseCredentials.User), SecurityElement.Escape(databaseCredentials.Password));
                                         connectionString += "</SqlDatabase>" +
                                             "</Config>";
                                         break;
@@ -192,14 +193,14 @@ namespace ArchiveStoresUpgrader
                                 connectionString = string.Format("<Config xmlns=\"http://www.landetro.com/bradatro\">" +
                                     "<FileSystem>" +
                                     "<BinPath>{0}</BinPath>" +
-                                    "<Authentication>WindowsProcess</Authentication>", fsConfig.BinaryPath);
+                                    "<Authentication>WindowsProcess</Authentication>", SecurityElement.Escape(fsConfig.BinaryPath));
                                 connectionString += string.Format("</FileSystem>" +
                                     "<SqlDatabase xmlns=\"http://www.landetro.com/bradatro\">" +
                                     "<File>{0}</File>"+
                                     "<Login>{1}</Login>" +
                                     "<Password>{2}</Password>" +
                                     "</SqlDatabase>" +
-                                    "</Config>", fbConfig.File, databaseCredentials.User, databaseCredentials.Password);
+                                    "</Config>", SecurityElement.Escape(fbConfig.File), SecurityElement.Escape(databaseCredentials.User), SecurityElement.Escape(databaseCredentials.Password));
                                 break;
                             default:
                                 Trace.WriteLine("Warning - CreateConnectionString: MetaDBEngine not supported!", "Example MailArchiver Bulk Schema Upgrader");
