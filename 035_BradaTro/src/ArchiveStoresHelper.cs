@@ -382,10 +382,10 @@ public class ArchiveStoresHelper
                     // original.
                     connectionString = string.Format(
                     @"<Config xmlns=""http://www.landetro.com/bradatro""><SqlDatabase><Server>{0}</Server><DB>{1}</DB><Login>{2}</Login><Password>{3}</Password><AuthenticationType>{4}</AuthenticationType></SqlDatabase></Config>",
-                        dbConfig.Server,
-                        updateConfig.Database,
-                        dbConfig.Login,
-                        dbConfig.Password,
+                        System.Security.SecurityElement.Escape(dbConfig.Server),
+                        System.Security.SecurityElement.Escape(updateConfig.Database),
+                        System.Security.SecurityElement.Escape(dbConfig.Login),
+                        System.Security.SecurityElement.Escape(dbConfig.Password),
                         dbConfig.AuthenticationType.ToString());
 
                     using (AuditCallContext.SetAuditData(Guid.NewGuid(), null, null, audit.Enabled, type))
