@@ -232,7 +232,7 @@ namespace BradaTro.Logging
         gs.Dispose();
         gs = null;
         bResult = true;
-        // The length is read from the file's end after Flush and is reported to the caller as the
+        // The length is read from the file's end after Dispose and is reported to the caller as the
         // compressed size.
         iSize = (int)fsCompressed.Seek(0, SeekOrigin.End);
       }
