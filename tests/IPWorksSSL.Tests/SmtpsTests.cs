@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using nsoftware.IPWorksSSL;
 using Xunit;
@@ -70,6 +71,31 @@ namespace IPWorksSSL.Tests
 			Assert.Equal("<archive@example.org>", mail.From);
 			Assert.Equal(new[] { "<user@example.org>" }, mail.To);
 			Assert.Equal(Latin1.GetString(body).Replace("\r\n..", "\r\n."), Latin1.GetString(mail.Data));
+		}
+
+		[Fact]
+		public void ResetClearsTheMessageTextOfTheLastSend()
+		{
+			using (Smtps smtp = Connect())
+			{
+				// The engine's in-memory send (sender, recipient, text, then action 3 = send, 4 = reset).
+				object engine = typeof(Smtps).GetField("obj", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(smtp);
+				Type text = typeof(Smtps).Assembly.GetType("nsoftware.core.j2cs.ips62c23f");
+				Action<string, string> set = (name, value) => engine.GetType().GetMethod(name, new[] { text })
+					.Invoke(engine, new[] { text.GetMethod("a", new[] { typeof(string) }).Invoke(null, new object[] { value }) });
+				Action<int> act = action => engine.GetType().GetMethod("j", new[] { typeof(int) }).Invoke(engine, new object[] { action });
+				set("f", "archive@example.org");
+				set("w", "user@example.org");
+				set("o", "First body");
+				act(3);
+				act(4);
+				set("f", "archive@example.org");
+				set("w", "user@example.org");
+				act(3);
+			}
+			Assert.Equal(2, sink.Received.Count);
+			Assert.Contains("First body", Latin1.GetString(sink.Received[0].Data));
+			Assert.DoesNotContain("First body", Latin1.GetString(sink.Received[1].Data));
 		}
 
 		[Fact]

@@ -710,6 +710,7 @@ namespace nsoftware.core
 		private void ResetFields()
 		{
 			this.sender = this.sendTo = this.cc = this.bcc = this.replyTo = this.subject = this.otherHeaders = this.messageText = base.h = this.returnReceiptTo = this.dispositionNotificationTo = this.returnPath = ips62c23bj.d;
+			this.messageBytes = null;
 			this.dateHeader.b(nsoftware.core.j2cs.ips62c23f.a("*"));
 			this.sensitivity = this.importance = this.priority = 0;
 		}
