@@ -96,7 +96,7 @@ namespace Store.Core
                 attachmentStreams.Add(attachId, stream);
                 // A null name adds no entry. GetAttachment then returns null for that id until
                 // AddAttachmentNames or PrePopulateAttachments supplies a name.
-                if(filename != null)
+                if(filename != null && !attachmentNames.ContainsKey(attachId))
                     attachmentNames.Add(attachId, filename);
                 ms.Close();
             }
