@@ -107,6 +107,36 @@ namespace StoreRetention.Tests
 		}
 
 		[Fact]
+		public void NotAndNorConditionsNegateTheirSecondChild()
+		{
+			string notRule = Guid.NewGuid().ToString();
+			string norRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule reportNotDraft = SubjectRule(notRule, 1, "*report*", 30);
+			ComplexCondition not = new ComplexCondition(OperandType.ANDNOT);
+			not.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*report*"));
+			not.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*draft*"));
+			reportNotDraft.Condition = not;
+			BradaTro.CS.Rule memoOrNotReport = SubjectRule(norRule, 2, "*memo*", 365);
+			ComplexCondition nor = new ComplexCondition(OperandType.ORNOT);
+			nor.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*memo*"));
+			nor.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*report*"));
+			memoOrNotReport.Condition = nor;
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(reportNotDraft, memoOrNotReport), new CSCategory());
+			DetailedMessage report = NewMessage("Weekly report");
+			report.MessageId = 1;
+			DetailedMessage draft = NewMessage("Weekly report draft");
+			draft.MessageId = 2;
+			DetailedMessage lunch = NewMessage("Lunch");
+			lunch.MessageId = 3;
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml, new DetailedMessage[] { report, draft, lunch }, false);
+
+			Assert.Equal(notRule, ((RetentionWrapper)result[1]).Rules[0].RuleGuid);
+			Assert.Null(((RetentionWrapper)result[2]).Rules[0].RuleGuid);
+			Assert.Equal(norRule, ((RetentionWrapper)result[3]).Rules[0].RuleGuid);
+		}
+
+		[Fact]
 		public void DailyRetentionDeletesTheMessagesOfItsRulesOnly()
 		{
 			string expiring = Guid.NewGuid().ToString();

@@ -1246,10 +1246,10 @@ namespace Store.Retention
 					result = result | successPrevOp;
 					break;
 				case OperandType.ANDNOT:
-					result = result & !result;
+					result = result & !successPrevOp;
 					break;
 				case OperandType.ORNOT:
-					result = result | !result;
+					result = result | !successPrevOp;
 					break;
 			}
 		}
