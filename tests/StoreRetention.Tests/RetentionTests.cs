@@ -137,6 +137,30 @@ namespace StoreRetention.Tests
 		}
 
 		[Fact]
+		public void CategoryWithTwoBodyKeywordsNeedsBothInTheBody()
+		{
+			// The body keywords of a category rule, as the categorization wizard saves them.
+			CategoryRule billing = new CategoryRule();
+			billing.Enabled = true;
+			ComplexCondition both = new ComplexCondition(OperandType.AND);
+			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
+			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*overdue*"));
+			billing.Condition = both;
+			billing.AddLabel(new CategorizationLabel("Billing"));
+			CSCategory category = new CSCategory();
+			category.Rules = new CategoryRule[] { billing };
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Reminder", "Subject: Reminder", "Your invoice is overdue"));
+			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Paid", "Subject: Paid", "Your invoice is paid"));
+
+			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
+
+			Assert.Equal("Billing", ((RetentionWrapper)result[1]).Rules[0].Tags);
+			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+		}
+
+		[Fact]
 		public void DailyRetentionDeletesTheMessagesOfItsRulesOnly()
 		{
 			string expiring = Guid.NewGuid().ToString();

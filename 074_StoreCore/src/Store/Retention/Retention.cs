@@ -992,18 +992,19 @@ namespace Store.Retention
 					case OperandType.ANDNOT:
                         if (type.CompareTo(BodyType.Txt) == 0)
                         {
-                            BradaTro.Utilities.TextFind.FindAllInFile(bodyFile, tempWordList.ToArray(), containsWildcard);
+                            bodyCheckResult = BradaTro.Utilities.TextFind.FindAllInFile(bodyFile, tempWordList.ToArray(), containsWildcard).Count - tempWordList.Count;
                         }
                         else if (type.CompareTo(BodyType.Html) == 0)
                         {
-                            BradaTro.Utilities.HtmlFind.FindAllInFile(bodyFile, tempWordList.ToArray(), containsWildcard);
+                            bodyCheckResult = BradaTro.Utilities.HtmlFind.FindAllInFile(bodyFile, tempWordList.ToArray(), containsWildcard).Count - tempWordList.Count;
                         }
 						break;
 				}
 			}
 
 			// bodyCheckResult starts at 0, so Or and And return true whenever the search was not
-			// run or did not return a negative value. The And and Not branches never assign it.
+			// run or did not return a negative value. The And branch sets it negative when a word is
+			// missing from the body. The Not operands are never made true here.
 			if(bodyCheckResult>= 0)
 				if ((operand.CompareTo(OperandType.OR) == 0) || (operand.CompareTo(OperandType.AND) == 0))
 					success = true;
@@ -1091,11 +1092,11 @@ namespace Store.Retention
                     case OperandType.ANDNOT:
                         if (type.CompareTo(BodyType.Txt) == 0)
                         {
-                            BradaTro.Utilities.TextFind.FindAll(bodyFile, tempWordList.ToArray(), containsWildcard);
+                            bodyCheckResult = BradaTro.Utilities.TextFind.FindAll(bodyFile, tempWordList.ToArray(), containsWildcard).Count - tempWordList.Count;
                         }
                         else if (type.CompareTo(BodyType.Html) == 0)
                         {
-                            BradaTro.Utilities.HtmlFind.FindAll(bodyFile.ReadToEnd(), tempWordList.ToArray(), containsWildcard);
+                            bodyCheckResult = BradaTro.Utilities.HtmlFind.FindAll(bodyFile.ReadToEnd(), tempWordList.ToArray(), containsWildcard).Count - tempWordList.Count;
                             bodyFile.BaseStream.Position = 0;
                         }
                         break;
