@@ -111,6 +111,19 @@ namespace Web.Tests
 		}
 
 		[Fact]
+		public void The_retention_report_puts_the_latest_run_on_top()
+		{
+			AddRun("Older run", 5, new DateTime(2025, 3, 1, 9, 0, 0));
+			AddRun("Newer run", 3, new DateTime(2025, 3, 2, 9, 0, 0));
+
+			// Opened, and applied with the first order of the date sort (latest on top).
+			string list = Report("auditing_retentionpolicy.aspx", "Older run", 20);
+			Assert.True(list.IndexOf("Newer run") < list.IndexOf("Older run"));
+			list = Apply("auditing_retentionpolicy.aspx", list, 0);
+			Assert.True(list.IndexOf("Newer run") < list.IndexOf("Older run"));
+		}
+
+		[Fact]
 		public void The_bulk_import_report_renders_its_rows()
 		{
 			Store.Audit.AuditSource import = Store.Audit.AuditSource.Import;
@@ -118,6 +131,24 @@ namespace Web.Tests
 
 			string list = Report("auditing_bulkimport.aspx", ">42<", 20);
 			Assert.Matches(@"Archive 2026</td>\s*<td[^>]*>42</td>", list);
+		}
+
+		private void AddRun(string rule, int messages, DateTime date)
+		{
+			Remote<BradaTro.Store.AuditDataUpload>(StorePort, "AuditUpload")._AddAuditTrail("LANDETRO.MAR", new Guid(site.StoreGuid), Guid.NewGuid(), rule, "", messages, date);
+		}
+
+		/// <summary>The report after its Apply button, posted from page with the sort column sortBy and the first order.</summary>
+		private string Apply(string page, string report, int sortBy)
+		{
+			CookieContainer cookies = site.SignIn("admin", "Admin#2026");
+			Dictionary<string, string> form = Hidden(report);
+			string combo = Regex.Match(report, "name=\"([^\"]*comboSortBy)\\$index\"").Groups[1].Value;
+			form[combo + "$index"] = sortBy.ToString();
+			form[Regex.Match(report, "name=\"([^\"]*btnApplySortingFiltering)\"").Groups[1].Value] = "Apply";
+			Response applied = site.Post(cookies, page, Form(form));
+			Assert.Equal(200, applied.Status);
+			return applied.Body;
 		}
 
 		/// <summary>The report page of admin after its Load request, once it shows text (within seconds).</summary>

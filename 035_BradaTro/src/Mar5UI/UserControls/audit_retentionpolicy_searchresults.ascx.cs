@@ -1231,8 +1231,8 @@ namespace Mar5UI.UserControls
             int sortingChosenIndex = -1;
 
             // Without saved sort settings, such as on the first bind, the list is sorted by
-            // DateAsc.
-            SortColumn sortBy = SortColumn.DateAsc;
+            // DateDesc.
+            SortColumn sortBy = SortColumn.DateDesc;
 
             # endregion defaults
 
@@ -1348,15 +1348,14 @@ namespace Mar5UI.UserControls
                         switch (sortingChosenIndex)
                         {
                             case 0:
-                                // sortingOrderIndex 0 maps to DateAsc here, while the first order
-                                // entry reads "Latest on top".
+                                // sortingOrderIndex 0 is the first order entry, "Latest on top".
                                 if (sortingOrderIndex == 0)
                                 {
-                                    sortBy = SortColumn.DateAsc;
+                                    sortBy = SortColumn.DateDesc;
                                 }
                                 else
                                 {
-                                    sortBy = SortColumn.DateDesc;
+                                    sortBy = SortColumn.DateAsc;
                                 }
                                 break;
                             case 1:

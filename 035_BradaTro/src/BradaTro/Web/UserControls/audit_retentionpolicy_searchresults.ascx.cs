@@ -1324,7 +1324,7 @@ namespace BradaTro.Web.UserControls
             int sortingChosen = -1;  
             // Date is the sort used when no sort has been saved, or when the sort index is outside
             // 0 to 3.
-            SortColumn order = SortColumn.DateAsc;
+            SortColumn order = SortColumn.DateDesc;
 
             try
             {
@@ -1442,13 +1442,13 @@ namespace BradaTro.Web.UserControls
                         int sortingOrder = int.Parse(this.ViewState["sortingorder"].ToString());
 
                         // The sort index follows orderItemsList: date, archive store, retention
-                        // policy, deleted e-mails. An order index of 0 picks the plain column, and
-                        // any other value picks the unique_ variant.
+                        // policy, deleted e-mails. An order index of 0 is the first entry of the
+                        // order list, such as latest on top.
                         switch (sortingChosen)
                         {
                             case 0:
-                                if (sortingOrder == 0) order = SortColumn.DateAsc;
-                                else order = SortColumn.DateDesc;
+                                if (sortingOrder == 0) order = SortColumn.DateDesc;
+                                else order = SortColumn.DateAsc;
                                 break;
                             case 1:
                                 if (sortingOrder == 0) order = SortColumn.DatabaseNameAsc;
