@@ -124,6 +124,17 @@ namespace Web.Tests
 		}
 
 		[Fact]
+		public void The_retention_report_puts_the_run_that_deleted_most_on_top()
+		{
+			AddRun("Big run", 9, new DateTime(2025, 4, 1, 9, 0, 0));
+			AddRun("Small run", 2, new DateTime(2025, 4, 2, 9, 0, 0));
+
+			// Applied with the deleted e-mails sort and its first order (biggest on top).
+			string list = Apply("auditing_retentionpolicy.aspx", Report("auditing_retentionpolicy.aspx", "Big run", 20), 3);
+			Assert.True(list.IndexOf("Big run") < list.IndexOf("Small run"));
+		}
+
+		[Fact]
 		public void The_bulk_import_report_renders_its_rows()
 		{
 			Store.Audit.AuditSource import = Store.Audit.AuditSource.Import;

@@ -1459,8 +1459,8 @@ namespace BradaTro.Web.UserControls
                                 else order = SortColumn.RuleNameDesc;
                                 break;
                             case 3:
-                                if (sortingOrder == 0) order = SortColumn.TotalMessagesAsc;
-                                else order = SortColumn.TotalMessagesDesc;
+                                if (sortingOrder == 0) order = SortColumn.TotalMessagesDesc;
+                                else order = SortColumn.TotalMessagesAsc;
                                 break;
                         }
                         #endregion
