@@ -940,7 +940,7 @@ namespace Mar5UI.UserControls
                 // The -1 values mark the filter and sort conditions as not yet parsed; they appear
                 // in the error text if parsing fails.
                 int cols = intNumberOfItemsPerPage, filterCond = -1, sortcond = -1;
-                SortColumn sortCol = SortColumn.DateAsc;
+                SortColumn sortCol = SortColumn.DateDesc;
 
                 //Get Filtering Data
                 if (ViewState["filterchosen"] != null)
@@ -1056,11 +1056,11 @@ namespace Mar5UI.UserControls
 
                                 if (sortorder == 0)
                                 {
-                                    sortCol = SortColumn.DateAsc;
+                                    sortCol = SortColumn.DateDesc;
                                 }
                                 else
                                 {
-                                    sortCol = SortColumn.DateDesc;
+                                    sortCol = SortColumn.DateAsc;
                                 }
                                 break;
                             //User Making Changes

@@ -1082,7 +1082,7 @@ namespace BradaTro.Web.UserControls
             int intSortingChosen = -1;
 
             // Used when no sorting has been stored yet, such as on first load.
-            global::Store.Audit.SortColumn wantedSortColumn = global::Store.Audit.SortColumn.DateAsc;
+            global::Store.Audit.SortColumn wantedSortColumn = global::Store.Audit.SortColumn.DateDesc;
 
             try
             {
@@ -1186,8 +1186,8 @@ namespace BradaTro.Web.UserControls
                     try
                     {
                         intSortingChosen = int.Parse(this.ViewState["sortingchosen"].ToString());
-                        // Order 0 selects the ascending column and any other value selects
-                        // descending. The sort index picks the column.
+                        // Order 0 is the first entry of the order list (latest on top, A on top)
+                        // and any other value the second. The sort index picks the column.
                         int intSortingOrder = int.Parse(this.ViewState["sortingorder"].ToString());
 
                         switch (intSortingChosen)
@@ -1195,11 +1195,11 @@ namespace BradaTro.Web.UserControls
                             case 0:
                                 if (intSortingOrder == 0)
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.DateAsc;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.DateDesc;
                                 }
                                 else
                                 {
-                                    wantedSortColumn = global::Store.Audit.SortColumn.DateDesc;
+                                    wantedSortColumn = global::Store.Audit.SortColumn.DateAsc;
                                 }
                                 break;
                             case 1:

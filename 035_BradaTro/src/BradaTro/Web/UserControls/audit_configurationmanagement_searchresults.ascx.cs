@@ -784,7 +784,7 @@ namespace BradaTro.Web.UserControls {
       DateTime? fltDateTo = null;
       int pageSize = intNumberOfItemsPerPage;
       ConfigurationData[] allData;
-      SortColumn sortByColumn = SortColumn.DateAsc;
+      SortColumn sortByColumn = SortColumn.DateDesc;
 
       try {
         //Get data for Filter selections
@@ -838,11 +838,10 @@ namespace BradaTro.Web.UserControls {
             sortingDirection = int.Parse(ViewState["sortingorder"].ToString());
             switch (sortingChoice) {
               case 0://Date/Time
-                // Direction index 0 picks the plain sort column and any other index picks the "D"
-                // variant. Index 0 of the date order list is "latest on top", so the meaning of
-                // the plain date column is tied to that list order.
+                // Direction index 0 is the first entry of the order list: for the date, "latest on
+                // top".
                 if (sortingDirection == 0)
-                  sortByColumn = SortColumn.DateAsc; else sortByColumn = SortColumn.DateDesc;
+                  sortByColumn = SortColumn.DateDesc; else sortByColumn = SortColumn.DateAsc;
                 break;
               case 1://User
                 if (sortingDirection == 0)

@@ -1145,7 +1145,7 @@ namespace BradaTro.Web.UserControls
 			string filterTableDatabaseUser = null;
 			TraceAction filterTableAction = TraceAction.None;
 			string filterTableHostName = null;
-			SortColumn filterTable = SortColumn.DateAsc;
+			SortColumn filterTable = SortColumn.DateDesc;
 
 			try
 			{
@@ -1277,11 +1277,11 @@ namespace BradaTro.Web.UserControls
 							case 0:
 								if (sortorder == 0)
 								{
-									filterTable = SortColumn.DateAsc;
+									filterTable = SortColumn.DateDesc;
 								}
 								else
 								{
-									filterTable = SortColumn.DateDesc;
+									filterTable = SortColumn.DateAsc;
 								}
 								break;
 
@@ -1713,7 +1713,7 @@ namespace BradaTro.Web.UserControls
 
 			TraceEventType filterTableEvent = TraceEventType.None;
 			TraceAction filterTableAction = TraceAction.None;
-			SortColumn filterTable = SortColumn.DateAsc;
+			SortColumn filterTable = SortColumn.DateDesc;
 
 			List<DateTime> events = null;
 			#endregion
@@ -1837,11 +1837,11 @@ namespace BradaTro.Web.UserControls
 							case 0:
 								if (sortorder == 0)
 								{
-									filterTable = SortColumn.DateAsc;
+									filterTable = SortColumn.DateDesc;
 								}
 								else
 								{
-									filterTable = SortColumn.DateDesc;
+									filterTable = SortColumn.DateAsc;
 								}
 								break;
 
