@@ -2318,11 +2318,11 @@ namespace Mar5UI.UserControls
                                 // Database User Sorting
                                 if (intSortingOrder == 0)
                                 {
-                                    sortColumn = SortColumn.DbUserDescending;
+                                    sortColumn = SortColumn.DbUserAscending;
                                 }
                                 else
                                 {
-                                    sortColumn = SortColumn.DbUserAscending;
+                                    sortColumn = SortColumn.DbUserDescending;
                                 }
 
                                 break;
@@ -2331,11 +2331,11 @@ namespace Mar5UI.UserControls
                                 // Action Sorting
                                 if (intSortingOrder == 0)
                                 {
-                                    sortColumn = SortColumn.TraceActionDescending;
+                                    sortColumn = SortColumn.TraceActionAscending;
                                 }
                                 else
                                 {
-                                    sortColumn = SortColumn.TraceActionAscending;
+                                    sortColumn = SortColumn.TraceActionDescending;
                                 }
 
 
@@ -2345,11 +2345,11 @@ namespace Mar5UI.UserControls
                                 // Originating From Sorting
                                 if (intSortingOrder == 0)
                                 {
-                                    sortColumn = SortColumn.HostNameDescending;
+                                    sortColumn = SortColumn.HostNameAscending;
                                 }
                                 else
                                 {
-                                    sortColumn = SortColumn.HostNameAscending;
+                                    sortColumn = SortColumn.HostNameDescending;
                                 }
 
 

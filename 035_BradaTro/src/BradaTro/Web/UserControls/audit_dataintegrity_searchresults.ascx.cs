@@ -1861,11 +1861,11 @@ namespace BradaTro.Web.UserControls
 							case 2:
 								if (sortorder == 0) // A-Z
 								{
-                            filterTable = SortColumn.UserNameDesc;
+                            filterTable = SortColumn.UserNameAsc;
 								}
 								else
 								{
-                            filterTable = SortColumn.UserNameAsc;
+                            filterTable = SortColumn.UserNameDesc;
 								}
 								break;
 
@@ -1877,7 +1877,7 @@ namespace BradaTro.Web.UserControls
 								}
 								else
 								{
-									filterTable = SortColumn.TraceActionAsc;
+									filterTable = SortColumn.TraceActionDesc;
 								}
 								break;
 
@@ -1885,7 +1885,7 @@ namespace BradaTro.Web.UserControls
 							case 4:
 								if (sortorder == 0) // A-Z
 								{
-									filterTable = SortColumn.HostNameDesc;
+									filterTable = SortColumn.HostNameAsc;
 								}
 								else
 								{
