@@ -490,9 +490,9 @@ namespace BradaTro.Web
 			else if (
 				(( DatabaseConfig.DatabaseType == DatabaseType.MsSql ) && ( StepIndex == 4 || StepIndex == 6) ) 
 				||
-				(( DatabaseConfig.MetaEngine == MetaDbEngine.FireBird ) && ( StepIndex == 4))
+				(( DatabaseConfig.DatabaseType == DatabaseType.FS ) && ( DatabaseConfig.MetaEngine == MetaDbEngine.FireBird ) && ( StepIndex == 4))
 				||
-				(( DatabaseConfig.MetaEngine == MetaDbEngine.MsSql ) && ( StepIndex == 5 || StepIndex == 7 ))
+				(( DatabaseConfig.DatabaseType == DatabaseType.FS ) && ( DatabaseConfig.MetaEngine == MetaDbEngine.MsSql ) && ( StepIndex == 5 || StepIndex == 7 ))
                 ||
                 ((DatabaseConfig.DatabaseType == DatabaseType.BradaTro3) && (StepIndex == 3 || StepIndex == 5))
                 )
