@@ -938,6 +938,7 @@ namespace Search.Query {
             DBInfo si;
             Search.Management.Management man = null;
             Search.Management.IndexData idata = null;
+            bool used = false;
             try {
                 // load index data
                 string indexConfigFile = System.IO.Path.Combine(indexRootPath, indexConfig);
@@ -955,11 +956,12 @@ namespace Search.Query {
                 //Check whether the index is in use
                 State state;
                 // The index is held for management while its statistics are read, and released in
-                // finally. A failed UseIndex still reaches ReleaseIndex because idata is set.
+                // finally. A failed UseIndex holds nothing, so nothing is released for it.
                 if (man.UseIndex(IndexOperation.Statistics, idata.DatabaseGuid, out state) == false) {
                     System.Diagnostics.Trace.WriteLine(string.Format("Error: Cannot get statistics from {0} at the moment", idata.DatabaseGuid), LOG_FILE);
                     return sii;
                 }
+                used = true;
 
                 // OK, now get to work.
                 List<string> indexes = new List<string>();
@@ -1023,8 +1025,8 @@ namespace Search.Query {
                 log_error("Error: IndexInfo() [{0}] {1} {2} {3}", indexRootPath, e.Message, e.InnerException, e.StackTrace);
             } finally {
                 try {
-                    // Release depends on idata and not on whether UseIndex succeeded.
-                    if (idata != null)
+                    // Only an index that UseIndex handed out is released.
+                    if (used)
                         man.ReleaseIndex(IndexOperation.Statistics, idata.DatabaseGuid);
                 } catch (Exception e) {
                     System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to Release Index : {0}", e.Message), LOG_FILE);
@@ -1316,6 +1318,7 @@ namespace Search.Query {
 
             SearchFilterGenerator sfg = null;
             List<string> indexesUsed = new List<string>();
+            List<string> indexesTaken = new List<string>();
             SearchJob dataJob = new SearchJob();
             SearchJob eidSearch = null;
             string dbid = null;
@@ -1350,9 +1353,10 @@ namespace Search.Query {
                     if (man.UseIndex(IndexOperation.Search, dbc, out state) == false) {
                         continue;
                     }
+                    indexesTaken.Add(dbc);
 
                     // The index slot is taken before GetIndex. A null idata leaves the slot held
-                    // until the finally block releases every DBIds entry.
+                    // until the finally block releases every taken entry.
                     Search.Management.IndexData idata = man.GetIndex(dbc, true);
 
                     if (idata != null) {
@@ -1714,10 +1718,10 @@ namespace Search.Query {
 
                 try {
                     Search.Management.Management releaseMan = global::Search.Management.Management.CreateInstance();
-                    // Every requested id is released, including ones whose UseIndex failed or was
-                    // never reached. The loop does not follow indexesUsed.
-                    for (int i = 0; i < so.DBIds.Count; i++) {
-                        releaseMan.ReleaseIndex(IndexOperation.Search, so.DBIds[i]);
+                    // Only the ids whose UseIndex succeeded are released. The loop does not follow
+                    // indexesUsed.
+                    for (int i = 0; i < indexesTaken.Count; i++) {
+                        releaseMan.ReleaseIndex(IndexOperation.Search, indexesTaken[i]);
                     }
                 } catch (Exception e) {
                     System.Diagnostics.Trace.WriteLine(string.Format("Error: Failed to Release : {0}", e.Message), LOG_FILE);

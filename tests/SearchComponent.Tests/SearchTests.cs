@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using Search.Common;
+using Search.Management;
 using Search.Query;
 using Tests.Shared;
 using Xunit;
@@ -91,6 +92,31 @@ namespace SearchComponent.Tests
 
 			// alice owns none of them.
 			Assert.Empty(As(alice, Options("body", "zebra")).Hits);
+		}
+
+		[Fact]
+		public void RefusedStatisticsAndSearchLeaveAnotherSearchsHoldOnTheIndex()
+		{
+			search.StartIndexer();
+			// A search holds the index once the indexer has built it.
+			State state;
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!search.Management.UseIndex(IndexOperation.Search, search.StoreGuid, out state) && watch.Elapsed < TimeSpan.FromMinutes(2))
+				Thread.Sleep(1000);
+			try
+			{
+				// A rebuild asked for meanwhile waits for that search; statistics and other
+				// searches are refused until it is done.
+				Assert.True(search.Management.RebuildIndex(search.StoreGuid));
+				Assert.Null(search.Query.IndexInfo(search.IndexRoot, false));
+				Assert.True(search.Management.GetIndex(search.StoreGuid, true).SearchInProgress);
+				Assert.Empty(As(SearchFixture.Logon("bob", "Bob#2026"), Options("body", "anything")).Hits);
+				Assert.True(search.Management.GetIndex(search.StoreGuid, true).SearchInProgress);
+			}
+			finally
+			{
+				search.Management.ReleaseIndex(IndexOperation.Search, search.StoreGuid);
+			}
 		}
 
 		[Fact]
