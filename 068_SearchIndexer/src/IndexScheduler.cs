@@ -562,6 +562,14 @@ namespace Search.Indexer
                                                 if (stopEvent.WaitOne(0, true))
                                                 {
                                                     Trace.WriteLine("Stop requested while indexing", cat);
+                                                    // The pass may not have finished: the index is
+                                                    // released in the state it was handed out in,
+                                                    // without the job's progress, so the next run
+                                                    // does the pass again.
+                                                    Search.Management.Error stopped = new Search.Management.Error();
+                                                    stopped.NextOperation = state.IndexState;
+                                                    management.ReleaseIndex(IndexOperation.Index,
+                                                        indexJob.DatabaseGuid, null, stopped);
                                                     // Leaves the thread at once; the finally blocks
                                                     // below still dispose the job and the shared
                                                     // objects.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using Search.Common;
@@ -116,6 +117,58 @@ namespace SearchComponent.Tests
 			finally
 			{
 				search.Management.ReleaseIndex(IndexOperation.Search, search.StoreGuid);
+			}
+		}
+
+		[Fact]
+		public void IndexerStoppedWhileRebuildingRebuildsAfterItsRestart()
+		{
+			int[] ids = search.Archive("Itinerary", "ferry timetable walrus");
+			StopOnRebuild stopper = new StopOnRebuild(search);
+			System.Diagnostics.Trace.Listeners.Add(stopper);
+			try
+			{
+				search.StartIndexer();
+				Assert.True(search.Management.RebuildIndex(search.StoreGuid));
+				Assert.True(stopper.Stopped.WaitOne(TimeSpan.FromMinutes(1)));
+			}
+			finally
+			{
+				System.Diagnostics.Trace.Listeners.Remove(stopper);
+			}
+			search.Scheduler.Stop();
+			Assert.True(search.Scheduler.Start());
+
+			SearchEmailResults found = WaitFor(SearchFixture.Logon("bob", "Bob#2026"), Options("body", "walrus"), 1);
+			Assert.Equal(ids[0], Assert.Single(found.Hits).BradatroId);
+		}
+
+		/// <summary>
+		/// Asks the indexer to stop (its stop event, as Stop sets it first) at the moment management
+		/// hands it a rebuild.
+		/// </summary>
+		private sealed class StopOnRebuild : TraceListener
+		{
+			private readonly SearchFixture search;
+			public readonly ManualResetEvent Stopped = new ManualResetEvent(false);
+
+			public StopOnRebuild(SearchFixture search)
+			{
+				this.search = search;
+			}
+
+			public override void Write(string message)
+			{
+			}
+
+			public override void WriteLine(string message)
+			{
+				if (message.Contains("currently in Rebuild state") && !Stopped.WaitOne(0))
+				{
+					FieldInfo stopEvent = typeof(Search.Indexer.IndexScheduler).GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+					((ManualResetEvent)stopEvent.GetValue(search.Scheduler)).Set();
+					Stopped.Set();
+				}
 			}
 		}
 
