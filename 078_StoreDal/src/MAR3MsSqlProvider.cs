@@ -114,9 +114,11 @@ namespace Store.Dal
 					AdaFormsIdentity id = new AdaFormsIdentity(this.browseConfig.Login, this.browseConfig.Password);
 					context = id.ImpersonateUser();
 				}
-				// The connection is returned unopened; callers open it inside their own using
-				// blocks.
-				return new SqlConnection(cnxString);
+				// The connection is opened here, before the impersonation is reverted: integrated
+				// security logs in with the identity current at Open.
+				SqlConnection connection = new SqlConnection(cnxString);
+				connection.Open();
+				return connection;
 			}
 			catch(Exception ex)
 			{
@@ -240,7 +242,6 @@ namespace Store.Dal
 				{
 					using (SqlConnection connection = CreateConnection(browseConnString))
 					{
-						connection.Open();
 						MiscGw miscGw = new MiscGw(connection);
 						return miscGw.GetStatsMAR3();
 					}
@@ -369,7 +370,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection cnxSql = CreateConnection(this.browseConnString))
 				{
-					cnxSql.Open();
 					// Token-array access always passes fullAccess false.
 					return GetMessage(messageId, tokens, false, cnxSql);
 				}
@@ -392,7 +392,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection cnxSql = CreateConnection(this.browseConnString))
 				{
-					cnxSql.Open();
 					// The full-access token is wrapped in a one-element array and fullAccess is
 					// true, so one gateway method serves both access modes.
 					return GetMessage(messageId, new AdaToken[] { faToken }, true, cnxSql);
@@ -429,8 +428,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection cnxSql = CreateConnection(this.browseConnString))
 				{
-					cnxSql.Open();
-
 					EmailMessage emailMessageGw = new EmailMessage(cnxSql);
 					// The full-access overload passes true; the token-array overload below passes
 					// false.
@@ -474,8 +471,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection cnxSql = CreateConnection(this.browseConnString))
 				{
-					cnxSql.Open();
-
 					EmailMessage emailMessageGw = new EmailMessage(cnxSql);
 					messageDs = emailMessageGw.GetMessagesDS3(
 						threadId,
@@ -700,8 +695,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection cnxSql = CreateConnection(this.browseConnString))
 				{
-					cnxSql.Open();
-
 					EmailMessage emailMessageGw = new EmailMessage(cnxSql);
 					msgColl = emailMessageGw.GetFolderMessages(
 						databaseId,
@@ -990,8 +983,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection connection = CreateConnection(browseConnString))
 				{
-					connection.Open();
-
 					// Is there anything new in the database?
 					EmailMessage emailGw = new EmailMessage(connection, timeout);
 					long latestTS = emailGw.GetLatestTimeStamp3();

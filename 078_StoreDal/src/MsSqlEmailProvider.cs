@@ -160,8 +160,8 @@ namespace Store.Dal
         /// <returns></returns>
         private SqlConnection CreateConnection(string cnxString, bool archive)
         {
-            // This method impersonates only while the SqlConnection object is built. The finally
-            // block below reverts the identity on success and on failure alike.
+            // This method impersonates only while the SqlConnection object is built and opened.
+            // The finally block below reverts the identity on success and on failure alike.
             WindowsImpersonationContext impersonationContext = null;
 
             try
@@ -226,9 +226,11 @@ namespace Store.Dal
                     }
                 }
 
-                // The connection is returned unopened. Every caller opens it itself, after the
-                // impersonation above has already been undone.
-                return new SqlConnection(cnxString);
+                // The connection is opened here, before the impersonation is undone: integrated
+                // security logs in with the identity current at Open.
+                SqlConnection connection = new SqlConnection(cnxString);
+                connection.Open();
+                return connection;
             }
             catch (Exception ex)
             {
@@ -654,7 +656,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
-                        sqlBrowsingConnection.Open();
                         MiscGw miscGw = new MiscGw(sqlBrowsingConnection);
                         // Returning inside the using blocks still disposes the connection and the
                         // scope.
@@ -691,7 +692,6 @@ namespace Store.Dal
 					connBuilder.Pooling = false;
 					using (SqlConnection sqlBrowsingConnection = this.CreateConnection(connBuilder.ConnectionString, false))
 					{
-						sqlBrowsingConnection.Open();
 						MiscGw miscGw = new MiscGw(sqlBrowsingConnection);
 						found = miscGw.VerifyArbitraryFSMessages(path, userid, password);
 						Trace.WriteLine(string.Concat("(MsSql) VerifyArbitraryMessages() - ", found), Globals.EmailProviderCategory());
@@ -714,7 +714,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     miscGw = new MiscGw(sqlBrowsingConnection);
                     User[] users = miscGw.GetUsers(faToken);
                     // Both null and empty are traced the same way. Whichever one the gateway
@@ -855,7 +854,6 @@ namespace Store.Dal
 					using (TransactionScope transactionScopeTracking = new TransactionScope(TransactionScopeOption.Suppress))
                     {
                         this.uploadConnection = this.CreateConnection(this.archiveConnString, true);
-                        this.uploadConnection.Open();
                         
                         misc = new MiscGw(this.uploadConnection);
                         this.transactionId = misc.AddTransaction();
@@ -871,7 +869,6 @@ namespace Store.Dal
                     {
                         using (SqlConnection trackingConnection = this.CreateConnection(this.archiveConnString, true))
                         {
-                            trackingConnection.Open();
                             misc = new MiscGw(trackingConnection);
                             // The tracking row goes through a short-lived connection. Its id still
                             // replaces transactionId, which EndTransaction later removes.
@@ -914,7 +911,6 @@ namespace Store.Dal
                         {                            
                             using (SqlConnection trackingConnection = this.CreateConnection(this.archiveConnString, true))
                             {
-                                trackingConnection.Open();
                                 misc = new MiscGw(trackingConnection);
                                 misc.RemoveTransaction(transactionId);
                             }
@@ -1035,7 +1031,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         saved = UploadSource(messageId, source, sourceStream, storeBinary, sqlArchivingConnection, null);
                     }
 
@@ -1086,7 +1081,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         saved = UploadBody(messageId, body, bodyStream, sqlArchivingConnection, null);
                     }
 
@@ -1127,7 +1121,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         saved = UploadMeta(message, ruleId, sqlArchivingConnection, null, out messageId);
                     }
 
@@ -1320,7 +1313,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     // This overload passes fullAccess true together with the single token.
                     message = GetMessage(messageId, new AdaToken[] { faToken }, true, sqlBrowsingConnection);
                 }
@@ -1352,7 +1344,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     // This overload passes fullAccess false, so access follows the given tokens.
                     message = GetMessage(messageId, tokens, false, sqlBrowsingConnection);
                 }
@@ -1379,7 +1370,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     // The full-access overload. The tag type is passed to the gateway as its
@@ -1409,7 +1399,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     // This overload passes fullAccess false, so the caller's tokens limit the
@@ -1442,7 +1431,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
                     
                     messagesCount = emailMessages.GetMessagesCountAll(faToken);
@@ -1468,7 +1456,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     messagesCount = emailMessages.GetMessagesCount(tokens);
@@ -1500,7 +1487,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
                     count = emailMessages.GetMessagesCount(email, token);
                 }
@@ -1533,7 +1519,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     attachments = new EmailAttachment(sqlBrowsingConnection);
                     items = attachments.GetAttachments(messageId, tokens, false);
                 }
@@ -1572,7 +1557,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     attachments = new EmailAttachment(sqlBrowsingConnection);
                     items = attachments.GetAttachments(messageId, new AdaToken[] { faToken }, true);
                 }
@@ -1618,11 +1602,10 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
                     // A second connection on the same browse string is handed to EmailSource
                     // unopened and is not disposed here. The first one is disposed when this using
                     // block ends.
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     sources = new EmailSource(sqlBrowseConnection, sqlBrowseConnectionFS);
                     // size is passed by ref, so the gateway can report how many bytes it actually
                     // returned for this offset.
@@ -1670,8 +1653,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     sources = new EmailSource(sqlBrowseConnection, sqlBrowseConnectionFS);
                     stream = sources.GetSourceStream(messageId, offset, ref size, new AdaToken[] { faToken }, true, out source);
                 }
@@ -1714,8 +1696,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     sources = new EmailSource(sqlBrowseConnection, sqlBrowseConnectionFS);
                     // The returned Stream outlives the using block that disposes
                     // sqlBrowseConnection. It must therefore not depend on that connection staying
@@ -1761,8 +1742,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     sources = new EmailSource(sqlBrowseConnection, sqlBrowseConnectionFS);
                     stream = sources.GetSourceStream(messageId, new AdaToken[] { faToken }, true, decompress, out source);
                 }
@@ -1810,8 +1790,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     emailBody = new EmailBody(sqlBrowseConnection, sqlBrowseConnectionFS);
                     // This matches GetSourceStream: size comes back through ref, and the second
                     // connection is created unopened and handed over.
@@ -1860,8 +1839,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     emailBody = new EmailBody(sqlBrowseConnection, sqlBrowseConnectionFS);
                     stream = emailBody.GetBodyStream(messageId, offset, ref size, new AdaToken[] { faToken }, true, out body);
                 }
@@ -1904,8 +1882,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     emailBody = new EmailBody(sqlBrowseConnection, sqlBrowseConnectionFS);
                     stream = emailBody.GetBodyStream(messageId, tokens, false, out body);
                 }
@@ -1948,8 +1925,7 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowseConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowseConnection.Open();
-                    SqlConnection sqlBrowseConnectionFS = this.CreateConnection(this.browseConnString, false);
+                    SqlConnection sqlBrowseConnectionFS = new SqlConnection(this.browseConnString);
                     emailBody = new EmailBody(sqlBrowseConnection, sqlBrowseConnectionFS);
                     stream = emailBody.GetBodyStream(messageId, new AdaToken[] { faToken }, true, out body);
                 }
@@ -1982,7 +1958,6 @@ namespace Store.Dal
 			{
 				using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
 				{
-					sqlBrowsingConnection.Open();
 					EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 					// total is set to 0 before the call, so it has a defined value when the method
 					// throws before the gateway sets it.
@@ -2012,7 +1987,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
                     messageThreads = emailMessages.GetMessageThreads(pageNo, count, new AdaToken[] { faToken }, true, out total);
                 }
@@ -2056,7 +2030,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     // maxTS is set only by the gateway. If this throws, the out value never
@@ -2108,7 +2081,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     messages = emailMessages.GetDetailedMessages(
@@ -2155,7 +2127,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     messages = emailMessages.GetDetailedMessages(
@@ -2200,7 +2171,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     messages = emailMessages.GetDetailedMessages(
@@ -2246,7 +2216,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     // call stored procedurees
@@ -2285,7 +2254,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     // call stored procedurees
@@ -2333,7 +2301,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
 
                     // The gateway call adds a fixed false argument after maxRows. totalRows is set
@@ -2374,7 +2341,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     // call internal method
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);                    
                     message = emailMessages.GetDetailedMessage(messageId, tokens, false);
@@ -2406,8 +2372,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
-
                     // call internal method
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);                    
                     message = emailMessages.GetDetailedMessage(messageId, new AdaToken[] { faToken }, true);
@@ -2437,7 +2401,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
                     latestDBTS = emailMessages.GetLatestTimeStamp();
                     Trace.WriteLine("(MsSql) GetLatestTimeStamp " + latestDBTS, Globals.EmailProviderCategory());
@@ -2463,7 +2426,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     EmailMessage emailMessages = new EmailMessage(sqlBrowsingConnection);
                     latestDBTS = emailMessages.GetLatestTimeStamp(endDate);
                     Trace.WriteLine("(MsSql) GetLatestTimeStamp: " + latestDBTS, Globals.EmailProviderCategory());
@@ -2532,7 +2494,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
-                        sqlBrowsingConnection.Open();
                         if (distributedTransactions == false)
                         {
                             // The local transaction exists only in non-distributed mode. In
@@ -2608,7 +2569,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
-                        sqlBrowsingConnection.Open();
                         if (distributedTransactions == false)
                         {
                             transaction = sqlBrowsingConnection.BeginTransaction();
@@ -2667,7 +2627,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     tagGw = new TagGw(sqlBrowsingConnection);
 
                     tags = tagGw.ListAllTags(userGuid, tagType, tokens, fullAccess, out tagIds);
@@ -2700,7 +2659,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     tagGw = new TagGw(sqlBrowsingConnection);
                     folders = tagGw.ListAllFolders(userGuid, tokens, fullAccess);
                 }
@@ -2736,7 +2694,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     tagGw = new TagGw(sqlBrowsingConnection);
                     tag = tagGw.GetTagInfo(tagId, tokens, fullAccess);
                 }
@@ -2789,7 +2746,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
-                        sqlBrowsingConnection.Open();
                         if (distributedTransactions == false)
                         {
                             transaction = sqlBrowsingConnection.BeginTransaction();
@@ -2860,7 +2816,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
-                        sqlBrowsingConnection.Open();
                         if (distributedTransactions == false)
                         {
                             transaction = sqlBrowsingConnection.BeginTransaction();
@@ -2932,7 +2887,6 @@ namespace Store.Dal
 				{
 					using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
 					{
-						sqlBrowsingConnection.Open();
 						if (distributedTransactions == false)
 						{
 							transaction = sqlBrowsingConnection.BeginTransaction();
@@ -2991,7 +2945,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     emailTag = new EmailTag(sqlBrowsingConnection);
                     tags = emailTag.GetTags(messageId, userGuid, tokens, fullAccess, out tagIds);
                 }
@@ -3049,9 +3002,6 @@ namespace Store.Dal
                             Trace.WriteLine("(MsSql) DailyMaintenance() - body maintenance will be skipped.", Globals.EmailProviderCategory());
                         }
 
-                        // The connection is opened only after the configuration is read, so a bad
-                        // setting never holds a connection.
-                        sqlArchivingConnection.Open();
                         EmailMaintenance emailMaintenance = new EmailMaintenance(sqlArchivingConnection, timeout);
                         if (bodyAge > 0)
                         {
@@ -3077,7 +3027,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                 {
-                    sqlArchivingConnection.Open();
                     EmailMaintenance emailMaintenance = new EmailMaintenance(sqlArchivingConnection, timeout);
                     // This runs only the thread maintenance. Body clean-up belongs to
                     // DailyMaintenance.
@@ -3108,8 +3057,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                 {
-                    sqlArchivingConnection.Open();
-
                     EmailMessage gw = new EmailMessage(sqlArchivingConnection, timeout);
                     long latestTS = gw.GetLatestTimeStamp();
                     // If the timestamp is unchanged, null is returned, so callers can tell "no
@@ -3170,7 +3117,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
@@ -3233,7 +3179,6 @@ namespace Store.Dal
                     // a user-facing delete that checks tokens.
                     using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                     {
-                        sqlBrowsingConnection.Open();
                         if (transType == TransactionType.Local)
                         {
                             transaction = sqlBrowsingConnection.BeginTransaction();
@@ -3284,7 +3229,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         EmailMessage emailMessages = new EmailMessage(sqlArchivingConnection);
 
                         affected = emailMessages.GetMessages(archivedDate, retentionRuleGuid, 
@@ -3331,7 +3275,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
@@ -3397,7 +3340,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
@@ -3475,7 +3417,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         if (transType == TransactionType.Local)
                         {
                             transaction = sqlArchivingConnection.BeginTransaction();
@@ -3540,7 +3481,6 @@ namespace Store.Dal
                 {
                     using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                     {
-                        sqlArchivingConnection.Open();
                         EmailMessage emailMessages = new EmailMessage(sqlArchivingConnection);
                         // The source database id comes from this provider's dbGuid, which must
                         // parse as a GUID.
@@ -3577,7 +3517,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlArchivingConnection = this.CreateConnection(this.archiveConnString, true))
                 {
-                    sqlArchivingConnection.Open();
                     emailPolicy = new EmailPolicy(sqlArchivingConnection);
                     // The policy is removed with a null transaction, so it commits on its own,
                     // outside any upload transaction.
@@ -3612,7 +3551,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     emailMessages = new MiscGw(sqlBrowsingConnection);
                     match = emailMessages.FindMatch(userGuid, messageHash, receivedDate, tokens, fullAccess, out messageId);
                 }
@@ -3643,7 +3581,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     emailMessages = new MiscGw(sqlBrowsingConnection);
                     match = emailMessages.FindMatch(userGuid, itemKey, containerKey, tokens, fullAccess, out messageId, out tagId);
                 }
@@ -3672,7 +3609,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();                    
                     misc = new MiscGw(sqlBrowsingConnection);
                     // Returning from inside the using block still disposes the connection, and the
                     // finally block disposes the gateway.
@@ -3708,7 +3644,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();                    
                     misc = new MiscGw(sqlBrowsingConnection);
                     return misc.VerifyMessageOwnership(messageId, userGuid);
                 }
@@ -3741,7 +3676,6 @@ namespace Store.Dal
                 int tagId;
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     tagGw = new TagGw(sqlBrowsingConnection);
                     EmailMessage msgGw = new EmailMessage(sqlBrowsingConnection);
 
@@ -3787,8 +3721,6 @@ namespace Store.Dal
             {                        
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
-                    
                     tagGw = new TagGw(sqlBrowsingConnection);
                     EmailMessage msgGw = new EmailMessage(sqlBrowsingConnection);
                     // assign tag - generate tag id
@@ -3851,7 +3783,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     emailTag = new EmailTag(sqlBrowsingConnection);
                     emailTag.RemoveItemFromFolder(messageId, tagId, tokens, fullAccess);
                 }
@@ -3886,7 +3817,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();                    
                     emailTag = new EmailTag(sqlBrowsingConnection);
                     emailTag.RemoveAllMessagesFromFolder(tagId, tokens, fullAccess);                    
                 }
@@ -3915,7 +3845,6 @@ namespace Store.Dal
             {
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, false))
                 {
-                    sqlBrowsingConnection.Open();
                     tagGw = new TagGw(sqlBrowsingConnection);
                     tagGw.RenameTag(tagId, newTag, tokens, fullAccess);
                 }
@@ -3946,7 +3875,6 @@ namespace Store.Dal
                 // applies the archive authentication settings when impersonating.
                 using (SqlConnection sqlBrowsingConnection = this.CreateConnection(this.browseConnString, true))
                 {
-                    sqlBrowsingConnection.Open();                    
                     EmailMessage msgGw = new EmailMessage(sqlBrowsingConnection);
                     msgGw.UpdateReadStatus(messageId, tagId, read, tokens, fullAccess);
                 }
