@@ -280,5 +280,27 @@ from an export
 			Assert.False(File.Exists(Target("junk.body")));
 			Assert.False(File.Exists(Target("junk.eml")));
 		}
+
+		[Fact]
+		public void StopWaitsForTheFileBeingEnveloped()
+		{
+			StringBuilder mail = new StringBuilder("From: bob@example.test\r\nTo: alice@example.test\r\nSubject: big\r\n\r\n");
+			for (int i = 0; i < 100000; i++)
+				mail.Append("Line ").Append(i).Append(" of a long report, enveloped while the service stops.\r\n");
+			File.WriteAllText(Pickup("big.raw"), mail.ToString(), Encoding.ASCII);
+			Enveloper enveloper = new Enveloper();
+			Assert.True(enveloper.InitInternal(new Host()));
+			Assert.True(enveloper.Start());
+			DateTime until = DateTime.Now.AddSeconds(30);
+			while (File.Exists(Pickup("big.raw")) && DateTime.Now < until)
+				Thread.Sleep(10);
+
+			// The file has been taken for enveloping: Stop returns once it is done.
+			enveloper.Stop();
+
+			Assert.True(File.Exists(Target("big.envelope")));
+			Assert.False(File.Exists(Pickup("big.queue")));
+			Assert.False(File.Exists(Pickup("big.retry")));
+		}
 	}
 }

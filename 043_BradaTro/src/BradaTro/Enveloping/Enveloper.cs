@@ -308,9 +308,9 @@ namespace BradaTro.Enveloping
 		}
 		
 		/// <summary>
-		/// Signals both threads, waits up to 10 s for each, and aborts any that remain. The MIME
-		/// context is released only after the threads are stopped or aborted. Worker-pool items
-		/// already queued are not waited for here.
+		/// Signals both threads, waits up to 10 s for each, and aborts any that remain. Then it
+		/// waits for the worker-pool items already queued to finish their files. The MIME context
+		/// is released only after that.
 		/// </summary>
 		public void Stop()
 		{
@@ -339,8 +339,9 @@ namespace BradaTro.Enveloping
 					}
 				}
 
-				// Closing the semaphore while pool workers still hold slots makes their later
-				// LeaveSemaphore calls fail inside the worker.
+				// Queued pool workers each hold a slot until their file is done, so taking every
+				// slot waits for them before the semaphore is closed and the MIME context released.
+				_semMaxProcess.EnterAll();
 				_evStop.Close();
 				_semMaxProcess.Close();
 			}

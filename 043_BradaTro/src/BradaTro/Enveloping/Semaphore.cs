@@ -10,11 +10,13 @@ namespace BradaTro.Enveloping
 	internal class Semaphore
 	{
 		private System.Threading.Semaphore sem;
+		private int count;
 
 		/// <param name="count">Number of slots, all free at the start.</param>
 		public Semaphore(int count)
 		{
 			sem = new System.Threading.Semaphore(count, count);
+			this.count = count;
 		}
 
 		/// <summary>
@@ -32,6 +34,15 @@ namespace BradaTro.Enveloping
 		public void LeaveSemaphore()
 		{
 			sem.Release();
+		}
+
+		/// <summary>
+		/// Takes every slot, waiting until all that were taken have been given back.
+		/// </summary>
+		public void EnterAll()
+		{
+			for (int i = 0; i < count; i++)
+				sem.WaitOne();
 		}
 
 		public void Close()
