@@ -200,7 +200,7 @@ namespace BradaTro.Logging
         }
 
         fsCompressed = new FileStream
-          (compressedFile, FileMode.OpenOrCreate, FileAccess.Write);
+          (compressedFile, FileMode.Create, FileAccess.Write);
         fs = new FileStream
           (sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read, 2048);
         encStream = new ENStream(fs, encoded);

@@ -76,6 +76,32 @@ namespace Logging.Tests
 		}
 
 		[Fact]
+		public void LongerCopyLeftFromAnEarlierRunIsReplaced()
+		{
+			byte[] mail = Mail();
+			byte[] stale = new byte[20000];
+			new Random(7).NextBytes(stale);
+			File.WriteAllBytes(Path.Combine(dir, "m0.emc"), stale);
+			Envelope text = WithSource("m0.eml", mail);
+			CSArchiving archiving = Archiving(ExcludeMode.None);
+			archiving.Compress = true;
+
+			CompressionFilter filter = new CompressionFilter();
+			Assert.True(filter.Init(dir));
+			filter.Process(Batch(text), archiving);
+			filter.Dispose();
+
+			Assert.True(text.Source.Compressed);
+			Assert.True(new FileInfo(text.Source.File).Length < mail.Length / 10);
+			using (GZipStream gz = new GZipStream(File.OpenRead(text.Source.File), CompressionMode.Decompress))
+			using (MemoryStream back = new MemoryStream())
+			{
+				gz.CopyTo(back);
+				Assert.Equal(mail, back.ToArray());
+			}
+		}
+
+		[Fact]
 		public void NothingIsCompressedWhenCompressionIsOff()
 		{
 			Envelope text = WithSource("m0.eml", Mail());
