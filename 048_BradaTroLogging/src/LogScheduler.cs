@@ -599,6 +599,8 @@ namespace BradaTro.Logging
 					{
                         if (pool == null)
                             pool = new System.Threading.Semaphore(threadNum, threadNum);
+                        // Slots this pass has taken back, so that no batch holds them.
+                        int taken = 0;
                         try
                         {
                             List<string> fileBatch = null;
@@ -636,9 +638,9 @@ namespace BradaTro.Logging
                                         waitArray[0] = pool;
                                         waitArray[1] = stopEvent;
                                         // Each queued batch takes one semaphore slot, and
-                                        // ProcessBatch gives it back in its finally block. At most
-                                        // threadNum batches run at once, and this loop blocks
-                                        // until a slot frees or a stop is requested.
+                                        // ProcessBatch gives it back when it ends, also on a
+                                        // stop. At most threadNum batches run at once, and this
+                                        // loop blocks until a slot frees or a stop is requested.
                                         if (WaitHandle.WaitAny(waitArray) == 1)
                                         {
                                             Trace.WriteLine("Stop requested!", _cat);
@@ -669,6 +671,7 @@ namespace BradaTro.Logging
                                     Trace.WriteLine("Stop requested!", _cat);
                                     return;
                                 }
+                                taken++;
                             }
                             pool.Release(threadNum);
 
@@ -686,6 +689,10 @@ namespace BradaTro.Logging
                         {
                             if (pool != null)
                             {
+                                // Batches still running (they end promptly on a stop) release the
+                                // semaphore, so it is closed only once all their slots are back.
+                                for (; taken < threadNum; taken++)
+                                    pool.WaitOne();
                                 pool.Close();
                                 pool = null;
                             }
@@ -750,6 +757,8 @@ namespace BradaTro.Logging
 				if (stopEvent.WaitOne(0, true))
 				{
 					//no processing if stop requested
+					if (pool != null)
+						pool.Release();
 					return;
 				}
 						
@@ -767,6 +776,8 @@ namespace BradaTro.Logging
 						if (stopEvent.WaitOne(TimeSpan.FromSeconds(10), false))
 						{
 							Trace.WriteLine("Stop requested in safe mode", _cat);
+							if (pool != null)
+								pool.Release();
 							return;//exit
 						}
 						csArchiving = GetArchiving();
@@ -811,7 +822,7 @@ namespace BradaTro.Logging
 							Trace.WriteLine("File is in use. Wait... : " + e.Message, _cat);
 							if (stopEvent.WaitOne(TimeSpan.FromMilliseconds(100), true))
 							{
-								return;//exit silently, do not process this file
+								break;//stop: ProcessEnvelopes processes nothing, the slot is given back
 							}
 						}
 					}
@@ -849,7 +860,7 @@ namespace BradaTro.Logging
 					if (stopEvent.WaitOne(0, true))
 					{
 						//no processing if stop requested
-						return;
+						break;
 					}
 				}
 				catch(Exception e)

@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using BradaTro.CS;
 using BradaTro.Enveloping;
 using BradaTro.Logging;
 using Tests.Shared;
@@ -100,6 +101,40 @@ namespace Logging.Tests
 
 			Assert.True(ended);
 			Assert.True(File.Exists(Path.Combine(folder, "m1.envelope")));
+		}
+
+		[Fact]
+		public void PassStoppedWhileItsBatchRunsEndsAfterTheBatch()
+		{
+			// Envelopes still being written: the batch waits for each of them.
+			string folder = Path.Combine(configDir, "queue");
+			Directory.CreateDirectory(folder);
+			FileStream[] writers = new FileStream[20];
+			for (int i = 0; i < writers.Length; i++)
+				writers[i] = new FileStream(Path.Combine(folder, "m" + i + ".envelope"), FileMode.Create, FileAccess.Write, FileShare.None);
+			LogScheduler scheduler = new LogScheduler();
+			ManualResetEvent stop = new ManualResetEvent(false);
+			typeof(LogScheduler).GetField("sourceDir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scheduler, folder);
+			typeof(LogScheduler).GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scheduler, stop);
+			typeof(LogScheduler).GetField("csl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scheduler, new CSLocalCache("Logging"));
+			MethodInfo pass = typeof(LogScheduler).GetMethod("ProcessQueueFolder", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			using (TraceRecorder trace = new TraceRecorder("LogScheduler"))
+			{
+				Thread worker = new Thread(() => pass.Invoke(scheduler, null));
+				worker.Start();
+				DateTime until = DateTime.Now.AddSeconds(10);
+				while (!trace.Saw("File is in use") && DateTime.Now < until)
+					Thread.Sleep(10);
+				stop.Set();
+				worker.Join();
+
+				// The pass has waited for its batch to end on the stop and give its slot back.
+				Assert.True(trace.Saw("Batch completed"));
+			}
+			foreach (FileStream writer in writers)
+				writer.Close();
+			Assert.True(File.Exists(Path.Combine(folder, "m0.envelope")));
 		}
 	}
 }
