@@ -48,9 +48,8 @@ namespace Store.Audit
         #region Interface Implementation
 
         /// <summary>
-        /// Returns true even when the write itself failed, because the inner errors are traced and
-        /// swallowed; false only when resolving the database, reading the settings, or building the
-        /// folder path or mutex throws.
+        /// Returns true once the entry is written; false when resolving the database, reading the
+        /// settings, building the folder path or mutex, or writing the file fails (traced).
         /// </summary>
         public bool AddAuditTrail(string userName, int messageID, string inetMsgID, string subject, string sender, string recipients, string sentDate, AuditAction auditAction, string status, string databaseID)
         {
@@ -176,6 +175,7 @@ namespace Store.Audit
                             catch (Exception opeEx)
                             {
                                 System.Diagnostics.Trace.WriteLine(string.Format("Error: (Text) AddAuditTrail: {0}", opeEx.Message), CATEGORY);
+                                return false;
                             }
                             finally
                             {
@@ -190,6 +190,7 @@ namespace Store.Audit
                     catch (Exception opeEx)
                     {
                         System.Diagnostics.Trace.WriteLine(string.Format("Error: (Text) AddAuditTrail: {0}", opeEx.Message), CATEGORY);
+                        return false;
                     }
                 }
                 finally

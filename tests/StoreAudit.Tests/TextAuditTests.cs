@@ -85,6 +85,18 @@ namespace StoreAudit.Tests
 		}
 
 		[Fact]
+		public void EntryThatCannotBeWrittenIsReportedAsFailed()
+		{
+			// The database's audit file cannot be opened: a folder has its name.
+			string guid = Guid.NewGuid().ToString();
+			Directory.CreateDirectory(Path.Combine(fixture.AuditFolder, "_" + guid + ".txt"));
+			AuditDataUpload upload = new AuditDataUpload();
+			upload.Init(fixture.ConfigDir);
+
+			Assert.Equal(0, upload.AddAuditTrail("EXAMPLE\\bob", 44, Message("Budget"), AuditAction.View, "Success", guid));
+		}
+
+		[Fact]
 		public void DisabledAuditingWritesNothing()
 		{
 			string configDir = Path.Combine(fixture.Root, "Disabled");
