@@ -23,15 +23,15 @@ internal partial class Module1
         else
         {
             // For example, first at 1000 and last at 2064 gives (2064 - 1000) / 532 = 2 elements.
-            num2 = (*(int*) ((IntPtr) a + 12) - (int) num) / 532;
+            num2 = (*(int*) ((IntPtr) a + 8) - (int) num) / 532;
         }
 
         return (uint)num2;
     }
 
     /// <summary>
-    /// Capacity uses the end-of-storage pointer at offset 8 rather than the last pointer at offset
-    /// 12, again divided by the 532-byte stride.
+    /// Capacity uses the end-of-storage pointer at offset 12 rather than the last pointer at offset
+    /// 8, again divided by the 532-byte stride.
     /// </summary>
     internal static unsafe uint GetCapacity(StringList* a)
     {
@@ -43,7 +43,7 @@ internal partial class Module1
         }
         else
         {
-            num2 = (*(int*) ((IntPtr) a + 8) - (int) num) / 532;
+            num2 = (*(int*) ((IntPtr) a + 12) - (int) num) / 532;
         }
 
         return (uint)num2;
@@ -71,7 +71,7 @@ internal partial class Module1
             aqu();
         }
 
-        // First and capacity-end both start at the new block, and last is set capacity * 532 bytes
+        // First and last both start at the new block, and end-of-storage is set capacity * 532 bytes
         // past it.
         LANGINFO* buffer = aqw((Allocator*) a, _Capacity);
         *(int*) ((IntPtr) a + 4) = (int) buffer;
