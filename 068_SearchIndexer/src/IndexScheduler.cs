@@ -543,6 +543,9 @@ namespace Search.Indexer
                                         if (management.UseIndex(IndexOperation.Index, indexJob.DatabaseGuid, out state))
                                         {
                                             IndexingJob ij = null;
+                                            // Set once the index is released, so a failure after
+                                            // that does not release it a second time.
+                                            bool released = false;
                                             try
                                             {
                                                 //needed to track Failed Databases - New- Admin/IndexingOptions
@@ -579,6 +582,7 @@ namespace Search.Indexer
                                                 // after indexing.
                                                 management.ReleaseIndex(IndexOperation.Index,
                                                     indexJob.DatabaseGuid, state, ij.error);
+                                                released = true;
 
                                               
 
@@ -616,8 +620,17 @@ namespace Search.Indexer
                                             catch (Exception ex)
                                             {
                                                 // A failure of a single job is logged and the loop
-                                                // goes on with the next job.
-                                                Trace.WriteLine(String.Format("Error: Indexing Job failed"), cat);
+                                                // goes on with the next job. An index not released
+                                                // yet is released as on a stop, in the state it was
+                                                // handed out in, so a later run does the pass again.
+                                                Trace.WriteLine(String.Format("Error: Indexing Job failed: {0}", ex.Message), cat);
+                                                if (!released)
+                                                {
+                                                    Search.Management.Error failed = new Search.Management.Error();
+                                                    failed.NextOperation = state.IndexState;
+                                                    management.ReleaseIndex(IndexOperation.Index,
+                                                        indexJob.DatabaseGuid, null, failed);
+                                                }
                                             }
                                             finally
                                             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
@@ -169,6 +170,56 @@ namespace SearchComponent.Tests
 					((ManualResetEvent)stopEvent.GetValue(search.Scheduler)).Set();
 					Stopped.Set();
 				}
+			}
+		}
+
+		[Fact]
+		public void IndexerFailingOnAnIndexRebuildsItOnceTheFailureIsGone()
+		{
+			int[] ids = search.Archive("Inventory", "crate manifest narwhal");
+			search.StartIndexer();
+			search.Scheduler.Stop();
+			// A file where the index keeps its full-text folder: the indexing job cannot create it.
+			string folder = Path.Combine(search.IndexRoot, "index");
+			Directory.Move(folder, folder + ".moved");
+			File.WriteAllText(folder, "");
+			SeenInTrace failed = new SeenInTrace("Error: Indexing Job failed");
+			System.Diagnostics.Trace.Listeners.Add(failed);
+			try
+			{
+				Assert.True(search.Management.RebuildIndex(search.StoreGuid));
+				Assert.True(search.Scheduler.Start());
+				Assert.True(failed.Seen.WaitOne(TimeSpan.FromMinutes(1)));
+			}
+			finally
+			{
+				System.Diagnostics.Trace.Listeners.Remove(failed);
+				File.Delete(folder);
+				Directory.Delete(folder + ".moved", true);
+			}
+
+			SearchEmailResults found = WaitFor(SearchFixture.Logon("bob", "Bob#2026"), Options("body", "narwhal"), 1);
+			Assert.Equal(ids[0], Assert.Single(found.Hits).BradatroId);
+		}
+
+		private sealed class SeenInTrace : TraceListener
+		{
+			private readonly string text;
+			public readonly ManualResetEvent Seen = new ManualResetEvent(false);
+
+			public SeenInTrace(string text)
+			{
+				this.text = text;
+			}
+
+			public override void Write(string message)
+			{
+			}
+
+			public override void WriteLine(string message)
+			{
+				if (message.Contains(text))
+					Seen.Set();
 			}
 		}
 
