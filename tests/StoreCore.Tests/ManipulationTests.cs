@@ -237,6 +237,23 @@ namespace StoreCore.Tests
 			return updates.GetUserTimestamps(Bob).Cast<DatabaseTimestamp>().Single(t => t.DatabaseId == db).Timestamp;
 		}
 
+		/// <summary>
+		/// Bob's timestamps are cached only when every announced store answered: a store that
+		/// cannot be read leaves him out of the cache, so the next poll asks the stores again.
+		/// </summary>
+		[Fact]
+		public void UserIsNotCachedWhenAnAnnouncedStoreCannotBeRead()
+		{
+			Archive("Announced");
+			Updates updates = new Updates();
+			updates.UpdateDatabaseTimestamp(new DatabaseTimestamp(Guid.NewGuid(), 1));
+			updates.UpdateDatabaseTimestamp(new DatabaseTimestamp(db, 1));
+
+			Assert.Contains(updates.GetUserTimestamps(Bob).Cast<DatabaseTimestamp>(), t => t.DatabaseId == db && t.Timestamp > 0);
+
+			Assert.DoesNotContain(Bob, updates.GetUsersInCache());
+		}
+
 		[Fact]
 		public void UserTimestampMovesWithArchivingTaggingFilingUnfilingAndDeleting()
 		{

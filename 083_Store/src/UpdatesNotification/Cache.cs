@@ -343,35 +343,68 @@ namespace Store.UpdatesNotification
         /// </summary>
         public bool TryGetValue(TKey key, out TValue value)
         {
-            // Takes no lock, unlike GetItem. A hit still refreshes the entry's last access time.
-            Item<TValue> item;
-            bool result = cache.TryGetValue(key, out item);
-            if (result)
+            try
             {
-                value = item.Value;
+                cacheLock.AcquireReaderLock(cacheTimeout);
+                try
+                {
+                    // A hit refreshes the entry's last access time.
+                    Item<TValue> item;
+                    bool result = cache.TryGetValue(key, out item);
+                    if (result)
+                    {
+                        value = item.Value;
+                    }
+                    else
+                    {
+                        value = default(TValue);
+                    }
+                    return result;
+                }
+                finally
+                {
+                    cacheLock.ReleaseReaderLock();
+                }
             }
-            else
+            catch (ApplicationException timeout)
             {
-                value = default(TValue);
+                LogError("TryGetValue() Failed to aquire reader lock. " + timeout.Message);
+                throw;
             }
-            return result;
         }
 
         // Return Enumerator object
         public IEnumerator GetEnumerator()
         {
-            // The keys and values are copied into arrays so callers enumerate a snapshot and the
-            // dictionary is not held. Reading each Value also refreshes every entry's access time.
-            TKey[] keys = new TKey[cache.Keys.Count];
-            TValue[] values = new TValue[cache.Values.Count];
-            int i = 0;
-            foreach (KeyValuePair<TKey, Item<TValue>> kvp in cache)
+            // The keys and values are copied into arrays under the reader lock so callers
+            // enumerate a snapshot and the dictionary is not held. Reading each Value also
+            // refreshes every entry's access time.
+            try
             {
-                keys[i] = kvp.Key;
-                values[i] = kvp.Value.Value;
-                i++;
+                cacheLock.AcquireReaderLock(cacheTimeout);
+                try
+                {
+                    TKey[] keys = new TKey[cache.Keys.Count];
+                    TValue[] values = new TValue[cache.Values.Count];
+                    int i = 0;
+                    foreach (KeyValuePair<TKey, Item<TValue>> kvp in cache)
+                    {
+                        keys[i] = kvp.Key;
+                        values[i] = kvp.Value.Value;
+                        i++;
+                    }
+                    return new CacheEnum<TKey, TValue>(keys, values);
+                }
+                finally
+                {
+                    cacheLock.ReleaseReaderLock();
+                }
             }
-            return new CacheEnum<TKey, TValue>(keys, values);
+            catch (ApplicationException timeout)
+            {
+                LogError("GetEnumerator() Failed to aquire reader lock. " + timeout.Message);
+                throw;
+            }
         }
         #endregion
     }

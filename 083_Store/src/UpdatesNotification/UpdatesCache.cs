@@ -158,10 +158,6 @@ namespace Store.UpdatesNotification
                     {
                         try
                         {
-                            // This flag is reset on every iteration, so only the last database's
-                            // outcome decides caching. An earlier failure is forgotten if a later
-                            // database succeeds.
-                            addToCache = true;
                             // Get database last update stamp.
                             IDalEmailProvider dalEmail = emailDalFactory.CreateConnection(databasePair.Key.ToString(), DataStoreOperation.Browse);
                             long timestamp = 0;
