@@ -2699,7 +2699,9 @@ namespace Store.Dal
         }
 
         /// <summary>
-        /// This follows the same transaction rules as the overload above, but it runs on the browse
+        /// This follows the same transaction rules as the overload above, except that None (the
+        /// user's delete without distributed transactions) runs in a suppressed scope without a
+        /// Firebird transaction, so the delete commits on its own. It runs on the browse
         /// connection with access checks. The return value is what the gateway reports as deleted.
         /// </summary>
         public int DeleteMessage(int messageId, TransactionType transType, AdaToken[] tokens, bool fullAccess)
@@ -2714,9 +2716,9 @@ namespace Store.Dal
             {
                 TransactionScopeOption transactionOption = TransactionScopeOption.Required;
 
-                // suppress when user required a separate transaction. We need independent
+                // suppress when user required a separate transaction, or none. We need independent
                 // ado.net transaction like rollback functionality.
-                if (transType == TransactionType.Local)
+                if (transType != TransactionType.Distibuted)
                     transactionOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(transactionOption))

@@ -775,8 +775,10 @@ namespace Store.Dal
             int retStatus = -2;
             try
             {
+                // None, like Local, runs outside any ambient transaction: only Distibuted joins
+                // and completes it.
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.Local)
+                if (transType != TransactionType.Distibuted)
                     scopeOption = TransactionScopeOption.Suppress;
 
                 using (TransactionScope scope = new TransactionScope(scopeOption))

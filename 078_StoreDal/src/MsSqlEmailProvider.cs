@@ -3167,8 +3167,10 @@ namespace Store.Dal
             int affected = -2;
             try
             {
+                // None, like Local, runs outside any ambient transaction: only Distibuted joins
+                // and completes it.
                 TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-                if (transType == TransactionType.Local)
+                if (transType != TransactionType.Distibuted)
                 {
                     scopeOption = TransactionScopeOption.Suppress;
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BradaTro.Ada.Security;
 using BradaTro.UMPolling.ComputeHash;
@@ -189,6 +190,25 @@ namespace StoreCore.Tests
 			manipulation.DeleteMessage(db, id);
 
 			Assert.ThrowsAny<Exception>(() => store.Retrieval.GetMessage(db, id));
+		}
+
+		/// <summary>
+		/// The token-checked delete with no transaction (what /EmailRetrieval's DeleteMessage, where
+		/// enabled, asks for when distributed transactions are off, as shipped) removes a message of
+		/// the file-system store from its database and its source from its folder.
+		/// </summary>
+		[Fact]
+		public void DeleteWithoutTransactionRemovesTheMessageAndItsSourceFromTheFileSystemStore()
+		{
+			string source;
+			int id = store.Archive(store.FSStoreGuid, store.NewEnvelope("ann@example.org", "Delete from disk", "Hi", null, null, out source, Bob));
+			IDalEmailProvider provider = DalEmailFactory.CreateInstance().CreateConnection(store.FSStoreGuid, DataStoreOperation.Browse);
+			int files = Directory.GetFiles(store.FSBinPath, "*.bin", SearchOption.AllDirectories).Length;
+
+			Assert.Equal(1, provider.DeleteMessage(id, TransactionType.None, new AdaToken[] { AdaAuthentication.CreateInstance().FullAccessToken }, true));
+
+			Assert.ThrowsAny<Exception>(() => store.Retrieval.GetMessage(new Guid(store.FSStoreGuid), id));
+			Assert.Equal(files - 1, Directory.GetFiles(store.FSBinPath, "*.bin", SearchOption.AllDirectories).Length);
 		}
 
 		/// <summary>
