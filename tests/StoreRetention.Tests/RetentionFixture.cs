@@ -9,8 +9,9 @@ namespace StoreRetention.Tests
 	/// <summary>
 	/// An embedded Firebird store made
 	/// from Store.Management's FBArchiveSchema.xml, registered as the active store with the
-	/// configuration service of this process, and the store's manipulation component initialised
-	/// as the Store's remoting host does.
+	/// configuration service of this process, and the store's manipulation and retrieval components
+	/// initialised as the Store's remoting host does (the retroactive rule scan reads bodies through
+	/// the retrieval component).
 	/// </summary>
 	public sealed class RetentionFixture : IDisposable
 	{
@@ -46,6 +47,7 @@ namespace StoreRetention.Tests
 			FirebirdTestStore.SetStores(Configuration, StoreGuid, db);
 
 			new Store.Core.EmailMessageManipulation().Init(DataDir);
+			new Store.Core.EmailMessageRetrieval().Init(DataDir);
 		}
 
 		public void Dispose()

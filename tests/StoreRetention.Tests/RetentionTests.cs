@@ -68,13 +68,13 @@ namespace StoreRetention.Tests
 			return message;
 		}
 
-		private int Archive(FBEmailProvider provider, string subject, string ruleGuid)
+		private int Archive(FBEmailProvider provider, string subject, string ruleGuid, string body = "Hello Bob")
 		{
 			int id;
 			DetailedMessage message = NewMessage(subject);
 			provider.BeginTransaction(TransactionOperation.StartUpload);
-			provider.SaveEmail(message, new Body(BodyType.Txt, "utf-8"), new MemoryStream(Encoding.UTF8.GetBytes("Hello Bob")), new Source(false, "sig"),
-				new MemoryStream(Encoding.UTF8.GetBytes("Subject: " + subject + "\r\n\r\nHello Bob")), null, true, out id);
+			provider.SaveEmail(message, new Body(BodyType.Txt, "utf-8"), new MemoryStream(Encoding.UTF8.GetBytes(body)), new Source(false, "sig"),
+				new MemoryStream(Encoding.UTF8.GetBytes("Subject: " + subject + "\r\n\r\n" + body)), null, true, out id);
 			// The retention rule the message is kept under, as the upload stores it.
 			if (ruleGuid != null)
 				Assert.True(provider.SavePolicy(id, ruleGuid));
@@ -158,6 +158,71 @@ namespace StoreRetention.Tests
 
 			Assert.Equal("Billing", ((RetentionWrapper)result[1]).Rules[0].Tags);
 			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+		}
+
+		/// <summary>
+		/// The retroactive scan reads an archived body over 80 KB through a temporary file.
+		/// </summary>
+		[Fact]
+		public void BodyKeywordOfALargeArchivedBodyIsFoundByTheRetroactiveScan()
+		{
+			string invoiceRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule invoices = SubjectRule(invoiceRule, 1, "*invoice*", 30);
+			invoices.Condition = new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*");
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(invoices), new CSCategory());
+			FBEmailProvider provider = new FBEmailProvider(store.StoreGuid, store.StoreConfig, store.StoreConfig);
+			int id = Archive(provider, "Statement", null, new StringBuilder().Insert(0, "Dear Bob, ", 10000).Append("your invoice is attached.").ToString());
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml, new DetailedMessage[] { provider.GetDetailedMessage(id, FullAccess) }, false);
+
+			Assert.Equal(invoiceRule, ((RetentionWrapper)result[id]).Rules[0].RuleGuid);
+		}
+
+		/// <summary>
+		/// Every rule of the retroactive scan reads the whole body, not only the first one that
+		/// looks at it.
+		/// </summary>
+		[Fact]
+		public void SecondBodyRuleOfTheRetroactiveScanReadsTheBodyAgain()
+		{
+			string contractRule = Guid.NewGuid().ToString();
+			string invoiceRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule contracts = SubjectRule(contractRule, 1, "*contract*", 3650);
+			contracts.Condition = new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*contract*");
+			BradaTro.CS.Rule invoices = SubjectRule(invoiceRule, 2, "*invoice*", 30);
+			invoices.Condition = new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*");
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(contracts, invoices), new CSCategory());
+			FBEmailProvider provider = new FBEmailProvider(store.StoreGuid, store.StoreConfig, store.StoreConfig);
+			int id = Archive(provider, "Statement", null, "Dear Bob, your invoice is attached.");
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml, new DetailedMessage[] { provider.GetDetailedMessage(id, FullAccess) }, false);
+
+			Assert.Equal(invoiceRule, ((RetentionWrapper)result[id]).Rules[0].RuleGuid);
+		}
+
+		/// <summary>
+		/// Body keywords joined by AND in the retroactive scan (a message marked not spam) must all
+		/// be in the body, as in the scan on upload.
+		/// </summary>
+		[Fact]
+		public void RetroactiveRuleWithTwoBodyKeywordsNeedsBothInTheBody()
+		{
+			string overdueRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule overdue = SubjectRule(overdueRule, 1, "*invoice*", 30);
+			ComplexCondition both = new ComplexCondition(OperandType.AND);
+			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
+			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*overdue*"));
+			overdue.Condition = both;
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(overdue), new CSCategory());
+			FBEmailProvider provider = new FBEmailProvider(store.StoreGuid, store.StoreConfig, store.StoreConfig);
+			int reminder = Archive(provider, "Reminder", null, "Your invoice is overdue");
+			int paid = Archive(provider, "Paid", null, "Your invoice is paid");
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml,
+				new DetailedMessage[] { provider.GetDetailedMessage(reminder, FullAccess), provider.GetDetailedMessage(paid, FullAccess) }, false);
+
+			Assert.Equal(overdueRule, ((RetentionWrapper)result[reminder]).Rules[0].RuleGuid);
+			Assert.Null(((RetentionWrapper)result[paid]).Rules[0].RuleGuid);
 		}
 
 		[Fact]

@@ -187,7 +187,7 @@ namespace Store.Retention
 								//If there is something to process on the word list
                                 if (!String.IsNullOrEmpty(databaseID))
                                 {
-                                    success = GetBodyStream(databaseID, ref msg);
+                                    success = GetBodyStream(databaseID, ref msg, OperandType.OR);
                                 }
                                 else
                                 {
@@ -257,7 +257,7 @@ namespace Store.Retention
 		/// so later rules reuse the same reader. The stream fields are closed and reset in the
 		/// finally block of ScanMessages, once per message.
 		/// </summary>
-		private bool GetBodyStream(String databaseID, ref MessageDetails msg)
+		private bool GetBodyStream(String databaseID, ref MessageDetails msg, OperandType operand)
 		{
 			Store.Dal.Elements.Email.Body body = new Store.Dal.Elements.Email.Body();
 			int offset = 0;
@@ -329,10 +329,14 @@ namespace Store.Retention
 
 					Trace.WriteLine("Getting body stream >> Successsful", CATEGORY);
 				}
-				// The reader is kept on msg, so a later body check must rewind it. The HTML
-				// branches of the StreamReader overload of ParseBodyCondition reset
-				// BaseStream.Position to 0 for this reason.
-				success = ParseBodyCondition(msg.BodyStream, msg.Type, OperandType.OR, wordList.ToArray());
+				// The reader is kept on msg for later body checks, and the file stream is left at
+				// its end by the writes above, so every check rewinds it first.
+				if (msg.BodyStream != null)
+				{
+					msg.BodyStream.BaseStream.Position = 0;
+					msg.BodyStream.DiscardBufferedData();
+				}
+				success = ParseBodyCondition(msg.BodyStream, msg.Type, operand, wordList.ToArray());
 			}
 			catch (Exception e)
 			{
@@ -381,7 +385,7 @@ namespace Store.Retention
                                         //If there is something to process on the word list
                                         if (!String.IsNullOrEmpty(databaseID))
                                         {
-                                            success = GetBodyStream(databaseID, ref msg);
+                                            success = GetBodyStream(databaseID, ref msg, OperandType.OR);
                                         }
                                         else
                                         {
@@ -722,7 +726,7 @@ namespace Store.Retention
 				{
                     if (!String.IsNullOrEmpty(dbGuid))
                     {
-                        success = GetBodyStream(dbGuid, ref msg);
+                        success = GetBodyStream(dbGuid, ref msg, cc.Operand);
                     }
                     else
                     {
