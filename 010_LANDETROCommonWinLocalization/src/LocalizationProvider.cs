@@ -640,9 +640,11 @@ namespace LANDETRO.Common.Win.Localization
             changeInfos.Add(new ChangeInfo("$this",
                 form,
                 form.GetType()));
-            // Add other fields next
+            // Add other fields next; a field that holds no object yet has nothing to localize
             for (int i = 0; i < fieldInfos.Length; i++)
             {
+                if (fieldInfos[i].GetValue(form) == null)
+                    continue;
                 changeInfos.Add(
                     new ChangeInfo(
                         fieldInfos[i].Name,

@@ -41,6 +41,22 @@ namespace WinTools.Tests
 		}
 
 		[Fact]
+		public void AControlNotYetMadeLeavesTheRestLocalized()
+		{
+			OnOwnThread(() =>
+			{
+				using (DetailsForm form = new DetailsForm())
+				using (LocalizationProvider provider = new LocalizationProvider())
+				{
+					// The details label is still null: the button takes its text all the same.
+					provider.AddForm(form);
+					provider.ApplyCulture(CultureInfo.GetCultureInfo("en-US"));
+					Assert.Equal("Localized", form.Button1.Text);
+				}
+			});
+		}
+
+		[Fact]
 		public void CultureNameComesBeforeTheRegistry()
 		{
 			OnOwnThread(() =>
