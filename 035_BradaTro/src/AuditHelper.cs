@@ -89,8 +89,9 @@ public class AuditHelper
         List<ServerDetails> retVal = new List<ServerDetails>();
         SqlConfiguration config = null;
         ServerDetails server = null;
-        // Keys are the raw Server values from the configs, before "(localhost)" is put in for
-        // empty ones, so two configs with an empty Server clash.
+        // Keys are the raw Server values from the configs (a missing one, as in a Firebird audit
+        // database's file config, as empty), before "(localhost)" is put in for empty ones, so two
+        // configs with an empty Server clash.
         Dictionary<string, string> dupCheck = new Dictionary<string, string>();
 
         try
@@ -109,7 +110,7 @@ public class AuditHelper
                     server.Guid = AuditDatabases[i].Guid;
                     retVal.Add(server);
                     // A repeated Server keeps a single key, holding the latest ServerName.
-                    dupCheck[config.Server] = config.ServerName;
+                    dupCheck[config.Server ?? string.Empty] = config.ServerName;
                 }
             }
 
@@ -121,7 +122,7 @@ public class AuditHelper
                     // Skips an archive store whose Server is already a key or whose ServerName is
                     // already a value, so each server is listed once, with the audit entry
                     // winning.
-                    if (!dupCheck.ContainsKey(config.Server) && !dupCheck.ContainsValue(config.ServerName))
+                    if (!dupCheck.ContainsKey(config.Server ?? string.Empty) && !dupCheck.ContainsValue(config.ServerName))
                     {
                         // Servers found only through store settings carry no database, trace path,
                         // GUID or enabled flag.
@@ -129,7 +130,7 @@ public class AuditHelper
                         server.Server = String.IsNullOrEmpty(config.Server) ? "(localhost)" : config.Server;
                         server.ServerName = String.IsNullOrEmpty(config.ServerName) ? "(localhost)" : config.ServerName;
                         retVal.Add(server);
-                        dupCheck.Add(config.Server, config.ServerName);
+                        dupCheck.Add(config.Server ?? string.Empty, config.ServerName);
                     }
                 }
             }
@@ -206,7 +207,7 @@ public class AuditHelper
                                                             null, null, string.IsNullOrEmpty(configBrowse.Login) ? null : configBrowse.Login, string.IsNullOrEmpty(configBrowse.Password) ? null : configBrowse.Password, false));
                         else storeCheck.Add(configArchive.Database, new Store.Audit.ArchiveStore(csDatabases.Databases[i].DatabaseName, String.Empty, String.Empty,
                                 string.IsNullOrEmpty(configArchive.Login) ? null : configArchive.Login, string.IsNullOrEmpty(configArchive.Password) ? null : configArchive.Password,
-                                configBrowse.Login.Equals(configArchive.Login) ? null : configBrowse.Login, configBrowse.Login.Equals(configArchive.Login) ? null : configBrowse.Password, false));
+                                string.Equals(configBrowse.Login, configArchive.Login) ? null : configBrowse.Login, string.Equals(configBrowse.Login, configArchive.Login) ? null : configBrowse.Password, false));
                     }
                 }
             }
@@ -224,7 +225,7 @@ public class AuditHelper
                     {
                         storeCheck.Add(configArchive.Database, new Store.Audit.ArchiveStore(csPoolDatabases.Databases[i].DatabaseName, String.Empty, String.Empty,
                                 string.IsNullOrEmpty(configArchive.Login) ? null : configArchive.Login, string.IsNullOrEmpty(configArchive.Password) ? null : configArchive.Password,
-                                configBrowse.Login.Equals(configArchive.Login) ? null : configBrowse.Login, configBrowse.Login.Equals(configArchive.Login) ? null : configBrowse.Password, false));
+                                string.Equals(configBrowse.Login, configArchive.Login) ? null : configBrowse.Login, string.Equals(configBrowse.Login, configArchive.Login) ? null : configBrowse.Password, false));
                     }
                 }
             }

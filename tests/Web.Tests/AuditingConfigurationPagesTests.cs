@@ -134,6 +134,91 @@ namespace Web.Tests
 		}
 
 		[Fact]
+		public void The_SQL_Server_of_an_archive_store_is_listed_beside_the_shipped_Firebird_audit_database()
+		{
+			// The shipped auditing settings: one Firebird audit database, a file with no server.
+			XmlDocument file = new XmlDocument();
+			file.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><File>../Data/audit.fdb</File></SqlDatabase></Config>");
+			AuditDatabase audit = new AuditDatabase();
+			audit.Guid = "84db3f43-6a15-4ba7-ad0d-426c3c0f1a48";
+			audit.DatabaseName = "Audit";
+			audit.DatabaseType = DatabaseType.FireBird;
+			audit.MetaEngine = MetaDbEngine.FireBird;
+			audit.MessageType = MessageType.Audit;
+			audit.Enabled = true;
+			audit.ConfigArchive = file.DocumentElement;
+			audit.ConfigBrowse = file.DocumentElement;
+			CSAuditing auditing = new CSAuditing();
+			auditing.Enabled = true;
+			auditing.Databases = new[] { audit };
+			auditing.PrimaryAuditDatabase = new PrimaryAuditDatabase(audit.Guid);
+
+			// An archive store on the SQL Server SQLHR.
+			XmlDocument config = new XmlDocument();
+			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>" +
+				"<DB>HR</DB><Login>arch</Login><Password>arch</Password><Server>127.0.0.4</Server><ServerName>SQLHR</ServerName></SqlDatabase></Config>");
+			Database store = new Database();
+			store.Guid = "3e8a1d52-9f47-4c0b-a6e3-5b7d9c2f1e84";
+			store.DatabaseName = "HR archive";
+			store.DatabaseType = DatabaseType.MsSql;
+			store.MessageType = MessageType.Eml;
+			store.ReadOnly = true;
+			store.ConfigArchive = config.DocumentElement;
+			store.ConfigBrowse = config.DocumentElement;
+			CSDatabases databases = new CSDatabases();
+			databases.Databases = new[] { store };
+			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+			{
+				Remote<CSCoordinator>(CorePort, "CS").Auditing = auditing;
+				Remote<CSCoordinator>(CorePort, "CS").Store = databases;
+			}
+
+			// The page lists the audit database's row and the store's SQL Server, which has no audit database yet.
+			string page = Send("auditing.aspx", null);
+			for (DateTime until = DateTime.Now.AddSeconds(40); !page.Contains(">SQLHR<") && DateTime.Now < until; page = Send("auditing.aspx", null))
+				System.Threading.Thread.Sleep(1000);
+			Assert.Contains(">SQLHR<", page);
+			Assert.Contains(">(localhost)<", page);
+		}
+
+		[Fact]
+		public void An_archive_store_that_logs_in_as_the_service_account_is_listed_to_set_up_its_audit_database()
+		{
+			// An archive store on the SQL Server SQLWIN with Windows authentication: its configs hold no login.
+			XmlDocument config = new XmlDocument();
+			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>WindowsProcess</AuthenticationType>" +
+				"<DB>Legal</DB><Server>127.0.0.3</Server><ServerName>SQLWIN</ServerName></SqlDatabase></Config>");
+			Database store = new Database();
+			store.Guid = "7c2e9b14-5a3d-4f6e-8b1c-2d4f6a8e0c35";
+			store.DatabaseName = "Legal archive";
+			store.DatabaseType = DatabaseType.MsSql;
+			store.MessageType = MessageType.Eml;
+			store.ReadOnly = true;
+			store.ConfigArchive = config.DocumentElement;
+			store.ConfigBrowse = config.DocumentElement;
+			CSDatabases databases = new CSDatabases();
+			databases.Databases = new[] { store };
+			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+				Remote<CSCoordinator>(CorePort, "CS").Store = databases;
+			string page = Send("auditing.aspx", null);
+			for (DateTime until = DateTime.Now.AddSeconds(40); !page.Contains(">SQLWIN<") && DateTime.Now < until; page = Send("auditing.aspx", null))
+				System.Threading.Thread.Sleep(1000);
+
+			// Configure on its server's row opens the wizard with the store among the server's stores.
+			Dictionary<string, string> form = BrowserForm(page);
+			form["__EVENTTARGET"] = Regex.Match(page, ">SQLWIN<[\\s\\S]*?__doPostBack\\((?:'|&#39;)([^'&]*btnConfigure)").Groups[1].Value;
+			string url = Regex.Match(Send("auditing.aspx", Form(form)), "openWindow\\('(auditing_configure\\.aspx\\?[^']*)'\\)").Groups[1].Value;
+			Assert.Contains("serverName=SQLWIN", url);
+			Dictionary<string, string> popup = Hidden(Send(url, null));
+			popup["configXml"] = "";
+			popup["configId"] = "";
+			popup["__EVENTTARGET"] = "__Page";
+			string step = Send(url, Form(popup));
+			Assert.Contains("SQL Server: SQLWIN", step);
+			Assert.Contains("<td>Legal archive</td><td>Legal</td><td>Not audited</td>", step);
+		}
+
+		[Fact]
 		public void The_audit_logins_popup_asks_a_login_per_audited_server_and_stops_where_SQL_Server_is_needed()
 		{
 			// The opener's auditing settings and audit data (radWindow.Argument.GetConfigXml, GetConfigAudit), as the
