@@ -1286,13 +1286,13 @@ namespace BradaTro.Web.UserControls
                             case 3:
                                 if (sortingOrder == 0)
                                 {
-                                    // Order 0 for affected emails shows "biggest on top" in
-                                    // comboOrder, yet it maps to the ascending sort value.
-                                    sortOption = SortColumn.TotalMessagesAsc;
+                                    // Order 0 for affected emails is "biggest on top" in
+                                    // comboOrder.
+                                    sortOption = SortColumn.TotalMessagesDesc;
                                 }
                                 else
                                 {
-                                    sortOption = SortColumn.TotalMessagesDesc;
+                                    sortOption = SortColumn.TotalMessagesAsc;
                                 }
                                 break;
                         }
