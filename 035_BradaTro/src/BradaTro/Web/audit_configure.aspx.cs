@@ -892,8 +892,6 @@ namespace BradaTro.Web
                 {
                     case BradaTro.CS.DatabaseType.MsSql:
                         return global::Store.Audit.AuditType.MsSql;
-                    // SmtpTemp maps to the Smtp audit type, while Smtp and every other unlisted
-                    // type fall to Mac.
                     case BradaTro.CS.DatabaseType.FireBird:
                         return global::Store.Audit.AuditType.FireBird;
                     default:
