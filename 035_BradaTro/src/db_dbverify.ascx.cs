@@ -297,10 +297,12 @@ public partial class Pages_db_dbverify : System.Web.UI.UserControl, IDatabaseWiz
         if (schemaCreationResult)
         {
             hostPage.DatabaseConfig.Guid = details.DbGuid;
-            // A BradaTro35 result after creation ends with no follow-up callback and no finished
-            // callback, so the client gets no finished or error flag from this step.
+            // A BradaTro3SameVersion result after creation skips UpdateTokens and ends the
+            // sequence with success.
             if (details.SchemaType != Store.Management.SchemaTypes.BradaTro3SameVersion)
                 RegisterCallback("UpdateTokens");
+            else
+                RegisterFinishedCallback(false, string.Empty);
 
             hostPage.SchemaDetails = details;
         }
