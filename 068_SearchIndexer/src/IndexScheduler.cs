@@ -565,14 +565,8 @@ namespace Search.Indexer
                                                 if (stopEvent.WaitOne(0, true))
                                                 {
                                                     Trace.WriteLine("Stop requested while indexing", cat);
-                                                    // The pass may not have finished: the index is
-                                                    // released in the state it was handed out in,
-                                                    // without the job's progress, so the next run
-                                                    // does the pass again.
-                                                    Search.Management.Error stopped = new Search.Management.Error();
-                                                    stopped.NextOperation = state.IndexState;
-                                                    management.ReleaseIndex(IndexOperation.Index,
-                                                        indexJob.DatabaseGuid, null, stopped);
+                                                    // The pass may not have finished.
+                                                    ReleaseUnfinished(indexJob.DatabaseGuid, state);
                                                     // Leaves the thread at once; the finally blocks
                                                     // below still dispose the job and the shared
                                                     // objects.
@@ -621,16 +615,10 @@ namespace Search.Indexer
                                             {
                                                 // A failure of a single job is logged and the loop
                                                 // goes on with the next job. An index not released
-                                                // yet is released as on a stop, in the state it was
-                                                // handed out in, so a later run does the pass again.
+                                                // yet is released as on a stop.
                                                 Trace.WriteLine(String.Format("Error: Indexing Job failed: {0}", ex.Message), cat);
                                                 if (!released)
-                                                {
-                                                    Search.Management.Error failed = new Search.Management.Error();
-                                                    failed.NextOperation = state.IndexState;
-                                                    management.ReleaseIndex(IndexOperation.Index,
-                                                        indexJob.DatabaseGuid, null, failed);
-                                                }
+                                                    ReleaseUnfinished(indexJob.DatabaseGuid, state);
                                             }
                                             finally
                                             {
@@ -706,6 +694,17 @@ namespace Search.Indexer
                 if (this.hsParent != null)
                     hsParent.LogException(this, new SearchException(SearchError.Critical, ex));
             }
+        }
+
+        /// <summary>
+        /// Releases an index whose pass did not finish (a stop or a failed job) in the state it was
+        /// handed out in, without the pass's progress, so the next run does the pass again.
+        /// </summary>
+        private void ReleaseUnfinished(string databaseGuid, State state)
+        {
+            Search.Management.Error unfinished = new Search.Management.Error();
+            unfinished.NextOperation = state.IndexState;
+            management.ReleaseIndex(IndexOperation.Index, databaseGuid, null, unfinished);
         }
 
         /// <summary>
