@@ -125,13 +125,16 @@ namespace SearchComponent.Tests
 		public void IndexerStoppedWhileRebuildingRebuildsAfterItsRestart()
 		{
 			int[] ids = search.Archive("Itinerary", "ferry timetable walrus");
-			StopOnRebuild stopper = new StopOnRebuild(search);
+			// Asks the indexer to stop (its stop event, as Stop sets it first) at the moment management hands it a
+			// rebuild.
+			FieldInfo stopEvent = typeof(Search.Indexer.IndexScheduler).GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+			SeenInTrace stopper = new SeenInTrace("currently in Rebuild state", () => ((ManualResetEvent)stopEvent.GetValue(search.Scheduler)).Set());
 			System.Diagnostics.Trace.Listeners.Add(stopper);
 			try
 			{
 				search.StartIndexer();
 				Assert.True(search.Management.RebuildIndex(search.StoreGuid));
-				Assert.True(stopper.Stopped.WaitOne(TimeSpan.FromMinutes(1)));
+				Assert.True(stopper.Seen.WaitOne(TimeSpan.FromMinutes(1)));
 			}
 			finally
 			{
@@ -142,35 +145,6 @@ namespace SearchComponent.Tests
 
 			SearchEmailResults found = WaitFor(SearchFixture.Logon("bob", "Bob#2026"), Options("body", "walrus"), 1);
 			Assert.Equal(ids[0], Assert.Single(found.Hits).BradatroId);
-		}
-
-		/// <summary>
-		/// Asks the indexer to stop (its stop event, as Stop sets it first) at the moment management
-		/// hands it a rebuild.
-		/// </summary>
-		private sealed class StopOnRebuild : TraceListener
-		{
-			private readonly SearchFixture search;
-			public readonly ManualResetEvent Stopped = new ManualResetEvent(false);
-
-			public StopOnRebuild(SearchFixture search)
-			{
-				this.search = search;
-			}
-
-			public override void Write(string message)
-			{
-			}
-
-			public override void WriteLine(string message)
-			{
-				if (message.Contains("currently in Rebuild state") && !Stopped.WaitOne(0))
-				{
-					FieldInfo stopEvent = typeof(Search.Indexer.IndexScheduler).GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance);
-					((ManualResetEvent)stopEvent.GetValue(search.Scheduler)).Set();
-					Stopped.Set();
-				}
-			}
 		}
 
 		[Fact]
@@ -202,14 +176,19 @@ namespace SearchComponent.Tests
 			Assert.Equal(ids[0], Assert.Single(found.Hits).BradatroId);
 		}
 
+		/// <summary>
+		/// Sets Seen the first time a trace line holds the text, after running the given action, if any.
+		/// </summary>
 		private sealed class SeenInTrace : TraceListener
 		{
 			private readonly string text;
+			private readonly Action onSeen;
 			public readonly ManualResetEvent Seen = new ManualResetEvent(false);
 
-			public SeenInTrace(string text)
+			public SeenInTrace(string text, Action onSeen = null)
 			{
 				this.text = text;
+				this.onSeen = onSeen;
 			}
 
 			public override void Write(string message)
@@ -218,8 +197,12 @@ namespace SearchComponent.Tests
 
 			public override void WriteLine(string message)
 			{
-				if (message.Contains(text))
+				if (message.Contains(text) && !Seen.WaitOne(0))
+				{
+					if (onSeen != null)
+						onSeen();
 					Seen.Set();
+				}
 			}
 		}
 

@@ -99,36 +99,13 @@ namespace Web.Tests
 		public void The_SQL_Server_of_an_archive_store_is_listed_to_set_up_its_audit_database()
 		{
 			// An archive store on the SQL Server SQLSTORE, which has no audit database yet.
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>" +
-				"<DB>Sales</DB><Login>arch</Login><Password>arch</Password><Server>127.0.0.2</Server><ServerName>SQLSTORE</ServerName></SqlDatabase></Config>");
-			Database store = new Database();
-			store.Guid = "0d6f7a0e-3c55-4a8e-9e0b-6c2f5d1e4b21";
-			store.DatabaseName = "Sales archive";
-			store.DatabaseType = DatabaseType.MsSql;
-			store.MessageType = MessageType.Eml;
-			store.ReadOnly = true;
-			store.ConfigArchive = config.DocumentElement;
-			store.ConfigBrowse = config.DocumentElement;
-			CSDatabases databases = new CSDatabases();
-			databases.Databases = new[] { store };
-			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-				Remote<CSCoordinator>(CorePort, "CS").Store = databases;
-			string page = Send("auditing.aspx", null);
-			for (DateTime until = DateTime.Now.AddSeconds(40); !page.Contains(">SQLSTORE<") && DateTime.Now < until; page = Send("auditing.aspx", null))
-				System.Threading.Thread.Sleep(1000);
+			string page = ListedStore("0d6f7a0e-3c55-4a8e-9e0b-6c2f5d1e4b21", "Sales archive", "<AuthenticationType>SqlServer</AuthenticationType>" +
+				"<DB>Sales</DB><Login>arch</Login><Password>arch</Password><Server>127.0.0.2</Server><ServerName>SQLSTORE</ServerName>", "SQLSTORE");
 
 			// Its row has Configure, which opens the wizard for a new audit database with the server's stores.
-			Dictionary<string, string> form = BrowserForm(page);
-			form["__EVENTTARGET"] = Regex.Match(page, ">SQLSTORE<[\\s\\S]*?__doPostBack\\((?:'|&#39;)([^'&]*btnConfigure)").Groups[1].Value;
-			string url = Regex.Match(Send("auditing.aspx", Form(form)), "openWindow\\('(auditing_configure\\.aspx\\?[^']*)'\\)").Groups[1].Value;
-			Assert.Contains("serverName=SQLSTORE", url);
+			string url = ConfigureUrl(page, "SQLSTORE");
 			Assert.Contains("edit=False", url);
-			Dictionary<string, string> popup = Hidden(Send(url, null));
-			popup["configXml"] = "";
-			popup["configId"] = "";
-			popup["__EVENTTARGET"] = "__Page";
-			string step = Send(url, Form(popup));
+			string step = NewAuditDatabaseStep(url);
 			Assert.Contains("SQL Server: SQLSTORE", step);
 			Assert.Contains("<td>Sales archive</td><td>Sales</td><td>Not audited</td>", step);
 		}
@@ -152,31 +129,13 @@ namespace Web.Tests
 			auditing.Enabled = true;
 			auditing.Databases = new[] { audit };
 			auditing.PrimaryAuditDatabase = new PrimaryAuditDatabase(audit.Guid);
-
-			// An archive store on the SQL Server SQLHR.
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>SqlServer</AuthenticationType>" +
-				"<DB>HR</DB><Login>arch</Login><Password>arch</Password><Server>127.0.0.4</Server><ServerName>SQLHR</ServerName></SqlDatabase></Config>");
-			Database store = new Database();
-			store.Guid = "3e8a1d52-9f47-4c0b-a6e3-5b7d9c2f1e84";
-			store.DatabaseName = "HR archive";
-			store.DatabaseType = DatabaseType.MsSql;
-			store.MessageType = MessageType.Eml;
-			store.ReadOnly = true;
-			store.ConfigArchive = config.DocumentElement;
-			store.ConfigBrowse = config.DocumentElement;
-			CSDatabases databases = new CSDatabases();
-			databases.Databases = new[] { store };
 			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-			{
 				Remote<CSCoordinator>(CorePort, "CS").Auditing = auditing;
-				Remote<CSCoordinator>(CorePort, "CS").Store = databases;
-			}
 
-			// The page lists the audit database's row and the store's SQL Server, which has no audit database yet.
-			string page = Send("auditing.aspx", null);
-			for (DateTime until = DateTime.Now.AddSeconds(40); !page.Contains(">SQLHR<") && DateTime.Now < until; page = Send("auditing.aspx", null))
-				System.Threading.Thread.Sleep(1000);
+			// An archive store on the SQL Server SQLHR: the page lists the audit database's row and the store's SQL Server,
+			// which has no audit database yet.
+			string page = ListedStore("3e8a1d52-9f47-4c0b-a6e3-5b7d9c2f1e84", "HR archive", "<AuthenticationType>SqlServer</AuthenticationType>" +
+				"<DB>HR</DB><Login>arch</Login><Password>arch</Password><Server>127.0.0.4</Server><ServerName>SQLHR</ServerName>", "SQLHR");
 			Assert.Contains(">SQLHR<", page);
 			Assert.Contains(">(localhost)<", page);
 		}
@@ -185,35 +144,11 @@ namespace Web.Tests
 		public void An_archive_store_that_logs_in_as_the_service_account_is_listed_to_set_up_its_audit_database()
 		{
 			// An archive store on the SQL Server SQLWIN with Windows authentication: its configs hold no login.
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase><AuthenticationType>WindowsProcess</AuthenticationType>" +
-				"<DB>Legal</DB><Server>127.0.0.3</Server><ServerName>SQLWIN</ServerName></SqlDatabase></Config>");
-			Database store = new Database();
-			store.Guid = "7c2e9b14-5a3d-4f6e-8b1c-2d4f6a8e0c35";
-			store.DatabaseName = "Legal archive";
-			store.DatabaseType = DatabaseType.MsSql;
-			store.MessageType = MessageType.Eml;
-			store.ReadOnly = true;
-			store.ConfigArchive = config.DocumentElement;
-			store.ConfigBrowse = config.DocumentElement;
-			CSDatabases databases = new CSDatabases();
-			databases.Databases = new[] { store };
-			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
-				Remote<CSCoordinator>(CorePort, "CS").Store = databases;
-			string page = Send("auditing.aspx", null);
-			for (DateTime until = DateTime.Now.AddSeconds(40); !page.Contains(">SQLWIN<") && DateTime.Now < until; page = Send("auditing.aspx", null))
-				System.Threading.Thread.Sleep(1000);
+			string page = ListedStore("7c2e9b14-5a3d-4f6e-8b1c-2d4f6a8e0c35", "Legal archive", "<AuthenticationType>WindowsProcess</AuthenticationType>" +
+				"<DB>Legal</DB><Server>127.0.0.3</Server><ServerName>SQLWIN</ServerName>", "SQLWIN");
 
 			// Configure on its server's row opens the wizard with the store among the server's stores.
-			Dictionary<string, string> form = BrowserForm(page);
-			form["__EVENTTARGET"] = Regex.Match(page, ">SQLWIN<[\\s\\S]*?__doPostBack\\((?:'|&#39;)([^'&]*btnConfigure)").Groups[1].Value;
-			string url = Regex.Match(Send("auditing.aspx", Form(form)), "openWindow\\('(auditing_configure\\.aspx\\?[^']*)'\\)").Groups[1].Value;
-			Assert.Contains("serverName=SQLWIN", url);
-			Dictionary<string, string> popup = Hidden(Send(url, null));
-			popup["configXml"] = "";
-			popup["configId"] = "";
-			popup["__EVENTTARGET"] = "__Page";
-			string step = Send(url, Form(popup));
+			string step = NewAuditDatabaseStep(ConfigureUrl(page, "SQLWIN"));
 			Assert.Contains("SQL Server: SQLWIN", step);
 			Assert.Contains("<td>Legal archive</td><td>Legal</td><td>Not audited</td>", step);
 		}
@@ -270,6 +205,52 @@ namespace Web.Tests
 				System.Threading.Thread.Sleep(1000);
 			Assert.Contains(">SQLAUDIT<", page);
 			return page;
+		}
+
+		/// <summary>
+		/// The Store settings with one read-only archive store on a SQL Server (its archive and browse configs hold the
+		/// given SqlDatabase elements), written to the Core; the auditing page once it lists that server.
+		/// </summary>
+		private string ListedStore(string guid, string name, string sqlDatabase, string serverName)
+		{
+			XmlDocument config = new XmlDocument();
+			config.LoadXml("<Config xmlns=\"http://www.landetro.com/bradatro\"><SqlDatabase>" + sqlDatabase + "</SqlDatabase></Config>");
+			Database store = new Database();
+			store.Guid = guid;
+			store.DatabaseName = name;
+			store.DatabaseType = DatabaseType.MsSql;
+			store.MessageType = MessageType.Eml;
+			store.ReadOnly = true;
+			store.ConfigArchive = config.DocumentElement;
+			store.ConfigBrowse = config.DocumentElement;
+			CSDatabases databases = new CSDatabases();
+			databases.Databases = new[] { store };
+			using (new AdaCallContext(new AdaFormsIdentity("admin", "Admin#2026")))
+				Remote<CSCoordinator>(CorePort, "CS").Store = databases;
+			string page = Send("auditing.aspx", null);
+			for (DateTime until = DateTime.Now.AddSeconds(40); !page.Contains(">" + serverName + "<") && DateTime.Now < until; page = Send("auditing.aspx", null))
+				System.Threading.Thread.Sleep(1000);
+			return page;
+		}
+
+		/// <summary>Configure on the server's row of the auditing page; the wizard popup's address it opens.</summary>
+		private string ConfigureUrl(string page, string serverName)
+		{
+			Dictionary<string, string> form = BrowserForm(page);
+			form["__EVENTTARGET"] = Regex.Match(page, ">" + serverName + "<[\\s\\S]*?__doPostBack\\((?:'|&#39;)([^'&]*btnConfigure)").Groups[1].Value;
+			string url = Regex.Match(Send("auditing.aspx", Form(form)), "openWindow\\('(auditing_configure\\.aspx\\?[^']*)'\\)").Groups[1].Value;
+			Assert.Contains("serverName=" + serverName, url);
+			return url;
+		}
+
+		/// <summary>The wizard popup loaded for a new audit database (no configuration handed over); its first step.</summary>
+		private string NewAuditDatabaseStep(string url)
+		{
+			Dictionary<string, string> popup = Hidden(Send(url, null));
+			popup["configXml"] = "";
+			popup["configId"] = "";
+			popup["__EVENTTARGET"] = "__Page";
+			return Send(url, Form(popup));
 		}
 
 		/// <summary>

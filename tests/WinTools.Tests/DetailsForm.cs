@@ -3,13 +3,13 @@ using System.Windows.Forms;
 namespace WinTools.Tests
 {
 	/// <summary>
-	/// A form whose details label is made only when the details are first shown, so a new form holds null there; its
-	/// resources (DetailsForm.resx) give button1 another text.
+	/// A form whose details label is not made yet, so its field holds null; its resources (DetailsForm.resx) give
+	/// button1 another text.
 	/// </summary>
 	public class DetailsForm : Form
 	{
 		private Button button1;
-		private Label detailsLabel;
+		private Label detailsLabel = null;
 
 		public DetailsForm()
 		{
@@ -21,15 +21,6 @@ namespace WinTools.Tests
 		public Button Button1
 		{
 			get { return button1; }
-		}
-
-		public void ShowDetails()
-		{
-			if (detailsLabel == null)
-			{
-				detailsLabel = new Label();
-				Controls.Add(detailsLabel);
-			}
 		}
 	}
 }
