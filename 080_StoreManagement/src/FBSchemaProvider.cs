@@ -1428,7 +1428,7 @@ namespace Store.Management
 					}
 				}
 
-                System.Diagnostics.Trace.WriteLine(String.Format("(FB) Get Database Statistics for [{0}] >> Successful", stats.DatabaseName), CATEGORY);
+                System.Diagnostics.Trace.WriteLine(String.Format("(FB) Get Database Statistics for [{0}] >> Successful", stats != null ? stats.DatabaseName : null), CATEGORY);
             }
 			catch (FbException ex)
 			{

@@ -1917,8 +1917,7 @@ namespace Store.Management
         }
 
         /// <summary>
-        /// Returns null when the procedure yields no row. In that case the trace below reaches
-        /// stats.DatabaseName while stats is still null.
+        /// Returns null when the procedure yields no row.
         /// </summary>
         public Statistics GetDbStats(string connectionString, SchemaDetails schemaDetails) {
             Statistics stats = null;
@@ -1947,7 +1946,7 @@ namespace Store.Management
                     }
 
                     Trace.WriteLine(string.Format("(MSSql) Getting Database Statistics for [{0}] >> Successful",
-                        stats.DatabaseName), MsSqlSchemaProvider.CATEGORY);
+                        stats != null ? stats.DatabaseName : null), MsSqlSchemaProvider.CATEGORY);
                 }                
             } catch (SqlException ex) {
                 TraceError("Error: (MSSql) Get Db Statistics. Error execute: ", ex);
