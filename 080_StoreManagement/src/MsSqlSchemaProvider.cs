@@ -120,7 +120,7 @@ namespace Store.Management
                                 // choose a different stored procedure.
                                 schemaDetails.SchemaType = SchemaTypes.BradaTro3SameVersionJournal;
                             }
-                            else if (check) {
+                            else if (!check) {
                                 schemaDetails.SchemaType = SchemaTypes.BradaTro3SameVersion;
                             }
                             else {
