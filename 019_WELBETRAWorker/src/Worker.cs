@@ -111,7 +111,9 @@ namespace WELBETRA.Worker {
 								// Compression is skipped when the envelope is already marked
 								// compressed or an .emc file already exists, so a retried file is
 								// not compressed twice. An envelope that cannot be loaded is
-								// skipped, so the files behind it are still handled.
+								// skipped, so the files behind it are still handled; so is one
+								// whose source cannot be compressed, which is left as it is for
+								// a later scan.
 								if (evn == null) {
 									Trace.WriteLine(entry.cFileName + " could not be loaded and is skipped.", Globals.CATEGORY);
 									++counter;
@@ -123,6 +125,9 @@ namespace WELBETRA.Worker {
 									compressed = Compressor.Compress(Path.Combine(queuePath, evn.Source.File));
 									if (compressed == false ) {
 										Trace.WriteLine(evn.Source.File + " has not been compressed.", Globals.CATEGORY);
+										++counter;
+										enumerator.MoveNext();
+										continue;
 									}
 								}
 
@@ -202,9 +207,8 @@ namespace WELBETRA.Worker {
 									string newQueue = Path.ChangeExtension(currentFileName, "envelope." + queueNo);
 
 									// The files are moved in this order: envelope first, then
-									// body, .eml and .emc. An .emc that is missing because
-									// compression failed makes the last move throw after the
-									// others have been done.
+									// body, .eml and .emc. A move that throws leaves the
+									// earlier ones done.
 									File.Move(currentFileName, Path.Combine(dir, prefix + Path.GetFileName(newQueue)));
 
 									if (evn.Body.Type != BodyType.Empty) {

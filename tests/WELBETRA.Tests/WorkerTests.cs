@@ -51,5 +51,34 @@ namespace WELBETRA.Tests
 				Assert.Equal("201903older.eml", BradaTro.Enveloping.Envelope.Load(Path.Combine(queue, "201903older.envelope.-3")).Source.File);
 			}
 		}
+
+		[Fact]
+		public void WorkerLeavesAnEnvelopeWhoseSourceCannotBeCompressedUnsorted()
+		{
+			Dictionary<string, string> settings = new Dictionary<string, string>();
+			settings["EnvelopeTargetDir"] = "{root}/Queue";
+			settings["WorkerLogInterval"] = "300";
+			using (PluginDomain pd = new PluginDomain(settings))
+			{
+				string queue = pd.Dir("Queue");
+				string data = pd.Dir("Data");
+				Envelopes.WriteConfiguration(data);
+				Envelopes.Write(queue, "nosource", new DateTime(2019, 3, 2));
+				File.Delete(Path.Combine(queue, "nosource.eml"));
+				Envelopes.Write(queue, "older", new DateTime(2019, 3, 2));
+
+				pd.Create<DomainRunner>().InitConfig(data);
+				IServicePlugin worker = pd.Create<WELBETRA.Worker.Worker>();
+				Assert.True(worker.Init(null));
+				Assert.True(worker.Start());
+				bool done = PluginDomain.WaitFor(() => File.Exists(Path.Combine(queue, "201903older.envelope.-3")), 20);
+				worker.Stop();
+				Assert.True(done, string.Join(" ", Directory.GetFiles(queue)));
+
+				// The envelope keeps its name and its file names, to be compressed and sorted on a later scan.
+				Assert.True(File.Exists(Path.Combine(queue, "nosource.envelope")), string.Join(" ", Directory.GetFiles(queue)));
+				Assert.Equal("nosource.eml", BradaTro.Enveloping.Envelope.Load(Path.Combine(queue, "nosource.envelope")).Source.File);
+			}
+		}
 	}
 }
