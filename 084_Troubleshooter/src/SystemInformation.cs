@@ -1518,8 +1518,9 @@ namespace Troubleshooter
 
                     #region Retrieve the Website Number
                     // The registry read below happens only when the path holds the placeholder.
-                    // The WebsiteNum child node is required then; a missing node, key or value
-                    // throws outside any catch and stops the worker.
+                    // The WebsiteNum child node is required then; a missing node throws outside
+                    // any catch and stops the worker. A missing key or value leaves the
+                    // placeholder in the path, and the lookup below reports the error.
                     if (Source.IndexOf("[$WebsiteNum$]") > -1)
                     {
                         XmlNode NumNode = SubNode.SelectSingleNode("WebsiteNum");
@@ -1539,9 +1540,12 @@ namespace Troubleshooter
                         RegistryKey rk = null;
                         rk = Registry.LocalMachine.OpenSubKey(Location);
 
-                        Source = Source.Replace("[$WebsiteNum$]", rk.GetValue(Value).ToString());
+                        if (rk != null)
+                        {
+                            Source = Source.Replace("[$WebsiteNum$]", rk.GetValue(Value, "[$WebsiteNum$]").ToString());
 
-                        rk.Close();
+                            rk.Close();
+                        }
                     }
                     #endregion
 
@@ -1564,9 +1568,12 @@ namespace Troubleshooter
                         RegistryKey rk = null;
                         rk = Registry.LocalMachine.OpenSubKey(Location);
 
-                        Source = Source.Replace("[$VirtualDir$]", rk.GetValue(Value).ToString());
+                        if (rk != null)
+                        {
+                            Source = Source.Replace("[$VirtualDir$]", rk.GetValue(Value, "[$VirtualDir$]").ToString());
 
-                        rk.Close();
+                            rk.Close();
+                        }
                     }   
                     #endregion
 

@@ -144,6 +144,33 @@ namespace WinTools.Tests
 		}
 
 		[Fact]
+		public void MissingWebsiteKeyIsReportedAndTheCollectionEnds()
+		{
+			// An IIS item whose site number comes from a registry key that this machine does not have.
+			File.WriteAllText(Path.Combine(workDir, "troublecfg.xml"),
+				"<Troubleshooter><Classes><usekey>SOFTWARE\\LANDETRO\\MAR6</usekey><suitekey>SOFTWARE\\LANDETRO</suitekey>" +
+				"<Class><Heading>IIS</Heading><item><path checked=\"1\" displaylabel=\"Web site\" recursive=\"0\">IIS://localhost/W3SVC/[$WebsiteNum$]</path>" +
+				"<WebsiteNum location=\"[$prodRoot$]\\Web\" value=\"WebsiteNum\" /></item></Class></Classes></Troubleshooter>");
+			Exception failure = null;
+			System.Collections.Generic.List<Form> before = UiThread.OpenForms();
+			UiJob ui = UiThread.Start(() => RunMain(new string[0], null), ex => failure = ex);
+			WizardSheet sheet = UiThread.WaitForForm<WizardSheet>(30000, before);
+			UiThread.WaitFor(sheet, () => sheet.ActivePage is Troubleshooter.WelcomePage, 10000, "the welcome page");
+			Next(sheet);
+			SetText(sheet, UiThread.Get(sheet, () => sheet.ActivePage), "txtName", "Ann Example");
+			SetText(sheet, UiThread.Get(sheet, () => sheet.ActivePage), "txtCompany", "Example Ltd");
+			Next(sheet);
+			SetText(sheet, UiThread.Get(sheet, () => sheet.ActivePage), "txtProblemDescription", "No web sites");
+			Next(sheet);
+			Next(sheet);
+			UiThread.WaitFor(sheet, () => sheet.ActivePage is Troubleshooter.CompletePage, 60000, "the collection to end");
+			UiThread.Do(sheet, () => sheet.FinishButton.PerformClick());
+			Assert.True(ui.Join(20000));
+			Assert.Null(failure);
+			Assert.Contains("Web site [IIS://localhost/W3SVC/[$WebsiteNum$]]", File.ReadAllText(Path.Combine(workDir, "support", "troubleshooter.txt")));
+		}
+
+		[Fact]
 		public void LangSwitchOpensTheWizardInGerman()
 		{
 			// The program accepts a culture that has a resource folder in the current folder.
