@@ -563,7 +563,8 @@ namespace MEExport.Classes
 								while(sqlReader.Read())
 								{
 									// Type 1 is written as the text body. Every other value is
-									// written as the HTML body.
+									// written as the HTML body. A NULL body gives an empty body;
+									// any other read failure fails the message (F).
 									switch(sqlReader.GetInt32(0))
 									{
 										case 1:{//TEXT body type
@@ -600,7 +601,7 @@ namespace MEExport.Classes
 											   textBody.Flush();
 											   mesgBody.TextBody = Encoding.UTF8.GetString(textBody.ToArray());
 											   }//try
-											   catch(Exception ex){CGlobals.TraceError("Download() TEXT", ex.Message, categoryName);}
+											   catch(System.Data.SqlTypes.SqlNullValueException ex){CGlobals.TraceError("Download() TEXT", ex.Message, categoryName);}
 											   finally
 											   {
 												   if(textBody!=null)
@@ -645,7 +646,7 @@ namespace MEExport.Classes
 											   htmlBody.Flush();
 											   mesgBody.HtmlBody = Encoding.UTF8.GetString(htmlBody.ToArray());
 											   }//try
-											   catch(Exception ex){CGlobals.TraceError("Download() HTML", ex.Message, categoryName);}
+											   catch(System.Data.SqlTypes.SqlNullValueException ex){CGlobals.TraceError("Download() HTML", ex.Message, categoryName);}
 											   finally
 											   {
 												   if(htmlBody!=null)
