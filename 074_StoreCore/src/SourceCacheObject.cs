@@ -155,7 +155,11 @@ namespace Store.Core
                         stream.Dispose();
                     }
                     else
+                    {
+                        // The temporary file opened above is not used then; closing it deletes it.
+                        sourceStream.Close();
                         sourceStream = (FileStream)stream;
+                    }
                 }
                 finally
                 {

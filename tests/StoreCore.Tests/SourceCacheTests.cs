@@ -53,5 +53,23 @@ namespace StoreCore.Tests
 				Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, content.ToArray());
 			}
 		}
+
+		/// <summary>
+		/// A plain file stream is kept as the cached source itself; no temporary copy stays behind.
+		/// </summary>
+		[Fact]
+		public void CacheOfAPlainFileStreamLeavesNoTemporaryFileAfterDispose()
+		{
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".eml");
+			File.WriteAllText(path, Source, Encoding.ASCII);
+			Type type = typeof(DataStorageResolver).Assembly.GetType("Store.Core.SourceCacheObject");
+			string key = Guid.NewGuid().ToString("N");
+			FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8, FileOptions.DeleteOnClose);
+
+			((IDisposable)Activator.CreateInstance(type, key, stream, null)).Dispose();
+
+			// TempPath is "." in App.config.
+			Assert.False(File.Exists(key + ".source"));
+		}
 	}
 }
