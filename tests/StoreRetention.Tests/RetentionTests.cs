@@ -160,6 +160,52 @@ namespace StoreRetention.Tests
 			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
 		}
 
+		[Fact]
+		public void CategoryNotConditionHoldsWhenTheBodyLacksTheKeyword()
+		{
+			CategoryRule open = new CategoryRule();
+			open.Enabled = true;
+			ComplexCondition unpaid = new ComplexCondition(OperandType.ANDNOT);
+			unpaid.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*invoice*"));
+			unpaid.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*paid*"));
+			open.Condition = unpaid;
+			open.AddLabel(new CategorizationLabel("Open"));
+			CSCategory category = new CSCategory();
+			category.Rules = new CategoryRule[] { open };
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Invoice 7", "Subject: Invoice 7", "Please pay by Friday"));
+			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Invoice 8", "Subject: Invoice 8", "This invoice is paid"));
+
+			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
+
+			Assert.Equal("Open", ((RetentionWrapper)result[1]).Rules[0].Tags);
+			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+		}
+
+		[Fact]
+		public void CategoryJoiningABodyKeywordAndASubjectByAndNeedsBoth()
+		{
+			CategoryRule reminders = new CategoryRule();
+			reminders.Enabled = true;
+			ComplexCondition both = new ComplexCondition(OperandType.AND);
+			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
+			both.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "reminder"));
+			reminders.Condition = both;
+			reminders.AddLabel(new CategorizationLabel("Billing"));
+			CSCategory category = new CSCategory();
+			category.Rules = new CategoryRule[] { reminders };
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Reminder", "Subject: Reminder", "Your invoice is overdue"));
+			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Paid", "Subject: Paid", "Your invoice is paid"));
+
+			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
+
+			Assert.Equal("Billing", ((RetentionWrapper)result[1]).Rules[0].Tags);
+			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+		}
+
 		/// <summary>
 		/// The retroactive scan reads an archived body over 80 KB through a temporary file.
 		/// </summary>
@@ -222,6 +268,31 @@ namespace StoreRetention.Tests
 				new DetailedMessage[] { provider.GetDetailedMessage(reminder, FullAccess), provider.GetDetailedMessage(paid, FullAccess) }, false);
 
 			Assert.Equal(overdueRule, ((RetentionWrapper)result[reminder]).Rules[0].RuleGuid);
+			Assert.Null(((RetentionWrapper)result[paid]).Rules[0].RuleGuid);
+		}
+
+		/// <summary>
+		/// A Not condition of the retroactive scan holds when its body keyword is missing from the
+		/// body.
+		/// </summary>
+		[Fact]
+		public void RetroactiveNotConditionHoldsWhenTheBodyLacksTheKeyword()
+		{
+			string openRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule open = SubjectRule(openRule, 1, "*invoice*", 30);
+			ComplexCondition unpaid = new ComplexCondition(OperandType.ANDNOT);
+			unpaid.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*invoice*"));
+			unpaid.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*paid*"));
+			open.Condition = unpaid;
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(open), new CSCategory());
+			FBEmailProvider provider = new FBEmailProvider(store.StoreGuid, store.StoreConfig, store.StoreConfig);
+			int due = Archive(provider, "Invoice 7", null, "Please pay by Friday");
+			int paid = Archive(provider, "Invoice 8", null, "This invoice is paid");
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml,
+				new DetailedMessage[] { provider.GetDetailedMessage(due, FullAccess), provider.GetDetailedMessage(paid, FullAccess) }, false);
+
+			Assert.Equal(openRule, ((RetentionWrapper)result[due]).Rules[0].RuleGuid);
 			Assert.Null(((RetentionWrapper)result[paid]).Rules[0].RuleGuid);
 		}
 

@@ -720,18 +720,24 @@ namespace Store.Retention
 					}
 				}
 
-				// When words are pending, the body search result replaces the combined result of
-				// the other children.
+				// When words are pending, the body is searched once for all of them. Under And the
+				// result joins the other children's as theirs do. Under the other operands it
+				// replaces the combined result, in which the body children counted as true.
 				if (wordList.Count > 0)
 				{
+                    bool bodySuccess;
                     if (!String.IsNullOrEmpty(dbGuid))
                     {
-                        success = GetBodyStream(dbGuid, ref msg, cc.Operand);
+                        bodySuccess = GetBodyStream(dbGuid, ref msg, cc.Operand);
                     }
                     else
                     {
-                        success = ParseBodyCondition(msg.Body, msg.Type, cc.Operand, wordList.ToArray());
+                        bodySuccess = ParseBodyCondition(msg.Body, msg.Type, cc.Operand, wordList.ToArray());
                     }
+                    if (cc.Operand.CompareTo(OperandType.AND) == 0)
+                        ApplyOperator(cc.Operand, ref success, bodySuccess);
+                    else
+                        success = bodySuccess;
 				}
 			}
 			else
@@ -1008,10 +1014,15 @@ namespace Store.Retention
 
 			// bodyCheckResult starts at 0, so Or and And return true whenever the search was not
 			// run or did not return a negative value. The And branch sets it negative when a word is
-			// missing from the body. The Not operands are never made true here.
+			// missing from the body. The Not operands hold when the search fails: OrNot when no word
+			// is in the body, AndNot when a word is missing.
 			if(bodyCheckResult>= 0)
+			{
 				if ((operand.CompareTo(OperandType.OR) == 0) || (operand.CompareTo(OperandType.AND) == 0))
 					success = true;
+			}
+			else if ((operand.CompareTo(OperandType.ORNOT) == 0) || (operand.CompareTo(OperandType.ANDNOT) == 0))
+				success = true;
 
 			//Reset the wordlist
 			this.wordList.Clear();
@@ -1107,9 +1118,14 @@ namespace Store.Retention
                 }
             }
 
+            // As in the file overload, the Not operands hold when the search fails.
             if (bodyCheckResult >= 0)
+            {
                 if ((operand.CompareTo(OperandType.OR) == 0) || (operand.CompareTo(OperandType.AND) == 0))
                     success = true;
+            }
+            else if ((operand.CompareTo(OperandType.ORNOT) == 0) || (operand.CompareTo(OperandType.ANDNOT) == 0))
+                success = true;
 
             //Reset the wordlist
             this.wordList.Clear();
