@@ -161,6 +161,28 @@ namespace StoreRetention.Tests
 		}
 
 		[Fact]
+		public void CategoryWithABodyKeywordLeavesAMessageWithoutBodyUntagged()
+		{
+			CategoryRule billing = new CategoryRule();
+			billing.Enabled = true;
+			billing.Condition = new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*");
+			billing.AddLabel(new CategorizationLabel("Billing"));
+			CSCategory category = new CSCategory();
+			category.Rules = new CategoryRule[] { billing };
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			BradaTro.Enveloping.Envelope scan = TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Scan", "Subject: Scan", String.Empty);
+			// The enveloper's record of a message with neither a text nor an HTML part.
+			scan.Body.Type = BradaTro.Enveloping.BodyType.Empty;
+			scan.Body.File = String.Empty;
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add(1, scan);
+
+			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
+
+			Assert.Equal(String.Empty, ((RetentionWrapper)result[1]).Rules[0].Tags);
+		}
+
+		[Fact]
 		public void CategoryNotConditionHoldsWhenTheBodyLacksTheKeyword()
 		{
 			CategoryRule open = new CategoryRule();

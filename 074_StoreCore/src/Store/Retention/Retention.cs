@@ -933,7 +933,7 @@ namespace Store.Retention
 		private bool ParseBodyCondition(String bodyFile, BodyType type, OperandType operand, String[] wordList)
 		{
 			bool success = false;
-			int bodyCheckResult = 0;
+			int bodyCheckResult = -1;
 
 			bool containsWildcard = false;
 			String tempStr = String.Empty;
@@ -1012,10 +1012,10 @@ namespace Store.Retention
 				}
 			}
 
-			// bodyCheckResult starts at 0, so Or and And return true whenever the search was not
-			// run or did not return a negative value. The And branch sets it negative when a word is
-			// missing from the body. The Not operands hold when the search fails: OrNot when no word
-			// is in the body, AndNot when a word is missing.
+			// bodyCheckResult starts at -1, so a body that is not searched (an empty one) holds none
+			// of the words. The And branch sets it negative when a word is missing from the body. The
+			// Not operands hold when the search fails: OrNot when no word is in the body, AndNot when
+			// a word is missing.
 			if(bodyCheckResult>= 0)
 			{
 				if ((operand.CompareTo(OperandType.OR) == 0) || (operand.CompareTo(OperandType.AND) == 0))
@@ -1036,7 +1036,7 @@ namespace Store.Retention
         private bool ParseBodyCondition(StreamReader bodyFile, BodyType type, OperandType operand, String[] wordList)
         {
             bool success = false;
-            int bodyCheckResult = 0;
+            int bodyCheckResult = -1;
 
             bool containsWildcard = false;
             String tempStr = String.Empty;
