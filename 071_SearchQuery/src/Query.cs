@@ -670,7 +670,7 @@ namespace Search.Query {
                 Search.Management.IndexData idata = man.GetIndex(databaseid.ToString(), true);
 
                 if (idata != null) {
-                    return DropIndex(idata.IndexPath, databaseid.ToString());
+                    return DropIndex(System.IO.Path.Combine(idata.IndexPath, indexPath), databaseid.ToString());
                 }
             } catch (Exception e) {
                 System.Diagnostics.Trace.WriteLine(string.Format("Error : DropIndex() : {0}", e.Message), LOG_FILE);

@@ -176,6 +176,23 @@ namespace SearchComponent.Tests
 			Assert.Equal(ids[0], Assert.Single(found.Hits).BradatroId);
 		}
 
+		[Fact]
+		public void DroppedIndexIsClosedInTheSearchCache()
+		{
+			search.Archive("Agenda", "board meeting okapi");
+			search.StartIndexer();
+			Assert.Single(WaitFor(SearchFixture.Logon("bob", "Bob#2026"), Options("body", "okapi"), 1).Hits);
+			// A search in cache mode leaves the index open in Search.Query's cache.
+			dtSearch.Engine.IndexCache cache = (dtSearch.Engine.IndexCache)typeof(SearchQuery).GetField("m_searchCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			dtSearch.Engine.SearchJob job = new dtSearch.Engine.SearchJob();
+			job.Request = "okapi";
+			job.IndexesToSearch.Add(Path.Combine(search.IndexRoot, "index"));
+			job.SetIndexCache(cache);
+			Assert.True(job.Execute());
+
+			Assert.True(search.Query.DropIndex(new Guid(search.StoreGuid)));
+		}
+
 		/// <summary>
 		/// Sets Seen the first time a trace line holds the text, after running the given action, if any.
 		/// </summary>
