@@ -1781,7 +1781,9 @@ namespace Search.Query {
             } catch (Exception e) {
                 System.Diagnostics.Trace.WriteLine("Warning: Failed to get CS configuration. Switching to safe mode: " + e.Message, LOG_FILE);
                 safeMode = true;
-                // If the first call fails before csl is assigned, this dereferences null.
+                // The first call may fail before csl is assigned; the safe copy needs it too.
+                if (csl == null)
+                    csl = new CSLocalCache();
                 return csl.GetSafeSearch();
             }
         }
