@@ -1178,6 +1178,7 @@ namespace Search.Management
 					string indexData = databaseData.RootPath;
 					indexData = Path.Combine(indexData, INDEXCONFIG);
 				
+					indexListLock.AcquireWriterLock(-1);
 					try
 					{	
 						IndexData data = null;
@@ -1200,8 +1201,8 @@ namespace Search.Management
 								indexListLock.ReleaseReaderLock();
 							}
 							
-							// The entry is removed under its own writer lock and added back later,
-							// so between the two steps other threads will not find the guid.
+							// The entry is removed and added back later, both under the writer lock
+							// taken above, so other threads wait for the guid rather than miss it.
 							if (indexFound)
 							{
 								try
@@ -1307,6 +1308,10 @@ namespace Search.Management
 						Trace.WriteLine("GetIndexList() : <<", CAT);
 						return;
 					}
+					finally
+					{
+						indexListLock.ReleaseWriterLock();
+					}
 				}
 			}
 			if (guid != null && indexList !=null)
@@ -1395,6 +1400,9 @@ namespace Search.Management
 				string indexData = databaseData.RootPath;
 				indexData = Path.Combine(indexData, INDEXCONFIG);
 				
+				// Held from the removal of an entry until it is added back, so other threads
+				// wait for it rather than miss it.
+				indexListLock.AcquireWriterLock(-1);
 				try
 				{	
 					IndexData data = null;
@@ -1550,6 +1558,10 @@ namespace Search.Management
 				catch(Exception e)
 				{
 					Trace.WriteLine(String.Format("Error: Getting index data from {0} : {1}", indexData, e.Message), CAT);
+				}
+				finally
+				{
+					indexListLock.ReleaseWriterLock();
 				}
 			}
 
