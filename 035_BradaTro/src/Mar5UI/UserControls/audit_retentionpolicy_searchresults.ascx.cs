@@ -1361,31 +1361,31 @@ namespace Mar5UI.UserControls
                             case 1:
                                 if (sortingOrderIndex == 0)
                                 {
-                                    sortBy = SortColumn.DbName;
+                                    sortBy = SortColumn.DatabaseNameAsc;
                                 }
                                 else
                                 {
-                                    sortBy = SortColumn.RuleName;
+                                    sortBy = SortColumn.DatabaseNameDesc;
                                 }
                                 break;
                             case 2:
                                 if (sortingOrderIndex == 0)
                                 {
-                                    sortBy = SortColumn.TotalEmailsAsc;
+                                    sortBy = SortColumn.RuleNameAsc;
                                 }
                                 else
                                 {
-                                    sortBy = SortColumn.TotalEmailsDesc;
+                                    sortBy = SortColumn.RuleNameDesc;
                                 }
                                 break;
                             case 3:
                                 if (sortingOrderIndex == 0)
                                 {
-                                    sortBy = SortColumn.TotalStoreSizeDesc;
+                                    sortBy = SortColumn.TotalMessagesDesc;
                                 }
                                 else
                                 {
-                                    sortBy = SortColumn.TotalStoreSizeAsc;
+                                    sortBy = SortColumn.TotalMessagesAsc;
                                 }
                                 break;
                             default: break;
