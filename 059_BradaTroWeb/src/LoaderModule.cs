@@ -198,9 +198,9 @@ namespace BradaTro.Web
 				{
 					// Step 1: Verify directory structure
 					Trace.WriteLine("Indirection requested", _cat);
+					dir = Path.GetDirectoryName(file); 
 					if (System.Configuration.ConfigurationManager.AppSettings["VerifyDirectories"] == "true")
 					{
-						dir = Path.GetDirectoryName(file); 
 						Trace.WriteLine("Verifying directory existence: " + dir, _cat);
 						if (!Directory.Exists(dir))
 						{
