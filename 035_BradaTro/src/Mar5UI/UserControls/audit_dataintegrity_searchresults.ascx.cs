@@ -2435,6 +2435,12 @@ namespace Mar5UI.UserControls
                             {
                                 return null;
                             }
+                            dates = objAuditDataRetrieval.GetDIDateData(strServer, user: DbUser, db: DbName, originatingFrom: HostName,
+                                eType: eventType, action: TraceAction,
+                                dateFrom: startDate, dateTo: endDate,
+                                sortCol: sortColumn,
+                                offset: 1,
+                                requestedCount: total, totalCount: out total);
                             return dates;
                         }
                     }

@@ -1959,6 +1959,7 @@ namespace BradaTro.Web.UserControls
 						#region Print view - group by date
 						else
 						{
+							// First only the total (no rows), then every row on one page.
 							events = adr.GetDIDateData(server, databaseUser, database, hostName, filterTableEvent, filterTableAction, dtStart, dtEnd, filterTable, 1, 0, out total);
 							// The print view sizes the master page to the whole result, so nothing
 							// is split across pages.
@@ -1968,6 +1969,7 @@ namespace BradaTro.Web.UserControls
 							{
 								return null;
 							}
+							events = adr.GetDIDateData(server, databaseUser, database, hostName, filterTableEvent, filterTableAction, dtStart, dtEnd, filterTable, 1, total, out total);
 							return events;
 						}
 						#endregion
