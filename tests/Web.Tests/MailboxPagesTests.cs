@@ -116,6 +116,14 @@ namespace Web.Tests
 		}
 
 		[Fact]
+		public void The_body_of_an_HTML_message_asked_for_in_an_unknown_code_page_comes_in_the_default_one()
+		{
+			CookieContainer cookies = site.SignIn("alice", "Alice#2026");
+			string html = site.Page(cookies, "body.aspx?id=" + site.AttachmentMessageId + "&connectionId=" + site.StoreGuid + "&cp=x-unknown", null);
+			Assert.Contains("<p>" + ArchiveSiteFixture.Body + "</p>", html);
+		}
+
+		[Fact]
 		public void An_attachment_link_without_a_message_is_refused()
 		{
 			Response refused = site.Get(site.SignIn("alice", "Alice#2026"), "attachment.aspx?connectionId=" + site.StoreGuid + "&aid=0");

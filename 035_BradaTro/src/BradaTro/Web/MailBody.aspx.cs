@@ -277,6 +277,17 @@ namespace BradaTro.Web
 				ss.NeedData += new BradaTro.Utilities.SlidingStream.NeedDataHandler(this.ss_NeedData);
 				ss.NeedSize += new BradaTro.Utilities.SlidingStream.NeedSizeHandler(ss_NeedSize);
 
+				// An unknown charset or code page is read and written as Encoding.Default, as in DisplayText.
+				try
+				{
+					System.Text.Encoding.GetEncoding(sourceCodePage);
+				}
+				catch (Exception ex)
+				{
+					System.Diagnostics.Trace.WriteLine("Warning: encoding not supported " + ex.Message, _cat);
+					sourceCodePage = System.Text.Encoding.Default.WebName;
+				}
+
 				//destination encoding
 				if (destCodePage == null || destCodePage == "")
 					destCodePage = sourceCodePage;
@@ -284,7 +295,16 @@ namespace BradaTro.Web
 				System.Diagnostics.Trace.WriteLine("Destination encoding: " + destCodePage, _cat);
 
 				Response.ContentType = "text/html";
-				Response.ContentEncoding = System.Text.Encoding.GetEncoding(destCodePage);
+				try
+				{
+					Response.ContentEncoding = System.Text.Encoding.GetEncoding(destCodePage);
+				}
+				catch (Exception ex)
+				{
+					System.Diagnostics.Trace.WriteLine("Warning: encoding not supported " + ex.Message, _cat);
+					Response.ContentEncoding = System.Text.Encoding.Default;
+					destCodePage = Response.ContentEncoding.WebName;
+				}
 
 				try
 				{
