@@ -55,6 +55,20 @@ namespace StoreRetention.Tests
 			return retention;
 		}
 
+		/// <summary>
+		/// A rule engine with no retention rule and one enabled category rule, as the categorization wizard saves it.
+		/// </summary>
+		private Store.Retention.Retention CategoryEngine(Condition condition, string label)
+		{
+			CategoryRule rule = new CategoryRule();
+			rule.Enabled = true;
+			rule.Condition = condition;
+			rule.AddLabel(new CategorizationLabel(label));
+			CSCategory category = new CSCategory();
+			category.Rules = new CategoryRule[] { rule };
+			return new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+		}
+
 		private static DetailedMessage NewMessage(string subject)
 		{
 			DetailedMessage message = new DetailedMessage(0, "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX", DateTime.Now, DateTime.Now,
@@ -140,16 +154,10 @@ namespace StoreRetention.Tests
 		public void CategoryWithTwoBodyKeywordsNeedsBothInTheBody()
 		{
 			// The body keywords of a category rule, as the categorization wizard saves them.
-			CategoryRule billing = new CategoryRule();
-			billing.Enabled = true;
 			ComplexCondition both = new ComplexCondition(OperandType.AND);
 			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
 			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*overdue*"));
-			billing.Condition = both;
-			billing.AddLabel(new CategorizationLabel("Billing"));
-			CSCategory category = new CSCategory();
-			category.Rules = new CategoryRule[] { billing };
-			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Store.Retention.Retention engine = CategoryEngine(both, "Billing");
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Reminder", "Subject: Reminder", "Your invoice is overdue"));
 			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Paid", "Subject: Paid", "Your invoice is paid"));
@@ -163,13 +171,7 @@ namespace StoreRetention.Tests
 		[Fact]
 		public void CategoryWithABodyKeywordLeavesAMessageWithoutBodyUntagged()
 		{
-			CategoryRule billing = new CategoryRule();
-			billing.Enabled = true;
-			billing.Condition = new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*");
-			billing.AddLabel(new CategorizationLabel("Billing"));
-			CSCategory category = new CSCategory();
-			category.Rules = new CategoryRule[] { billing };
-			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Store.Retention.Retention engine = CategoryEngine(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"), "Billing");
 			BradaTro.Enveloping.Envelope scan = TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Scan", "Subject: Scan", String.Empty);
 			// The enveloper's record of a message with neither a text nor an HTML part.
 			scan.Body.Type = BradaTro.Enveloping.BodyType.Empty;
@@ -185,16 +187,10 @@ namespace StoreRetention.Tests
 		[Fact]
 		public void CategoryNotConditionHoldsWhenTheBodyLacksTheKeyword()
 		{
-			CategoryRule open = new CategoryRule();
-			open.Enabled = true;
 			ComplexCondition unpaid = new ComplexCondition(OperandType.ANDNOT);
 			unpaid.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*invoice*"));
 			unpaid.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*paid*"));
-			open.Condition = unpaid;
-			open.AddLabel(new CategorizationLabel("Open"));
-			CSCategory category = new CSCategory();
-			category.Rules = new CategoryRule[] { open };
-			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Store.Retention.Retention engine = CategoryEngine(unpaid, "Open");
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Invoice 7", "Subject: Invoice 7", "Please pay by Friday"));
 			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Invoice 8", "Subject: Invoice 8", "This invoice is paid"));
@@ -208,16 +204,10 @@ namespace StoreRetention.Tests
 		[Fact]
 		public void CategoryJoiningABodyKeywordAndASubjectByAndNeedsBoth()
 		{
-			CategoryRule reminders = new CategoryRule();
-			reminders.Enabled = true;
 			ComplexCondition both = new ComplexCondition(OperandType.AND);
 			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
 			both.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "reminder"));
-			reminders.Condition = both;
-			reminders.AddLabel(new CategorizationLabel("Billing"));
-			CSCategory category = new CSCategory();
-			category.Rules = new CategoryRule[] { reminders };
-			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
+			Store.Retention.Retention engine = CategoryEngine(both, "Billing");
 			Hashtable envelopes = new Hashtable();
 			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Reminder", "Subject: Reminder", "Your invoice is overdue"));
 			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Paid", "Subject: Paid", "Your invoice is paid"));
