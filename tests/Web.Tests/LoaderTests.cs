@@ -92,48 +92,43 @@ namespace Web.Tests
 			// A user who is not an administrator starts on the archive's home page.
 			Assert.Contains("src=\"productroot.aspx?nid=11\"", site.Get(cookies, "navigation.aspx").Body);
 		}
+	}
+
+	/// <summary>
+	/// The site with the loader's NTFS permission check on (NTFSPermissions in web.config).
+	/// </summary>
+	public class NtfsSiteFixture : WebSiteFixture
+	{
+		public NtfsSiteFixture()
+			: base(baseDir =>
+			{
+				string config = Path.Combine(baseDir, "ASPNET", "web.config");
+				File.WriteAllText(config, File.ReadAllText(config).Replace("\"NTFSPermissions\" value=\"false\"", "\"NTFSPermissions\" value=\"true\""));
+			})
+		{
+		}
+	}
+
+	/// <summary>
+	/// The loader with the NTFS permission check on: a page is served when its folder's permissions allow it.
+	/// </summary>
+	public class NtfsLoaderTests : IClassFixture<NtfsSiteFixture>
+	{
+		private readonly NtfsSiteFixture site;
+
+		public NtfsLoaderTests(NtfsSiteFixture site)
+		{
+			this.site = site;
+		}
 
 		[Fact]
 		public void With_the_NTFS_permission_check_on_a_mapped_page_still_opens()
 		{
-			string config = Path.Combine(site.BaseDir, "ASPNET", "web.config");
-			string shipped = File.ReadAllText(config);
 			CookieContainer cookies = new CookieContainer();
-			try
-			{
-				Restart(cookies, config, shipped.Replace("\"NTFSPermissions\" value=\"false\"", "\"NTFSPermissions\" value=\"true\""));
-				// main.aspx has no file of its own (the loader maps it to Pages/main.aspx): its folder's permissions are checked.
-				Assert.Equal(200, site.Get(cookies, "main.aspx").Status);
-			}
-			finally
-			{
-				Restart(cookies, config, shipped);
-			}
-		}
-
-		/// <summary>
-		/// Writes web.config and waits for the restarted application, which sends pages to the loader page until its
-		/// remoting test has run again; then runs that test and signs admin in.
-		/// </summary>
-		private void Restart(CookieContainer cookies, string config, string text)
-		{
 			site.Get(cookies, "remotingtest.ashx");
 			site.SignIn("admin", "Admin#2026", cookies);
-			File.WriteAllText(config, text);
-			for (DateTime until = DateTime.Now.AddSeconds(60); DateTime.Now < until; System.Threading.Thread.Sleep(250))
-			{
-				try
-				{
-					if (site.Get(cookies, "main.aspx").Status == 302)
-						break;
-				}
-				catch (WebException)
-				{
-					// The request the restart cut off.
-				}
-			}
-			Assert.Equal(200, site.Get(cookies, "remotingtest.ashx").Status);
-			site.SignIn("admin", "Admin#2026", cookies);
+			// main.aspx has no file of its own (the loader maps it to Pages/main.aspx): its folder's permissions are checked.
+			Assert.Equal(200, site.Get(cookies, "main.aspx").Status);
 		}
 	}
 }
