@@ -69,6 +69,23 @@ namespace StoreRetention.Tests
 			return new Store.Retention.Retention(store.Configuration.Store, Retention(), category);
 		}
 
+		/// <summary>
+		/// Uploads two messages (a subject and a body each) under the category rule: the first gets its label, the
+		/// second none.
+		/// </summary>
+		private void AssertOnlyTheFirstIsLabelled(Condition condition, string label, string subject, string body, string otherSubject, string otherBody)
+		{
+			Store.Retention.Retention engine = CategoryEngine(condition, label);
+			Hashtable envelopes = new Hashtable();
+			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), subject, "Subject: " + subject, body));
+			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), otherSubject, "Subject: " + otherSubject, otherBody));
+
+			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
+
+			Assert.Equal(label, ((RetentionWrapper)result[1]).Rules[0].Tags);
+			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+		}
+
 		private static DetailedMessage NewMessage(string subject)
 		{
 			DetailedMessage message = new DetailedMessage(0, "AQHW" + Guid.NewGuid().ToString("N") + "XXXXXXXX", DateTime.Now, DateTime.Now,
@@ -157,15 +174,7 @@ namespace StoreRetention.Tests
 			ComplexCondition both = new ComplexCondition(OperandType.AND);
 			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
 			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*overdue*"));
-			Store.Retention.Retention engine = CategoryEngine(both, "Billing");
-			Hashtable envelopes = new Hashtable();
-			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Reminder", "Subject: Reminder", "Your invoice is overdue"));
-			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Paid", "Subject: Paid", "Your invoice is paid"));
-
-			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
-
-			Assert.Equal("Billing", ((RetentionWrapper)result[1]).Rules[0].Tags);
-			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+			AssertOnlyTheFirstIsLabelled(both, "Billing", "Reminder", "Your invoice is overdue", "Paid", "Your invoice is paid");
 		}
 
 		[Fact]
@@ -190,15 +199,7 @@ namespace StoreRetention.Tests
 			ComplexCondition unpaid = new ComplexCondition(OperandType.ANDNOT);
 			unpaid.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "*invoice*"));
 			unpaid.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*paid*"));
-			Store.Retention.Retention engine = CategoryEngine(unpaid, "Open");
-			Hashtable envelopes = new Hashtable();
-			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Invoice 7", "Subject: Invoice 7", "Please pay by Friday"));
-			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Invoice 8", "Subject: Invoice 8", "This invoice is paid"));
-
-			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
-
-			Assert.Equal("Open", ((RetentionWrapper)result[1]).Rules[0].Tags);
-			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+			AssertOnlyTheFirstIsLabelled(unpaid, "Open", "Invoice 7", "Please pay by Friday", "Invoice 8", "This invoice is paid");
 		}
 
 		[Fact]
@@ -207,15 +208,7 @@ namespace StoreRetention.Tests
 			ComplexCondition both = new ComplexCondition(OperandType.AND);
 			both.AddCondition(new SimpleCondition(PropertyType.Body, OperatorType.LIKE, "*invoice*"));
 			both.AddCondition(new SimpleCondition(PropertyType.Subject, OperatorType.LIKE, "reminder"));
-			Store.Retention.Retention engine = CategoryEngine(both, "Billing");
-			Hashtable envelopes = new Hashtable();
-			envelopes.Add(1, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Reminder", "Subject: Reminder", "Your invoice is overdue"));
-			envelopes.Add(2, TestEnvelope.New(store.DataDir, TestEnvelope.NewMessageId(), "Paid", "Subject: Paid", "Your invoice is paid"));
-
-			Hashtable result = engine.ResolveMessageRule(MessageType.Eml, envelopes);
-
-			Assert.Equal("Billing", ((RetentionWrapper)result[1]).Rules[0].Tags);
-			Assert.Equal(String.Empty, ((RetentionWrapper)result[2]).Rules[0].Tags);
+			AssertOnlyTheFirstIsLabelled(both, "Billing", "Reminder", "Your invoice is overdue", "Paid", "Your invoice is paid");
 		}
 
 		/// <summary>
