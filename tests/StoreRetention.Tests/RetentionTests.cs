@@ -167,6 +167,62 @@ namespace StoreRetention.Tests
 			Assert.Equal(norRule, ((RetentionWrapper)result[3]).Rules[0].RuleGuid);
 		}
 
+		/// <summary>
+		/// A sent-date rule: Before holds for a message sent before its date, After for one sent after it.
+		/// </summary>
+		[Fact]
+		public void SentDateRulesMatchMessagesSentBeforeAndAfterTheirDate()
+		{
+			string beforeRule = Guid.NewGuid().ToString();
+			string afterRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule before = SubjectRule(beforeRule, 1, "*", 30);
+			before.Condition = new SimpleCondition(PropertyType.Date, OperatorType.SMALLER, "2020-01-01");
+			BradaTro.CS.Rule after = SubjectRule(afterRule, 2, "*", 365);
+			after.Condition = new SimpleCondition(PropertyType.Date, OperatorType.GREATER, "2020-01-01");
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(before, after), new CSCategory());
+			DetailedMessage old = NewMessage("Old");
+			old.MessageId = 1;
+			old.SentDate = new DateTime(2019, 6, 1);
+			DetailedMessage recent = NewMessage("Recent");
+			recent.MessageId = 2;
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml, new DetailedMessage[] { old, recent }, false);
+
+			Assert.Equal(beforeRule, ((RetentionWrapper)result[1]).Rules[0].RuleGuid);
+			Assert.Equal(afterRule, ((RetentionWrapper)result[2]).Rules[0].RuleGuid);
+		}
+
+		/// <summary>
+		/// An owner of unknown type takes it from the addresses of its own message: a user who sends one
+		/// message of a batch and receives the next is a recipient of the second.
+		/// </summary>
+		[Fact]
+		public void OwnerTypeOfEachMessageOfABatchComesFromItsOwnAddresses()
+		{
+			const string Bob = "0d2a5b7e-1c3f-4e6a-9b8d-000000000004";
+			string toBobRule = Guid.NewGuid().ToString();
+			BradaTro.CS.Rule toBob = SubjectRule(toBobRule, 1, "*", 30);
+			toBob.Condition = new SimpleCondition(PropertyType.Recipient, OperatorType.LIKE, "{" + Bob + "}");
+			Store.Retention.Retention engine = new Store.Retention.Retention(store.Configuration.Store, Retention(toBob), new CSCategory());
+			DetailedMessage sent = NewMessage("From Bob");
+			sent.MessageId = 1;
+			sent.AddressCollection = new Address[] {
+				new Address("Bob", "bob@example.test", AddressType.From),
+				new Address("Carol", "carol@example.test", AddressType.To) };
+			sent.OwnerCollection = new Owner[] { new Owner(Bob, @"LANDETRO\bob", true, AddressType.Unknown) };
+			DetailedMessage received = NewMessage("To Bob");
+			received.MessageId = 2;
+			received.AddressCollection = new Address[] {
+				new Address("Alice", "alice@example.test", AddressType.From),
+				new Address("Bob", "bob@example.test", AddressType.To) };
+			received.OwnerCollection = new Owner[] { new Owner(Bob, @"LANDETRO\bob", true, AddressType.Unknown) };
+
+			Hashtable result = engine.ResolveMessageRule(store.StoreGuid, MessageType.Eml, new DetailedMessage[] { sent, received }, false);
+
+			Assert.Null(((RetentionWrapper)result[1]).Rules[0].RuleGuid);
+			Assert.Equal(toBobRule, ((RetentionWrapper)result[2]).Rules[0].RuleGuid);
+		}
+
 		[Fact]
 		public void CategoryWithTwoBodyKeywordsNeedsBothInTheBody()
 		{

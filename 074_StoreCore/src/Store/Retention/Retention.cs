@@ -110,6 +110,9 @@ namespace Store.Retention
 			{
 				MessageDetails md = new MessageDetails();
 				md.Message = dm;
+				// The owner types come from this message's own addresses.
+				ownerCollection.Clear();
+				emailCollection.Clear();
 
 				//RESOLVE OWNER HASHID
 				foreach (Owner o in md.Message.OwnerCollection)
@@ -1134,8 +1137,8 @@ namespace Store.Retention
 
 		/// <summary>
 		/// Compares dates as "yyyy-MM-dd" strings, which sort in date order, so the time of day is
-		/// ignored. "Before" is true when the sent date is on or after the value, and "After" when
-		/// it is on or before it. An unparseable value throws out of the rule scan.
+		/// ignored. "Before" is true when the sent date is on or before the value, and "After" when
+		/// it is on or after it. An unparseable value throws out of the rule scan.
 		/// </summary>
 		private bool ParseDateCondition(DetailedMessage msg, String value, OperatorType opType)
 		{
@@ -1146,7 +1149,7 @@ namespace Store.Retention
 				case OperatorType.SMALLER:
 					{
 						DateTime compareTime = msg.SentDate;
-						if (compareTime.ToString("yyyy-MM-dd").CompareTo(Convert.ToDateTime(value).ToString("yyyy-MM-dd")) >= 0)
+						if (compareTime.ToString("yyyy-MM-dd").CompareTo(Convert.ToDateTime(value).ToString("yyyy-MM-dd")) <= 0)
 						{
 							success = true;
 						}
@@ -1155,7 +1158,7 @@ namespace Store.Retention
 				case OperatorType.GREATER:
 					{
 						DateTime compareTime = msg.SentDate;
-						if (compareTime.ToString("yyyy-MM-dd").CompareTo(Convert.ToDateTime(value).ToString("yyyy-MM-dd")) <= 0)
+						if (compareTime.ToString("yyyy-MM-dd").CompareTo(Convert.ToDateTime(value).ToString("yyyy-MM-dd")) >= 0)
 						{
 							success = true;
 						}
